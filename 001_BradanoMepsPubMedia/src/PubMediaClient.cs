@@ -1,0 +1,23 @@
+using System.Net.Http;
+using Bradano.Meps.PubMedia.Remote;
+
+namespace Bradano.Meps.PubMedia
+{
+    /// <summary>
+    /// Provides factory methods to create web communication objects
+    /// </summary>
+    public static class PubMediaClient
+    {
+        /// <summary>
+        /// Creates a new IPubMediaClient that uses the
+        /// specified instance of an HttpClient supplied
+        /// in the call.
+        /// </summary>
+        /// <returns>The IPubMediaClient that uses the HttpClient.</returns>
+        public static IPubMediaClient Create(HttpClient httpClient)
+        {
+            // Create a new PubMediaClientImpl
+            return new PubMediaClientImpl(httpClient);
+        }
+    }
+}

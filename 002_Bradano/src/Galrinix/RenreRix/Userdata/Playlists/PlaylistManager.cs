@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Threading.Tasks;
+using Bradano.Galrinix.RenreRix.Userdata.Import;
+using Bradano.Galrinix.RenreRix.Userdata.Reactive;
+using Bradano.Galrinix.RenreRix.Userdata.Schema;
+
+namespace Bradano.Galrinix.RenreRix.Userdata.Playlists
+{
+    /// <summary>
+    /// Keeps a replayed stream of all playlists: the first value is loaded from the database, and
+    /// later values are pushed after creates and deletes.
+    /// </summary>
+    internal sealed class PlaylistManager : IPlaylistsManager
+    {
+        internal const string DefaultThumbnailImage = "default_thumbnail.png";
+
+        private readonly IPlaylistQueryProvider _queries;
+        private readonly IIndependentMediaImporter _independentMediaImporter;
+        private readonly DirectoryInfo _userDataDirectory;
+        private readonly ISubject<IEnumerable<IPlaylist>> _playlistsSubject = new Subject<IEnumerable<IPlaylist>>();
+
+        internal PlaylistManager(IPlaylistQueryProvider queries, IIndependentMediaImporter independentMediaImporter, DirectoryInfo independentMediaDirectory)
+        {
+            _queries = queries;
+            _independentMediaImporter = independentMediaImporter;
+            _userDataDirectory = independentMediaDirectory;
+
+            // Replay(1) with LazyConnect means the database is queried only when Playlists is
+            // first subscribed, and late subscribers get the latest list straight away.
+            IObservable<IEnumerable<IPlaylist>> initialValue = Observable.FromAsync(GetAllPlaylistsAsync);
+            Playlists = initialValue.Concat(_playlistsSubject).Replay(1).LazyConnect();
+        }
+
+        /// <inheritdoc />
+        public IObservable<IEnumerable<IPlaylist>> Playlists { get; }
+
+        /// <inheritdoc />
+        public async Task<IPlaylist> CreatePlaylistAsync(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name))
+                throw new ArgumentException("name must not be null or empty.");
+
+            name = name.Trim();
+
+            // Takes the latest list, which also triggers the initial load if nothing has
+            // subscribed yet.
+            IEnumerable<IPlaylist> currentPlaylists = await Playlists.FirstAsync();
+
+            // Each playlist's Name is observed and the first emitted name wins, so this checks one
+            // playlist's name rather than all of them before a duplicate is rejected.
+            IObservable<string[]> playlistNames = Observable.Merge(currentPlaylists.Select(playlist => playlist.Name.Select(playlistName => new[] { playlistName })));
+
+            string[] playlistNameValues = await playlistNames.FirstOrDefaultAsync();
+            // A duplicate name returns null instead of throwing; callers must handle null both
+            // here and when the tag could not be created.
+            if (playlistNameValues != null && playlistNameValues.Any(existingName => existingName == name))
+                return null;
+
+            TagDto playlistTag = await _queries.CreatePlaylistAsync(name).ConfigureAwait(false);
+
+            if (playlistTag != null)
+            {
+                var playlist = AttachPlaylist(playlistTag);
+
+                // Publishes the list captured before the insert plus the new playlist, so a change
+                // pushed in between would be dropped from this update.
+                _playlistsSubject.OnNext(currentPlaylists.Concat(new[] { playlist }));
+
+                return playlist;
+            }
+
+            return null;
+        }
+
+        private async Task<List<Playlist>> GetAllPlaylistsAsync()
+        {
+            return (await _queries.GetAllPlaylistsAsync().ConfigureAwait(false)).Select(AttachPlaylist).ToList();
+        }
+
+        private Playlist AttachPlaylist(TagDto playlistTag)
+        {
+            Playlist playlist = new Playlist(playlistTag, _queries, _independentMediaImporter, _userDataDirectory);
+
+            // On the first Deleted signal, the current list minus this playlist is pushed; Take(1)
+            // keeps a repeated signal from removing it again, and the subscription is never
+            // disposed.
+            Observable.Merge(
+                // Filter out this playlist when deleted.
+                playlist.Deleted.Select(_ => Playlists.Take(1).Select(currentPlaylists =>
+                    currentPlaylists.Except(new[] { playlist }))).Take(1))
+                .Do(updated => _playlistsSubject.OnNext(updated))
+                .Subscribe();
+
+            return playlist;
+        }
+    }
+}

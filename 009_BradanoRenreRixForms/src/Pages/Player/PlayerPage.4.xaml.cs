@@ -1,0 +1,125 @@
+#nullable disable
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Threading.Tasks;
+using Rg.Plugins.Popup.Extensions;
+using ReactiveUI;
+using ReactiveUI.XamForms;
+using Bradano.RenreRix.App;
+using Bradano.RenreRix.App.Media;
+using Bradano.RenreRix.App.Player;
+using Bradano.RenreRix.App.Player.Markers;
+using Bradano.RenreRix.Core;
+using Bradano.RenreRix.Forms.Helpers;
+using Bradano.RenreRix.Forms.Interactions;
+using Bradano.RenreRix.Forms.Player.Markers;
+using Bradano.Meps.MepsUnit;
+using Bradano.Meps.XPlat.Media;
+using Bradano.Meps.XPlat.Media.Forms;
+using Bradano.Meps.XPlat.Media.Models;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Lottie.Forms;
+using Microsoft.AppCenter.Analytics;
+using Plugin.Settings.Abstractions;
+using Bradano.RenreRix.Forms.Popups;
+using Bradano.Meps.PubMedia;
+using Bradano.Meps.XPlat.Core.FileBrokerage;
+using Bradano.Meps.XPlat.Media.Forms.Views;
+using Xamarin.Forms.Internals;
+
+namespace Bradano.RenreRix.Forms.Pages.Player
+{
+  public partial class PlayerPage
+  {
+    private async Task handleShareFile(IPlayerViewModel viewModel)
+    {
+      // The share sheet handler must be attached before ShareFile runs, so a request raised while
+      // the command executes is shown. The using block detaches it once the command completes.
+      using (viewModel.CurrentItem.ShareFileRequested.Subscribe(new Action<IShareFileViewModel>((Action<IShareFileViewModel>) (shareViewModel => ShareHelper.Show(shareViewModel, (VisualElement) this)))))
+        await ((ReactiveCommandBase<Unit, Unit>) viewModel.CurrentItem.ShareFile).Execute();
+    }
+
+    private async Task scrollToReference(IPlayerViewModel viewModel, IMediaMarkerViewModel addedReference)
+    {
+      // Throws if there are no markers or every marker is a reference. The target is the last
+      // marker that is not itself a reference.
+      IMediaMarkerViewModel markerViewModel = viewModel.MarkersViewModel.ChildViewModels.Last<IMediaMarkerViewModel>((Func<IMediaMarkerViewModel, bool>) (marker => !marker.IsReference));
+      if (!markerViewModel.HasReferences)
+        return;
+      IEnumerable<IMediaMarkerViewModel> references = await markerViewModel.References;
+      // Scrolls only when the new reference belongs to that marker; otherwise the list stays where
+      // it is.
+      if (!references.Contains<IMediaMarkerViewModel>(addedReference))
+        return;
+      this.MediaMarkersList.ScrollTo((object) markerViewModel, (object) null, ScrollToPosition.Start, true);
+    }
+
+    private void scrollToFirstReference(IMediaMarkerViewModel firstMarker, Unit _)
+    {
+      this.MediaMarkersList.ScrollTo((object) firstMarker, (object) null, ScrollToPosition.Center, false);
+    }
+    
+    /// <summary>
+    /// Subscribes to the prompt's ShareLinkRequested for one notification only: the first request
+    /// runs the prompt's Cancel command to close it, then ends its own subscription. The returned
+    /// handle lets the caller end it earlier.
+    /// </summary>
+    private IDisposable handleShareLinkPrompt(IPlayerViewModel viewModel)
+    {
+      IShareCurrentPositionPromptViewModel prompt = viewModel.ShareCurrentPositionPrompt;
+      IDisposable shareLinkRequestedConnection = null;
+      // The variable is assigned null first so the lambda can capture it; the lambda only runs
+      // once Subscribe has returned and the handle is stored.
+      shareLinkRequestedConnection = prompt.ShareLinkRequested.Subscribe(_ =>
+      {
+        ((ReactiveCommandBase<Unit, Unit>) prompt.Cancel).Execute().Subscribe();
+        shareLinkRequestedConnection.Dispose();
+      });
+      return shareLinkRequestedConnection;
+    }
+
+    private async Task handleScrims(IPlayerViewModel viewModel)
+    {
+      await handleScrim(async (bool isVisible) =>
+      {
+        if (isVisible)
+        {
+          // The panel is made visible before fading in and hidden only after fading out, so the
+          // 250 ms fade is seen both ways.
+          TitleScrim.IsVisible = true;
+          await TitleScrim.FadeTo(1, 250);
+        } 
+        else
+        {
+          await TitleScrim.FadeTo(0, 250);
+          TitleScrim.IsVisible = false;
+        }
+      });
+      
+      await handleScrim(async (bool isVisible) =>
+      {
+        // The marker panel is never shown or hidden when there are no media markers.
+        if (!viewModel.HasMediaMarkers)
+          return;
+        
+        if (isVisible)
+        {
+          MediaMarkers.IsVisible = true;
+          await MediaMarkers.FadeTo(1, 250);
+        } 
+        else
+        {
+          await MediaMarkers.FadeTo(0, 250);
+          MediaMarkers.IsVisible = false;
+        }
+      });
+    }
+  }
+}

@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Concurrency;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
+using System.Threading.Tasks;
+using Prism.Events;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+using Splat;
+using Bradano.RenreRix.App.Interaction;
+using Bradano.RenreRix.App.Playlists;
+using Bradano.RenreRix.App.ViewModels.Navigation;
+using Bradano.RenreRix.App.ViewModels.Settings;
+using Bradano.RenreRix.App.ViewModels.Sideloading;
+using Bradano.RenreRix.Forms.Extensions;
+using Bradano.RenreRix.Forms.Interactions;
+using Bradano.RenreRix.Forms.Pages.Sideloading;
+using Bradano.Meps.XPlat.IO;
+using Bradano.Meps.XPlat.Plugins;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Bradano.RenreRix.Forms.Pages.Playlists
+{
+    public partial class PlaylistPage
+    {
+        /// <summary>
+        /// A call does nothing when the binding context is not a playlist view model. A single file
+        /// is imported directly, and an empty list is not expected.
+        /// </summary>
+        private async Task HandleSideloadedFilesAsync(IList<IFile> files)
+        {
+            if (BindingContext is IPlaylistViewModel viewModel)
+            {
+                if (files.Count > 1)
+                {
+                    var sideloadViewModel = new SideloadMediaViewModel(
+                        files.ToList(),
+                        file => HandleSideloadMediaFileAsync(viewModel, file));
+                    // The completion observable is taken before the popup opens and loading
+                    // starts, so a completion raised during TryLoadingAsync is not missed.
+                    var observable = sideloadViewModel.SideloadingCompleted;
+                    var page = new SideloadMediaPage(sideloadViewModel);
+                    await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(page);
+                    await sideloadViewModel.TryLoadingAsync();
+                    // Waits for the first completion only, then closes the popup without animation
+                    // and disposes the page.
+                    await observable.Take(1);
+                    // ConfigureAwait(false) lets the following Dispose run off the UI thread.
+                    await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopSafelyAsync(false).ConfigureAwait(false);
+                    page.Dispose();
+                }
+                else
+                {
+                    await HandleSideloadMediaFileAsync(viewModel, files[0]);
+                }
+            }
+        }
+
+        private void BindInteractions(IPlaylistViewModel viewModel)
+        {
+            var eventAggregator = Locator.Current.GetService<IEventAggregator>();
+
+            viewModel.NavigateToPlayer
+                     .SelectMany(args => Navigation.PushPlayerAsync(args.Player, false, true, args.OpenInTrimMode)
+                                                   .ToObservable())
+                     .Subscribe()
+                     .DisposeWith(_disposables);
+
+            viewModel.PlaylistDeleted
+                     .SelectMany(_ => Navigation.PopToRootAsync().ToObservable())
+                     .Subscribe()
+                     .DisposeWith(_disposables);
+
+            // Only collections that arrive after the view model has loaded are bound. Each new
+            // ChildViewModels value gets its own disposable set, owned by the page, which is
+            // rebound on every collection change event.
+            viewModel.WhenAnyValue(x => x.ChildViewModels)
+                     .Where(_ => _viewModel.HasLoaded)
+                     .Select(_ => new CompositeDisposable().DisposeWith(_disposables))
+                     .SelectMany(interactionsDisposables => Observable.Merge(
+                         Observable.Return(interactionsDisposables),
+                         viewModel.CollectionChangedEvents.Select(_ => interactionsDisposables)))
+                     .Subscribe(interactionsDisposables =>
+                     {
+                         BindInteractions(viewModel.ChildViewModels, interactionsDisposables);
+                     })
+                     .DisposeWith(_disposables);
+
+            // Each time the page appears, both network overrides are forgotten, so the user is
+            // asked again after returning to this page.
+            Observable.FromEventPattern(h => Appearing += h, h => Appearing -= h)
+                      .Subscribe(_ =>
+                      {
+                          _offlineModeOverriddenSentinel = null;
+
+                          _streamOverCellularOverriddenSentinel = null;
+                      })
+                      .DisposeWith(_disposables);
+
+            IObservable<Unit> BindInteractions(
+                IReadOnlyCollection<IPlaylistItemViewModel> interactionViewModels,
+                CompositeDisposable interactionsDisposables)
+            {
+                // Every item handler is dropped before rebinding, so a reload or collection change
+                // never leaves two handlers registered on the same interaction.
+                interactionsDisposables.Clear();
+
+                foreach (var item in interactionViewModels)
+                {
+                    item.Inform
+                        .RegisterHandler(async interaction =>
+                        {
+                            // The handlers are cleared before the dialog is awaited, so a second
+                            // Inform or Prompt raised while this dialog is open finds no handler
+                            // for now instead of stacking another dialog.
+                            interactionsDisposables.Clear();
+                            await HandleInformAsync(interaction, item);
+
+                            // Handlers are rebound on the task pool after the dialog closes,
+                            // against the same snapshot of items that was captured when this
+                            // binding ran.
+                            BindInteractions(interactionViewModels, interactionsDisposables)
+                                .ObserveOn(RxApp.TaskpoolScheduler)
+                                .Subscribe();
+                        })
+                        .DisposeWith(interactionsDisposables);
+
+                    item.Prompt
+                        .RegisterHandler(async interaction =>
+                        {
+                            interactionsDisposables.Clear();
+                            await HandleNetworkGateDialogAsync(interaction, eventAggregator);
+
+                            BindInteractions(interactionViewModels, interactionsDisposables)
+                                .ObserveOn(RxApp.TaskpoolScheduler)
+                                .Subscribe();
+                        })
+                        .DisposeWith(interactionsDisposables);
+                }
+
+                return Observable.Return(Unit.Default);
+            }
+        }
+
+        private async Task HandleInformAsync(
+            InteractionContext<InformDialog, Unit> interaction,
+            IPlaylistItemViewModel playlistItemViewModel)
+        {
+            switch (interaction.Input)
+            {
+                case InformDialog.NoMedia:
+                    await Dialogs.AlertAsync(
+                        AlertDialog.Create()
+                                   .NoMedia(playlistItemViewModel.PublicationSubtitle));
+                    interaction.SetOutput(Unit.Default);
+                    break;
+
+                case InformDialog.VerseUnavailable:
+                    await Dialogs.AlertAsync(
+                        AlertDialog.Create()
+                                   .VerseUnavailable(playlistItemViewModel.PublicationSubtitle));
+                    interaction.SetOutput(Unit.Default);
+                    break;
+
+                // Other inform dialogs go to the shared handler, which is expected to set the
+                // interaction output itself.
+                default:
+                    await PromptHandlers.HandleInformAsync(interaction, null);
+                    break;
+            }
+
+            // This runs after every inform, including the default case, so the user always ends up
+            // back on this page.
+            await PopToThisPageIfNeededAsync();
+        }
+
+        private async Task HandleNetworkGateDialogAsync(
+            InteractionContext<PromptDialog, PromptOption> interaction,
+            IEventAggregator eventAggregator)
+        {
+            var option = PromptOption.Cancel;
+            switch (interaction.Input)
+            {
+                case PromptDialog.OfflineMode:
+                    // A non-null sentinel means the user already chose to override offline mode
+                    // since the page last appeared, so the answer is given without a dialog.
+                    if (_offlineModeOverriddenSentinel == null)
+                    {
+                        option = await ShowNetworkGateDialogAsync(interaction.Input);
+                        if (option == PromptOption.OverrideConstraint)
+                        {
+                            _offlineModeOverriddenSentinel = new object();
+                        }
+                        else
+                        {
+                            // Any answer other than overriding pops back to this page, so a page
+                            // pushed for playback does not stay open without the network.
+                            await PopToThisPageIfNeededAsync();
+                        }
+
+                        interaction.SetOutput(option);
+                    }
+                    else
+                    {
+                        interaction.SetOutput(PromptOption.OverrideConstraint);
+                    }
+
+                    break;
+
+                case PromptDialog.StreamingOverCellular:
+                    // Streaming over cellular works the same way as offline mode, with its own
+                    // sentinel, so overriding one never answers the other.
+                    if (_streamOverCellularOverriddenSentinel == null)
+                    {
+                        option = await ShowNetworkGateDialogAsync(interaction.Input);
+                        if (option == PromptOption.OverrideConstraint)
+                        {
+                            _streamOverCellularOverriddenSentinel = new object();
+                        }
+                        else
+                        {
+                            await PopToThisPageIfNeededAsync();
+                        }
+
+                        interaction.SetOutput(option);
+                    }
+                    else
+                    {
+                        interaction.SetOutput(PromptOption.OverrideConstraint);
+                    }
+
+                    break;
+
+                default:
+                    break;
+            }
+
+            // Only a choice made in a shown dialog can be OpenSettings. Reused overrides and
+            // unknown dialogs leave option as Cancel, so no navigation happens for them.
+            if (option == PromptOption.OpenSettings)
+            {
+                eventAggregator.GetEvent<NavigationRequestEvent<Type>>()
+                               .Publish(typeof(ISettingsViewModel));
+            }
+        }
+    }
+}

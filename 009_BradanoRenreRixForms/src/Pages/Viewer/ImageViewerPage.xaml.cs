@@ -1,0 +1,55 @@
+using Rg.Plugins.Popup.Services;
+
+using System;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+
+using ReactiveUI;
+using Bradano.RenreRix.App;
+using Bradano.RenreRix.App.Player.Images;
+using Bradano.RenreRix.App.Playlists;
+using Bradano.RenreRix.App.Strings;
+using Bradano.RenreRix.Forms.Markup;
+using Bradano.RenreRix.Forms.Pages.Playlists;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Bradano.RenreRix.Forms.Pages.Viewer
+{
+  public partial class ImageViewerPage : ContentPage, IDisposable
+  {
+    private readonly CompositeDisposable _disposable = new CompositeDisposable();
+    public ImageViewerPage()
+    {
+      this.InitializeComponent();
+      this.ToolbarItems.Add(new ToolbarItem(AppResources.action_add_to_playlist, "appbar_add_to_playlist_white.png".ToPlatformPath(false), (Action) (() =>
+      {
+        // Does nothing until the binding context is an image viewer view model.
+        if (!(this.BindingContext is IImageViewerViewModel bindingContext))
+          return;
+        // Switch to the main thread before pushing the popup, since it is UI work. Loading starts
+        // just before the selector page is pushed.
+        bindingContext.AddToPlaylistCommand.Execute().ObserveOn(RxApp.MainThreadScheduler).Do<IPlaylistSelectorViewModel>((Action<IPlaylistSelectorViewModel>) (selectorVm => selectorVm.LoadChildrenAsync())).Select<IPlaylistSelectorViewModel, System.Threading.Tasks.Task>((Func<IPlaylistSelectorViewModel, System.Threading.Tasks.Task>) (selectorVm => PopupNavigation.Instance.PushAsync((Rg.Plugins.Popup.Pages.PopupPage) new PlaylistSelectorPage()
+        {
+          BindingContext = (object) selectorVm
+        }))).Subscribe();
+      }), ToolbarItemOrder.Default, 0));
+      // Starting flags with the system UI shown. OnBackButtonPressed restores exactly this set, so
+      // keep the two in step.
+      PageProperties.SetPageFlags((Page) this, PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent);
+      (this.Viewer.ViewerEvents.Where<Meps.XPlat.Media.Models.ViewerEvent>((Func<Meps.XPlat.Media.Models.ViewerEvent, bool>) (ev => ev == Meps.XPlat.Media.Models.ViewerEvent.UiVisibilityChanged)).Select<Meps.XPlat.Media.Models.ViewerEvent, bool>((Func<Meps.XPlat.Media.Models.ViewerEvent, bool>) (_ => PageProperties.GetPageFlags((Page) this).HasFlag((Enum) PageFlags.SystemUiHidden))).Subscribe<bool>((Action<bool>) (hidden => PageProperties.SetPageFlags((Page) this, hidden ? PageFlags.NavigationBarOverlaid | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent | PageFlags.KeepScreenOn : PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent | PageFlags.SystemUiHidden | PageFlags.KeepScreenOn)))).DisposeWith<IDisposable>(this._disposable);
+    }
+
+    /// <summary>
+    /// Ends the viewer event subscription.
+    /// </summary>
+    public void Dispose() => this._disposable.Dispose();
+
+    protected override bool OnBackButtonPressed()
+    {
+      // Put the starting flags back so leaving the page does not leave the system UI hidden.
+      PageProperties.SetPageFlags((Page) this, PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent);
+      return base.OnBackButtonPressed();
+    }
+  }
+}

@@ -1,0 +1,17 @@
+using System.Reactive;
+using ReactiveUI;
+using Bradano.RenreRix.Forms.ViewModels.Playlists;
+
+namespace Bradano.RenreRix.Forms.ViewModels.Images
+{
+    /// <summary>
+    /// AddToPlaylistCommand yields the selector used to pick the target playlist.
+    /// </summary>
+    public interface IImageViewerViewModel
+    {
+        string Title { get; }
+        string ImagePath { get; }
+        
+        ReactiveCommand<Unit, IPlaylistSelectorViewModel> AddToPlaylistCommand { get; }
+    }
+}

@@ -1,0 +1,34 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+
+namespace Bradano.RenreRix.Forms.ViewModels
+{
+    /// <summary>
+    /// A titled group of items for grouped lists; ChildItems exposes the group itself for binding.
+    /// </summary>
+    public class ListGroup<T> : ObservableCollection<T>, IListGroup
+    {
+        public ListGroup(IEnumerable<T> collection) : base(collection)
+        {
+            ChildItems = this;
+        }
+
+        public IEnumerable<T> ChildItems
+        {
+            get;
+        }
+        public string Title
+        {
+            get;
+            set;
+        }
+
+        /// <summary>
+        /// Returns an empty string so no type name appears if the group is shown as text.
+        /// </summary>
+        public override string ToString()
+        {
+            return string.Empty;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using Bradano.Meps.RenreRix.Userdata;
+using Bradano.Meps.MepsUnit.Entity;
+using Bradano.RenreRix.Meps.SyroTec;
+
+namespace Bradano.RenreRix.Forms.ViewModels.Media
+{
+    /// <summary>
+    /// Builds marker view models for a player, one overload per kind of source.
+    /// </summary>
+    public interface IMediaMarkerViewModelGenerator
+    {
+        /// <summary>
+        /// A Bible chapter yields verse markers, while the other overloads yield paragraph markers.
+        /// </summary>
+        IEnumerable<SyrotecVerseMarkerViewModel> GetMediaMarkerViewModels(ChapterLocation chapterLocation, IBible bible);
+        /// <summary>
+        /// Document, extract and internal link each resolve paragraphs within the given
+        /// publication.
+        /// </summary>
+        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Syrotec.Entity.Document document, IPublication publication);
+        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Syrotec.Entity.Extract extract, IPublication publication);
+        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Syrotec.Entity.InternalLink link, IPublication publication);
+    }
+}

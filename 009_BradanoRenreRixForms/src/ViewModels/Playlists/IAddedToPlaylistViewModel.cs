@@ -1,0 +1,18 @@
+using System;
+
+namespace Bradano.RenreRix.Forms.ViewModels.Playlists
+{
+    /// <summary>
+    /// Confirmation shown after an item has been added to a playlist.
+    /// </summary>
+    public interface IAddedToPlaylistViewModel
+    {
+        /// <summary>
+        /// Emits the playlist screen when the user chooses to go to it.
+        /// </summary>
+        IObservable<IPlaylistViewModel> Playlist { get; }
+        string AddedToPlaylistLabel { get; }
+        string GoToPlaylistLabel { get; }
+        string DoneLabel { get; }
+    }
+}

@@ -1,0 +1,14 @@
+using RenreRix.Core.Interface.ViewModels;
+using RenreRix.Core.ViewModel;
+using Xamarin.Forms;
+namespace Bradano.RenreRix.Forms.Views
+{
+    public partial class LaunchItemView : Grid
+    {
+        public LaunchItemView()
+        {
+            // Loads the XAML; the transparent button comes last, covering the tile for taps.
+            InitializeComponent();
+        }
+    }
+}

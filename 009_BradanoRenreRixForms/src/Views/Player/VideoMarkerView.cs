@@ -1,0 +1,28 @@
+using System;
+using Bradano.RenreRix.Forms.ViewModels.Player;
+using Bradano.RenreRix.Forms.ViewModels;
+using Xamarin.Forms;
+
+namespace Bradano.RenreRix.Forms.Views.Player
+{
+    public partial class VideoMarkerView : Grid
+    {
+        public VideoMarkerView()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// The same tap also runs GoToMarkerCommand through the recognizer, so this handler only
+        /// toggles selection.
+        /// </summary>
+        void OnMarkerTapped(object sender, EventArgs e)
+        {
+            // Does nothing when the binding context is not a marker view model.
+            if (BindingContext is IMediaMarkerViewModel viewModel)
+            {
+                viewModel.ToggleSelected();
+            }
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Bradano.RenreRix.Services.Core {
+
+	/// <summary>
+	/// Whether the device currently has a network connection.
+	/// </summary>
+	public enum DeviceConnectionStatus {
+		Connected,
+		Disconnected
+	}
+
+}

@@ -1,0 +1,12 @@
+namespace Bradano.Meps.FinderUriGenerator.Data
+{
+    /// <summary>
+    /// Site or app the link came from; nullable on links where it is unknown.
+    /// </summary>
+    public enum FinderLinkSource
+    {
+        RENVINIA,
+        JWORG,
+        WOL
+    }
+}

@@ -1,0 +1,16 @@
+namespace Bradano.Meps.FinderUriGenerator.Data
+{
+    /// <summary>
+    /// Decides which FinderLinkData properties carry values.
+    /// </summary>
+    public enum FinderLinkType
+    {
+        Publication,
+        Document,
+        BibleBook,
+        BibleChapter,
+        Media,
+        DailyText,
+        MeetingPage
+    }
+}

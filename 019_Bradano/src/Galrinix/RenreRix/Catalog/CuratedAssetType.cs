@@ -1,0 +1,16 @@
+using Bradano.Galrinix.RenreRix.Catalog.Lifecycle;
+
+using static Bradano.Galrinix.RenreRix.Catalog.Lifecycle.CatalogUpdateError;
+
+namespace Bradano.Galrinix.RenreRix.Catalog
+{
+    internal static class CuratedAssetType
+    {
+        /// <summary>
+        /// These values identify the kinds of curated asset lists.
+        /// </summary>
+        internal const uint LifeAndMinistry = 0U;
+        internal const uint BradanoStudy = 1U;
+        internal const uint TeachingToolbox = 2U;
+    }
+}

@@ -1,0 +1,12 @@
+namespace Bradano.Galrinix.RenreRix.Catalog.Query
+{
+    /// <summary>
+    /// Pairs a publication with one book number it contains.
+    /// </summary>
+    [SQLite.Table("AvailableBibleBook")]
+    class AvailableBibleBookDto
+    {
+        public int PublicationId { get; set; }
+        public int Book { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Bradano.Galrinix.RenreRix.Catalog {
+	sealed record Revision {
+		public int Level { get; init; }
+		/// <summary>
+		/// Equality compares instants, so equal times with different offsets match.
+		/// </summary>
+		public DateTimeOffset Created { get; init; }
+	}
+}
