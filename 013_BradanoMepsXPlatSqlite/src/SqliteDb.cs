@@ -215,6 +215,7 @@ namespace Bradano.Meps.XPlat.Sqlite
             private readonly Action _releaseAndCache;
             private readonly IDisposable _connectionStateSubscription;
             private bool _dbClosing;
+            private readonly SqliteDb _db;
             internal CachedRwSqliteConnection(
                 SqliteDb db,
                 bool shouldCreateNonExistent,
@@ -228,6 +229,7 @@ namespace Bradano.Meps.XPlat.Sqlite
             {
                 // Tracks whether the db is closing, so Dispose knows whether to release back to
                 // callers or close the handle.
+                _db = db;
                 _connectionStateSubscription = db.ConnectionStateChanged.Subscribe(state => { _dbClosing = state != ConnectionState.Opened; });
                 _releaseAndCache = releaseAction;
 
@@ -244,9 +246,9 @@ namespace Bradano.Meps.XPlat.Sqlite
             /// </summary>
             protected override void Dispose(bool disposing)
             {
-                // There's an edge case where connection.Close may be invoked without `SqliteDb.Close`
-                // Safe guard - Avoid recaching closed connections && _dbClosing
-                if (disposing && !_dbClosing)
+                // Once closing, only a writer still held by a caller is released, so the close can
+                // go on; the close itself runs with none in use and is not released.
+                if (disposing && (!_dbClosing || Interlocked.Read(ref _db._connectionsInUse) > 0))
                 {
                     _releaseAndCache();
                 }

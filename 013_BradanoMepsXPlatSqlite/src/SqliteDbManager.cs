@@ -133,7 +133,7 @@ namespace Bradano.Meps.XPlat.Sqlite
                     newEntry.ConnectionStateChanged
                         .Where(state => state == SqliteDb.ConnectionState.Closed)   // first time closed emitted
                         .Take(1)                                                    // prevents multiple deletions when calling `Dispose` externally
-                        .Do(_ => _cachedDatabases.TryRemove(normalizedCacheKey, out _))
+                        .Do(__ => _cachedDatabases.TryRemove(normalizedCacheKey, out _))
                         .Subscribe();
                 }
 

@@ -236,8 +236,8 @@ namespace Bradano.Meps.FilenameParsing
         }
 
         /// <summary>
-        /// The hash uses the symbol, or the document ID when there is no symbol. Equal filenames
-        /// parse to the same symbol or ID, so equal instances still hash alike.
+        /// The hash uses the symbol, ignoring case as Equals does, or the document ID when there
+        /// is no symbol, so equal instances hash alike.
         /// </summary>
         public override int GetHashCode()
         {
@@ -246,7 +246,7 @@ namespace Bradano.Meps.FilenameParsing
                 return MepsDocumentId.GetHashCode();
             }
 
-            return PubSymbol.GetHashCode();
+            return PubSymbol.ToLower().GetHashCode();
         }
 
         public override string ToString()

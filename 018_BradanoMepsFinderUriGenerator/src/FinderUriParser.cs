@@ -191,13 +191,12 @@ namespace Bradano.Meps.FinderUriGenerator
             // book number that lost its zero. For example, "1002003" becomes "01002003".
             string loc = location.Length == 7 && location.StartsWith("0") == false ? "0" + location : location;
 
-            if (loc.Length != 8)
+            // A block that is not eight digits long gives null, as other bad input does.
+            if (loc.Length != 8 || !Int32.TryParse(loc, out _))
             {
                 return null;
             }
 
-            // Int32.Parse throws on non-digit content of the right length, and the caller does not
-            // catch this.
             var book = Int32.Parse(loc.Substring(0, 2));
             var chapter = Int32.Parse(loc.Substring(2, 3));
             var verse = Int32.Parse(loc.Substring(5));

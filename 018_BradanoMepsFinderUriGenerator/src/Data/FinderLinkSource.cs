@@ -6,7 +6,7 @@ namespace Bradano.Meps.FinderUriGenerator.Data
     public enum FinderLinkSource
     {
         RENVINIA,
-        JWORG,
-        WOL
+        JWORG_NonSpecific,
+        JWORG_WOL_Related
     }
 }

@@ -11,6 +11,8 @@ namespace Bradano.Meps.FinderUriGenerator.Data
         BibleChapter,
         Media,
         DailyText,
-        MeetingPage
+        MeetingPage,
+        Bible,
+        Range = BibleChapter
     }
 }

@@ -4,9 +4,9 @@ using System.IO;
 using System.Reactive;
 using System.Reactive.Subjects;
 
-using Bradano.Galrinix.RenreRix.Catalog.Lifecycle;
+using Bradano.Meps.RenreRix.Catalog.Lifecycle;
 
-namespace Bradano.Galrinix.RenreRix.Catalog
+namespace Bradano.Meps.RenreRix.Catalog
 {
     /// <summary>
     /// Called with a downloaded zip and its URL. Returning false rejects the asset.
@@ -33,7 +33,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog
 
     public interface ILanguageContent
     {
-        uint GalrinixLanguageId { get; }
+        uint MepsLanguageId { get; }
 
         IObservable<IEnumerable<ICatalogBible>> Bibles { get; }
 
@@ -175,7 +175,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog
     {
         string PublicationRootKeySymbol { get; }
 
-        uint GalrinixLanguageId { get; }
+        uint MepsLanguageId { get; }
 
         string KeySymbol { get; }
 

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
-using Bradano.Galrinix.RenreRix.Catalog.Query;
-using Bradano.Galrinix.RenreRix.Catalog.Reactive;
+using Bradano.Meps.RenreRix.Catalog.Query;
+using Bradano.Meps.RenreRix.Catalog.Reactive;
 
-namespace Bradano.Galrinix.RenreRix.Catalog {
+namespace Bradano.Meps.RenreRix.Catalog {
 
     /// <summary>
     /// Immutable view of one catalog entry. Scalar details are copied once from the row, while the
@@ -16,7 +16,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog {
         internal CatalogPublication(Publication_PublicationAssetDto dto,
                                     System.Uri imageAssetsRoot,
                                     IObservable<ICatalogQueryProvider> queries) {
-            GalrinixLanguageId = dto.GalrinixLanguageId;
+            MepsLanguageId = dto.MepsLanguageId;
             KeySymbol = dto.KeySymbol;
             Symbol = dto.Symbol;
             // A tag number of zero is stored as no tag, so callers test for null rather than for
@@ -70,13 +70,13 @@ namespace Bradano.Galrinix.RenreRix.Catalog {
             OtherLanguages = queries
                 .WhereNotNull()
                 .Select(id => id.GetAlternateLanguages(dto))
-                .Select(pubs => pubs.ToDictionary(pub => pub.GalrinixLanguageId,
+                .Select(pubs => pubs.ToDictionary(pub => pub.MepsLanguageId,
                                                   pub => (ICatalogPublication)new CatalogPublication(pub, imageAssetsRoot, queries)))
                 .Replay(1)
                 .AutoConnect();
         }
 
-        public uint GalrinixLanguageId { get; }
+        public uint MepsLanguageId { get; }
 
         public string KeySymbol { get; }
 

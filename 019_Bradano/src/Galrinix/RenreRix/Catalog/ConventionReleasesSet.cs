@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
-using Bradano.Galrinix.RenreRix.Catalog.Query;
-using Bradano.Galrinix.RenreRix.Catalog.Reactive;
+using Bradano.Meps.RenreRix.Catalog.Query;
+using Bradano.Meps.RenreRix.Catalog.Reactive;
 
-namespace Bradano.Galrinix.RenreRix.Catalog {
+namespace Bradano.Meps.RenreRix.Catalog {
 
     /// <summary>
     /// Event releases for one language, grouped by release day. Both sequences re-query whenever

@@ -1,8 +1,8 @@
-using Bradano.Galrinix.RenreRix.Catalog.Lifecycle;
+using Bradano.Meps.RenreRix.Catalog.Lifecycle;
 
-using static Bradano.Galrinix.RenreRix.Catalog.Lifecycle.CatalogUpdateError;
+using static Bradano.Meps.RenreRix.Catalog.Lifecycle.CatalogUpdateError;
 
-namespace Bradano.Galrinix.RenreRix.Catalog
+namespace Bradano.Meps.RenreRix.Catalog
 {
     internal static class CuratedAssetType
     {

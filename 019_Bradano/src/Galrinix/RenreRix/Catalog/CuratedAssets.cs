@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
-using Bradano.Galrinix.RenreRix.Catalog.Query;
-using Bradano.Galrinix.RenreRix.Catalog.Reactive;
+using Bradano.Meps.RenreRix.Catalog.Query;
+using Bradano.Meps.RenreRix.Catalog.Reactive;
 
-namespace Bradano.Galrinix.RenreRix.Catalog {
+namespace Bradano.Meps.RenreRix.Catalog {
 
     /// <summary>
     /// Curated lists for one language. Each list asks the provider for a different category number

@@ -1,6 +1,6 @@
-using Bradano.Galrinix.RenreRix.Catalog.Query;
+using Bradano.Meps.RenreRix.Catalog.Query;
 
-namespace Bradano.Galrinix.RenreRix.Catalog {
+namespace Bradano.Meps.RenreRix.Catalog {
 
     /// <summary>
     /// Image details from the row, plus the location already resolved by the caller. Every field is

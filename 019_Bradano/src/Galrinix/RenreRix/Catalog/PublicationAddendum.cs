@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 
-namespace Bradano.Galrinix.RenreRix.Catalog {
+namespace Bradano.Meps.RenreRix.Catalog {
 	public record PublicationAddendum {
 		public string KeySymbol { get; init; }
 		public int IssueTagNumber { get; init; }

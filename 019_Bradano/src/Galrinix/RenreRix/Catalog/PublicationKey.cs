@@ -1,11 +1,11 @@
 using System.Diagnostics.CodeAnalysis;
 
-namespace Bradano.Galrinix.RenreRix.Catalog {
+namespace Bradano.Meps.RenreRix.Catalog {
 	/// <summary>
 	/// A null issue number never equals any numbered issue under record equality.
 	/// </summary>
 	public record PublicationKey(
-		uint GalrinixLanguageId,
+		uint MepsLanguageId,
 		[NotNull] string KeySymbol,
 		uint? IssueTagNumber);
 }

@@ -1,6 +1,6 @@
 using System;
 
-namespace Bradano.Galrinix.RenreRix.Catalog {
+namespace Bradano.Meps.RenreRix.Catalog {
 	sealed record Revision {
 		public int Level { get; init; }
 		/// <summary>

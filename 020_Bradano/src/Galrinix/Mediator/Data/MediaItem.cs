@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Realms;
-using Bradano.Galrinix.Mediator.Data.Converters;
-using Bradano.Galrinix.Mediator.Entity;
+using Bradano.Meps.Mediator.Data.Converters;
+using Bradano.Meps.Mediator.Entity;
 
-namespace Bradano.Galrinix.Mediator.Data
+namespace Bradano.Meps.Mediator.Data
 {
     [Preserve(AllMembers = true, Conditional = false)]
     [JsonConverter(typeof(MediaItemConverter))]

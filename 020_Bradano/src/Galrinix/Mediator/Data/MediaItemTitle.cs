@@ -1,6 +1,6 @@
-using Bradano.Galrinix.Mediator.Entity;
+using Bradano.Meps.Mediator.Entity;
 
-namespace Bradano.Galrinix.Mediator.Data
+namespace Bradano.Meps.Mediator.Data
 {
     internal sealed class MediaItemTitle : IMediaItemTitle
     {

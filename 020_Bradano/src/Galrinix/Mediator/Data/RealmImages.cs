@@ -1,7 +1,7 @@
 using Realms;
-using Bradano.Galrinix.Mediator.Entity;
+using Bradano.Meps.Mediator.Entity;
 
-namespace Bradano.Galrinix.Mediator.Data
+namespace Bradano.Meps.Mediator.Data
 {
     [Preserve(AllMembers = true, Conditional = false)]
     internal sealed class RealmImages : RealmObject, IImages

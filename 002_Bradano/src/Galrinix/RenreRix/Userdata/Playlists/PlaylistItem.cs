@@ -5,11 +5,11 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
-using Bradano.Galrinix.RenreRix.Userdata.Import;
-using Bradano.Galrinix.RenreRix.Userdata.Operations;
-using Bradano.Galrinix.RenreRix.Userdata.Schema;
+using Bradano.Meps.RenreRix.Userdata.Import;
+using Bradano.Meps.RenreRix.Userdata.Operations;
+using Bradano.Meps.RenreRix.Userdata.Schema;
 
-namespace Bradano.Galrinix.RenreRix.Userdata.Playlists {
+namespace Bradano.Meps.RenreRix.Userdata.Playlists {
     /// <summary>
     /// Keeps the stored record and its live streams in step: every setter writes to storage first
     /// and publishes only after the write succeeds.
@@ -201,7 +201,7 @@ namespace Bradano.Galrinix.RenreRix.Userdata.Playlists {
             // Mappings are grouped per document first, so a range never spans two documents even
             // when their paragraph indexes happen to line up.
             return new PlaylistItemParagraphMarker(
-                paragraphMappings.GroupBy(mapping => mapping.GalrinixDocumentId)
+                paragraphMappings.GroupBy(mapping => mapping.MepsDocumentId)
                     .SelectMany(docIdGroup =>
                         docIdGroup.OrderBy(mapping => mapping.ParagraphIndex)
                             .Aggregate(new List<ContiguousGroupAccumulator>(), (accumulator, next) => {

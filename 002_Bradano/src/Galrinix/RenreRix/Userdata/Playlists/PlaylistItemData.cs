@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using Bradano.Galrinix.RenreRix.Userdata.Schema;
+using Bradano.Meps.RenreRix.Userdata.Schema;
 
-namespace Bradano.Galrinix.RenreRix.Userdata.Playlists {
+namespace Bradano.Meps.RenreRix.Userdata.Playlists {
     /// <summary>
     /// Carries one playlist row together with what it plays, which is either a location or an
     /// independent media record, never both, plus the marker maps used to build paragraph and verse
@@ -22,7 +22,7 @@ namespace Bradano.Galrinix.RenreRix.Userdata.Playlists {
         /// Location based media gets its marker maps passed in as given, and its independent media
         /// is left null.
         /// </summary>
-        internal static PlaylistItemData ForGalrinixMedia(PlaylistItemDto playlistItem,
+        internal static PlaylistItemData ForMepsMedia(PlaylistItemDto playlistItem,
                                                       LocationDto location,
                                                       PlaybackMediaType mediaType,
                                                       TimeSpan duration,

@@ -2,10 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Bradano.Galrinix.RenreRix.Userdata.Locations;
-using Bradano.Galrinix.RenreRix.Userdata.Schema;
+using Bradano.Meps.RenreRix.Userdata.Locations;
+using Bradano.Meps.RenreRix.Userdata.Schema;
 
-namespace Bradano.Galrinix.RenreRix.Userdata.Playlists
+namespace Bradano.Meps.RenreRix.Userdata.Playlists
 {
     /// <summary>
     /// Builds five read-only lookups from playlist items to what they point at, so a reader can

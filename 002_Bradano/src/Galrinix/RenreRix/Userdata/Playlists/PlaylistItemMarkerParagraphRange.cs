@@ -1,4 +1,4 @@
-namespace Bradano.Galrinix.RenreRix.Userdata.Playlists
+namespace Bradano.Meps.RenreRix.Userdata.Playlists
 {
     /// <summary>
     /// Represents a range of paragraphs that should be highlighted for a given playlist marker.
@@ -18,7 +18,7 @@ namespace Bradano.Galrinix.RenreRix.Userdata.Playlists
         /// </summary>
         public PlaylistItemMarkerParagraphRange(uint galrinixDocumentId, uint startParagraphIndex, uint paragraphCount, uint markerRelativeIndex)
         {
-            GalrinixDocumentId = galrinixDocumentId;
+            MepsDocumentId = galrinixDocumentId;
             StartParagraphIndex = startParagraphIndex;
             ParagraphCount = paragraphCount;
             // Use NotMappedToParagraph here for a paragraph covered by an earlier subtitle's
@@ -26,7 +26,7 @@ namespace Bradano.Galrinix.RenreRix.Userdata.Playlists
             MarkerRelativeIndex = markerRelativeIndex;
         }
 
-        public uint GalrinixDocumentId { get; }
+        public uint MepsDocumentId { get; }
         public uint StartParagraphIndex { get; }
         public uint ParagraphCount { get; }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Bradano.Galrinix.RenreRix.Userdata.Playlists
+namespace Bradano.Meps.RenreRix.Userdata.Playlists
 {
     /// <summary>
     /// Represents a marker for a playlist item mapped to publication paragraphs and or a document location.
@@ -25,7 +25,7 @@ namespace Bradano.Galrinix.RenreRix.Userdata.Playlists
         }
 
         /// <summary>
-        /// The matched paragraph ranges from either the GalrinixDocumentId or      
+        /// The matched paragraph ranges from either the MepsDocumentId or      
         /// the paragraphs that make up a playlist item marker range.
         /// </summary>
         public IEnumerable<PlaylistItemMarkerParagraphRange> Ranges { get; }

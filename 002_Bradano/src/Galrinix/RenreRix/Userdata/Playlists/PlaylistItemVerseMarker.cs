@@ -1,6 +1,6 @@
 using System;
 
-namespace Bradano.Galrinix.RenreRix.Userdata.Playlists
+namespace Bradano.Meps.RenreRix.Userdata.Playlists
 {
     /// <summary>
     /// Represents a marker for a playlist item mapped to a Bible location.

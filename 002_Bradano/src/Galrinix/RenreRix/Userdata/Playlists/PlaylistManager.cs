@@ -5,11 +5,11 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
-using Bradano.Galrinix.RenreRix.Userdata.Import;
-using Bradano.Galrinix.RenreRix.Userdata.Reactive;
-using Bradano.Galrinix.RenreRix.Userdata.Schema;
+using Bradano.Meps.RenreRix.Userdata.Import;
+using Bradano.Meps.RenreRix.Userdata.Reactive;
+using Bradano.Meps.RenreRix.Userdata.Schema;
 
-namespace Bradano.Galrinix.RenreRix.Userdata.Playlists
+namespace Bradano.Meps.RenreRix.Userdata.Playlists
 {
     /// <summary>
     /// Keeps a replayed stream of all playlists: the first value is loaded from the database, and

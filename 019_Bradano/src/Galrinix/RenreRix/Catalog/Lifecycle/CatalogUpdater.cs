@@ -1,9 +1,9 @@
 using System;
 using System.IO;
 
-using Bradano.Galrinix.RenreRix.Catalog.Query;
+using Bradano.Meps.RenreRix.Catalog.Query;
 
-namespace Bradano.Galrinix.RenreRix.Catalog.Lifecycle
+namespace Bradano.Meps.RenreRix.Catalog.Lifecycle
 {
     internal delegate ICatalogUpdater CatalogUpdaterProvider(Uri catalogRootUri,
                                                              DirectoryInfo catalogDirectory,

@@ -5,11 +5,11 @@ using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
-using Bradano.Galrinix.RenreRix.Catalog.Query;
-using Bradano.Galrinix.RenreRix.Catalog.Reactive;
-using Bradano.Galrinix.XPlat.Sqlite;
+using Bradano.Meps.RenreRix.Catalog.Query;
+using Bradano.Meps.RenreRix.Catalog.Reactive;
+using Bradano.Meps.XPlat.Sqlite;
 
-namespace Bradano.Galrinix.RenreRix.Catalog.Lifecycle
+namespace Bradano.Meps.RenreRix.Catalog.Lifecycle
 {
     /// <summary>
     /// Downloads a full catalog into a "Pending" folder, then replaces every file in the catalog

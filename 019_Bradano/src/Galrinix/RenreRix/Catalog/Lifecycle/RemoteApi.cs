@@ -7,10 +7,10 @@ using System.Net;
 using System.Net.Http;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
-using Bradano.Galrinix.RenreRix.Catalog.Reactive;
+using Bradano.Meps.RenreRix.Catalog.Reactive;
 using System.Linq;
 
-namespace Bradano.Galrinix.RenreRix.Catalog.Lifecycle
+namespace Bradano.Meps.RenreRix.Catalog.Lifecycle
 {
     /// <summary>
     /// Talks to the catalog server through the injected HttpClient and turns each request into a

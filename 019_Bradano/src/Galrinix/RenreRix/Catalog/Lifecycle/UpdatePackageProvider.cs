@@ -2,10 +2,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using Bradano.Galrinix.RenreRix.Catalog.Query;
-using Bradano.Galrinix.XPlat.Sqlite;
+using Bradano.Meps.RenreRix.Catalog.Query;
+using Bradano.Meps.XPlat.Sqlite;
 
-namespace Bradano.Galrinix.RenreRix.Catalog.Lifecycle
+namespace Bradano.Meps.RenreRix.Catalog.Lifecycle
 {
     /// <summary>
     /// Builds update packages that share one catalog directory, remote API and database manager.

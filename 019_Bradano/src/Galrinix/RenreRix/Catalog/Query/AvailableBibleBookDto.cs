@@ -1,4 +1,4 @@
-namespace Bradano.Galrinix.RenreRix.Catalog.Query
+namespace Bradano.Meps.RenreRix.Catalog.Query
 {
     /// <summary>
     /// Pairs a publication with one book number it contains.

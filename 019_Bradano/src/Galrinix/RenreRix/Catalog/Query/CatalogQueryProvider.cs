@@ -7,12 +7,12 @@ using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
-using Bradano.Galrinix.RenreRix.Catalog;
-using Bradano.Galrinix.RenreRix.Catalog.Lifecycle;
-using Bradano.Galrinix.XPlat.Sqlite;
-using Bradano.Galrinix.XPlat.Sqlite.ExtensionMethods;
+using Bradano.Meps.RenreRix.Catalog;
+using Bradano.Meps.RenreRix.Catalog.Lifecycle;
+using Bradano.Meps.XPlat.Sqlite;
+using Bradano.Meps.XPlat.Sqlite.ExtensionMethods;
 
-namespace Bradano.Galrinix.RenreRix.Catalog.Query
+namespace Bradano.Meps.RenreRix.Catalog.Query
 {
     internal sealed class CatalogQueryProvider : ICatalogQueryProvider
     {
@@ -38,11 +38,11 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
         /// </summary>
         private static readonly string[] CatalogIndexes = new string[] {
             "CREATE INDEX IF NOT EXISTS IX_DatedText_Class_End_PublicationId ON DatedText(Class, End, PublicationId);",
-            "CREATE INDEX IF NOT EXISTS IX_Publication_PublicationTypeId_GalrinixLanguageId_Reserved ON Publication(PublicationTypeId, GalrinixLanguageId, Reserved);",
-            "CREATE INDEX IF NOT EXISTS IX_Publication_Reserved_GalrinixLanguageId ON Publication(Reserved, GalrinixLanguageId);",
-            "CREATE INDEX IF NOT EXISTS IX_Publication_GalrinixLanguageId_Reserved ON Publication(GalrinixLanguageId, Reserved);",
-            "CREATE INDEX IF NOT EXISTS IX_Publication_PublicationRootKeyId_IssueTagNumber_GalrinixLanguageId_Reserved ON Publication(PublicationRootKeyId, IssueTagNumber, GalrinixLanguageId, Reserved);",
-            "CREATE INDEX IF NOT EXISTS IX_PublicationAsset_GenerallyAvailableDate_CatalogedOn_GalrinixLanguageId ON PublicationAsset(GenerallyAvailableDate, CatalogedOn, GalrinixLanguageId);",
+            "CREATE INDEX IF NOT EXISTS IX_Publication_PublicationTypeId_MepsLanguageId_Reserved ON Publication(PublicationTypeId, MepsLanguageId, Reserved);",
+            "CREATE INDEX IF NOT EXISTS IX_Publication_Reserved_MepsLanguageId ON Publication(Reserved, MepsLanguageId);",
+            "CREATE INDEX IF NOT EXISTS IX_Publication_MepsLanguageId_Reserved ON Publication(MepsLanguageId, Reserved);",
+            "CREATE INDEX IF NOT EXISTS IX_Publication_PublicationRootKeyId_IssueTagNumber_MepsLanguageId_Reserved ON Publication(PublicationRootKeyId, IssueTagNumber, MepsLanguageId, Reserved);",
+            "CREATE INDEX IF NOT EXISTS IX_PublicationAsset_GenerallyAvailableDate_CatalogedOn_MepsLanguageId ON PublicationAsset(GenerallyAvailableDate, CatalogedOn, MepsLanguageId);",
         };
 
         /// <summary>
@@ -98,7 +98,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
             {
                 // Reserved <= 1 is the visibility filter that most publication lookups below also
                 // apply.
-                var response = connection.QueryScalars<uint>("SELECT DISTINCT GalrinixLanguageId FROM Publication WHERE Reserved <= 1;");
+                var response = connection.QueryScalars<uint>("SELECT DISTINCT MepsLanguageId FROM Publication WHERE Reserved <= 1;");
 
                 return response;
             }
@@ -108,7 +108,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
         {
             using (var connection = _db.OpenRead())
             {
-                var response = connection.QueryScalars<uint>("SELECT DISTINCT PublicationTypeId FROM Publication WHERE GalrinixLanguageId=? AND Reserved <= 1 ORDER BY PublicationTypeId;", (int)galrinixLanguageId);
+                var response = connection.QueryScalars<uint>("SELECT DISTINCT PublicationTypeId FROM Publication WHERE MepsLanguageId=? AND Reserved <= 1 ORDER BY PublicationTypeId;", (int)galrinixLanguageId);
                 return response;
             }
         }
@@ -116,7 +116,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
         public IReadOnlyList<Publication_PublicationAssetDto> GetPublications(uint publicationTypeId, uint galrinixLanguageId)
         {
 
-            return this.GetPublications(null,null, "AND pub.Reserved <= 1 AND pub.PublicationTypeId = ? AND pub.GalrinixLanguageId = ?", null, publicationTypeId, galrinixLanguageId);
+            return this.GetPublications(null,null, "AND pub.Reserved <= 1 AND pub.PublicationTypeId = ? AND pub.MepsLanguageId = ?", null, publicationTypeId, galrinixLanguageId);
         }
 
         public IReadOnlyList<Publication_PublicationAssetDto> GetPublications(string keySymbol, uint? issueTagNumber)
@@ -144,8 +144,8 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
                 {
                     // LIKE lets the key symbol match case-insensitively for ASCII and treats % and
                     // _ in it as wildcards.
-                    keyFilters.Add("(pub.GalrinixLanguageId=? AND pub.KeySymbol LIKE ? AND pub.IssueTagNumber=?)");
-                    args.Add(key.GalrinixLanguageId);
+                    keyFilters.Add("(pub.MepsLanguageId=? AND pub.KeySymbol LIKE ? AND pub.IssueTagNumber=?)");
+                    args.Add(key.MepsLanguageId);
                     args.Add(key.KeySymbol);
                     args.Add(key.IssueTagNumber ?? 0);
                 }
@@ -163,7 +163,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
             // Parameter order must follow the placeholders: language, symbol, then issue with null
             // mapped to 0.
             IReadOnlyList<Publication_PublicationAssetDto> FindBySymbol(uint db, string symbol) =>
-                this.GetPublications(null, null, "AND pub.Reserved <= 1 AND pub.GalrinixLanguageId=? AND pub.Symbol LIKE ? AND pub.IssueTagNumber=?", null, db, symbol, issueTagNumber ?? 0);
+                this.GetPublications(null, null, "AND pub.Reserved <= 1 AND pub.MepsLanguageId=? AND pub.Symbol LIKE ? AND pub.IssueTagNumber=?", null, db, symbol, issueTagNumber ?? 0);
 
             // 1st: Check if we can find the publication by symbol in the target language
             var publications = FindBySymbol(language, englishSymbol);
@@ -235,8 +235,8 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
         /// </summary>
         public IReadOnlyList<Publication_PublicationAssetDto> GetAlternateLanguages(Publication_PublicationAssetDto dto)
         {
-            var whereStatement = new StringBuilder("AND pub.KeySymbol = ? AND pub.GalrinixLanguageId <> ?");
-            var args = new List<object>() { dto.KeySymbol, dto.GalrinixLanguageId };
+            var whereStatement = new StringBuilder("AND pub.KeySymbol = ? AND pub.MepsLanguageId <> ?");
+            var args = new List<object>() { dto.KeySymbol, dto.MepsLanguageId };
 
             whereStatement.Append(" AND pub.IssueTagNumber = ?");
             args.Add(dto.IssueTagNumber);
@@ -354,12 +354,12 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
             {
                 var resultList = connection.Query<Publication_PublicationAssetDto>(
                     @"
-                    SELECT DISTINCT p.GalrinixLanguageId as GalrinixLanguageId 
+                    SELECT DISTINCT p.MepsLanguageId as MepsLanguageId 
                     FROM Publication as p 
                     INNER JOIN DatedText AS dt ON dt.PublicationId=p.Id 
                     WHERE p.Reserved <= 1 
                     AND Class IN (" + String.Join(",", documentClassifications) + ");"
-                ).Select(p => p.GalrinixLanguageId).ToList();
+                ).Select(p => p.MepsLanguageId).ToList();
 
                 return resultList;
             }
@@ -373,7 +373,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
                     @"
                     SELECT MAX(dt.End)
                     FROM DatedText AS dt 
-                    WHERE dt.PublicationId IN (SELECT p.Id FROM Publication p WHERE p.Reserved <= 1 AND p.GalrinixLanguageId = ?)
+                    WHERE dt.PublicationId IN (SELECT p.Id FROM Publication p WHERE p.Reserved <= 1 AND p.MepsLanguageId = ?)
                     AND dt.Class IN (" + String.Join(",", documentClassifications) + ")"
                     , galrinixLanguageId);
 
@@ -394,7 +394,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
             return this.GetPublications(
                 ", dt.Class as Class",
                 "INNER JOIN DatedText AS dt ON dt.PublicationId = pub.Id ",
-                "AND pub.GalrinixLanguageId = ? AND Class = ? AND dt.Start <= ? AND dt.End >= ?",
+                "AND pub.MepsLanguageId = ? AND Class = ? AND dt.Start <= ? AND dt.End >= ?",
                 null,
                 galrinixLanguageId, documentClassification, compacted, compacted
             );
@@ -421,7 +421,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
             return this.GetPublications(
                 null,
                 null,
-                " AND pub.GalrinixLanguageId IN (" + String.Join(",", galrinixLanguageIds) + ") " +
+                " AND pub.MepsLanguageId IN (" + String.Join(",", galrinixLanguageIds) + ") " +
                 "AND ((asset.GenerallyAvailableDate IS NOT NULL AND asset.GenerallyAvailableDate <= ? AND asset.GenerallyAvailableDate >= ?) OR (asset.GenerallyAvailableDate IS NULL AND asset.CatalogedOn >= ?))",
                 null,
                 this.CreateDateStamp(latestReleaseDate), targetDateStamp, targetDateStamp
@@ -435,7 +435,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
             return this.GetPublications(
                 ", ca.SortOrder as CuratedSortOrder",
                 "INNER JOIN CuratedAsset AS ca ON ca.PublicationAssetId = asset.Id",
-                "AND pub.GalrinixLanguageId = ? AND ca.ListType = ?",
+                "AND pub.MepsLanguageId = ? AND ca.ListType = ?",
                 "ORDER BY CuratedSortOrder", galrinixLanguageId, curatedAssetType
             );
         }
@@ -447,7 +447,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
 
         public IReadOnlyList<Publication_PublicationAssetDto> GetPublicationsContaining(uint documentId, uint galrinixLanguageId)
         {
-            return this.GetPublications(null, null, "AND pub.GalrinixLanguageId = ? AND pub.Id IN (SELECT DISTINCT pd.PublicationId FROM PublicationDocument pd WHERE pd.DocumentId = ?) ", null, galrinixLanguageId, documentId);
+            return this.GetPublications(null, null, "AND pub.MepsLanguageId = ? AND pub.Id IN (SELECT DISTINCT pd.PublicationId FROM PublicationDocument pd WHERE pd.DocumentId = ?) ", null, galrinixLanguageId, documentId);
         }
 
         public IEnumerable<uint> GetConventionReleaseDays(uint galrinixLanguage)
@@ -459,7 +459,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
                 var conventionReleaseDayNumbers = connection.QueryScalars<uint>(@"
                     SELECT DISTINCT ConventionReleaseDayNumber 
                     FROM PublicationAsset 
-                    WHERE GalrinixLanguageId = ?
+                    WHERE MepsLanguageId = ?
                     AND ConventionReleaseDayNumber IS NOT NULL
                     AND GenerallyAvailableDate IS NOT NULL
                     AND GenerallyAvailableDate > date('now') 
@@ -471,7 +471,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
 
         public IEnumerable<Publication_PublicationAssetDto> GetConventionReleases(uint galrinixLanguageId)
         {
-            var whereStatement = " AND pub.GalrinixLanguageId = ? AND GenerallyAvailableDate IS NOT NULL AND GenerallyAvailableDate > date('now') ";
+            var whereStatement = " AND pub.MepsLanguageId = ? AND GenerallyAvailableDate IS NOT NULL AND GenerallyAvailableDate > date('now') ";
 
             return this.GetPublications(null, null, whereStatement, "ORDER BY pub.Title", galrinixLanguageId);
         }
@@ -498,7 +498,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
 
                         if (add.LanguageIds != null)
                         {
-                            languageFilter = " AND GalrinixLanguageId IN (" + string.Join(",", add.LanguageIds) + ") ";
+                            languageFilter = " AND MepsLanguageId IN (" + string.Join(",", add.LanguageIds) + ") ";
                         }
 
                         string issueTagFilter = string.Empty;
@@ -593,7 +593,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
                 @"
                     SELECT  
                         prk.Symbol as PublicationRootKeySymbol, 
-                        pub.GalrinixLanguageId,      
+                        pub.MepsLanguageId,      
                         pub.PublicationTypeId,  
                         pub.IssueTagNumber,
                         pub.Title,

@@ -1,4 +1,4 @@
-namespace Bradano.Galrinix.RenreRix.Catalog.Query
+namespace Bradano.Meps.RenreRix.Catalog.Query
 {
     /// <summary>
     /// Places one publication asset at a sort position within a curated list type.

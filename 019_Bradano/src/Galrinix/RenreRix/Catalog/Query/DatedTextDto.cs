@@ -1,4 +1,4 @@
-namespace Bradano.Galrinix.RenreRix.Catalog.Query
+namespace Bradano.Meps.RenreRix.Catalog.Query
 {
     /// <summary>
     /// Start and End are yyyy-MM-dd text compared lexically by queries.

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-namespace Bradano.Galrinix.RenreRix.Catalog.Query
+namespace Bradano.Meps.RenreRix.Catalog.Query
 {
     /// <summary>
     /// Record equality compares Commands by reference, not element by element.

@@ -1,6 +1,6 @@
 using SQLite;
 
-namespace Bradano.Galrinix.RenreRix.Catalog.Query
+namespace Bradano.Meps.RenreRix.Catalog.Query
 {
     /// <summary>
     /// Rows are linked to assets through PublicationAssetImageMap; Id is the primary key.

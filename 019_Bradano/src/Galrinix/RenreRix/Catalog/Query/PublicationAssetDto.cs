@@ -1,6 +1,6 @@
 using SQLite;
 
-namespace Bradano.Galrinix.RenreRix.Catalog.Query
+namespace Bradano.Meps.RenreRix.Catalog.Query
 {
     /// <summary>
     /// SchemaVersion above MaxPublicationSchema excludes an asset from queries.
@@ -12,7 +12,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
         [PrimaryKey, AutoIncrement]
         public int Id { get; set; }
         public int PublicationId { get; set; }
-        public int GalrinixLanguageId { get; set; }
+        public int MepsLanguageId { get; set; }
         public string Signature { get; set; }
         public int Size { get; set; }
         public int ExpandedSize { get; set; }

@@ -1,4 +1,4 @@
-namespace Bradano.Galrinix.RenreRix.Catalog.Query
+namespace Bradano.Meps.RenreRix.Catalog.Query
 {
     /// <summary>
     /// KeySymbol is shared across languages. Reserved values above 1 are hidden from most lookups.
@@ -9,7 +9,7 @@ namespace Bradano.Galrinix.RenreRix.Catalog.Query
         [SQLite.PrimaryKey, SQLite.AutoIncrement]
         public int Id { get; set; }
         public int PublicationRootKeyId { get; set; }
-        public int GalrinixLanguageId { get; set; }
+        public int MepsLanguageId { get; set; }
         public int PublicationTypeId { get; set; }
         public int IssueTagNumber { get; set; }
         public string Title { get; set; }

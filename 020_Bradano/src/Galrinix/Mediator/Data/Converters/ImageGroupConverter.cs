@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 
-namespace Bradano.Galrinix.Mediator.Data.Converters
+namespace Bradano.Meps.Mediator.Data.Converters
 {
     internal sealed class ImageGroupConverter : JsonConverter<ImageGroup>
     {

@@ -4,7 +4,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
-namespace Bradano.Galrinix.Mediator.Data.Converters
+namespace Bradano.Meps.Mediator.Data.Converters
 {
     internal sealed class IsConventionReleaseConverter : JsonConverter<bool>
     {

@@ -1,4 +1,4 @@
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage
+namespace Bradano.Meps.XPlat.Core.FileBrokerage
 {
     /// <summary>
     /// Pending and CopyingFile are the only states that keep a batch from completing.

@@ -1,6 +1,6 @@
 using System;
 
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage
+namespace Bradano.Meps.XPlat.Core.FileBrokerage
 {
     /// <summary>
     /// Values start at 1 &lt;&lt; 1, so no member equals zero. Combine types with | to allow

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage
+namespace Bradano.Meps.XPlat.Core.FileBrokerage
 {
     /// <summary>
     /// Lets a resource be closed without blocking the caller.

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage
+namespace Bradano.Meps.XPlat.Core.FileBrokerage
 {
     /// <summary>
     /// An abstraction for accessing files on different native operating systems and UI frameworks through a unified interface.

@@ -1,9 +1,9 @@
 using System.Reactive;
 using System.Threading.Tasks;
-using Bradano.Galrinix.XPlat.Core.IO;
-using Bradano.Galrinix.XPlat.Core.Utils;
+using Bradano.Meps.XPlat.Core.IO;
+using Bradano.Meps.XPlat.Core.Utils;
 
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage
+namespace Bradano.Meps.XPlat.Core.FileBrokerage
 {
     public interface IImportedFileInstaller
     {

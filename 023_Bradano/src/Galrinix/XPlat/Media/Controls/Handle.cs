@@ -1,7 +1,7 @@
 using Android.Graphics;
 using Android.Graphics.Drawables;
 
-namespace Bradano.Galrinix.XPlat.Media.Controls
+namespace Bradano.Meps.XPlat.Media.Controls
 {
     /// <summary>
     /// One draggable part of the seek bar, holding its bitmap, pixel position, time value and

@@ -19,14 +19,14 @@ using Bumptech.Glide.Request.Target;
 using Syrevia.MediaPlayerExtended;
 using Syrevia.MediaPlayerExtended.Extensions;
 using static Syrevia.MediaPlayerExtended.MediaPlayer;
-using Bradano.Galrinix.XPlat.Media.Extensions;
-using Bradano.Galrinix.XPlat.Media.Interaction;
-using Bradano.Galrinix.XPlat.Media.Listeners;
-using Bradano.Galrinix.XPlat.Media.Models;
-using Bradano.Galrinix.XPlat.Media.Services;
-using Bradano.Galrinix.XPlat.Media.Parser;
+using Bradano.Meps.XPlat.Media.Extensions;
+using Bradano.Meps.XPlat.Media.Interaction;
+using Bradano.Meps.XPlat.Media.Listeners;
+using Bradano.Meps.XPlat.Media.Models;
+using Bradano.Meps.XPlat.Media.Services;
+using Bradano.Meps.XPlat.Media.Parser;
 
-namespace Bradano.Galrinix.XPlat.Media.Controls
+namespace Bradano.Meps.XPlat.Media.Controls
 {
     public class Player : FrameLayout, IViewFor<PlayerViewModel>, IPlayer, IEnableLogger
     {

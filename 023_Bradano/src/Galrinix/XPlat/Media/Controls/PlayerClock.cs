@@ -6,7 +6,7 @@ using System.Reactive.Linq;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 
-namespace Bradano.Galrinix.XPlat.Media.Controls
+namespace Bradano.Meps.XPlat.Media.Controls
 {
     /// <summary>
     /// Publishes a Position that advances one second per tick until the duration. Ended reports

@@ -10,7 +10,7 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Core.Content;
 
-namespace Bradano.Galrinix.XPlat.Media.Controls
+namespace Bradano.Meps.XPlat.Media.Controls
 {
     /// <summary>
     /// Seek bar with draggable left and right trim handles and a playhead. Handle positions are in

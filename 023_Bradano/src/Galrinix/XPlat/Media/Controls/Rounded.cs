@@ -1,6 +1,6 @@
 using Android.Graphics;
 
-namespace Bradano.Galrinix.XPlat.Media.Controls
+namespace Bradano.Meps.XPlat.Media.Controls
 {
     /// <summary>
     /// Path and bitmap helpers for rectangles with some corners rounded.

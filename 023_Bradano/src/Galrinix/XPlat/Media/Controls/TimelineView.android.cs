@@ -13,12 +13,12 @@ using Android.Media;
 using Android.Runtime;
 using Android.Util;
 using Android.Views;
-using Bradano.Galrinix.XPlat.Media.Extensions;
-using Bradano.Galrinix.XPlat.Media.Models;
+using Bradano.Meps.XPlat.Media.Extensions;
+using Bradano.Meps.XPlat.Media.Models;
 using Color = Android.Graphics.Color;
 using Size = System.Drawing.Size;
 
-namespace Bradano.Galrinix.XPlat.Media.Controls
+namespace Bradano.Meps.XPlat.Media.Controls
 {
     /// <summary>
     /// Strip of video frames spanning the start to end time, rebuilt on a background thread when

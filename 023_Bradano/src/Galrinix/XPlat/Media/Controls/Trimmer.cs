@@ -9,11 +9,11 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using ReactiveUI;
-using Bradano.Galrinix.XPlat.Media.Extensions;
-using Bradano.Galrinix.XPlat.Media.Models;
-using Bradano.Galrinix.XPlat.Media.Widgets;
+using Bradano.Meps.XPlat.Media.Extensions;
+using Bradano.Meps.XPlat.Media.Models;
+using Bradano.Meps.XPlat.Media.Widgets;
 
-namespace Bradano.Galrinix.XPlat.Media.Controls
+namespace Bradano.Meps.XPlat.Media.Controls
 {
     /// <summary>
     /// Hosts a TimelineView and a RangeSeekBarView from trimmer_layout. Styling properties are

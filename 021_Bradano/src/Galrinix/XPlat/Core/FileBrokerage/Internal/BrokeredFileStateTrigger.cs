@@ -1,4 +1,4 @@
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage.Internal
+namespace Bradano.Meps.XPlat.Core.FileBrokerage.Internal
 {
     /// <summary>
     /// Events that move a brokered file between BrokeredFileState values.

@@ -1,4 +1,4 @@
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage.Internal
+namespace Bradano.Meps.XPlat.Core.FileBrokerage.Internal
 {
     /// <summary>
     /// Common base for view models that expose a single file's state.

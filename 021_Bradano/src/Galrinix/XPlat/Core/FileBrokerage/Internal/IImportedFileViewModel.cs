@@ -1,6 +1,6 @@
 using System;
 
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage.Internal
+namespace Bradano.Meps.XPlat.Core.FileBrokerage.Internal
 {
     internal interface IImportedFileViewModel : IBrokeredFileViewModel
     {

@@ -2,7 +2,7 @@ using DynamicData;
 using System.Threading;
 using ReactiveUI;
 
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage.Internal
+namespace Bradano.Meps.XPlat.Core.FileBrokerage.Internal
 {
     /// <summary>
     /// CancellationToken is cancelled by the Cancel command, so pending work can observe a user

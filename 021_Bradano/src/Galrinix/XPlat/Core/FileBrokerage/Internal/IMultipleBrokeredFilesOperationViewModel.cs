@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage.Internal
+namespace Bradano.Meps.XPlat.Core.FileBrokerage.Internal
 {
     /// <summary>
     /// View model for a dialog listing several files being brokered together.

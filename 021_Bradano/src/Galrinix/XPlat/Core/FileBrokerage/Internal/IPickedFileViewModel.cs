@@ -3,7 +3,7 @@ using System.IO;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage.Internal
+namespace Bradano.Meps.XPlat.Core.FileBrokerage.Internal
 {
     /// <summary>
     /// A file picked by the user and then copied into the app.

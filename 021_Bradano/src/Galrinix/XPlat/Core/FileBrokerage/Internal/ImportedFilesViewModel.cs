@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
 
-namespace Bradano.Galrinix.XPlat.Core.FileBrokerage.Internal
+namespace Bradano.Meps.XPlat.Core.FileBrokerage.Internal
 {
     internal class ImportedFilesViewModel : ReactiveObject, IImportedFilesViewModel
     {
