@@ -14,12 +14,12 @@ using Bradano.RenreRix.App.Reactive;
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Services.Catalog;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.App.Library;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.Home;
-using Bradano.Meps.Syrotec;
-using Bradano.Meps.Syrotec.Entity;
+using Bradano.Meps.Jwpub;
+using Bradano.Meps.Jwpub.Entity;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.Meps.MepsUnit.Entity;
 

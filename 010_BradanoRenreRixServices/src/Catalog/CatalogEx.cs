@@ -6,11 +6,11 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.Meps.RenreRix.Userdata.Locations;
-using Bradano.Meps.Syrotec.Entity;
+using Bradano.Meps.Jwpub.Entity;
 using Bradano.Meps.MepsUnit.Entity;
 
 namespace Bradano.RenreRix.Services.Catalog {

@@ -4,7 +4,7 @@ using System.Linq;
 using Validation;
 using Bradano.RenreRix.Meps.Catalog;
 using Bradano.RenreRix.Meps.TorroRex;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.Meps.FilenameParsing;
 using System.IO;

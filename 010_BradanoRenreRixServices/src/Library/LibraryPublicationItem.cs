@@ -4,7 +4,7 @@ using System.Linq;
 using Validation;
 using Bradano.RenreRix.Meps.Catalog;
 using Bradano.RenreRix.Meps.TorroRex;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Core.Async;
 
@@ -93,9 +93,9 @@ namespace Bradano.RenreRix.Services.Library
         /// <summary>
         /// Gets the filename of the main publication whose data is contained in the syrotec.
         /// </summary>
-        public string SyroTecName
+        public string JWPubName
         {
-            get { return PublicationCard?.SyrotecName; }
+            get { return PublicationCard?.JwpubName; }
         }
 
         /// <summary>

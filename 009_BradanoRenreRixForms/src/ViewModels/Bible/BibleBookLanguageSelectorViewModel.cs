@@ -12,7 +12,7 @@ using ReactiveUI.Fody.Helpers;
 using Bradano.RenreRix.Forms.Services.Navigation.NavStack.Args;
 using Bradano.RenreRix.Forms.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Library;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Bible {

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Bradano.Meps.RenreRix.Userdata;
 using Bradano.Meps.MepsUnit.Entity;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Media
 {
@@ -18,8 +18,8 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
         /// Document, extract and internal link each resolve paragraphs within the given
         /// publication.
         /// </summary>
-        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Syrotec.Entity.Document document, IPublication publication);
-        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Syrotec.Entity.Extract extract, IPublication publication);
-        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Syrotec.Entity.InternalLink link, IPublication publication);
+        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Jwpub.Entity.Document document, IPublication publication);
+        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Jwpub.Entity.Extract extract, IPublication publication);
+        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Jwpub.Entity.InternalLink link, IPublication publication);
     }
 }

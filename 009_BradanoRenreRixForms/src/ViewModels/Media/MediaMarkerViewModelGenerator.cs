@@ -16,18 +16,18 @@ using Bradano.RenreRix.Forms.ViewModels.Player;
 using Bradano.RenreRix.Forms.ViewModels.Playlists;
 using Bradano.RenreRix.Meps.Catalog;
 using Bradano.RenreRix.Meps.TorroRex;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.References;
-using Bradano.Meps.Syrotec.Data.Query;
-using Bradano.Meps.Syrotec.Entity;
+using Bradano.Meps.Jwpub.Data.Query;
+using Bradano.Meps.Jwpub.Entity;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.PubMedia;
 using Bradano.Meps.XPlat.Core.Gatekeeper;
 using IMepsUnit = Bradano.RenreRix.Meps.Unit.IMepsUnit;
-using SyrotecExtractReference = Bradano.Meps.Syrotec.Entity.Extract;
-using MultimediaItem = Bradano.Meps.Syrotec.Entity.Multimedia;
+using SyrotecExtractReference = Bradano.Meps.Jwpub.Entity.Extract;
+using MultimediaItem = Bradano.Meps.Jwpub.Entity.Multimedia;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Media
 {

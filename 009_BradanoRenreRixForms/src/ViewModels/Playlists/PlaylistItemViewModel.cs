@@ -18,7 +18,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Playlists
     using Bradano.RenreRix.Forms.Strings;
     using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
     using Bradano.RenreRix.Meps.Catalog;
-    using Bradano.RenreRix.Meps.SyroTec;
+    using Bradano.RenreRix.Meps.JWPub;
     using Bradano.RenreRix.Services.References;
     using Bradano.Meps.RenreRix.Userdata.Playlists;
     using Bradano.Meps.MepsUnit.Entity;
@@ -139,7 +139,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Playlists
                 userdataFolder: userdataFolder);
         }
 
-        public static PlaylistItemViewModel FromWholeDocument(IPlaylistItem playlistItem, IPublication publication, Bradano.Meps.Syrotec.Entity.Document document, IFolder userdataFolder)
+        public static PlaylistItemViewModel FromWholeDocument(IPlaylistItem playlistItem, IPublication publication, Bradano.Meps.Jwpub.Entity.Document document, IFolder userdataFolder)
         {
             return new PlaylistItemViewModel(
                 playlistItem: playlistItem,
@@ -148,12 +148,12 @@ namespace Bradano.RenreRix.Forms.ViewModels.Playlists
                 userdataFolder: userdataFolder);
         }
 
-        public static PlaylistItemViewModel FromDocumentClip(IPlaylistItem playlistItem, IPublication publication, Bradano.Meps.Syrotec.Entity.MepsDocumentId documentId, IFolder userdataFolder)
+        public static PlaylistItemViewModel FromDocumentClip(IPlaylistItem playlistItem, IPublication publication, Bradano.Meps.Jwpub.Entity.MepsDocumentId documentId, IFolder userdataFolder)
         {
             var viewItems = publication.GetPublicationViewItems(documentId);
             // A SuppController view item is preferred for the title; otherwise the first one is
             // used, so an empty view item list throws here.
-            var viewItem = viewItems.FirstOrDefault(x => x.SchemaType == Bradano.Meps.Syrotec.Entity.DatabasePublicationSchemaType.SuppController) ?? viewItems.First();
+            var viewItem = viewItems.FirstOrDefault(x => x.SchemaType == Bradano.Meps.Jwpub.Entity.DatabasePublicationSchemaType.SuppController) ?? viewItems.First();
             return new PlaylistItemViewModel(
                 playlistItem: playlistItem,
                 subtitle: (publication.PublicationCard.IssueProperties?.Title ?? publication.PublicationCard.ShortTitle) + " · " + viewItem.Title,

@@ -28,7 +28,7 @@ using Bradano.RenreRix.Forms.Services.Playlists;
 using Bradano.RenreRix.Forms.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Forms.ViewModels.Player;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Extensions;
 using Bradano.RenreRix.Services.UserData;
 using Bradano.RenreRix.Services.Userdata;

@@ -5,7 +5,7 @@ using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.RenreRix.Userdata;
 using Bradano.RenreRix.Forms.ViewModels.Library;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using ReactiveUI;
 using System.Reactive;
 

@@ -7,7 +7,7 @@ using System.Reactive.Disposables;
 using Validation;
 using Bradano.RenreRix.Forms.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Library;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Publications

@@ -1,9 +1,9 @@
 using Bradano.RenreRix.App.Bible;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Core.Primitives;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
-using Bradano.RenreRix.Services.Meps.SyroTec;
+using Bradano.RenreRix.Services.Meps.JWPub;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -3,7 +3,7 @@ using CommonServiceLocator;
 using Bradano.RenreRix.App.Services.Gatekeeper;
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.ViewModels.Library;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Mediator;
 using Plugin.Settings.Abstractions;

@@ -11,7 +11,7 @@ using Bradano.RenreRix.App.Player;
 using Bradano.RenreRix.App.Playlists;
 using Bradano.RenreRix.App.ViewModels.Playlists;
 using Bradano.RenreRix.App.Reactive;
-using Bradano.Meps.Syrotec;
+using Bradano.Meps.Jwpub;
 using Xamarin.Essentials.Interfaces;
 using Bradano.RenreRix.App.Services.Playlists;
 using Bradano.RenreRix.App.Player.Markers;

@@ -13,7 +13,7 @@ using Bradano.RenreRix.App.Services.Playlists;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Player;
 using Bradano.RenreRix.Core.Reactive;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services;
 using Bradano.RenreRix.Services.Extensions;
 using Bradano.RenreRix.Services.UserData;

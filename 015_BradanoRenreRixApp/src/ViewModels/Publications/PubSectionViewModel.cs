@@ -14,9 +14,9 @@ using Bradano.RenreRix.App.Publications.Toc;
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Meps.JWMedia;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Meps.JWMedia;
-using Bradano.Meps.Syrotec.Entity;
+using Bradano.Meps.Jwpub.Entity;
 
 namespace Bradano.RenreRix.App.ViewModels.Publications
 {

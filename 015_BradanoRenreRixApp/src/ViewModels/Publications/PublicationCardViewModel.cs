@@ -10,7 +10,7 @@ using Bradano.RenreRix.App.Services.MepsUnit;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.App.ViewModels.Launch;
 using Bradano.Meps.RenreRix.Catalog;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Services.Meps.Images;

@@ -3,7 +3,7 @@ using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Publications;
 using Bradano.RenreRix.App.Services.MepsUnit;
 using Bradano.RenreRix.Core.Helpers;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 
 namespace Bradano.RenreRix.App.ViewModels.Publications

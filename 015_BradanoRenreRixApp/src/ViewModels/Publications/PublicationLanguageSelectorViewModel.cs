@@ -1,7 +1,7 @@
 using Bradano.RenreRix.App.Publications;
 using Bradano.RenreRix.App.Publications.Toc;
 using Bradano.RenreRix.Core.Primitives;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using System;
 using System.Collections.Generic;
 using System.Linq;

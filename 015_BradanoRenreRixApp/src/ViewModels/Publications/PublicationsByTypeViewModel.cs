@@ -17,7 +17,7 @@ using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Core.Primitives;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Library;
