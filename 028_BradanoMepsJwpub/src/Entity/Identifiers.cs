@@ -8,7 +8,7 @@ namespace Bradano.Meps.Jwpub.Entity
 
         public int Value { get; }
 
-        public static explicit operator int(MepsDocumentId id) => id.Value;
+        public static implicit operator int(MepsDocumentId id) => id.Value;
         public static explicit operator MepsDocumentId(int value) => new MepsDocumentId(value);
         public static bool operator ==(MepsDocumentId left, MepsDocumentId right) => left.Value == right.Value;
         public static bool operator !=(MepsDocumentId left, MepsDocumentId right) => left.Value != right.Value;
@@ -46,7 +46,7 @@ namespace Bradano.Meps.Jwpub.Entity
 
         public int Value { get; }
 
-        public static explicit operator int(BibleVerseId id) => id.Value;
+        public static implicit operator int(BibleVerseId id) => id.Value;
         public static explicit operator BibleVerseId(int value) => new BibleVerseId(value);
 
         public bool Equals(BibleVerseId other) => Value == other.Value;
@@ -93,6 +93,7 @@ namespace Bradano.Meps.Jwpub.Entity
         public int Value { get; }
 
         public static implicit operator int(MepsLanguageIndex index) => index.Value;
+        public static explicit operator uint(MepsLanguageIndex index) => (uint)index.Value;
         public static explicit operator MepsLanguageIndex(int value) => new MepsLanguageIndex(value);
 
         public bool Equals(MepsLanguageIndex other) => Value == other.Value;
@@ -107,7 +108,7 @@ namespace Bradano.Meps.Jwpub.Entity
 
         public string Value { get; }
 
-        public static explicit operator string(KeySymbol symbol) => symbol.Value;
+        public static implicit operator string(KeySymbol symbol) => symbol.Value;
         public static explicit operator KeySymbol(string value) => new KeySymbol(value);
 
         public bool Equals(KeySymbol other) => Value == other.Value;

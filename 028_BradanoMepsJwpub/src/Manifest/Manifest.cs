@@ -47,6 +47,9 @@ namespace Bradano.Meps.Jwpub.Manifest
         [JsonProperty("undatedSymbol")]
         public string UndatedSymbol { get; set; }
 
+        [JsonProperty("uniqueEnglishSymbol")]
+        public string UniqueEnglishSymbol { get; set; }
+
         [JsonProperty("language")]
         public int Language { get; set; }
 
@@ -73,6 +76,9 @@ namespace Bradano.Meps.Jwpub.Manifest
 
         [JsonProperty("shortTitle")]
         public string ShortTitle { get; set; }
+
+        [JsonProperty("displayTitle")]
+        public string DisplayTitle { get; set; }
 
         [JsonProperty("undatedReferenceTitle")]
         public string UndatedReferenceTitle { get; set; }

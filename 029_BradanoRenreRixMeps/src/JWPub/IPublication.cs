@@ -98,7 +98,7 @@ namespace Bradano.RenreRix.Meps.JWPub
         /// <summary>
         /// The illustration of each document that has a video.
         /// </summary>
-        IReadOnlyDictionary<MepsDocumentId, Multimedia> GetVideoDocumentTileImages();
+        IDictionary<MepsDocumentId, Multimedia> GetVideoDocumentTileImages();
 
         IEnumerable<PublicationViewItem> GetPublicationViewItems();
 

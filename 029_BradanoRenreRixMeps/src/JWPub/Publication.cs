@@ -146,7 +146,7 @@ namespace Bradano.RenreRix.Meps.JWPub
                 .Select(GetImagePath)
                 .FirstOrDefault());
 
-        public IReadOnlyDictionary<MepsDocumentId, Multimedia> GetVideoDocumentTileImages()
+        public IDictionary<MepsDocumentId, Multimedia> GetVideoDocumentTileImages()
         {
             var withVideo = new HashSet<MepsDocumentId>(GetDocumentMultimedia(null, MajorMediaType.Video).Select(entry => entry.Document.MepsDocumentId));
             return GetDocumentMultimedia(null, MajorMediaType.Image)

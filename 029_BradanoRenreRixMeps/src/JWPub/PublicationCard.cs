@@ -19,7 +19,13 @@ namespace Bradano.RenreRix.Meps.JWPub
         IPublicationKey PublicationKey { get; }
         string Title { get; }
         string ShortTitle { get; }
+        string DisplayTitle { get; }
         string UndatedReferenceTitle { get; }
+
+        /// <summary>
+        /// The publication's symbol in English, the same in every language.
+        /// </summary>
+        string UniqueEnglishSymbol { get; }
         PublicationType PublicationType { get; }
         PublicationCategory PrimaryCategory { get; }
         IEnumerable<string> Attributes { get; }
@@ -51,7 +57,9 @@ namespace Bradano.RenreRix.Meps.JWPub
         public IPublicationKey PublicationKey { get; set; }
         public string Title { get; set; }
         public string ShortTitle { get; set; }
+        public string DisplayTitle { get; set; }
         public string UndatedReferenceTitle { get; set; }
+        public string UniqueEnglishSymbol { get; set; }
         public PublicationType PublicationType { get; set; }
         public PublicationCategory PrimaryCategory { get; set; }
         public IEnumerable<string> Attributes { get; set; }

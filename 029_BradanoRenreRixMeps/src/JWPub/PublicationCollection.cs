@@ -147,12 +147,12 @@ namespace Bradano.RenreRix.Meps.JWPub
                 connection.RunInTransaction(() =>
                 {
                     connection.Execute(
-                        "INSERT INTO Publication (KeySymbol, LanguageIndex, IssueTagNumber, PublicationType, PrimaryCategory, Year, Title, ShortTitle, UndatedReferenceTitle, " +
-                        "IssueTitle, CoverTitle, Attributes, JwpubName, DatabasePath, ExpandedSize, LastModified, MepsBuildNumber) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
+                        "INSERT INTO Publication (KeySymbol, LanguageIndex, IssueTagNumber, PublicationType, PrimaryCategory, Year, Title, ShortTitle, DisplayTitle, UndatedReferenceTitle, " +
+                        "UniqueEnglishSymbol, IssueTitle, CoverTitle, Attributes, JwpubName, DatabasePath, ExpandedSize, LastModified, MepsBuildNumber) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)",
                         key.KeySymbol, key.MepsLanguage, key.IssueTagNumber, publication.PublicationType,
                         Enum.TryParse<PublicationCategory>(publication.Categories.FirstOrDefault(), true, out var category) ? (int)category : (int)PublicationCategory.Other,
-                        publication.Year, publication.Title, publication.ShortTitle, publication.UndatedReferenceTitle,
-                        publication.IssueProperties?.Title, publication.IssueProperties?.CoverTitle, JsonConvert.SerializeObject(publication.Attributes),
+                        publication.Year, publication.Title, publication.ShortTitle, publication.DisplayTitle, publication.UndatedReferenceTitle,
+                        publication.UniqueEnglishSymbol, publication.IssueProperties?.Title, publication.IssueProperties?.CoverTitle, JsonConvert.SerializeObject(publication.Attributes),
                         manifest.Name, Path.GetRelativePath(_root, databasePath),
                         publicationFolder.EnumerateFiles("*", SearchOption.AllDirectories).Sum(file => file.Length),
                         manifest.Timestamp.ToString("o"), manifest.MepsBuildNumber);
@@ -210,7 +210,9 @@ namespace Bradano.RenreRix.Meps.JWPub
                 PublicationKey = new PublicationKey(row.Int("LanguageIndex"), row.Text("KeySymbol"), row.Int("IssueTagNumber")),
                 Title = row.Text("Title"),
                 ShortTitle = row.Text("ShortTitle"),
+                DisplayTitle = row.Text("DisplayTitle"),
                 UndatedReferenceTitle = row.Text("UndatedReferenceTitle"),
+                UniqueEnglishSymbol = row.Text("UniqueEnglishSymbol"),
                 PublicationType = PublicationType.FromValue(row.Int("PublicationType")),
                 PrimaryCategory = (PublicationCategory)row.Int("PrimaryCategory"),
                 Attributes = JsonConvert.DeserializeObject<List<string>>(row.Text("Attributes")),
@@ -235,8 +237,8 @@ namespace Bradano.RenreRix.Meps.JWPub
             {
                 connection.Execute(
                     "CREATE TABLE Publication (PublicationId INTEGER PRIMARY KEY, KeySymbol TEXT NOT NULL, LanguageIndex INTEGER NOT NULL, IssueTagNumber INTEGER NOT NULL, " +
-                    "PublicationType INTEGER NOT NULL, PrimaryCategory INTEGER NOT NULL, Year INTEGER NOT NULL, Title TEXT, ShortTitle TEXT, UndatedReferenceTitle TEXT, " +
-                    "IssueTitle TEXT, CoverTitle TEXT, Attributes TEXT NOT NULL, JwpubName TEXT NOT NULL, DatabasePath TEXT NOT NULL, ExpandedSize INTEGER NOT NULL, " +
+                    "PublicationType INTEGER NOT NULL, PrimaryCategory INTEGER NOT NULL, Year INTEGER NOT NULL, Title TEXT, ShortTitle TEXT, DisplayTitle TEXT, " +
+                    "UndatedReferenceTitle TEXT, UniqueEnglishSymbol TEXT, IssueTitle TEXT, CoverTitle TEXT, Attributes TEXT NOT NULL, JwpubName TEXT NOT NULL, DatabasePath TEXT NOT NULL, ExpandedSize INTEGER NOT NULL, " +
                     "LastModified TEXT NOT NULL, MepsBuildNumber INTEGER NOT NULL, UNIQUE (KeySymbol, LanguageIndex, IssueTagNumber))");
                 connection.Execute("CREATE TABLE PublicationDocument (PublicationId INTEGER NOT NULL, MepsDocumentId INTEGER NOT NULL)");
                 connection.Execute("CREATE TABLE PublicationBibleBook (PublicationId INTEGER NOT NULL, BookNumber INTEGER NOT NULL)");

@@ -18,6 +18,8 @@ namespace Bradano.RenreRix.Meps.JWPub
     /// </summary>
     public sealed class PublicationKey : IPublicationKey, IEquatable<IPublicationKey>
     {
+        private static readonly string[] SongbookSymbols = { "sjj", "snnw", "sn" };
+
         public PublicationKey(int mepsLanguage, string keySymbol, int issueTagNumber = 0)
         {
             MepsLanguage = mepsLanguage;
@@ -40,6 +42,8 @@ namespace Bradano.RenreRix.Meps.JWPub
             key = new PublicationKey(language, string.Join("_", parts, 0, parts.Length - 2), issue);
             return true;
         }
+
+        public bool IsSongbook() => Array.IndexOf(SongbookSymbols, KeySymbol) >= 0;
 
         public bool Equals(IPublicationKey other) =>
             other is { } && other.MepsLanguage == MepsLanguage && other.KeySymbol == KeySymbol && other.IssueTagNumber == IssueTagNumber;

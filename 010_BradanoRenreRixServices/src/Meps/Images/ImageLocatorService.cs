@@ -347,7 +347,7 @@ namespace Bradano.RenreRix.Services.Meps.Images
         private Multimedia FindDocumentTileImage(IPublication publication, int mepsDocumentId) =>
             publication.GetDocumentMultimedia(
                                             publication.FindDocumentById(mepsDocumentId).MepsDocumentId,
-                                            MajorMediaType.Graphics)
+                                            MajorMediaType.Image)
                        .Select(reference => reference.Multimedia)
                        .FirstOrDefault(mm => mm.CategoryType == MultimediaCategory.Illustration);
 

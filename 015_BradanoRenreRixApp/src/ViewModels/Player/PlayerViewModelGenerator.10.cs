@@ -51,7 +51,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 			};
 
 			// The chapter's audio segment supplies the title shown in the player.
-			var mediaSegment = bible.FindMultimediaForBibleChapter(chapterLocation, MajorMediaType.AUDIO);
+			var mediaSegment = bible.FindMultimediaForBibleChapter(chapterLocation, MajorMediaType.Audio);
 
 			var language = _serviceLocator
 				.GetInstance<IMepsUnit>()

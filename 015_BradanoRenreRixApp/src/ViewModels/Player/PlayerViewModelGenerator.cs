@@ -224,7 +224,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
             var document = targetPublication.GetDocument(extract.RefMepsDocumentId);
 
-            var multimedia = targetPublication.FindMultimediaForDocument(document, MajorMediaType.VIDEO);
+            var multimedia = targetPublication.FindMultimediaForDocument(document, MajorMediaType.Video);
             var title = targetPublication.GetViewTitle(document.MepsDocumentId);
 
             var markers = new Lazy<IEnumerable<JwpubParagraphMarkerViewModel>>(() => _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetMediaMarkerViewModels(document, targetPublication).ToList());
@@ -323,7 +323,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
             var document = publication.GetDocument(link.MepsDocumentId);
 
-            var multimedia = publication.FindMultimediaForDocument(document, MajorMediaType.VIDEO);
+            var multimedia = publication.FindMultimediaForDocument(document, MajorMediaType.Video);
 
             var markers = new Lazy<IEnumerable<JwpubParagraphMarkerViewModel>>(() => _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetMediaMarkerViewModels(document, publication).ToList());
 

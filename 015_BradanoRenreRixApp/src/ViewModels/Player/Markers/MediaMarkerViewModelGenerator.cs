@@ -642,7 +642,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
       {
          var majorTypeFilter = new[] {
             MajorMediaType.Audio,
-            MajorMediaType.StillImage };
+            MajorMediaType.Image };
          // could filter by MajorMediaType here, but in cases like sjjm, we need to filter by keySymbol
          var references = publication.GetReferencedMultimedia(marker);
          // Only audio and still images are kept. The list excludes the marker's own multimedia,
@@ -655,11 +655,11 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
             .Select((media) =>
             {
                var sortOrder = (uint?)media.SortPosition;
-               return (sortOrder, media.MultimediaType.MajorType == MajorMediaType.StillImage
+               return (sortOrder, media.MultimediaType.MajorType == MajorMediaType.Image
                    ? new ImageReferenceMarkerViewModel(media, publication, _playlistSelectorGenerator, _playlistItemAdder) as IMediaMarkerViewModel
                    : new MediatorReferenceMarkerViewModel(publication, media, _mediator, _playerGenerator, _mediaCollection, _remoteImageCache));
             })
-            .ToList(), references.Where((mm) => mm.MultimediaType.MajorType == MajorMediaType.StillImage));
+            .ToList(), references.Where((mm) => mm.MultimediaType.MajorType == MajorMediaType.Image));
       }
 
       IEnumerable<(uint? sortPosition, IMediaMarkerViewModel viewModel)> GetExtractReferences(IPublication publication, VideoMarker marker) =>

@@ -160,7 +160,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications.Toc
                                                                   IPreferences preferences)
         {
             var publication = await publicationCollection.OpenPublicationAsync(publicationCard.PublicationKey);
-            var hasHeroImage = await imageLocatorService.CheckHasImageTypeAsync(publicationCard, ImageType.Square);
+            var hasHeroImage = await imageLocatorService.CheckHasImageTypeAsync(publicationCard, ImageType.Sqr);
 
             return new PublicationTocViewModel(publication,
                                                hasHeroImage,
@@ -181,7 +181,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications.Toc
         {
             // The size is converted from double to float, so very large values lose precision. The
             // path is assigned on the main thread because HeroImage is bound to the view.
-            _imageLocatorService.LocateImage(_publication.PublicationCard, new SizeF((float)width, (float)height), ImageType.Square)
+            _imageLocatorService.LocateImage(_publication.PublicationCard, new SizeF((float)width, (float)height), ImageType.Sqr)
                                 .ObserveOn(RxApp.MainThreadScheduler)
                                 .Subscribe(path => HeroImage = path);
         }
