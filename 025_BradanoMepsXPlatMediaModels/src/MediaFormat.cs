@@ -23,36 +23,36 @@ namespace Bradano.Meps.XPlat.Media.Models
         /// <summary>
         /// HEIC image format.
         /// </summary>
-        Heic,
+        HeicImage,
 
         /// <summary>
         /// HEIF image format.
         /// </summary>
-        Heif,
+        HeifImage,
 
         /// <summary>
         /// HEIFS image format.
         /// </summary>
-        Heifs,
+        HeifSeqImage,
 
         /// <summary>
         /// MPEG3 video format.
         /// </summary>
-        Mpeg3,
+        Mp3,
 
         /// <summary>
         /// MPEG4-variant video format: MPEG4, MP4, M4V in addition to lossless M4A.
         /// </summary>
-        Mpeg4,
+        Mp4,
 
         /// <summary>
         /// MOV and QuicktTime video format.
         /// </summary>
-        Mov,
+        QuickTime,
 
         /// <summary>
         /// 3GP-variant video format: 3GP, 3GPP, 3G2, and 3GP2.
         /// </summary>
-        _3gp,
+        ThreeGpp,
     }
 }

@@ -37,7 +37,15 @@ namespace Bradano.Meps.XPlat.Media.Metadata
 
                 // The stream was rewound above, so the JPEG parser reads from the first byte
                 // rather than where the failed PNG attempt stopped.
-                var result = TagLib.File.Create(file, "image/jpeg", ReadStyle.None);
+                TagLib.File result;
+                try
+                {
+                    result = TagLib.File.Create(file, "image/jpeg", ReadStyle.None);
+                }
+                catch (Exception retryEx) when (retryEx is TagLib.CorruptFileException || retryEx is TagLib.UnsupportedFormatException)
+                {
+                    return null;
+                }
 
                 if (result.PossiblyCorrupt)
                 {

@@ -9,7 +9,7 @@ namespace Bradano.Meps.XPlat.Media.Parser
         {
             if (atom.Name != "mvhd")
             {
-                throw new ArgumentException(nameof(atom), "This method can only be used with a movie header atom.");
+                throw new ArgumentException("This method can only be used with a movie header atom.", nameof(atom));
             }
 
             if (atom.Data == null || atom.Data.Length < 20)
@@ -27,7 +27,7 @@ namespace Bradano.Meps.XPlat.Media.Parser
         {
             if (atom.Name != "tkhd")
             {
-                throw new ArgumentException(nameof(atom), "This method can only be used with a track header atom.");
+                throw new ArgumentException("This method can only be used with a track header atom.", nameof(atom));
             }
 
             if (atom.Data == null || atom.Data.Length < 84)
@@ -44,7 +44,7 @@ namespace Bradano.Meps.XPlat.Media.Parser
         {
             if (atom.Name != "data")
             {
-                throw new ArgumentException(nameof(atom), "This method can only be used with a metadata item value atom.");
+                throw new ArgumentException("This method can only be used with a metadata item value atom.", nameof(atom));
             }
 
             if (atom.DataString == null || atom.DataString.Length < 8)
@@ -59,7 +59,7 @@ namespace Bradano.Meps.XPlat.Media.Parser
         {
             if (atom.Name != "minf")
             {
-                throw new ArgumentException(nameof(atom), "This method can only be used with a media information atom.");
+                throw new ArgumentException("This method can only be used with a media information atom.", nameof(atom));
             }
 
             var children = atom.Children;
@@ -91,7 +91,7 @@ namespace Bradano.Meps.XPlat.Media.Parser
         {
             if (atom.Name != "stsd")
             {
-                throw new ArgumentException(nameof(atom), "This method can only be used with a sample description atom.");
+                throw new ArgumentException("This method can only be used with a sample description atom.", nameof(atom));
             }
 
             var dataStr = atom.DataString;

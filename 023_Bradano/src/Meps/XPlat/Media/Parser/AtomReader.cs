@@ -112,7 +112,7 @@ namespace Bradano.Meps.XPlat.Media.Parser
             {
                 // size == 0 implies the atom extends to end of file; calculate its length from stream
                 
-                var computedAtomSize = _stream.Length - _stream.Position + 1;
+                var computedAtomSize = _stream.Length - _stream.Position + 4;
                 if (computedAtomSize <= 0)
                 {
                     throw new Exception(

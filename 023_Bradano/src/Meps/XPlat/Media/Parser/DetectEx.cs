@@ -18,7 +18,7 @@ namespace Bradano.Meps.XPlat.Media.Parser
         {
             if (atom.Name != "minf")
             {
-                throw new ArgumentException(nameof(atom), "This method can only be used with a media information atom.");
+                throw new ArgumentException("This method can only be used with a media information atom.", nameof(atom));
             }
 
             var stbl = atom.Children.FirstOrDefault(q => q.Name == "stbl");

@@ -22,7 +22,7 @@ namespace Bradano.Meps.XPlat.Media.Parser
 
         public static MediaProperties FromMediaSource(VideoSource source)
         {
-            using var stream = !source.IsRemote
+            using Stream stream = !source.IsRemote
                 ? File.OpenRead(source.Path)
                 : new SeekableHttpStream(source.Path);
 

@@ -20,7 +20,7 @@ namespace Bradano.Meps.XPlat.Media.Utilities
             // A square image uses the smaller bound. Example: 800x800 into 400x600 gives 400x400.
             if (originalAspect == SquareAspectRatio) // Orig is 1:1
             {
-                return width < originalWidth
+                return width < originalWidth && width <= height
                     ? (width, width)
                     : height < originalHeight
                         ? (height, height)

@@ -1,0 +1,12 @@
+namespace Bradano.Meps.XPlat.Media.Parser
+{
+    public enum TrackType
+    {
+        Unknown,
+        Video,
+        Audio,
+        Thumbnail,
+        Timecode,
+        Hint,
+    }
+}
