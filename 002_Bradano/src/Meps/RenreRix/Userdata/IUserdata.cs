@@ -8,16 +8,11 @@ using Bradano.Meps.RenreRix.Userdata.Playlists;
 namespace Bradano.Meps.RenreRix.Userdata
 {
     /// <summary>
-    /// Entry point to per-user data: the managers for each feature, plus per-document access for
-    /// marks and notes.
+    /// Entry point to per-user data. Only playlists are kept; the notes, favourites, bookmarks and
+    /// per-document members had no implementation and no caller.
     /// </summary>
     public interface IUserdata
     {
         IPlaylistsManager PlaylistCollection { get; }
-        INotesManager NoteCollection { get; }
-        IFavoritesManager FavoritesCollection { get; }
-        IBookmarkManager BookmarkManager { get; }
-        Task<IUserdataDocument> GetDocumentAsync(PublicationLocation publication, DocumentLocation document);
-        Task<IUserdataDocument> GetBibleChapterAsync(BibleChapterLocation location);
     }
 }

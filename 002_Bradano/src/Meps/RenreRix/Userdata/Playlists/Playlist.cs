@@ -43,10 +43,11 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
                                        .Replay(1)
                                        .LazyConnect();
 
-            // Each item's thumbnail path is itself a stream, and Merge flattens them. Only the
-            // first item sets the cover. An empty playlist falls back to the default image.
+            // Each item's thumbnail path is itself a stream, and Switch follows only the newest
+            // one, so only the current first item sets the cover. An empty playlist falls back to
+            // the default image.
             CoverImagePath = _playlistItems.Select(items => items.FirstOrDefault()?.ThumbnailFilePath ?? Observable.Return("default_thumbnail.png"))
-                                           .Merge();
+                                           .Switch();
 
             Name = _nameSubject.AsObservable();
             PlaylistItems = _playlistItems;
@@ -75,7 +76,7 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
         public async Task<IPlaylistItem> AddMediatorPlaylistItemAsync(MediatorLocation mediaLocation, PlaybackMediaType mediaType, string label, EndAction endAction, TimeSpan baseDuration, Thumbnail thumbnail = null, TimeSpan? trimStartOffset = null, TimeSpan? trimEndOffset = null, uint? playlistPosition = null)
         {
             // Any media type other than Video is stored with an Audio location.
-            var location = await _queries.GetGuaranteedLocationAsync(null, null, mediaLocation.MepsDocumentId, mediaLocation.Track, mediaLocation.IssueTagNumber, mediaLocation.KeySymbol, mediaLocation.MepsLanguage, mediaType == PlaybackMediaType.Video ? LocationType.Video : LocationType.Audio).ConfigureAwait(false);
+            var location = await _queries.GetGuaranteedLocationAsync(null, null, mediaLocation.MepsDocumentId, mediaLocation.Track, mediaLocation.IssueTagNumber, mediaLocation.KeySymbol, mediaLocation.MepsLanguage, mediaType == PlaybackMediaType.Video ? LocationType.MediatorVideo : LocationType.MediatorAudio).ConfigureAwait(false);
             return await RegisterPlaylistItem(location, mediaType.ParseMajorType(), label, endAction, _tagDto.TagId, baseDuration, thumbnail, Enumerable.Empty<PlaylistItemParagraphMarker>(), Enumerable.Empty<PlaylistItemVerseMarker>(), trimStartOffset, trimEndOffset, playlistPosition).FirstAsync();
         }
 

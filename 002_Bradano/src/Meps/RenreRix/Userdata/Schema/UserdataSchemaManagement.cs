@@ -23,9 +23,10 @@ namespace Bradano.Meps.RenreRix.Userdata.Schema
         /// </summary>
         internal const string NowString = @"strftime('%Y-%m-%dT%H:%M:%SZ', 'now')";
         /// <summary>
-        /// The CHECK constraints tie the columns to Type. Type 1 forbids book, chapter, document
-        /// and track. Types 0 and 1 require a non-empty KeySymbol. Type 0 needs a document, a track
-        /// or a book. Types 2 and 3 forbid book and chapter.
+        /// The CHECK constraints tie the columns to Type, as v10 to v11 left them. Type 0 needs a
+        /// document, a track with a KeySymbol or document, or a book (with a chapter, or none) and
+        /// a KeySymbol. Type 1 forbids book, chapter, document and track and needs a KeySymbol.
+        /// Types 2 and 3 forbid book and chapter.
         /// </summary>
         internal const string LocationTable = @"
             CREATE TABLE IF NOT EXISTS Location (
@@ -41,10 +42,35 @@ namespace Bradano.Meps.RenreRix.Userdata.Schema
                 Title           TEXT,
                 UNIQUE(BookNumber, ChapterNumber, KeySymbol, MepsLanguage, Type),
                 UNIQUE(KeySymbol, IssueTagNumber, MepsLanguage, DocumentId, Track, Type),
-                CHECK((Type = 1 AND (BookNumber IS NULL OR BookNumber = 0) AND (ChapterNumber IS NULL OR ChapterNumber = 0) AND (DocumentId IS NULL OR DocumentId = 0) AND Track IS NULL) OR Type != 1),
-                CHECK((Type IN (0, 1) AND KeySymbol IS NOT NULL AND (length(KeySymbol) > 0)) OR Type NOT IN (0, 1)),
-                CHECK((Type = 0 AND (DocumentId IS NOT NULL AND DocumentId != 0) OR (Track IS NOT NULL) OR (BookNumber IS NOT NULL AND BookNumber != 0)) OR Type != 0),
-                CHECK((Type IN (2, 3) AND (BookNumber IS NULL OR BookNumber = 0) AND (ChapterNumber IS NULL OR ChapterNumber = 0)) OR Type NOT IN (2, 3))
+                CHECK ((
+                    Type = 0 AND ( -- Document or Bible chapter
+                        (DocumentId IS NOT NULL AND DocumentId != 0) 
+                            OR ( -- Track based. Requires DocumentId or KeySymbol.
+                                Track IS NOT NULL AND (
+                                    (KeySymbol IS NOT NULL AND (length(KeySymbol) > 0)) 
+                                    OR (DocumentId IS NOT NULL AND DocumentId != 0))) 
+                            OR ( -- Bible book. Requires KeySymbol.
+                                BookNumber IS NOT NULL AND BookNumber != 0 
+                                AND KeySymbol IS NOT NULL AND (length(KeySymbol) > 0) 
+                                AND (ChapterNumber IS NULL OR ChapterNumber = 0))
+                            OR ( -- Bible chapter. Requires KeySymbol and BookNumber.
+                                ChapterNumber IS NOT NULL AND ChapterNumber != 0 
+                                AND BookNumber IS NOT NULL AND BookNumber != 0 
+                                AND KeySymbol IS NOT NULL AND (length(KeySymbol) > 0)))) 
+                    OR Type != 0),
+                CHECK((
+                    Type = 1 -- Bible
+                        AND (BookNumber IS NULL OR BookNumber = 0) 
+                        AND (ChapterNumber IS NULL OR ChapterNumber = 0) 
+                        AND (DocumentId IS NULL OR DocumentId = 0) 
+                        AND KeySymbol IS NOT NULL AND (length(KeySymbol) > 0)
+                        AND Track IS NULL) 
+                    OR Type != 1),
+                CHECK(( 
+                    Type IN (2, 3) -- Mediator audio/video
+                        AND (BookNumber IS NULL OR BookNumber = 0) 
+                        AND (ChapterNumber IS NULL OR ChapterNumber = 0)) 
+                    OR Type NOT IN (2, 3))
             );";
         internal const string TagTable = @"
             CREATE TABLE IF NOT EXISTS Tag(
@@ -386,7 +412,7 @@ namespace Bradano.Meps.RenreRix.Userdata.Schema
         /// </summary>
         public int LatestVersion
         {
-            get { return UserdataSchemaVersion.Version10; }
+            get { return UserdataSchemaVersion.Version11; }
         }
 
         public Task CreateAsync(SQLite.SQLiteConnection connection)
@@ -476,6 +502,10 @@ namespace Bradano.Meps.RenreRix.Userdata.Schema
                             
                         case UserdataSchemaVersion.Version9:
                             scripts = UserdataSchemaMigration_v9_to_v10.Scripts;
+                            break;
+                            
+                        case UserdataSchemaVersion.Version10:
+                            scripts = UserdataSchemaMigration_v10_to_v11.Scripts;
                             break;
                         // An unknown starting version throws, and the catch below rolls back any
                         // steps already applied.

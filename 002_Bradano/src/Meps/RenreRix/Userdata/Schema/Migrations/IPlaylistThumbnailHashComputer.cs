@@ -8,6 +8,6 @@ namespace Bradano.Meps.RenreRix.Userdata.Schema.Migrations
     /// </summary>
     internal interface IPlaylistThumbnailHashComputer
     {
-        Task<IEnumerable<(string path, string hash)>> ComputeHashesForThumbnailImagesAsync();
+        Task<IEnumerable<(string Name, string Hash)>> ComputeHashesForThumbnailImagesAsync();
     }
 }

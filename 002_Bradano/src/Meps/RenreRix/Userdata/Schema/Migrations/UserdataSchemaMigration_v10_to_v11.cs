@@ -1,8 +1,11 @@
+using System.Linq;
+
 namespace Bradano.Meps.RenreRix.Userdata.Schema.Migrations
 {
     /// <summary>
     /// Rebuilds Location under stricter CHECK rules; SQLite cannot add CHECK constraints to an
     /// existing table, so it creates a new table, copies the rows, drops the old one and renames.
+    /// TagMap, the triggers and indexes earlier steps lost are brought to what a new database has.
     /// </summary>
     internal static class UserdataSchemaMigration_v10_to_v11
     {
@@ -76,7 +79,55 @@ namespace Bradano.Meps.RenreRix.Userdata.Schema.Migrations
 
             "CREATE INDEX IF NOT EXISTS IX_PlaylistItem_ThumbnailFilePath ON PlaylistItem(ThumbnailFilePath);",
 
+            // Dropped with Tag in v8 to v9, and never made again.
+            "CREATE INDEX IF NOT EXISTS IX_Tag_Name_Type_TagId ON Tag(Name, Type, TagId);",
+
             #endregion
-        };
+            #region Update TagMap table: an item is in a playlist once, as in a new database
+
+            @"CREATE TABLE TagMap_v11(
+                TagMapId        INTEGER NOT NULL PRIMARY KEY,
+                PlaylistItemId  INTEGER,
+                LocationId      INTEGER,
+                NoteId          INTEGER,
+                TagId           INTEGER NOT NULL,
+                Position        INTEGER NOT NULL,
+                FOREIGN KEY(TagId) REFERENCES Tag(TagId),
+                FOREIGN KEY(PlaylistItemId) REFERENCES PlaylistItem(PlaylistItemId),
+                FOREIGN KEY(LocationId) REFERENCES Location(LocationId),
+                FOREIGN KEY(NoteId) REFERENCES Note(NoteId),
+                CONSTRAINT TagId_Position UNIQUE(TagId, Position),
+                CONSTRAINT TagId_NoteId UNIQUE(TagId, NoteId),
+                CONSTRAINT TagId_LocationId UNIQUE(TagId, LocationId),
+                CONSTRAINT TagId_PlaylistItemId UNIQUE(TagId, PlaylistItemId),
+                CHECK(
+                    (NoteId IS NULL AND LocationId IS NULL AND PlaylistItemId IS NOT NULL) OR
+                    (LocationId IS NULL AND PlaylistItemId IS NULL AND NoteId IS NOT NULL) OR
+                    (PlaylistItemId IS NULL AND NoteId IS NULL AND LocationId IS NOT NULL))
+            );",
+
+            "INSERT INTO TagMap_v11 SELECT TagMapId, PlaylistItemId, LocationId, NoteId, TagId, Position FROM TagMap;",
+
+            "DROP TABLE TagMap;",
+
+            "ALTER TABLE TagMap_v11 RENAME TO TagMap;",
+
+            "CREATE INDEX IF NOT EXISTS IX_TagMap_TagId ON TagMap(TagId);",
+
+            "CREATE INDEX IF NOT EXISTS IX_TagMap_PlaylistItemId_TagId_Position ON TagMap(PlaylistItemId, TagId, Position);",
+
+            "CREATE INDEX IF NOT EXISTS IX_TagMap_LocationId_TagId_Position ON TagMap(LocationId, TagId, Position);",
+
+            "CREATE INDEX IF NOT EXISTS IX_TagMap_NoteId_TagId_Position ON TagMap(NoteId, TagId, Position);",
+
+            #endregion
+
+            // v8 to v9 gave items without a thumbnail 'default_thumbnail.png', which no
+            // IndependentMedia row holds, so with foreign keys on every update of them failed.
+            "UPDATE PlaylistItem SET ThumbnailFilePath = NULL WHERE ThumbnailFilePath NOT IN (SELECT FilePath FROM IndependentMedia);",
+        }
+        // The triggers of PlaylistItem (dropped in v9 to v10) and of TagMap are made again.
+        .Concat(UserdataSchemaManagement.ScriptsCreatingTriggers)
+        .ToArray();
     }
 }

@@ -1,0 +1,10 @@
+namespace Bradano.Meps.XPlat.Core.Gatekeeper {
+
+    /// <summary>
+    /// Marks a class that reads or sets gates through the Gatekeeper() and GatekeeperAsync()
+    /// extensions.
+    /// </summary>
+    public interface IGatekeeperClient {
+    }
+
+}
