@@ -27,7 +27,7 @@ using Bradano.RenreRix.Services.Core;
 using Bradano.RenreRix.Services.Meps.JWMedia;
 using Bradano.RenreRix.Services.UserData;
 using Bradano.Meps.FilenameParsing;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 
 namespace Bradano.RenreRix.Forms
 {

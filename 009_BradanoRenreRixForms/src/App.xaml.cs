@@ -27,7 +27,7 @@ using Bradano.RenreRix.Services.Core;
 using Bradano.RenreRix.Services.MepsUnit;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.Meps.XPlat.Core.FileBrokerage;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.XPlat.Media;
 using Xamarin.Essentials;

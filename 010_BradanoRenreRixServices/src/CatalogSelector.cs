@@ -13,7 +13,7 @@ using CommonServiceLocator;
 using Bradano.RenreRix.IO;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.Meps.RenreRix.Catalog;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.IO;
 
 namespace Bradano.RenreRix.Services {

@@ -8,7 +8,7 @@ using Bradano.RenreRix.Meps.JWPub;
 using SQLite;
 using Splat;
 using Bradano.RenreRix.IO;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.XPlat.Sqlite;
 using Plugin.Settings.Abstractions;

@@ -1,5 +1,5 @@
 using Bradano.RenreRix.Services.Connectivity;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.IO;
 using Xamarin.Essentials.Interfaces;
 

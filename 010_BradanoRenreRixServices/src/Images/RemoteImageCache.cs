@@ -11,7 +11,7 @@ using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.XPlat.Sqlite;
 using System.Net.Http.Headers;
 using Bradano.RenreRix.IO;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using static System.Reactive.Linq.Observable;
 
 namespace Bradano.RenreRix.Services.Images

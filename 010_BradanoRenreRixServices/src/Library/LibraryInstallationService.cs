@@ -29,7 +29,7 @@ namespace Bradano.RenreRix.Services.Library
     using Bradano.Meps.PubMedia.Commands;
     using Bradano.Meps.PubMedia.Domain;
     using Bradano.Meps.XPlat.Core.Utils;
-    using Bradano.Meps.XPlat.Gatekeeper;
+    using Bradano.Meps.XPlat.Core.Gatekeeper;
     using Bradano.Meps.XPlat.Http;
     using Bradano.Meps.XPlat.IO;
     using Bradano.Meps.XPlat.Media.Commands;

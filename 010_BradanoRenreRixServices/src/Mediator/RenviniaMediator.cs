@@ -2,7 +2,7 @@ using Bradano.Meps.Jwpub.Entity;
 using Bradano.Meps.Mediator;
 using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.MepsUnit.Entity;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.RenreRix.App.Reactive;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.Unit;

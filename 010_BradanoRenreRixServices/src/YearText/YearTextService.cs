@@ -11,7 +11,7 @@ namespace Bradano.RenreRix.Services.YearText
     using Plugin.Settings.Abstractions;
 
     using Bradano.Meps.MepsUnit.Entity;
-    using Bradano.Meps.XPlat.Gatekeeper;
+    using Bradano.Meps.XPlat.Core.Gatekeeper;
     using Bradano.Meps.XPlat.Http;
     using Bradano.RenreRix.Core.Settings;
     using Bradano.RenreRix.Services.DataTransfer.Language;

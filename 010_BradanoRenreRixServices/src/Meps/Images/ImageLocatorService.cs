@@ -29,7 +29,7 @@ using Bradano.Meps.Jwpub.Manifest;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.Meps.RenreRix.Userdata.Locations;
 using Bradano.Meps.RenreRix.Userdata.Playlists;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.IO;
 using Image = Bradano.Meps.Jwpub.Manifest.Image;
 

@@ -29,7 +29,7 @@ using Bradano.RenreRix.Services.Extensions;
 using Bradano.Meps.XPlat.Core.FileBrokerage;
 using Bradano.Meps.XPlat.Core.IO;
 using Bradano.Meps.XPlat.Core.Utils;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.Media.Metadata;
 using Bradano.Meps.XPlat.Http;
 using Bradano.Meps.XPlat.IO;

@@ -2,7 +2,7 @@ using CommonServiceLocator;
 using Prism.Events;
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.Services.Gatekeeper;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Xamarin.Essentials.Interfaces;
 
 namespace Bradano.RenreRix.App.Services.Gatekeeper

@@ -9,7 +9,7 @@ using Bradano.RenreRix.App.ViewModels.Navigation;
 using Bradano.RenreRix.App.ViewModels.Settings;
 using Bradano.RenreRix.Services.Connectivity;
 using Bradano.RenreRix.Services.Gatekeeper;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Xamarin.Essentials.Interfaces;
 using IConditionalExecutor = Bradano.RenreRix.Services.Gatekeeper.IConditionalExecutor;
 

@@ -11,7 +11,7 @@ using Bradano.Meps.Jwpub.Entity;
 using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.PubMedia.Metadata;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.RenreRix.App;
 using Bradano.RenreRix.App.Player;
 using Bradano.RenreRix.App.Player.Markers;

@@ -32,7 +32,7 @@ using Bradano.Meps.RenreRix.Userdata.Playlists;
 using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.PubMedia.Metadata;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.IO;
 using PlaylistEx = Bradano.RenreRix.App.Services.Playlists.PlaylistEx;
 using MediaKey = Bradano.RenreRix.Meps.JWMedia.MediaKey;

@@ -7,7 +7,7 @@ using Bradano.RenreRix.App.Services.Playlists;
 using Bradano.Meps.RenreRix.Userdata.Playlists;
 using Bradano.Meps.XPlat.Plugins;
 using Xamarin.Essentials;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 
 namespace Bradano.RenreRix.App.ViewModels.Settings
 {

@@ -21,7 +21,7 @@ using Bradano.RenreRix.Services.Core;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Services.UserData;
 using Bradano.Meps.RenreRix.Userdata.Playlists;
-using Bradano.Meps.XPlat.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.XPlat.Plugins;
 using Bradano.RenreRix.IO;
