@@ -40,10 +40,12 @@ namespace Bradano.RenreRix.Core.Cache
 
             using (var conn = t.OpenRead())
             {
-                // Matches every key ending in the type suffix. For example, wildcard "_A.B" gives
-                // the pattern "%_A.B". Results come only from the database, not the in-memory map.
-                var cached = conn.Query<KeyValueDto>(@"SELECT * FROM KeyValue WHERE Key LIKE ?", "%" + _cacheKeyComposer.GetWildcard<T>());
-                return cached.Select(kv => JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(kv.Value)));
+                // For example, wildcard "_A.B" gives the pattern "%_A.B". LIKE takes that "_" for any
+                // character and ignores case, so only keys really ending in the suffix are kept.
+                // Results come only from the database, not the in-memory map.
+                var wildcard = _cacheKeyComposer.GetWildcard<T>();
+                var cached = conn.Query<KeyValueDto>(@"SELECT * FROM KeyValue WHERE Key LIKE ?", "%" + wildcard);
+                return cached.Where(kv => kv.Key.EndsWith(wildcard, StringComparison.Ordinal)).Select(kv => JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(kv.Value)));
             }
         }
 
