@@ -36,7 +36,7 @@ namespace Bradano.Meps.RenreRix.Catalog {
             // the constructor fail.
             CatalogedOn = DateTimeOffset.Parse(dto.CatalogedOn);
             LastModified = DateTimeOffset.Parse(dto.LastModified);
-            // Only this date may be absent in the row. It stays null instead of being parsed.
+            // This date may be absent in the row (LastUpdated too). It stays null instead of being parsed.
             GenerallyAvailableDate = dto.GenerallyAvailableDate is string availableDate ? DateTimeOffset.Parse(availableDate) : (DateTimeOffset?)null;
             ConventionReleaseDayNumber = dto.ConventionReleaseDayNumber;
             IsPubliclyReserved = dto.Reserved;
@@ -44,7 +44,7 @@ namespace Bradano.Meps.RenreRix.Catalog {
             MinPlatformVersion = dto.MinPlatformVersion;
             SchemaVersion = dto.SchemaVersion;
             Signature = dto.Signature;
-            LastUpdated = DateTimeOffset.Parse(dto.LastUpdated);
+            LastUpdated = dto.LastUpdated is string lastUpdated ? DateTimeOffset.Parse(lastUpdated) : (DateTimeOffset?)null;
             MimeType = dto.MimeType;
 
             // Replay(1) with AutoConnect runs the query when the first subscriber arrives and

@@ -1,6 +1,9 @@
 using Bradano.Meps.RenreRix.Catalog.Lifecycle;
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Bradano.Meps.XPlat.Sqlite;
@@ -46,8 +49,19 @@ namespace Bradano.Meps.RenreRix.Catalog
 
             public IObservable<ICatalog> CurrentCatalog { get; }
 
+            public IObservable<ICatalog> LoadCatalog( Uri remoteLocation, DirectoryInfo localLocation,
+                                                      IEnumerable<PublicationAddendum> addenda, ValidateAsset validateZippedAsset )
+            {
+                // The load stays connected after callers stop listening, so the catalog reloaded after
+                // each update still reaches CurrentCatalog; a new load replaces the previous one.
+                var catalogs = _loader.LoadCatalog( remoteLocation, localLocation, addenda, validateZippedAsset ).Replay( 1 );
+                _load.Disposable = new CompositeDisposable( catalogs.Subscribe( _catalog.OnNext, _ => { } ), catalogs.Connect() );
+                return catalogs;
+            }
+
             private readonly ICatalogLoader _loader;
             private readonly ReplaySubject<ICatalog> _catalog = new ReplaySubject<ICatalog>( 1 );
+            private readonly SerialDisposable _load = new SerialDisposable();
         }
     }
 }

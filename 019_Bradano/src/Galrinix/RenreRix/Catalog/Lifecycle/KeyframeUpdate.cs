@@ -140,7 +140,7 @@ namespace Bradano.Meps.RenreRix.Catalog.Lifecycle
                                                                                                           var db = await _dbManager
                                                                                                                .GetReadWriteAsync(
                                                                                                                    destPath,
-                                                                                                                   sm: null)
+                                                                                                                   schemaManagement: null)
                                                                                                                .ConfigureAwait(
                                                                                                                    false);
                                                                                                           var queries =

@@ -10,7 +10,6 @@ using System.Threading.Tasks;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.Meps.RenreRix.Catalog.Lifecycle;
 using Bradano.Meps.XPlat.Sqlite;
-using Bradano.Meps.XPlat.Sqlite.ExtensionMethods;
 
 namespace Bradano.Meps.RenreRix.Catalog.Query
 {

@@ -40,6 +40,10 @@ namespace Bradano.Meps.RenreRix.Catalog.Lifecycle
 
             var catalogFile = new FileInfo(Path.Combine(localLocation.FullName, "catalog.db"));
 
+            // Image assets sit in "assets" beside the catalogs folder, as in the remote layout of
+            // the catalog service.
+            var imageAssetsRoot = new Uri(remoteLocation, "assets");
+
             return UpdateCatalog();
 
             IObservable<ICatalogQueryProvider> QueryDatabase() =>
@@ -71,7 +75,8 @@ namespace Bradano.Meps.RenreRix.Catalog.Lifecycle
                                     .SelectMany(options => options?.KeyframeUpdate.ApplyUpdate.AutoConnect(1)
                                         ?? Observable.Return(Unit.Default)))
                             .SelectMany(_ => QueryDatabase())
-                            .Do(queries.OnNext);
+                            .Do(queries.OnNext)
+                            .Select(_ => (ICatalog)new Catalog(imageAssetsRoot, queries, updater));
 
                         // After the first Updated signal the whole load repeats, emitting a fresh
                         // catalog; each pass waits for only one signal.
