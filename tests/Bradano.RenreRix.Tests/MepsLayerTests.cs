@@ -116,7 +116,7 @@ namespace Bradano.RenreRix.Tests
             Assert.Equal(JwpubInstallationStatus.AlreadyInstalled, await _collection.CheckJwpubInstallationStatusAsync(Manifest("lv", Released)));
             Assert.Equal(JwpubInstallationStatus.PreviousVersionRegistered, await _collection.CheckJwpubInstallationStatusAsync(Manifest("lv", Released.AddDays(1))));
             Assert.Equal(JwpubInstallationStatus.NotNewerThanPreviouslyInstalled, await _collection.CheckJwpubInstallationStatusAsync(Manifest("lv", Released.AddDays(-1))));
-            Assert.Equal(JwpubInstallationStatus.NotInstalled, await _collection.CheckJwpubInstallationStatusAsync(Manifest("other", Released)));
+            Assert.Equal(JwpubInstallationStatus.Install, await _collection.CheckJwpubInstallationStatusAsync(Manifest("other", Released)));
 
             // A newer version registers in place of the old one.
             await InstallAsync(MakeJwpub("lv", 2, "Book", Released.AddDays(1), ""));

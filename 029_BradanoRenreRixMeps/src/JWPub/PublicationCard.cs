@@ -80,9 +80,9 @@ namespace Bradano.RenreRix.Meps.JWPub
     public enum JwpubInstallationStatus
     {
         /// <summary>
-        /// No version of the publication is registered.
+        /// No version of the publication is registered: the file installs as new.
         /// </summary>
-        NotInstalled,
+        Install,
         /// <summary>
         /// An older version is registered.
         /// </summary>

@@ -117,7 +117,7 @@ namespace Bradano.RenreRix.Meps.JWPub
         {
             var key = new PublicationKey(manifest.Publication.Language, manifest.DeriveKeySymbol(), manifest.Publication.IssueId);
             var card = await GetPublicationCardAsync(key).ConfigureAwait(false);
-            return card is null ? JwpubInstallationStatus.NotInstalled
+            return card is null ? JwpubInstallationStatus.Install
                 : card.LastModified < manifest.Timestamp ? JwpubInstallationStatus.PreviousVersionRegistered
                 : card.LastModified == manifest.Timestamp ? JwpubInstallationStatus.AlreadyInstalled
                 : JwpubInstallationStatus.NotNewerThanPreviouslyInstalled;
