@@ -13,13 +13,13 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
         /// <summary>
         /// A Bible chapter yields verse markers, while the other overloads yield paragraph markers.
         /// </summary>
-        IEnumerable<SyrotecVerseMarkerViewModel> GetMediaMarkerViewModels(ChapterLocation chapterLocation, IBible bible);
+        IEnumerable<JwpubVerseMarkerViewModel> GetMediaMarkerViewModels(ChapterLocation chapterLocation, IBible bible);
         /// <summary>
         /// Document, extract and internal link each resolve paragraphs within the given
         /// publication.
         /// </summary>
-        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Jwpub.Entity.Document document, IPublication publication);
-        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Jwpub.Entity.Extract extract, IPublication publication);
-        IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Jwpub.Entity.InternalLink link, IPublication publication);
+        IEnumerable<JwpubParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Jwpub.Entity.Document document, IPublication publication);
+        IEnumerable<JwpubParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Jwpub.Entity.Extract extract, IPublication publication);
+        IEnumerable<JwpubParagraphMarkerViewModel> GetMediaMarkerViewModels(Bradano.Meps.Jwpub.Entity.InternalLink link, IPublication publication);
     }
 }

@@ -26,7 +26,7 @@ using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.PubMedia;
 using Bradano.Meps.XPlat.Core.Gatekeeper;
 using IMepsUnit = Bradano.RenreRix.Meps.Unit.IMepsUnit;
-using SyrotecExtractReference = Bradano.Meps.Jwpub.Entity.Extract;
+using JwpubExtractReference = Bradano.Meps.Jwpub.Entity.Extract;
 using MultimediaItem = Bradano.Meps.Jwpub.Entity.Multimedia;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Media
@@ -72,7 +72,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 			_playlistItemAdder = playlistItemAdder ?? ServiceLocator.Current.GetInstance<IPlaylistItemAdder>();
 		}
 
-		public IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(
+		public IEnumerable<JwpubParagraphMarkerViewModel> GetMediaMarkerViewModels(
 			Document document,
 			IPublication publication)
 		{
@@ -84,7 +84,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 			return ConvertToViewModels(publication, publication.GetMediaMarkers(document), (_, __) => true);
 		}
 
-		public IEnumerable<SyrotecVerseMarkerViewModel> GetMediaMarkerViewModels(
+		public IEnumerable<JwpubVerseMarkerViewModel> GetMediaMarkerViewModels(
 			ChapterLocation chapterLocation,
 			IBible bible)
 		{
@@ -99,8 +99,8 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 				_ => true);
 		}
 
-		public IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(
-			SyrotecExtractReference extract,
+		public IEnumerable<JwpubParagraphMarkerViewModel> GetMediaMarkerViewModels(
+			JwpubExtractReference extract,
 			IPublication targetPub)
 		{
 			return ConvertToViewModels(
@@ -109,7 +109,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 				(docId, paragraph) => extract.IncludesReference(docId, paragraph));
 		}
 
-		public IEnumerable<SyrotecParagraphMarkerViewModel> GetMediaMarkerViewModels(
+		public IEnumerable<JwpubParagraphMarkerViewModel> GetMediaMarkerViewModels(
 			InternalLink link,
 			IPublication publication)
 		{
@@ -132,7 +132,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 			return links.Concat(mediaReferences);
 		}
 
-		IEnumerable<SyrotecVerseMarkerViewModel> GetMediaMarkerViewModels(
+		IEnumerable<JwpubVerseMarkerViewModel> GetMediaMarkerViewModels(
 			ChapterLocation location,
 			int citationFirstVerseId,
 			int citationLastVerseId,
@@ -153,15 +153,15 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 				// tell an uncovered citation from an empty chapter.
 				return includedVerses.Any()
 					? ConvertToViewModels(bible, referenceLookup, verseId => includedVerses.Contains(verseId))
-					: Enumerable.Empty<SyrotecVerseMarkerViewModel>();
+					: Enumerable.Empty<JwpubVerseMarkerViewModel>();
 			}
 			else
 			{
-				return Enumerable.Empty<SyrotecVerseMarkerViewModel>();
+				return Enumerable.Empty<JwpubVerseMarkerViewModel>();
 			}
 		}
 
-		IEnumerable<SyrotecParagraphMarkerViewModel> ConvertToViewModels(
+		IEnumerable<JwpubParagraphMarkerViewModel> ConvertToViewModels(
 			IPublication publication,
 			DocumentVideoMarkerLookup markerLookup,
 			Func<MepsDocumentId, ParagraphIndex, bool> isIncludedInReference)
@@ -199,11 +199,11 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 			// whether the marker touches any paragraph accepted by isIncludedInReference. Ordering
 			// by start time fixes both the claim order for shared locations and the input order
 			// for OrderAndFocus.
-			Dictionary<SyrotecParagraphMarkerViewModel, bool> markerViewModels = paragraphsByMarker
+			Dictionary<JwpubParagraphMarkerViewModel, bool> markerViewModels = paragraphsByMarker
 				.OrderBy(entry => entry.Value.Marker.StartTimeTicks)
 				.ToDictionary(
-					markerEntry => new SyrotecParagraphMarkerViewModel(markerEntry.Value.Paragraphs,
-						MediaMarkerViewModel.FromSyrotecMarker(markerEntry.Value.Marker, GetReferenceViewModelsLoader(markerEntry.Value.Marker))),
+					markerEntry => new JwpubParagraphMarkerViewModel(markerEntry.Value.Paragraphs,
+						MediaMarkerViewModel.FromJwpubMarker(markerEntry.Value.Marker, GetReferenceViewModelsLoader(markerEntry.Value.Marker))),
 					markerEntry => paragraphsByMarker[markerEntry.Key].Paragraphs
 						.Any(docIdGroup => docIdGroup.Value
 							.Any(paragraph => isIncludedInReference(docIdGroup.Key, paragraph))));
@@ -266,7 +266,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 			}
 		}
 
-		IEnumerable<SyrotecVerseMarkerViewModel> ConvertToViewModels(
+		IEnumerable<JwpubVerseMarkerViewModel> ConvertToViewModels(
 			IBible bible,
 			IReadOnlyDictionary<BibleVerseId, VideoMarker> videoMarkers,
 			Func<BibleVerseId, bool> isIncludedInReference)
@@ -274,7 +274,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 			// Each marker's loader builds Bible citation references only when invoked, using this
 			// bible's language and citation info.
 			Dictionary<IMediaMarkerViewModel, BibleVerseId> markerToVerseId = videoMarkers.ToDictionary(
-				IMediaMarkerViewModel (marker) => MediaMarkerViewModel.FromSyrotecMarker(marker.Value, getReferenceViewModelsAsync: () => Task.FromResult(GetBibleCitationReferences(marker.Value))),
+				IMediaMarkerViewModel (marker) => MediaMarkerViewModel.FromJwpubMarker(marker.Value, getReferenceViewModelsAsync: () => Task.FromResult(GetBibleCitationReferences(marker.Value))),
 				entry => entry.Key);
 
 			return markerToVerseId
@@ -282,7 +282,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 					entry => entry.Key,
 					entry => isIncludedInReference(entry.Value))
 				.OrderAndFocus()
-				.Select(marker => new SyrotecVerseMarkerViewModel(markerToVerseId[marker], marker));
+				.Select(marker => new JwpubVerseMarkerViewModel(markerToVerseId[marker], marker));
 
 			IEnumerable<IMediaMarkerViewModel> GetBibleCitationReferences(VideoMarker marker)
 			{
@@ -488,7 +488,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 		}
 
 		async Task<IPlayerViewModel?> CreatePlayerViewModelAsync(IPublication sourcePublication,
-			SyrotecExtractReference extract, IDialogInteractionViewModel interactions)
+			JwpubExtractReference extract, IDialogInteractionViewModel interactions)
 		{
 			// Only a publication in the source publication's language is used; otherwise the
 			// extract is played remotely from the catalog.
@@ -547,7 +547,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 			// View models are built before the player so their markers can set focus;
 			// ConvertToViewModels adds to no shared state, so building them here is
 			// self-contained.
-			IEnumerable<SyrotecParagraphMarkerViewModel> markerViewModels =
+			IEnumerable<JwpubParagraphMarkerViewModel> markerViewModels =
 				ConvertToViewModels(sourcePublication, markerLookup,
 					(docId, paragraph) => link.IncludesReference(docId, paragraph));
 			Document linkedDocument = sourcePublication.GetDocument(link.MepsDocumentId);
@@ -654,7 +654,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 			if (chapterDocument is null || targetBible.GetBookNumberForDocument(chapterDocument) is not { })
 				return null;
 
-			IEnumerable<SyrotecVerseMarkerViewModel> referenceMarkers =
+			IEnumerable<JwpubVerseMarkerViewModel> referenceMarkers =
 				GetMediaMarkerViewModels(citationChapterLocation,
 					citationFirstVerseId!.Value, citationLastVerseId!.Value, targetBible);
 

@@ -160,7 +160,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
 			var title = publication.GetViewTitle(document.MepsDocumentId);
 			// Markers are built from the publication, document and multimedia only when first
 			// requested, and the result is then reused.
-			var markers = new Lazy<IEnumerable<SyrotecParagraphMarkerViewModel>>(()
+			var markers = new Lazy<IEnumerable<JwpubParagraphMarkerViewModel>>(()
 				=> markerGenerator.CreateMarkers(publication, document, multimedia));
 
 			// The markers argument is a delegate, so the player reads markers.Value only when it
@@ -259,7 +259,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
 
 			// Markers are built from the target publication and its multimedia, without the
 			// document itself.
-			var markers = new Lazy<IEnumerable<SyrotecParagraphMarkerViewModel>>(()
+			var markers = new Lazy<IEnumerable<JwpubParagraphMarkerViewModel>>(()
 				=> markerGenerator.CreateMarkers(targetPublication, multimedia));
 			var playlistItemViewModel = PlayerItemViewModel.CreateForLocalMedia(mediaCard, title, markers: () => markers.Value);
 
@@ -301,7 +301,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
 			var multimedia = targetPublication.FindMultimediaForDocument(document);
 			string title = targetPublication.GetViewTitle(document.MepsDocumentId);
 
-			var markers = new Lazy<IEnumerable<SyrotecParagraphMarkerViewModel>>(()
+			var markers = new Lazy<IEnumerable<JwpubParagraphMarkerViewModel>>(()
 				=> markerGenerator.CreateMarkers(targetPublication, multimedia));
 
 			// One guard instance is shared by the query and by GetResultOrDefaultAsync, so the

@@ -324,7 +324,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
                 // The two tuple items from the interaction input are passed straight to the
                 // picker. The picker is anchored to this view's native view.
                 var file = await FileBroker.Current
-                    .PickFileAsync<object>(nativeViewService.GetNativeView(this), FileTypeFilter.SyroTec, interaction.Input.Item1, interaction.Input.Item2);
+                    .PickFileAsync<object>(nativeViewService.GetNativeView(this), FileTypeFilter.Jwpub, interaction.Input.Item1, interaction.Input.Item2);
 
                 interaction.SetOutput(file);
             })

@@ -121,7 +121,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                 !installedDocumentCards.Any(card => card.MediaKey.Track == (int?)mm.Track ||
                                                     card.MediaKey.MepsDocumentId == (int?)mm.MepsDocumentId)).ToList())
             .SelectMany(multimedia => multimedia.Any()
-                ? _mediaSideloader.FindSyrotecMultimediaDocumentFilesAsync(multimedia).ToObservable()
+                ? _mediaSideloader.FindJwpubMultimediaDocumentFilesAsync(multimedia).ToObservable()
                 : Observable.Return(Unit.Default))
             .SelectMany(_ => groupedViewModels.SelectMany(group => group))
             .SelectMany(child => DeferAsyncAndEmitUnit().Select(_ => child))
