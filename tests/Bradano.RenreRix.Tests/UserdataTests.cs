@@ -41,7 +41,8 @@ namespace Bradano.RenreRix.Tests
             Assert.Equal(RenameResult.InvalidName, await other.RenameAsync(" "));
             Assert.Equal(RenameResult.Success, await playlist.RenameAsync("Meeting"));
             await other.DeleteAsync();
-            Assert.Single(await playlists.Playlists.FirstAsync());
+            // The list drops the deleted playlist once its Deleted signal has gone round.
+            await playlists.Playlists.FirstAsync(list => list.Count() == 1).Timeout(S(5));
 
             var document = await playlist.AddDocumentPlaylistItemAsync(new PublicationLocation(0, "w", 20240100), new DocumentLocation(0, 2024123, null),
                 new[] { new PlaylistItemParagraphMarker(new[] { new PlaylistItemMarkerParagraphRange(2024123, 3, 2, 0) }, "Paragraph 3", S(10), S(20), S(1)) },
