@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using Android.Util;
 namespace Bradano.Meps.XPlat.Core.IO
 {
     internal class FileDataDroid : IFileData

@@ -32,11 +32,13 @@ namespace Bradano.Meps.XPlat.Core.IO
             byte[] buffer = new byte[4096 * 20];
             int read = 0;
             // Nothing is copied until subscribed; Publish and RefCount share one copy among
-            // concurrent subscribers, run on Scheduler.Default unless a scheduler is given.
+            // concurrent subscribers, run on Scheduler.Default unless a scheduler is given. The
+            // state is the last read count (-1 before the first read), so the copy also ends at the
+            // end of a source shorter than its size.
             return
                 Observable.Generate(
-                    read,
-                    x => bytesCopied < size && cancellationToken?.IsCancellationRequested != true,
+                    -1,
+                    x => x != 0 && bytesCopied < size && cancellationToken?.IsCancellationRequested != true,
                     x => read = source.Read(buffer: buffer, offset: 0, count: buffer.Length),
                     x =>
                     {

@@ -1,13 +1,14 @@
 namespace Bradano.RenreRix.Core.IO
 {
     /// <summary>
-    /// OpenIfExists is explicitly 3, leaving 2 unassigned. Changing it alters the integer this
-    /// member stands for.
+    /// OpenIfExists is explicitly 3. Changing a value alters the integer that member stands for.
     /// </summary>
     public enum CollisionOption
     {
         FailIfExists,
         ReplaceExisting,
-        OpenIfExists = 3
+        GenerateUniqueName,
+        OpenIfExists = 3,
+        RenameExisting
     }
 }

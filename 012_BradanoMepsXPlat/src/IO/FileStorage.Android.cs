@@ -13,7 +13,7 @@ using AndroidX.Core.Content.PM;
 using System.Linq;
 
 namespace Bradano.Meps.XPlat.IO {
-    public static class FileStorage {
+    public static partial class FileStorage {
         public static IFileStorage Create() {
             return new PlatformFileStorage();
         }

@@ -92,7 +92,7 @@ namespace Bradano.RenreRix.Droid.Core.IO
         public Task<Stream> OpenAsync(Bradano.RenreRix.Core.IO.FileAccess fileAccess)
         {
             // ReadAndWrite requires the file to exist; every other access opens read-only.
-            return Task.Run(() => fileAccess == Bradano.RenreRix.Core.IO.FileAccess.ReadAndWrite
+            return Task.Run<Stream>(() => fileAccess == Bradano.RenreRix.Core.IO.FileAccess.ReadAndWrite
                 ? System.IO.File.Open(
                     Path,
                     FileMode.Open,
@@ -108,7 +108,7 @@ namespace Bradano.RenreRix.Droid.Core.IO
             return Task.Run(
                 () =>
                     {
-                        bool fileExistsWithNameInDirectory = true;
+                        bool fileExistsWithNameInDirectory = false;
 
                         var newFile = new Java.IO.File(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Path), newName));
                         var existingFile = new Java.IO.File(Path);
@@ -171,11 +171,11 @@ namespace Bradano.RenreRix.Droid.Core.IO
         }
 
         /// <summary>
-        /// Tries name_1, name_2 and so on until no file exists; the directory is dropped, so the
-        /// result is only a file name.
+        /// Tries name_1, name_2 and so on in the same folder until nothing exists at the path.
         /// </summary>
         internal static string GenerateUniqueFilename(string path)
         {
+            var folder = System.IO.Path.GetDirectoryName(path);
             var baseName = System.IO.Path.GetFileNameWithoutExtension(path);
             var extension = System.IO.Path.GetExtension(path);
             var counter = 1;
@@ -183,7 +183,7 @@ namespace Bradano.RenreRix.Droid.Core.IO
 
             do
             {
-                filename = $"{baseName}_{counter}{extension}";
+                filename = System.IO.Path.Combine(folder, $"{baseName}_{counter}{extension}");
                 counter++;
             }
             while (new Java.IO.File(filename).Exists());

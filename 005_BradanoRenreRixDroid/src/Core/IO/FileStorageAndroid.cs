@@ -15,7 +15,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Bradano.RenreRix.Core.Async;
-using Bradano.RenreRix.Core.Diagnostics;
 using Bradano.RenreRix.Core.Settings;
 using Bradano.RenreRix.Core.IO;
 
@@ -155,7 +154,7 @@ namespace Bradano.RenreRix.Droid.Core.IO
         public Task<IFolder> GetPreferredStorageLocationAsync(MediaLibrary mediaLibrary)
         {
             // Any library other than Video uses the audio key.
-            var settingsKey = mediaLibrary == MediaLibrary.Video
+            var settingsKey = mediaLibrary == MediaLibrary.Videos
                 ? "preferred_video_library_location"
                 : "preferred_audio_library_location";
 
@@ -185,7 +184,7 @@ namespace Bradano.RenreRix.Droid.Core.IO
             var mediaLibraryFolder = DiscoverStorageLocation(mediaLibrary, folder.Path);
             if (mediaLibraryFolder != null)
             {
-                var settingsKey = mediaLibrary == MediaLibrary.Video
+                var settingsKey = mediaLibrary == MediaLibrary.Videos
                     ? "preferred_video_library_location"
                     : "preferred_audio_library_location";
 
@@ -273,7 +272,7 @@ namespace Bradano.RenreRix.Droid.Core.IO
             string folderType;
             switch (mediaLibrary)
             {
-                case MediaLibrary.Video:
+                case MediaLibrary.Videos:
                     folderType = Android.OS.Environment.DirectoryMovies;
                     break;
                 case MediaLibrary.Audio:

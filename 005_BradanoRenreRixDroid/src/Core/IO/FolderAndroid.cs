@@ -59,10 +59,13 @@ namespace Bradano.RenreRix.Droid.Core.IO
                             if (nativeFile.CreateNewFile())
                                 shouldCreate = true;
                             break;
-                        // The existing file is returned as is, under the same name; no new name is
-                        // produced.
+                        // A new file next to it, named name_1, name_2 and so on.
                         case CollisionOption.GenerateUniqueName:
-                            // Keep that name.
+                            nativeFile = new Java.IO.File(FileAndroid.GenerateUniqueFilename(nativeFile.Path));
+                            shouldCreate = nativeFile.CreateNewFile();
+                            break;
+                        // The existing file is returned as is.
+                        case CollisionOption.OpenIfExists:
                             shouldCreate = true;
                             break;
                         default:
@@ -106,9 +109,11 @@ namespace Bradano.RenreRix.Droid.Core.IO
                             // folder of the same name.
                             DeleteFolderRecursively(new Java.IO.File(desiredNewPath));
                             break;
-                        // The existing folder is returned as is, under the same name; no new name
-                        // is produced.
                         case CollisionOption.GenerateUniqueName:
+                            desiredNewPath = FileAndroid.GenerateUniqueFilename(desiredNewPath);
+                            break;
+                        // The existing folder is returned as is.
+                        case CollisionOption.OpenIfExists:
                             shouldCreate = false;
                             break;
                         // Any other option falls through to Mkdir, which fails with an IOException
