@@ -34,7 +34,7 @@ namespace Android.App
         public static long VersionCode { get; set; } = 1;
 
         /// <summary>The folder the app's assets are read from.</summary>
-        public static string AssetsPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Assets");
+        public static string AssetsPath { get; set; } = AppContext.BaseDirectory;
 
         /// <summary>Permissions granted so far; requests are granted while GrantPermissionRequests is true.</summary>
         public static ConcurrentDictionary<string, bool> GrantedPermissions { get; } = new ConcurrentDictionary<string, bool>();
