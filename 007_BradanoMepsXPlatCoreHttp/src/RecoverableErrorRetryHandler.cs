@@ -41,7 +41,7 @@ namespace Bradano.Meps.XPlat.Core.Http
                             switch (HttpRequestErrorImpl.LikelyRepresentsNoConnection(ex))
                             {
                                 case true:
-                                    if (attempt == MaxRetries)
+                                    if (attempt == MaxRetries - 1)
                                     {
                                         throw;
                                     }

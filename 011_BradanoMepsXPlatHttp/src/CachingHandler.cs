@@ -41,9 +41,8 @@ namespace Bradano.Meps.XPlat.Http
             HttpResponseMessage response = null;
 
             string cacheKey = request.RequestUri.ToString();
-            // The lookup runs before the method check, so a cached URI is answered from the cache
-            // for any HTTP method.
-            if (_cache.TryGetValue(cacheKey, out CacheEntry cachedEntry))
+            // Only GET requests are answered from the cache.
+            if (request.Method == HttpMethod.Get && _cache.TryGetValue(cacheKey, out CacheEntry cachedEntry))
             {
                 return RestoreResponse(request, cachedEntry);
             }

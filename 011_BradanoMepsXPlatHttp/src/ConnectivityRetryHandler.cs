@@ -33,7 +33,7 @@ namespace Bradano.Meps.XPlat.Http
                 {
                     //Will only exit the loop if the max retries have been reached.
                     //Otherwise wait 100 ms and try again.
-                    if (i == MaxRetries)
+                    if (i == MaxRetries - 1)
                     {
                         throw;
                     }

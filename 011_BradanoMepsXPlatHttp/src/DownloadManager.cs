@@ -7,11 +7,9 @@ using System.Threading.Tasks;
 using Android.Content;
 using Java.IO;
 using Android.Database;
-using Java.Util;
 using System.Net;
 using System.Reactive.Linq;
 using Android.App;
-using Bradano.Meps.XPlat.Utility;
 
 namespace Bradano.Meps.XPlat.Http
 {
@@ -114,7 +112,7 @@ namespace Bradano.Meps.XPlat.Http
 			return PlatformEnqueue(source, destination, description, canUseMeteredConnection, userAgent, authorization);
 		}
 
-		public Task<IEnumerable<(Uri source, string description)>> GetCurrentRequests()
+		public Task<IEnumerable<(Uri Uri, string Description)>> GetCurrentRequests()
 		{
 			return PlatformGetCurrentRequests();
 		}

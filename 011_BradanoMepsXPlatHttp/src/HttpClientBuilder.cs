@@ -2,6 +2,8 @@ using System;
 using System.Net.Http;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Bradano.Meps.XPlat.Http
 {
@@ -22,25 +24,47 @@ namespace Bradano.Meps.XPlat.Http
 		{
 			if (handler == null)
 				throw new ArgumentNullException(nameof(handler));
-			// Each new handler becomes the inner handler of the one before it, so handlers run in
-			// the order they were added.
-			if (_userHandlers.Any()) _userHandlers.Last().InnerHandler = handler;
+			// Handlers run in the order they were added. Each passes requests on through a link that
+			// follows the chain of the client sending them, so a handler shared by several built
+			// clients (a builder used again after Build) sends each request down its own client's chain.
+			handler.InnerHandler ??= new ChainLink(handler);
 			_userHandlers.Add(handler);
 			return this;
 		}
 
 		public HttpClient Build()
 		{
+			// Handlers are not disposed with the client, since disposeHandler is false.
 			if (_userHandlers.Any())
-			{
-				// The last user handler is pointed at the shared native handler on each Build.
-				// Handlers are not disposed with the client, since disposeHandler is false.
-				_userHandlers.Last().InnerHandler = NativeHandler;
-				return new HttpClient(_userHandlers.First(), false);
-			}
+				return new HttpClient(new ChainLink(_userHandlers.ToArray()), false);
 			// The native handler is static and shared by all clients, so a client must never
 			// dispose it.
 			return new HttpClient(NativeHandler, false);
+		}
+
+		/// <summary>
+		/// Sends a request to the handler after Owner in the request's chain (the native handler after
+		/// the last); the link a client starts with stamps its chain on the request.
+		/// </summary>
+		private sealed class ChainLink : HttpMessageHandler
+		{
+			private static readonly HttpRequestOptionsKey<DelegatingHandler[]> ChainKey = new HttpRequestOptionsKey<DelegatingHandler[]>(nameof(HttpClientBuilder));
+			private readonly DelegatingHandler _owner;
+			private readonly DelegatingHandler[] _chain;
+
+			public ChainLink(DelegatingHandler owner) => _owner = owner;
+
+			public ChainLink(DelegatingHandler[] chain) => _chain = chain;
+
+			protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+			{
+				if (_chain != null)
+					request.Options.Set(ChainKey, _chain);
+				request.Options.TryGetValue(ChainKey, out var chain);
+				var next = _chain != null ? 0 : Array.IndexOf(chain, _owner) + 1;
+				var handler = next < chain.Length ? chain[next] : NativeHandler;
+				return new HttpMessageInvoker(handler, false).SendAsync(request, cancellationToken);
+			}
 		}
 	}
 }

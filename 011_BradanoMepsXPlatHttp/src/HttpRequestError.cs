@@ -1,7 +1,6 @@
 using System;
 using Java.IO;
 using Java.Net;
-using Javax.Net.Ssl;
 
 namespace Bradano.Meps.XPlat.Http
 {

@@ -15,7 +15,7 @@ namespace Bradano.Meps.XPlat.Http
         /// </summary>
         public static DownloadProgress ToDownloadProgress(this ICursor cursor)
         {
-            var downloadStatus = (DownloadStatus)cursor.GetInt(cursor.GetColumnIndex(DownloadManager.ColumnStatus));
+            var downloadStatus = (DownloadStatus)cursor.GetInt(cursor.GetColumnIndex(Android.App.DownloadManager.ColumnStatus));
             // Any status other than success or failure, including pending, paused and running, is
             // reported as Downloading.
             var state = downloadStatus switch
@@ -25,22 +25,22 @@ namespace Bradano.Meps.XPlat.Http
                 _ => DownloadState.Downloading
             };
 
-            var totalSize = cursor.GetLong(cursor.GetColumnIndex(DownloadManager.ColumnTotalSizeBytes));
-            var bytesSoFar = cursor.GetLong(cursor.GetColumnIndex(DownloadManager.ColumnBytesDownloadedSoFar));
+            var totalSize = cursor.GetLong(cursor.GetColumnIndex(Android.App.DownloadManager.ColumnTotalSizeBytes));
+            var bytesSoFar = cursor.GetLong(cursor.GetColumnIndex(Android.App.DownloadManager.ColumnBytesDownloadedSoFar));
             // The ratio is 0 until bytes arrive; for example 512 of 2048 bytes gives 0.25. The
             // total can be -1 while unknown, which makes the value negative.
             var relativeProgress = bytesSoFar > 0 ? (double)bytesSoFar / totalSize : 0;
 
             // LocalUri is null until the service assigns a file, so it is wrapped only when
             // present.
-            var uri = new Uri(cursor.GetString(cursor.GetColumnIndex(DownloadManager.ColumnUri)));
-            var localUri = cursor.GetString(cursor.GetColumnIndex(DownloadManager.ColumnLocalUri));
+            var uri = new Uri(cursor.GetString(cursor.GetColumnIndex(Android.App.DownloadManager.ColumnUri)));
+            var localUri = cursor.GetString(cursor.GetColumnIndex(Android.App.DownloadManager.ColumnLocalUri));
             return new DownloadProgress(
                 state,
                 uri,
                 localUri != null ? new Uri(localUri) : null,
                 relativeProgress,
-                cursor.GetString(cursor.GetColumnIndex(DownloadManager.ColumnDescription)));
+                cursor.GetString(cursor.GetColumnIndex(Android.App.DownloadManager.ColumnDescription)));
         }
     }
 }

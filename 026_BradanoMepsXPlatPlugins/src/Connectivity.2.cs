@@ -4,7 +4,6 @@ using System.Reactive.Linq;
 using Android.Content;
 using Android.Net;
 using Android.Runtime;
-using Java.Util.Concurrent.Atomic;
 using static Bradano.Meps.XPlat.Plugins.ConnectionType;
 
 namespace Bradano.Meps.XPlat.Plugins

@@ -23,15 +23,14 @@ namespace Bradano.Meps.XPlat.Plugins
         }
 
 		/// <summary>
-		/// Unregister runs as soon as the inner task is returned, because the finally block does
-		/// not await it.
+		/// Unregister runs once the inner handler has answered or failed.
 		/// </summary>
-		protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+		protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
 		{
             NetworkActivityRegistrar.RegisterActivity();
             try
             {
-                return base.SendAsync(request, cancellationToken);
+                return await base.SendAsync(request, cancellationToken).ConfigureAwait(false);
             }
             finally
             {

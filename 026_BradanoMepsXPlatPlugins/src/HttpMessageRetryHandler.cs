@@ -70,6 +70,8 @@ namespace Bradano.Meps.XPlat.Plugins
 
                 if (RetryableStatuses.Contains(response.StatusCode) == true)
                     delayBeforeRetry = delayBeforeRetry ?? _retryDelayHardCoded ?? TimeSpan.FromSeconds(2);
+                else
+                    return response;
             }
             return response;
         }

@@ -6,7 +6,7 @@ namespace Bradano.Meps.XPlat.Plugins
     /// All instances share one static handler chain, so retry and activity reporting apply to every
     /// request made through this type.
     /// </summary>
-    internal class SystemHttpClientImpl : HttpClient
+    internal class SystemHttpClientImpl : System.Net.Http.HttpClient
     {
         /// <summary>
         /// Delegating handlers chained together so that HTTP requests are both re-tried when appropriate and
