@@ -19,12 +19,12 @@ namespace Bradano.Meps.XPlat.Http
         public static string? ConcatUserAgentProductInfoHeaderValues(
             this HttpHeaderValueCollection<ProductInfoHeaderValue> userAgent)
         {
-            // Each product becomes "Name/Version", or just "Name" when Version is null, joined by
-            // spaces; for example "App/2.1 Mono" from two entries.
+            // Each product becomes "Name/Version", or just "Name" when Version is null, and a
+            // comment entry stays as it is, joined by spaces; for example "App/2.1 (Linux)".
             var result = string.Join(
                 " ",
                 userAgent.Select(
-                    header => $"{header.Product.Name}" +
+                    header => header.Product == null ? header.Comment : $"{header.Product.Name}" +
                               $"{(header.Product.Version == null ? string.Empty : $"/{header.Product.Version}")}"));
 
             // An empty collection joins to an empty string, which is reported as null rather than

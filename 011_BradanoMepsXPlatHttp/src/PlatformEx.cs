@@ -27,9 +27,9 @@ namespace Bradano.Meps.XPlat.Http
 
             var totalSize = cursor.GetLong(cursor.GetColumnIndex(Android.App.DownloadManager.ColumnTotalSizeBytes));
             var bytesSoFar = cursor.GetLong(cursor.GetColumnIndex(Android.App.DownloadManager.ColumnBytesDownloadedSoFar));
-            // The ratio is 0 until bytes arrive; for example 512 of 2048 bytes gives 0.25. The
-            // total can be -1 while unknown, which makes the value negative.
-            var relativeProgress = bytesSoFar > 0 ? (double)bytesSoFar / totalSize : 0;
+            // The ratio is 0 until bytes arrive, and while the total is unknown (-1); for example
+            // 512 of 2048 bytes gives 0.25.
+            var relativeProgress = bytesSoFar > 0 && totalSize > 0 ? (double)bytesSoFar / totalSize : 0;
 
             // LocalUri is null until the service assigns a file, so it is wrapped only when
             // present.

@@ -402,6 +402,25 @@ namespace Bradano.Meps.XPlat.Plugins
 
                 // Cursor has to be created after the above Enqueue, otherwise the real completed download won't be found in the DownloadManager
                 var completedDownloadId = intent.GetLongExtra(DownloadManager.ExtraDownloadId, UndispatchedDownloadNoAssignedId);
+
+                // Remove the completed download from the local queue, before its outcome is reported, so
+                // that a failed download can be dispatched again.
+                CurrentRequestsSync.Wait();
+                try
+                {
+                    // The entry is matched by id, not by URI, so an entry that was already removed
+                    // by a cancel is left alone.
+                    var currentRequest = CurrentRequests.FirstOrDefault(q => q.DownloadId == completedDownloadId);
+                    if (currentRequest is not null)
+                    {
+                        CurrentRequests.Remove(currentRequest);
+                    }
+                }
+                finally
+                {
+                    CurrentRequestsSync.Release();
+                }
+
                 Uri? requestUri = null;
                 ICursor? cursor = null;
                 try
@@ -443,23 +462,6 @@ namespace Bradano.Meps.XPlat.Plugins
                 finally
                 {
                     cursor?.Close();
-                }
-
-                // Remove the completed download from the local queue.
-                CurrentRequestsSync.Wait();
-                try
-                {
-                    // The entry is matched by id, not by URI, so an entry that was already removed
-                    // by a cancel is left alone.
-                    var currentRequest = CurrentRequests.FirstOrDefault(q => q.DownloadId == completedDownloadId);
-                    if (currentRequest is not null)
-                    {
-                        CurrentRequests.Remove(currentRequest);
-                    }
-                }
-                finally
-                {
-                    CurrentRequestsSync.Release();
                 }
             }
         }

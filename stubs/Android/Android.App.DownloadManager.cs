@@ -101,7 +101,7 @@ namespace Android.App
                 {
                     cursor.AddRow(new object[]
                     {
-                        row.Id, row.Request.Source.ToString(), row.Status == DownloadStatus.Successful ? row.Request.Destination.ToString() : null,
+                        row.Id, row.Request.Source.ToString(), row.Request.Destination.ToString(),
                         row.Request.Description, (int)row.Status, row.Reason, row.TotalBytes, row.BytesSoFar
                     });
                 }
