@@ -11,7 +11,7 @@ namespace Bradano.Meps.XPlat.Core.IO
         /// <summary>
         /// Returns size 0 when the provider gives no cursor or no row.
         /// </summary>
-        public static (string title, long size) ExtractFileProperties(this Uri uri, Context context)
+        public static (string Filename, long Length) ExtractFileProperties(this Uri uri, Context context)
         {
             string[] projection = {
                 IOpenableColumns.DisplayName,

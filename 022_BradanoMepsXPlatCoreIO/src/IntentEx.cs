@@ -50,8 +50,9 @@ namespace Bradano.Meps.XPlat.Core.IO
                 var list = new List<Uri>(itemCount);
                 for (int i = 0; i < itemCount; i++)
                 {
-                    // Items holding only text add null entries.
-                    list.Add(clipData.GetItemAt(i).Uri);
+                    // Items holding only text carry no Uri and are left out.
+                    if (clipData.GetItemAt(i).Uri != null)
+                        list.Add(clipData.GetItemAt(i).Uri);
                 }
                 return list;
             }

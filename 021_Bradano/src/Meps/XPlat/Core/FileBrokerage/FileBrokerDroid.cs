@@ -193,7 +193,7 @@ namespace Bradano.Meps.XPlat.Core.FileBrokerage
                         // counts as a success.
                         if (installResult.That is { } failMessage)
                         {
-                            await fileViewModel.UpdateAsync(BrokeredFileStateTrigger.Fail, filename, failureMessage: failMessage);
+                            await fileViewModel.UpdateAsync(BrokeredFileStateTrigger.Fail, filename, failureReason: failMessage);
                         }
                         else
                         {
@@ -205,7 +205,7 @@ namespace Bradano.Meps.XPlat.Core.FileBrokerage
                         this.Log().Error(ex, "Error encountered during installation");
                         // Exceptions from the installer become a generic failure message, so one
                         // bad file does not stop the rest of the batch.
-                        await fileViewModel.UpdateAsync(BrokeredFileStateTrigger.Fail, filename, failureMessage: FileBroker.Current.UIOptions.InstallationFailedMessage);
+                        await fileViewModel.UpdateAsync(BrokeredFileStateTrigger.Fail, filename, failureReason: FileBroker.Current.UIOptions.InstallationFailedMessage);
                         viewModel.ImportedFiles.AddOrUpdate(fileViewModel);
                     }
 
@@ -217,7 +217,7 @@ namespace Bradano.Meps.XPlat.Core.FileBrokerage
                     // If the validator returns no destination Uri, its That value is shown as the
                     // reason the file was rejected.
                     var rejectionMessage = destinationFileName.That;
-                    await fileViewModel.UpdateAsync(BrokeredFileStateTrigger.Fail, filename, failureMessage: rejectionMessage);
+                    await fileViewModel.UpdateAsync(BrokeredFileStateTrigger.Fail, filename, failureReason: rejectionMessage);
                     viewModel.ImportedFiles.AddOrUpdate(fileViewModel);
                 }
             }
