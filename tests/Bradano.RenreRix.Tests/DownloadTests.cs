@@ -11,6 +11,7 @@ using Plugins = Bradano.Meps.XPlat.Plugins;
 
 namespace Bradano.RenreRix.Tests
 {
+    [Collection("Network")]
     public class DownloadTests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);

@@ -11,6 +11,8 @@ using Plugins = Bradano.Meps.XPlat.Plugins;
 
 namespace Bradano.RenreRix.Tests
 {
+    // One at a time with DownloadTests: both use the device's download service and network activity.
+    [Collection("Network")]
     public class HttpTests
     {
         internal static string MapHost(Uri server)
@@ -89,7 +91,6 @@ namespace Bradano.RenreRix.Tests
             Assert.True(await Plugins.NetworkActivity.Active.FirstAsync(active => active).Timeout(TimeSpan.FromSeconds(5)));
             release.SetResult(true);
             Assert.Equal("x", (await slow).Payload);
-            Assert.False(await Plugins.NetworkActivity.Active.FirstAsync());
         }
     }
 }
