@@ -14,9 +14,9 @@ using Bradano.RenreRix.App.Publications.Toc;
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Meps.JWMedia;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Meps.JWMedia;
-using Bradano.Meps.Syrotec.Entity;
+using Bradano.Meps.Jwpub.Entity;
 
 namespace Bradano.RenreRix.App.ViewModels.Publications
 {
@@ -121,7 +121,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                 !installedDocumentCards.Any(card => card.MediaKey.Track == (int?)mm.Track ||
                                                     card.MediaKey.MepsDocumentId == (int?)mm.MepsDocumentId)).ToList())
             .SelectMany(multimedia => multimedia.Any()
-                ? _mediaSideloader.FindSyrotecMultimediaDocumentFilesAsync(multimedia).ToObservable()
+                ? _mediaSideloader.FindJwpubMultimediaDocumentFilesAsync(multimedia).ToObservable()
                 : Observable.Return(Unit.Default))
             .SelectMany(_ => groupedViewModels.SelectMany(group => group))
             .SelectMany(child => DeferAsyncAndEmitUnit().Select(_ => child))

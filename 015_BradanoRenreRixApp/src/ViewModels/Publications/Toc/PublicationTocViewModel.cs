@@ -25,15 +25,15 @@ using Bradano.RenreRix.Core.Helpers;
 using Bradano.RenreRix.Core.IO;
 using Bradano.RenreRix.IO;
 using Bradano.RenreRix.Meps.TorroRex;
-using Bradano.RenreRix.Meps.SyroTec;
+using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.DataTransfer.Library;
 using Bradano.RenreRix.Services.Extensions;
 using Bradano.RenreRix.Services.Gatekeeper;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Services.Meps.Images;
-using Bradano.Meps.Syrotec.Entity;
-using Bradano.Meps.Syrotec.Manifest;
+using Bradano.Meps.Jwpub.Entity;
+using Bradano.Meps.Jwpub.Manifest;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.Meps.PubMedia.Metadata;
 using Bradano.Meps.XPlat.Http;
@@ -160,7 +160,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications.Toc
                                                                   IPreferences preferences)
         {
             var publication = await publicationCollection.OpenPublicationAsync(publicationCard.PublicationKey);
-            var hasHeroImage = await imageLocatorService.CheckHasImageTypeAsync(publicationCard, ImageType.Square);
+            var hasHeroImage = await imageLocatorService.CheckHasImageTypeAsync(publicationCard, ImageType.Sqr);
 
             return new PublicationTocViewModel(publication,
                                                hasHeroImage,
@@ -181,7 +181,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications.Toc
         {
             // The size is converted from double to float, so very large values lose precision. The
             // path is assigned on the main thread because HeroImage is bound to the view.
-            _imageLocatorService.LocateImage(_publication.PublicationCard, new SizeF((float)width, (float)height), ImageType.Square)
+            _imageLocatorService.LocateImage(_publication.PublicationCard, new SizeF((float)width, (float)height), ImageType.Sqr)
                                 .ObserveOn(RxApp.MainThreadScheduler)
                                 .Subscribe(path => HeroImage = path);
         }
