@@ -28,7 +28,7 @@ namespace Bradano.RenreRix.Tests
             Assert.Equal(Path.Combine(files, "Media", "Library"), RenviniaFileStorage.AndroidMediatorStorePath);
             Assert.True(RenviniaFileStorage.IsTempFile(Path.Combine(RenviniaFileStorage.MediaFolderPath, "Pending", "a.mp4")));
 
-            var storage = Meps.XPlat.IO.FileStorage.Create();
+            var storage = Bradano.Meps.XPlat.IO.FileStorage.Create();
             var movies = (await storage.GetAvailableStorageLocations(FileStorageLibrary.Videos).FirstAsync()).Single();
             Assert.True(await movies.CheckExists());
             Assert.Equal("Movies", movies.Name);

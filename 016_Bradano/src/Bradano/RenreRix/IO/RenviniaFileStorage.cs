@@ -46,7 +46,7 @@ namespace Bradano.RenreRix.IO
         /// value moves all folders at once.
         /// </summary>
         private static readonly IFileStorage FileStorage =
-            Meps.XPlat.IO.FileStorage.GetInstance(typeof(RenviniaFileStorage), PersonalFolder.ApplicationData);
+            Bradano.Meps.XPlat.IO.FileStorage.GetInstance(typeof(RenviniaFileStorage), PersonalFolder.ApplicationData);
 
         /// <summary>
         /// Gets the path of the Android mediator store folder.
