@@ -1,3 +1,4 @@
+using System;
 using System.Net.Http;
 using Bradano.Meps.PubMedia.Remote;
 
@@ -18,6 +19,15 @@ namespace Bradano.Meps.PubMedia
         {
             // Create a new PubMediaClientImpl
             return new PubMediaClientImpl(httpClient);
+        }
+
+        /// <summary>
+        /// As above, with the scheme and host of the service asked from getDomain (e.g.
+        /// "https://app.cdn.example").
+        /// </summary>
+        public static IPubMediaClient Create(HttpClient httpClient, Func<string> getDomain)
+        {
+            return new PubMediaClientImpl(httpClient, getDomain);
         }
     }
 }

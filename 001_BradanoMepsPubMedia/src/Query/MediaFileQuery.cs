@@ -10,6 +10,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Bradano.Meps.PubMedia.Metadata;
 using Bradano.Meps.XPlat.Core.Http;
+using HttpRequestError = Bradano.Meps.XPlat.Core.Http.HttpRequestError;
 
 namespace Bradano.Meps.PubMedia.Query
 {
@@ -19,7 +20,8 @@ namespace Bradano.Meps.PubMedia.Query
 	/// </summary>
 	internal sealed class MediaFileQuery : IMediaFileQuery
 	{
-		private const string BaseUrl = "https://app.pubmedia-cdn.example/apis/pub-media/GETPUBMEDIALINKS?";
+		internal const string DefaultDomain = "https://app.pubmedia-cdn.example";
+		private const string BaseUrl = "/apis/pub-media/GETPUBMEDIALINKS?";
 		private const string TxtCmsLangParam = "txtCMSLang";
 		private const string LangWrittenParam = "langwritten";
 		private const string PubParam = "pub";
@@ -43,11 +45,11 @@ namespace Bradano.Meps.PubMedia.Query
 		{
 			private readonly IFlurlClient _httpClient;
 
-			internal QueryBuilder(HttpClient httpClient)
+			internal QueryBuilder(HttpClient httpClient, string domain)
 			{
 				// Every request from this builder goes through the HttpClient passed in, so that
 				// client's lifetime and settings stay with the caller.
-				_httpClient = new FlurlClient(BaseUrl)
+				_httpClient = new FlurlClient(domain + BaseUrl)
 					.Configure(settings => settings.HttpClientFactory = new SharedClientHttpClientFactory(httpClient));
 			}
 

@@ -93,10 +93,9 @@ namespace Bradano.Meps.Mediator
             return conventionReleases.Subcategories
                 .Select(c =>
                 {
-                    // Only the last character is parsed, so "ConvDay12" yields 2 and days above 9
-                    // are not reported as written.
+                    // The day number is everything after the prefix, so "ConvDay12" yields 12.
                     if (c.Key.StartsWith(ConventionDayPrefix) &&
-                        int.TryParse(c.Key.Last().ToString(), out var dayNumber))
+                        int.TryParse(c.Key.Substring(ConventionDayPrefix.Length), out var dayNumber))
                     {
                         return dayNumber;
                     }
@@ -174,7 +173,7 @@ namespace Bradano.Meps.Mediator
                     // No local language means a first download; otherwise it is an update.
                     return localLanguage == null ? ContentAvailability.NewContentFound(matchingLocator) : ContentAvailability.UpdateFound(matchingLocator);
 
-                }))).ConfigureAwait(false));
+                })).ConfigureAwait(false)));
         }
 
         public async Task<ISet<ILanguageUpdateResult>> UpdateLanguagesAsync(ISet<ILanguageDataLocator> locators,

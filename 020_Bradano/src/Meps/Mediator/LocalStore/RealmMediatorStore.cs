@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Bradano.Meps.Mediator.Data;
+using Bradano.Meps.Mediator.DataSdk;
 using Bradano.Meps.Mediator.Entity;
 
 namespace Bradano.Meps.Mediator.LocalStore

@@ -12,6 +12,7 @@ using System.Net.Http.Headers;
 using Bradano.Meps.XPlat.Http;
 using Bradano.Meps.Mediator.Data;
 using Bradano.Meps.Mediator.Entity;
+using HttpRequestError = Bradano.Meps.XPlat.Http.HttpRequestError;
 
 namespace Bradano.Meps.Mediator.RemoteStore
 {
