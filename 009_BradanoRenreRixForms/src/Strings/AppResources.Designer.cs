@@ -1,6 +1,6 @@
 #pragma warning disable 1591
 
-namespace Bradano.RenreRix.Forms.Strings {
+namespace Bradano.RenreRix.App.Strings {
     
     
     /// <summary>
@@ -3911,6 +3911,72 @@ namespace Bradano.RenreRix.Forms.Strings {
         public static string settings_video_display_uppercase {
             get {
                 return ResourceManager.GetString("settings_video_display_uppercase", resourceCulture);
+            }
+        }
+        
+        public static string EndActionChoose {
+            get {
+                return ResourceManager.GetString("EndActionChoose", resourceCulture);
+            }
+        }
+        
+        public static string StartActionChoose {
+            get {
+                return ResourceManager.GetString("StartActionChoose", resourceCulture);
+            }
+        }
+        
+        public static string action_add_or_replace {
+            get {
+                return ResourceManager.GetString("action_add_or_replace", resourceCulture);
+            }
+        }
+        
+        public static string action_add_or_replace_tip {
+            get {
+                return ResourceManager.GetString("action_add_or_replace_tip", resourceCulture);
+            }
+        }
+        
+        public static string add_replace_glyph_file {
+            get {
+                return ResourceManager.GetString("add_replace_glyph_file", resourceCulture);
+            }
+        }
+        
+        public static string label_import_failed {
+            get {
+                return ResourceManager.GetString("label_import_failed", resourceCulture);
+            }
+        }
+        
+        public static string label_share_start_at {
+            get {
+                return ResourceManager.GetString("label_share_start_at", resourceCulture);
+            }
+        }
+        
+        public static string message_no_items {
+            get {
+                return ResourceManager.GetString("message_no_items", resourceCulture);
+            }
+        }
+        
+        public static string playlist_append_confirm_action {
+            get {
+                return ResourceManager.GetString("playlist_append_confirm_action", resourceCulture);
+            }
+        }
+        
+        public static string playlist_append_global_confirm_action {
+            get {
+                return ResourceManager.GetString("playlist_append_global_confirm_action", resourceCulture);
+            }
+        }
+        
+        public static string playlist_entire_curated_description {
+            get {
+                return ResourceManager.GetString("playlist_entire_curated_description", resourceCulture);
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Bradano.RenreRix.Core.Resources;
+using Bradano.RenreRix.App.Strings;
 
 namespace Bradano.RenreRix.Forms.Strings
 {

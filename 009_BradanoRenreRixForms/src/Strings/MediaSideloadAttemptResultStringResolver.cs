@@ -1,5 +1,5 @@
 using Bradano.RenreRix.Core.Resources;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Services.Meps.JWMedia;
 using Bradano.Meps.FilenameParsing;
 

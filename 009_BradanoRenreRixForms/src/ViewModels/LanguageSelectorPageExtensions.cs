@@ -4,7 +4,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.RenreRix.Forms.Services.Dialog;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.Views;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;

@@ -54,10 +54,10 @@ namespace Bradano.RenreRix.Forms.ViewModels
             }
 
             // Counts the languages once for the search hint, replacing the "{count}" placeholder.
-            SearchHintText = Strings.AppResources.search_prompt_languages.Replace("{count}", availableLanguages.Count().ToString());
+            SearchHintText = Bradano.RenreRix.App.Strings.AppResources.search_prompt_languages.Replace("{count}", availableLanguages.Count().ToString());
 
             // The display language comes from a resource string, which must parse as an integer.
-            var selectedLanguage = _mepsUnit.GetLanguage(int.Parse(Strings.AppResources.meps_language_id));
+            var selectedLanguage = _mepsUnit.GetLanguage(int.Parse(Bradano.RenreRix.App.Strings.AppResources.meps_language_id));
             
             // Names in English come straight from the Language entity, so no name lookup is made.
             var useEnglishNames = selectedLanguage.Id == LanguageId.English;

@@ -5,7 +5,7 @@ using Bradano.RenreRix.Forms.Markup;
 using Bradano.RenreRix.Forms.ViewModels.Media;
 using Xamarin.Forms;
 
-using AppResources = Bradano.RenreRix.Forms.Strings.AppResources;
+using AppResources = Bradano.RenreRix.App.Strings.AppResources;
 
 namespace Bradano.RenreRix.Forms.Pages.Media
 {

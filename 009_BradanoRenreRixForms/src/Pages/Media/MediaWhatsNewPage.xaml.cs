@@ -1,6 +1,6 @@
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Markup;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels;
 using Bradano.RenreRix.Forms.ViewModels.Library;
 using Bradano.RenreRix.Forms.ViewModels.Media;

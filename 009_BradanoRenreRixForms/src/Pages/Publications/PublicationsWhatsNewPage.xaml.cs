@@ -2,7 +2,7 @@ using System;
 using System.Reactive.Disposables;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Markup;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels;
 using Bradano.RenreRix.Forms.ViewModels.Library;
 using Bradano.RenreRix.Forms.ViewModels.Publications;

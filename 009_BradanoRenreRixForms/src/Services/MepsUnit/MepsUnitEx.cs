@@ -1,5 +1,5 @@
 using Bradano.RenreRix.Meps.Unit;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 
 namespace Bradano.RenreRix.Forms.Services.MepsUnit
 {

@@ -10,7 +10,7 @@ using CommonServiceLocator;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using Bradano.RenreRix.Forms.Services.Navigation.NavStack.Args;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Library;

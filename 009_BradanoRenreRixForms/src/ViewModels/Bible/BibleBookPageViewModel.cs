@@ -190,7 +190,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Bible
 
 			BookNumber = (int)_bibleBook.Info.BookNumber;
 			ChapterCount = _bibleBook.Chapters.Count();
-			EmptyStateLabel = Strings.AppResources.message_no_verses_available;
+			EmptyStateLabel = Bradano.RenreRix.App.Strings.AppResources.message_no_verses_available;
 		}
 
 		public async Task ShowLanguageSelectorAsync(Xamarin.Forms.IPageController anchor, int anchorToolbarItemIndex)
@@ -216,9 +216,9 @@ namespace Bradano.RenreRix.Forms.ViewModels.Bible
 				}).Subscribe().DisposeWith(Disposables);
 
 			var dialog = new Services.Dialog.Dialog(new Xamarin.Forms.ContentPage {
-				Title = Strings.AppResources.action_languages,
+				Title = Bradano.RenreRix.App.Strings.AppResources.action_languages,
 				Content = new PublicationLanguageSelectorView { BindingContext = languageSelectorViewModel }
-			}, Strings.AppResources.action_cancel);
+			}, Bradano.RenreRix.App.Strings.AppResources.action_cancel);
 
 			Xamarin.Forms.PlatformConfiguration.iOSSpecific.Page.SetUseSafeArea(
 				((Xamarin.Forms.Page)dialog.Content).On<Xamarin.Forms.PlatformConfiguration.iOS>(),
@@ -259,9 +259,9 @@ namespace Bradano.RenreRix.Forms.ViewModels.Bible
                     .ToList();
 
                 var options = downloadOptions
-                    .Select(m => new Services.Popup.PopupButton(Strings.AppResources.action_download + " " + m.Label + " (" + Core.Helpers.FileSize.GetLabel(m.Size) + ")", Services.Popup.PopupButtonType.Default));
+                    .Select(m => new Services.Popup.PopupButton(Bradano.RenreRix.App.Strings.AppResources.action_download + " " + m.Label + " (" + Core.Helpers.FileSize.GetLabel(m.Size) + ")", Services.Popup.PopupButtonType.Default));
 
-                var popup = new Services.Popup.Popup(options, action: Strings.AppResources.action_download_all);
+                var popup = new Services.Popup.Popup(options, action: Bradano.RenreRix.App.Strings.AppResources.action_download_all);
 
                 int index = await _popupService.ShowAsync(popup, anchor, anchorToolbarItemIndex);
                 // An index outside the list, such as a cancelled popup, starts no download.

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Plugin.Connectivity.Abstractions;
 using Prism.Events;
 using Bradano.RenreRix.Core.Primitives;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;

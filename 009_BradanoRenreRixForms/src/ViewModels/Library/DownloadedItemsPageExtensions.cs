@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Validation;
 using Bradano.RenreRix.Forms.Services.Popup;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Library
 {

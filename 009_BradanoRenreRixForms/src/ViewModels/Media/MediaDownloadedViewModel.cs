@@ -1,4 +1,4 @@
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Player;
 using Bradano.Meps.Jwpub.Entity;
 
@@ -53,8 +53,8 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
                 .Subscribe()
                 .DisposeWith(Disposables);
 
-            Title = Bradano.RenreRix.Forms.Strings.AppResources.label_downloaded;
-            EmptyStateLabel = Bradano.RenreRix.Forms.Strings.AppResources.message_no_media;
+            Title = Bradano.RenreRix.App.Strings.AppResources.label_downloaded;
+            EmptyStateLabel = Bradano.RenreRix.App.Strings.AppResources.message_no_media;
             // Title is the default sort until the user picks another one from the menu.
             CurrentSortType = DownloadedSortType.Title;
         }

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Validation;
 using Bradano.RenreRix.Forms.ImageLoading;
 using Bradano.RenreRix.Forms.Pages.Media;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Library;

@@ -12,7 +12,7 @@ using Validation;
 using Bradano.RenreRix;
 using Bradano.RenreRix.Forms.Services.Dialog;
 using Bradano.RenreRix.Forms.Services.MepsUnit;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Catalog;

@@ -51,8 +51,8 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
                 .Subscribe()
                 .DisposeWith(Disposables);
 
-            Title = Strings.AppResources.label_pending_updates;
-            EmptyStateLabel = Strings.AppResources.messages_no_pending_updates;
+            Title = Bradano.RenreRix.App.Strings.AppResources.label_pending_updates;
+            EmptyStateLabel = Bradano.RenreRix.App.Strings.AppResources.messages_no_pending_updates;
         }
 
         /// <summary>

@@ -9,7 +9,7 @@ using CommonServiceLocator;
 using Xamarin.Forms;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.RenreRix.Forms.Services.Dialog;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.Unit;

@@ -8,7 +8,7 @@ using ReactiveUI;
 using Validation;
 using Bradano.Meps.RenreRix.Userdata.Playlists;
 using Bradano.Meps.XPlat.Media.Models;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Meps.TorroRex;
 

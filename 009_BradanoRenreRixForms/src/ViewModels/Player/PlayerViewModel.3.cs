@@ -20,7 +20,7 @@ using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Forms.ViewModels.Navigation;
 using Bradano.RenreRix.Forms.ViewModels.Playlists;
 using Bradano.RenreRix.Forms.Services.Coaching;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.Meps.RenreRix.Userdata;
 using Bradano.Meps.RenreRix.Userdata.Userdata;
 using Bradano.Meps.XPlat.Media;

@@ -24,9 +24,9 @@ namespace Bradano.RenreRix.Forms.ViewModels.Playlists
             _playlistVm = Observable.FromAsync(() => playlistViewModelGenerator.CreatePlaylistViewModelAsync(playlist))
                 .Replay(1);
 
-            AddedToPlaylistLabel = Strings.AppResources.message_added_to_playlist;
-            GoToPlaylistLabel = Strings.AppResources.action_go_to_playlist;
-            DoneLabel = Strings.AppResources.action_done;
+            AddedToPlaylistLabel = Bradano.RenreRix.App.Strings.AppResources.message_added_to_playlist;
+            GoToPlaylistLabel = Bradano.RenreRix.App.Strings.AppResources.action_go_to_playlist;
+            DoneLabel = Bradano.RenreRix.App.Strings.AppResources.action_done;
         }
 
         public IObservable<IPlaylistViewModel> Playlist

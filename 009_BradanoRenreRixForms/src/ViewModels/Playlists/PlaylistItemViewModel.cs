@@ -15,7 +15,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Playlists
     using Bradano.RenreRix.Forms.ImageLoading;
     using Bradano.RenreRix.Forms.Interactions;
     using Bradano.RenreRix.Forms.Recents;
-    using Bradano.RenreRix.Forms.Strings;
+    using Bradano.RenreRix.App.Strings;
     using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
     using Bradano.RenreRix.Meps.Catalog;
     using Bradano.RenreRix.Meps.JWPub;

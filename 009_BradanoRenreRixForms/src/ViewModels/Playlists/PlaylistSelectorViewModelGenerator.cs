@@ -19,7 +19,7 @@ using Splat;
 using Bradano.RenreRix.Core.IO;
 using Bradano.RenreRix.Core.Settings;
 using Bradano.RenreRix.Evolution;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.Util;
 using Bradano.RenreRix.Forms.ViewModels.Player;
 using Bradano.RenreRix.Services.UserData;

@@ -25,7 +25,7 @@ using Bradano.RenreRix.Forms.Interactions;
 using Bradano.RenreRix.Forms.Markup;
 using Bradano.RenreRix.Forms.Services.Coaching;
 using Bradano.RenreRix.Forms.Services.Playlists;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Forms.ViewModels.Player;
 using Bradano.RenreRix.Meps.JWPub;

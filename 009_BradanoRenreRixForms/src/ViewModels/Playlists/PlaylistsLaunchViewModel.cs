@@ -4,7 +4,7 @@ using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Core.DependencyInjection;
 using Bradano.RenreRix.Core.IO;
 using Bradano.RenreRix.Services.PageFactory;

@@ -5,7 +5,7 @@ using CommonServiceLocator;
 using System.Linq;
 using System.Reactive.Disposables;
 using Validation;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Library;

@@ -7,7 +7,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Bradano.RenreRix.Forms.Services.Dialog;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Library;
 using Bradano.Meps.MepsUnit.Entity;

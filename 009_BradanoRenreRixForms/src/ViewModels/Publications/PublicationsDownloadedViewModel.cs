@@ -69,8 +69,8 @@ namespace Bradano.RenreRix.Forms.ViewModels.Publications
 				.Subscribe()
 				.DisposeWith(Disposables);
 
-			Title = Strings.AppResources.label_downloaded;
-			EmptyStateLabel = Strings.AppResources.messages_empty_downloads;
+			Title = Bradano.RenreRix.App.Strings.AppResources.label_downloaded;
+			EmptyStateLabel = Bradano.RenreRix.App.Strings.AppResources.messages_empty_downloads;
 			// Title order is the default each time this view model is created; the choice is held
 			// in memory only.
 			CurrentSortType = DownloadedSortType.Title;

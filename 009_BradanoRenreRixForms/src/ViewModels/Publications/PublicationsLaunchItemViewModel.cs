@@ -9,10 +9,11 @@ using Bradano.RenreRix.Core.Settings;
 using Bradano.RenreRix.Forms.Markup;
 using Bradano.RenreRix.Forms.Pages.Publications;
 using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Meps.Unit;
 using Xamarin.Forms;
 
-using RenreRixLocalization = Bradano.RenreRix.Forms.Strings.AppResources;
+using RenreRixLocalization = Bradano.RenreRix.App.Strings.AppResources;
 using ValidationRequires = Validation.Requires;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Publications

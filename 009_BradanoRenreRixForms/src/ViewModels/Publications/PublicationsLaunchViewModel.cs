@@ -13,7 +13,7 @@ using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Forms.Services.Dialog;
 using Bradano.RenreRix.Forms.Services.MepsUnit;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Xamarin.Forms;
 
 using ValidationRequires = Validation.Requires;

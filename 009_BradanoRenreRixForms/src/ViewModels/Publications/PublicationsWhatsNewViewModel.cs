@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using CommonServiceLocator;
 using Prism.Events;
 using Bradano.RenreRix.Forms.Services.Dialog;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Services.Catalog;

@@ -24,7 +24,7 @@ using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using Bradano.RenreRix.Core.IO;
 using Bradano.RenreRix.Forms.Pages.Settings;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.Meps.RenreRix.Userdata.Playlists;
 using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.Plugins;

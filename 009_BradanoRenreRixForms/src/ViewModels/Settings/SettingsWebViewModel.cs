@@ -1,5 +1,5 @@
 using ReactiveUI;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Settings
 {

@@ -3,7 +3,7 @@ using System.Reactive.Subjects;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Services;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Services.UserData;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Sideloading

@@ -1,4 +1,4 @@
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Sideloading
 {

@@ -4,7 +4,7 @@ using System.Reactive.Linq;
 using ReactiveUI;
 using Validation;
 using Bradano.RenreRix.Core.IO;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Meps.JWMedia;
 using Bradano.Meps.FilenameParsing;

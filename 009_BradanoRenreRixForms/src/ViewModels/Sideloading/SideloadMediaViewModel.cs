@@ -12,7 +12,7 @@ using CommonServiceLocator;
 using ReactiveUI;
 using Validation;
 using Bradano.RenreRix.Core.IO;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Meps.JWMedia;
 using Xamarin.Forms;

@@ -8,7 +8,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using ReactiveUI;
 using Splat;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 
 using System.Reactive.Linq;
 using System.Reactive.Disposables;

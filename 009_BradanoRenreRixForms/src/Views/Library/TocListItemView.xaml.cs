@@ -8,7 +8,7 @@ using Rg.Plugins.Popup.Services;
 using Bradano.RenreRix.Core.Helpers;
 using Bradano.RenreRix.Forms.Services;
 using Bradano.RenreRix.Forms.Services.Popup;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Meps.TorroRex;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Interactions;

@@ -6,7 +6,7 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Interactions;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Player;
 using Bradano.Meps.XPlat.Plugins;
 

@@ -12,6 +12,7 @@ using Bradano.RenreRix.Core.IO;
 using Bradano.RenreRix.Core.Primitives;
 using Bradano.RenreRix.Forms.Services.MepsUnit;
 using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Services.Meps.Images;

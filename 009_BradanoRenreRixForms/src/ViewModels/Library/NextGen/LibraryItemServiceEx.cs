@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Library;

@@ -10,7 +10,7 @@ using Bradano.RenreRix.Forms.Markup;
 using Bradano.RenreRix.Forms.Mvvm;
 using Bradano.RenreRix.Forms.Services.Coaching;
 using Bradano.RenreRix.Forms.Services.Network;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.Services.Popup;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Core.Media;

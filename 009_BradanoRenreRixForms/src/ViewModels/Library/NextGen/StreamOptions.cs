@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using Bradano.RenreRix.Core.Settings;
 using Bradano.RenreRix.Forms.Extensions;
-using Bradano.RenreRix.Forms.Strings;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Services.PubMedia;
 using Bradano.Meps.XPlat.Media.Models;
 using static Bradano.Meps.XPlat.Plugins.Unit;
