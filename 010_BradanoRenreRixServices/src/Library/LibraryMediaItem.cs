@@ -3,7 +3,7 @@ using System.Collections.Immutable;
 using System.Linq;
 using Validation;
 using Bradano.RenreRix.Meps.Catalog;
-using Bradano.RenreRix.Meps.TorroRex;
+using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.Meps.FilenameParsing;
@@ -172,7 +172,7 @@ namespace Bradano.RenreRix.Services.Library
             {
                 // With no catalog entry the type comes from the media type: 11 for video and 15
                 // for everything else, audio included.
-                return _catalogItem?.PublicationType ?? PublicationType.FromValue(MediaKey.MediaType == Meps.TorroRex.MediaType.Video ? 11 : 15);
+                return _catalogItem?.PublicationType ?? PublicationType.FromValue(MediaKey.MediaType == Meps.JWMedia.MediaType.Video ? 11 : 15);
             }
         }
 

@@ -3,7 +3,7 @@ using System.Collections.Immutable;
 using System.Linq;
 using Validation;
 using Bradano.RenreRix.Meps.Catalog;
-using Bradano.RenreRix.Meps.TorroRex;
+using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Core.Async;

@@ -4,6 +4,7 @@ using Bradano.Meps.Jwpub.Entity;
 using Bradano.Meps.RenreRix.Userdata.Locations;
 using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.PubMedia;
+using MediaType = Bradano.RenreRix.Meps.JWMedia.MediaType;
 
 namespace Bradano.RenreRix.Services.Mediator
 {

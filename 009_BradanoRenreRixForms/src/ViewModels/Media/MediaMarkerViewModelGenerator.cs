@@ -15,7 +15,7 @@ using Bradano.RenreRix.Forms.Services.Playlists;
 using Bradano.RenreRix.Forms.ViewModels.Player;
 using Bradano.RenreRix.Forms.ViewModels.Playlists;
 using Bradano.RenreRix.Meps.Catalog;
-using Bradano.RenreRix.Meps.TorroRex;
+using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Catalog;

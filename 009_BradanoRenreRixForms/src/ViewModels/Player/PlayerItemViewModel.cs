@@ -10,7 +10,7 @@ using Bradano.Meps.RenreRix.Userdata.Playlists;
 using Bradano.Meps.XPlat.Media.Models;
 using Bradano.RenreRix.Forms.Strings;
 using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
-using Bradano.RenreRix.Meps.TorroRex;
+using Bradano.RenreRix.Meps.JWMedia;
 
 namespace Bradano.RenreRix.Forms.ViewModels.Player
 {

@@ -13,7 +13,7 @@ using Bradano.RenreRix.Forms.ViewModels.Library.NextGen;
 using Bradano.RenreRix.Forms.ViewModels.Media;
 using Bradano.RenreRix.Forms.ViewModels.Playlists;
 using Bradano.RenreRix.Meps.Catalog;
-using Bradano.RenreRix.Meps.TorroRex;
+using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Userdata;

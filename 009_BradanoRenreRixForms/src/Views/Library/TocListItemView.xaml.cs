@@ -9,7 +9,7 @@ using Bradano.RenreRix.Core.Helpers;
 using Bradano.RenreRix.Forms.Services;
 using Bradano.RenreRix.Forms.Services.Popup;
 using Bradano.RenreRix.Forms.Strings;
-using Bradano.RenreRix.Meps.TorroRex;
+using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Interactions;
 using Bradano.RenreRix.Forms.Pages.Playlists;

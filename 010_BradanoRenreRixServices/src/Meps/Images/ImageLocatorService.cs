@@ -14,7 +14,6 @@ using Bradano.RenreRix.App.Userdata;
 using Bradano.RenreRix.Core.Primitives;
 using Bradano.RenreRix.Core.Utils;
 using Bradano.RenreRix.IO;
-using Bradano.RenreRix.Meps.Images;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Utility;

@@ -10,6 +10,7 @@ using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.PubMedia.Metadata;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using MediaType = Bradano.RenreRix.Meps.JWMedia.MediaType;
 
 namespace Bradano.RenreRix.App.Services.PubMedia
 {

@@ -15,6 +15,7 @@ using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.XPlat.IO;
 using Xamarin.Essentials.Interfaces;
+using MediaType = Bradano.RenreRix.Meps.JWMedia.MediaType;
 
 namespace Bradano.RenreRix.App.ViewModels.Library
 {

@@ -33,6 +33,7 @@ using Bradano.Meps.MepsUnit.Primitives;
 using Bradano.Meps.PubMedia.Models;
 using Bradano.Meps.PubMedia.Metadata;
 using Bradano.Meps.XPlat.Media.Models;
+using MediaType = Bradano.Meps.FinderUriGenerator.Identifiers.MediaType;
 using Xamarin.Essentials.Interfaces;
 using System.Reactive.Linq;
 using Bradano.RenreRix.App.Services.PubMedia;

@@ -24,7 +24,7 @@ using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Core.Helpers;
 using Bradano.RenreRix.Core.IO;
 using Bradano.RenreRix.IO;
-using Bradano.RenreRix.Meps.TorroRex;
+using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.DataTransfer.Library;
