@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Threading.Tasks;
 using Splat;
+using Bradano.Meps.PubMedia;
+using Bradano.Meps.PubMedia.Metadata;
+using Bradano.Meps.PubMedia.Query;
 using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.XPlat.Sqlite;
 using Bradano.RenreRix.IO;
@@ -11,6 +16,7 @@ using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Metrics;
 using Bradano.RenreRix.Meps.Unit;
+using Bradano.RenreRix.Services.Meps.JWMedia;
 using Xunit;
 using UnitData = Bradano.Meps.MepsUnit.MepsUnit;
 using AppMepsUnit = Bradano.RenreRix.Meps.Unit.MepsUnit;
@@ -53,6 +59,27 @@ namespace Bradano.RenreRix.Tests
             Assert.Equal(file.Path, (await collection.TryUnregisterMediaAsync(key)).Path);
             Assert.Null(await collection.GetMediaCardAsync(key));
             Assert.False(await collection.CheckMediaExistsAsync(new PublicationKey(0, "lv")));
+        }
+
+        [Fact]
+        public async Task ACardIsOutOfDateAgainstANewerCatalogEntry()
+        {
+            var collection = new MediaCollection(_data, _mepsUnit, _storage);
+            var key = new MediaKey.Builder { KeySymbol = "sjj", MepsLanguage = 0, Track = 1, MediaType = MediaType.Audio };
+            var card = await collection.RegisterMediaAsync(key, new AudioMetadata { Title = "Song 1", Checksum = "c1" }, await MakeFileAsync("sjj_E_001.mp3"));
+
+            // The song's entry in the publication media links; its checksum changes with a new file.
+            var checksum = "c2";
+            using var server = new LocalServer((context, n) => LocalServer.WriteAsync(context,
+                ("{'files':{'E':{'MP3':[{'title':'Song 1','track':1,'mimetype':'audio/mpeg','file':{'url':'/sjj_E_001.mp3','checksum':'" + checksum + "'}}]}}}").Replace('\'', '"')));
+            var client = PubMediaClient.Create(new HttpClient(), () => server.BaseUri.GetLeftPart(UriPartial.Authority));
+            async Task<IEnumerable<IMediaFile>> EntriesAsync() =>
+                (await client.QueryBuilder.BuildForPublication("sjj", "E", "E", null, FileFormat.Audio).GetMediaFilesAsync()).Payload[FileFormat.Audio];
+
+            Assert.True(card.IsOutOfDate(await EntriesAsync()));
+            checksum = "c1";
+            Assert.False(card.IsOutOfDate(await EntriesAsync()));
+            Assert.False(card.IsOutOfDate(Enumerable.Empty<IMediaFile>()));
         }
 
         [Fact]
