@@ -211,10 +211,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 {
                     await StopPlaybackAsync();
 
-                    await Navigation.PushAsync(new MediaReferencePage
-                    {
-                        BindingContext = playerViewModel
-                    });
+                    await pushPlayerAsync(playerViewModel);
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
@@ -224,10 +221,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 {
                     await StopPlaybackAsync();
 
-                    await Navigation.PushAsync(new MediaImagePage
-                    {
-                        BindingContext = playerViewModel
-                    });
+                    await pushImageViewerAsync(playerViewModel);
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
@@ -237,10 +231,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 {
                     await StopPlaybackAsync();
 
-                    await Navigation.PushAsync(new PublicationDetailPage
-                    {
-                        BindingContext = playerViewModel
-                    });
+                    await pushPublicationTocAsync(playerViewModel);
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
