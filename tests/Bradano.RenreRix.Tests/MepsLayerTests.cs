@@ -197,7 +197,7 @@ namespace Bradano.RenreRix.Tests
             return file;
         }
 
-        private static string FindSchema()
+        internal static string FindSchema()
         {
             var folder = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(folder.FullName, "028_BradanoMepsJwpub", "data", "publication.sql")))
