@@ -53,6 +53,7 @@ namespace Bradano.RenreRix.Tests
         {
             _server.Dispose();
             AndroidDevice.HostMap.TryRemove(_host, out _);
+            Directory.Delete(_content, true);
         }
 
         private sealed class AnySignature : ISignatureValidator
