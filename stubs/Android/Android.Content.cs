@@ -136,6 +136,7 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object
     {
+        public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionGetContent = "android.intent.action.GET_CONTENT";
         public const string ActionSend = "android.intent.action.SEND";
@@ -144,6 +145,7 @@ namespace Android.Content
         public const string ActionMediaEject = "android.intent.action.MEDIA_EJECT";
         public const string ActionMediaMounted = "android.intent.action.MEDIA_MOUNTED";
         public const string CategoryOpenable = "android.intent.category.OPENABLE";
+        public const string CategoryLauncher = "android.intent.category.LAUNCHER";
         public const string ExtraStream = "android.intent.extra.STREAM";
         public const string ExtraMimeTypes = "android.intent.extra.MIME_TYPES";
 

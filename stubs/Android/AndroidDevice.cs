@@ -71,6 +71,10 @@ namespace Android.App
             set => _mainThread = value;
         }
 
+        /// <summary>The activity the launcher starts: the app's one marked [Activity(MainLauncher = true)], or null.</summary>
+        public static Type LauncherActivity =>
+            ManifestTypes<Activity>().FirstOrDefault(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+
         /// <summary>The mounted volumes: internal storage first, then every folder under storage/.</summary>
         internal static IEnumerable<string> Volumes()
         {
