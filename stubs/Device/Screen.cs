@@ -1,7 +1,6 @@
 // What the device's screen shows, as text: the tab titles (the selected one in brackets), the title
 // of the page in front and the texts of the labels, buttons and list items on it that are visible.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;

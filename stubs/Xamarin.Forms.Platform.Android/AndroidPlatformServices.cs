@@ -3,7 +3,6 @@
 // the Android stand-in: its main looper (AndroidDevice.MainThread), its app folders and intents.
 using System;
 using System.IO;
-using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
