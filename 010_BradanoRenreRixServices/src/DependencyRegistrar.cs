@@ -9,6 +9,7 @@ using Bradano.RenreRix.Meps;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Core;
+using Bradano.RenreRix.Services.Display;
 using Bradano.RenreRix.Services.Endpoints;
 using Bradano.RenreRix.Services.Images;
 using Bradano.RenreRix.Services.Library;
@@ -24,6 +25,7 @@ using Bradano.Meps.Mediator;
 using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.PubMedia;
 using Bradano.Meps.XPlat.Core.FileBrokerage;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.Http;
 using Bradano.Meps.XPlat.Sqlite;
 using Xamarin.Essentials;
@@ -35,6 +37,11 @@ namespace Bradano.RenreRix.Services {
         private const string DefaultPubMediaDomain = "https://app.cdn.example";
 
         public static void Register( IMutableDependencyResolver resolver ) {
+            // The gates the services consult; a state stored on an earlier run wins over these
+            // first-run defaults (downloads over cellular need the user's permission).
+            GatekeeperClientExtensions.RegisterGate( null, "offline_mode_gate_locked", false );
+            GatekeeperClientExtensions.RegisterGate( null, "download_over_cellular_gate_locked", true );
+            GatekeeperClientExtensions.RegisterGate( null, "stream_over_cellular_gate_locked", false );
             resolver.RegisterLazySingleton( () => new DeviceInfoImplementation(), typeof( Xamarin.Essentials.Interfaces.IDeviceInfo ) );
             resolver.RegisterLazySingleton( () => new AppInstallationService( null, null ), typeof( IAppInstallationService ) );
             resolver.RegisterLazySingleton( () => new AppUpgradeService( null, null, null, null ), typeof( IAppUpgradeService ) );
@@ -64,9 +71,11 @@ namespace Bradano.RenreRix.Services {
                 () => new YearTextService( wolHttpClient,
                                            CommonServiceLocator.ServiceLocator.Current.GetInstance<Plugin.Settings.Abstractions.ISettings>() ),
                 typeof( IYearTextService ) );
-            HttpClientBuilder jworgWebBuilder =
+            // One builder per client, so the caching and authentication handlers sit only on the
+            // clients they are added to.
+            HttpClientBuilder JworgWebBuilder() =>
                 new HttpClientBuilder().AddHandler( new ConnectivityRetryHandler() ).AddHandler( new EndpointFallbackHandler( null ) );
-            var jworgApisClient = jworgWebBuilder.Build();
+            var jworgApisClient = JworgWebBuilder().Build();
             jworgApisClient.DefaultRequestHeaders.UserAgent.Add( userAgent );
             resolver.RegisterLazySingleton(
                 () => new LibraryInstallationService( jworgApisClient, null, null, null, null, null, null, null, null, null ),
@@ -84,18 +93,20 @@ namespace Bradano.RenreRix.Services {
                                                                         new NoOpSignatureValidator()
                                                                        ),
                                             typeof( IMediatorClient ) );
-            var jworgApisCachingClient = jworgWebBuilder.AddHandler( new CachingHandler( 5000000, 0.5 ) ).Build();
+            var jworgApisCachingClient = JworgWebBuilder().AddHandler( new CachingHandler( 5000000, 0.5 ) ).Build();
             jworgApisCachingClient.DefaultRequestHeaders.UserAgent.Add( userAgent );
             resolver.RegisterLazySingleton( () => PubMediaClient.Create( jworgApisCachingClient, () => DefaultPubMediaDomain ),
                                             typeof( IPubMediaClient ) );
 
             var signLanguageAuthenticationHandler = new CatalogAuthenticationHttpHandler();
-            HttpClient signLanguageHttpClient = jworgWebBuilder.AddHandler( signLanguageAuthenticationHandler ).Build();
+            HttpClient signLanguageHttpClient = JworgWebBuilder().AddHandler( signLanguageAuthenticationHandler ).Build();
             signLanguageHttpClient.DefaultRequestHeaders.UserAgent.Add( userAgent );
             resolver.RegisterConstant( CatalogClient.CreateForSignLanguages( signLanguageHttpClient, SqliteDbManager.Current ),
                                        typeof( ICatalogClient ) );
             resolver.RegisterConstant( new CatalogSelector( signLanguageAuthenticationHandler, new HttpClientBuilder().Build() ),
                                        typeof( ICatalogSelector ) );
+            resolver.RegisterLazySingleton( () => new GraphicsService(), typeof( IGraphicsService ) );
+            resolver.RegisterLazySingleton( () => new CatalogAuthentication(), typeof( ICatalogAuthentication ) );
 
         }
 

@@ -165,7 +165,7 @@ namespace Bradano.RenreRix.Tests
             return await _collection.RegisterPublicationAsync(folder);
         }
 
-        private string MakeJwpub(string symbol, int type, string category, DateTimeOffset timestamp, string inserts)
+        internal static string MakeJwpub(string symbol, int type, string category, DateTimeOffset timestamp, string inserts)
         {
             var name = $"{symbol}_E";
             var work = Directory.CreateTempSubdirectory().FullName;

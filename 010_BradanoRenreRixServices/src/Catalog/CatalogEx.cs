@@ -12,6 +12,7 @@ using Bradano.Meps.RenreRix.Catalog;
 using Bradano.Meps.RenreRix.Userdata.Locations;
 using Bradano.Meps.Jwpub.Entity;
 using Bradano.Meps.MepsUnit.Entity;
+using PublicationKey = Bradano.RenreRix.Meps.JWPub.PublicationKey;
 
 namespace Bradano.RenreRix.Services.Catalog {
 

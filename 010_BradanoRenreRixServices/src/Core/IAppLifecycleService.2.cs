@@ -5,8 +5,7 @@ namespace Bradano.RenreRix.Services.Core {
 	/// <summary>
 	/// Current lifecycle state, plus a signal that fires once onboarding finishes.
 	/// </summary>
-	public interface IAppLifecycleService {
+	public partial interface IAppLifecycleService {
 		AppLifecycleState LifecycleState { get; }
-		IObservable<Unit> OnboardingComplete { get; }
 	}
 }

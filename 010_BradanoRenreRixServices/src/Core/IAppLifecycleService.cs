@@ -8,7 +8,7 @@ namespace Bradano.RenreRix.Services.Core
     /// App lifecycle signals. OnboardingComplete is what unblocks the processing of files picked in
     /// the app.
     /// </summary>
-    public interface IAppLifecycleService
+    public partial interface IAppLifecycleService
     {
         bool WasOpenedNonAutonomously { get; }
 

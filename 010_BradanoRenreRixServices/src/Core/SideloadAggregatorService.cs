@@ -7,7 +7,6 @@ using System.Threading.Tasks.Dataflow;
 using CommonServiceLocator;
 using Splat;
 using Bradano.RenreRix.Core.Async;
-using Bradano.RenreRix.Core.Linq;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Library;

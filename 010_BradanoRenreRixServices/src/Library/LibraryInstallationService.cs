@@ -20,30 +20,27 @@ namespace Bradano.RenreRix.Services.Library
     using Bradano.RenreRix.Meps.JWMedia;
     using Bradano.RenreRix.Meps.JWPub;
     using Bradano.RenreRix.Meps.Unit;
-    using Bradano.RenreRix.Userdata.Domain;
     using Bradano.Meps.FilenameParsing;
     using Bradano.Meps.Jwpub;
     using Bradano.Meps.Jwpub.Extraction;
-    using Bradano.Meps.Mediator.Messaging;
     using Bradano.Meps.PubMedia;
-    using Bradano.Meps.PubMedia.Commands;
-    using Bradano.Meps.PubMedia.Domain;
     using Bradano.Meps.XPlat.Core.Utils;
     using Bradano.Meps.XPlat.Core.Gatekeeper;
     using Bradano.Meps.XPlat.Http;
     using Bradano.Meps.XPlat.IO;
-    using Bradano.Meps.XPlat.Media.Commands;
-    using Bradano.Meps.XPlat.Media.Conversions;
     using Bradano.Meps.XPlat.Media.Models;
-    using Bradano.Meps.XPlat.Sqlite.Queries;
     using Xamarin.Essentials;
     using Xamarin.Essentials.Interfaces;
     using Splat;
     using System.Threading;
     using System.Net.Http;
-    using Bradano.Meps.XPlat.Sqlite.Commands;
     using System.Reactive.Subjects;
     using CommonServiceLocator;
+    using HttpRequestError = Bradano.Meps.XPlat.Http.HttpRequestError;
+    using IFile = Bradano.Meps.XPlat.IO.IFile;
+    using IFileStorage = Bradano.Meps.XPlat.IO.IFileStorage;
+    using IFolder = Bradano.Meps.XPlat.IO.IFolder;
+    using CollisionOption = Bradano.Meps.XPlat.IO.CollisionOption;
 
     public sealed class LibraryInstallationService :
         ILibraryInstallationService,
@@ -107,7 +104,7 @@ namespace Bradano.RenreRix.Services.Library
             mediaSideloadNotifier
                 .MediaSideloadInstallations
                 .Subscribe(sideload => {
-                    var installed = InstallationStatusUpdate.Installed(new InstallationRequest(sideload.mediaCard.MediaKey.ToString(), InstallationItem.Media), sideload.mediaCard, sideload.mediaCardFile);
+                    var installed = InstallationStatusUpdate.Installed(new InstallationRequest(sideload.mediaCard.MediaKey.ToString(), InstallationItem.Media), sideload.mediaCard, sideload.file);
                     this._installationStatusUpdatesSubject.OnNext(installed);
                 });
         }
@@ -115,7 +112,7 @@ namespace Bradano.RenreRix.Services.Library
         /* Public Properties */
 
         public IObservable<InstallationStatusUpdate> InstallationStatusUpdates { get; }
-        public IObservable<(string URL, IHttpRequestError Error)> HttpRequestErrors { get; }
+        public IObservable<(string itemKey, IHttpRequestError error)> HttpRequestErrors { get; }
         public Task DiscoveringInstallationArtifactsFromPreviousSession { get; }
         public IObservable<Unit> UserCanceledAll { get; }
 
@@ -177,13 +174,13 @@ namespace Bradano.RenreRix.Services.Library
 
             switch (update.State)
             {
-                case DownloadState.Failed:
+                case DownloadState.ErrorEncountered:
                     this._installationStatusUpdatesSubject.OnNext(InstallationStatusUpdate.ErrorEncountered(installationRequest, default));
                     break;
                 case DownloadState.Canceled:
                     this._installationStatusUpdatesSubject.OnNext(InstallationStatusUpdate.Canceled(installationRequest));
                     break;
-                case DownloadState.Active:
+                case DownloadState.Downloading:
                     // notify about download status progress updates
                     this._installationStatusUpdatesSubject.OnNext(InstallationStatusUpdate.InProgress(installationRequest, InstallationStatus.Downloading, update.Progress));
                     break;
@@ -216,7 +213,7 @@ namespace Bradano.RenreRix.Services.Library
 
                                 var jwpubStatus = jwpubInstallationResult.InstallationStatus;
                                 if (!(
-                                    jwpubStatus == JwpubInstallationStatus.Installed ||
+                                    jwpubStatus == JwpubInstallationStatus.Install || jwpubStatus == JwpubInstallationStatus.Upgrade ||
                                     jwpubStatus == JwpubInstallationStatus.AlreadyInstalled))
                                 {
                                     var skippedBecauseOf = new PlatformNotSupportedException($"JWPub not eligible for installation. Reason: {jwpubStatus}");
@@ -317,7 +314,7 @@ namespace Bradano.RenreRix.Services.Library
 
                 if (response.Payload is null)
                 {
-                    return HttpRequestResult.FromError(
+                    return HttpRequestResult.FromError<InstallationRequest>(
                         remoteUri,
                         (response.Error?.StatusCode.HasValue == true) switch
                         {
@@ -328,17 +325,17 @@ namespace Bradano.RenreRix.Services.Library
 
                 if (!response.Payload.IsSuccessStatusCode)
                 {
-                    return HttpRequestResult.FromError(remoteUri, HttpRequestError.FromStatus(response.Payload.StatusCode));
+                    return HttpRequestResult.FromError<InstallationRequest>(remoteUri, HttpRequestError.FromStatus(response.Payload.StatusCode));
                 }
 
                 // disk space checks
-                var hasDiskSpace = await GetHasAvailableSpaceForInstallationAsync(installationRequest, (ulong)(response.Payload.Content?.Headers.ContentLength ?? long.MinValue), this._fileStorage, this._preferences).ConfigureAwait(false);
+                var hasDiskSpace = await GetHasAvailableSpaceForInstallationAsync(installationRequest, (ulong)(response.Payload.Content?.Headers.ContentLength ?? 0), this._fileStorage, this._preferences).ConfigureAwait(false);
 
                 if (!hasDiskSpace)
                 {
                     this._installationStatusUpdatesSubject.OnNext(InstallationStatusUpdate.Canceled(installationRequest));
 
-                    return await Task.FromException<IHttpRequestResult<InstallationRequest>>(new Core.IO.InsufficientDiskSpaceException()).ConfigureAwait(false);
+                    return await Task.FromException<IHttpRequestResult<InstallationRequest>>(new Bradano.RenreRix.Core.IO.InsufficientDiskSpaceException()).ConfigureAwait(false);
                 }
 
                 // start download of file
@@ -390,7 +387,7 @@ namespace Bradano.RenreRix.Services.Library
 
             var jwpubIntallerServiceStatus = jwpubResult.InstallationStatus;
             if (!(
-                jwpubIntallerServiceStatus == JwpubInstallationStatus.Installed ||
+                jwpubIntallerServiceStatus == JwpubInstallationStatus.Install || jwpubIntallerServiceStatus == JwpubInstallationStatus.Upgrade ||
                 jwpubIntallerServiceStatus == JwpubInstallationStatus.AlreadyInstalled))
             {
                 this._installationStatusUpdatesSubject.OnNext(InstallationStatusUpdate.ErrorEncountered(sideloadInstallationRequest, new Exception(jwpubIntallerServiceStatus.ToString())));
@@ -535,7 +532,7 @@ namespace Bradano.RenreRix.Services.Library
                             (await pendingPubs
                                 .GetFiles().ConfigureAwait(false))
                                 .Where(file => !(file is null))
-                                .Where(file => !currentlyDownloading.Select(req => Path.GetFileName(req.destination.LocalPath)).Contains(file.Name))
+                                .Where(file => !currentlyDownloading.Select(req => Path.GetFileName(req.Uri.LocalPath)).Contains(file.Name))
                                 .Select(async file => await this._jwpubInstallerService.InstallAsync(file).ConfigureAwait(false)))
                             .Concat()
                             .Catch(Observable.Return((JwpubInstallationResult)default))
@@ -543,7 +540,7 @@ namespace Bradano.RenreRix.Services.Library
 
             await (await pendingMedia.GetFiles().ConfigureAwait(false))
                         .Where(file => !(file is null))
-                        .Where(file => !currentlyDownloading.Select(req => Path.GetFileName(req.destination.LocalPath)).Contains(file.Name))
+                        .Where(file => !currentlyDownloading.Select(req => Path.GetFileName(req.Uri.LocalPath)).Contains(file.Name))
                         .Select(async file => await file.Delete().ConfigureAwait(false))
                         .ToObservable()
                         .Catch(Observable.Return(Task.CompletedTask))

@@ -34,14 +34,14 @@ namespace Bradano.RenreRix.Services.Mediator
             => ResolveLanguage(language.Symbol);
 
         public IObservable<bool> UpdateLanguage(Language language)
-            => DownloadLanguage(language.Symbol, ContentAvailabilityStatus.UpdateAvailable)
-                .Select(result => result == UpdateResult.Success);
+            => DownloadLanguage(language.Symbol, ContentAvailabilityStatus.Update)
+                .Select(result => result == UpdateResult.Succeeded);
 
         /// <summary>
         /// No root video category for the language gives an empty list.
         /// </summary>
         public IReadOnlyList<ICategory> GetVideoCategories(Language language)
-            => _mediator.GetRootCategory(language.Symbol, CategoryType.Video)?.Subcategories.ToList()
+            => _mediator.GetRootCategory(language.Symbol, CategoryType.VideoOnDemand)?.Subcategories.ToList()
                 ?? new List<ICategory>();
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace Bradano.RenreRix.Services.Mediator
         public IObservable<IEnumerable<IMediaItem>> GetTeachingToolbox(Language language)
             => ResolveLanguage(language)
                 .Where(lang => lang is object)
-                .Select(languagePack => _mediator.GetRootCategory(language.Symbol, CategoryType.Article))
+                .Select(languagePack => _mediator.GetRootCategory(language.Symbol, CategoryType.TeachingToolbox))
                 .Select(teachingToolboxCategory => _mediator.GetMediaItems(teachingToolboxCategory, false))
                 .DefaultIfEmpty(Enumerable.Empty<IMediaItem>());
 
@@ -196,8 +196,8 @@ namespace Bradano.RenreRix.Services.Mediator
             {
                 // Any result other than Failure re-reads the installed list, because success alone
                 // does not hand back the language object.
-                return DownloadLanguage(languageSymbol, ContentAvailabilityStatus.Unknown)
-                    .Where(result => result != UpdateResult.Failure)
+                return DownloadLanguage(languageSymbol, ContentAvailabilityStatus.New)
+                    .Where(result => result != UpdateResult.Failed)
                     // Query again
                     .Select(_ => FindInstalledLanguage())
                     .DefaultIfEmpty();
@@ -225,7 +225,7 @@ namespace Bradano.RenreRix.Services.Mediator
                         .SelectMany(locators => _mediator.UpdateLanguagesAsync(locators, new HashSet<MediaAddendum>(), false).ToObservable())
                     .ToTask(), new[] { "offline_mode_gate_locked" }))
                 .Catch(Observable.Return(new HashSet<ILanguageUpdateResult>()))
-                .Select(results => results?.FirstOrDefault()?.Result ?? UpdateResult.Failure);
+                .Select(results => results?.FirstOrDefault()?.Result ?? UpdateResult.Failed);
 
         /// <summary>
         /// Picks the display language for universal items from the current UI culture; it is

@@ -16,6 +16,10 @@ using Bradano.RenreRix.IO;
 using Bradano.RenreRix.Meps.RenreRix;
 using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.XPlat.Sqlite;
+using IFile = Bradano.Meps.XPlat.IO.IFile;
+using IFileStorage = Bradano.Meps.XPlat.IO.IFileStorage;
+using IFolder = Bradano.Meps.XPlat.IO.IFolder;
+using CollisionOption = Bradano.Meps.XPlat.IO.CollisionOption;
 
 namespace Bradano.RenreRix.Services.UserData
 {
@@ -198,6 +202,8 @@ namespace Bradano.RenreRix.Services.UserData
             // The current folder is moved aside to a sibling path with a file-time suffix, so a
             // failed restore can be rolled back.
             string backupPath = $"{userdataFolder.Path}_{DateTime.Now.ToFileTime()}";
+            // Only once the live folder is moved aside is there anything to roll back.
+            bool movedAside = false;
 
             try
             {
@@ -207,6 +213,7 @@ namespace Bradano.RenreRix.Services.UserData
                 await _databaseProvider.CloseAsync(dbPath).ConfigureAwait(false);
 
                 Directory.Move(userdataFolder.Path, backupPath);
+                movedAside = true;
 
                 Directory.CreateDirectory(userdataFolder.Path);
 
@@ -234,10 +241,6 @@ namespace Bradano.RenreRix.Services.UserData
                 {
                     db?.Dispose();
                 }
-
-                // The old data is discarded only after the restored database passes the integrity
-                // check.
-                Directory.Delete(backupPath, true);
             }
             catch (Exception e)
             {
@@ -247,14 +250,28 @@ namespace Bradano.RenreRix.Services.UserData
                 _restoreFailed.OnNext(Unit.Default);
                 // The partly restored folder is removed so the moved-aside copy can take its path
                 // again.
-                Directory.Delete(userdataFolder.Path, true);
-                Directory.Move(backupPath, userdataFolder.Path);
+                if (movedAside)
+                {
+                    Directory.Delete(userdataFolder.Path, true);
+                    Directory.Move(backupPath, userdataFolder.Path);
+                }
 
                 return false;
             }
             finally
             {
                 _userdataChanged.OnNext(Unit.Default);
+            }
+
+            // The old data is discarded only after the restored database passes the integrity
+            // check; a copy that cannot be deleted does not undo the restore.
+            try
+            {
+                Directory.Delete(backupPath, true);
+            }
+            catch (Exception e)
+            {
+                this.Log().Error("Could not delete the replaced user data.", e);
             }
 
             return true;

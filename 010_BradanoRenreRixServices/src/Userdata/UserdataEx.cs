@@ -142,7 +142,7 @@ namespace Bradano.RenreRix.Services.Userdata
             );
         }
 
-        public static MediatorLocation ToMediatorLocation(this Bradano.Meps.Mediator.Entity.IMediaItem mediatorItem, Meps.Unit.IMepsUnit mepsUnit)
+        public static MediatorLocation ToMediatorLocation(this Bradano.Meps.Mediator.Entity.IMediaItem mediatorItem, Bradano.RenreRix.Meps.Unit.IMepsUnit mepsUnit)
         {
 
             // GetLanguage must resolve the symbol; its Id is cast to uint without a check.

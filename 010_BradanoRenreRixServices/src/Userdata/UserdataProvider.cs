@@ -47,7 +47,7 @@ namespace Bradano.RenreRix.Services.UserData
         private static async Task<IUserdata> LoadUserdataAsync(IFileStorage fileStorage)
         {
             var folder = await fileStorage.GetFolder(RenviniaFileStorage.UserDataFolderPath);
-            return Meps.RenreRix.Userdata.Userdata.Create(new DirectoryInfo(folder.Path));
+            return Bradano.Meps.RenreRix.Userdata.Userdata.Create(new DirectoryInfo(folder.Path));
         }
     }
 }

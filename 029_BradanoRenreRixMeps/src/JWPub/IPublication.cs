@@ -54,6 +54,11 @@ namespace Bradano.RenreRix.Meps.JWPub
         Multimedia FindMultimediaForDocument(Document document, MajorMediaType type = MajorMediaType.Video);
 
         /// <summary>
+        /// The multimedia item whose media key is the key; null when there is none.
+        /// </summary>
+        Multimedia FindMultimedia(Bradano.RenreRix.Meps.JWMedia.MediaKey mediaKey);
+
+        /// <summary>
         /// The multimedia of the type of one document, or of all documents when mepsDocumentId is
         /// null.
         /// </summary>

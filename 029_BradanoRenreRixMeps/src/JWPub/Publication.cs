@@ -66,6 +66,10 @@ namespace Bradano.RenreRix.Meps.JWPub
         public Multimedia FindMultimediaForDocument(Document document, MajorMediaType type = MajorMediaType.Video) =>
             GetDocumentMultimedia(document.MepsDocumentId, type).Select(entry => entry.Multimedia).FirstOrDefault();
 
+        public Multimedia FindMultimedia(JWMedia.MediaKey mediaKey) =>
+            Select(row => new Multimedia(row), "SELECT * FROM Multimedia WHERE KeySymbol = ? AND MajorType = ?", mediaKey.KeySymbol, (int)mediaKey.MediaType)
+                .FirstOrDefault(multimedia => JWMedia.MediaKeys.GetMediaKeyBuilder(multimedia).Build().Equals(mediaKey));
+
         public IEnumerable<DocumentMultimedia> GetDocumentMultimedia(MepsDocumentId? mepsDocumentId, MajorMediaType type)
         {
             var documents = GetDocuments().ToDictionary(document => document.DocumentId);

@@ -106,7 +106,12 @@ namespace Bradano.RenreRix.Meps.JWPub
         /// <summary>
         /// The file's database schema is older than the app reads.
         /// </summary>
-        SchemaVersionNotSupported
+        SchemaVersionNotSupported,
+        /// <summary>
+        /// Installed over an older version (the result of an install, where the check said
+        /// PreviousVersionRegistered or PreviousVersionRegisteredAndFolderExists).
+        /// </summary>
+        Upgrade
     }
 
     public sealed class JwpubInstallationResult

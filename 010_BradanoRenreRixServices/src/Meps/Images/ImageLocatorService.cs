@@ -10,9 +10,7 @@ using System.Threading.Tasks;
 using CommonServiceLocator;
 using Splat;
 using Bradano.RenreRix.App;
-using Bradano.RenreRix.App.Userdata;
 using Bradano.RenreRix.Core.Primitives;
-using Bradano.RenreRix.Core.Utils;
 using Bradano.RenreRix.IO;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
@@ -238,7 +236,7 @@ namespace Bradano.RenreRix.Services.Meps.Images
             {
                 // The thumbnail is sized 445x250 at quality 80; its result is not used, and the
                 // image stream below is located independently.
-                PlaylistItemMarker videoMarker = firstMarker;
+                var videoMarker = firstMarker;
                 var artifactKey = publication.BuildMediaKey(docLocation, MediaType.Video);
 
                 var video = await _mediaCollection.GetMediaCardAsync(artifactKey);
@@ -249,7 +247,7 @@ namespace Bradano.RenreRix.Services.Meps.Images
                         videoMarker.MarkerStartTime, 
                         445, 
                         250, 
-                        quality: 80).ConfigureAwait(false);
+                        compression: 80).ConfigureAwait(false);
                 }
             }
 
@@ -278,7 +276,7 @@ namespace Bradano.RenreRix.Services.Meps.Images
             // only check for presence of single frame of video if segment is known to represent a video
             if(firstMarker != null)
             {
-                PlaylistItemMarker videoMarker = firstMarker;
+                var videoMarker = firstMarker;
                 var artifactKey = publication.BuildMediaKey(chapter, MediaType.Video);
 
                 var video = await _mediaCollection.GetMediaCardAsync(artifactKey);
@@ -289,7 +287,7 @@ namespace Bradano.RenreRix.Services.Meps.Images
                         videoMarker.MarkerStartTime, 
                         445, 
                         250, 
-                        quality: 80).ConfigureAwait(false);
+                        compression: 80).ConfigureAwait(false);
                 }
             }
             

@@ -1,21 +1,13 @@
 namespace Bradano.RenreRix.Services.Meps.JWMedia
 {
-	using Core.FileBrokerage;
-	using Core.Utils;
-	using Core.IO;
 	using Extensions;
 	using IO;
-	using RenreRix.Meps.Jwpub.Extensions;
-	using RenreRix.Meps.Jwpub.Utils;
 	using RenreRix.Meps.JWMedia;
 	using RenreRix.Meps.JWPub;
 	using RenreRix.Meps.Metrics;
 	using RenreRix.Meps.Unit;
 	using RenreRix.Meps.Utility;
-	using Jwpub;
-	using Mediator.Models;
 	using Meps.JWMedia;
-	using Security.FileName;
 	using Splat;
 	using System;
 	using System.Collections.Generic;
@@ -25,7 +17,7 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 	using System.Threading.Tasks;
 	using CommonServiceLocator;
 	using Validation;
-	using XPlat.IO;
+	using Bradano.Meps.XPlat.IO;
 	using Xamarin.Essentials.Interfaces;
 
 	/// <summary>
@@ -168,7 +160,7 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 					if ((ulong)(fileSize * 2 + leftoverSpaceThreshold) > availableSpace)
 					{
 						// Bail out if there isn't enough space available
-						throw new Core.IO.InsufficientDiskSpaceException();
+						throw new Bradano.RenreRix.Core.IO.InsufficientDiskSpaceException();
 					}
 				}
 

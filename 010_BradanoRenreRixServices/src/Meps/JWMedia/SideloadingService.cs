@@ -13,7 +13,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Bradano.RenreRix.Core.Resources;
-using Bradano.RenreRix.Core.Linq;
 using Bradano.RenreRix.IO;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Meps.JWPub;
@@ -31,7 +30,7 @@ using Bradano.Meps.XPlat.Core.IO;
 using Bradano.Meps.XPlat.Core.Utils;
 using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.Media.Metadata;
-using Bradano.Meps.XPlat.Http;
+using Bradano.Meps.XPlat.Core.Http;
 using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.PubMedia;
 using Bradano.Meps.PubMedia.Metadata;
@@ -64,7 +63,7 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 		private readonly Subject<(IMediaCard mediaCard, IFile mediaFile)> _mediaSideloadInstallationsSubject = new Subject<(IMediaCard mediaCard, IFile mediaFile)>();
 		private readonly ConcurrentDictionary<FilenameInfo, MediaSource> _cachedMediaSources = new ConcurrentDictionary<FilenameInfo, MediaSource>();
 
-		public IObservable<(IMediaCard mediaCard, IFile mediaFile)> MediaSideloadInstallations { get; }
+		public IObservable<(IMediaCard mediaCard, IFile file)> MediaSideloadInstallations { get; }
 
 		private static readonly Regex ConventionMediaRegex = new Regex(@"co-v\d+");
 
@@ -908,9 +907,9 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 
 			#pragma warning disable 618
 			return _mediator.FindLocalMediaItem(mediaType,
-				mepsLanguageSymbol: mepsLanguageSymbol,
+				languageSymbol: mepsLanguageSymbol,
 				pubSymbol: pubSymbol,
-				docId: pubMepsDocumentId,
+				documentId: pubMepsDocumentId,
 				issueDate: issueDate,
 				track: track);
 			#pragma warning restore 618

@@ -103,9 +103,9 @@ namespace Bradano.RenreRix.Services.Meps.JWPub
             var pubCard = await _publicationCollection.RegisterPublicationAsync(pubRoot).ConfigureAwait(false);
             await _popularityContest.RecordNavigationAsync(pubKey).ConfigureAwait(false);
 
-            // The status reported is the one from the pre-install check, e.g. an update reports
-            // PreviousVersionRegisteredAndFolderExists.
-            return new JwpubInstallationResult(existingPublicationCheck, pubCard);
+            // An install over a previous version reports Upgrade; a new one Install.
+            return new JwpubInstallationResult(existingPublicationCheck is JwpubInstallationStatus.PreviousVersionRegistered or JwpubInstallationStatus.PreviousVersionRegisteredAndFolderExists
+                ? JwpubInstallationStatus.Upgrade : existingPublicationCheck, pubCard);
         }
 
         private async Task<UninstallResult> UninstallAsync(IPublicationKey pubKey, string jwpubName)

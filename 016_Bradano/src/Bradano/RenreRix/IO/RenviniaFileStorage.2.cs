@@ -5,11 +5,12 @@ namespace Bradano.RenreRix.IO
     public static partial class RenviniaFileStorage
     {
         /// <summary>
-        /// Joins the segments under the application data folder.
+        /// Joins the segments under the application data folder; the folder is made if missing, so
+        /// every caller can open or list it at once.
         /// </summary>
         public static string GetFolderPath(params string[] segments)
         {
-            return Path.Combine(FileStorage.AppStorageRoot.Path, Path.Combine(segments));
+            return Directory.CreateDirectory(Path.Combine(FileStorage.AppStorageRoot.Path, Path.Combine(segments))).FullName;
         }
 
         /// <summary>

@@ -16,14 +16,14 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
         /// No validation: a ParagraphCount of zero or a start plus count past uint.MaxValue is
         /// accepted as is.
         /// </summary>
-        public PlaylistItemMarkerParagraphRange(uint galrinixDocumentId, uint startParagraphIndex, uint paragraphCount, uint markerRelativeIndex)
+        public PlaylistItemMarkerParagraphRange(uint mepsDocumentId, uint startParagraphIndex, uint paragraphCount, uint markerIndexInFirstParagraph)
         {
-            MepsDocumentId = galrinixDocumentId;
+            MepsDocumentId = mepsDocumentId;
             StartParagraphIndex = startParagraphIndex;
             ParagraphCount = paragraphCount;
             // Use NotMappedToParagraph here for a paragraph covered by an earlier subtitle's
             // range, so no subtitle number is shown for it.
-            MarkerRelativeIndex = markerRelativeIndex;
+            MarkerRelativeIndex = markerIndexInFirstParagraph;
         }
 
         public uint MepsDocumentId { get; }

@@ -12,16 +12,16 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
         /// Values are stored as given with no checks, so null ranges or label, and negative or zero
         /// times, pass through unchanged.
         /// </summary>
-        public PlaylistItemParagraphMarker(IEnumerable<PlaylistItemMarkerParagraphRange> ranges, string label,
-            TimeSpan markerStartTime, TimeSpan markerDuration, TimeSpan endTransitionDuration)
+        public PlaylistItemParagraphMarker(IEnumerable<PlaylistItemMarkerParagraphRange> paragraphRanges, string label,
+            TimeSpan markerStartTime, TimeSpan markerDuration, TimeSpan markerEndTransitionDuration)
         {
             // The ranges sequence is kept by reference, so a lazy or mutable source is re-read
             // each time Ranges is enumerated.
-            Ranges = ranges;
+            Ranges = paragraphRanges;
             Label = label;
             MarkerStartTime = markerStartTime;
             MarkerDuration = markerDuration;
-            MarkerEndTransitionDuration = endTransitionDuration;
+            MarkerEndTransitionDuration = markerEndTransitionDuration;
         }
 
         /// <summary>
