@@ -41,6 +41,7 @@ using Bradano.RenreRix.Services.Meps.JWMedia;
 using Bradano.RenreRix.Services.Meps.JWPub;
 using Bradano.RenreRix.Services.UserData;
 using Bradano.RenreRix.Services.YearText;
+using Android.App;
 using Xunit;
 using PublicationKey = Bradano.RenreRix.Meps.JWPub.PublicationKey;
 
@@ -154,6 +155,67 @@ namespace Bradano.RenreRix.Tests
             var card = await AppServices.Get<IMediaCollection>().GetMediaCardAsync(key);
             Assert.Equal((MediaSource.Jwpub, TimeSpan.FromSeconds(30)), (card.Source, card.Duration));
             Assert.True(File.Exists(card.FilePath));
+        }
+
+        [Fact]
+        public async Task TheYearTextIsFetchedWithoutItsLinksAndKeptForOffline()
+        {
+            AppServices.Start();
+            var server = new LocalServer((context, n) => LocalServer.WriteAsync(context, "{\"content\": \"<p>Be <a href='/x'>joyful</a></p>\"}"));
+            AndroidDevice.HostMap["online-library.example"] = server.BaseUri;
+            var english = AppServices.Get<IMepsUnit>().GetLanguage("E");
+            var yearText = AppServices.Get<IYearTextService>();
+            try
+            {
+                Assert.Equal("<p>Be joyful</p>", (await yearText.GetYearTextAsync(2024, english)).Markup);
+                server.Dispose();
+                Assert.Equal("<p>Be joyful</p>", (await yearText.GetYearTextAsync(2024, english)).Markup);
+                Assert.Null((await yearText.GetYearTextAsync(2023, english)).Markup);
+            }
+            finally
+            {
+                server.Dispose();
+                AndroidDevice.HostMap.TryRemove("online-library.example", out _);
+            }
+        }
+
+        [Fact]
+        public async Task ARemoteImageIsCachedByItsName()
+        {
+            AppServices.Start();
+            var image = new byte[] { 0xFF, 0xD8, 1, 2, 3 };
+            var server = new LocalServer(async (context, n) =>
+            {
+                await context.Response.OutputStream.WriteAsync(image);
+                context.Response.Close();
+            });
+            var uri = new Uri($"https://{HttpTests.MapHost(server.BaseUri)}/assets/tile_{Guid.NewGuid():N}.jpg");
+            var cache = AppServices.Get<IRemoteImageCache>();
+
+            var path = await cache.FetchImage(uri).ToTask().WaitAsync(Wait);
+            server.Dispose();
+
+            Assert.Equal(Path.Combine(RenviniaFileStorage.TilesFolderPath, Path.GetFileName(uri.AbsolutePath)), path);
+            Assert.Equal(image, File.ReadAllBytes(path));
+            Assert.Equal(path, await cache.FetchImage(uri).ToTask().WaitAsync(Wait));
+        }
+
+        [Fact]
+        public async Task AnUpgradeFromAnOldBuildRunsItsSteps()
+        {
+            AppServices.Start();
+            var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ivtg_E_00_r240P.mp4");
+            File.WriteAllBytes(file, new byte[] { 1 });
+            var trackZero = new MediaKey.Builder { KeySymbol = "ivtg", MepsLanguage = 0, Track = 0, MediaType = MediaType.Video };
+            var media = AppServices.Get<IMediaCollection>();
+            await media.RegisterMediaAsync(trackZero, new VideoMetadata { Title = "Teach", Source = MediaSource.Mediator }, await AppServices.Get<IFileStorage>().GetFile(file));
+            var imageCache = Directory.CreateDirectory(Path.Combine(RenviniaFileStorage.DataFolderPath, "..", "ImageLoaderCache")).FullName;
+
+            await AppServices.Get<IAppInstallationService>().OnAppInstalledAsync(40000, 200000);
+
+            trackZero.Track = -1;
+            Assert.Equal("Teach", (await media.GetMediaCardAsync(trackZero)).Title);
+            Assert.False(Directory.Exists(imageCache));
         }
 
         [Fact]
