@@ -46,7 +46,7 @@ namespace Bradano.RenreRix.Tests
                 Item("ivt", 1, false), Item("cr", 1, true), Item("cr", 12, true)),
         };
 
-        private static Task Answer(HttpListenerContext context, int _)
+        internal static Task Answer(HttpListenerContext context, int _)
         {
             if (!Files.TryGetValue(context.Request.Url.AbsolutePath, out var body))
                 context.Response.StatusCode = 404;

@@ -180,6 +180,26 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
+        public async Task TheMediatorDownloadsALanguageWhenItsMediaIsFirstAskedFor()
+        {
+            AppServices.Start();
+            using var server = new LocalServer(MediatorTests.Answer);
+            AndroidDevice.HostMap["app.cdn.example"] = server.BaseUri;
+            try
+            {
+                var english = AppServices.Get<IMepsUnit>().GetLanguage("E");
+                var releases = await AppServices.Get<IRenviniaMediator>().GetConventionReleases(english, 1).ToTask().WaitAsync(Wait);
+
+                Assert.Equal("cr 1", Assert.Single(releases).Title);
+                Assert.Equal(new[] { 1, 12 }, await AppServices.Get<IRenviniaMediator>().GetConventionReleaseDays(english).ToTask());
+            }
+            finally
+            {
+                AndroidDevice.HostMap.TryRemove("app.cdn.example", out _);
+            }
+        }
+
+        [Fact]
         public async Task ARemoteImageIsCachedByItsName()
         {
             AppServices.Start();
