@@ -63,9 +63,15 @@ namespace Android.App
     /// </summary>
     public class Activity : Context
     {
-        private View _contentView;
+        public Activity()
+        {
+            Window = new Window(this);
+        }
 
         public Intent Intent { get; set; }
+
+        /// <summary>The activity's window, holding its content view attached while the activity lives.</summary>
+        public Window Window { get; }
 
         public Application Application => AndroidDevice.Application;
 
@@ -89,9 +95,11 @@ namespace Android.App
 
         public void StartActivityForResult(Intent intent, int requestCode) => AndroidDevice.StartActivity(intent, this, requestCode);
 
-        public void SetContentView(int layoutResID) => _contentView = LayoutInflater.From(this).Inflate(layoutResID, null, false);
+        public void SetContentView(int layoutResID) => SetContentView(LayoutInflater.From(this).Inflate(layoutResID, null, false));
 
-        public T FindViewById<T>(int id) where T : View => _contentView?.FindViewById(id) as T;
+        public void SetContentView(View view) => Window.SetContentView(view);
+
+        public T FindViewById<T>(int id) where T : View => Window.ContentView?.FindViewById(id) as T;
 
         public void RunOnUiThread(Action action) => AndroidDevice.Post(action);
 
@@ -108,6 +116,7 @@ namespace Android.App
                 Application.Notify(c => c.OnActivityPaused(this));
                 Application.Notify(c => c.OnActivityStopped(this));
                 OnDestroy();
+                Window.SetContentView(null);
                 Application.Notify(c => c.OnActivityDestroyed(this));
             });
         }

@@ -33,6 +33,10 @@ namespace Android.Content
 
         public virtual ContentResolver ContentResolver { get; } = new ContentResolver();
 
+        public Resources Resources { get; } = new Resources();
+
+        public TypedArray ObtainStyledAttributes(Android.Util.IAttributeSet set, int[] attrs) => new TypedArray(attrs.Length);
+
         public Java.IO.File FilesDir => AndroidDevice.Folder("data", "data", PackageName, "files");
 
         public Java.IO.File CacheDir => AndroidDevice.Folder("data", "data", PackageName, "cache");

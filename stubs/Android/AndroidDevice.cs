@@ -29,6 +29,9 @@ namespace Android.App
 
         public static string PackageName { get; set; } = "bradano.renrerix";
 
+        /// <summary>The screen the app's windows fill.</summary>
+        public static Android.Util.DisplayMetrics Display { get; } = new Android.Util.DisplayMetrics();
+
         public static string VersionName { get; set; } = "1.0";
 
         public static long VersionCode { get; set; } = 1;
