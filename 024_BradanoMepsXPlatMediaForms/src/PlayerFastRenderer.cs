@@ -2,8 +2,6 @@ using System;
 using System.ComponentModel;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
-using System.Simplified;
-using System.Threading.Tasks.Simplified;
 using Android.Content;
 using AndroidX.Core.View;
 using Bradano.Meps.XPlat.Media.Controls;

@@ -21,6 +21,23 @@ namespace Bradano.Meps.XPlat.Media.Models
         Png,
 
         /// <summary>
+        /// GIF image format.
+        /// </summary>
+        Gif,
+
+        /// <summary>
+        /// BMP image format.
+        /// </summary>
+        Bmp,
+
+        /// <summary>
+        /// The upper-case spellings other callers use for the same formats.
+        /// </summary>
+        JPEG = Jpeg,
+        PNG = Png,
+        GIF = Gif,
+
+        /// <summary>
         /// HEIC image format.
         /// </summary>
         HeicImage,

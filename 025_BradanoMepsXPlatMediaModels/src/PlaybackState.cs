@@ -23,6 +23,11 @@ namespace Bradano.Meps.XPlat.Media.Models
         /// <summary>
         /// Playback has ended.
         /// </summary>
-        Ended,
+        Completed,
+
+        /// <summary>
+        /// Playback has ended (the page view model's spelling).
+        /// </summary>
+        END = Completed,
     }
 }

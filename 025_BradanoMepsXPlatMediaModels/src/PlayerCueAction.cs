@@ -11,8 +11,18 @@ namespace Bradano.Meps.XPlat.Media.Models
         None,
 
         /// <summary>
+        /// Plays on past the cue (the page's spelling of <see cref="None"/>).
+        /// </summary>
+        PlayOnCue = None,
+
+        /// <summary>
         /// Pauses the video.
         /// </summary>
         Pause,
+
+        /// <summary>
+        /// Pauses the video (the page's spelling of <see cref="Pause"/>).
+        /// </summary>
+        PauseOnCue = Pause,
     }
 }

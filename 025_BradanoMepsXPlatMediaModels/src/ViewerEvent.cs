@@ -8,6 +8,11 @@ namespace Bradano.Meps.XPlat.Media.Models
         /// <summary>
         /// Controls visibility toggle, if applicable.
         /// </summary>
-        ToggleControls,
+        Clicked,
+
+        /// <summary>
+        /// The page's name for the same event: a click toggles the page's UI.
+        /// </summary>
+        UiVisibilityChanged = Clicked,
     }
 }

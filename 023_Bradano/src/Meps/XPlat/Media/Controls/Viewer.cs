@@ -10,7 +10,6 @@ using Android.OS;
 using Android.Runtime;
 using Android.Util;
 using Android.Views;
-using Android.Views.Animations;
 using Android.Widget;
 
 using Glide = Bumptech.Glide.Glide;

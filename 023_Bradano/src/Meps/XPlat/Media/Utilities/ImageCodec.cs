@@ -8,5 +8,6 @@ namespace Bradano.Meps.XPlat.Media.Utilities
         Jpeg,
         Png,
         Heic,
+        Gif,
     }
 }
