@@ -16,11 +16,11 @@ namespace AndroidX.RecyclerView.Widget
         {
         }
 
-        public LayoutManager Layout { get; private set; }
+        public LayoutManager CurrentLayoutManager { get; private set; }
 
         public Adapter CurrentAdapter { get; private set; }
 
-        public void SetLayoutManager(LayoutManager layout) => Layout = layout;
+        public void SetLayoutManager(LayoutManager layout) => CurrentLayoutManager = layout;
 
         public void SetAdapter(Adapter adapter)
         {

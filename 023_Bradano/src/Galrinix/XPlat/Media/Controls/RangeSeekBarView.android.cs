@@ -315,12 +315,13 @@ namespace Bradano.Meps.XPlat.Media.Controls
         void ResetPositionForHandles()
         {
             // Handles with no value yet default to the ends of the track. Until the duration is
-            // set, a set value divides by zero and gives NaN or Infinity.
+            // set, a set value divides by zero and gives NaN or Infinity. Trim handles are placed
+            // over 0.._pixelRangeMax, the range a drag maps back to time.
             var startHandlePosition  = LeftHandle != null && LeftHandle.ValueInitialized
-                ? LeftHandle.Value / _duration * _timelineWidth
+                ? LeftHandle.Value / _duration * _pixelRangeMax
                 : 0;
             var endHandlePosition  = RightHandle != null && RightHandle.ValueInitialized
-                ? Math.Min(_pixelRangeMax, RightHandle.Value / _duration * (_timelineWidth - _handleWidth))
+                ? Math.Min(_pixelRangeMax, RightHandle.Value / _duration * _pixelRangeMax)
                 : _pixelRangeMax;
             var positionBarPosition  = PositionBar != null && PositionBar.ValueInitialized
                 ? PositionBar.Value / _duration * _timelineWidth + _handleWidth

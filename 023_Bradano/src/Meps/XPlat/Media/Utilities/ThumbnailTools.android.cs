@@ -69,7 +69,7 @@ namespace Bradano.Meps.XPlat.Media.Utilities
             // here as well.
             var thumbnailsArr = await CreateAsync(source, offsets, width, height, compression)
                 .ConfigureAwait(false);
-            return thumbnailsArr[1];
+            return thumbnailsArr.TryGetValue(1, out var thumbnail) ? thumbnail : null;
         }
 
         private static async Task<IDictionary<T, Stream>> PlatformCreateAsync<T>(
