@@ -140,6 +140,7 @@ namespace Android.Content
 
     public class Intent : Java.Lang.Object
     {
+        public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionGetContent = "android.intent.action.GET_CONTENT";
         public const string ActionSend = "android.intent.action.SEND";
@@ -148,6 +149,7 @@ namespace Android.Content
         public const string ActionMediaEject = "android.intent.action.MEDIA_EJECT";
         public const string ActionMediaMounted = "android.intent.action.MEDIA_MOUNTED";
         public const string CategoryOpenable = "android.intent.category.OPENABLE";
+        public const string CategoryLauncher = "android.intent.category.LAUNCHER";
         public const string ExtraStream = "android.intent.extra.STREAM";
         public const string ExtraMimeTypes = "android.intent.extra.MIME_TYPES";
 

@@ -7,12 +7,13 @@ namespace Android.Util
     {
     }
 
+    /// <summary>The same screen as Xamarin.Essentials' DeviceDisplay stand-in describes.</summary>
     public class DisplayMetrics : Java.Lang.Object
     {
-        public float Density { get; set; } = 2f;
+        public float Density { get; set; } = 2.625f;
 
-        public int WidthPixels { get; set; } = 720;
+        public int WidthPixels { get; set; } = 1080;
 
-        public int HeightPixels { get; set; } = 1280;
+        public int HeightPixels { get; set; } = 1920;
     }
 }

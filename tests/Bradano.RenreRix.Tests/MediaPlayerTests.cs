@@ -102,15 +102,16 @@ namespace Bradano.RenreRix.Tests
             var native = Show(trimmer, new TrimmerFastRenderer(_activity));
             await Until(() => native.LeftHandle.Position > 0);
 
-            // The handles run over 696 of the 720 pixels (the right handle is 24 wide), so 69.6 pixels are one second of the ten.
-            Drag(native, native.LeftHandle.Position + 12, 69.6f);
-            Drag(native, native.RightHandle.Position + 12, -69.6f);
+            // The handles run over the trimmer's width less one handle: a tenth of that is one second of the ten.
+            var second = (native.Width - native.LeftHandle.Width) / 10f;
+            Drag(native, native.LeftHandle.Position + 1, second);
+            Drag(native, native.RightHandle.Position + 1, -second);
             Assert.Equal((3000, 7000), (Math.Round(trimmer.StartOffset.TotalMilliseconds, 3), Math.Round(trimmer.EndOffset.TotalMilliseconds, 3)));
 
             // A new layout places the handles from their times; dragging back gives the start time it began with.
             OnMain(native.RequestLayout);
             OnMain(() => { });
-            Drag(native, native.LeftHandle.Position + 12, -69.6f);
+            Drag(native, native.LeftHandle.Position + 1, -second);
             Assert.Equal(2000, Math.Round(trimmer.StartOffset.TotalMilliseconds, 3));
         }
 
