@@ -21,7 +21,7 @@ namespace Bradano.RenreRix.Tests
 {
     // Changes ReactiveUI's main thread for the whole process, so it runs after the other test classes.
     [CollectionDefinition("Media", DisableParallelization = true)]
-    public class MediaCollection
+    public class MediaControlsCollection
     {
     }
 
