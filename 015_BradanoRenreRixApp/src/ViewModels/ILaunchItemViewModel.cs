@@ -1,4 +1,3 @@
-using Bradano.RenreRix.App.Localization;
 using Bradano.RenreRix.App.ViewModels.Library;
 using ReactiveUI;
 using System.Reactive;

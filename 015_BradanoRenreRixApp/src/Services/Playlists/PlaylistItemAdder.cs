@@ -323,7 +323,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                         return Observable.StartWith(
                             entry.Item1.References
                                 .SelectMany(references => references
-                                    .Where(reference => reference.Selected && reference.ReferenceType != MediaReferenceType.External)
+                                    .Where(reference => reference.Selected && reference.ReferenceType != MediaReferenceType.Video)
                                     .Select(reference => (reference, null as PlaylistItemParagraphMarker, true))),
                             new[] { entry });
                     })).ToList();
@@ -341,7 +341,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                     // "first", range separator, "last", and each internal reference becomes its
                     // own image item.
                     var groups = markerGroup
-                        .GroupAdjacent(marker => marker.Item1.ReferenceType != MediaReferenceType.Internal)
+                        .GroupAdjacent(marker => marker.Item1.ReferenceType != MediaReferenceType.Image)
                         .ToList();
                     var lastGroup = groups.Last();
 
@@ -355,7 +355,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                                 // end action.
                                 var groupEndAction = group != lastGroup ? EndAction.Continue : (EndAction?)null;
 
-                                if (group.First().Item1.ReferenceType != MediaReferenceType.Internal)
+                                if (group.First().Item1.ReferenceType != MediaReferenceType.Image)
                                 {
                                     return new[]
                                     {
@@ -523,7 +523,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                 if (endAction == null)
                 {
                     var defaultEndAction = await this._playlistPreferences.DefaultEndAction.FirstAsync();
-                    endAction = defaultEndAction == EndAction.Stop ? EndAction.Pause : defaultEndAction;
+                    endAction = defaultEndAction == EndAction.Stop ? EndAction.Freeze : defaultEndAction;
                 }
 
                 return await destination.AddIndependentPlaylistItemAsync(
@@ -547,7 +547,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
             return markers.Select(marker => marker.References)
                 .Merge()
                 .SelectMany(images => images)
-                .Where(reference => reference.ReferenceType == MediaReferenceType.Internal && reference.Selected)
+                .Where(reference => reference.ReferenceType == MediaReferenceType.Image && reference.Selected)
                 .SelectMany(image => AddImageFromMarkerAsync(image, playlist))
                 .Scan(Enumerable.Empty<IPlaylistItem>(), (accum, next) => accum.Concat(new[] { next }));
         }

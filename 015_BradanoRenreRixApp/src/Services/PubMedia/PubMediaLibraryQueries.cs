@@ -20,7 +20,6 @@ using Bradano.Meps.RenreRix.Userdata.Locations;
 using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.PubMedia;
-using Bradano.Meps.PubMedia.Ext;
 using Bradano.Meps.PubMedia.Metadata;
 using Bradano.Meps.PubMedia.Query;
 using Bradano.Meps.XPlat.Http;

@@ -9,7 +9,6 @@ using Bradano.RenreRix.Services.Catalog;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Bradano.RenreRix.App.Services.Library;
-using Bradano.RenreRix.App.Services.Library.ViewModels;
 using System.Reactive.Linq;
 using Bradano.RenreRix.Core.Primitives;
 

@@ -18,6 +18,7 @@ using Bradano.RenreRix.App.Services.PubMedia;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Core.Helpers;
 using Bradano.RenreRix.Core.IO;
+using IFileStorage = Bradano.Meps.XPlat.IO.IFileStorage;
 using Bradano.RenreRix.IO;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;

@@ -9,16 +9,12 @@ using ReactiveUI;
 
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.ViewModels.Library;
-using Bradano.RenreRix.App.Views;
-using Bradano.RenreRix.IO.Catalog;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
-using Bradano.RenreRix.Services.JWPub;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Services.Meps.JWPub;
 using Bradano.RenreRix.Services.Meps.JWMedia;
-using Bradano.RenreRix.Services.Messages;
 using Bradano.Meps.Jwpub.Entity;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.Mediator;

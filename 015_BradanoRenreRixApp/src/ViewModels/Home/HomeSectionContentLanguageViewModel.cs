@@ -9,10 +9,10 @@ using Bradano.RenreRix.App.Services.MepsUnit;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Meps.Unit;
 using MepsLanguage = Bradano.Meps.MepsUnit.Entity.Language;
-using Settings = Plugin.Settings.Abstractions.ISettings;
 
 
 namespace Bradano.RenreRix.App.ViewModels.Home {
+	using Settings = Plugin.Settings.Abstractions.ISettings;
 
 	/// <summary>
 	/// Unlike the publication browser version, this one subscribes itself and always persists the

@@ -10,10 +10,10 @@ using Bradano.RenreRix.App.Services.MepsUnit;
 using Bradano.RenreRix.App.ViewModels;
 using Bradano.RenreRix.Meps.Unit;
 using MepsLanguage = Bradano.Meps.MepsUnit.Entity.Language;
-using Settings = Plugin.Settings.Abstractions.ISettings;
 
 
 namespace Bradano.RenreRix.App.ViewModels.Library {
+	using Settings = Plugin.Settings.Abstractions.ISettings;
 
 	internal sealed class PublicationBrowserLanguageViewModel : ReactiveObject,
 		IContentLanguageViewModel {

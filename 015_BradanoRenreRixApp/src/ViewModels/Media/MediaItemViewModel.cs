@@ -19,7 +19,6 @@ using Bradano.RenreRix.App.Services.Gatekeeper;
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Library;
-using Bradano.RenreRix.App.ViewModels.Location;
 using Bradano.RenreRix.App.ViewModels.Navigation;
 using Bradano.RenreRix.App.ViewModels.Playlists;
 using Bradano.RenreRix.App.ViewModels.Settings;
@@ -39,6 +38,7 @@ using ReactiveUI.Fody.Helpers;
 using Bradano.RenreRix.Core;
 using Bradano.RenreRix.Core.Helpers;
 using Bradano.RenreRix.Core.IO;
+using IFileStorage = Bradano.Meps.XPlat.IO.IFileStorage;
 
 namespace Bradano.RenreRix.App.ViewModels.Media
 {

@@ -195,7 +195,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
         /// The created view-model is pushed to NavigateToVideos; the view layer subscribed to it
         /// does the navigation.
         /// </summary>
-        private void NavigateToVideoCategory(ICategory category, Meps.MepsUnit.Entity.Language contentLanguage)
+        private void NavigateToVideoCategory(ICategory category, Bradano.Meps.MepsUnit.Entity.Language contentLanguage)
         {
             _navigateToVideos.OnNext(_launchItemGenerator.CreateVideoCategory(category, contentLanguage));
         }

@@ -1,4 +1,3 @@
-using RenreRix.Core;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,7 +99,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
         /// The position is an index into playerItems, and 0 starts at the first item. The playMode
         /// sets how playback moves through the list, and it defaults to All.
         /// </summary>
-        IPlayerViewModel CreateForPlaylist(IReadOnlyList<IPlaylistPlayerItemViewModel> playerItems, PlayMode playMode = PlayMode.All, int position = 0);
+        IPlayerViewModel CreateForPlaylist(IReadOnlyList<IPlaylistPlayerItemViewModel> playerItems, PlayMode playMode = PlayMode.Default, int position = 0);
 
         /// <summary>
         /// Only this overload returns an observable, and the others return an item straight away.

@@ -1,8 +1,6 @@
 using CommonServiceLocator;
-using RenreRix.Core.ExtensionMethods;
 using Plugin.Settings.Abstractions;
 using Prism.Events;
-using Bradano.RenreRix.App.ApplicationStorage;
 using Bradano.RenreRix.App.Library;
 using Bradano.RenreRix.App.Media;
 using Bradano.RenreRix.App.Navigation;
@@ -10,9 +8,7 @@ using Bradano.RenreRix.App.Player;
 using Bradano.RenreRix.App.Player.Markers;
 using Bradano.RenreRix.App.Playlists;
 using Bradano.RenreRix.App.ViewModels.Library;
-using Bradano.RenreRix.App.Navigation.Verses;
 using Bradano.RenreRix.App.Services.Playlists;
-using Bradano.RenreRix.IO.FilePlayLogging;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Mediator;
@@ -29,8 +25,6 @@ using Bradano.Meps.RenreRix.Userdata.Locations;
 using Bradano.Meps.RenreRix.Userdata.Playlists;
 using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.MepsUnit.Entity;
-using Bradano.Meps.MepsUnit.Primitives;
-using Bradano.Meps.PubMedia.Models;
 using Bradano.Meps.PubMedia.Metadata;
 using Bradano.Meps.XPlat.Media.Models;
 using MediaType = Bradano.Meps.FinderUriGenerator.Identifiers.MediaType;
@@ -39,6 +33,8 @@ using System.Reactive.Linq;
 using Bradano.RenreRix.App.Services.PubMedia;
 using Bradano.RenreRix.App.ViewModels.Playlists;
 using Bradano.RenreRix.App.Strings;
+
+using PlayerEvent = Bradano.RenreRix.App.Player.PlayerEvent;
 
 namespace Bradano.RenreRix.App.ViewModels.Player
 {
@@ -396,7 +392,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 		/// <summary>
 		/// Position is the starting index into playerItems; this method does no range check.
 		/// </summary>
-		public IPlayerViewModel CreateForPlaylist(IReadOnlyList<IPlaylistPlayerItemViewModel> playerItems, PlayMode playMode = PlayMode.SinglePlay, int position = 0)
+		public IPlayerViewModel CreateForPlaylist(IReadOnlyList<IPlaylistPlayerItemViewModel> playerItems, PlayMode playMode = PlayMode.Default, int position = 0)
 		{
 			return new PlaylistPlayerViewModel(
 				playerItems,
@@ -442,7 +438,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
 			protected override void OnEndCurrentMedia()
 			{
-				Execute(PlayerAction.ClosePlayer);
+				Execute(PlayerAction.Exit);
 			}
 
 			protected override Task<IPlaylistSelectorViewModel> CreatePlaylistSelectorViewModelAsync()

@@ -248,7 +248,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                     }
 
                     case PlayerEvent.PlaybackEnded:
-                        Execute(PlayerAction.Close);
+                        Execute(PlayerAction.Exit);
                         break;
                 }
             }

@@ -16,14 +16,11 @@ using Xamarin.Essentials.Interfaces;
 using Bradano.RenreRix.App.Services.Playlists;
 using Bradano.RenreRix.App.Player.Markers;
 using Bradano.RenreRix.App.Player.Images;
-using Bradano.RenreRix.App.ViewModels.Player.Images;
 using System.Reactive.Subjects;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Collections.Generic;
 using Bradano.RenreRix.App.ViewModels.Player.Markers;
-using Bradano.RenreRix.App.ViewModels.Player.Dialogs;
-using Bradano.RenreRix.App.ViewModels.Player.Dialogs.Articles;
 
 namespace Bradano.RenreRix.App.ViewModels.Player
 {
@@ -410,14 +407,14 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
                 // In loop and random modes each item's own end action is ignored and playback
                 // always advances.
-                if (_playMode == PlayMode.Loop || _playMode == PlayMode.Random)
+                if (_playMode == PlayMode.Loop || _playMode == PlayMode.Shuffle)
                 {
-                    action = PlaylistItemEndAction.Advance;
+                    action = PlaylistItemEndAction.Continue;
                 }
 
                 switch (action)
                 {
-                    case PlaylistItemEndAction.Advance:
+                    case PlaylistItemEndAction.Continue:
                         // At the last item, advancing hands the end of the media to the player.
                         if (CanSelectNext)
                         {
@@ -429,7 +426,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                         }
                         break;
 
-                    case PlaylistItemEndAction.AdvanceUnconditionally:
+                    case PlaylistItemEndAction.Freeze:
                         Execute(PlayerAction.EndMedia);
                         break;
 

@@ -12,7 +12,6 @@ using Bradano.RenreRix.App.Reactive;
 using Bradano.RenreRix.App.Services.Playlists;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Player;
-using Bradano.RenreRix.Core.Reactive;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services;
 using Bradano.RenreRix.Services.Extensions;
@@ -408,7 +407,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
                                 (
                                     _playerGenerator
                                         .CreateForPlaylist(playablePlaylistItems 
-                                                            ,PlayMode.Playlist 
+                                                            ,PlayMode.Default 
                                                             ,0
                                         ),
                                     false
@@ -638,7 +637,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
             {
             }
 
-            public ReactiveCommand<Unit, Interaction.ISimpleOptionMenuViewModel> ShowMoreMenu { get; }
+            public ReactiveCommand<Unit, App.Interaction.ISimpleOptionMenuViewModel> ShowMoreMenu { get; }
         }
     }
 }

@@ -15,7 +15,6 @@ using Bradano.Meps.RenreRix.Userdata.Playlists;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.XPlat.IO;
-using Bradano.Meps.XPlat.Plugins.Media;
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Playlists;
 using Bradano.RenreRix.App.Services.Playlists;
@@ -25,9 +24,7 @@ using Bradano.RenreRix.IO;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.References;
 using Bradano.RenreRix.Services.UserData;
-using RenreRix.Core;
 using Bradano.Meps.RenreRix.Catalog;
-using Bradano.Meps.RenreRix.Catalog.Entity;
 using Bradano.Meps.PubMedia;
 
 namespace Bradano.RenreRix.App.ViewModels.Playlists
@@ -448,7 +445,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
             }
 
             /// <summary>
-            /// Any value not listed, including Loop, is shown with the repeat label.
+            /// Any value not listed, including Repeat, is shown with the repeat label.
             /// </summary>
             private static string GetEndActionLabel(PlaylistItemEndAction endAction)
             {
@@ -472,7 +469,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
                     PlaylistItemEndAction.Stop => Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Stop,
                     PlaylistItemEndAction.Continue => Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Continue,
                     PlaylistItemEndAction.Freeze => Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Freeze,
-                    PlaylistItemEndAction.Loop => Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Loop,
+                    PlaylistItemEndAction.Repeat => Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Repeat,
                     _ => throw new ArgumentException($"Unknown end action with value {(int)endAction}")
                 };
             }
@@ -488,7 +485,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
                     Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Stop => PlaylistItemEndAction.Stop,
                     Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Continue => PlaylistItemEndAction.Continue,
                     Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Freeze => PlaylistItemEndAction.Freeze,
-                    Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Loop => PlaylistItemEndAction.Loop,
+                    Bradano.Meps.RenreRix.Userdata.Playlists.EndAction.Repeat => PlaylistItemEndAction.Repeat,
                     _ => throw new ArgumentException($"Unknown end action with value {(int)endAction}")
                 };
             }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ReactiveUI;
 using Bradano.RenreRix.App;
-using Bradano.RenreRix.App.CollectionViewModels;
 using Bradano.RenreRix.App.Media;
 using Bradano.RenreRix.App.Publications;
 using Bradano.RenreRix.App.Reactive;
@@ -17,8 +16,8 @@ using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.MepsUnit.Entity;
 using System;
 using System.Reactive.Linq;
-using SignsCollection = System.Collections.Generic.IEnumerable<ListGroup<object>>;
-using SignsConnectableObservable = System.Reactive.Subjects.IConnectableObservable<ListGroup<object>[]>;
+using SignsCollection = System.Collections.Generic.IEnumerable<Bradano.RenreRix.App.ListGroup<object>>;
+using SignsConnectableObservable = System.Reactive.Subjects.IConnectableObservable<Bradano.RenreRix.App.ListGroup<object>[]>;
 using Bradano.RenreRix.App.Strings;
 
 namespace Bradano.RenreRix.App.ViewModels.Publications

@@ -7,9 +7,6 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
-using Bradano.RenreRix.App.ViewModels.Infrastructure;
-using Bradano.RenreRix.App.ViewModels.Launch;
-using Bradano.RenreRix.App.ViewModels.Publications.Generation;
 using Bradano.RenreRix.Meps.Unit;
 
 /// <summary>

@@ -59,7 +59,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
             // Tiles need both a root whose child schema is numbered songs and a publication with
             // songbook documents.
             SectionType = IsNumberViewType(rootNode) && _isSongbook
-                ? PubSectionType.SongTiles
+                ? PubSectionType.Grid
                 : PubSectionType.List;
 
             // Sets IsSelected on the main thread scheduler and emits true.
@@ -87,7 +87,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
 
             // Null items, and media items that are not IMediaItemViewModel, are skipped. The grid
             // collection is replaced on the main thread, not appended to.
-            if (SectionType is PubSectionType.SongTiles)
+            if (SectionType is PubSectionType.Grid)
             {
                 Observable.Return(childViewModels.SelectMany(group
                     => group.ChildItems.Select(item => item?.MediaItem).OfType<IMediaItemViewModel>()))

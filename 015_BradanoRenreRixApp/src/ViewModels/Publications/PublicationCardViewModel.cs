@@ -8,7 +8,6 @@ using Bradano.RenreRix.App.Publications;
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.Services.MepsUnit;
 using Bradano.RenreRix.App.ViewModels.Library;
-using Bradano.RenreRix.App.ViewModels.Launch;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Catalog;

@@ -3,6 +3,7 @@ using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Publications;
 using Bradano.RenreRix.App.Services.MepsUnit;
 using Bradano.RenreRix.Core.Helpers;
+using Bradano.RenreRix.Core.Utilities;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
 
@@ -55,7 +56,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
         }
 
         public static PublicationLanguageItemViewModel FromCatalogedPublication(
-            Meps.RenreRix.Catalog.ICatalogPublication catalogItem,
+            Bradano.Meps.RenreRix.Catalog.ICatalogPublication catalogItem,
             IPublicationItemViewModel publication,
             IMepsUnit mepsUnit
         )

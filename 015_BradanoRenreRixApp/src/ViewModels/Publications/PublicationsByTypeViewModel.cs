@@ -11,7 +11,6 @@ using DynamicData;
 using Prism.Events;
 using ReactiveUI;
 using Bradano.RenreRix.App.Publications;
-using Bradano.RenreRix.App.Services.Catalog;
 using Bradano.RenreRix.App.Services.Coaching;
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.Strings;
@@ -22,7 +21,6 @@ using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Library;
 using Bradano.Meps.RenreRix.Catalog;
-using Bradano.Meps.RenreRix.Catalog.Rest.Models;
 
 namespace Bradano.RenreRix.App.ViewModels.Publications
 {

@@ -1,7 +1,5 @@
-using RenreRix.Core.ReactiveUI;
 using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
-using Bradano.RenreRix.App.IO;
 using System;
 using System.Collections.Generic;
 using System.Reactive;

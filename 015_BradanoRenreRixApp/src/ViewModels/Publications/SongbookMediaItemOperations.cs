@@ -116,7 +116,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
 
         public Task<IPlayerViewModel> CreateLocalPlayer(
             IMediaCard mediaCard,
-            Interaction.IDialogInteractionViewModel interactions)
+            App.Interaction.IDialogInteractionViewModel interactions)
         {
             return this._playerViewModelGenerator.FromInstalledPublicationDocument(
                 this._publication,
@@ -125,7 +125,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                 this._document);
         }
 
-        public async Task<IPlayerViewModel> CreateStreamingPlayer(Interaction.IDialogInteractionViewModel interactions)
+        public async Task<IPlayerViewModel> CreateStreamingPlayer(App.Interaction.IDialogInteractionViewModel interactions)
         {
             // The guard comes from the stream settings option for these interactions. That is why
             // the caller passes no guard here, unlike QueryRemoteMedia.
@@ -149,7 +149,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
         }
 
         public Task<IEnumerable<IMediaFile>> QueryRemoteMedia(
-            Interaction.IDialogInteractionViewModel interactions,
+            App.Interaction.IDialogInteractionViewModel interactions,
             IConditionalExecutor guard)
         {
             return this._remoteOperations.GetRemoteMedia(this._multimedia, interactions, guard)

@@ -1,6 +1,5 @@
 using System;
 using System.Reactive.Subjects;
-using Bradano.RenreRix.App.ViewModels.History;
 
 namespace Bradano.RenreRix.App.ViewModels.Home.Meetings
 {

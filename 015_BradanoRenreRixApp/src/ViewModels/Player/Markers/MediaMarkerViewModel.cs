@@ -36,7 +36,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
 
         public IObservable<Bradano.RenreRix.App.Player.Images.IImageViewerViewModel> OpenImage { get; } = Observable.Never<Bradano.RenreRix.App.Player.Images.IImageViewerViewModel>();
 
-        public IObservable<Publications.Toc.IPublicationTocViewModel> OpenPublication { get; } = Observable.Never<Publications.Toc.IPublicationTocViewModel>();
+        public IObservable<App.Publications.Toc.IPublicationTocViewModel> OpenPublication { get; } = Observable.Never<App.Publications.Toc.IPublicationTocViewModel>();
 
         public IObservable<IPlayerViewModel> OpenVideo { get; } = Observable.Never<IPlayerViewModel>();
 

@@ -170,5 +170,6 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
         /// Can never execute, so the throwing body is unreachable through the command.
         /// </summary>
         public ReactiveCommand<SharePositionDialogRequest, IShareCurrentPositionPromptViewModel> ShareLink { get; } = ReactiveCommand.Create<SharePositionDialogRequest, IShareCurrentPositionPromptViewModel>(_ => throw new InvalidOperationException(), Observable.Return(false));
+        public void SetReferencesShowing(bool showing) => throw new NotSupportedException();
     }
 }

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Plugin.Settings.Abstractions;
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Reactive;
-using Bradano.RenreRix.App.Releases;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Meps.Unit;

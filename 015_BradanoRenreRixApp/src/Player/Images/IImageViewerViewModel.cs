@@ -1,0 +1,14 @@
+using System.Reactive;
+using ReactiveUI;
+using Bradano.RenreRix.App.Playlists;
+
+namespace Bradano.RenreRix.App.Player.Images
+{
+    public interface IImageViewerViewModel
+    {
+        string Title { get; }
+        string ImagePath { get; }
+        
+        ReactiveCommand<Unit, IPlaylistSelectorViewModel> AddToPlaylistCommand { get; }
+    }
+}

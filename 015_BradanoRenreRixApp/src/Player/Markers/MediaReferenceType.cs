@@ -1,0 +1,12 @@
+namespace Bradano.RenreRix.App.Player.Markers
+{
+    public enum MediaReferenceType
+    {
+        Video,
+        Image,
+        None,
+        CrossReference,
+        ExtractReference,
+        Link,
+    }
+}

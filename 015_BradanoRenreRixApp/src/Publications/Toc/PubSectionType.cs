@@ -1,0 +1,11 @@
+namespace Bradano.RenreRix.App.Publications.Toc
+{
+    /// <summary>
+    /// Layout of a publication section.
+    /// </summary>
+    public enum PubSectionType
+    {
+        List,
+        Grid
+    }
+}
