@@ -53,7 +53,7 @@ namespace Bradano.RenreRix.App
                         .WhenAnyValue(vm => vm.MediaItem)
                         .Take(1)
                         .SelectMany(mediaItem => mediaItem?.Select?.Execute()
-                            ?? (pubItem.VisualState == LibraryItemVisualState.Download
+                            ?? (pubItem.VisualState == LibraryItemVisualState.Downloading
                                 ? Observable.Return(Unit.Default)
                                 : pubItem.Select.Execute())))
                     .DefaultIfEmpty(Unit.Default));

@@ -15,12 +15,11 @@ namespace Bradano.RenreRix.App.Strings
         {
             switch (resolveFrom)
             {
-                case MediaSideloadAttemptResult.CorruptedFile:
+                case MediaSideloadAttemptResult.FileCorrupt:
                     return AppResources.message_file_corrupted.Replace("{filename}", param.Filename);
-                case MediaSideloadAttemptResult.FileTypeNotSupported:
-                case MediaSideloadAttemptResult.PubMissing:
-                    // FileTypeNotSupported falls through and shares the missing-publication
-                    // message, filled with the symbol parsed from the filename.
+                case MediaSideloadAttemptResult.CorrespondingJwpubNotInstalled:
+                    // The missing-publication message, filled with the symbol parsed from the
+                    // filename.
                     return AppResources.message_file_missing_pub.Replace("{symbol}", param.PubSymbol);
             }
 
@@ -28,16 +27,15 @@ namespace Bradano.RenreRix.App.Strings
         }
 
         /// <summary>
-        /// Overload for results whose message needs no filename details; Success maps to the
-        /// not-recognized text exactly as written here.
+        /// Overload for results whose message needs no filename details.
         /// </summary>
         public string Resolve(MediaSideloadAttemptResult resolveFrom)
         {
             switch (resolveFrom)
             {
-                case MediaSideloadAttemptResult.Success:
+                case MediaSideloadAttemptResult.ItemNotKnown:
                     return AppResources.message_file_not_recognized;
-                case MediaSideloadAttemptResult.UnknownFilename:
+                case MediaSideloadAttemptResult.FileFormatNotSupported:
                     return AppResources.message_file_unknown_type;
             }
 

@@ -131,9 +131,14 @@ namespace Bradano.Meps.MepsUnit.Entity
     /// </summary>
     public sealed class BibleSectionInfo
     {
-        internal BibleSectionInfo(IList<int> bibleBooks) => BibleBooks = bibleBooks;
+        internal BibleSectionInfo(IList<int> bibleBooks, string title = null)
+        {
+            BibleBooks = bibleBooks;
+            Title = title;
+        }
 
         public IList<int> BibleBooks { get; }
+        public string Title { get; }
         public int FirstBook => BibleBooks[0];
     }
 }

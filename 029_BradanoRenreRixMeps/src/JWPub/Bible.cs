@@ -27,7 +27,9 @@ namespace Bradano.RenreRix.Meps.JWPub
             GetBookNumbers()
                 .GroupBy(book => book <= 39)
                 .OrderByDescending(division => division.Key)
-                .Select(division => new BibleSectionInfo(division.ToList()));
+                .Select((division, index) => new BibleSectionInfo(division.ToList(),
+                    // Titled by the Bible's top contents entries, one per section in order.
+                    GetPublicationViewItems().Where(item => item.ParentPublicationViewItemId == -1).ElementAtOrDefault(index)?.Title));
 
         public BibleBookNumber? ResolveBookNumber(BookNumber bookNumber) =>
             GetBookNumbers().Contains(bookNumber.Value) ? new BibleBookNumber(bookNumber.Value) : (BibleBookNumber?)null;

@@ -58,8 +58,8 @@ namespace Bradano.RenreRix.App.Services.Gatekeeper
             IConnectivity connectivity,
             IEventAggregator eventAggregator)
         {
-            bool IsCheckedPrompt(PromptOption option) => option == PromptOption.Yes;
-            bool IsRedirectPrompt(PromptOption option) => option == PromptOption.Redirect;
+            bool IsCheckedPrompt(PromptOption option) => option == PromptOption.JustOnce;
+            bool IsRedirectPrompt(PromptOption option) => option == PromptOption.Settings;
 
             // Starts false so the filter below ignores the initial value; only a later true
             // triggers navigation.
@@ -93,14 +93,14 @@ namespace Bradano.RenreRix.App.Services.Gatekeeper
                     GatekeeperClientExtensions.GatekeeperAsync(null),
                     guardsBySchemaKey));
 
-            // Redirect also returns false, since only Yes counts as confirmed; the change is not
+            // Settings also returns false, since only JustOnce counts as confirmed; the change is not
             // applied when the user jumps to settings.
             async Task<bool> PromptCellularGatekeeperAsync()
             {
                 var option = await interactions.Prompt.Handle(
                     isForStreaming
-                        ? PromptDialog.ConfirmBackgroundStreamEnableOrClearOnCellularAllTimePendingOrConnection
-                        : PromptDialog.ConfirmBackgroundDownloadEnableOrClearOnCellularAllTimePendingOrConnection);
+                        ? PromptDialog.StreamOverCellular
+                        : PromptDialog.DownloadOverCellular);
                 if (IsRedirectPrompt(option))
                 {
                     navigatedToSettings.OnNext(true);
@@ -111,11 +111,11 @@ namespace Bradano.RenreRix.App.Services.Gatekeeper
                 return isChecked;
             }
 
-            // Same rule as the cellular prompt: Yes confirms, Redirect requests settings
+            // Same rule as the cellular prompt: JustOnce confirms, Settings requests settings
             // navigation and declines.
             async Task<bool> PromptBackgroundGatekeeperAsync()
             {
-                var option = await interactions.Prompt.Handle(PromptDialog.ConfirmEnableBackgroundMode);
+                var option = await interactions.Prompt.Handle(PromptDialog.OfflineMode);
                 if (IsRedirectPrompt(option))
                 {
                     navigatedToSettings.OnNext(true);

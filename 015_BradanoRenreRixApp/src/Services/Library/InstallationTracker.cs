@@ -70,7 +70,7 @@ namespace Bradano.RenreRix.App.Services.Library
             if (await _installer.CheckForLocalAssociatedMediaAsync(pub))
             {
                 var result = await interactions.Prompt
-                    .Handle(PromptDialog.ConfirmPubExportRemoval);
+                    .Handle(PromptDialog.AssociatedMedia);
                 
                 if (result == PromptOption.Yes)
                     await _installer.UninstallAsync(pub, true);
@@ -93,7 +93,7 @@ namespace Bradano.RenreRix.App.Services.Library
 
                 _installer.InstallationStatusUpdates
                     .Where(update => 
-                        (update.Status is InstallationStatus.Installed || update.Status is InstallationStatus.Removed)
+                        (update.Status is InstallationStatus.Installed || update.Status is InstallationStatus.Uninstalled)
                         && update.Request.ItemType == InstallationItem.Media
                         && MediaKey.TryParse(update.Request.ItemKey, out var key)
                         && key.Equals(mediaKey))
@@ -110,7 +110,7 @@ namespace Bradano.RenreRix.App.Services.Library
 
                 _installer.InstallationStatusUpdates
                     .Where(update =>
-                        (update.Status is InstallationStatus.Installed || update.Status is InstallationStatus.Removed)
+                        (update.Status is InstallationStatus.Installed || update.Status is InstallationStatus.Uninstalled)
                         && update.Request.ItemType == InstallationItem.Publication
                         && PublicationKey.TryParse(update.Request.ItemKey, out var key)
                         && key.Equals(pubKey))
@@ -129,7 +129,7 @@ namespace Bradano.RenreRix.App.Services.Library
                     catch (InsufficientDiskSpaceException)
                     {
                         await interactions.Inform
-                            .Handle(InformDialog.InsufficientSpaceTitle);
+                            .Handle(InformDialog.InstallationFailedInsufficientSpace);
                     }
                     catch (Exception)
                     {
@@ -157,7 +157,7 @@ namespace Bradano.RenreRix.App.Services.Library
                             status == System.Net.HttpStatusCode.GatewayTimeout)
                         {
                             await interactions.Inform
-                                .Handle(InformDialog.ServerTimedOut);
+                                .Handle(InformDialog.RequestTimedOut);
                         }
                         else if (status.HasValue)
                         {
@@ -206,7 +206,7 @@ namespace Bradano.RenreRix.App.Services.Library
                             status == System.Net.HttpStatusCode.GatewayTimeout)
                         {
                             await interactions.Inform
-                                .Handle(InformDialog.ServerTimedOut);
+                                .Handle(InformDialog.RequestTimedOut);
                         }
                         else if (status.HasValue)
                         {
@@ -228,7 +228,7 @@ namespace Bradano.RenreRix.App.Services.Library
                 .Catch((InsufficientDiskSpaceException ex) =>
                 {
 
-                    return interactions.Inform.Handle(InformDialog.InsufficientSpaceTitle)
+                    return interactions.Inform.Handle(InformDialog.InstallationFailedInsufficientSpace)
                         .Select(_ => false);
                 })
                 .DefaultIfEmpty(false);
@@ -241,8 +241,8 @@ namespace Bradano.RenreRix.App.Services.Library
             // form as the request's ItemKey.
             return _installer.InstallationStatusUpdates
                 .Where(update => (update.Status is InstallationStatus.Downloading ||
-                    update.Status is InstallationStatus.CancelledByClient ||
-                    update.Status is InstallationStatus.FailedWithServerError ||
+                    update.Status is InstallationStatus.Canceled ||
+                    update.Status is InstallationStatus.Failed ||
                     update.Status is InstallationStatus.Installing) &&
                     update.Request.ItemKey == itemKey);
         }

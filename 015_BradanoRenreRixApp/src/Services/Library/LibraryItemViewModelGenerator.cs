@@ -147,7 +147,7 @@ namespace Bradano.RenreRix.App.Services.Library
                 chapterLocation.ChapterNumber.ToString(),
                 GetLanguageName(mediaKey, mepsUnit),
                 mediaKey,
-                MediaSource.HumanNavigation,
+                MediaSource.Jwpub,
                 StreamingFrom.TocGrid,
                 ImportableMediaItem.Create(multimedia, chapterLocation,
                     _serviceLocator.GetInstance<IMepsUnit>(),
@@ -184,7 +184,7 @@ namespace Bradano.RenreRix.App.Services.Library
                 title,
                 GetLanguageName(mediaKey, mepsUnit),
                 mediaKey,
-                MediaSource.HumanNavigation,
+                MediaSource.Jwpub,
                 StreamingFrom.MediaCategories,
                 ImportableMediaItem.Create(multimedia,
                     _serviceLocator.GetInstance<IMepsUnit>(),
@@ -310,7 +310,7 @@ namespace Bradano.RenreRix.App.Services.Library
         public IDocumentMediaItemViewModel CreateTocDocument(string title, string featureTitle, string imagePath, IPublication publication, Document document, Multimedia multimedia, IRemoteMediaOperations remoteOperations)
         {
             return new DocumentMediaItemViewModel(imagePath, featureTitle,
-                durationObservable: remoteOperations.GetDuration(multimedia),
+                duration: remoteOperations.GetDuration(multimedia),
                 CreateDocument(title, publication, document, multimedia, remoteOperations),
                 () => { });
         }
@@ -321,7 +321,7 @@ namespace Bradano.RenreRix.App.Services.Library
                 catalogItem,
                 _serviceLocator.GetInstance<IInstallationTracker>(),
                 _serviceLocator.GetInstance<IImageLocatorService>(),
-                publicationItemViewModel: CreatePublication(catalogItem));
+                publicationItem: CreatePublication(catalogItem));
         }
 
         /// <summary>

@@ -113,7 +113,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                         return await AddVideoAsync();
                     }
 
-                    var validSideloadResults = new[] { MediaSideloadAttemptResult.CreatedFromVideo, MediaSideloadAttemptResult.CreatedFromAudio };
+                    var validSideloadResults = new[] { MediaSideloadAttemptResult.SuccessfullySideloaded, MediaSideloadAttemptResult.PreviousInstallationOverwritten };
 
                     var tempFolder = await _fileStorage.GetFolder(RenviniaFileStorage.TempFolderPath).ConfigureAwait(false);
                     if (tempFolder == null)

@@ -44,8 +44,8 @@ namespace Bradano.RenreRix.App.Services.PubMedia
                     .ToDictionary(metadata => metadata.FrameHeight, metadata => new VideoSource(metadata.File.DownloadUrl, metadata.Label));
 
             return new StreamOptions(
-                selectedSource: sources[selectedResolution],
-                availableSources: sources,
+                source: sources[selectedResolution],
+                sourceResolutions: sources,
                 duration: TimeSpan.FromSeconds(remoteMediaFiles.First(file => file.FrameHeight == selectedResolution).Duration));
         }
 

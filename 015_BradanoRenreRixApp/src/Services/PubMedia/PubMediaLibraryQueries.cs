@@ -680,7 +680,7 @@ namespace Bradano.RenreRix.App.Services.PubMedia
                 // the technical-error notice, not the offline one.
                 if (error.NotConnected == true)
                 {
-                    await interactions.Inform.Handle(InformDialog.Offline);
+                    await interactions.Inform.Handle(InformDialog.NoInternet);
                 }
                 else
                 {

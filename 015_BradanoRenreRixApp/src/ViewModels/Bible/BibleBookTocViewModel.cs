@@ -153,7 +153,7 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
             // Evaluated once per load completion, over the child items present at that moment.
             HasPendingUpdate = this.WhenAnyValue(vm => vm.HasLoaded)
                 .Where(loaded => loaded)
-                .Select(_ => ChildViewModels.Any(item => item.VisualState == LibraryItemVisualState.Downloaded));
+                .Select(_ => ChildViewModels.Any(item => item.VisualState == LibraryItemVisualState.UpdateAvailable));
 
             BookNumber = (int) _bibleBook.Info.BookNumber;
             ChapterCount = _bibleBook.Chapters.Count();
@@ -250,18 +250,18 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
                                         // batch.
                                         await _libraryInstallationService.TryCancelAllDownloadsAsync();
                                         if (result.Error.NotConnected == true)
-                                            await Inform.Handle(InformDialog.NoInternetConnection);
+                                            await Inform.Handle(InformDialog.NoInternet);
                                         else
                                             throw new Exception();
                                     }
                                 }
                                 catch (InsufficientDiskSpaceException)
                                 {
-                                    await Inform.Handle(InformDialog.NotEnoughSpaceToDownload);
+                                    await Inform.Handle(InformDialog.InstallationFailedInsufficientSpace);
                                 }
                                 catch
                                 {
-                                    await Inform.Handle(InformDialog.DownloadFileFailed);
+                                    await Inform.Handle(InformDialog.InstallationFailed);
                                 }
                             }
                         });
@@ -304,7 +304,7 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
                     // further enqueues but leaves already queued items as they are.
                     if (userCanceledAll)
                         break;
-                    m.Source = MediaSource.Media;
+                    m.Source = MediaSource.JwPubMedia;
                     if (multimediaByTrack.TryGetValue(m.Track, out var mm))
                     {
                         result = await installer.EnqueueInstallationAsync(

@@ -35,8 +35,8 @@ namespace Bradano.RenreRix.App.ViewModels.Home {
 			// The home view model gets this generator back from the locator rather than this
 			// instance, so the registered generator is the one used.
 			return new HomeViewModel(
-				viewModelGenerator: _serviceLocator.GetInstance<IHomeNavigationViewModelGenerator>(),
-				conditionalExecutorProvider: _serviceLocator.GetInstance<IConditionalExecutorProvider>(),
+				sectionGenerator: _serviceLocator.GetInstance<IHomeNavigationViewModelGenerator>(),
+				guards: _serviceLocator.GetInstance<IConditionalExecutorProvider>(),
 				mediator: _serviceLocator.GetInstance<IRenviniaMediator>(),
 				catalogClient: _serviceLocator.GetInstance<ICatalogClient>(),
 				mepsUnit: _serviceLocator.GetInstance<IMepsUnit>()
@@ -49,24 +49,23 @@ namespace Bradano.RenreRix.App.ViewModels.Home {
 			return new TeachingToolboxSectionViewModel(
 				mediator: _serviceLocator.GetInstance<IRenviniaMediator>(),
 				catalogClient: _serviceLocator.GetInstance<ICatalogClient>(),
-				languageSelectorGenerator: HomeSectionContentLanguageViewModel.CreateForTeachingToolbox(
+				contentLanguage: HomeSectionContentLanguageViewModel.CreateForTeachingToolbox(
 					mepsUnit: _serviceLocator.GetInstance<IMepsUnit>(),
 					settings: _serviceLocator.GetInstance<ISettings>(),
 					selectorGenerator: _serviceLocator.GetInstance<ILanguageSelectorGenerator>()
 				),
 				mepsUnit: _serviceLocator.GetInstance<IMepsUnit>(),
-				libraryNavigationViewModelGenerator: _serviceLocator.GetInstance<ILibraryNavigationViewModelGenerator>(),
-				itemViewModelGenerator: _serviceLocator.GetInstance<ILibraryItemViewModelGenerator>()
+				navigationGenerator: _serviceLocator.GetInstance<ILibraryNavigationViewModelGenerator>(),
+				libraryItemGenerator: _serviceLocator.GetInstance<ILibraryItemViewModelGenerator>()
 			);
 		}
 
 		/// <inheritdoc/>
 		public App.Home.IHomeViewModel.IWhatsNewSectionViewModel CreateWhatsNewSection( DateTime targetDate )
 		{
-			// The targetDate argument is ignored; the section always uses the current UTC time.
 			return new WhatsNewSectionViewModel(
-				targetDate: DateTime.UtcNow,
-				languageSelectorGenerator: HomeSectionContentLanguageViewModel.CreateForWhatsNew(
+				latestDate: targetDate,
+				contentLanguage: HomeSectionContentLanguageViewModel.CreateForWhatsNew(
 					mepsUnit: _serviceLocator.GetInstance<IMepsUnit>(),
 					settings: _serviceLocator.GetInstance<ISettings>(),
 					selectorGenerator: _serviceLocator.GetInstance<ILanguageSelectorGenerator>()
@@ -74,7 +73,7 @@ namespace Bradano.RenreRix.App.ViewModels.Home {
 				catalogClient: _serviceLocator.GetInstance<ICatalogClient>(),
 				mediator: _serviceLocator.GetInstance<IRenviniaMediator>(),
 				mepsUnit: _serviceLocator.GetInstance<IMepsUnit>(),
-				itemViewModelGenerator: _serviceLocator.GetInstance<ILibraryItemViewModelGenerator>()
+				libraryItemGenerator: _serviceLocator.GetInstance<ILibraryItemViewModelGenerator>()
 			);
 		}
 
@@ -84,16 +83,16 @@ namespace Bradano.RenreRix.App.ViewModels.Home {
 			// Meetings use local time while what's new uses UTC, which can differ by a day near
 			// midnight.
 			return new Meetings.MeetingsSectionViewModel(
-				targetDate: DateTime.Now,
-				languageSelectorGenerator: HomeSectionContentLanguageViewModel.CreateForMeetings(
+				startDate: DateTime.Now,
+				contentLanguage: HomeSectionContentLanguageViewModel.CreateForMeetings(
 					mepsUnit: _serviceLocator.GetInstance<IMepsUnit>(),
 					settings: _serviceLocator.GetInstance<ISettings>(),
 					selectorGenerator: _serviceLocator.GetInstance<ILanguageSelectorGenerator>()
 				),
 				catalogClient: _serviceLocator.GetInstance<ICatalogClient>(),
 				mepsUnit: _serviceLocator.GetInstance<IMepsUnit>(),
-				publicationCollection: _serviceLocator.GetInstance<IPublicationCollection>(),
-				itemViewModelGenerator: _serviceLocator.GetInstance<ILibraryItemViewModelGenerator>()
+				pubCollection: _serviceLocator.GetInstance<IPublicationCollection>(),
+				libraryItemGenerator: _serviceLocator.GetInstance<ILibraryItemViewModelGenerator>()
 			);
 		}
 

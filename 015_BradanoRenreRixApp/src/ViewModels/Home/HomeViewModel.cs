@@ -187,17 +187,17 @@ namespace Bradano.RenreRix.App.ViewModels.Home
 			.DisposeWith(_disposables);
 		}
 
-		async Task PromptAsync(InteractionContext<PromptDialog, PromptOption> context)
+		async Task PromptAsync(IInteractionContext<PromptDialog, PromptOption> context)
 		{
 			context.SetOutput(await Prompt.Handle(new PromptDialogArgs(context.Input, Title)));
 		}
 
-		async Task InformAsync(InteractionContext<InformDialog, Unit> context)
+		async Task InformAsync(IInteractionContext<InformDialog, Unit> context)
 		{
 			context.SetOutput(await Inform.Handle(new InformDialogArgs(context.Input, Title)));
 		}
 
-		async Task ImportMediaAsync(InteractionContext<IImportDestinationProvider, MediaImportResult> context)
+		async Task ImportMediaAsync(IInteractionContext<IImportDestinationProvider, MediaImportResult> context)
 		{
 			context.SetOutput(await ImportFile.Handle(context.Input));
 		}

@@ -55,7 +55,7 @@ namespace Bradano.RenreRix.App.ViewModels.Library
             var destinationSubFolder = rootFolder;
             // Only non-songbook items imported from the library get a per-item subfolder; songbook
             // and mediator files go in the storage root.
-            if (_mediaSource == MediaSource.RenreRix && !_mediaKey.IsSongbook())
+            if (_mediaSource == MediaSource.Jwpub && !_mediaKey.IsSongbook())
             { 
                 destinationSubFolder = await rootFolder.CreateFolder(destinationFolder, CollisionOption.OpenIfExists);
             }

@@ -79,7 +79,7 @@ namespace Bradano.RenreRix.App.ViewModels.Library
             var mediaKey = MediaKeys.ToMediaKey(multimedia, chapter);
 
             return new ImportableMediaItem(mediaKey,
-                MediaSource.RenreRix,
+                MediaSource.Jwpub,
                 mepsUnit,
                 fileStorage,
                 preferences,
@@ -101,7 +101,7 @@ namespace Bradano.RenreRix.App.ViewModels.Library
             var mediaKey = MediaKeys.GetMediaKeyBuilder(multimedia);
 
             return new ImportableMediaItem(mediaKey,
-                MediaSource.RenreRix,
+                MediaSource.Jwpub,
                 mepsUnit,
                 fileStorage,
                 preferences,
@@ -176,9 +176,9 @@ namespace Bradano.RenreRix.App.ViewModels.Library
                     // including ones added later, counts as success.
                     switch (sideloadResult.MediaSideloadAttemptResult)
                     {
-                        case MediaSideloadAttemptResult.InvalidMp4:
-                        case MediaSideloadAttemptResult.MediaNotFound:
-                        case MediaSideloadAttemptResult.Failed:
+                        case MediaSideloadAttemptResult.FileNotValid:
+                        case MediaSideloadAttemptResult.NotFoundOnDisk:
+                        case MediaSideloadAttemptResult.FileCorrupt:
                             await Inform.Handle(InformDialog.InvalidMp4);
                             break;
                         default:

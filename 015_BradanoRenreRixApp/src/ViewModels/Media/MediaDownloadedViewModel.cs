@@ -56,7 +56,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
             // lookup yields null keep a null view model and are filtered out, so every entry after
             // the Where has a non-null first item.
             var sharedDownloadedMedia =
-                Observable.FromAsync(() => mediaCollection.GetMediaCardsAsync(MediaSource.Downloaded))
+                Observable.FromAsync(() => mediaCollection.GetMediaCardsAsync(MediaSource.Mediator))
                           .SelectMany(cards => cards)
                           .SelectMany(card =>
                               mediator.FindMediaItem(card)
@@ -76,12 +76,12 @@ namespace Bradano.RenreRix.App.ViewModels.Media
             sharedDownloadedMedia.Connect()
                                  .DisposeWith(_disposables);
 
-            // Each entry is watched until its visual state changes to Downloaded, then it is
+            // Each entry is watched until its visual state changes to Idle (deleted), then it is
             // removed from the first group and Empty is recomputed; Take(1) ends the watch after
             // one removal.
             sharedDownloadedMedia.SelectMany(entries => entries)
                                  .SelectMany(entry => entry.Item1.ObservableForProperty(vm => vm.MediaItem.VisualState)
-                                                           .Where(change => change.Value is LibraryItemVisualState.Downloaded)
+                                                           .Where(change => change.Value is LibraryItemVisualState.Idle)
                                                            .Take(1)
                                                            .Select(_ => entry.Item1))
                                  .Do(removedItem => DownloadedItems?.FirstOrDefault()?.Remove(removedItem))

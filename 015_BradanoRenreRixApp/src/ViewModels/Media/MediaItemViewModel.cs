@@ -198,7 +198,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
                 if (sideloadMediatorFile != null)
                 {
                     var mediaSideload = await sideloadMediatorFile();
-                    sideloaded = mediaSideload?.MediaSideloadAttemptResult == MediaSideloadAttemptResult.OK;
+                    sideloaded = mediaSideload?.MediaSideloadAttemptResult == MediaSideloadAttemptResult.SuccessfullySideloaded;
                 }
 
                 if (!sideloaded)
@@ -283,15 +283,15 @@ namespace Bradano.RenreRix.App.ViewModels.Media
             // The first update with any other status ends this stream for good, so no later error
             // dialog can appear from it.
             installUpdates.TakeWhile(update =>
-                    new[] { InstallationStatus.Ready, InstallationStatus.Downloading, InstallationStatus.Completed }.Contains(update.Status))
+                    new[] { InstallationStatus.Pinging, InstallationStatus.Downloading, InstallationStatus.Installed }.Contains(update.Status))
                 .Where(update => update.Exception != null)
                 .Select(update =>
                 {
                     // The exact type is compared, so subclasses of InsufficientDiskSpaceException
                     // get the general download-failed dialog.
                     var dialog = update.Exception.GetType() == typeof(InsufficientDiskSpaceException)
-                        ? InformDialog.InsufficientSpace
-                        : InformDialog.DownloadFailed;
+                        ? InformDialog.InstallationFailedInsufficientSpace
+                        : InformDialog.InstallationFailed;
 
                     return dialog;
                 })
@@ -301,7 +301,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
                 .DisposeWith(_disposables);
 
             installUpdates
-                .Where(update => update.Status == InstallationStatus.Error)
+                .Where(update => update.Status == InstallationStatus.Failed)
                 .SelectMany(_ => currentMediaCard.Take(1))
                 .Do(mediaCard => VisualState = mediaCard != null
                                                  ? LibraryItemVisualState.UpdateAvailable
@@ -311,7 +311,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
 
             installUpdates
                 .Where(update =>
-                    update.Status == InstallationStatus.Completed ||
+                    update.Status == InstallationStatus.Installed ||
                     update.Status == InstallationStatus.Uninstalled)
                 .Do(update => VisualState = LibraryItemVisualState.Preparing)
                 .Subscribe()
@@ -419,7 +419,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
                     // copy is still played.
                     if (priorVisualState == LibraryItemVisualState.UpdateAvailable)
                     {
-                        var update = await Prompt.Handle(PromptDialog.UpdateAvailable).FirstAsync();
+                        var update = await Prompt.Handle(PromptDialog.PendingUpdate).FirstAsync();
 
                         if (update == PromptOption.Yes)
                         {
@@ -449,7 +449,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
                 if (sideloadMediatorFile != null)
                 {
                     var mediaSideload = await sideloadMediatorFile();
-                    sideloaded = mediaSideload?.MediaSideloadAttemptResult == MediaSideloadAttemptResult.OK;
+                    sideloaded = mediaSideload?.MediaSideloadAttemptResult == MediaSideloadAttemptResult.SuccessfullySideloaded;
                 }
 
                 if (sideloaded)

@@ -151,7 +151,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
             // enough to show the entry.
             bool anyOutOfDate =
                 await _mediaCollection
-                    .GetMediaCardsAsync(MediaSource.DownloadedFiles)
+                    .GetMediaCardsAsync(MediaSource.Mediator)
                     .ToObservable()
                     .SelectMany(cards => cards)
                     .SelectMany(card => _mediator.FindMediaItem(card).Select(item => item != null && card.IsOutOfDate(item)))

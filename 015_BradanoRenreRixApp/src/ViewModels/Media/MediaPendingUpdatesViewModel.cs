@@ -33,7 +33,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
         {
             // Built lazily; nothing is fetched until LoadChildrenAsync subscribes.
             _viewModels = Observable
-                .FromAsync(() => mediaCollection.GetMediaCardsAsync(MediaSource.Online))
+                .FromAsync(() => mediaCollection.GetMediaCardsAsync(MediaSource.Mediator))
                 .SelectMany(cards => cards)
                 .SelectMany(card => mediator.FindMediaItem(card)
                     .Select(mediatorItem => (card, mediatorItem)))
@@ -55,10 +55,10 @@ namespace Bradano.RenreRix.App.ViewModels.Media
                 {
                     // Runs when the list is produced, before LoadChildrenAsync has placed the
                     // group in ChildViewModels, so the handlers below rely on the single group
-                    // existing by the time an item reaches Downloaded.
+                    // existing by the time an item reaches Installed.
                     Observable
                         .Merge(viewModels.Select(viewModel => viewModel.MediaItem.ObservableForProperty(vm => vm.VisualState)
-                            .Where(change => change.Value == LibraryItemVisualState.Downloaded)
+                            .Where(change => change.Value == LibraryItemVisualState.Installed)
                             .Select(_ => viewModel)))
                         .Select(updatedViewModel =>
                         {

@@ -55,7 +55,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
     {
       // Only cards whose source is a publication try to open inside their publication. Every other
       // installed card plays directly.
-      if (mediaCard.Source != MediaSource.Publication)
+      if (mediaCard.Source != MediaSource.Jwpub)
         return await _playerViewModelGenerator.FromInstalledMediatorMedia(mediaCard);
 
       // A missing issue date becomes the default value, which is how undated publications are

@@ -826,7 +826,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
             var prompts = new Dictionary<string, Func<Task<bool>>>
             {
                 ["offline_mode_gate_locked"] = async () =>
-                    await interactions.Prompt.Handle(PromptDialog.OfflineMode) == PromptOption.Stream
+                    await interactions.Prompt.Handle(PromptDialog.OfflineMode) == PromptOption.JustOnce
             };
 
             // The cellular prompt is registered only if cellular is in use when this executor is
@@ -834,7 +834,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
             if (_connectivity.UsingCellular())
             {
                 prompts["stream_over_cellular_gate_locked"] = async () =>
-                    await interactions.Prompt.Handle(PromptDialog.StreamOverCellular) == PromptOption.Stream;
+                    await interactions.Prompt.Handle(PromptDialog.StreamOverCellular) == PromptOption.JustOnce;
             }
 
             return ConditionalExecutor.CreateOverridable(

@@ -76,7 +76,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                                 .Select(_ => Unit.Default))
                             .Merge(installer
                                 .TrackDownload(pubKey.ToString())
-                                .Where(update => update.Status != InstallationStatus.Cancelled)
+                                .Where(update => update.Status != InstallationStatus.Canceled)
                                 .Select(_ => Unit.Default)))
                         .Take(1);
                 });

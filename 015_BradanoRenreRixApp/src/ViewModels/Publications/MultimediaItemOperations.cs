@@ -118,7 +118,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
             // Each value from IsOutOfDate maps to a state: true gives OutOfDate, false gives
             // Installed.
             return _remoteOperations.IsOutOfDate(mediaCard).Select(outOfDate =>
-                outOfDate ? LibraryItemVisualState.OutOfDate : LibraryItemVisualState.Installed);
+                outOfDate ? LibraryItemVisualState.UpdateAvailable : LibraryItemVisualState.Installed);
         }
 
         private void AddToPlaylist(IPlaylist playlist, TimeSpan duration)

@@ -201,7 +201,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                             // installed copy.
                             if (lastModified > currentCard.LastModified)
                             {
-                                var promptResult = await Prompt.Handle(PromptDialog.PublicationUpdateAvailable).FirstAsync();
+                                var promptResult = await Prompt.Handle(PromptDialog.PendingUpdate).FirstAsync();
                                 if (promptResult == PromptOption.Yes)
                                 {
                                     // If the update download returns false, the item goes back to
@@ -233,7 +233,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                         }
                         else if (isPubliclyReserved)
                         {
-                            var promptResult = await Prompt.Handle(PromptDialog.PublicationAlreadyExists);
+                            var promptResult = await Prompt.Handle(PromptDialog.PubliclyReserved);
                             if (promptResult == PromptOption.Yes)
                             {
                                 if (!await Download())
@@ -287,13 +287,13 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
 
             installationNotifier
                 .TakeWhile(
-                    update => new[] { InstallationStatus.Waiting, InstallationStatus.Installing, InstallationStatus.Failed }.Contains(update.Status)
+                    update => new[] { InstallationStatus.Pinging, InstallationStatus.Installing, InstallationStatus.Failed }.Contains(update.Status)
                 )
                 .Where(
                     update => update.Exception is not null
                 )
                 .Select(
-                    update => update.Exception!.GetType() == typeof(Bradano.RenreRix.Core.IO.InsufficientDiskSpaceException) ? InformDialog.InsufficientStorage : InformDialog.DownloadFailed
+                    update => update.Exception!.GetType() == typeof(Bradano.RenreRix.Core.IO.InsufficientDiskSpaceException) ? InformDialog.InstallationFailedInsufficientSpace : InformDialog.InstallationFailed
                 )
                 .Select(
                     dialog => Inform.Handle(dialog)
@@ -304,7 +304,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
 
             installationNotifier
                 .Where(
-                    update => update.Status == InstallationStatus.Complete
+                    update => update.Status == InstallationStatus.Installed
                 )
                 .SelectMany(update => currentPubCard.Take(1))
                 .Do(pubCard => {
@@ -370,7 +370,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
             // installed.
             libraryInstallationService
                 .InstallationStatusUpdates
-                .Where(update => update.Status == InstallationStatus.Deleting)
+                .Where(update => update.Status == InstallationStatus.Uninstalling)
                 .SelectMany(update => currentPubCard.FirstOrDefaultAsync())
                 .OfNonnullType<IPublicationCard>()
                 .Do(pubCard => VisualState = GetVisualItemState(pubCard))

@@ -88,7 +88,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
       var installed = libraryInstallationService
         .InstallationStatusUpdates
         .Where(update => update.Request.ItemType == InstallationItem.Publication)
-        .Where(update => update.IsInstalledFromSideload() || update.Status == InstallationStatus.Successful)
+        .Where(update => update.IsInstalledFromSideload() || update.Status == InstallationStatus.Installed)
         .SelectMany(update => pubCards)
         .Merge(pubCards);
 

@@ -76,7 +76,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                             // group, and the group itself is dropped when it becomes empty. Single
                             // throws if the collection does not hold exactly one group.
                             viewModel.ObservableForProperty(vm => vm.Publication.VisualState)
-                                .Where(change => change.Value == LibraryItemVisualState.NotDownloaded || change.Value == LibraryItemVisualState.Downloaded)
+                                .Where(change => change.Value == LibraryItemVisualState.NotInstalled || change.Value == LibraryItemVisualState.Installed)
                                 .Select(_ => ChildViewModels.Single())
                                 .Do(group => group.Remove(viewModel))
                                 .Where(group => !group.Any())

@@ -165,7 +165,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                 .SelectMany(updatesEnabled => !updatesEnabled
                     ? Observable.Return(LibraryItemVisualState.Installed)
                     : this._remoteOperations.IsOutOfDate(mediaCard)
-                        .Select(outOfDate => outOfDate ? LibraryItemVisualState.Outdated : LibraryItemVisualState.Installed));
+                        .Select(outOfDate => outOfDate ? LibraryItemVisualState.UpdateAvailable : LibraryItemVisualState.Installed));
         }
     }
 }

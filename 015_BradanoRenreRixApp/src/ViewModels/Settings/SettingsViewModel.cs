@@ -36,8 +36,8 @@ namespace Bradano.RenreRix.App.ViewModels.Settings
         /// </summary>
         private static readonly IReadOnlyDictionary<CatalogType, string> CatalogTitles = new Dictionary<CatalogType, string>
         {
-            [CatalogType.Development] = "Development",
-            [CatalogType.DevelopmentStable] = "Development Stable",
+            [CatalogType.Dev] = "Development",
+            [CatalogType.DevStable] = "Development Stable",
             [CatalogType.Draft] = "Draft",
             [CatalogType.Production] = "Production",
         };

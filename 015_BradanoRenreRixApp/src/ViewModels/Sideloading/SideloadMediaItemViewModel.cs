@@ -48,8 +48,8 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
                     // including Skipped, is a failure.
                     switch (u.result)
                     {
-                        case MediaSideloadAttemptResult.Overwritten:
-                        case MediaSideloadAttemptResult.PlaylistUpdated:
+                        case MediaSideloadAttemptResult.PreviousInstallationOverwritten:
+                        case MediaSideloadAttemptResult.SuccessfullySideloaded:
                             State = SideloadingState.Completed;
                             break;
                         default:
@@ -97,15 +97,15 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
         {
             switch (result)
             {
-                case MediaSideloadAttemptResult.MissingFontsNeedUpdate:
-                case MediaSideloadAttemptResult.MissingFiles:
-                case MediaSideloadAttemptResult.Corrupted:
+                case MediaSideloadAttemptResult.FileNotValid:
+                case MediaSideloadAttemptResult.NotFoundOnDisk:
+                case MediaSideloadAttemptResult.FileCorrupt:
                     Message = AppResources.message_file_corrupted.Replace("{filename}", Filename);
                     break;
-                case MediaSideloadAttemptResult.Skipped:
+                case MediaSideloadAttemptResult.ItemNotKnown:
                     Message = AppResources.message_file_not_recognized;
                     break;
-                case MediaSideloadAttemptResult.MissingPublication:
+                case MediaSideloadAttemptResult.CorrespondingJwpubNotInstalled:
                     // The missing-publication text needs an identifier parsed from the filename; a
                     // name that does not parse falls back to the not-recognized text.
                     if (FilenameParser.TryParse(Filename, out FilenameInfo filenameInfo))
@@ -124,7 +124,7 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
                     }
 
                     break;
-                case MediaSideloadAttemptResult.Overwritten:
+                case MediaSideloadAttemptResult.PreviousInstallationOverwritten:
                     Message = AppResources.message_sideload_overwrite.Replace("{title}", Filename);
                     break;
             }

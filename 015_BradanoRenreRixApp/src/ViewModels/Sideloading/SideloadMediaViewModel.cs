@@ -93,8 +93,8 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
                     bool playlistUpdated = await addToPlaylist(file);
                     return (file.Name,
                         playlistUpdated
-                            ? MediaSideloadAttemptResult.PlaylistUpdated
-                            : MediaSideloadAttemptResult.Failed);
+                            ? MediaSideloadAttemptResult.SuccessfullySideloaded
+                            : MediaSideloadAttemptResult.FileFormatNotSupported);
                 })
                 .SelectMany(async t => await t);
         }

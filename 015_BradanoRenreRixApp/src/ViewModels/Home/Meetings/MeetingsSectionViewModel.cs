@@ -53,7 +53,7 @@ namespace Bradano.RenreRix.App.ViewModels.Home.Meetings
 
             // Replay(1) lets later subscribers, such as the item builder, read the last known
             // language at once.
-            IObservable<Language> currentLanguage = ReactiveEx.OfNonnullType<Language>(contentLanguage.SelectedMepsLanguage(mepsUnit)).Replay(1).AutoConnect();
+            IObservable<Language> currentLanguage = contentLanguage.SelectedMepsLanguage(mepsUnit).OfNonnullType<Language>().Replay(1).AutoConnect();
 
             // the observables below will not attempt to refresh data via gatekeeper on the catalog.
             DocumentClassification[] meetingsDocClasses =

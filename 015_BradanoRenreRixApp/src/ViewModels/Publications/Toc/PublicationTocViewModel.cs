@@ -329,7 +329,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications.Toc
                         break;
 
                     var videoMetadata = m.ToVideoMetadata();
-                    videoMetadata.Source = MediaSource.Indexed;
+                    videoMetadata.Source = MediaSource.JwPubMedia;
 
                     var multimedia = _findMatchingMultimedia(m);
                     // A file with no matching multimedia is skipped and result is not updated, so
@@ -390,21 +390,21 @@ namespace Bradano.RenreRix.App.ViewModels.Publications.Toc
                         // sees a network-specific message.
                         if (error.NotConnected is true)
                         {
-                            await Inform.Handle(InformDialog.NetworkConnectionRequired);
+                            await Inform.Handle(InformDialog.NoInternet);
                         }
                         else
                         {
-                            await Inform.Handle(InformDialog.DownloadFailed);
+                            await Inform.Handle(InformDialog.InstallationFailed);
                         }
                     }
                 }
                 catch (InsufficientDiskSpaceException)
                 {
-                    await Inform.Handle(InformDialog.InsufficientSpace);
+                    await Inform.Handle(InformDialog.InstallationFailedInsufficientSpace);
                 }
                 catch
                 {
-                    await Inform.Handle(InformDialog.DownloadFailed);
+                    await Inform.Handle(InformDialog.InstallationFailed);
                 }
 
                 return result;
