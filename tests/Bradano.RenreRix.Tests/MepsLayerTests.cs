@@ -165,7 +165,7 @@ namespace Bradano.RenreRix.Tests
             return await _collection.RegisterPublicationAsync(folder);
         }
 
-        private string MakeJwpub(string symbol, int type, string category, DateTimeOffset timestamp, string inserts)
+        internal static string MakeJwpub(string symbol, int type, string category, DateTimeOffset timestamp, string inserts)
         {
             var name = $"{symbol}_E";
             var work = Directory.CreateTempSubdirectory().FullName;
@@ -197,7 +197,7 @@ namespace Bradano.RenreRix.Tests
             return file;
         }
 
-        private static string FindSchema()
+        internal static string FindSchema()
         {
             var folder = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(folder.FullName, "028_BradanoMepsJwpub", "data", "publication.sql")))
