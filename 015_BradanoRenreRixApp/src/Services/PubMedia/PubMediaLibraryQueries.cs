@@ -20,7 +20,6 @@ using Bradano.Meps.RenreRix.Userdata.Locations;
 using Bradano.Meps.Mediator.Entity;
 using Bradano.Meps.MepsUnit.Entity;
 using Bradano.Meps.PubMedia;
-using Bradano.Meps.PubMedia.Ext;
 using Bradano.Meps.PubMedia.Metadata;
 using Bradano.Meps.PubMedia.Query;
 using Bradano.Meps.XPlat.Http;
@@ -681,7 +680,7 @@ namespace Bradano.RenreRix.App.Services.PubMedia
                 // the technical-error notice, not the offline one.
                 if (error.NotConnected == true)
                 {
-                    await interactions.Inform.Handle(InformDialog.Offline);
+                    await interactions.Inform.Handle(InformDialog.NoInternet);
                 }
                 else
                 {

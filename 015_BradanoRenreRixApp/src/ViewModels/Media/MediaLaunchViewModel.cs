@@ -151,7 +151,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
             // enough to show the entry.
             bool anyOutOfDate =
                 await _mediaCollection
-                    .GetMediaCardsAsync(MediaSource.DownloadedFiles)
+                    .GetMediaCardsAsync(MediaSource.Mediator)
                     .ToObservable()
                     .SelectMany(cards => cards)
                     .SelectMany(card => _mediator.FindMediaItem(card).Select(item => item != null && card.IsOutOfDate(item)))
@@ -195,7 +195,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
         /// The created view-model is pushed to NavigateToVideos; the view layer subscribed to it
         /// does the navigation.
         /// </summary>
-        private void NavigateToVideoCategory(ICategory category, Meps.MepsUnit.Entity.Language contentLanguage)
+        private void NavigateToVideoCategory(ICategory category, Bradano.Meps.MepsUnit.Entity.Language contentLanguage)
         {
             _navigateToVideos.OnNext(_launchItemGenerator.CreateVideoCategory(category, contentLanguage));
         }

@@ -7,7 +7,6 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
-using RenreRix.Services;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
 using ReactiveUI;
@@ -37,8 +36,8 @@ namespace Bradano.RenreRix.App.ViewModels.Settings
         /// </summary>
         private static readonly IReadOnlyDictionary<CatalogType, string> CatalogTitles = new Dictionary<CatalogType, string>
         {
-            [CatalogType.Development] = "Development",
-            [CatalogType.DevelopmentStable] = "Development Stable",
+            [CatalogType.Dev] = "Development",
+            [CatalogType.DevStable] = "Development Stable",
             [CatalogType.Draft] = "Draft",
             [CatalogType.Production] = "Production",
         };

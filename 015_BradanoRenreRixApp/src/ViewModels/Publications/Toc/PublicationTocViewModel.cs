@@ -16,13 +16,12 @@ using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Library;
 using Bradano.RenreRix.App.Publications.Toc;
 using Bradano.RenreRix.App.Reactive;
-using Bradano.RenreRix.App.Services.Catalog;
 using Bradano.RenreRix.App.Services.Gatekeeper;
-using Bradano.RenreRix.App.Services.Meps.Media;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Core.Helpers;
 using Bradano.RenreRix.Core.IO;
+using IFileStorage = Bradano.Meps.XPlat.IO.IFileStorage;
 using Bradano.RenreRix.IO;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
@@ -330,7 +329,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications.Toc
                         break;
 
                     var videoMetadata = m.ToVideoMetadata();
-                    videoMetadata.Source = MediaSource.Indexed;
+                    videoMetadata.Source = MediaSource.JwPubMedia;
 
                     var multimedia = _findMatchingMultimedia(m);
                     // A file with no matching multimedia is skipped and result is not updated, so
@@ -391,21 +390,21 @@ namespace Bradano.RenreRix.App.ViewModels.Publications.Toc
                         // sees a network-specific message.
                         if (error.NotConnected is true)
                         {
-                            await Inform.Handle(InformDialog.NetworkConnectionRequired);
+                            await Inform.Handle(InformDialog.NoInternet);
                         }
                         else
                         {
-                            await Inform.Handle(InformDialog.DownloadFailed);
+                            await Inform.Handle(InformDialog.InstallationFailed);
                         }
                     }
                 }
                 catch (InsufficientDiskSpaceException)
                 {
-                    await Inform.Handle(InformDialog.InsufficientSpace);
+                    await Inform.Handle(InformDialog.InstallationFailedInsufficientSpace);
                 }
                 catch
                 {
-                    await Inform.Handle(InformDialog.DownloadFailed);
+                    await Inform.Handle(InformDialog.InstallationFailed);
                 }
 
                 return result;
