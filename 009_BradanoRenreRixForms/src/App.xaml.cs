@@ -38,7 +38,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Bradano.RenreRix.Forms
 {
-    [XamlFilePath("App.xaml")]
     public partial class App: Application, IEnableLogger, IAppLifecycleService, IGatekeeperClient
     {
         const string AppCenteriOSGuid = "<appcenter-ios-app-secret>";
@@ -115,7 +114,7 @@ namespace Bradano.RenreRix.Forms
         /// </summary>
         protected override async void OnStart()
         {
-            LifecycleState = AppLifecycleState.Foreground;
+            LifecycleState = AppLifecycleState.Running;
 
             ////
            // Start analytics
@@ -167,12 +166,12 @@ namespace Bradano.RenreRix.Forms
 
         protected override void OnSleep()
         {
-            LifecycleState = AppLifecycleState.Background;
+            LifecycleState = AppLifecycleState.Suspended;
         }
 
         protected override void OnResume()
         {
-            LifecycleState = AppLifecycleState.Foreground;
+            LifecycleState = AppLifecycleState.Running;
 
             // Every resume retries the catalog update, which also honours offline mode.
             UpdateCatalog();

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using Bradano.Meps.XPlat.Diagnostics;
 using Xamarin.Forms;
 
 namespace Bradano.RenreRix.Forms.Behaviors

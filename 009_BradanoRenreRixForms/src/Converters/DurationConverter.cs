@@ -1,6 +1,5 @@
 using System;
 using System.Globalization;
-using Bradano.RenreRix.Core.Chrono;
 
 namespace Bradano.RenreRix.Forms.Converters
 {

@@ -44,13 +44,13 @@ namespace Bradano.RenreRix.Forms.Interactions
                     {
                         switch (context.Input)
                         {
-                            case PromptDialog.DownloadOrUpdatePublication:
+                            case PromptDialog.PendingUpdate:
                                 // Falls back to ShortTitle when the item has no issue title.
                                 return PromptHandlers.HandlePendingUpdatePromptAsync(context,
                                     pubItem.IssueTitle ?? pubItem.ShortTitle);
 
-                            case PromptDialog.NeedsAuthorizationForPublication:
-                            case PromptDialog.NeedsRemovalConsent:
+                            case PromptDialog.PubliclyReserved:
+                            case PromptDialog.AssociatedMedia:
                                 return PromptHandlers.HandleGatekeeperPromptAsync(context);
 
                             // Any other prompt is completed without showing anything, so the

@@ -4,7 +4,7 @@ using Bradano.RenreRix.App;
 using Bradano.RenreRix.Forms.ViewModels.Navigation;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
-using Xamarin.Forms.PlatformConfiguration.WindowsSpecific;
+using static Xamarin.Forms.PlatformConfiguration.WindowsSpecific.Page;
 using Xamarin.Forms.Xaml;
 
 namespace Bradano.RenreRix.Forms.Pages

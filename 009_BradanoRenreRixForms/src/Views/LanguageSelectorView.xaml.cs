@@ -1,4 +1,4 @@
-using Bradano.RenreRix.Forms.ViewModels;
+using Bradano.RenreRix.App;
 using Xamarin.Forms;
 
 namespace Bradano.RenreRix.Forms.Views

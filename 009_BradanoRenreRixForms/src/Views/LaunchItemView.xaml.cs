@@ -1,5 +1,3 @@
-using RenreRix.Core.Interface.ViewModels;
-using RenreRix.Core.ViewModel;
 using Xamarin.Forms;
 namespace Bradano.RenreRix.Forms.Views
 {

@@ -7,5 +7,6 @@ namespace Bradano.RenreRix.Services.Core {
 	/// </summary>
 	public partial interface IAppLifecycleService {
 		AppLifecycleState LifecycleState { get; }
+		IObservable<Unit> OnboardingComplete { get; }
 	}
 }

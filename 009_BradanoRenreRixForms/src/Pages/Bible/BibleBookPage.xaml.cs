@@ -77,7 +77,7 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                                 {
                                     case PromptDialog.PendingUpdate:
                                         return context.HandlePendingUpdatePromptAsync(pubItem.ShortTitle);
-                                    case PromptDialog.FreeMobilePlan:
+                                    case PromptDialog.OfflineMode:
                                     case PromptDialog.DownloadOverCellular:
                                         return context.HandleGatekeeperPromptAsync();
                                     case PromptDialog.AssociatedMedia:
@@ -173,14 +173,6 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                 {
                     switch (interaction.Input)
                     {
-                        // These sign-language notices are acknowledged silently so the interaction
-                        // completes without showing a dialog.
-                        case InformDialog.FacilitatedBySignInterpreter:
-                        case InformDialog.MeetingInSignLanguage:
-                        case InformDialog.TranslatingIntoSignLanguage:
-                            interaction.SetOutput(Unit.Default);
-
-                            break;
                         default:
                             await interaction.HandleInformAsync();
 
@@ -201,7 +193,7 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                             await interaction.HandlePendingUpdatePromptAsync(viewModel.Title);
 
                             return;
-                        case PromptDialog.FreeMobilePlan:
+                        case PromptDialog.OfflineMode:
                             result = await Dialogs.ConfirmAsync(ConfirmDialog.Create().OfflineModePrompt());
 
                             break;
@@ -224,11 +216,11 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                     switch (result.Button.Action)
                     {
                         case DialogButtonAction.Positive:
-                            interaction.SetOutput(PromptOption.Positive);
+                            interaction.SetOutput(PromptOption.JustOnce);
 
                             break;
                         case DialogButtonAction.Negative:
-                            interaction.SetOutput(PromptOption.Negative);
+                            interaction.SetOutput(PromptOption.Cancel);
 
                             break;
                         // Any button that is neither positive nor negative, such as closing the

@@ -26,7 +26,6 @@ using Bradano.RenreRix.Services.Core;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
 using Bradano.RenreRix.Forms.Layouts;
 using Bradano.RenreRix.App.ViewModels;
@@ -125,12 +124,12 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                     {
                         // Update prompts get the Bible title and a progress accessor; every other
                         // input goes to the gatekeeper handler.
-                        if (context.Input != PromptDialog.Update)
+                        if (context.Input != PromptDialog.PendingUpdate)
                         {
                             return PromptHandlers.HandleGatekeeperPromptAsync(context);
                         }
 
-                        return PromptHandlers.HandlePendingUpdatePromptAsync(context, viewModel.Title, () => viewModel.BibleUpdateProgress);
+                        return PromptHandlers.HandlePendingUpdatePromptAsync(context, viewModel.Title);
                     })
                     .SelectMany(task => task.ToObservable());
             });
@@ -163,12 +162,12 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                             {
                                 switch (context.Input)
                                 {
-                                    case PromptDialog.Update:
+                                    case PromptDialog.PendingUpdate:
                                         await PromptHandlers.HandlePendingUpdatePromptAsync(context, pubItem.ShortTitle);
                                         break;
-                                    case PromptDialog.AllowCellular:
-                                    case PromptDialog.AllowMeteredConnection:
-                                    case PromptDialog.CloudSyncEnable:
+                                    case PromptDialog.DownloadOverCellular:
+                                    case PromptDialog.StreamOverCellular:
+                                    case PromptDialog.OfflineMode:
                                         await PromptHandlers.HandleGatekeeperPromptAsync(context);
                                         break;
                                     case PromptDialog.AssociatedMedia:
@@ -277,7 +276,7 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
             // the XAML, horizontal layout splits space 4:3 between the sections.
             switch ((grid.BindingContext as IBibleSectionViewModel).BibleBookDivision)
             {
-                case Meps.MepsUnit.Entity.BibleBookDivision.HebrewScriptures:
+                case global::Bradano.Meps.MepsUnit.Entity.BibleBookDivision.HebrewScriptures:
                     HebrewGrid = grid;
                     weight = 4;
                     break;
@@ -287,7 +286,7 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                     break;
             }
 
-            ((StackLayout)grid.Parent).SetValue(Behaviors.WeightedChildrenBehavior.WeightProperty, weight);
+            ((StackLayout)grid.Parent).SetValue(global::Bradano.RenreRix.Forms.Behaviors.WeightedChildrenBehavior.WeightProperty, weight);
 
             // Re-run layout now that a grid reference has changed, using the raw page size.
             _layoutController.UpdateLayout(Width, Height);

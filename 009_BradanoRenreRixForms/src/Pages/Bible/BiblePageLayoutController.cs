@@ -9,9 +9,7 @@ using Splat;
 
 using Xamarin.Forms;
 
-using Bradano.Meps.XPlat.FileBrokerage;
 using Bradano.Meps.MepsUnit.Entity;
-using Bradano.Meps.MepsUnit.Io;
 using Bradano.Meps.RenreRix.Userdata;
 
 using ReactiveUI;
@@ -21,12 +19,9 @@ using Bradano.RenreRix.Forms.Resources;
 using Bradano.RenreRix.Forms.Markup;
 
 using Xamarin.Forms.Xaml;
-using Bradano.Meps.XPlat.Plugins.MepsFileContextual;
 
 
 using Validation;
-using Bradano.Meps.XPlat.Plugins.MepsDocumentContextual;
-using RenreRix.Core.DataFetch.IndividualEntities.Paragraph;
 
 namespace Bradano.RenreRix.Forms.Pages.Bible
 {

@@ -109,11 +109,9 @@ namespace Bradano.RenreRix.Forms.Pages.Home
             {
                 mediaObservable.Select(item => item.MediaItem.MediaImport.ImportFile.RegisterHandler(async interaction =>
                 {
-                    var result = await Interaction.GetService<IImportDestinationProvider>().ShowImportDestinationAsync(interaction.Input);
-
                     // Only a canceled brokered file maps to Canceled, and any other state is
                     // reported as Success.
-                    interaction.SetOutput(result.BrokeredFileState == BrokeredFileState.Canceled ? MediaImportResult.Canceled : MediaImportResult.Success);
+                    await interaction.HandleImportAsync(result => result.BrokeredFileState == BrokeredFileState.Cancelled ? MediaImportResult.Cancelled : MediaImportResult.Success);
                 }))
                 .Subscribe()
                 .DisposeWith(_disposables);
@@ -145,7 +143,7 @@ namespace Bradano.RenreRix.Forms.Pages.Home
                 })
                 .DisposeWith(_disposables);
 
-            // The PendingUpdateActive and PublicationDeletion prompts get dedicated handling here,
+            // The PendingUpdate and AssociatedMedia prompts get dedicated handling here,
             // and every other prompt goes to the gatekeeper handler.
             publicationObservable.Select(item => item.Publication.Prompt)
                 .Merge(mediaObservable.Select(item => item.MediaItem.Prompt))
@@ -153,16 +151,16 @@ namespace Bradano.RenreRix.Forms.Pages.Home
                 {
                     switch (interaction.Input)
                     {
-                        case PromptDialog.PendingUpdateActive:
+                        case PromptDialog.PendingUpdate:
                             // This passes the section's title, not the title of the item that
                             // raised the prompt.
                             await PromptHandlers.HandlePendingUpdatePromptAsync(interaction, viewModel.Title);
                             break;
-                        case PromptDialog.PublicationDeletion:
+                        case PromptDialog.AssociatedMedia:
                             var confirmResult = await Dialogs.ConfirmAsync(ConfirmDialog.Create().DeletePublicationPrompt());
                             // Only an accepted confirmation continues the deletion; a dismissed
                             // dialog counts as Cancel.
-                            interaction.SetOutput(confirmResult.Accepted ? PromptOption.Continue : PromptOption.Cancel);
+                            interaction.SetOutput(confirmResult.Accepted ? PromptOption.Yes : PromptOption.Cancel);
                             break;
                         default:
                             await PromptHandlers.HandleGatekeeperPromptAsync(interaction);

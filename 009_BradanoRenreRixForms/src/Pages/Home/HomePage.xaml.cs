@@ -83,14 +83,14 @@ namespace Bradano.RenreRix.Forms.Pages.Home
 				{
 					switch (interaction.Input.Dialog)
 					{
-						case PromptDialog.ActiveUpdate:
+						case PromptDialog.PendingUpdate:
 							await interaction.HandlePendingUpdatePrompt(interaction.Input.Title);
 							break;
-						case PromptDialog.ConfirmDelete:
+						case PromptDialog.AssociatedMedia:
 							var confirmDelete = await Dialogs.ConfirmAsync(ConfirmDialog.Create().DeletePublicationPrompt());
 							// Any answer other than acceptance, including dismissal, is reported
-							// as No.
-							interaction.SetOutput(confirmDelete.Accepted ? PromptOption.Yes : PromptOption.No);
+							// as Cancel.
+							interaction.SetOutput(confirmDelete.Accepted ? PromptOption.Yes : PromptOption.Cancel);
 							break;
 						default:
 							await interaction.HandleGatekeeperPrompt(interaction.Input.Dialog);

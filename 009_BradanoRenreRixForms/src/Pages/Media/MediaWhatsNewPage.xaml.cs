@@ -10,7 +10,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Bradano.RenreRix.Forms.Pages.Media
 {
-	[XamlFilePath("Pages\\Media\\MediaWhatsNewPage.xaml")]
 	public partial class MediaWhatsNewPage :
 		Xamarin.Forms.ContentPage,
 		IDisposable

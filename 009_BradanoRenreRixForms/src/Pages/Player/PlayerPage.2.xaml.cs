@@ -18,17 +18,12 @@ namespace Bradano.RenreRix.Forms.Pages.Player
     using Bradano.RenreRix.App.Publications.Toc;
     using Bradano.RenreRix.App.ViewModels.Player;
     using Bradano.RenreRix.Forms.Interactions;
-    using Bradano.RenreRix.Forms.Pages.Library;
     using Bradano.RenreRix.Forms.Pages.Playlists;
     using Bradano.RenreRix.Forms.Pages.Publications;
-    using Bradano.RenreRix.Forms.Pages.Publications.Toc;
     using ReactiveUI;
     using ReactiveUI.Fody.Helpers;
-    using ReactiveUI.XamForms;
-    using Views.Player.Images;
     using Xamarin.Forms;
-    using App;
-    using App.Interaction;
+    using Bradano.RenreRix.App.Interaction;
     using Controls;
     using Markup;
     using Strings;
@@ -37,8 +32,8 @@ namespace Bradano.RenreRix.Forms.Pages.Player
     using Bradano.Meps.XPlat.Media.Forms;
     using Bradano.Meps.XPlat.Media.Models;
     using Xamarin.Forms.Xaml;
-    using static App.Player.PlayerAction;
-    using static App.ViewModels.Player.MediaSourceConversions;
+    using static Bradano.RenreRix.App.Player.PlayerAction;
+    using static Bradano.RenreRix.App.ViewModels.Player.MediaSourceConversions;
     using SourceState = Bradano.Meps.XPlat.Media.Models.SourceState;
     using PlayerEvent = Bradano.Meps.XPlat.Media.Models.PlayerEvent;
 
@@ -74,25 +69,19 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 
         /// <summary>
         /// Translates media-layer player events into the app's own PlayerEvent values; only the
-        /// keys listed here have an app counterpart. Entries use the indexer, so a repeated key
-        /// overwrites the earlier value instead of throwing during static initialization.
+        /// keys listed here have an app counterpart.
         /// </summary>
-        private static readonly IReadOnlyDictionary<PlayerEvent, App.Player.PlayerEvent> PlayerEventLookup =
-            new Dictionary<PlayerEvent, App.Player.PlayerEvent>
+        private static readonly IReadOnlyDictionary<PlayerEvent, Bradano.RenreRix.App.Player.PlayerEvent> PlayerEventLookup =
+            new Dictionary<PlayerEvent, Bradano.RenreRix.App.Player.PlayerEvent>
             {
-                [PlayerEvent.OnSwipeUp] = App.Player.PlayerEvent.OnSwipeUp,
-                [PlayerEvent.OnSwipeDown] = App.Player.PlayerEvent.OnSwipeDown,
-                [PlayerEvent.OnSwipeLeft] = App.Player.PlayerEvent.OnSwipeLeft,
-                [PlayerEvent.OnSwipeRight] = App.Player.PlayerEvent.OnSwipeRight,
-                [PlayerEvent.OnTapped] = App.Player.PlayerEvent.OnTapped,
-                [PlayerEvent.OnSwipeDown] = App.Player.PlayerEvent.OnSwipeDown,
-                [PlayerEvent.OverlayTapped] = App.Player.PlayerEvent.OverlayTapped,
-                [PlayerEvent.OnControlsVisibilityChanged] = App.Player.PlayerEvent.OnControlsVisibilityChanged,
-                [PlayerEvent.OnControlsFocused] = App.Player.PlayerEvent.OnControlsFocused,
-                [PlayerEvent.OnControlsUnfocused] = App.Player.PlayerEvent.OnControlsUnfocused,
-                [PlayerEvent.Preparing] = App.Player.PlayerEvent.Preparing,
-                [PlayerEvent.Preloading] = App.Player.PlayerEvent.Preloading,
-                [PlayerEvent.PlayerReady] = App.Player.PlayerEvent.PlayerReady
+                [PlayerEvent.SkipBack] = Bradano.RenreRix.App.Player.PlayerEvent.ReverseRequest,
+                [PlayerEvent.SkipForward] = Bradano.RenreRix.App.Player.PlayerEvent.ForwardRequest,
+                [PlayerEvent.Previous] = Bradano.RenreRix.App.Player.PlayerEvent.PreviousMarker,
+                [PlayerEvent.Next] = Bradano.RenreRix.App.Player.PlayerEvent.NextMarker,
+                [PlayerEvent.PreviousItem] = Bradano.RenreRix.App.Player.PlayerEvent.PlaylistPreviousVideoRequest,
+                [PlayerEvent.NextItem] = Bradano.RenreRix.App.Player.PlayerEvent.PlaylistNextVideoRequest,
+                [PlayerEvent.Pause] = Bradano.RenreRix.App.Player.PlayerEvent.MediaPaused,
+                [PlayerEvent.Close] = Bradano.RenreRix.App.Player.PlayerEvent.PlaybackEnded
             };
     }
 }

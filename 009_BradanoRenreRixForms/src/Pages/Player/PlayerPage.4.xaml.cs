@@ -10,15 +10,12 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Extensions;
 using ReactiveUI;
-using ReactiveUI.XamForms;
 using Bradano.RenreRix.App;
 using Bradano.RenreRix.App.Media;
 using Bradano.RenreRix.App.Player;
 using Bradano.RenreRix.App.Player.Markers;
 using Bradano.RenreRix.Core;
-using Bradano.RenreRix.Forms.Helpers;
 using Bradano.RenreRix.Forms.Interactions;
-using Bradano.RenreRix.Forms.Player.Markers;
 using Bradano.Meps.MepsUnit;
 using Bradano.Meps.XPlat.Media;
 using Bradano.Meps.XPlat.Media.Forms;
@@ -28,10 +25,8 @@ using Xamarin.Forms.Xaml;
 using Lottie.Forms;
 using Microsoft.AppCenter.Analytics;
 using Plugin.Settings.Abstractions;
-using Bradano.RenreRix.Forms.Popups;
 using Bradano.Meps.PubMedia;
 using Bradano.Meps.XPlat.Core.FileBrokerage;
-using Bradano.Meps.XPlat.Media.Forms.Views;
 using Xamarin.Forms.Internals;
 
 namespace Bradano.RenreRix.Forms.Pages.Player

@@ -10,6 +10,7 @@ using Bradano.RenreRix.App.ViewModels.Player;
 using Bradano.Meps.XPlat.Media.Models;
 using Bradano.Meps.XPlat.Plugins;
 using Xamarin.Forms;
+using PlayerEvent = Bradano.Meps.XPlat.Media.Models.PlayerEvent;
 
 namespace Bradano.RenreRix.Forms.Pages.Player
 {
@@ -60,13 +61,13 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 case PlayerAction.ShowControls:
                     PageProperties.SetPageFlags(this, PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent);
                     break;
-                case PlayerAction.HideControls:
+                case PlayerAction.SystemUiHidden:
                     PageProperties.SetPageFlags(this, PageFlags.StatusBarHidden | PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.NavigationBarHidden | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent | PageFlags.TabBarHidden);
                     break;
                 case PlayerAction.ResetControls:
                     Player.ResetControls();
                     break;
-                case PlayerAction.Complete:
+                case PlayerAction.Exit:
                     // Completion only leaves the page when there are no cue times.
                     if (!viewModel.CueTimes.Any())
                     {
@@ -155,7 +156,11 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 }
             }
 
-            viewModel.OnPlayerEvent(ev);
+            // Only the events the app knows are passed on.
+            if (PlayerEventLookup.TryGetValue(ev, out var appEvent))
+            {
+                viewModel.OnPlayerEvent(appEvent);
+            }
         }
 
         private async void ConfirmTrimClose(ITrimmerViewModel trimmer)
@@ -228,6 +233,15 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 // toast.
                 toast.IsVisible = false;
             }
+        }
+
+        /// <summary>
+        /// Pauses playback before the page is left for another.
+        /// </summary>
+        private Task StopPlaybackAsync()
+        {
+            Player.Pause();
+            return Task.CompletedTask;
         }
 
         private Task ExitAsync()

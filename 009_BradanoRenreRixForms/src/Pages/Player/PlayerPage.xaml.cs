@@ -25,6 +25,7 @@ using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.Controls;
 using Bradano.RenreRix.Forms.Pages.Playlists;
 using Bradano.RenreRix.Forms.Pages.Publications;
+using Bradano.RenreRix.Forms.Pages.Viewer;
 using Bradano.RenreRix.Forms.ViewModels.Navigation;
 using Bradano.RenreRix.Forms.Views.Player;
 using Bradano.Meps.XPlat.Media.Forms;
@@ -117,13 +118,13 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 
                 // The emitted bool is handed to ShowToastAsync. The marker jump happens only after
                 // that call completes, so the notice is shown before playback moves.
-                Observable.Return(Device.RuntimePlatform == Device.UWP)
-                    .SelectMany(ShowToastAsync)
+                Observable.Return(firstMarker.Label)
+                    .SelectMany(label => ShowToastWithTimeoutAsync(label).ToObservable())
                     .Subscribe(_ =>
                     {
                         // Need to subscribe twice when in scan mode 
-                        firstMarker.JumpToCommand.Execute(null);
-                        firstMarker.JumpToCommand.Execute(null);
+                        firstMarker.GoToMarker.Execute().Subscribe();
+                        firstMarker.GoToMarker.Execute().Subscribe();
                     })
                     .DisposeWith(_disposables);
             }
@@ -134,21 +135,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .SelectMany(async x =>
                 {
-                    switch (x.PlayerActionType)
-                    {
-                        case PlayerActionType.Trim:
-                            await TrimMediaAsync(x.MediaRangesToTrim);
-                            break;
-                        case PlayerActionType.OpenInTrimMode:
-                            // Wait for the player to load before putting it into trim mode
-                            _pendingLoadInTrimMode = true;
-                            break;
-                        // A LoadMediaFromSourceState action with a null source state matches no
-                        // case and is ignored.
-                        case PlayerActionType.LoadMediaFromSourceState when x.SourceState != null:
-                            Player.Load(x.SourceState);
-                            break;
-                    }
+                    await OnPlayerActionAsync(x, viewModel);
 
                     return Unit.Default;
                 })
@@ -171,7 +158,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             // Empty or null toast texts are dropped before any notice is shown.
             viewModel.ToastRequests.Where(x => !string.IsNullOrEmpty(x))
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .SelectMany(ShowToastAsync)
+                .SelectMany(message => ShowToastWithTimeoutAsync(message).ToObservable())
                 .Subscribe()
                 .DisposeWith(_disposables);
 
@@ -211,7 +198,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 {
                     await StopPlaybackAsync();
 
-                    await pushPlayerAsync(playerViewModel);
+                    await Navigation.PushPlayerAsync(playerViewModel, isNestedPlayer: true);
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
@@ -221,7 +208,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 {
                     await StopPlaybackAsync();
 
-                    await pushImageViewerAsync(playerViewModel);
+                    await Navigation.PushAsync(new ImageViewerPage { BindingContext = playerViewModel });
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
@@ -231,7 +218,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 {
                     await StopPlaybackAsync();
 
-                    await pushPublicationTocAsync(playerViewModel);
+                    await Navigation.PushAsync(new PublicationTocPage(playerViewModel));
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
@@ -251,9 +238,9 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                     // it was added.
                     await Task.Delay(TimeSpan.FromMilliseconds(5000));
 
-                    if (marker.IsFocused)
+                    if (!marker.IsUnfocused)
                     {
-                        await ShowControlsAsync();
+                        await OnControlsVisibilityChangedAsync(true, viewModel);
                     }
                 })
                 .Subscribe()
@@ -272,7 +259,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             Player.SourceResolutionChanged
                 .Where(x => x != null)
                 .OfNonnullType<VideoSource>()
-                .Subscribe(videoSource => { ShowToast($"[{videoSource.Label}] {videoSource.Resolution.Name}"); })
+                .Subscribe(videoSource => { _ = ShowToastWithTimeoutAsync($"[{videoSource.Label}] {videoSource.Resolution.Name}"); })
                 .DisposeWith(_disposables);
 
             Player.SourceStateChanged
@@ -282,13 +269,8 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 .Subscribe()
                 .DisposeWith(_disposables);
 
-            Player.PlaybackStateChanged
-                .Where(state => state == PlaybackState.Playing)
-                .Subscribe(_ => ShowPauseButton())
-                .DisposeWith(_disposables);
-
             Player.PlaybackRateChanged
-                .Subscribe(rate => { viewModel.PlaybackRate = rate; })
+                .Subscribe(rate => { viewModel.OnPlaybackRateChanged(rate); })
                 .DisposeWith(_disposables);
 
             // Update position on the view to support clamping 
@@ -298,13 +280,12 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                         .Take(1)
                     : Player.PositionChanged.Where(ts => ts.TotalMilliseconds > 200).Take(1),
                 Player.PositionChanged
-            ).Subscribe(ts => { viewModel.CurrentTime = ts; })
+            ).Subscribe(ts => { viewModel.OnPositionChanged(ts); })
                 .DisposeWith(_disposables);
 
-            // Every player event must have an entry in PlayerEventLookup. An unmapped event throws
-            // from the indexer and ends this subscription.
-            Player.PlayerEvents.Select(ev => PlayerEventLookup[ev])
-                .Subscribe(PlayerEventRequests.OnNext)
+            // OnPlayerEvent hands each player event on through PlayerEventLookup.
+            Player.PlayerEvents
+                .Subscribe(ev => OnPlayerEvent(ev, viewModel))
                 .DisposeWith(_disposables);
 
             Player.ControlsVisibleChanged
@@ -313,11 +294,11 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 {
                     if (visible)
                     {
-                        await ShowControlsAsync();
+                        await OnControlsVisibilityChangedAsync(true, viewModel);
                     }
                     else
                     {
-                        await HideControlsAsync();
+                        await OnControlsVisibilityChangedAsync(false, viewModel);
                     }
                 })
                 .Subscribe()
@@ -328,15 +309,8 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             // OpenInTrimMode action.
             Trimmer.SourceStateChanged
                 .Where(state => state == SourceState.Loaded && _pendingLoadInTrimMode)
-                .SelectMany(_ =>
-                    viewModel.TrimCommand.ExecuteAsync()
-                )
-                .Subscribe()
-                .DisposeWith(_disposables);
-
-            // Focusing the marker list stops all player timers.
-            MediaMarkersList.Focused
-                .Subscribe(_ => { Player.StopAllTimers(); })
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(_ => TrimmerViewModel = viewModel.ShowTrim())
                 .DisposeWith(_disposables);
 
             // Handle auto-scroll on scan events
@@ -350,9 +324,12 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                     // position. If none remains past the playhead, nothing is focused.
                     var nextAudibleMarker = viewModel.MarkersViewModel.ChildViewModels
                         .LastOrDefault(x =>
-                            !x.IsUnfocused && x.StartTime > TimeSpan.FromMilliseconds(Player.Position));
+                            !x.IsUnfocused && x.Start > TimeSpan.FromMilliseconds(Player.Position));
 
-                    nextAudibleMarker?.SetAsFocusedCommand.Execute(null);
+                    if (nextAudibleMarker != null)
+                    {
+                        nextAudibleMarker.Selected = true;
+                    }
                 })
                 .DisposeWith(_disposables);
 
@@ -360,9 +337,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             // trimmer load subscription above. Both paths can run TrimCommand.
             if (openInTrimMode)
             {
-                viewModel.TrimCommand.ExecuteAsync()
-                    .Subscribe()
-                    .DisposeWith(_disposables);
+                TrimmerViewModel = viewModel.ShowTrim();
             }
 
             // Subscribe to tab changed events

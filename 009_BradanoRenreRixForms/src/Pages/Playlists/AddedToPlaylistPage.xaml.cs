@@ -17,7 +17,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Bradano.RenreRix.Forms.Pages.Playlists
 {
-    [XamlFilePath("Pages\\Playlists\\AddedToPlaylistPage.xaml")]
     public partial class AddedToPlaylistPage : PopupPage
     {
         #region Fields
@@ -62,11 +61,11 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
             _eventAggregator.GetEvent<NavigationRequestEvent<Type>>()
                 .Publish(typeof(IPlaylistsLaunchViewModel));
 
-            // Waits until the navigation state reports the Launch tab, so the push happens on the
+            // Waits until the navigation state reports the Playlists tab, so the push happens on the
             // tab the event switched to. Take(1) ends the chain after the first push, so later
             // visits to that tab don't open the playlist again.
             _serviceNavigation.CurrentNavigation
-                .Where(state => state.Tab == NavigationTab.Launch)
+                .Where(state => state.Tab == NavigationTab.Playlists)
                 .Select(state => state.Navigation)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .SelectMany(navigation => 

@@ -12,7 +12,6 @@ using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Pages.Media;
 using Bradano.Meps.XPlat.Media.Forms;
 using Bradano.RenreRix.App.Interaction;
-using Bradano.RenreRix.App.Collections;
 using System.Reactive;
 using CommonServiceLocator;
 using Bradano.RenreRix.App.Services.Coaching;
@@ -42,10 +41,10 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
         private static void DialogHelper() => Dialogs.AlertAsync(AppResources.message_file_not_supported_title, AppResources.message_file_unknown_type, AppResources.action_ok);
 
         /// <summary>
-        /// Maps the chosen dialog button to a PromptOption; any action other than Playlists or
-        /// Library counts as Cancel.
+        /// Maps the chosen dialog button to a PromptOption: accept ("just once") to JustOnce, the
+        /// settings button to Settings, anything else to Cancel.
         /// </summary>
-        async Task<PromptOption> ShowDialog(PromptDialog d)
+        async Task<PromptOption> ShowNetworkGateDialogAsync(PromptDialog d)
         {
             // The iOS delay is skipped while playing all, so only a prompt raised outside that
             // mode waits before showing.
@@ -61,8 +60,8 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
             // Any value other than OfflineMode shows the stream-over-cellular prompt.
             switch ((await Dialogs.ConfirmAsync(d == PromptDialog.OfflineMode ? ConfirmDialog.Create().OfflineModePrompt() : ConfirmDialog.Create().StreamOverCellularPrompt())).Button.Action)
             {
-                case DialogButtonAction.Playlists: return PromptOption.Playlist;
-                case DialogButtonAction.Library: return PromptOption.Library;
+                case DialogButtonAction.Primary: return PromptOption.JustOnce;
+                case DialogButtonAction.Secondary: return PromptOption.Settings;
                 default: return PromptOption.Cancel;
             }
         }

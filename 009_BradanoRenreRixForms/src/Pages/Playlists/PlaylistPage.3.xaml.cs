@@ -28,50 +28,17 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
 {
     public partial class PlaylistPage
     {
-        /// <summary>
-        /// A call does nothing when the binding context is not a playlist view model. A single file
-        /// is imported directly, and an empty list is not expected.
-        /// </summary>
-        private async Task HandleSideloadedFilesAsync(IList<IFile> files)
-        {
-            if (BindingContext is IPlaylistViewModel viewModel)
-            {
-                if (files.Count > 1)
-                {
-                    var sideloadViewModel = new SideloadMediaViewModel(
-                        files.ToList(),
-                        file => HandleSideloadMediaFileAsync(viewModel, file));
-                    // The completion observable is taken before the popup opens and loading
-                    // starts, so a completion raised during TryLoadingAsync is not missed.
-                    var observable = sideloadViewModel.SideloadingCompleted;
-                    var page = new SideloadMediaPage(sideloadViewModel);
-                    await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(page);
-                    await sideloadViewModel.TryLoadingAsync();
-                    // Waits for the first completion only, then closes the popup without animation
-                    // and disposes the page.
-                    await observable.Take(1);
-                    // ConfigureAwait(false) lets the following Dispose run off the UI thread.
-                    await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopSafelyAsync(false).ConfigureAwait(false);
-                    page.Dispose();
-                }
-                else
-                {
-                    await HandleSideloadMediaFileAsync(viewModel, files[0]);
-                }
-            }
-        }
-
         private void BindInteractions(IPlaylistViewModel viewModel)
         {
             var eventAggregator = Locator.Current.GetService<IEventAggregator>();
 
-            viewModel.NavigateToPlayer
+            viewModel.PlayItem
                      .SelectMany(args => Navigation.PushPlayerAsync(args.Player, false, true, args.OpenInTrimMode)
                                                    .ToObservable())
                      .Subscribe()
                      .DisposeWith(_disposables);
 
-            viewModel.PlaylistDeleted
+            viewModel.Exit
                      .SelectMany(_ => Navigation.PopToRootAsync().ToObservable())
                      .Subscribe()
                      .DisposeWith(_disposables);
@@ -148,7 +115,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
         }
 
         private async Task HandleInformAsync(
-            InteractionContext<InformDialog, Unit> interaction,
+            IInteractionContext<InformDialog, Unit> interaction,
             IPlaylistItemViewModel playlistItemViewModel)
         {
             switch (interaction.Input)
@@ -180,7 +147,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
         }
 
         private async Task HandleNetworkGateDialogAsync(
-            InteractionContext<PromptDialog, PromptOption> interaction,
+            IInteractionContext<PromptDialog, PromptOption> interaction,
             IEventAggregator eventAggregator)
         {
             var option = PromptOption.Cancel;
@@ -192,7 +159,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                     if (_offlineModeOverriddenSentinel == null)
                     {
                         option = await ShowNetworkGateDialogAsync(interaction.Input);
-                        if (option == PromptOption.OverrideConstraint)
+                        if (option == PromptOption.JustOnce)
                         {
                             _offlineModeOverriddenSentinel = new object();
                         }
@@ -207,18 +174,18 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                     }
                     else
                     {
-                        interaction.SetOutput(PromptOption.OverrideConstraint);
+                        interaction.SetOutput(PromptOption.JustOnce);
                     }
 
                     break;
 
-                case PromptDialog.StreamingOverCellular:
+                case PromptDialog.StreamOverCellular:
                     // Streaming over cellular works the same way as offline mode, with its own
                     // sentinel, so overriding one never answers the other.
                     if (_streamOverCellularOverriddenSentinel == null)
                     {
                         option = await ShowNetworkGateDialogAsync(interaction.Input);
-                        if (option == PromptOption.OverrideConstraint)
+                        if (option == PromptOption.JustOnce)
                         {
                             _streamOverCellularOverriddenSentinel = new object();
                         }
@@ -231,7 +198,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                     }
                     else
                     {
-                        interaction.SetOutput(PromptOption.OverrideConstraint);
+                        interaction.SetOutput(PromptOption.JustOnce);
                     }
 
                     break;
@@ -242,7 +209,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
 
             // Only a choice made in a shown dialog can be OpenSettings. Reused overrides and
             // unknown dialogs leave option as Cancel, so no navigation happens for them.
-            if (option == PromptOption.OpenSettings)
+            if (option == PromptOption.Settings)
             {
                 eventAggregator.GetEvent<NavigationRequestEvent<Type>>()
                                .Publish(typeof(ISettingsViewModel));

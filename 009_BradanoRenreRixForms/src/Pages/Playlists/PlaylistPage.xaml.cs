@@ -3,17 +3,12 @@ using Prism.Events;
 using ReactiveUI;
 using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup.Services;
-using Bradano.RenreRix.App.Helpers;
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Playlists;
-using Bradano.RenreRix.App.Services.Analytics;
 using Bradano.RenreRix.App.Services.Coaching;
-using Bradano.RenreRix.App.Services.SignLanguage;
-using Bradano.RenreRix.App.Settings;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Markup;
-using Bradano.RenreRix.Forms.Pages.Base;
 using Bradano.RenreRix.Forms.Services.Popup;
 using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.XPlat.Media.Utilities;
@@ -39,7 +34,6 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
     using Xamarin.Forms.Xaml;
     
     
-    [global::Xamarin.Forms.Xaml.XamlFilePathAttribute("Pages\\Playlists\\PlaylistPage.xaml")]
     public partial class PlaylistPage : ContentPage, IDisposable
     {
         /// <summary>
@@ -62,20 +56,6 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
         {
             get => (bool)GetValue(AddToPlaylistHighlightedProperty);
             set => SetValue(AddToPlaylistHighlightedProperty, value);
-        }
-        
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private global::Xamarin.Forms.ContentPage Root;
-
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private global::Xamarin.Forms.Image CoverImage;
-        
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Forms.Build.Tasks.XamlG", "2.0.0.0")]
-        private void InitializeComponent()
-        {
-            global::Xamarin.Forms.Xaml.Extensions.LoadFromXaml(this, typeof(PlaylistPage));
-            Root = this.FindByName<global::Xamarin.Forms.ContentPage>("Root");
-            CoverImage = this.FindByName<global::Xamarin.Forms.Image>("CoverImage");
         }
 
         public void Dispose()
@@ -108,24 +88,13 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
             this.Load(viewModel, _disposables);
             this.BindingContext = viewModel;
 
-            Observable.FromEventPattern(
-                    h => Root.Appearing += h,
-                    h => Root.Appearing -= h)
-                .Subscribe(_ =>
-                {
-                    // Artwork is refreshed on every appearance, including a return from the player
-                    // or a popup, and is not awaited.
-                    _viewModel.UpdateArtworkAsync().FireAndForget();
-                })
-                .DisposeWith(_disposables);
-
             viewModel.LearnMore
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ =>
                 {
                     ServiceLocator.Current.GetInstance<IEventAggregator>()
                         .GetEvent<CoachingTipTriggeredEvent<CoachingTipPresentationPayloadLottie>>()
-                        .Publish(new CoachingTip<CoachingTipPresentationPayloadLottie>(CoachingTipTrigger.AddToPlaylistInfo, new CoachingTipPresentationPayloadLottie(AppResources.action_add_to_playlist, AppResources.message_whatsnew_playlists, "coach_add_to_playlist.json"), true));
+                        .Publish(new CoachingTip<CoachingTipPresentationPayloadLottie>(CoachingTipTrigger.UserInEmptyPlaylistRequestsCoachingTip, new CoachingTipPresentationPayloadLottie(AppResources.action_add_to_playlist, AppResources.message_whatsnew_playlists, "coach_add_to_playlist.json"), true));
                 })
                 .DisposeWith(_disposables);
 
@@ -135,7 +104,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Select(async args =>
                 {
-                    await Navigation.PushAsync(new PlayerPage(args));
+                    await Navigation.PushPlayerAsync(args.Player, allowTrimMode: true, openInTrimMode: args.OpenInTrimMode);
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
@@ -195,7 +164,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                         return;
                     }
 
-                    PopToThisPageIfNeeded();
+                    PopToThisPageIfNeededAsync().Subscribe();
                 })
                 .DisposeWith(_disposables);
 
@@ -206,7 +175,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ =>
                 {
-                    PopToThisPageIfNeeded();
+                    PopToThisPageIfNeededAsync().Subscribe();
                 })
                 .DisposeWith(_disposables);
 
@@ -231,7 +200,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                     // change.
                     foreach (var childViewModel in viewModel.ChildViewModels)
                     {
-                        childViewModel.NetworkGate
+                        childViewModel.Prompt
                             .RegisterHandler(interaction => HandleNetworkGateDialogAsync(interaction, eventAggregator))
                             .DisposeWith(childDisposables);
                         childViewModel.Inform
@@ -241,37 +210,15 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
-
-            Observable.FromEventPattern(
-                    h => viewModel.BaseViewModel.CoachTip.Presented += h,
-                    h => viewModel.BaseViewModel.CoachTip.Presented -= h)
-                .Do(evt =>
-                {
-                    // Tips presented before any child list exists are left as they are.
-                    if (evt.EventArgs is ICoachingTip coachTip && viewModel.ChildViewModels != null)
-                    {
-                        // For these two triggers only, the first bar button's message and button
-                        // text are replaced. Tips with another payload shape pass through
-                        // untouched.
-                        if (coachTip.Trigger == CoachingTipTrigger.AddToPlaylistInfo || coachTip.Trigger == CoachingTipTrigger.AddToPlaylistLibraryMediaOffline)
-                        {
-                            var message = GeneralStrings.message_playlist_thumbnail_missing;
-                            var buttonText = AppResources.action_ok;
-                            ((coachTip.BarPayload as ButtonPayload)?.Buttons[0] as CoachingTipPresentationPayloadLottie)?.PopulateMessage(message);
-                            ((coachTip.BarPayload as ButtonPayload)?.Buttons[0] as CoachingTipPresentationPayloadLottie)?.PopulateButton(buttonText);
-                        }
-                    }
-                })
-                .Subscribe()
-                .DisposeWith(_disposables);
         }
 
         public async Task AddToPlaylistAsync(IList<IFile> files)
         {
-            // Take(1) lets the gate complete after its first answer, so the import does not wait
-            // on a stream that stays open.
-            var contentLocationLevelObs = _viewModel.OriginalLocationLevelGate(this).Take(1);
-            var importSucceeded = await _viewModel.ImportMediaFromFilesAsync(files, contentLocationLevelObs).NotNull();
+            var importSucceeded = true;
+            foreach (var file in files)
+            {
+                importSucceeded &= await _viewModel.ImportItem.Execute(new PlaylistItemImport(file.OpenRead, file.Path, file.Name, null));
+            }
 
             // A failed import returns here, unlike the picker flows, which go through the
             // ImportItem subscriptions.
@@ -283,72 +230,13 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
 
         private async void OnPlayAllTapped(object sender, EventArgs e)
         {
-            await _viewModel.InvokeCommandWithGate(
-                _viewModel.PlayAll,
-                _viewModel.OfflineModeGate
-            );
-            // The player page opens only after the gated PlayAll command has completed.
-            await MoveToPlayerPage();
+            // The player page opens when the view model asks for it (PlayItem).
+            await _viewModel.PlayPlaylist.Execute(false);
         }
 
         private async void OnShuffleTapped(object sender, EventArgs e)
         {
-            // Shuffle is not gated, unlike play-all.
-            _viewModel.OnShuffleClicked();
-            await MoveToPlayerPage();
-        }
-
-        private async Task HandleNetworkGateDialogAsync(
-            InteractionContext<PromptDialog, PromptOption> interaction,
-            IEventAggregator eventAggregator)
-        {
-            // The dialog runs even when the user declines. The network status override and the
-            // coaching tip happen only on confirmation.
-            var promptResult = await _popupService.ShowDialogAsync(interaction.Input);
-
-            if (promptResult.Confirmed)
-            {
-                _viewModel.BaseViewModel.UserNetworkStatusObserver.OverrideNetworkStatus(
-                    promptResult.NetworkStatus);
-
-                var tipPayload = new CoachingTipPresentationPayloadLottie(
-                    GeneralStrings.network_status_override_tip_title,
-                    GeneralStrings.network_status_override_tip_description,
-                    "streaming_from_cloud.json");
-
-                eventAggregator
-                    .GetEvent<CoachingTipTriggeredEvent<CoachingTipPresentationPayloadLottie>>()
-                    .Publish(new CoachingTip<CoachingTipPresentationPayloadLottie>(
-                        CoachingTipTrigger.AttemptPlaylistActionWhileMediaOffline,
-                        tipPayload,
-                        true));
-            }
-
-            // The output is set on every path, so the interaction always counts as handled.
-            interaction.SetOutput(promptResult.Confirmed);
-        }
-
-        private async Task HandleInformAsync(
-            InteractionContext<InformDialog, Unit> interaction,
-            IPlaylistItemViewModel playlistItemViewModel)
-        {
-            // Dispatch is by the runtime type name of the item. Local audio items complete the
-            // interaction without showing any dialog.
-            switch (playlistItemViewModel.GetType().Name)
-            {
-                case nameof(LocalAudioItemViewModel):
-                {
-                    interaction.SetOutput(Unit.Default);
-                } break;
-
-                default:
-                {
-                    await _popupService.ShowDialogAsync(interaction.Input);
-                    // The output is set only after the dialog task completes, so the item waits
-                    // for the user.
-                    interaction.SetOutput(Unit.Default);
-                } break;
-            }
+            await _viewModel.PlayPlaylist.Execute(true);
         }
 
         private void SetToolbarItems(IPlaylistViewModel viewModel)
@@ -360,7 +248,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 {
                     // ReactiveCommand.Execute is cold, so Subscribe is what actually runs the
                     // command.
-                    viewModel.RenameCommand.Execute().Subscribe();
+                    RenamePlaylistAsync(viewModel);
                 },
                 priority: 0,
                 order: ToolbarItemOrder.Default));
@@ -369,10 +257,41 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 "appbar_delete.png".ToPlatformPath(),
                 () =>
                 {
-                    viewModel.RemoveItem.Execute().Subscribe();
+                    DeletePlaylistAsync(viewModel);
                 },
                 priority: 0,
                 order: ToolbarItemOrder.Default));
+        }
+
+        /// <summary>
+        /// Asks for the playlist's new name as the playlists page does; a name already taken is
+        /// told.
+        /// </summary>
+        private static async void RenamePlaylistAsync(IPlaylistViewModel viewModel)
+        {
+            var result = await Dialogs.EntryAsync(EntryDialog.Create()
+                .SetTitle(AppResources.action_rename)
+                .SetText(viewModel.Title)
+                .SetAcceptButton(AppResources.action_rename)
+                .SetCancelButton(AppResources.action_cancel)
+                .SetOnTextChanged(args => args.IsValid = !string.IsNullOrWhiteSpace(args.Value) && args.Value != viewModel.Title));
+
+            if (result.Accepted && !await viewModel.RenamePlaylistAsync(result.Text))
+            {
+                await Dialogs.AlertAsync(AppResources.action_rename, AppResources.message_name_taken, AppResources.action_ok);
+            }
+        }
+
+        private async void DeletePlaylistAsync(IPlaylistViewModel viewModel)
+        {
+            var result = await Dialogs.ConfirmAsync(AppResources.action_delete + " " + viewModel.Title,
+                AppResources.message_this_cannot_be_undone, AppResources.action_ok, AppResources.action_cancel);
+
+            if (result.Accepted)
+            {
+                await viewModel.DeletePlaylistAsync();
+                await Navigation.PopAsync();
+            }
         }
 
         /// <summary>
@@ -440,22 +359,10 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
             throw new InvalidOperationException($"Media picker type is not valid: {pickerType}");
         }
 
-        private enum MediaPickerType
-        {
-            Photos,
-            Files
-        }
-
         private async void OnAddToPlaylistTapped(object sender, EventArgs e)
         {
-            var replaceChoice = _viewModel.ReplaceAllCommand.Execute().Enlist();
-            var addChoice = _viewModel.AddToPlaylistCommand.Execute().Enlist();
-
-            var popupPage = new PlaylistAction(AppResources.action_add_or_replace, AppResources.action_add_to_playlist, AppResources.action_add_or_replace_tip, AppResources.playlist_entire_curated_description, AppResources.add_replace_glyph_file, replaceChoice, AppResources.playlist_append_confirm_action, AppResources.playlist_append_global_confirm_action, addChoice);
-            // Initialize runs before the push so the popup is set up when shown.
-            popupPage.Initialize();
-
-            await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(popupPage);
+            // Items are added from the photos or the files (PlaylistPage.4).
+            AddFiles_Clicked(sender, e);
         }
 
         private async Task<bool> CheckAddToPlaylistAsync(System.IO.Stream mediaStream)

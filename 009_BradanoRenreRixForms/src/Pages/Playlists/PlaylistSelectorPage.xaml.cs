@@ -132,7 +132,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 // execution is caught; Take(1) plus disposing the local bag in Subscribe tears
                 // this down after the first alert.
                 createPlaylistViewModel.CreatePlaylistFailed
-                    .Where(reason => reason == ICreatePlaylistViewModel.CreateFailureReason.NameTaken)
+                    .Where(reason => reason == ICreatePlaylistViewModel.CreateFailureReason.CreateFailed)
                     .ObserveOn(RxApp.MainThreadScheduler)
                     .Take(1)
                     .Select(async _ =>

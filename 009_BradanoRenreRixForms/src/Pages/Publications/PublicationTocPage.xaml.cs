@@ -16,13 +16,11 @@ using Bradano.RenreRix.Forms.Interactions;
 using Bradano.RenreRix.Forms.Markup;
 using Bradano.RenreRix.Forms.Services.Popup;
 using Bradano.RenreRix.Services.Core;
-using Bradano.Meps.RenreRix.Userdata.Manager.Models;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Size = Xamarin.Forms.Size;
 using Bradano.RenreRix.App;
 using Bradano.RenreRix.App.Interaction;
-using Bradano.RenreRix.Forms.Interactions.ViewModelHandlers;
 using Bradano.Meps.XPlat.Core.FileBrokerage;
 using Bradano.Meps.XPlat.Plugins;
 
@@ -57,7 +55,7 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
                 .Where(size =>
                     Width > 0 &&
                     Height > 0 &&
-                    appLifecycleService.LifecycleState != AppLifecycleState.Sleeping)
+                    appLifecycleService.LifecycleState != AppLifecycleState.Suspended)
                 .Select(size => new Size(Width, Height))
                 .DistinctUntilChanged()
                 .Subscribe(size => viewModel.RefreshHeroImage(size.Width, size.Height))
@@ -71,9 +69,9 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
                     // other inform goes to the shared handler.
                     switch (interaction.Input)
                     {
-                        case InformDialog.NeedsInternetConnection:
+                        case InformDialog.NoInternet:
                         case InformDialog.RequestTimedOut:
-                        case InformDialog.NoLinkAvailable:
+                        case InformDialog.ContentNotFound:
                             interaction.SetOutput(Unit.Default);
                             break;
                         default:
@@ -90,15 +88,15 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
 
                     switch (interaction.Input)
                     {
-                        case PromptDialog.OfflineModeRequired:
+                        case PromptDialog.OfflineMode:
                             result = await Dialogs.ConfirmAsync(ConfirmDialog.Create().OfflineModePrompt());
                             break;
 
-                        case PromptDialog.StreamingConnectionRequired:
+                        case PromptDialog.StreamOverCellular:
                             result = await Dialogs.ConfirmAsync(ConfirmDialog.Create().StreamOverCellularPrompt());
                             break;
 
-                        case PromptDialog.DownloadConnectionRequired:
+                        case PromptDialog.DownloadOverCellular:
                             result = await Dialogs.ConfirmAsync(ConfirmDialog.Create().DownloadOverCellularPrompt());
                             break;
 
@@ -108,18 +106,18 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
                             throw new ArgumentOutOfRangeException("Alert not implemented.");
                     }
 
-                    // Only Positive and Negative map to Yes and No. Any other button action, such
-                    // as a dismissal, answers None.
+                    // Only the accept button ("just once") lets the item go ahead; any other button
+                    // or a dismissal answers Cancel.
                     switch (result.Button.Action)
                     {
                         case DialogButtonAction.Positive:
-                            interaction.SetOutput(PromptOption.Yes);
+                            interaction.SetOutput(PromptOption.JustOnce);
                             break;
                         case DialogButtonAction.Negative:
-                            interaction.SetOutput(PromptOption.No);
+                            interaction.SetOutput(PromptOption.Cancel);
                             break;
                         default:
-                            interaction.SetOutput(PromptOption.None);
+                            interaction.SetOutput(PromptOption.Cancel);
                             break;
                     }
                 }).DisposeWith(_disposable);
@@ -140,10 +138,10 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
                 .Do(_ => interactionsDisposable.Clear())
                 .SelectMany<IPubSectionViewModel, IMediaItemViewModel>(section =>
                 {
-                    // Non-DocumentList sections expose their media items as a flat grid list.
-                    // DocumentList sections nest them in groups and wrap each one, so both levels
+                    // Non-list sections expose their media items as a flat grid list.
+                    // List sections nest them in groups and wrap each one, so both levels
                     // are flattened and MediaItem is taken.
-                    if (section.SectionType != PubSectionType.DocumentList)
+                    if (section.SectionType != PubSectionType.List)
                     {
                         return section
                             .WhenAnyValue(vm => vm.GridItemViewModels)
@@ -330,8 +328,8 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
                     .ImportFile
                     .RegisterHandler(interaction =>
                         interaction.HandleImportAsync(result =>
-                            result.BrokeredFileState == BrokeredFileState.Aborted ?
-                                MediaImportResult.UserCancelled :
+                            result.BrokeredFileState == BrokeredFileState.Cancelled ?
+                                MediaImportResult.Cancelled :
                                 MediaImportResult.Success));
             }
 

@@ -13,7 +13,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Bradano.RenreRix.Forms.Pages.Publications
 {
-    [XamlFilePath("Pages\\Publications\\PublicationsConventionReleasesPage.xaml")]
     public partial class PublicationsConventionReleasesPage : ContentPage, IDisposable
     {
         /// <summary>

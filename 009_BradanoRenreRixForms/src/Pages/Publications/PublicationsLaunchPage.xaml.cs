@@ -17,6 +17,7 @@ using Bradano.RenreRix.App.ViewModels;
 using Bradano.RenreRix.Forms.Services.Dialog;
 using Bradano.RenreRix.Forms.Interactions;
 using Bradano.RenreRix.App.ViewModels.Publications.Releases;
+using Bradano.RenreRix.App;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Markup;
 using Bradano.RenreRix.App.Strings;
@@ -95,14 +96,14 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
                 // animation, and that raises Popped too, but FirstAsync takes only the first
                 // value.
                 await Observable.Merge(
-                        confirmVm.ConfirmCommand.Select(_ => PromptOption.Confirmed),
-                        confirmVm.CancelCommand.Select(_ => PromptOption.Cancelled)
+                        confirmVm.ConfirmCommand.Select(_ => PromptOption.Yes),
+                        confirmVm.CancelCommand.Select(_ => PromptOption.Cancel)
                             .Do(_ => PopupNavigation.Instance.PopSafelyAsync(false)),
                         Observable
                             .FromEventPattern<PopupNavigationEventArgs>(
                                 h => PopupNavigation.Instance.Popped += h,
                                 h => PopupNavigation.Instance.Popped -= h)
-                            .Select(_ => PromptOption.Cancelled))
+                            .Select(_ => PromptOption.Cancel))
                     .FirstAsync();
 
                 // After confirm the popup is still open, while after cancel or an outside pop it

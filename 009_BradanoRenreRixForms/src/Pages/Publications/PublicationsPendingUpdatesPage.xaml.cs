@@ -7,7 +7,6 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
     using Xamarin.Forms;
     using Xamarin.Forms.Xaml;
 
-    [XamlFilePath("Pages\\Publications\\PublicationsPendingUpdatesPage.xaml")]
     public partial class PublicationsPendingUpdatesPage : ContentPage, IDisposable
     {
         /// <summary>

@@ -6,14 +6,13 @@ using CommonServiceLocator;
 using ReactiveUI;
 using Bradano.RenreRix.Core.Utilities;
 using Bradano.RenreRix.App.ViewModels.Settings;
-using Bradano.RenreRix.Forms.Core;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Services.Popup;
-using Bradano.RenreRix.Forms.ViewModels.Popups;
 using Bradano.RenreRix.Forms.Views.Popups;
 using Xamarin.Forms;
 using Bradano.Meps.XPlat.Plugins;
 using Bradano.RenreRix.Forms.Services;
+using Bradano.RenreRix.App.Strings;
 using FileResult = Xamarin.Essentials.FileResult;
 using FilePickerFileType = Xamarin.Essentials.FilePickerFileType;
 using System.Reactive;
@@ -135,7 +134,7 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
                 // rather than falling through to the iOS case.
                 if (device.IsiOSAppOnMac)
                 {
-                    return DeviceOs.iOSappOnMac;
+                    return DeviceOs.MacOs;
                 }
 
                 switch (Device.RuntimePlatform)
@@ -143,9 +142,9 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
                     case global::Xamarin.Forms.Device.Android:
                         return DeviceOs.Android;
                     case global::Xamarin.Forms.Device.iOS:
-                        return DeviceOs.iOS;
+                        return DeviceOs.Ios;
                     case global::Xamarin.Forms.Device.UWP:
-                        return DeviceOs.UWP;
+                        return DeviceOs.Uwp;
                 }
 
                 // Any platform other than Android, iOS or UWP throws here, and because this runs
@@ -161,13 +160,7 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
                 )
                 .SelectMany(async (webViewTextViewModel) =>
                 {
-                    var dialog = new DialogPopup(new DialogPopupViewModel
-                    {
-                        Title = "",
-                        ViewModel = webViewTextViewModel
-                    });
-
-                    await _popupService.DisplayPopup(dialog);
+                    var dialog = await ShowWebView(webViewTextViewModel);
 
                     // The popup is awaited until it is dismissed, not just until it is shown.
                     await _popupService.WaitForDismissPopup(dialog);
@@ -186,8 +179,7 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
         /// </summary>
         async Task ShowSelectorMenuAsync(ISettingSelectorViewModel selectorViewModel, View popupView)
         {
-            var result = await _popupService.DisplaySelectActionMenu(selectorViewModel.MenuTitle, selectorViewModel.MenuItems, popupView);
-            selectorViewModel.SelectMenuItem(result);
+            await BindSelectorViewModelToPopup(selectorViewModel, popupView);
         }
     }
 }

@@ -2,7 +2,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Bradano.RenreRix.Forms.Pages.Settings
 {
-    [XamlFilePath("Pages\\Settings\\SettingsWebPage.xaml")]
     public partial class SettingsWebPage : Xamarin.Forms.ContentPage
     {
         /// <summary>

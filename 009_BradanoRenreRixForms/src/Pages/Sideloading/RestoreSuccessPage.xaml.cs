@@ -2,7 +2,7 @@ using System;
 using Rg.Plugins.Popup.Pages;
 using Rg.Plugins.Popup.Services;
 using Bradano.RenreRix.Forms.Extensions;
-using Bradano.RenreRix.Forms.ViewModels.Sideloading;
+using Bradano.RenreRix.App.ViewModels.Sideloading;
 using Xamarin.Forms.Xaml;
 
 namespace Bradano.RenreRix.Forms.Pages.Sideloading {

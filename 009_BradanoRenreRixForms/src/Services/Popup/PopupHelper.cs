@@ -32,6 +32,26 @@ namespace Bradano.RenreRix.Forms.Services.Popup {
         : menu.Dismiss.Execute());
     }
 
+    public static async Task Show(this IPopupService popupService, ISelectedOptionMenuViewModel menu, Page popupPage) {
+      var selectedIndex = await popupService.Show(new Popup(
+        menu.Options.Select(option => new PopupButton(option.Text, option.Selected ? PopupButtonType.Selected : default)).ToList(),
+        title: menu.Title
+      ), popupPage);
+
+      if (selectedIndex is int index) await menu.Options[index].Select.Execute();
+    }
+
+    public static async Task Show(this IPopupService popupService, ISimpleOptionMenuViewModel menu, Page popupPage, ToolbarContext context = ToolbarContext.Top) {
+      var selectedIndex = await popupService.Show(new Popup(
+        menu.Options.Select(option => new PopupButton(option.Text, option.Destructive ? PopupButtonType.Destructive : default)).ToList(),
+        title: menu.Title
+      ), popupPage, context);
+
+      await (selectedIndex is int index
+        ? menu.Options[index].Select.Execute()
+        : menu.Dismiss.Execute());
+    }
+
     public static async Task Show(this IPopupService popupService, ISimpleOptionMenuViewModel menu, IViewController anchor) {
       // Only showing the popup is marshalled to the main thread; the chosen command runs after
       // that await returns.

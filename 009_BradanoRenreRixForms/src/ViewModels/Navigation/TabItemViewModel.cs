@@ -59,6 +59,11 @@ namespace Bradano.RenreRix.Forms.ViewModels.Navigation
 
         public NavigationPage Content => _content.Value;
 
+        /// <summary>
+        /// The tab's navigation stack, for services that push pages on the selected tab.
+        /// </summary>
+        public Bradano.RenreRix.Forms.Navigation.NavigationState NavigationState => new Bradano.RenreRix.Forms.Navigation.NavigationState(Tab, Content.Navigation);
+
         [Reactive]
         bool DarkMode
         {

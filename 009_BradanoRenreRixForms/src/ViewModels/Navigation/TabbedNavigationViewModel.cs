@@ -4,6 +4,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using ReactiveUI;
+using Bradano.RenreRix.App;
 using Bradano.RenreRix.App.Home;
 using Bradano.RenreRix.App.Navigation;
 using Bradano.RenreRix.App.ViewModels;
@@ -153,5 +154,11 @@ namespace Bradano.RenreRix.Forms.ViewModels.Navigation
                     filter: t => t == viewModelTypeFilter && SelectedChild != tabItemViewModel);
             }
         }
+
+        /// <summary>
+        /// The tabs are added in the constructor; there is nothing to load.
+        /// </summary>
+        protected override System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<ITabItemViewModel>> LoadChildrenAsync() =>
+            System.Threading.Tasks.Task.FromResult<System.Collections.Generic.IEnumerable<ITabItemViewModel>>(ChildViewModels);
     }
 }

@@ -1,4 +1,3 @@
-using Bradano.RenreRix.Models.View;
 
 using Xamarin.Essentials;
 using Xamarin.Forms;

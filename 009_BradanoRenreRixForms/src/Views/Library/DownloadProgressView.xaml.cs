@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration;
 
-using Bradano.RenreRix.App.Secondary;
 using Bradano.RenreRix.Forms.Resources;
 
 

@@ -23,8 +23,6 @@ using Bradano.RenreRix.Forms.Pages.Playlists;
 using System.Diagnostics;
 using Microsoft.AppCenter.Analytics;
 using Splat;
-using Bradano.RenreRix.MediaUtilities.Models;
-using Bradano.RenreRix.App.Bookmarks;
 using Bradano.RenreRix.Forms.Interactions;
 
 namespace Bradano.RenreRix.Forms.Views.Library

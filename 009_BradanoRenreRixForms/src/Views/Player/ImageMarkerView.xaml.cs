@@ -4,8 +4,8 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using FFImageLoading;
 using ReactiveUI;
-using Bradano.RenreRix.Forms.ViewModels;
-using Bradano.RenreRix.Forms.ViewModels.Player;
+using Bradano.RenreRix.App;
+using Bradano.RenreRix.App.Player.Markers;
 using Xamarin.Forms;
 
 namespace Bradano.RenreRix.Forms.Views.Player

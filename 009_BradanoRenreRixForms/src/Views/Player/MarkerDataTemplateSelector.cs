@@ -1,6 +1,6 @@
 using System;
 using Xamarin.Forms;
-using Bradano.RenreRix.Forms.ViewModels.Player;
+using Bradano.RenreRix.App.Player.Markers;
 
 namespace Bradano.RenreRix.Forms.Views.Player
 {

@@ -7,7 +7,8 @@ using System.Threading.Tasks;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Interactions;
 using Bradano.RenreRix.App.Strings;
-using Bradano.RenreRix.Forms.ViewModels.Player;
+using Bradano.RenreRix.App.Interaction;
+using Bradano.RenreRix.App.ViewModels.Player.Markers;
 using Bradano.Meps.XPlat.Plugins;
 
 namespace Bradano.RenreRix.Forms.Views.Player
@@ -60,7 +61,7 @@ namespace Bradano.RenreRix.Forms.Views.Player
 		/// Each known prompt sets exactly one output; an unknown prompt throws before any output is
 		/// set.
 		/// </summary>
-		async Task HandlePrompt(InteractionContext<PromptDialog, PromptOption> interaction)
+		async Task HandlePrompt(IInteractionContext<PromptDialog, PromptOption> interaction)
 		{
 			IConfirmDialogResult result;
 			switch (interaction.Input)
@@ -115,7 +116,7 @@ namespace Bradano.RenreRix.Forms.Views.Player
 			}
 		}
 
-		async Task HandleInform(InteractionContext<InformDialog, Unit> interaction)
+		async Task HandleInform(IInteractionContext<InformDialog, Unit> interaction)
 		{
 			switch (interaction.Input)
 			{

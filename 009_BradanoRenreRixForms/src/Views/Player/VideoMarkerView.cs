@@ -1,6 +1,6 @@
 using System;
-using Bradano.RenreRix.Forms.ViewModels.Player;
-using Bradano.RenreRix.Forms.ViewModels;
+using Bradano.RenreRix.App.Player.Markers;
+using Bradano.RenreRix.App;
 using Xamarin.Forms;
 
 namespace Bradano.RenreRix.Forms.Views.Player

@@ -1,6 +1,5 @@
 using System;
 using Bradano.RenreRix.App.Playlists;
-using Bradano.RenreRix.Forms.Messages;
 using Xamarin.Forms;
 
 namespace Bradano.RenreRix.Forms.Views.Playlists

@@ -16,7 +16,6 @@ using Xamarin.Forms.Xaml;
 
 namespace Bradano.RenreRix.Forms.Views.Playlists
 {
-    [XamlFilePath("Views\\Playlists\\PlaylistItemView.xaml")]
     public partial class PlaylistItemView : Grid, IDisposable
     {
         /// <summary>

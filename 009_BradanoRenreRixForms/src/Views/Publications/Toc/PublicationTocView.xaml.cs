@@ -1,4 +1,3 @@
-using Bradano.RenreRix.Core.ViewModels.Publications.Toc;
 using Bradano.Meps.MepsUnit;
 using Xamarin.Forms;
 

@@ -11,8 +11,6 @@ using Bradano.RenreRix.Core.Settings;
 using Prism.Events;
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
-using Bradano.Meps.XPlat.Core.Disposables;
-using Bradano.Meps.XPlat.Core.Reactive;
 using Bradano.RenreRix.App.ViewModels.Library;
 
 using CoachingTipSubscriptionEntry = System.Collections.Generic.KeyValuePair<Bradano.RenreRix.App.Services.Coaching.CoachingTipTrigger, Prism.Events.SubscriptionToken>;
@@ -29,6 +27,14 @@ namespace Bradano.RenreRix.App.Services.Coaching
         internal const string NumTimesUserHasStreamedGridSettingKey = "num_times_user_has_streamed_grid";
         internal const string NumTimesUserHasStreamedMediaCategoriesSettingKey = "num_times_user_has_streamed_media_categories";
         internal const int NumAllowedStreamAttemptsWithoutDisplayingMenuBeforeShowingCoachingTip = 3;
+
+        // The tips the app registers for deferred publishing, by the payload they carry: the
+        // empty playlist's "learn more" tip, the video player's three tips, the publication type
+        // tip; and the onboarding tip.
+        public static readonly CoachingTipTrigger PlaylistButtonTriggeredTip = CoachingTipTrigger.UserInEmptyPlaylistRequestsCoachingTip;
+        public static readonly CoachingTipTrigger PlaylistsUpdatedTip = CoachingTipTrigger.UserInVideoPlayerRequestsCoaching;
+        public static readonly CoachingTipTrigger MenuPlaylistButtonTriggeredTip = CoachingTipTrigger.AutoFirstByTypeNavigation;
+        public static readonly CoachingTipTrigger OnboardingComplete = CoachingTipTrigger.AutoOnboarding;
 
         private readonly IEventAggregator _eventAggregator;
         private readonly ISettings _settings;
@@ -125,7 +131,7 @@ namespace Bradano.RenreRix.App.Services.Coaching
         /// </summary>
         public async Task ShowStreamOrDownloadCoachingTipIfNeededAsync(StreamingFrom streamingFrom)
         {
-            CoachingTipTrigger trigger = streamingFrom == StreamingFrom.MediaCategories ? CoachingTipTrigger.SwipeToDownload : CoachingTipTrigger.SwipeToCopyPasteRight;
+            CoachingTipTrigger trigger = streamingFrom == StreamingFrom.MediaCategories ? CoachingTipTrigger.AutoStreamOrDownloadFromMediaCategories : CoachingTipTrigger.AutoStreamOrDownloadFromGrid;
             string numTimesSettingKey = streamingFrom == StreamingFrom.MediaCategories ? NumTimesUserHasStreamedMediaCategoriesSettingKey : NumTimesUserHasStreamedGridSettingKey;
             if (this.GetHasBeenAcknowledged(trigger))
             {

@@ -7,21 +7,14 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using CommonServiceLocator;
 using Bradano.Meps.XPlat.Media.Forms;
-using RenreRix.Services.Abstractions;
-using RenreRix.Services.Events;
-using Bradano.RenreRix.App.Constants;
 using Bradano.RenreRix.App.ViewModels.Coaching;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Pages.Coaching;
-using Bradano.RenreRix.Forms.Pages.Data;
-using FormsResources = Bradano.Meps.XPlat.Media.Forms.Resources;
-using Bradano.RenreRix.App.ViewModels.Widgets;
 using Splat;
 using Validation;
 using Bradano.Meps.RenreRix.Userdata;
 using Xamarin.Forms;
-using Bradano.RenreRix.Forms.Styles;
 
 namespace Bradano.RenreRix.App.Services.Coaching
 {
