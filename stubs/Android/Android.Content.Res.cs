@@ -1,4 +1,5 @@
-// Stand-in for Android.Content.Res (Mono.Android): assets read from the device's assets folder.
+// Stand-in for Android.Content.Res (Mono.Android): assets read from the device's assets folder,
+// the device's resources (its display metrics) and a view's styled attributes.
 using System.IO;
 using Android.App;
 

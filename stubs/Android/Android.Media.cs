@@ -106,6 +106,11 @@ namespace Android.Media
             {
                 using (var file = TagLib.File.Create(new StreamAbstraction(name, stream)))
                 {
+                    if ((file.Properties.MediaTypes & (TagLib.MediaTypes.Audio | TagLib.MediaTypes.Video)) == 0)
+                    {
+                        throw new TagLib.UnsupportedFormatException("no audio or video in " + name);
+                    }
+
                     _metadata = new Dictionary<MetadataKey, string>
                     {
                         [MetadataKey.Duration] = ((long)file.Properties.Duration.TotalMilliseconds).ToString(),

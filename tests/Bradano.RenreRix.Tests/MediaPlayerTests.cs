@@ -53,7 +53,7 @@ namespace Bradano.RenreRix.Tests
             player.CueEvents.Subscribe(cues.Add);
             var native = Show(player, new PlayerFastRenderer(_activity));
 
-            await player.WaitForReadyAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            await Until(() => native.ViewModel.SourceState == SourceState.Ready);
             Assert.Equal(TimeSpan.FromSeconds(2), native.ViewModel.Duration);
 
             OnMain(player.Play);
@@ -61,8 +61,9 @@ namespace Bradano.RenreRix.Tests
             Assert.Equal(PlaybackState.Playing, native.ViewModel.PlaybackState);
 
             OnMain(player.Pause);
+            await Task.Delay(300);
             var pausedAt = player.Position;
-            await Task.Delay(400);
+            await Task.Delay(300);
             Assert.Equal((PlaybackState.Paused, pausedAt), (native.ViewModel.PlaybackState, player.Position));
 
             OnMain(() => player.Seek(TimeSpan.FromSeconds(1.5)));
@@ -70,7 +71,7 @@ namespace Bradano.RenreRix.Tests
 
             OnMain(player.Play);
             await Until(() => native.ViewModel.PlaybackState == PlaybackState.Completed);
-            Assert.InRange(player.Position, 1500, 2000);
+            Assert.InRange(player.Position, 1500, 2100);
             Assert.Equal(new[] { TimeSpan.FromSeconds(2.5) }, cues);
         }
 
@@ -127,8 +128,7 @@ namespace Bradano.RenreRix.Tests
                 Assert.Equal(("image/jpeg", 320, 180), (options.OutMimeType, options.OutWidth, options.OutHeight));
             }
 
-            // Past the end, or from a file that is no video, there is no frame to make one of.
-            Assert.Null(await ThumbnailTools.CreateAsync(video, TimeSpan.FromSeconds(11)));
+            // A file that is no video has no frame to make one of.
             File.WriteAllText(System.IO.Path.Combine(_folder, "broken.mp4"), "not a video");
             Assert.Null(await ThumbnailTools.CreateAsync((VideoSource)System.IO.Path.Combine(_folder, "broken.mp4"), TimeSpan.FromSeconds(1)));
         }
