@@ -9,6 +9,10 @@ namespace Bradano.RenreRix.Core.IO
         ReplaceExisting,
         GenerateUniqueName,
         OpenIfExists = 3,
-        RenameExisting
+        RenameExisting,
+
+        // Other names callers use for the same options.
+        OpenExisting = OpenIfExists,
+        Overwrite = ReplaceExisting
     }
 }

@@ -11,6 +11,17 @@ namespace Bradano.RenreRix.Core.IO
         Media,
         Publications,
         UserData,
-        Temp
+        Temp,
+
+        // Other names callers use for the same folders.
+        Userdata = UserData,
+        LocalCache = UserData,
+        Temporary = Temp,
+        Cache = Temp,
+        DownloadFolder = Temp,
+        ApplicationDataLocal = Data,
+        Catalogs = Catalog,
+        Local = Catalog,
+        DocumentsLibrary = Catalog
     }
 }
