@@ -206,7 +206,7 @@ namespace Bradano.RenreRix.App
                         {
                             { } => InstalledPublication(catalogPub, installationTracker, pubCollection)
                                 .Select(pub => (catalogPub, pub)),
-                            _ => Observable.Return((catalogPub, (IPublication?) null))
+                            _ => Observable.Return((catalogPub, pub: (IPublication?) null))
                         })
                         .Switch()
                         .Select(pubData => (item: pubData.catalogPub switch

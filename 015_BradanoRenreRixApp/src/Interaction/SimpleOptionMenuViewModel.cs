@@ -12,10 +12,10 @@ namespace Bradano.RenreRix.App.Interaction
             Options = options;
         }
 
-        public static SimpleOptionMenuViewModel Create(params IMenuOptionViewModel[] options) =>
+        public static ISimpleOptionMenuViewModel Create(params IMenuOptionViewModel[] options) =>
             new SimpleOptionMenuViewModel(null, options);
 
-        public static SimpleOptionMenuViewModel Create(string title, params IMenuOptionViewModel[] options) =>
+        public static ISimpleOptionMenuViewModel Create(string title, params IMenuOptionViewModel[] options) =>
             new SimpleOptionMenuViewModel(title, options);
 
         public string Title { get; }

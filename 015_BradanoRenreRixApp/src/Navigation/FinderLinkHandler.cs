@@ -18,6 +18,7 @@ using Bradano.RenreRix.App.ViewModels.Player;
 using Bradano.RenreRix.App.ViewModels.Publications;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
+using PublicationKey = Bradano.RenreRix.Meps.JWPub.PublicationKey;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Mediator;

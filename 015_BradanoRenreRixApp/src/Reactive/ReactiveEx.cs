@@ -15,5 +15,13 @@ namespace Bradano.RenreRix.App.Reactive
                 .Scan((previous: seed, current: seed), (pair, current) => (pair.current, current))
                 .Select(pair => selector(pair.previous, pair.current));
         }
+
+        /// <summary>
+        /// Drops the nulls of a sequence of nullable values and unwraps the rest.
+        /// </summary>
+        public static IObservable<T> OfNonnullType<T>(this IObservable<T?> source) where T : struct
+        {
+            return source.Where(value => value.HasValue).Select(value => value.Value);
+        }
     }
 }

@@ -59,6 +59,16 @@ namespace Bradano.RenreRix.Meps.JWPub
         Multimedia FindMultimedia(Bradano.RenreRix.Meps.JWMedia.MediaKey mediaKey);
 
         /// <summary>
+        /// The key of the document's first media of that type; null when the document has none.
+        /// </summary>
+        Bradano.RenreRix.Meps.JWMedia.MediaKey GetMediaKey(int mepsDocumentId, Bradano.RenreRix.Meps.JWMedia.MediaType mediaType);
+
+        /// <summary>
+        /// The document the media with that key belongs to; null when the publication has no such media.
+        /// </summary>
+        Document GetDocument(Bradano.RenreRix.Meps.JWMedia.MediaKey mediaKey);
+
+        /// <summary>
         /// The multimedia of the type of one document, or of all documents when mepsDocumentId is
         /// null.
         /// </summary>

@@ -70,6 +70,16 @@ namespace Bradano.RenreRix.Meps.JWPub
             Select(row => new Multimedia(row), "SELECT * FROM Multimedia WHERE KeySymbol = ? AND MajorType = ?", mediaKey.KeySymbol, (int)mediaKey.MediaType)
                 .FirstOrDefault(multimedia => JWMedia.MediaKeys.GetMediaKeyBuilder(multimedia).Build().Equals(mediaKey));
 
+        public JWMedia.MediaKey GetMediaKey(int mepsDocumentId, JWMedia.MediaType mediaType) =>
+            FindDocumentById(mepsDocumentId) is Document document && FindMultimediaForDocument(document, (MajorMediaType)(int)mediaType) is Multimedia multimedia
+                ? JWMedia.MediaKeys.GetMediaKeyBuilder(multimedia).Build()
+                : null;
+
+        public Document GetDocument(JWMedia.MediaKey mediaKey) =>
+            FindMultimedia(mediaKey) is Multimedia multimedia
+                ? Select(row => new Document(row), "SELECT d.* FROM Document d JOIN DocumentMultimedia dm ON dm.DocumentId = d.DocumentId WHERE dm.MultimediaId = ?", multimedia.MultimediaId).FirstOrDefault()
+                : null;
+
         public IEnumerable<DocumentMultimedia> GetDocumentMultimedia(MepsDocumentId? mepsDocumentId, MajorMediaType type)
         {
             var documents = GetDocuments().ToDictionary(document => document.DocumentId);

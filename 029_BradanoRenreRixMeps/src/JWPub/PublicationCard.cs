@@ -28,6 +28,7 @@ namespace Bradano.RenreRix.Meps.JWPub
         string UniqueEnglishSymbol { get; }
         PublicationType PublicationType { get; }
         PublicationCategory PrimaryCategory { get; }
+        int Year { get; }
         IEnumerable<string> Attributes { get; }
 
         /// <summary>
@@ -62,6 +63,7 @@ namespace Bradano.RenreRix.Meps.JWPub
         public string UniqueEnglishSymbol { get; set; }
         public PublicationType PublicationType { get; set; }
         public PublicationCategory PrimaryCategory { get; set; }
+        public int Year { get; set; }
         public IEnumerable<string> Attributes { get; set; }
         public IssueProperties IssueProperties { get; set; }
         public string JwpubName { get; set; }

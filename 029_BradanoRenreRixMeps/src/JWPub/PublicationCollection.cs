@@ -213,6 +213,7 @@ namespace Bradano.RenreRix.Meps.JWPub
                 DisplayTitle = row.Text("DisplayTitle"),
                 UndatedReferenceTitle = row.Text("UndatedReferenceTitle"),
                 UniqueEnglishSymbol = row.Text("UniqueEnglishSymbol"),
+                Year = row.Int("Year"),
                 PublicationType = PublicationType.FromValue(row.Int("PublicationType")),
                 PrimaryCategory = (PublicationCategory)row.Int("PrimaryCategory"),
                 Attributes = JsonConvert.DeserializeObject<List<string>>(row.Text("Attributes")),

@@ -16,6 +16,7 @@ using Bradano.RenreRix.Core.IO;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
+using PublicationKey = Bradano.RenreRix.Meps.JWPub.PublicationKey;
 
 namespace Bradano.RenreRix.App.Services.Library
 {

@@ -51,6 +51,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
         private readonly IPublicationCollection _publicationCollection;
         private readonly IMepsUnit _mepsUnit;
         private readonly IFileStorage _fileStorage;
+        private readonly IImageLocatorService _imageLocator;
 
         public PlaylistItemAdder(
             IImageLocatorService imageLocator = null,
@@ -84,7 +85,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                 // s video gives min(5, 1) = 1 s, and a 0.6 s video gives 0.3 s.
                 using (var thumbnailStream = await mediaSource.CreateThumbnailAsync(TimeSpan.FromSeconds(Math.Min(videoMetadata.Duration.TotalSeconds / 2, 1)), ImageThumbnailWidth, ImageThumbnailHeight, JpegCompressionQuality).ConfigureAwait(false))
                 {
-                    return await destination.AddIndependentPlaylistItemAsync(mediaStream, filename, videoMetadata.MimeType, title ?? (string.IsNullOrWhiteSpace(videoMetadata.Title) ? Path.GetFileNameWithoutExtension(filename) : videoMetadata.Title), await _playlistPreferences.DefaultEndAction.FirstAsync(), videoMetadata.Duration, thumbnailStream == null ? (Thumbnail)null : new Thumbnail(thumbnailStream, "image/jpeg"), position: position).ConfigureAwait(false);
+                    return await destination.AddIndependentPlaylistItemAsync(mediaStream, filename, videoMetadata.MimeType, title ?? (string.IsNullOrWhiteSpace(videoMetadata.Title) ? Path.GetFileNameWithoutExtension(filename) : videoMetadata.Title), await _playlistPreferences.DefaultEndAction.FirstAsync(), videoMetadata.Duration, thumbnailStream == null ? (Thumbnail)null : new Thumbnail(thumbnailStream, "image/jpeg"), playlistPosition: position).ConfigureAwait(false);
                 }
             }
 
@@ -280,7 +281,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                                 verseMarker.Item2.Start,
                                 verseMarker.Item2.Duration,
                                 verseMarker.Item2.EndTransitionDuration)),
-                            PlaybackMediaType.PrimaryMedia,
+                            PlaybackMediaType.Video,
                             GetGroupLabel(group, languageId, bibleInfo, clues),
                             group.Select(marker => marker.Item2.Duration).Aggregate((accum, next) => accum.Add(next)),
                             mediaSource,
@@ -300,7 +301,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
             return ReferenceFormatting.FormatVerseLocation(
                 _mepsUnit.GetBibleChapterCitations(bibleInfo, languageId, verseMarker.Item1, group.Last().Item1).First(),
                 clues,
-                ReferenceFormatting.BookNameFormat.Short);
+                ReferenceFormatting.BookNameFormat.StandardAbbreviation);
         }
 
         #region Document Marker Playlist Item
@@ -402,7 +403,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
         {
             // The chapter label is the standard singular book name followed by the chapter number.
             var bookName = _mepsUnit.GetBibleBook((int)chapterLocation.BookNumber, bibleInfo, languageId).Names.StandardSingularBookName;
-            return AddBibleVerseGroupPlaylistItemAsync(playlist, languageId, chapterLocation, Enumerable.Empty<PlaylistItemVerseMarker>(), PlaybackMediaType.PrimaryMedia, label: $"{bookName} {chapterLocation.ChapterNumber}", duration: duration, position: position);
+            return AddBibleVerseGroupPlaylistItemAsync(playlist, languageId, chapterLocation, Enumerable.Empty<PlaylistItemVerseMarker>(), PlaybackMediaType.Video, label: $"{bookName} {chapterLocation.ChapterNumber}", duration: duration, position: position);
         }
 
         private async Task<IPlaylistItem> AddBibleVerseGroupPlaylistItemAsync(IPlaylist playlist, LanguageId languageId, ChapterLocation chapterLocation, IEnumerable<PlaylistItemVerseMarker> markers, PlaybackMediaType mediaType, string label, TimeSpan duration, VideoSource thumbnailSource = null, uint? position = null)
@@ -429,7 +430,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                             (uint?)null,
                             endAction: await _playlistPreferences.DefaultEndAction.FirstAsync(),
                             duration,
-                            imageOrThumbnailStream == null ? null : new Thumbnail(imageOrThumbnailStream, "image/jpeg"), position: position);
+                            imageOrThumbnailStream == null ? null : new Thumbnail(imageOrThumbnailStream, "image/jpeg"), playlistPosition: position);
             }
         }
 
@@ -447,7 +448,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                             label,
                             endAction ?? await _playlistPreferences.DefaultEndAction.FirstAsync(),
                             duration,
-                            imageOrThumbnailStream == null ? null : new Thumbnail(imageOrThumbnailStream, "image/jpeg"), position: position);
+                            imageOrThumbnailStream == null ? null : new Thumbnail(imageOrThumbnailStream, "image/jpeg"), playlistPosition: position);
             }
         }
         #endregion
@@ -458,7 +459,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
         {
             using (var imageStream = await _imageLocator.OpenBestImage(location))
             {
-                return await destination.AddMediatorPlaylistItemAsync(location, mediaType, label, await _playlistPreferences.DefaultEndAction.FirstAsync(), duration, imageStream == null ? null : new Thumbnail(imageStream, "image/jpeg"), position: position);
+                return await destination.AddMediatorPlaylistItemAsync(location, mediaType, label, await _playlistPreferences.DefaultEndAction.FirstAsync(), duration, imageStream == null ? null : new Thumbnail(imageStream, "image/jpeg"), playlistPosition: position);
             }
         }
 
@@ -518,7 +519,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
             // since image thumbnails are currently not generated by the app.
             using (var thumbnailStream = await ImageTools.ResizeAsync(imageStream, ImageThumbnailWidth, ImageThumbnailHeight, JpegCompressionQuality, ImageCodec.LibWebP))
             {
-                // For images, a default end action of Stop becomes Pause, so a still picture stays
+                // For images, a default end action of Stop becomes Freeze, so a still picture stays
                 // on screen instead of ending playback.
                 if (endAction == null)
                 {
@@ -587,7 +588,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                             var document = pub.GetDocument(mediaKey);
                             // The track stays null when the document has no multimedia of that
                             // major type.
-                            var track = pub.FindMultimediaForDocument(document, mediaKey.MediaType.ToMajorType())?.Track?.Value;
+                            var track = pub.FindMultimediaForDocument(document, (MajorMediaType)(int)mediaKey.MediaType)?.Track?.Value;
 
                             return AddDocumentPlaylistItemAsync(
                                 playlist,

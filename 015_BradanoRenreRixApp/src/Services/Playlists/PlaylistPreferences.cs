@@ -21,7 +21,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
             // Stored values are parsed by enum name; a stored string that matches no member makes
             // Enum.Parse throw.
             _endActionSetting = new ObservableSetting<EndAction>(settings, "default_end_action", EndAction.Freeze, value => (EndAction)System.Enum.Parse(typeof(EndAction), value));
-            _startActionSetting = new ObservableSetting<StartAction>(settings, "start_action", StartAction.Play, value => (StartAction)System.Enum.Parse(typeof(StartAction), value));
+            _startActionSetting = new ObservableSetting<StartAction>(settings, "start_action", Playlists.StartAction.Play, value => (StartAction)System.Enum.Parse(typeof(StartAction), value));
 
             // Both observables are captured once here, so every subscriber sees the same setting
             // streams.

@@ -289,10 +289,10 @@ namespace Bradano.RenreRix.App.Services.PubMedia
                 interactions,
                 guard);
 
-            // Only the first PubForMobile file is used. If that entry exists but holds no files,
+            // Only the first Jwpub file is used. If that entry exists but holds no files,
             // First throws.
             return fileMap is not null &&
-                   fileMap.TryGetValue(FileFormat.PubForMobile, out var files)
+                   fileMap.TryGetValue(FileFormat.Jwpub, out var files)
                 ? new Uri(files.First().File.DownloadUrl)
                 : null;
         }
@@ -436,7 +436,7 @@ namespace Bradano.RenreRix.App.Services.PubMedia
                 publicationKey.IssueTagNumber > 0
                     ? (uint?) publicationKey.IssueTagNumber
                     : null,
-                FileFormat.PubForMobile);
+                FileFormat.Jwpub);
         }
 
         private IMediaFileQuery BuildFullPubQuery(IPublicationKey publicationKey) =>

@@ -209,7 +209,8 @@ namespace Bradano.RenreRix.App.ViewModels.Library
 
             string title = ReferenceFormatting.FormatVerseLocation(
                 citation,
-                _mepsUnit.GetBibleCluesInfo(info, language.Id));
+                _mepsUnit.GetBibleCluesInfo(info, language.Id),
+                ReferenceFormatting.BookNameFormat.Standard);
 
             return new ShareLinkViewModel(
                 title,

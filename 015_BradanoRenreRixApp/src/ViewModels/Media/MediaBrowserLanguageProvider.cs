@@ -38,7 +38,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
                 .Select(_mepsUnit.GetLanguage)
                 .Where(language => language != null);
 
-            var mediatorLanguages = await _mediator.GetAvailableLanguages();
+            var mediatorLanguages = await _mediator.GetAvailableLanguagesAsync();
 
             // Keyed by symbol; a second card language with the same symbol would make ToDictionary
             // throw.

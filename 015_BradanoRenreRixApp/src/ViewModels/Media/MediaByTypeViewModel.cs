@@ -55,7 +55,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
         .OfNonnullType<Language>()
         .Do(language =>
           _mediaCategory =
-            mediatorClient.GetRootCategory(language.Symbol)?.Subcategories.FirstOrDefault(
+            mediatorClient.GetRootCategory(language.Symbol, CategoryType.VideoOnDemand)?.Subcategories.FirstOrDefault(
               subcategory => subcategory.Key == categoryKey))
         .Do(_ => CanLoad = true)
         .Select(_ => TryLoadingAsync())

@@ -21,6 +21,7 @@ using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.App.ViewModels.Navigation;
 using Bradano.RenreRix.App.ViewModels.Playlists;
+using Bradano.RenreRix.App.ViewModels.Player;
 using Bradano.RenreRix.App.ViewModels.Settings;
 using Bradano.RenreRix.Core.Primitives;
 using Bradano.RenreRix.Meps.JWMedia;
@@ -109,7 +110,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
 
                     if (player != null)
                     {
-                        player.SetFocusPlayback();
+                        await player.LoadAndFocus();
                         playRequested.OnNext(player);
                     }
                 }
@@ -512,7 +513,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
             }
         }
 
-        public MediaType MediaType => MediaType.Local;
+        public MediaType MediaType => MediaType.Video;
 
         public string Title { get; }
 

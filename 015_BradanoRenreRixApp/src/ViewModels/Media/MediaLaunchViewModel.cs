@@ -82,7 +82,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
             contentLanguage.WhenAnyValue(lang => lang.SelectedLanguage)
                 .OfNonnullType()
                 .Do(_ => CanLoad = true)
-                .Do(_ => _ = TryLoadingAsync())
+                .Do(language => _ = TryLoadingAsync())
                 .Delay(TimeSpan.FromSeconds(1))
 
                 // When a new language has been selected, check to see if there is an update
@@ -116,7 +116,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
         protected override async Task<IEnumerable<IListGroup>> LoadChildrenAsync()
         {
             if (ContentLanguage.SelectedLanguage is not ILanguageViewModel selectedLanguage
-                || _mepsUnit.GetLanguage(selectedLanguage.LanguageId) is not Meps.MepsUnit.Entity.Language currentLanguage)
+                || _mepsUnit.GetLanguage(selectedLanguage.LanguageId) is not Bradano.Meps.MepsUnit.Entity.Language currentLanguage)
             {
                 return Enumerable.Empty<IListGroup>();
             }

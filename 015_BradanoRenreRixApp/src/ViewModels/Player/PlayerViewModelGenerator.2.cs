@@ -1,4 +1,6 @@
 using System;
+using Bradano.RenreRix.App.Navigation;
+using Bradano.Meps.RenreRix.Userdata.Playlists;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
@@ -50,11 +52,10 @@ namespace Bradano.RenreRix.App.ViewModels.Player
             // No streamable files means no player; callers get null rather than an exception.
             if (!remoteMediaFiles.Any()) return null;
 
-            // Markers are fetched at most once and only when first needed; the player and the
-            // playlist selector share the same Lazy, so the mediator is not queried twice.
+            // Markers are read at most once and only when first needed, from the streamed files'
+            // own markers.
             var markers = new Lazy<IEnumerable<IMediaMarkerViewModel>>(() =>
-                _serviceLocator.GetInstance<IRenviniaMediator>().FindMediaItemMarkers(mediatorItem)
-                    .Select(x => x.ToMarkerPlayer())
+                _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetMediaMarkerViewModels(remoteMediaFiles)
                     .ToList()
             );
 
@@ -65,15 +66,12 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                 playerViewModelGenerator.CreateForStreamingMedia(
                     remoteMedia: remoteMediaFiles,
                     mediatorItem: mediatorItem,
-                    documentTitle: mediatorItem.Title,
+                    videoTitle: mediatorItem.Title,
                     getMediaMarkers: () => markers.Value
                 ),
-                createPlaylist: () => CreatePlaylistSelector(
-                    title: mediatorItem.Title,
-                    remoteMediaFiles: remoteMediaFiles,
-                    publication: null,
-                    multimedia: mediatorItem.ToMultimedia(),
-                    markers: () => markers.Value.Select(marker => new JwpubParagraphMarkerViewModel(marker))
+                createPlaylist: () => _serviceLocator.GetInstance<IPlaylistSelectorViewModelGenerator>().CreateAsync(
+                    async (playlist, position) => await _serviceLocator.GetInstance<IPlaylistItemAdder>().AddStreamingMediatorPlaylistItemAsync(
+                        playlist, mediatorItem, position)
                 )
             );
         }
@@ -93,10 +91,10 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                 playerViewModelGenerator.CreateForLocalMedia(
                     mediaCard: mediaCard,
                     getMediaMarkers: () => markers.Value.Select(marker => marker.Marker),
-                    getPosterPath: Observable.Defer(() =>
+                    thumbnail: Observable.Defer(() =>
                         publication.GetThumbnailImagePath(multimedia.ClassNumber).ToObservable()
                     ),
-                    title: title
+                    videoTitle: title
                 ),
                 createPlaylist: () => CreatePlaylistSelector(
                     title: title,
@@ -124,19 +122,58 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                 playerViewModelGenerator.CreateForLocalMedia(
                     mediaCard: mediaCard,
                     getMediaMarkers: () => verseMarkers.Select(markerViewModel => markerViewModel.Marker),
-                    getPosterPath: Observable.Defer(() =>
+                    thumbnail: Observable.Defer(() =>
                         bible.GetThumbnailImagePath(bible.FindMultimediaForBibleChapter(chapterLocation).ClassNumber).ToObservable()
                     ),
-                    title: bible.FindMultimediaForBibleChapter(chapterLocation).Label
+                    videoTitle: bible.FindMultimediaForBibleChapter(chapterLocation).Label
                 ),
-                createPlaylist: () => CreatePlaylistSelector(
-                    title: mediaCard.Title,
-                    remoteMediaFiles: Enumerable.Empty<IMediaFile>(),
-                    publication: bible,
-                    multimedia: bible.FindMultimediaForBibleChapter(chapterLocation),
-                    markers: () => verseMarkers
+                createPlaylist: () => _serviceLocator.GetInstance<IPlaylistSelectorViewModelGenerator>().CreateAsync(
+                    async (playlist, position) => await _serviceLocator.GetInstance<IPlaylistItemAdder>().AddInstalledBiblePlaylistItemsAsync(
+                        playlist, mediaCard, bible.BibleInfoForCitations, chapterLocation, verseMarkers, position)
                 )
             );
+        }
+
+        /// <summary>
+        /// Streams an installed Bible's chapter when its video is not downloaded.
+        /// </summary>
+        private async Task<IPlayerViewModel> FromInstalledBibleStreamingChapter(IBible bible, ChapterLocation chapterLocation, IEnumerable<JwpubVerseMarkerViewModel> verseMarkers, IDialogInteractionViewModel interactions)
+        {
+            var remoteMediaFiles = await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(chapterLocation, bible.PublicationKey.MepsLanguage, interactions, CreateStreamOverCellularGuard(interactions));
+
+            if (remoteMediaFiles == null || !remoteMediaFiles.Any()) return null;
+
+            var languageId = _serviceLocator.GetInstance<IMepsUnit>().GetLanguage(bible.PublicationKey.MepsLanguage).Id;
+
+            var playerViewModelGenerator = _serviceLocator.GetInstance<IPlayerViewModelGenerator>();
+            return await playerViewModelGenerator.CreateSingleDocumentPlayer(
+                playerViewModelGenerator.CreateForStreamingMedia(remoteMediaFiles, bible, chapterLocation,
+                    bible.FindMultimediaForBibleChapter(chapterLocation)?.Label ?? remoteMediaFiles.First().Title,
+                    () => verseMarkers.Select(marker => marker.Marker)),
+                () => _serviceLocator.GetInstance<IPlaylistSelectorViewModelGenerator>().CreateAsync(
+                    async (playlist, position) => await _serviceLocator.GetInstance<IPlaylistItemAdder>().AddStreamingBiblePlaylistItemsAsync(
+                        playlist, languageId, remoteMediaFiles.ToStreamOptions(_serviceLocator.GetInstance<ISettings>()), bible.BibleInfoForCitations, chapterLocation, verseMarkers, position)));
+        }
+
+        /// <summary>
+        /// Streams a chapter of a Bible that is not installed, with the verse markers the streamed
+        /// files carry.
+        /// </summary>
+        private async Task<IPlayerViewModel> FromRemoteBibleChapter(ChapterLocation chapterLocation, LanguageId language, Func<IEnumerable<IMediaFile>, IEnumerable<PubMediaVerseMarkerViewModel>> getVerseMarkers, IDialogInteractionViewModel interactions)
+        {
+            var remoteMediaFiles = await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(chapterLocation, (int)language, interactions, CreateStreamOverCellularGuard(interactions));
+
+            if (remoteMediaFiles == null || !remoteMediaFiles.Any()) return null;
+
+            var verseMarkers = new Lazy<IEnumerable<PubMediaVerseMarkerViewModel>>(() => getVerseMarkers(remoteMediaFiles).ToList());
+
+            var playerViewModelGenerator = _serviceLocator.GetInstance<IPlayerViewModelGenerator>();
+            return await playerViewModelGenerator.CreateSingleDocumentPlayer(
+                playerViewModelGenerator.CreateForStreamingMedia(remoteMediaFiles, chapterLocation, language, remoteMediaFiles.First().Title,
+                    () => verseMarkers.Value.Select(marker => marker.Marker)),
+                () => _serviceLocator.GetInstance<IPlaylistSelectorViewModelGenerator>().CreateAsync(
+                    async (playlist, position) => await _serviceLocator.GetInstance<IPlaylistItemAdder>().AddStreamingBiblePlaylistItemsAsync(
+                        playlist, language, remoteMediaFiles.ToStreamOptions(_serviceLocator.GetInstance<ISettings>()), chapterLocation, verseMarkers.Value, position)));
         }
 
         private async Task<IPlayerViewModel> CreateStreamingDocumentPlayer(IPublication publication, Document document, IDialogInteractionViewModel interactions, Func<IEnumerable<JwpubParagraphMarkerViewModel>> createMarkers)
@@ -146,7 +183,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
             // A refused prompt yields the default, so remoteMediaFiles can be null here as well as
             // empty; both end with a null player.
             var remoteMediaFiles = await guard.GetResultOrDefaultAsync(
-                () => _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(document.ToMediaQuery(multimedia), interactions, guard)
+                () => _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(multimedia, interactions, guard)
             );
 
             if (remoteMediaFiles == null || !remoteMediaFiles.Any()) return null;
@@ -183,31 +220,50 @@ namespace Bradano.RenreRix.App.ViewModels.Player
         private Task<IPlaylistSelectorViewModel> CreatePlaylistSelector(string title, IEnumerable<IMediaFile> remoteMediaFiles, IPublication publication, Multimedia multimedia, Func<IEnumerable<JwpubParagraphMarkerViewModel>> markers)
         {
             return _serviceLocator.GetInstance<IPlaylistSelectorViewModelGenerator>().CreateAsync(
-                addToPlaylist: async (playlist, position) =>
+                onPlaylistSelected: async (playlist, position) =>
                 {
                     await _serviceLocator.GetInstance<IPlaylistItemAdder>().AddStreamingDocumentPlaylistItemsAsync(
                         playlist: playlist,
-                        locationId: new PublicationLocation(
+                        publicationLocation: new PublicationLocation(
                             (uint)multimedia.MepsLanguageIndex.Value.Value,
                             multimedia.KeySymbol.HasValue ? (string)multimedia.KeySymbol.Value : null,
                             (int)multimedia.IssueTagNumber > 0 ? (uint)(int)multimedia.IssueTagNumber : default(uint?)
                         ),
                         documentLocation: new DocumentLocation(
-                            mepsLanguageId: (uint)multimedia.MepsLanguageIndex.Value.Value,
+                            mepsLanguage: (uint)multimedia.MepsLanguageIndex.Value.Value,
                             mepsDocumentId: (uint)multimedia.MepsDocumentId.Value.Value,
                             track: (uint?)multimedia.Track?.Value
                         ),
-                        type: multimedia.MultimediaType.ToUserdataType(),
-                        bibleInfoForCitations: publication.BibleInfoForCitations,
+                        mediaType: multimedia.MultimediaType.ToUserdataType(),
+                        bibleInfo: publication.BibleInfoForCitations,
                         markers: markers()
                             .CreatePlaylistItemMarkers()
                             .ToDictionary(entry => entry.Key.Marker, entry => entry.Value),
-                        title: title,
+                        label: title,
                         streamOptions: remoteMediaFiles.ToStreamOptions(_serviceLocator.GetInstance<ISettings>()),
                         position: position
                     );
                 }
             );
+        }
+
+        /// <summary>
+        /// A document streamed from a finder link is added with the link's document and the
+        /// markers picked from the streamed files.
+        /// </summary>
+        private Task<IPlaylistSelectorViewModel> CreatePlaylistSelector(string title, IEnumerable<IMediaFile> remoteMediaFiles, PublicationLocation publicationLocation, DocumentFinderLink link, Lazy<IReadOnlyDictionary<IMediaMarkerViewModel, PlaylistItemParagraphMarker>> markers)
+        {
+            return _serviceLocator.GetInstance<IPlaylistSelectorViewModelGenerator>().CreateAsync(
+                async (playlist, position) => await _serviceLocator.GetInstance<IPlaylistItemAdder>().AddStreamingDocumentPlaylistItemsAsync(
+                    playlist,
+                    publicationLocation,
+                    new DocumentLocation(publicationLocation.MepsLanguage, (uint)link.MepsDocumentId, (uint?)remoteMediaFiles.First().Track),
+                    PlaybackMediaType.Video,
+                    _serviceLocator.GetInstance<IMepsUnit>().GetBibleInfos().First(),
+                    markers.Value,
+                    title,
+                    remoteMediaFiles.ToStreamOptions(_serviceLocator.GetInstance<ISettings>()),
+                    position));
         }
 
         /// <summary>
@@ -230,8 +286,8 @@ namespace Bradano.RenreRix.App.ViewModels.Player
             // Only the offline gate is always installed; the cellular gate is added just when the
             // connection is cellular, so a locked offline gate prompts even on Wi-Fi.
             return ConditionalExecutor.CreateOverridable(
-                gatekeepers: default(IGatekeeperClient).GatekeeperAsync(),
-                scopes: fileNameTreatments
+                gatekeeper: default(IGatekeeperClient).GatekeeperAsync(),
+                gateHandlers: fileNameTreatments
             );
         }
 
@@ -290,14 +346,14 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                 {
                     return CreateForStreamingMedia(
                         remoteMedia: remoteMedia,
-                        documentTitle: documentTitle,
-                        getPosterPath: GetMediatorItemImage(mediatorItem),
+                        videoTitle: documentTitle,
+                        thumbnail: GetMediatorItemImage(mediatorItem),
                         getMediaMarkers: getMediaMarkers,
                         settings: _serviceLocator.GetInstance<ISettings>(),
-                        getShareLink: () => _serviceLocator.GetInstance<IShareViewModelGenerator>()
+                        createShareLink: () => _serviceLocator.GetInstance<IShareViewModelGenerator>()
                             .CreateShareMediatorLink(
                                 mediatorItem: mediatorItem, 
-                                mediaTitle: documentTitle
+                                title: documentTitle
                             ),
                         clippedDuration: clippedDuration
                     );
@@ -310,14 +366,14 @@ namespace Bradano.RenreRix.App.ViewModels.Player
             // read when subscribed.
             return CreateForStreamingMedia(
                 remoteMedia: remoteMedia,
-                documentTitle: videoTitle,
-                getPosterPath: Observable.Defer(() => Observable.Return(publication.GetTocDocumentImagePath(document.MepsDocumentId))),
+                videoTitle: videoTitle,
+                thumbnail: Observable.Defer(() => Observable.Return(publication.GetTocDocumentImagePath(document.MepsDocumentId))),
                 getMediaMarkers: getMediaMarkers,
                 settings: _serviceLocator.GetInstance<ISettings>(),
-                getShareLink: () => _serviceLocator.GetInstance<IShareViewModelGenerator>()
+                createShareLink: () => _serviceLocator.GetInstance<IShareViewModelGenerator>()
                     .CreateShareDocumentLink(
-                        documentTitle: document.Title, 
-                        mepsLanguageId: (int)document.MepsLanguageIndex, 
+                        title: document.Title, 
+                        mepsLanguage: (int)document.MepsLanguageIndex, 
                         mepsDocumentId: (int)document.MepsDocumentId
                     ),
                 clippedDuration: clippedDuration
@@ -328,8 +384,8 @@ namespace Bradano.RenreRix.App.ViewModels.Player
         {
             return CreateForStreamingMedia(
                 remoteMedia: remoteMedia,
-                documentTitle: documentTitle,
-                getPosterPath: Observable.Defer(() => _serviceLocator.GetInstance<ICatalogClient>().CurrentCatalog)
+                videoTitle: documentTitle,
+                thumbnail: Observable.Defer(() => _serviceLocator.GetInstance<ICatalogClient>().CurrentCatalog)
                     .Take(1)
                     .SelectMany(catalog => catalog.FindPublication(refPublication))
                     .Where(publication => publication != null)
@@ -337,10 +393,10 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                     .SelectMany(GetCatalogedImage),
                 getMediaMarkers: getMediaMarkers,
                 settings: _serviceLocator.GetInstance<ISettings>(),
-                getShareLink: () => _serviceLocator.GetInstance<IShareViewModelGenerator>()
+                createShareLink: () => _serviceLocator.GetInstance<IShareViewModelGenerator>()
                     .CreateShareDocumentLink(
-                        documentTitle: documentTitle,
-                        mepsLanguageId: (int)refPublication.MepsLanguageIndex,
+                        title: documentTitle,
+                        mepsLanguage: (int)refPublication.MepsLanguageIndex,
                         mepsDocumentId: (int)extract.RefMepsDocumentId
                     ),
                 clippedDuration: clippedDuration

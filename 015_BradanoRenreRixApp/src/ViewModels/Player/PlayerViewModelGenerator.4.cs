@@ -297,6 +297,48 @@ namespace Bradano.RenreRix.App.ViewModels.Player
       private bool _isInSelectionMode;
       private IPlayerItemViewModel _currentItem;
 
+      protected PlayerViewModelBase(Plugin.Settings.Abstractions.ISettings appSettings)
+      {
+        _appSettings = appSettings;
+        Disposables = new CompositeDisposable();
+        _selectPlaylist = new Subject<IPlaylistSelectorViewModel>();
+        _navigateToVideo = new Subject<IPlayerViewModel>();
+        _navigateToImage = new Subject<IImageViewerViewModel>();
+        _navigateToPublication = new Subject<IPublicationTocViewModel>();
+        // A replay subject hands earlier actions, such as EnterSelectionMode, to a view that
+        // subscribes after they were raised.
+        _playerActions = new ReplaySubject<PlayerAction>();
+        _seekRequests = new Subject<TimeSpan>();
+        _toastRequests = new Subject<string>();
+        _blockPositionUpdates = new ThreadSafeBoolean(false);
+
+        NavigateToReference = _navigateToVideo.AsObservable();
+        NavigateToImage = _navigateToImage.AsObservable();
+        NavigateToPublication = _navigateToPublication.AsObservable();
+        SelectPlaylistRequested = _selectPlaylist.AsObservable();
+        PlayerActions = _playerActions.AsObservable();
+        SeekRequests = _seekRequests.AsObservable();
+        ToastRequests = _toastRequests.AsObservable();
+
+        SelectionAcceptCommand = ReactiveCommand.CreateFromTask(ShowAddToPlaylistDialogAsync);
+        SelectionCancelCommand = ReactiveCommand.Create(ExitSelectionMode);
+        EndCurrentMedia = ReactiveCommand.Create(OnEndCurrentMedia);
+
+        CueTimes = Enumerable.Empty<TimeSpan>();
+        // Normal speed until a rate has been saved.
+        PlaybackRate = appSettings.GetValueOrDefault(CurrentPlaybackRateSettingsKey, 1.0);
+
+        // Each item that becomes current gets its markers' seek and image requests wired to this
+        // player.
+        var currentItemDisposables = new CompositeDisposable().DisposeWith(Disposables);
+        var referenceMarkerNavDisposables = new CompositeDisposable().DisposeWith(Disposables);
+        this.ObservableForProperty(vm => vm.CurrentItem)
+          .Select(change => change.Value)
+          .Where(item => item != null)
+          .Subscribe(CreateCurrentItemSetter(currentItemDisposables, referenceMarkerNavDisposables))
+          .DisposeWith(Disposables);
+      }
+
       /// <summary>
       /// Creates the playlist selector view-model.
       /// </summary>

@@ -24,6 +24,17 @@ namespace Bradano.RenreRix.App.ViewModels.Player
     {
         private abstract partial class PlayerViewModelBase : ReactiveObject, IPlayerViewModel, IDisposable, IEnableLogger
         {
+            private IEnumerable<TimeSpan> cmm;
+            private bool cmn;
+            private double cmo;
+            private bool cmp;
+            private bool cmq;
+            private bool cmr;
+            private bool cms;
+            private TimeSpan cmt;
+            private bool cmu;
+            private bool cmv;
+
             public TimeSpan EndTime { get; internal set; }
 
             public TimeSpan StartOffset { get; internal set; }

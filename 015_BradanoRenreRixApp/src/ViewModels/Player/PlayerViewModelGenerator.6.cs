@@ -94,7 +94,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
                             marker.References
                                 .SelectMany(references => references)
-                                .SelectMany(reference => reference.ImageViewerDialog)
+                                .SelectMany(reference => reference.OpenImage)
                                 .Subscribe(ShowReferenceMode)
                                 .DisposeWith(currentItemDisposables);
                         }
@@ -110,6 +110,25 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                 };
 
                 return setNewPlayerItem;
+            }
+
+            /// <summary>
+            /// Sharing shows the share sheet over the player, so playback pauses first.
+            /// </summary>
+            private void ShowShare(Unit _) => Execute(PlayerAction.Pause);
+
+            /// <summary>
+            /// Marker starts are absolute, while seek positions are relative to StartTime.
+            /// </summary>
+            private TimeSpan AdjustMarkerSeekTime(TimeSpan markerStart) => markerStart - StartTime;
+
+            /// <summary>
+            /// An image reference opens in the image viewer, with playback paused.
+            /// </summary>
+            private void ShowReferenceMode(IImageViewerViewModel imageViewer)
+            {
+                Execute(PlayerAction.Pause);
+                _navigateToImage.OnNext(imageViewer);
             }
         }
 
@@ -145,7 +164,11 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                 // Concat runs the child view-model initialisations one after another in the order
                 // items became current, so a slow load cannot finish after a later item's load.
                 this.WhenAnyValue(vm => vm.CurrentItem).OfNonnullType()
-                    .Select(async _ => await CurrentPlaylistItem!.InitializeChildViewModels(new MediaItemFileSource(connectivity), playMode))
+                    .Select(item => Observable.FromAsync(async () =>
+                    {
+                        await item.TryLoadingAsync();
+                        await InitializeForPlayModeAsync(true, CurrentPlaylistItem!.PlaylistItem);
+                    }))
                     .Concat()
                     .Subscribe()
                     .DisposeWith(Disposables);
@@ -290,7 +313,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                         }
 
                         await InitializeForPlayModeAsync(
-                            shouldPlay: playlistItem.IsTrimmed,
+                            loadOrReloadSource: playlistItem.IsTrimmed,
                             playlistItem: playlistItem
                         );
                     })

@@ -17,6 +17,7 @@ using Bradano.RenreRix.App.Services.Playlists;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
+using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Userdata;
 using Bradano.Meps.Jwpub.Entity;
 using Bradano.Meps.RenreRix.Userdata.Locations;
@@ -69,41 +70,22 @@ namespace Bradano.RenreRix.App.ViewModels.Player
             return await FromInstalledBibleStreamingChapter(bible, chapterLocation, _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetMediaMarkerViewModels(link, bible), interactions);
         }
 
-        public async Task<IPlayerViewModel> FromRemoteBibleLink(ICatalogBible bible, BibleFinderLink link, IDialogInteractionViewModel interactions)
+        public Task<IPlayerViewModel> FromRemoteBibleLink(ICatalogBible bible, BibleFinderLink link, IDialogInteractionViewModel interactions)
         {
-            var locations = TranslationUnitLocations.GetSourceUnits(await bible.ResolveAsync());
+            IMepsUnit mepsUnit = _serviceLocator.GetInstance<IMepsUnit>();
+            var language = mepsUnit.GetLanguage((int) bible.Publication.MepsLanguageId).Id;
+            ChapterLocation chapterLocation = mepsUnit
+                .GetBibleBook(link.BookNumber, mepsUnit.GetBibleInfos().First(), language)
+                .Chapters
+                .First(chapter => chapter.ChapterNumber == link.ChapterNumber);
 
-            var chapterNumber = new ChapterNumberLocation(new BookNumber((uint) link.BookNumber), (uint) link.ChapterNumber);
-
-            var (contextMapping, offset) = locations.Publication.FindContextAndOffset(chapterNumber);
-
-            var contextTranslate = TranslateContext.Default
-                .With(new LocalTranslationsProvider(locations.Publication.Data))
-                .With(new SourceLanguage(bible.LanguageSymbol));
-
-            var chapterContext = RandomAccessContext<ChapterNumberLocation>.Create(contextMapping, contextTranslate);
-
-            var chapter = await chapterContext.GetLocationAt(offset);
-
-            return new PlayerViewModel(new BibleViewModel(CreateLoader(chapter, locations)));
+            return FromRemoteBibleChapter(chapterLocation, language,
+                files => _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetMediaMarkerViewModels(files, link), interactions);
         }
 
-        public async Task<IPlayerViewModel> FromRemoteBibleCitation(BibleChapterCitation chapterCitation, LanguageId language, IDialogInteractionViewModel interactions)
-        {
-            var streamSettingsOptionGuard = _serviceLocator.GetInstance<IConditionalExecutorProvider>().CreateStreamSettingsOptionGuard(interactions).Guard;
-
-            var access = _serviceLocator.GetInstance<ICitationResolver>();
-            var downloads = _serviceLocator.GetInstance<IJwDownloadService<IJwDownloadRequest>>();
-
-            var request = new JwDownloadRequest(new CitationCoordinates(chapterCitation.ChapterCitation, language, ""), false);
-
-            var (response, cited) = await access.ResolveChapterCitation(request, streamSettingsOptionGuard);
-
-            var download = downloads.Start(request, response);
-            var loader = _serviceLocator.GetInstance<IBiblePageLoaderFactory>().CreateForMediaApiBible(cited, download, Observable.Never<ScreenDimensions>());
-
-            return new PlayerViewModel(new BibleViewModel(loader));
-        }
+        public Task<IPlayerViewModel> FromRemoteBibleCitation(BibleChapterCitation chapterCitation, LanguageId language, IDialogInteractionViewModel interactions)
+            => FromRemoteBibleChapter(chapterCitation.ChapterLocation, language,
+                files => _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetVerseMarkers(files, chapterCitation), interactions);
 
         #endregion
 
@@ -144,44 +126,19 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
         public async Task<IPlayerViewModel> FromRemoteMultimediaReference(Multimedia multimedia, IDialogInteractionViewModel interactions)
         {
-            var provider = _serviceLocator.GetInstance<IConditionalExecutorProvider>();
-            var streamSettingsOptionGuard = provider.CreateStreamSettingsOptionGuard(interactions).Guard;
-            var multimediaGuard = provider.CreateDocumentMultimediaGuard(interactions).Guard;
+            var remoteMediaFiles = await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(multimedia, interactions, CreateStreamOverCellularGuard(interactions));
 
-            switch (multimedia.CategoryType)
+            if (remoteMediaFiles == null || !remoteMediaFiles.Any())
             {
-                case CategoryType.VIDEO:
-                    if (multimediaGuard(multimedia.PubSymbol))
-                    {
-                        var media = _serviceLocator.GetInstance<IMediaResolver>().GetM3U8MediaUrl(multimedia.MultimediaId, multimedia.Track, streamSettingsOptionGuard);
-
-                        return await _serviceLocator.GetInstance<IPlayerViewModelGenerator>().CreateSingleDocumentPlayer(_serviceLocator.GetInstance<IPlayerViewModelGenerator>().CreateForStreamingMedia(multimedia.PubSymbol, multimedia.Title, TimeSpan.FromSeconds(multimedia.Duration), multimedia.FilePath, false, async () =>
-                        {
-                            return await media;
-                        }), () =>
-                        {
-                            return Task.FromResult<IPlaylistSelectorViewModel>(null);
-                        });
-                    }
-
-                    break;
-                case CategoryType.AUDIO:
-                    if (multimediaGuard(multimedia.PubSymbol))
-                    {
-                        var audio = _serviceLocator.GetInstance<IMediaResolver>().GetM3U8MediaUrl(multimedia.MultimediaId, multimedia.Track, streamSettingsOptionGuard);
-
-                        return await _serviceLocator.GetInstance<IPlayerViewModelGenerator>().CreateSingleDocumentPlayer(_serviceLocator.GetInstance<IPlayerViewModelGenerator>().CreateForStreamingMedia(multimedia.PubSymbol, multimedia.Title, TimeSpan.FromSeconds(multimedia.Duration), multimedia.FilePath, true, async () =>
-                        {
-                            return await audio;
-                        }), () =>
-                        {
-                            return Task.FromResult<IPlaylistSelectorViewModel>(null);
-                        });
-                    }
-
-                    break;
+                return null;
             }
-            return null;
+
+            var player = _serviceLocator.GetInstance<IPlayerViewModelGenerator>();
+
+            return await player.CreateSingleDocumentPlayer(player.CreateForStreamingMedia(remoteMediaFiles, multimedia.ToMediatorLocation(), multimedia.Label ?? remoteMediaFiles.First().Title, () => Enumerable.Empty<IMediaMarkerViewModel>()), () =>
+            {
+                return Task.FromResult<IPlaylistSelectorViewModel>(null);
+            });
         }
 
         public Task<IPlayerViewModel> FromInstalledExtract(IPublication targetPublication, Extract extract, IDialogInteractionViewModel interactions)
@@ -226,11 +183,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
             var player = _serviceLocator.GetInstance<IPlayerViewModelGenerator>();
 
-            return player.CreateSingleDocumentPlayer(player.CreateForLocalMedia(mediaCard, () => markers.Value.Select(marker => marker.Marker), Observable.Defer(() => Observable.Return(multimedia?.MultimediaId.ToString()
-#if WINDOWS_UWP || ANDROID || __IOS__ || __MACOS__ || BRADANO_CLI
-                , GlobalConstants.DefaultScheduler
-#endif
-                )), title), () => CreatePlaylistSelector(title, targetPublication.GetMediaKey(document, MediaType.VIDEO).Yield(), targetPublication, multimedia, () => markers.Value));
+            return player.CreateLocalDocumentPlayer(targetPublication, mediaCard, document, multimedia, () => markers.Value);
         }
 
         public async Task<IPlayerViewModel> FromDocumentFinderLink(DocumentFinderLink link, IPublication targetPublication, IDialogInteractionViewModel interactions)
@@ -248,7 +201,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                 throw new ArgumentNullException(nameof(interactions));
             }
 
-            var remoteMediaFiles = await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(link.MepsDocumentId, targetPublication, interactions, CreateStreamOverCellularGuard(interactions));
+            var remoteMediaFiles = await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(new DocumentLocation((uint) targetPublication.PublicationKey.MepsLanguage, (uint) link.MepsDocumentId, null), targetPublication.PublicationKey, interactions, CreateStreamOverCellularGuard(interactions));
 
             if (!remoteMediaFiles.Any())
             {
@@ -258,11 +211,11 @@ namespace Bradano.RenreRix.App.ViewModels.Player
             string keySymbol = targetPublication.KeySymbol;
             string title = remoteMediaFiles.First().Title;
 
-            var markers = new Lazy<IReadOnlyDictionary<IMediaMarkerViewModel, PlaylistItemParagraphMarker>>(() => _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetLibraryMediaMarkerViewModels(link.Context, keySymbol));
+            var markers = new Lazy<IReadOnlyDictionary<IMediaMarkerViewModel, PlaylistItemParagraphMarker>>(() => _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetParagraphMarkers(remoteMediaFiles, link));
 
             var player = _serviceLocator.GetInstance<IPlayerViewModelGenerator>();
 
-            return await player.CreateSingleDocumentPlayer(player.CreateForStreamingMedia(remoteMediaFiles, targetPublication, link, title, () => markers.Value.Keys, default), () => CreatePlaylistSelector(title, remoteMediaFiles, targetPublication, markers));
+            return await player.CreateSingleDocumentPlayer(player.CreateForStreamingMedia(remoteMediaFiles, targetPublication, targetPublication.FindDocumentById(link.MepsDocumentId), title, () => markers.Value.Keys, default), () => CreatePlaylistSelector(title, remoteMediaFiles, targetPublication.PublicationKey.ToPublicationLocation(), link, markers));
         }
 
         public async Task<IPlayerViewModel> FromDocumentFinderLink(DocumentFinderLink link, ICatalogPublication targetPublication, IDialogInteractionViewModel interactions)
@@ -290,26 +243,34 @@ namespace Bradano.RenreRix.App.ViewModels.Player
             string symbol = targetPublication.KeySymbol;
             string title = mediaFiles.First().Title;
 
-            var markers = new Lazy<IReadOnlyDictionary<IMediaMarkerViewModel, PlaylistItemParagraphMarker>>(() => _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetLibraryMediaMarkerViewModels(link.Context, symbol));
+            var markers = new Lazy<IReadOnlyDictionary<IMediaMarkerViewModel, PlaylistItemParagraphMarker>>(() => _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetParagraphMarkers(mediaFiles, link));
 
             var generator = _serviceLocator.GetInstance<IPlayerViewModelGenerator>();
             var streaming = generator.CreateForStreamingMedia(mediaFiles, targetPublication, link, title, () => markers.Value.Keys, default);
 
-            return await generator.CreateSingleDocumentPlayer(streaming, () => CreatePlaylistSelector(title, mediaFiles, targetPublication, markers));
+            return await generator.CreateSingleDocumentPlayer(streaming, () => CreatePlaylistSelector(title, mediaFiles, targetPublication.GetPublicationKey().ToPublicationLocation(), link, markers));
         }
 
         public async Task<IPlayerViewModel> FromRemoteExtract(IPublication sourcePublication, Extract extract, IDialogInteractionViewModel interactions)
         {
-            var provider = _serviceLocator.GetInstance<IConditionalExecutorProvider>();
+            var multimedia = sourcePublication.GetExtractMultimedia(extract);
+            var remoteMediaFiles = multimedia == null ? null : await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(multimedia, interactions, CreateStreamOverCellularGuard(interactions));
 
-            var multimedia = await CoreExtractQueries.GetExtractedVideoAsync(sourcePublication, extract, interactions, provider.CreateStreamSettingsOptionGuard(interactions).Guard, provider.CreateDocumentMultimediaGuard(interactions).Guard);
+            if (remoteMediaFiles == null || !remoteMediaFiles.Any())
+            {
+                return null;
+            }
 
-            return multimedia == null ? null : await FromRemoteMultimediaReference(multimedia, interactions);
+            var markers = new Lazy<IReadOnlyDictionary<IMediaMarkerViewModel, PlaylistItemParagraphMarker>>(() => _serviceLocator.GetInstance<IMediaMarkerViewModelGenerator>().GetParagraphMarkers(remoteMediaFiles, extract));
+
+            var player = _serviceLocator.GetInstance<IPlayerViewModelGenerator>();
+
+            return await player.CreateSingleDocumentPlayer(player.CreateForStreamingMedia(remoteMediaFiles, sourcePublication.GetRefPublication(extract), extract, remoteMediaFiles.First().Title, () => markers.Value.Keys), () => Task.FromResult<IPlaylistSelectorViewModel>(null));
         }
 
         public async Task<IPlayerViewModel> FromInternalLink(IPublication publication, InternalLink link, IDialogInteractionViewModel interactions)
         {
-            var mediaKey = publication.GetMediaKey((int) link.MepsDocumentId, MediaType.VIDEO);
+            var mediaKey = publication.GetMediaKey((int) link.MepsDocumentId, Bradano.RenreRix.Meps.JWMedia.MediaType.Video);
 
             if (mediaKey == null)
             {

@@ -79,7 +79,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
             BibleChapterCitation citation, BibleCluesInfo clues, IFolder userdataFolder)
         {
             return new PlaylistItemViewModel(
-                $"{publicationCard.ShortTitle} · {ReferenceFormatting.FormatVerseLocation(citation, clues)}",
+                $"{publicationCard.ShortTitle} · {ReferenceFormatting.FormatVerseLocation(citation, clues, ReferenceFormatting.BookNameFormat.Standard)}",
                 String.Empty,
                 String.Empty,
                 playlistItem,

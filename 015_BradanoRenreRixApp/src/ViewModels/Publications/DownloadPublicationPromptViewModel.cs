@@ -3,7 +3,6 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using ReactiveUI;
-using Strings = Bradano.RenreRix.App.Strings.AppResources;
 
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Publications;
@@ -17,6 +16,7 @@ using Bradano.RenreRix.Services.Library;
 
 namespace Bradano.RenreRix.App.ViewModels.Publications
 {
+    using Strings = Bradano.RenreRix.App.Strings.AppResources;
     public sealed class DownloadPublicationPromptViewModel : IDownloadPublicationPromptViewModel
     {
         /// <summary>

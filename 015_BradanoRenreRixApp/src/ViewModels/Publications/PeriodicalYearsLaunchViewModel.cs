@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
+using ReactiveUI;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using Bradano.RenreRix.Meps.Unit;

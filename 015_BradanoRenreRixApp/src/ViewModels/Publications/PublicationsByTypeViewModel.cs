@@ -63,10 +63,10 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
         .GetEvent<CoachingTipTriggeredEvent<CoachingTipPresentationPayloadLottie>>()
         .Publish(new CoachingTip<CoachingTipPresentationPayloadLottie>(
           trigger: CoachingTipTrigger.AutoFirstByTypeNavigation,
-          payload: new CoachingTipPresentationPayloadLottie(
-            displayTitle: AppResources.navigation_publications,
-            displaySubtitle: AppResources.message_coaching_publications_download,
-            lottieRes: "coach_pub.json")));
+          presentationPayload: new CoachingTipPresentationPayloadLottie(
+            title: AppResources.navigation_publications,
+            message: AppResources.message_coaching_publications_download,
+            path: "coach_pub.json")));
 
       //
       // Return previously cached publication cards

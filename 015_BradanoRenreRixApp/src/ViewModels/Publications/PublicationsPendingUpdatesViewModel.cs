@@ -1,5 +1,4 @@
 using ReactiveUI;
-using Strings = Bradano.RenreRix.App.Strings.AppResources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,6 +21,7 @@ using Bradano.RenreRix.Services.Library;
 
 namespace Bradano.RenreRix.App.ViewModels.Publications
 {
+    using Strings = Bradano.RenreRix.App.Strings.AppResources;
     public class PublicationsPendingUpdatesViewModel : CollectionViewModelBase<ListGroup<IPublicationCardViewModel>>,
         IPublicationsPendingUpdatesViewModel
     {

@@ -22,6 +22,7 @@ using Bradano.RenreRix.App.ViewModels.Playlists;
 using Bradano.RenreRix.App.ViewModels.Publications;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
+using PublicationKey = Bradano.RenreRix.Meps.JWPub.PublicationKey;
 using Bradano.RenreRix.Meps.Unit;
 using Bradano.RenreRix.Services.Images;
 using Bradano.RenreRix.Services.Mediator;
@@ -55,6 +56,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
       readonly IInstallationTracker _installer;
       readonly IConditionalExecutorProvider _guards;
       readonly IRemoteImageCache _remoteImageCache;
+      readonly IImageLocatorService _imageLocator;
 
       public MediaMarkerViewModelGenerator(
          IMepsUnit mepsUnit = default,
@@ -536,9 +538,9 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
                   return chapterCitations.Select((chapterCitation) =>
                   {
                      return MediaReferenceMarkerViewModel.ForVideoReference(
-                        chapterCitation.FormatVerseLocation(bibleClues, ReferenceFormatting.BookNameFormat.FullName),
+                        chapterCitation.FormatVerseLocation(bibleClues, ReferenceFormatting.BookNameFormat.Standard),
                         default,
-                        loadPlayer: async (interactions) =>
+                        getPlayerViewModel: async (interactions) =>
                         {
                            var (firstVerseId, lastVerseId) = getVerseIds(chapterCitation);
                            return await CreateInstalledBiblePlayerViewModelAsync(bible, chapterCitation.ChapterLocation, firstVerseId, lastVerseId, interactions);
@@ -674,6 +676,11 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
                    : new PublicationReferenceMarkerViewModel(extract, publication, _publicationCollection, _catalogClient, _installer, _tocGenerator, _imageLocator));
             });
 
+      /// <summary>
+      /// An extract that quotes no paragraphs points at the publication as a whole.
+      /// </summary>
+      static bool IsTocReference(Extract extract) => extract.RefBeginParagraphOrdinal == null;
+
       IEnumerable<(uint? sortPosition, IMediaMarkerViewModel viewModel)> GetInternalLinkReferences(IPublication publication, VideoMarker marker) =>
          publication.GetReferencedInternalLinks(marker)
             .Select((link) =>
@@ -698,9 +705,9 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
                   var sortOrder = (uint?)citation.SortPosition;
                   return (sortOrder, (IMediaMarkerViewModel)MediaReferenceMarkerViewModel.ForVideoReference(
                      chapterCitation
-                        .FormatVerseLocation(bibleClues, ReferenceFormatting.BookNameFormat.FullName),
+                        .FormatVerseLocation(bibleClues, ReferenceFormatting.BookNameFormat.Standard),
                      default,
-                     loadPlayer: async (interactions) => await CreateBiblePlayerViewModelAsync(citation, chapterCitation, language.Id, sourceBibleInfo, (chapterCitations.Count == 1), interactions)));
+                     getPlayerViewModel: async (interactions) => await CreateBiblePlayerViewModelAsync(citation, chapterCitation, language.Id, sourceBibleInfo, (chapterCitations.Count == 1), interactions)));
                });
             });
       }

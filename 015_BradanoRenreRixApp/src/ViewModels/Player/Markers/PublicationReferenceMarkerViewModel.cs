@@ -15,6 +15,7 @@ using Bradano.RenreRix.App.Publications.Toc;
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.ViewModels.Publications;
 using Bradano.RenreRix.Meps.JWPub;
+using PublicationKey = Bradano.RenreRix.Meps.JWPub.PublicationKey;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Meps.Images;
 using Bradano.RenreRix.Services.References;

@@ -49,9 +49,9 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
     {
       // Both ends are inclusive. For verses 3 to 5, verse 3 and verse 5 match and verse 6 does
       // not.
-      if (verseNumber < (PubMediaVerseNumber) range.FirstVerseNumber)
+      if (verseNumber < (int) range.FirstVerseNumber)
         return false;
-      return verseNumber <= (PubMediaVerseNumber) range.LastVerseNumber;
+      return verseNumber <= (int) range.LastVerseNumber;
     }
 
     public static bool IncludesReference(

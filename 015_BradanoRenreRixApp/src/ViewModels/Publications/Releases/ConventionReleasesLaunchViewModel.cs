@@ -4,6 +4,7 @@ using System.Collections.Immutable;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
+using ReactiveUI;
 using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using Plugin.Settings.Abstractions;

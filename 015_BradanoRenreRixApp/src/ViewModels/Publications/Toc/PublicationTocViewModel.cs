@@ -67,6 +67,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications.Toc
 
         public ReactiveCommand<Unit, Unit> ShareLink { get; }
 
+        private readonly IImageLocatorService _imageLocatorService;
         private readonly IMediaCollection _mediaCollection;
         private readonly ILibraryInstallationService _libraryInstallationService;
         private readonly IConditionalExecutorProvider _guards;

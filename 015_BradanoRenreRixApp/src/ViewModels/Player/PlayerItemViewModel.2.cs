@@ -1,12 +1,13 @@
 using System;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
-using Bradano.RenreRix.Forms.Interactions;
-using Bradano.RenreRix.Forms.ViewModels.Playlists;
+using Bradano.RenreRix.App.Interaction;
+using Bradano.RenreRix.App.Player;
+using Bradano.RenreRix.App.Playlists;
 using Bradano.Meps.XPlat.Core.Gatekeeper;
 using static System.Reactive.Disposables.Disposable;
 
-namespace Bradano.RenreRix.Forms.ViewModels.Player
+namespace Bradano.RenreRix.App.ViewModels.Player
 {
     public class PlaylistPlayerItemViewModel : IPlaylistPlayerItemViewModel, IDialogInteractionViewModel, IGatekeeperClient
     {
@@ -67,7 +68,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         /// Method used by the interactor when they want to add the player item to a new
         /// playlist.
         /// </summary>
-        public void AddToPlaylist(Meps.RenreRix.Userdata.Playlists.IPlaylist playlist, uint? position = null)
+        public void AddToPlaylist(Bradano.Meps.RenreRix.Userdata.Playlists.IPlaylist playlist, uint? position = null)
         {
             // A null position is passed on as is; the delegate decides where such an item goes.
             _addToPlaylist.Invoke(playlist, position);
