@@ -1,0 +1,19 @@
+// Stand-in for Android.Util (Mono.Android): the attribute set a view is inflated with and the
+// display's metrics.
+namespace Android.Util
+{
+    /// <summary>The XML attributes of an inflated view (the stand-in inflates views without them).</summary>
+    public interface IAttributeSet
+    {
+    }
+
+    /// <summary>The same screen as Xamarin.Essentials' DeviceDisplay stand-in describes.</summary>
+    public class DisplayMetrics : Java.Lang.Object
+    {
+        public float Density { get; set; } = 2.625f;
+
+        public int WidthPixels { get; set; } = 1080;
+
+        public int HeightPixels { get; set; } = 1920;
+    }
+}
