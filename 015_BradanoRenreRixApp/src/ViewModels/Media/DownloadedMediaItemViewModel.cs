@@ -41,7 +41,6 @@ namespace Bradano.RenreRix.App.ViewModels.Media
 
     public string FileSizeLabel { get; }
 
-    [Reactive]
     public string? Image
     {
       get => _image;

@@ -14,7 +14,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
     /// <summary>
     /// Card for one mediator video with its thumbnail, age label and length.
     /// </summary>
-    internal sealed class MediaCardViewModel : IMediaCardViewModel
+    internal sealed class MediaCardViewModel : ReactiveUI.ReactiveObject, IMediaCardViewModel
     {
         /// <summary>
         /// Stays on the bundled placeholder until a cached thumbnail path arrives.

@@ -39,7 +39,6 @@ namespace Bradano.RenreRix.App.ViewModels.Media
           .Subscribe();
     }
 
-    [Reactive]
     public string? Image
     {
       get => _image;

@@ -128,21 +128,18 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
 		public string Title { get; }
 		public string EmptyStateLabel { get; }
 
-		[Reactive]
 		public bool Empty
 		{
 			get => _empty;
 			private set => this.RaiseAndSetIfChanged(ref _empty, value);
 		}
 
-		[Reactive]
 		public bool Loading
 		{
 			get => _loading;
 			private set => this.RaiseAndSetIfChanged(ref _loading, value);
 		}
 
-		[Reactive]
 		public ObservableCollection<ListGroup<IPublicationCardViewModel>> DownloadedItems
 		{
 			get => _downloadedItems;
