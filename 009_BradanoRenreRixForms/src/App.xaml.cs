@@ -21,6 +21,15 @@ using Bradano.RenreRix.Core.Settings;
 using Bradano.RenreRix.Core.Utilities;
 using Bradano.RenreRix.Forms.Navigation;
 using Bradano.RenreRix.Forms.Pages;
+using Bradano.RenreRix.Forms.Pages.Bible;
+using Bradano.RenreRix.Forms.Pages.Publications;
+using Bradano.RenreRix.Forms.Extensions;
+using Bradano.RenreRix.Forms.Interactions;
+using Bradano.RenreRix.App.Interaction;
+using Bradano.RenreRix.App.ViewModels.Bible;
+using Bradano.Meps.XPlat.Plugins;
+using System.Reactive.Disposables;
+using Bradano.RenreRix.Forms.Services.Dialog;
 using Bradano.RenreRix.Forms.ViewModels.Navigation;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Core;
@@ -88,8 +97,41 @@ namespace Bradano.RenreRix.Forms
                     // A navigation request that arrives before OnInitialized has published a
                     // provider waits in Take(1) until one is replayed. If the platform is
                     // unsupported, no provider is ever published and the request is dropped.
-                    finderLinkNav.Navigate(navProvider());;
+                    Navigate(finderLinkNav, navProvider());
                 });
+        }
+
+        /// <summary>
+        /// Pushes what the link leads to on the current tab (a player, a table of contents, a Bible
+        /// book), switches to the Bible tab for a Bible, asks before downloading a publication the
+        /// link needs, and answers the link's dialogs; then has the link load.
+        /// </summary>
+        private static async void Navigate(INavigationRequest finderLinkNav, INavigation navigation)
+        {
+            var interactions = new FinderNavInteractions();
+            interactions.Inform.RegisterHandler(context => context.HandleInformAsync());
+            interactions.Prompt.RegisterHandler(context => context.Input == PromptDialog.PendingUpdate
+                ? context.HandlePendingUpdatePromptAsync(AppResources.label_pending_updates)
+                : context.HandleGatekeeperPromptAsync());
+
+            using var navigationRequests = new CompositeDisposable(
+                finderLinkNav.PlayVideo.ObserveOn(RxApp.MainThreadScheduler)
+                    .Subscribe(player => navigation.PushPlayerAsync(player)),
+                finderLinkNav.NavigateToToc.ObserveOn(RxApp.MainThreadScheduler)
+                    .Subscribe(toc => navigation.PushAsync(new PublicationTocPage(toc))),
+                finderLinkNav.NavigateToBibleBook.ObserveOn(RxApp.MainThreadScheduler)
+                    .Subscribe(book => navigation.PushAsync(new BibleBookPage(book))),
+                finderLinkNav.NavigateToBible
+                    .Subscribe(_ => ServiceLocator.Current.GetInstance<IEventAggregator>()
+                        .GetEvent<NavigationRequestEvent<Type>>().Publish(typeof(IBibleViewModel))),
+                finderLinkNav.PromptPublicationDownload.ObserveOn(RxApp.MainThreadScheduler)
+                    .Subscribe(async prompt =>
+                    {
+                        var result = await Dialogs.ConfirmAsync(prompt.Title, prompt.DownloadSize, AppResources.action_download, AppResources.action_cancel);
+                        await (result.Accepted ? prompt.Download : prompt.Cancel).Execute();
+                    }));
+
+            await finderLinkNav.Load(interactions);
         }
 
         /// <summary>
@@ -321,6 +363,17 @@ namespace Bradano.RenreRix.Forms
             coachingTipCoordinator.RegisterForDeferredPublish<CoachingTipPresentationPayloadLottie>(CoachingTipCoordinator.PlaylistButtonTriggeredTip);
             coachingTipCoordinator.RegisterForDeferredPublish<IReadOnlyList<CoachingTipPresentationPayloadLottie>>(CoachingTipCoordinator.PlaylistsUpdatedTip);
             coachingTipCoordinator.RegisterForDeferredPublish<CoachingTipPresentationPayloadLottie>(CoachingTipCoordinator.MenuPlaylistButtonTriggeredTip);
+        }
+        
+        /// <summary>
+        /// The coaching tips show over the tabs through the registered presenter; the onboarding
+        /// tip is registered here, once the tabs are the main page, so that processing it ends
+        /// onboarding.
+        /// </summary>
+        private void RegisterCoachingTipPresenter(Page page, IEventAggregator aggregator)
+        {
+            ServiceLocator.Current.GetInstance<ICoachingTipCoordinator>()
+                .RegisterForDeferredPublish<CoachingTipPresentationPayloadLottie>(CoachingTipCoordinator.OnboardingComplete);
         }
         
         private void ShowCoachingTip()

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using Bradano.RenreRix.Core.Chrono;
 
 namespace Bradano.RenreRix.Forms.Converters
 {

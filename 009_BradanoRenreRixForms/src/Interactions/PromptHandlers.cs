@@ -1,6 +1,7 @@
 using System;
 using System.Reactive;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using ReactiveUI;
 using Bradano.Meps.XPlat.Core.FileBrokerage;
@@ -114,14 +115,26 @@ namespace Bradano.RenreRix.Forms.Interactions
         /// </summary>
         public static async Task HandleImportAsync(this IInteractionContext<IImportDestinationProvider, MediaImportResult> context, Func<BrokeredFileStatePayload, MediaImportResult> result)
         {
-            var picked = await FileBroker.Current
-                .PickSingleFileAsync(FileTypeFilter.Mpeg4, context.Input.CreateDestinationFile, context.Input.ValidateFilename)
-                .LastAsync();
-
-            context.SetOutput(result(picked));
+            context.SetOutput(result(await MediaImportHelper.SaveLocalFileAsync(context.Input)));
         }
 
         private static AlertDialog Notice(string title, string message) =>
             AlertDialog.Create().SetTitle(title).SetMessage(message).SetAcceptButton(AppResources.action_ok);
+    }
+
+    /// <summary>
+    /// Imports the video a user picks into the destination the library gives for it.
+    /// </summary>
+    public static class MediaImportHelper
+    {
+        /// <summary>
+        /// The picked file is checked by the destination's filename rules and copied into the file
+        /// it creates; the payload tells how that ended (Cancelled when nothing was picked).
+        /// </summary>
+        public static Task<BrokeredFileStatePayload> SaveLocalFileAsync(IImportDestinationProvider destination) =>
+            FileBroker.Current
+                .PickSingleFileAsync(FileTypeFilter.Mpeg4, destination.CreateDestinationFile, destination.ValidateFilename)
+                .LastAsync()
+                .ToTask();
     }
 }

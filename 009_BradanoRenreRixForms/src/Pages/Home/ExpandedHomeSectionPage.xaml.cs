@@ -60,7 +60,7 @@ namespace Bradano.RenreRix.Forms.Pages.Home
             // This runs on every binding context change that yields an
             // ILibraryItemCollectionViewModel, so each such change adds another toolbar item and
             // another full set of subscriptions.
-            ToolbarItems.Add(new ToolbarItem(App.Strings.AppResources.action_languages, ResourcePathExtension.ToPlatformPath("appbar_language.png", false), () =>
+            ToolbarItems.Add(new ToolbarItem(global::Bradano.RenreRix.App.Strings.AppResources.action_languages, ResourcePathExtension.ToPlatformPath("appbar_language.png", false), () =>
             {
                 // This reads the current CanExecute value once, so a tap while the command can't
                 // run does nothing.

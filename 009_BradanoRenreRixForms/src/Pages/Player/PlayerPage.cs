@@ -236,6 +236,45 @@ namespace Bradano.RenreRix.Forms.Pages.Player
         }
 
         /// <summary>
+        /// The title scrim fades in or out with the controls.
+        /// </summary>
+        private async Task AnimateTopControlsAsync(bool visible, IPlayerViewModel viewModel)
+        {
+            if (visible)
+            {
+                TitleScrim.IsVisible = true;
+                await TitleScrim.FadeTo(1, ControlsFadeDuration);
+            }
+            else
+            {
+                await TitleScrim.FadeTo(0, ControlsFadeDuration);
+                TitleScrim.IsVisible = false;
+            }
+        }
+
+        /// <summary>
+        /// The marker list fades in or out with the controls, when there are markers.
+        /// </summary>
+        private async Task AnimateBottomControlsAsync(bool visible, IPlayerViewModel viewModel)
+        {
+            if (!viewModel.HasMediaMarkers)
+            {
+                return;
+            }
+
+            if (visible)
+            {
+                MediaMarkers.IsVisible = true;
+                await MediaMarkers.FadeTo(1, ControlsFadeDuration);
+            }
+            else
+            {
+                await MediaMarkers.FadeTo(0, ControlsFadeDuration);
+                MediaMarkers.IsVisible = false;
+            }
+        }
+
+        /// <summary>
         /// Pauses playback before the page is left for another.
         /// </summary>
         private Task StopPlaybackAsync()

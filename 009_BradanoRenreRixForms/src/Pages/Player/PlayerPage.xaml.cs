@@ -23,6 +23,7 @@ using Bradano.RenreRix.App.Publications.Toc;
 using Bradano.RenreRix.App.Reactive;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.Controls;
+using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Pages.Playlists;
 using Bradano.RenreRix.Forms.Pages.Publications;
 using Bradano.RenreRix.Forms.Pages.Viewer;
@@ -258,8 +259,8 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             // Show a new notice whenever a new resolution is selected
             Player.SourceResolutionChanged
                 .Where(x => x != null)
-                .OfNonnullType<VideoSource>()
-                .Subscribe(videoSource => { _ = ShowToastWithTimeoutAsync($"[{videoSource.Label}] {videoSource.Resolution.Name}"); })
+                .OfType<VideoSource>()
+                .Subscribe(videoSource => { _ = ShowToastWithTimeoutAsync(videoSource.Label); })
                 .DisposeWith(_disposables);
 
             Player.SourceStateChanged

@@ -23,7 +23,7 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
 
             ToolbarItems.Add(
                 new ToolbarItem(
-                    Strings.action_sort_by,
+                    Bradano.RenreRix.App.Strings.AppResources.action_sort_by,
                     "appbar_sort.png".ToPlatformPath(),
                     () =>
                     {

@@ -50,8 +50,8 @@ namespace Bradano.RenreRix.Forms.Pages.Sideloading
             // Each Take(1) lets a path fire Dismiss at most once, but cancel and restore are
             // separate, so both can still fire before this dismissal event disposes them.
             Observable.FromEventPattern(
-                            h => this.OnPopupDismissedEvent += h,
-                            h => this.OnPopupDismissedEvent -= h)
+                            h => this.Disappearing += h,
+                            h => this.Disappearing -= h)
             .Take(1)
             .Subscribe(_ =>
             {

@@ -1,12 +1,14 @@
 using System;
+using System.Reactive;
 using System.Reactive.Subjects;
+using ReactiveUI;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Rg.Plugins.Popup.Services;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Services.UserData;
 
-namespace Bradano.RenreRix.Forms.ViewModels.Sideloading
+namespace Bradano.RenreRix.App.ViewModels.Sideloading
 {
     /// <summary>
     /// Concrete implementation of the restore confirm view model.
@@ -42,7 +44,12 @@ namespace Bradano.RenreRix.Forms.ViewModels.Sideloading
 
             CancelLabel = AppResources.action_cancel;
             RestoreLabel = AppResources.action_restore;
+
+            // The dialog's owner closes it on Dismiss; the choice is reported on RestoreConfirmed.
+            Dismiss = ReactiveCommand.Create<bool>(confirmed => _restoreConfirmedSubject.OnNext(confirmed));
         }
+
+        public ReactiveCommand<bool, Unit> Dismiss { get; }
 
         /// <summary>
         /// Gets an observable on restore confirmation. True if confirmed,

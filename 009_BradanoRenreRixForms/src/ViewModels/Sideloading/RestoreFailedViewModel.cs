@@ -1,6 +1,6 @@
 using Bradano.RenreRix.App.Strings;
 
-namespace Bradano.RenreRix.Forms.ViewModels.Sideloading
+namespace Bradano.RenreRix.App.ViewModels.Sideloading
 {
     /// <summary>
     /// Concrete implementation of the restore failed view model.

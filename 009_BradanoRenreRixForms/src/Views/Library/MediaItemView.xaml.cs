@@ -183,10 +183,9 @@ namespace Bradano.RenreRix.Forms.Views.Library
 					.Subscribe(),
 				viewModel.MediaImport.ImportFile.RegisterHandler(interaction =>
 				{
-					// Blocks with Wait until the file assignment finishes, because the handler
-					// must set its output synchronously. A Deleted brokered state is reported as
-					// Cancelled and any other state as Succeeded.
-					interaction.SetOutput(interaction.Input.AssignAudioVideoItemAsync("audio/jwpub").ToObservable().Select(result => result.BrokeredFileState == Meps.XPlat.Core.FileBrokerage.BrokeredFileState.Deleted ? MediaImportResult.Cancelled : MediaImportResult.Succeeded).Wait());
+					// A cancelled brokered file is reported as Cancelled and any other state as
+					// Success.
+					return interaction.HandleImportAsync(result => result.BrokeredFileState == global::Bradano.Meps.XPlat.Core.FileBrokerage.BrokeredFileState.Cancelled ? MediaImportResult.Cancelled : MediaImportResult.Success);
 				})
 			);
 		}

@@ -145,16 +145,16 @@ namespace Bradano.RenreRix.Forms.Views.Library
                 {
                     try
                     {
-                        this.Log().Debug($"\n\n{interaction.Input.SuggestedFilename}\n\n");
+                        this.Log().Debug($"\n\n{interaction.Input.DestinationFile?.Path}\n\n");
 
-                        await ImportAsync(interaction);
+                        await interaction.HandleImportAsync(result => result.BrokeredFileState == global::Bradano.Meps.XPlat.Core.FileBrokerage.BrokeredFileState.Cancelled ? MediaImportResult.Cancelled : MediaImportResult.Success);
                     }
                     catch (Exception ex)
                     {
                         // The filename is attached to the crash report only when it is not null.
-                        if (interaction.Input.SuggestedFilename != null)
+                        if (interaction.Input.DestinationFile?.Path != null)
                         {
-                            Crashes.TrackError(ex, new System.Collections.Generic.Dictionary<string, string> { ["filename"] = interaction.Input.SuggestedFilename });
+                            Crashes.TrackError(ex, new System.Collections.Generic.Dictionary<string, string> { ["filename"] = interaction.Input.DestinationFile?.Path });
                         }
                         else
                         {
@@ -163,9 +163,8 @@ namespace Bradano.RenreRix.Forms.Views.Library
                         await Interactions.PromptHandlers.HandleGenericErrorPromptAsync(interaction, label_import_failed);
 
                         this.Log().Error(ex);
-                        // This runs after the error prompt closes, and returns a Failed result
-                        // carrying the exception.
-                        interaction.SetOutput(new MediaImportResult(MediaImportStatus.Failed, ex));
+                        // This runs after the error prompt closes; the import did not succeed.
+                        interaction.SetOutput(MediaImportResult.Cancelled);
                     }
                 })
             );

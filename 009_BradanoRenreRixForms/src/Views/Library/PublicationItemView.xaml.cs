@@ -85,14 +85,14 @@ namespace Bradano.RenreRix.Forms.Views.Library
                 var prompt = interaction.Input;
                 switch (prompt)
                 {
-                    case PromptDialog.PublicationGetting:
+                    case PromptDialog.PubliclyReserved:
                         {
                             var dialogResult = await Dialogs.ConfirmAsync(
                                 ConfirmDialog
                                     .Create()
                                     .InternalPublicationPrompt());
-                            // Dismissing or declining the dialog both map to No.
-                            interaction.SetOutput(dialogResult.Accepted ? PromptOption.Yes : PromptOption.No);
+                            // Dismissing or declining the dialog both map to Cancel.
+                            interaction.SetOutput(dialogResult.Accepted ? PromptOption.Yes : PromptOption.Cancel);
                             break;
                         }
                     case PromptDialog.PendingUpdate:
@@ -103,13 +103,13 @@ namespace Bradano.RenreRix.Forms.Views.Library
                             await PromptHandlers.HandlePendingUpdatePromptAsync(interaction, name);
                             break;
                         }
-                    case PromptDialog.DeletePublication:
+                    case PromptDialog.AssociatedMedia:
                         {
                             var dialogResult = await Dialogs.ConfirmAsync(
                                 ConfirmDialog
                                     .Create()
                                     .DeletePublicationPrompt());
-                            interaction.SetOutput(dialogResult.Accepted ? PromptOption.Yes : PromptOption.No);
+                            interaction.SetOutput(dialogResult.Accepted ? PromptOption.Yes : PromptOption.Cancel);
                             break;
                         }
                     default:

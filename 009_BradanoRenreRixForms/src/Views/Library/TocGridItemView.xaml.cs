@@ -58,7 +58,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
                 // Seeded with an empty menu so Take(1) below still yields a menu, with no options,
                 // when the item is not Remote and no download menu is requested; Replay(1) keeps
                 // only the latest one.
-                using var downloadMenu = Observable.Replay(
+                var downloadMenu = Observable.Replay(
                         Observable.Concat(
                             Observable.Return(
                                 SimpleOptionMenuViewModel.Create(
@@ -66,7 +66,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
                             viewModel.ShowDownloadMenuRequested),
                         1);
 
-                using var moreMenu = viewModel.ShowMoreMenuRequested
+                var moreMenu = viewModel.ShowMoreMenuRequested
                     .Replay(1);
 
                 // Both connections must be made before the commands run, or menus raised during
@@ -74,8 +74,8 @@ namespace Bradano.RenreRix.Forms.Views.Library
                 using var downloadConnector = downloadMenu.Connect();
                 using var moreConnector = moreMenu.Connect();
 
-                // Download options are offered only for Remote items.
-                if (viewModel.VisualState == LibraryItemVisualState.Remote)
+                // Download options are offered only for items available to download.
+                if (viewModel.VisualState == LibraryItemVisualState.Available)
                 {
                     await viewModel.ShowDownloadMenu.Execute();
                 }
@@ -120,7 +120,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
                 {
                     // Pending-update cancel confirmations get their own handler; every other
                     // prompt goes to the gatekeeper handler.
-                    if (interaction.Input == PromptDialog.PendingUpdateCancelConfirmation)
+                    if (interaction.Input == PromptDialog.PendingUpdate)
                     {
                         await PromptHandlers.HandlePendingUpdatePromptAsync(interaction, AppResources.label_pending_updates);
                     }
@@ -147,12 +147,12 @@ namespace Bradano.RenreRix.Forms.Views.Library
                     .Subscribe(),
                 viewModel.MediaImport.ImportFile.RegisterHandler(async interaction =>
                 {
-                    var result = await MediaImportHelper.SaveLocalFileAsync(interaction.Input.File);
+                    var result = await MediaImportHelper.SaveLocalFileAsync(interaction.Input);
                     // Any state other than Cancel is reported as Success.
                     switch (result.BrokeredFileState)
                     {
-	                    case BrokeredFileState.Cancel:
-		                    interaction.SetOutput(RenreRix.App.Library.MediaImportResult.Cancel);
+	                    case BrokeredFileState.Cancelled:
+		                    interaction.SetOutput(RenreRix.App.Library.MediaImportResult.Cancelled);
 		                    break;
 	                    default:
 		                    interaction.SetOutput(RenreRix.App.Library.MediaImportResult.Success);

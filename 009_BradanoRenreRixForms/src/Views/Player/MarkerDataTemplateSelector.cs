@@ -23,7 +23,7 @@ namespace Bradano.RenreRix.Forms.Views.Player
                {
                    case MediaReferenceType.None:
                        return MarkerTemplate;
-                   case MediaReferenceType.Reference:
+                   case MediaReferenceType.CrossReference:
                        return ReferenceTemplate;
                    case MediaReferenceType.Image:
                        return ImageTemplate;

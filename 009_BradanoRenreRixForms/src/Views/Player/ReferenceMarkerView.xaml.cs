@@ -9,6 +9,7 @@ using Bradano.RenreRix.Forms.Interactions;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.ViewModels.Player.Markers;
+using Bradano.RenreRix.App.Player.Markers;
 using Bradano.Meps.XPlat.Plugins;
 
 namespace Bradano.RenreRix.Forms.Views.Player
@@ -50,10 +51,10 @@ namespace Bradano.RenreRix.Forms.Views.Player
 
 			// CanExecute is read once, so a tap while the command is disabled or already running
 			// is ignored rather than queued.
-			if (await viewModel.GoToMarkerCommand.CanExecute.FirstAsync())
+			if (await viewModel.GoToMarker.CanExecute.FirstAsync())
 			{
 				// Subscribe starts the command; nothing awaits its result here.
-				viewModel.GoToMarkerCommand.Execute().Subscribe();
+				viewModel.GoToMarker.Execute().Subscribe();
 			}
 		}
 
@@ -73,9 +74,9 @@ namespace Bradano.RenreRix.Forms.Views.Player
 						AppResources.action_download,
 						AppResources.action_later);
 					interaction.SetOutput(pendingUpdateResult.Accepted
-						? PromptOption.Download
+						? PromptOption.Yes
 						: PromptOption.Cancel);
-					// Pending update maps the accept button to Download and returns early,
+					// Pending update maps the accept button to Yes and returns early,
 					// skipping the shared button mapping below.
 					return;
 				case PromptDialog.OfflineMode:

@@ -149,7 +149,7 @@ namespace Bradano.RenreRix.App.Services.Coaching
                     streamingFrom == StreamingFrom.MediaCategories ? "coaching_tip_media.json" : "coaching_tip_grid.json"
                 );
 
-                var coachingTip = new CoachingTip<CoachingTipPresentationPayloadLottie>(trigger, payload: payload, triggerOnlyOnce: false);
+                var coachingTip = new CoachingTip<CoachingTipPresentationPayloadLottie>(trigger, presentationPayload: payload);
                 await this.Presenter.PresentAsync(coachingTip);
                 // Acknowledged only after the presenter returns. If presentation throws, the tip
                 // is not marked and is shown again on the next stream.
