@@ -11,8 +11,6 @@ using Bradano.RenreRix.Core.Settings;
 using Prism.Events;
 using Plugin.Settings;
 using Plugin.Settings.Abstractions;
-using Bradano.Meps.XPlat.Core.Disposables;
-using Bradano.Meps.XPlat.Core.Reactive;
 using Bradano.RenreRix.App.ViewModels.Library;
 
 using CoachingTipSubscriptionEntry = System.Collections.Generic.KeyValuePair<Bradano.RenreRix.App.Services.Coaching.CoachingTipTrigger, Prism.Events.SubscriptionToken>;
@@ -125,7 +123,7 @@ namespace Bradano.RenreRix.App.Services.Coaching
         /// </summary>
         public async Task ShowStreamOrDownloadCoachingTipIfNeededAsync(StreamingFrom streamingFrom)
         {
-            CoachingTipTrigger trigger = streamingFrom == StreamingFrom.MediaCategories ? CoachingTipTrigger.SwipeToDownload : CoachingTipTrigger.SwipeToCopyPasteRight;
+            CoachingTipTrigger trigger = streamingFrom == StreamingFrom.MediaCategories ? CoachingTipTrigger.AutoStreamOrDownloadFromMediaCategories : CoachingTipTrigger.AutoStreamOrDownloadFromGrid;
             string numTimesSettingKey = streamingFrom == StreamingFrom.MediaCategories ? NumTimesUserHasStreamedMediaCategoriesSettingKey : NumTimesUserHasStreamedGridSettingKey;
             if (this.GetHasBeenAcknowledged(trigger))
             {
@@ -143,7 +141,7 @@ namespace Bradano.RenreRix.App.Services.Coaching
                     streamingFrom == StreamingFrom.MediaCategories ? "coaching_tip_media.json" : "coaching_tip_grid.json"
                 );
 
-                var coachingTip = new CoachingTip<CoachingTipPresentationPayloadLottie>(trigger, payload: payload, triggerOnlyOnce: false);
+                var coachingTip = new CoachingTip<CoachingTipPresentationPayloadLottie>(trigger, presentationPayload: payload);
                 await this.Presenter.PresentAsync(coachingTip);
                 // Acknowledged only after the presenter returns. If presentation throws, the tip
                 // is not marked and is shown again on the next stream.
