@@ -24,6 +24,7 @@ using Bradano.Meps.XPlat.Core.Gatekeeper;
 using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.XPlat.Plugins;
 using Bradano.RenreRix.IO;
+using System.Net;
 using Xamarin.Essentials;
 using Xamarin.Essentials.Interfaces;
 
@@ -72,6 +73,7 @@ namespace Bradano.RenreRix.App.ViewModels.Settings
             [AppResources.label_repeat] = EndAction.Repeat
         };
 
+        private readonly IPlaylistPreferences _playlistPreferences;
         private readonly ICatalogSelector _catalogSelector;
         private readonly IBackupRestoreService _backupRestoreService;
         private readonly ILibraryInstallationService _libraryInstallationService;
@@ -87,6 +89,145 @@ namespace Bradano.RenreRix.App.ViewModels.Settings
         private bool _canStreamOverCellular;
         private bool _shouldPlayOnSecondDisplay;
         private int _numberOfTaps;
+
+        public SettingsViewModel(
+            DeviceOs device,
+            string appVersion,
+            IPlaylistPreferences playlistPreferences,
+            IProjectionPreferences projectionPreferences,
+            ICatalogSelector catalogSelector,
+            IBackupRestoreService backupRestoreService,
+            ILibraryInstallationService libraryInstallationService,
+            ISideloadAggregatorService sideloadAggregator,
+            IFileStorage fileStorage,
+            IPreferences preferences)
+        {
+            _device = device;
+            _playlistPreferences = playlistPreferences;
+            _projectionPreferences = projectionPreferences;
+            _catalogSelector = catalogSelector;
+            _backupRestoreService = backupRestoreService;
+            _libraryInstallationService = libraryInstallationService;
+            _sideloadAggregator = sideloadAggregator;
+            _fileStorage = fileStorage;
+            _preferences = preferences;
+            _disposables = new CompositeDisposable();
+
+            Title = AppResources.action_settings;
+            PlaylistsHeading = AppResources.settings_category_playlists_uppercase;
+            DefaultEndActionLabel = AppResources.settings_default_end_action;
+            StartActionLabel = AppResources.settings_start_action;
+            BackupAndRestoreHeading = AppResources.action_backup_and_restore.ToUpper();
+            CreateBackupLabel = AppResources.action_backup_create;
+            RestoreBackupLabel = AppResources.action_restore_a_backup;
+            StreamingAndDownloadsHeading = AppResources.settings_category_download_uppercase;
+            OfflineModeLabel = AppResources.settings_offline_mode;
+            OfflineModeDetailText = AppResources.settings_offline_mode_subtitle;
+            StreamOverCellularLabel = AppResources.settings_stream_over_cellular;
+            DownloadOverCellularLabel = AppResources.settings_download_over_cellular;
+            MayResultInDataChargesText = AppResources.settings_download_over_cellular_subtitle;
+            StopAllDownloadsButtonLabel = AppResources.settings_stop_all_downloads;
+            DownloadVideosToLabel = AppResources.settings_storage_folder_title_videos;
+            VideoDisplayHeading = AppResources.settings_video_display_uppercase;
+            PlayOnSecondDisplayLabel = AppResources.settings_play_video_second_display;
+            LegalHeading = AppResources.settings_category_legal_uppercase;
+            OpenSourceLicensesLabel = AppResources.settings_open_source_licenses;
+            TermsOfUseLabel = AppResources.settings_terms_of_use;
+            LicenseAgreementLabel = AppResources.settings_license_agreement;
+            PrivacyPolicyLabel = AppResources.settings_privacy_policy;
+            VersionLabel = AppResources.settings_application_version;
+            AppVersionLabel = $"{AppResources.settings_application_version} {appVersion}";
+            CopyrightLabel = $"Copyright © {DateTime.Now.Year} Example Publishing Society";
+
+            AuthorizeCatalogServer = new Interaction<Unit, ILoginDialogResult>();
+            RequestDefaultEndAction = new Interaction<List<string>, string>();
+            RequestStartAction = new Interaction<List<string>, string>();
+            ShowAlert = new Interaction<IAlertDialog, Unit>();
+            BackupFileCreated = new Interaction<string, Unit>();
+            SelecteRestoreLocation = new Interaction<Unit, FileResult>();
+
+            _playlistPreferences.DefaultEndAction
+                                .Subscribe(action => CurrentDefaultEndAction = EndActionToString[action])
+                                .DisposeWith(_disposables);
+            _playlistPreferences.StartAction
+                                .Subscribe(action => CurrentStartAction = StartActionToString[action])
+                                .DisposeWith(_disposables);
+
+            // A cancelled choice (null or empty) produces no output and leaves the preference as it is.
+            ChangeDefaultEndAction = ReactiveCommand.CreateFromObservable(() => RequestDefaultEndAction.Handle(EndActionToString.Values.ToList())
+                                                                              .Where(result => !string.IsNullOrEmpty(result))
+                                                                              .Select(result => StringToEndAction[result]))
+                                                    .DisposeWith(_disposables);
+            ChangeDefaultEndAction.Subscribe(action => _playlistPreferences.SetDefaultEndAction(action))
+                                  .DisposeWith(_disposables);
+
+            ChangeStartAction = ReactiveCommand.CreateFromObservable(() => RequestStartAction.Handle(StartActionToString.Values.ToList())
+                                                                         .Where(result => !string.IsNullOrEmpty(result))
+                                                                         .Select(result => StartActionToString.First(entry => entry.Value == result).Key))
+                                               .DisposeWith(_disposables);
+            ChangeStartAction.Subscribe(action => _playlistPreferences.SetStartAction(action))
+                             .DisposeWith(_disposables);
+
+            CreateBackup = ReactiveCommand.CreateFromTask(CreateBackupAsync).DisposeWith(_disposables);
+            RestoreBackup = ReactiveCommand.CreateFromTask(RestoreBackupAsync).DisposeWith(_disposables);
+            StopAllDownloads = ReactiveCommand.CreateFromTask(StopAllDownloadsAsync).DisposeWith(_disposables);
+
+            OpenOpenSourceLicenses = ReactiveCommand.Create<Unit, ISettingWebViewViewModel>(_ =>
+                new SettingWebViewViewModel(AppResources.settings_open_source_licenses, "Legal/OpenSourceLicenses.html"));
+            OpenTermsOfUse = ReactiveCommand.Create<Unit, ISettingWebViewViewModel>(_ =>
+                new SettingWebViewViewModel(AppResources.settings_terms_of_use, "Legal/TermsOfUse.html"));
+            OpenLicenseAgreement = ReactiveCommand.Create<Unit, ISettingWebViewViewModel>(_ =>
+                new SettingWebViewViewModel(AppResources.settings_license_agreement, "Legal/LicenseAgreement.html"));
+            OpenPrivacyPolicy = ReactiveCommand.Create<Unit, ISettingWebViewViewModel>(_ =>
+                new SettingWebViewViewModel(AppResources.settings_privacy_policy, "Legal/PrivacyPolicy.html"));
+
+            ShowDeveloperSettings = ReactiveCommand.CreateFromTask(OnVersionNumberTapped).DisposeWith(_disposables);
+
+            SwitchCatalog = ReactiveCommand.Create<Unit, ISettingSelectorViewModel>(_ => new SettingSelectorViewModel(
+                "Switch Catalog",
+                CatalogTitles.Select(entry => (ISettingOptionViewModel)new SettingOptionViewModel(entry.Value,
+                    async () => await _catalogSelector.SwitchCatalog(entry.Key).Take(1)
+                                                      .Catch((Exception ex) => Observable.Empty<Bradano.Meps.RenreRix.Catalog.ICatalog>())
+                                                      .DefaultIfEmpty())).ToArray()));
+
+            SwitchStorageLocation = ReactiveCommand.CreateFromTask<Unit, ISettingSelectorViewModel>(async _ =>
+            {
+                var storageLocations = new List<IFolder>(await _fileStorage.GetAvailableStorageLocations(FileStorageLibrary.Videos).FirstAsync());
+                return new SettingSelectorViewModel(AppResources.settings_storage_folder_title_videos,
+                    GetStorageOptions(storageLocations, _preferences).ToArray());
+            });
+
+            _catalogSelector.CurrentCatalogType
+                            .Subscribe(type => CurrentCatalogSelected = CatalogTitles[type])
+                            .DisposeWith(_disposables);
+
+            // The catalog selector asks for credentials through the view; a declined login leaves
+            // the authenticator as it was, so the switch it waits on does not complete.
+            _catalogSelector.AuthenticationRequest
+                            .SelectMany(authenticator => AuthorizeCatalogServer.Handle(Unit.Default)
+                                                                               .Where(result => result?.Accepted == true)
+                                                                               .Do(result => authenticator.Authenticate(AuthenticationSchemes.Basic, result.Login, result.Password)))
+                            .Subscribe(_ => { }, ex => this.Log().Error("Error authorizing the catalog server", ex))
+                            .DisposeWith(_disposables);
+
+            _catalogSelector.ConnectionFailed
+                            .SelectMany(type => ShowAlert.Handle(new AlertDialog("Connection Failed",
+                                $"Unable to select {type}, the catalog may be unavailable.", AppResources.action_ok)))
+                            .Subscribe(_ => { }, ex => this.Log().Error("Error showing the catalog alert", ex))
+                            .DisposeWith(_disposables);
+
+            // The second-display option is offered only on UWP and iOS.
+            IsProjectionSupported = _device == DeviceOs.Uwp || _device == DeviceOs.Ios;
+            _projectionPreferences.ProjectionEnabled
+                                  .Subscribe(value => ShouldPlayOnSecondDisplay = value)
+                                  .DisposeWith(_disposables);
+
+            // The lock keys mean "locked", so cellular permission is the inverse of the stored
+            // flag, while offline mode stores its own value directly.
+            OfflineModeEnabled = this.Gatekeeper().GetIsLocked("offline_mode_gate_locked");
+            CanStreamOverCellular = !this.Gatekeeper().GetIsLocked("stream_over_cellular_gate_locked");
+            CanDownloadOverCellular = !this.Gatekeeper().GetIsLocked("download_over_cellular_gate_locked");
+        }
 
         /* ---------------------------------------------------------- */
 
@@ -274,6 +415,94 @@ namespace Bradano.RenreRix.App.ViewModels.Settings
 
         /* ---------------------------------------------------------- */
 
+        private async Task CreateBackupAsync()
+        {
+            // The running flag guards against a second tap starting a new backup while one is in
+            // progress.
+            if (CreateBackupIsRunning)
+                return;
+
+            CreateBackupIsRunning = true;
+            try
+            {
+                // A null result means no backup was produced, and the view is not asked to save one.
+                var tmpFile = await _backupRestoreService.CreateUserDataBackupAsync();
+                if (tmpFile != null)
+                {
+                    await BackupFileCreated.Handle(tmpFile.Path);
+
+                    // The temporary backup is deleted once the view has handled it, whether or not
+                    // the user saved it.
+                    await tmpFile.Delete();
+                }
+            }
+            finally
+            {
+                CreateBackupIsRunning = false;
+            }
+        }
+
+        private async Task RestoreBackupAsync()
+        {
+            if (RestoreBackupIsRunning)
+                return;
+
+            RestoreBackupIsRunning = true;
+            try
+            {
+                // A cancelled pick returns null and ends the restore with nothing posted.
+                var result = await SelecteRestoreLocation.Handle(Unit.Default);
+                if (result != null)
+                {
+                    // On UWP the picked file is opened in place by its full path. Other platforms
+                    // copy it into the temporary folder first, since the picked stream may not be
+                    // readable later.
+                    IFile file = _device == DeviceOs.Uwp
+                        ? await _fileStorage.GetFile(result.FullPath)
+                        : await CopyFileToTempAsync(result);
+
+                    // The restore is handed to the sideload aggregator, which routes it on.
+                    _sideloadAggregator.Post(new List<IFile> { file }, SideloadSource.Application);
+                }
+            }
+            finally
+            {
+                RestoreBackupIsRunning = false;
+            }
+        }
+
+        private async Task<IFile> CopyFileToTempAsync(FileResult fileResult)
+        {
+            var tmpFolder = await _fileStorage.GetFolder(RenviniaFileStorage.TempFolderPath);
+            var tmpFile = await tmpFolder.CreateFile(fileResult.FileName, CollisionOption.ReplaceExisting);
+
+            using (var inputStream = await fileResult.OpenReadAsync())
+            using (var outputStream = await tmpFile.OpenReadWrite())
+            {
+                await inputStream.CopyToAsync(outputStream);
+            }
+
+            return tmpFile;
+        }
+
+        private async Task StopAllDownloadsAsync()
+        {
+            CurrentlyStoppingAllDownloads = true;
+            try
+            {
+                await _libraryInstallationService.TryCancelAllDownloadsAsync();
+            }
+            catch (Exception ex)
+            {
+                this.Log().Error("Error cancelling all downloads from settings", ex?.InnerException ?? ex);
+            }
+            finally
+            {
+                // The flag is cleared on both success and error, so the view's busy state always ends.
+                CurrentlyStoppingAllDownloads = false;
+            }
+        }
+
         private IReadOnlyList<ISettingOptionViewModel> GetStorageOptions(IReadOnlyList<IFolder> storageLocations, IPreferences preferences)
         {
             async Task ChangeLocation(IFolder folder, string label)
@@ -411,6 +640,28 @@ namespace Bradano.RenreRix.App.ViewModels.Settings
             /// </summary>
             public Task SelectAsync() =>
                 _select();
+        }
+
+        private sealed class AlertDialog : IAlertDialog
+        {
+            internal AlertDialog(string title, string message, string acceptText)
+            {
+                Title = title;
+                Message = message;
+                AcceptButton = new DialogButton(acceptText);
+            }
+
+            public string Title { get; }
+            public string Message { get; }
+            public IDialogButton AcceptButton { get; }
+        }
+
+        private sealed class DialogButton : IDialogButton
+        {
+            internal DialogButton(string text) => Text = text;
+
+            public string Text { get; }
+            public DialogButtonAction Action => DialogButtonAction.Primary;
         }
 
         private sealed class SettingWebViewViewModel : ISettingWebViewViewModel
