@@ -4,7 +4,6 @@ using System.Reactive.Subjects;
 using CommonServiceLocator;
 using Plugin.Settings.Abstractions;
 using ReactiveUI;
-using RenreRix.Core;
 using Bradano.Meps.XPlat.Media.Projection;
 using Xamarin.Essentials;
 
