@@ -30,7 +30,12 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
 
             var popupService = ServiceLocator.Current.GetInstance<IPopupService>();
 
-            var viewModel = new SettingsViewModel(GetOs(), null, null, null, null, null, null, null, null);
+            var locator = ServiceLocator.Current;
+            var viewModel = new SettingsViewModel(GetOs(), locator.GetInstance<System.Net.Http.Headers.ProductInfoHeaderValue>().Product.Version,
+                locator.GetInstance<RenreRix.App.Services.Playlists.IPlaylistPreferences>(), locator.GetInstance<RenreRix.App.Services.Projection.IProjectionPreferences>(),
+                locator.GetInstance<RenreRix.Services.Catalog.ICatalogSelector>(), locator.GetInstance<RenreRix.Services.UserData.IBackupRestoreService>(),
+                locator.GetInstance<RenreRix.Services.Library.ILibraryInstallationService>(), locator.GetInstance<RenreRix.Services.Core.ISideloadAggregatorService>(),
+                locator.GetInstance<Bradano.Meps.XPlat.IO.IFileStorage>(), locator.GetInstance<Xamarin.Essentials.Interfaces.IPreferences>());
 
             viewModel.SwitchStorageLocation
                 .ObserveOn(RxApp.MainThreadScheduler)

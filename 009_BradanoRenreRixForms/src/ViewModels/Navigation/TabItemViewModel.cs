@@ -44,7 +44,6 @@ namespace Bradano.RenreRix.Forms.ViewModels.Navigation
         public NavigationTab Tab { get; }
         public string Title { get; }
 
-        [Reactive]
         public bool IsSelected
         {
             get => isSelected;
@@ -64,7 +63,6 @@ namespace Bradano.RenreRix.Forms.ViewModels.Navigation
         /// </summary>
         public Bradano.RenreRix.Forms.Navigation.NavigationState NavigationState => new Bradano.RenreRix.Forms.Navigation.NavigationState(Tab, Content.Navigation);
 
-        [Reactive]
         bool DarkMode
         {
             get => darkMode;

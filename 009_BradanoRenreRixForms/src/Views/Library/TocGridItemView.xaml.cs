@@ -74,8 +74,8 @@ namespace Bradano.RenreRix.Forms.Views.Library
                 using var downloadConnector = downloadMenu.Connect();
                 using var moreConnector = moreMenu.Connect();
 
-                // Download options are offered only for items available to download.
-                if (viewModel.VisualState == LibraryItemVisualState.Available)
+                // Download options are offered only for items not downloaded yet.
+                if (viewModel.VisualState == LibraryItemVisualState.NotInstalled)
                 {
                     await viewModel.ShowDownloadMenu.Execute();
                 }
