@@ -259,19 +259,16 @@ namespace Bradano.RenreRix.Tests
     }
 
     /// <summary>
-    /// The app's services wired as AppDependencies.Initialize and the App wire them, once per test
-    /// run; the presenter stands in for the App's pages.
+    /// The app's services wired by AppDependencies.Initialize, once per test run; the presenter
+    /// stands in for the App's pages.
     /// </summary>
     internal static class AppServices
     {
         private static readonly Lazy<Presenter> Started = new Lazy<Presenter>(() =>
         {
-            ServiceLocator.SetLocatorProvider(() => new SplatServiceLocator(Locator.Current));
+            Forms.AppDependencies.SetLocatorProvider();
+            Forms.AppDependencies.Initialize();
             var resolver = Locator.CurrentMutable;
-            RenreRix.Core.DependencyRegistrar.Register(resolver);
-            resolver.RegisterConstant<ISettings>(CrossSettings.Current);
-            RenreRix.Meps.DependencyRegistrar.Register(resolver);
-            RenreRix.Services.DependencyRegistrar.Register(resolver);
             var presenter = new Presenter();
             resolver.RegisterConstant<IAppLifecycleService>(presenter);
             resolver.RegisterConstant<IViewPresentationService>(presenter);
