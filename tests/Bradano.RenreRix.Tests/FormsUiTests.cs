@@ -17,6 +17,7 @@ using Bradano.RenreRix.Forms.Pages.Home;
 using Bradano.RenreRix.Forms.Pages.Media;
 using Bradano.RenreRix.Forms.Pages.Playlists;
 using Bradano.RenreRix.Forms.Pages.Publications;
+using Bradano.RenreRix.Forms.Resources;
 using Bradano.RenreRix.Forms.Services.Dialog;
 using Bradano.RenreRix.Forms.Services.Popup;
 using Bradano.RenreRix.Forms.Services.Share;
@@ -135,6 +136,7 @@ namespace Bradano.RenreRix.Tests
             Assert.IsAssignableFrom<IMediaLaunchViewModel>(Assert.IsType<MediaLaunchPage>(pages[3].Page).BindingContext);
             Assert.IsAssignableFrom<IPlaylistsLaunchViewModel>(Assert.IsType<PlaylistsLaunchPage>(pages[4].Page).BindingContext);
             Assert.True(Application.Current.Resources.ContainsKey("ItemCardRowHeight"));
+            Assert.Equal(Color.FromHex("#121212"), ResourceService.Get<Color>("TextDefault"));
         }
 
         [Fact]

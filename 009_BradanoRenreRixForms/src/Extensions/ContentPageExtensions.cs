@@ -47,9 +47,10 @@ namespace Bradano.RenreRix.Forms.Extensions
                 // Loading runs on the thread pool. This onLoaded continuation has no scheduler, so
                 // it uses the ambient task scheduler rather than the UI context. An exception
                 // thrown by onLoaded is rethrown on the main thread.
-                Task.Run(viewModel.TryLoadingAsync)
-                    .ContinueWith(task => onLoaded?.Invoke(viewModel), TaskContinuationOptions.OnlyOnRanToCompletion)
+                var loading = Task.Run(viewModel.TryLoadingAsync);
+                loading.ContinueWith(task => onLoaded?.Invoke(viewModel), TaskContinuationOptions.OnlyOnRanToCompletion)
                     .ContinueWith(task => MarshalExceptionToMainThread(task), TaskContinuationOptions.OnlyOnFaulted);
+                loading.ContinueWith(task => MarshalExceptionToMainThread(task), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 
@@ -70,10 +71,11 @@ namespace Bradano.RenreRix.Forms.Extensions
 
                 // FromCurrentSynchronizationContext captures the context of the Appearing handler,
                 // so onLoaded runs there.
-                Task.Run(viewModel.TryLoadingAsync)
-                    .ContinueWith(task => onLoaded?.Invoke(viewModel), CancellationToken.None,
+                var loading = Task.Run(viewModel.TryLoadingAsync);
+                loading.ContinueWith(task => onLoaded?.Invoke(viewModel), CancellationToken.None,
                         TaskContinuationOptions.OnlyOnRanToCompletion, TaskScheduler.FromCurrentSynchronizationContext())
                     .ContinueWith(task => MarshalExceptionToMainThread(task), TaskContinuationOptions.OnlyOnFaulted);
+                loading.ContinueWith(task => MarshalExceptionToMainThread(task), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 

@@ -37,7 +37,7 @@ namespace Bradano.RenreRix.Forms.Resources
 
         /// <summary>
         /// A missing key or missing application gives default(T), which is transparent for Color.
-        /// An OnPlatform entry yields its first platform value instead of the current platform's.
+        /// An OnPlatform entry yields the running platform's value, through its implicit conversion.
         /// </summary>
         public static T Get<T>(string key)
         {
@@ -49,7 +49,7 @@ namespace Bradano.RenreRix.Forms.Resources
             // The cast throws InvalidCastException if the stored value is neither OnPlatform<T>
             // nor T.
             return value is OnPlatform<T> onPlatfom
-                ? (T)onPlatfom.Platforms.First().Value
+                ? (T)onPlatfom
                 : (T)value;
         }
 
