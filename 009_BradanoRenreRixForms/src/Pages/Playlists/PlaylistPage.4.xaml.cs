@@ -137,7 +137,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
             {
                 View = new PlaylistItemView
                 {
-                    HeightRequest = (double)FindStaticResource("ItemCardRowHeight")
+                    HeightRequest = (OnIdiom<double>)FindStaticResource("ItemCardRowHeight")
                 }
             });
         }
