@@ -114,7 +114,8 @@ namespace Bradano.RenreRix.Forms
                 ? context.HandlePendingUpdatePromptAsync(AppResources.label_pending_updates)
                 : context.HandleGatekeeperPromptAsync());
 
-            using var navigationRequests = new CompositeDisposable(
+            // Not disposed when Load returns: the pushes observed on the main thread arrive after it.
+            var navigationRequests = new CompositeDisposable(
                 finderLinkNav.PlayVideo.ObserveOn(RxApp.MainThreadScheduler)
                     .Subscribe(player => navigation.PushPlayerAsync(player)),
                 finderLinkNav.NavigateToToc.ObserveOn(RxApp.MainThreadScheduler)
