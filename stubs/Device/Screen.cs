@@ -1,5 +1,6 @@
 // What the device's screen shows, as text: the tab titles (the selected one in brackets), the title
-// of the page in front and the texts of the labels, buttons and list items on it that are visible.
+// of the page in front and the texts of the labels, buttons and list items on it that are visible;
+// then the same for each dialog over it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +31,7 @@ namespace DeviceStandIn
             }
         }
 
-        /// <summary>Read on the main thread.</summary>
+        /// <summary>Read on the main thread: the main page, then each dialog over it.</summary>
         public static string Describe(Page mainPage)
         {
             if (mainPage == null)
@@ -39,24 +40,27 @@ namespace DeviceStandIn
             }
 
             var lines = new List<string>();
-            var page = mainPage.Navigation.ModalStack.LastOrDefault() ?? mainPage;
-            while (page is TabbedPage || page is NavigationPage)
+            foreach (var shown in mainPage.Navigation.ModalStack.Prepend(mainPage))
             {
-                if (page is TabbedPage tabs)
+                var page = shown;
+                while (page is TabbedPage || page is NavigationPage)
                 {
-                    lines.Add("Tabs: " + string.Join(" | ", tabs.Children.Select(c => c == tabs.CurrentPage ? "[" + c.Title + "]" : c.Title)));
-                    page = tabs.CurrentPage;
+                    if (page is TabbedPage tabs)
+                    {
+                        lines.Add("Tabs: " + string.Join(" | ", tabs.Children.Select(c => c == tabs.CurrentPage ? "[" + c.Title + "]" : c.Title)));
+                        page = tabs.CurrentPage;
+                    }
+                    else
+                    {
+                        page = ((NavigationPage)page).CurrentPage;
+                    }
                 }
-                else
-                {
-                    page = ((NavigationPage)page).CurrentPage;
-                }
-            }
 
-            lines.Add("Page: " + page?.Title);
-            if (page != null)
-            {
-                AddTexts(page, lines);
+                lines.Add("Page: " + page?.Title);
+                if (page != null)
+                {
+                    AddTexts(page, lines);
+                }
             }
 
             return string.Join(Environment.NewLine, lines);
