@@ -14,6 +14,8 @@ using Bradano.Meps.XPlat.IO;
 using Bradano.Meps.XPlat.Media.Forms;
 using Bradano.RenreRix.App.Navigation;
 using Bradano.RenreRix.Forms;
+using Bradano.RenreRix.Droid.Services;
+using Bradano.RenreRix.Forms.Services;
 using Bradano.RenreRix.Forms.Services.Dialog;
 using Bradano.RenreRix.Forms.Services.Popup;
 using Bradano.RenreRix.Forms.Services.Share;
@@ -47,6 +49,8 @@ namespace Bradano.RenreRix.Droid
                 AppDependencies.Resolver.RegisterConstant<IPopupService>(new PopupService());
                 AppDependencies.Resolver.RegisterConstant<IDialogPresenter>(new DialogPresenter());
                 AppDependencies.Resolver.RegisterConstant<IShare>(new XamarinEssentialsShare());
+                AppDependencies.Resolver.RegisterConstant<IDevice>(new DeviceAndroid(this));
+                AppDependencies.Resolver.RegisterConstant<IFileSavePicker>(new FileSavePickerAndroid());
                 AppDependencies.Initialize();
 
                 app = new Forms.App();

@@ -16,6 +16,17 @@ namespace Android.App
         Ok = -1
     }
 
+    /// <summary>The device's memory, as the host reports it.</summary>
+    public class ActivityManager : Java.Lang.Object
+    {
+        public void GetMemoryInfo(MemoryInfo outInfo) => outInfo.TotalMem = GC.GetGCMemoryInfo().TotalAvailableMemoryBytes;
+
+        public class MemoryInfo : Java.Lang.Object
+        {
+            public long TotalMem { get; set; }
+        }
+    }
+
     public class Application : Context
     {
         private readonly List<IActivityLifecycleCallbacks> _callbacks = new List<IActivityLifecycleCallbacks>();

@@ -25,6 +25,8 @@ namespace Android.Content
     {
         public const string DownloadService = "download";
 
+        public const string ActivityService = "activity";
+
         public string PackageName => AndroidDevice.PackageName;
 
         public PackageManager PackageManager { get; } = new PackageManager();
@@ -51,7 +53,8 @@ namespace Android.Content
                 .ToArray();
 
         public Java.Lang.Object GetSystemService(string name) =>
-            name == DownloadService ? DownloadManager.FromContext(this) : null;
+            name == DownloadService ? DownloadManager.FromContext(this)
+            : name == ActivityService ? new ActivityManager() : null;
 
         public virtual void StartActivity(Intent intent) => AndroidDevice.StartActivity(intent, null, 0);
 
@@ -143,6 +146,7 @@ namespace Android.Content
         public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionGetContent = "android.intent.action.GET_CONTENT";
+        public const string ActionCreateDocument = "android.intent.action.CREATE_DOCUMENT";
         public const string ActionSend = "android.intent.action.SEND";
         public const string ActionSendMultiple = "android.intent.action.SEND_MULTIPLE";
         public const string ActionMediaRemoved = "android.intent.action.MEDIA_REMOVED";
@@ -152,6 +156,7 @@ namespace Android.Content
         public const string CategoryLauncher = "android.intent.category.LAUNCHER";
         public const string ExtraStream = "android.intent.extra.STREAM";
         public const string ExtraMimeTypes = "android.intent.extra.MIME_TYPES";
+        public const string ExtraTitle = "android.intent.extra.TITLE";
 
         private readonly Dictionary<string, object> _extras = new Dictionary<string, object>();
 
@@ -244,6 +249,9 @@ namespace Android.Content
     public class ContentResolver : Java.Lang.Object
     {
         public Stream OpenInputStream(Android.Net.Uri uri) => File.OpenRead(LocalPath(uri));
+
+        /// <summary>Opens the document for writing, replacing what it held.</summary>
+        public Stream OpenOutputStream(Android.Net.Uri uri) => File.Create(LocalPath(uri));
 
         /// <summary>One row with the columns asked for among display name and size.</summary>
         public ICursor Query(Android.Net.Uri uri, string[] projection, string selection, string[] selectionArgs, string sortOrder)

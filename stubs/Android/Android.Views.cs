@@ -110,6 +110,9 @@ namespace Android.Views
 
         public bool IsAttachedToWindow => AttachedWindow != null;
 
+        /// <summary>The insets of the window the view is attached to; null while detached.</summary>
+        public WindowInsets RootWindowInsets => IsAttachedToWindow ? new WindowInsets() : null;
+
         internal Window AttachedWindow { get; private set; }
 
         protected int SuggestedMinimumWidth => Math.Max(0, Background?.IntrinsicWidth ?? 0);
@@ -555,6 +558,9 @@ namespace Android.Views
 
         public View ContentView { get; private set; }
 
+        /// <summary>The window's root view: the stand-in's window has no frame around its content view.</summary>
+        public View DecorView => ContentView;
+
         /// <summary>The window's size; the display's unless a popup sets its own.</summary>
         internal (int Width, int Height) Size { get; set; } = (AndroidDevice.Display.WidthPixels, AndroidDevice.Display.HeightPixels);
 
@@ -710,6 +716,16 @@ namespace Android.Views
     /// Tells taps, long presses and flings apart: an Up near its Down is a tap (a long press when
     /// held 500 ms or more); one that moved fast enough is a fling.
     /// </summary>
+    /// <summary>The stand-in's display has no cutout, so a window's insets hold none.</summary>
+    public class WindowInsets : Java.Lang.Object
+    {
+        public DisplayCutout DisplayCutout => null;
+    }
+
+    public class DisplayCutout : Java.Lang.Object
+    {
+    }
+
     public class GestureDetector : Java.Lang.Object
     {
         private const int LongPressTimeout = 500;

@@ -15,6 +15,7 @@ using Xunit;
 
 namespace Bradano.RenreRix.Tests
 {
+    [Collection(nameof(AndroidDevice.ExternalActivities))]
     public class FileBrokerageTests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
