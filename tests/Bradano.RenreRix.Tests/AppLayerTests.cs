@@ -7,6 +7,11 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading;
 using System.Threading.Tasks;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using Android.App;
+using Bradano.Meps.Jwpub.Manifest;
 using Bradano.Meps.RenreRix.Userdata;
 using Bradano.Meps.RenreRix.Userdata.Playlists;
 using Bradano.Meps.XPlat.Core.Gatekeeper;
@@ -31,7 +36,10 @@ using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Core;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Services.UserData;
+using Bradano.RenreRix.Servers;
+using Newtonsoft.Json;
 using Prism.Events;
+using SQLite;
 using Splat;
 using Xamarin.Essentials;
 using Xamarin.Essentials.Interfaces;
@@ -43,9 +51,100 @@ namespace Bradano.RenreRix.Tests
     /// The App layer's view models as its generators create them, on the services AppServices wires.
     /// </summary>
     [Collection("Network")]
-    public class AppLayerTests : IGatekeeperClient
+    public class AppLayerTests : IGatekeeperClient, IDisposable
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
+        private readonly string _content = Directory.CreateTempSubdirectory().FullName;
+        private readonly ContentServer _server;
+
+        /// <summary>
+        /// Each test fills its own content folder, served as the app's content host.
+        /// </summary>
+        public AppLayerTests()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            _server = new ContentServer(_content, port);
+            AndroidDevice.HostMap["app.cdn.example"] = new Uri($"http://127.0.0.1:{port}");
+        }
+
+        public void Dispose()
+        {
+            AndroidDevice.HostMap.TryRemove("app.cdn.example", out _);
+            _server.Dispose();
+        }
+
+        [Fact]
+        public async Task HomeShowsTheNewPublicationsAndVideosOfItsLanguage()
+        {
+            AppLayer.Start();
+            AddJwpub("hn1", 420, 4, 0, "");
+            AddVideo("media/LatestAudioVideo/hnv_ASL_1_r720P.mp4", "New video", 10);
+            AddVideo("media/TeachingToolbox/htt_ASL_1_r720P.mp4", "Toolbox video", 10);
+            var home = AppServices.Get<IHomeNavigationViewModelGenerator>().CreateHomeViewModel();
+
+            await home.RefreshCatalogs.Execute().ToTask().WaitAsync(Wait);
+
+            await Until(() => home.WhatsNew.Publications.Any(card => card.Publication.Title == "Title hn1"));
+            await Until(() => home.WhatsNew.Media.Any(card => card.MediaItem.Title == "New video"));
+            await Until(() => home.TeachingToolbox.Media.Any(card => card.MediaItem.Title == "Toolbox video"));
+            Assert.Equal(420, home.WhatsNew.Language.SelectedLanguage.LanguageId);
+            var all = await home.WhatsNew.Navigate.Execute().ToTask().WaitAsync(Wait);
+            Assert.Equal("What's new", all.Title);
+            await Until(() => all.Publications.Count == 1 && all.Media.Single().Any(card => card.MediaItem.Title == "New video"));
+        }
+
+        private static async Task Until(Func<bool> condition)
+        {
+            var deadline = DateTime.UtcNow + Wait;
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out");
+                await Task.Delay(50);
+            }
+        }
+
+        private void AddVideo(string relative, string title, int seconds, uint height = 720)
+        {
+            var path = Path.Combine(_content, relative);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, MediaMetadataTests.Mp4("isom", 600, (uint)(600 * seconds), height * 16 / 9, height, title));
+        }
+
+        /// <summary>
+        /// A publication file of the content folder in the given language, made as MepsLayerTests makes one.
+        /// </summary>
+        private string AddJwpub(string symbol, int language, int type, int issue, string inserts)
+        {
+            var name = $"{symbol}_{(language == 0 ? "E" : "ASL")}{(issue > 0 ? "_" + issue / 100 : "")}";
+            var work = Directory.CreateTempSubdirectory().FullName;
+            var db = Path.Combine(work, name + ".db");
+            using (var connection = new SQLiteConnection(db))
+            {
+                Assert.Equal(0, SQLitePCL.raw.sqlite3_exec(connection.Handle, File.ReadAllText(MepsLayerTests.FindSchema()) + inserts));
+            }
+            var manifest = new JwpubManifest
+            {
+                Name = name + ".jwpub",
+                Timestamp = DateTimeOffset.UtcNow,
+                Publication = new PublicationManifest
+                {
+                    Filename = name + ".db", Symbol = symbol, Language = language, IssueId = issue, Year = DateTime.UtcNow.Year, PublicationType = type,
+                    Title = "Title " + symbol, BibleVersionForCitations = "NWTR", SchemaVersion = 8, MinPlatformVersion = 1,
+                },
+            };
+            var file = Path.Combine(_content, "publications", name + ".jwpub");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            using (var zip = ZipFile.Open(file, ZipArchiveMode.Create))
+            {
+                zip.CreateEntryFromFile(db, name + ".db");
+                using var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open());
+                writer.Write(JsonConvert.SerializeObject(manifest));
+            }
+            return file;
+        }
 
         [Fact]
         public async Task SettingsChangeTheEndAndStartActionsTheTogglesAndBackUpAndRestore()

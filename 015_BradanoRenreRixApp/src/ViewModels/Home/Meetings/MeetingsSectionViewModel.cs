@@ -70,7 +70,7 @@ namespace Bradano.RenreRix.App.ViewModels.Home.Meetings
                                                        catalogClient.CurrentCatalog
                                                        .Select(catalog => catalog.FindLanguage(language.Id))
                                                        .Switch()
-                                                       .Select(languageSet => languageSet.GetLastAvailableDate(new HashSet<uint>(meetingsDocClasses.Cast<uint>())))
+                                                       .Select(languageSet => languageSet?.GetLastAvailableDate(new HashSet<uint>(meetingsDocClasses.Cast<uint>())) ?? Observable.Return<DateTimeOffset?>(null))
                                                        .Switch()
                                                        .SelectMany(latestCatalogedDate =>
                                                             pubCollection.GetLastAvailableDateForDatedText((int) language.Id, meetingsDocClasses)
