@@ -32,10 +32,18 @@ using Bradano.RenreRix.App.ViewModels.Player.Markers;
 using Bradano.RenreRix.App.ViewModels.Playlists;
 using Bradano.RenreRix.App.ViewModels.Publications;
 using Bradano.RenreRix.App.ViewModels.Settings;
+using Bradano.Meps.RenreRix.Catalog;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Core;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Services.UserData;
+using Bradano.RenreRix.App;
+using Bradano.RenreRix.App.Interaction;
+using Bradano.RenreRix.App.Library;
+using Bradano.RenreRix.App.Strings;
+using Bradano.RenreRix.App.ViewModels;
+using Bradano.RenreRix.Meps.JWPub;
+using PublicationKey = Bradano.RenreRix.Meps.JWPub.PublicationKey;
 using Bradano.RenreRix.Servers;
 using Newtonsoft.Json;
 using Prism.Events;
@@ -96,6 +104,50 @@ namespace Bradano.RenreRix.Tests
             await Until(() => all.Publications.Count == 1 && all.Media.Single().Any(card => card.MediaItem.Title == "New video"));
         }
 
+        [Fact]
+        public async Task PublicationsAreBrowsedByTypeAndYearDownloadedListedOpenedAndDeleted()
+        {
+            AppLayer.Start();
+            AddJwpub("pb1", 420, 4, 0, "INSERT INTO Document VALUES (1, 1102099001, 420, 13, 'Chapter 1', 'Chapter 1', NULL, NULL);");
+            AddJwpub("pw", 420, 14, DateTime.UtcNow.Year * 10000 + 100, "");
+            await (await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync()).Update().ToTask().WaitAsync(Wait);
+            var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePublicationsRoot();
+            var byType = root.NavigateToByType.FirstAsync().ToTask();
+            var years = root.NavigateToPeriodicalYears.FirstAsync().ToTask();
+            var downloads = root.NavigateToDownloads.FirstAsync().ToTask();
+
+            await root.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => root.ChildViewModels.Count == 2 && root.ChildViewModels[0].ChildItems.Count() == 2);
+            ILaunchItemViewModel Item(string title) => root.ChildViewModels.SelectMany(group => group.ChildItems).Single(item => item.Title == title);
+            await Item(AppResources.pub_type_bradano).SelectCommand.Execute().ToTask();
+            var periodicals = await years.WaitAsync(Wait);
+            await periodicals.TryLoadingAsync().WaitAsync(Wait);
+            Assert.Equal(DateTime.UtcNow.Year.ToString(), periodicals.ChildViewModels.Single().Single().Title);
+
+            await Item(AppResources.pub_type_brochures_booklets).SelectCommand.Execute().ToTask();
+            var books = await byType.WaitAsync(Wait);
+            await books.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => books.ChildViewModels.SelectMany(group => group).Any());
+            var publication = books.ChildViewModels.SelectMany(group => group).Single().Publication;
+            Assert.Equal(("Title pb1", LibraryItemVisualState.NotInstalled), (publication.Title, publication.VisualState));
+            publication.Prompt.RegisterHandler(prompt => prompt.SetOutput(PromptOption.Yes));
+            await publication.Select.Execute().ToTask().WaitAsync(Wait);
+            await Until(() => publication.VisualState == LibraryItemVisualState.Installed);
+
+            var toc = publication.NavigateToPublication.FirstAsync().ToTask();
+            await publication.Select.Execute().ToTask().WaitAsync(Wait);
+            Assert.Equal("Title pb1", (await toc.WaitAsync(Wait)).Title);
+
+            await Item(AppResources.label_downloaded).SelectCommand.Execute().ToTask();
+            var downloaded = await downloads.WaitAsync(Wait);
+            await Until(() => downloaded.DownloadedItems.SelectMany(group => group).Any(card => card.Publication.Title == "Title pb1"));
+
+            var menu = await publication.SelectMenu.Execute().ToTask().WaitAsync(Wait);
+            await menu.Options.Single(option => option.Text == AppResources.action_delete).Select.Execute().ToTask().WaitAsync(Wait);
+            await Until(() => publication.VisualState == LibraryItemVisualState.NotInstalled);
+            Assert.Null(await AppServices.Get<IPublicationCollection>().GetPublicationCardAsync(new PublicationKey(420, "pb1", 0)));
+        }
+
         private static async Task Until(Func<bool> condition)
         {
             var deadline = DateTime.UtcNow + Wait;
@@ -132,7 +184,7 @@ namespace Bradano.RenreRix.Tests
                 Publication = new PublicationManifest
                 {
                     Filename = name + ".db", Symbol = symbol, Language = language, IssueId = issue, Year = DateTime.UtcNow.Year, PublicationType = type,
-                    Title = "Title " + symbol, BibleVersionForCitations = "NWTR", SchemaVersion = 8, MinPlatformVersion = 1,
+                    Title = "Title " + symbol, UndatedReferenceTitle = "Title " + symbol, BibleVersionForCitations = "NWTR", SchemaVersion = 8, MinPlatformVersion = 1,
                 },
             };
             var file = Path.Combine(_content, "publications", name + ".jwpub");

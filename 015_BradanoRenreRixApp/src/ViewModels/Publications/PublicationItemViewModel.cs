@@ -231,9 +231,11 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                                 track.OnNext(publication);
                             }
                         }
-                        else if (isPubliclyReserved)
+                        else
                         {
-                            var promptResult = await Prompt.Handle(PromptDialog.PubliclyReserved);
+                            // A publicly reserved publication asks first; any answer other than
+                            // Yes leaves it uninstalled.
+                            var promptResult = isPubliclyReserved ? await Prompt.Handle(PromptDialog.PubliclyReserved) : PromptOption.Yes;
                             if (promptResult == PromptOption.Yes)
                             {
                                 if (!await Download())
@@ -308,7 +310,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                 )
                 .SelectMany(update => currentPubCard.Take(1))
                 .Do(pubCard => {
-                    VisualState = pubCard is not null ? LibraryItemVisualState.Available : LibraryItemVisualState.NotInstalled;
+                    VisualState = pubCard is not null ? GetVisualItemState(pubCard) : LibraryItemVisualState.NotInstalled;
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
