@@ -62,27 +62,24 @@ namespace Bradano.RenreRix.Tests
     public class AppLayerTests : IGatekeeperClient, IDisposable
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
-        private readonly string _content = Directory.CreateTempSubdirectory().FullName;
-        private readonly ContentServer _server;
-
-        /// <summary>
-        /// Each test fills its own content folder, served as the app's content host.
-        /// </summary>
-        public AppLayerTests()
+        private static readonly string _content = Directory.CreateTempSubdirectory().FullName;
+        private static readonly Lazy<Uri> Server = new Lazy<Uri>(() =>
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _server = new ContentServer(_content, port);
-            AndroidDevice.HostMap["app.cdn.example"] = new Uri($"http://127.0.0.1:{port}");
-        }
+            _ = new ContentServer(_content, port);
+            return new Uri($"http://127.0.0.1:{port}");
+        });
 
-        public void Dispose()
-        {
-            AndroidDevice.HostMap.TryRemove("app.cdn.example", out _);
-            _server.Dispose();
-        }
+        /// <summary>
+        /// The tests share one content folder, served as the app's content host while each runs, so
+        /// the catalog the app keeps follows the folder's revisions; each test adds content of its own.
+        /// </summary>
+        public AppLayerTests() => AndroidDevice.HostMap["app.cdn.example"] = Server.Value;
+
+        public void Dispose() => AndroidDevice.HostMap.TryRemove("app.cdn.example", out _);
 
         [Fact]
         public async Task HomeShowsTheNewPublicationsAndVideosOfItsLanguage()
@@ -117,8 +114,8 @@ namespace Bradano.RenreRix.Tests
             var downloads = root.NavigateToDownloads.FirstAsync().ToTask();
 
             await root.TryLoadingAsync().WaitAsync(Wait);
-            await Until(() => root.ChildViewModels.Count == 2 && root.ChildViewModels[0].ChildItems.Count() == 2);
-            ILaunchItemViewModel Item(string title) => root.ChildViewModels.SelectMany(group => group.ChildItems).Single(item => item.Title == title);
+            ILaunchItemViewModel Item(string title) => root.ChildViewModels.SelectMany(group => group.ChildItems).SingleOrDefault(item => item.Title == title);
+            await Until(() => Item(AppResources.pub_type_bradano) != null && Item(AppResources.pub_type_brochures_booklets) != null);
             await Item(AppResources.pub_type_bradano).SelectCommand.Execute().ToTask();
             var periodicals = await years.WaitAsync(Wait);
             await periodicals.TryLoadingAsync().WaitAsync(Wait);
@@ -127,8 +124,8 @@ namespace Bradano.RenreRix.Tests
             await Item(AppResources.pub_type_brochures_booklets).SelectCommand.Execute().ToTask();
             var books = await byType.WaitAsync(Wait);
             await books.TryLoadingAsync().WaitAsync(Wait);
-            await Until(() => books.ChildViewModels.SelectMany(group => group).Any());
-            var publication = books.ChildViewModels.SelectMany(group => group).Single().Publication;
+            await Until(() => books.ChildViewModels.SelectMany(group => group).Any(card => card.Publication.Title == "Title pb1"));
+            var publication = books.ChildViewModels.SelectMany(group => group).Single(card => card.Publication.Title == "Title pb1").Publication;
             Assert.Equal(("Title pb1", LibraryItemVisualState.NotInstalled), (publication.Title, publication.VisualState));
             publication.Prompt.RegisterHandler(prompt => prompt.SetOutput(PromptOption.Yes));
             await publication.Select.Execute().ToTask().WaitAsync(Wait);
