@@ -42,6 +42,7 @@ using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Library;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels;
+using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using PublicationKey = Bradano.RenreRix.Meps.JWPub.PublicationKey;
 using Bradano.RenreRix.Servers;
@@ -143,6 +144,45 @@ namespace Bradano.RenreRix.Tests
             await menu.Options.Single(option => option.Text == AppResources.action_delete).Select.Execute().ToTask().WaitAsync(Wait);
             await Until(() => publication.VisualState == LibraryItemVisualState.NotInstalled);
             Assert.Null(await AppServices.Get<IPublicationCollection>().GetPublicationCardAsync(new PublicationKey(420, "pb1", 0)));
+        }
+
+        [Fact]
+        public async Task AVideoOfACategoryIsDownloadedAtTheChosenResolutionListedPlayedAndDeleted()
+        {
+            AppLayer.Start();
+            AddVideo("media/VideoOnDemand/Stories/Animals/mv_ASL_1_r240P.mp4", "Story", 5, 240);
+            AddVideo("media/VideoOnDemand/Stories/Animals/mv_ASL_1_r720P.mp4", "Story", 5, 720);
+            var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreateMediaRoot();
+            var videos = root.NavigateToVideos.FirstAsync().ToTask();
+            var downloads = root.NavigateToDownloads.FirstAsync().ToTask();
+            ILaunchItemViewModel Item(string title) => ((ICollectionViewModel<IListGroup>)root).ChildViewModels
+                .SelectMany(group => group.OfType<ILaunchItemViewModel>()).SingleOrDefault(item => item.Title == title);
+            await Until(() => Item("Stories") != null);
+
+            await Item("Stories").SelectCommand.Execute().ToTask();
+            var stories = await videos.WaitAsync(Wait);
+            await stories.TryLoadingAsync().WaitAsync(Wait);
+            var video = stories.ChildViewModels.Single(group => group.Title == "Animals").Single().MediaItem;
+            Assert.Equal("Story", video.Title);
+            var menu = video.ShowDownloadMenuRequested.FirstAsync().ToTask();
+            await video.ShowDownloadMenu.Execute().ToTask().WaitAsync(Wait);
+            var options = (await menu.WaitAsync(Wait)).Options;
+            await options.Single(option => option.Text.StartsWith($"{AppResources.action_download} 240p")).Select.Execute().ToTask().WaitAsync(Wait);
+            var key = new MediaKey.Builder { KeySymbol = "mv", MepsLanguage = 420, Track = 1, MediaType = MediaType.Video }.Build();
+            await Until(() => AppServices.Get<IMediaCollection>().GetMediaCardAsync(key).Result is IVideoCard card && card.FrameHeight == 240);
+
+            await Item(AppResources.label_downloaded).SelectCommand.Execute().ToTask();
+            var downloaded = await downloads.WaitAsync(Wait);
+            await Until(() => downloaded.DownloadedItems.SelectMany(group => group).Any(item => item.MediaItem.Title == "Story"));
+
+            var player = video.PlayRequested.FirstAsync().ToTask();
+            await video.Select.Execute().ToTask().WaitAsync(Wait);
+            Assert.Equal("Story", (await player.WaitAsync(Wait)).Title);
+
+            var more = video.ShowMoreMenuRequested.FirstAsync().ToTask();
+            await video.ShowMoreMenu.Execute().ToTask().WaitAsync(Wait);
+            await (await more.WaitAsync(Wait)).Options.Single(option => option.Text == AppResources.action_delete).Select.Execute().ToTask().WaitAsync(Wait);
+            await Until(() => AppServices.Get<IMediaCollection>().GetMediaCardAsync(key).Result == null);
         }
 
         private static async Task Until(Func<bool> condition)
