@@ -40,6 +40,9 @@ using Bradano.RenreRix.Services.UserData;
 using Bradano.RenreRix.App;
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Library;
+using Bradano.RenreRix.App.Media;
+using Bradano.RenreRix.App.Player;
+using Bradano.RenreRix.App.Playlists;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels;
 using Bradano.RenreRix.Meps.JWMedia;
@@ -183,6 +186,92 @@ namespace Bradano.RenreRix.Tests
             await video.ShowMoreMenu.Execute().ToTask().WaitAsync(Wait);
             await (await more.WaitAsync(Wait)).Options.Single(option => option.Text == AppResources.action_delete).Select.Execute().ToTask().WaitAsync(Wait);
             await Until(() => AppServices.Get<IMediaCollection>().GetMediaCardAsync(key).Result == null);
+        }
+
+        [Fact]
+        public async Task VideosAreAddedToANewAndAFoundPlaylistWhichIsEditedPlayedAndDeleted()
+        {
+            AppLayer.Start();
+            AddVideo("media/VideoOnDemand/Trips/Day/plv_ASL_1_r240P.mp4", "Morning", 4, 240);
+            AddVideo("media/VideoOnDemand/Trips/Day/plv_ASL_2_r240P.mp4", "Evening", 6, 240);
+            var (morning, evening) = (await DownloadAsync("Trips", "Morning"), await DownloadAsync("Trips", "Evening"));
+
+            var selector = await AddToPlaylistAsync(morning);
+            var create = await selector.CreateNewPlaylistCommand.Execute().ToTask().WaitAsync(Wait);
+            create.PlaylistName = "Trip " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await create.CreateCommand.Execute().ToTask().WaitAsync(Wait);
+            var playlists = (await AppServices.Get<IUserdataProvider>().Userdata.FirstAsync()).PlaylistCollection.Playlists;
+            await Until(() => playlists.FirstAsync().Wait().Any(made => made.Name.FirstAsync().Wait() == create.PlaylistName));
+            selector = await AddToPlaylistAsync(evening);
+            await selector.LoadChildrenAsync().WaitAsync(Wait);
+            await selector.FilterListAsync(create.PlaylistName.Substring(0, 7)).WaitAsync(Wait);
+            await selector.GroupedList.SelectMany(group => group.ChildItems).First(item => item.Title == create.PlaylistName).SelectCommand.Execute().ToTask().WaitAsync(Wait);
+
+            var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePlaylistsRoot();
+            await root.TryLoadingAsync().WaitAsync(Wait);
+            var launch = root.ChildViewModels.Single(item => item.Title == create.PlaylistName);
+            var opened = launch.NavigateTo.FirstAsync().ToTask();
+            await launch.SelectCommand.Execute().ToTask().WaitAsync(Wait);
+            var playlist = await opened.WaitAsync(Wait);
+            await playlist.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => playlist.ChildViewModels.Select(item => item.Title).SequenceEqual(new[] { "Morning", "Evening" }));
+
+            Assert.True(await playlist.RenamePlaylistAsync("Renamed " + create.PlaylistName));
+            var first = playlist.ChildViewModels[0];
+            first.EndAction = PlaylistItemEndAction.Stop;
+            first.Trim(TimeSpan.FromSeconds(1), null);
+            await Until(() => first.IsTrimmed && first.Duration == TimeSpan.FromSeconds(3) && first.EndActionLabel == AppResources.action_playlist_end_stop);
+            await (await first.ShowMoreMenu.Execute().ToTask()).Options.Single(option => option.Text == AppResources.action_duplicate).Select.Execute().ToTask();
+            await Until(() => playlist.ChildViewModels.Select(item => item.Title).SequenceEqual(new[] { "Morning", "Morning", "Evening" }));
+
+            var play = playlist.PlayItem.FirstAsync().ToTask();
+            await playlist.PlayPlaylist.Execute(false).ToTask().WaitAsync(Wait);
+            var player = (await play.WaitAsync(Wait)).Player;
+            await Until(() => player.CurrentItem?.Title == "Morning");
+            // The first item's end action is Stop: its end stops the player on it.
+            player.IsPlaying = true;
+            await player.EndCurrentMedia.Execute().ToTask().WaitAsync(Wait);
+            Assert.Equal((false, "Morning"), (player.IsPlaying, player.CurrentItem.Title));
+            player.OnPlayerEvent(PlayerEvent.PlaylistNextVideoRequest);
+            player.OnPlayerEvent(PlayerEvent.PlaylistNextVideoRequest);
+            await Until(() => player.CurrentItem?.Title == "Evening");
+            player.OnPlayerEvent(PlayerEvent.PlaylistPreviousVideoRequest);
+            await Until(() => player.CurrentItem?.Title == "Morning");
+
+            await playlist.DeletePlaylistAsync().WaitAsync(Wait);
+            var again = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePlaylistsRoot();
+            await again.TryLoadingAsync().WaitAsync(Wait);
+            Assert.DoesNotContain(again.ChildViewModels, item => item.Title.EndsWith(create.PlaylistName));
+        }
+
+        /// <summary>
+        /// A video of a media category, downloaded at 240p through its item as the media pages do.
+        /// </summary>
+        private async Task<IMediaItemViewModel> DownloadAsync(string category, string title)
+        {
+            var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreateMediaRoot();
+            var videos = root.NavigateToVideos.FirstAsync().ToTask();
+            ILaunchItemViewModel Item(string name) => ((ICollectionViewModel<IListGroup>)root).ChildViewModels
+                .SelectMany(group => group.OfType<ILaunchItemViewModel>()).SingleOrDefault(item => item.Title == name);
+            await Until(() => Item(category) != null);
+            await Item(category).SelectCommand.Execute().ToTask();
+            var byType = await videos.WaitAsync(Wait);
+            await byType.TryLoadingAsync().WaitAsync(Wait);
+            var video = byType.ChildViewModels.SelectMany(group => group).Single(card => card.MediaItem.Title == title).MediaItem;
+            var menu = video.ShowDownloadMenuRequested.FirstAsync().ToTask();
+            await video.ShowDownloadMenu.Execute().ToTask().WaitAsync(Wait);
+            await (await menu.WaitAsync(Wait)).Options.First(option => option.Text.StartsWith($"{AppResources.action_download} 240p")).Select.Execute().ToTask().WaitAsync(Wait);
+            await Until(() => video.VisualState == LibraryItemVisualState.Installed);
+            return video;
+        }
+
+        private static async Task<IPlaylistSelectorViewModel> AddToPlaylistAsync(IMediaItemViewModel video)
+        {
+            var more = video.ShowMoreMenuRequested.FirstAsync().ToTask();
+            var selector = video.SelectPlaylistRequested.FirstAsync().ToTask();
+            await video.ShowMoreMenu.Execute().ToTask().WaitAsync(Wait);
+            await (await more.WaitAsync(Wait)).Options.Single(option => option.Text == AppResources.action_add_to_playlist).Select.Execute().ToTask().WaitAsync(Wait);
+            return await selector.WaitAsync(Wait);
         }
 
         private static async Task Until(Func<bool> condition)

@@ -214,12 +214,7 @@ namespace Bradano.RenreRix.App.Services.Library
             IMepsUnit mepsUnit = _serviceLocator.GetInstance<IMepsUnit>();
             // The key is built here and again inside the sideload lookup below; both depend on the
             // unit the locator returns at each call.
-            MediaKey.Builder mediaKeyBuilder = mediatorItem.ToMediaKey(_serviceLocator.GetInstance<IMepsUnit>());
-            // The mediator's key leaves the media type undefined; the item's own type names it, so
-            // the download is installed and tracked under the key its card is kept by.
-            mediaKeyBuilder.MediaType = mediatorItem.Type == Bradano.Meps.Mediator.Entity.MediaType.Audio
-                ? Bradano.RenreRix.Meps.JWMedia.MediaType.Audio
-                : Bradano.RenreRix.Meps.JWMedia.MediaType.Video;
+            MediaKey.Builder mediaKeyBuilder = mediatorItem.ToInstalledMediaKey(_serviceLocator.GetInstance<IMepsUnit>());
 
             var mediatorMediaItem = new MediaItemViewModel(
                 mediatorItem.Title,

@@ -11,6 +11,7 @@ using Plugin.Settings.Abstractions;
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Player.Markers;
 using Bradano.RenreRix.App.Playlists;
+using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.Services.Playlists;
 using Bradano.RenreRix.App.Services.PubMedia;
 using Bradano.RenreRix.App.ViewModels.Player;
@@ -251,7 +252,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
                     playlistItemViewModel,
                     new PlaylistPlayerItemViewModel(playlistItemViewModel, async () =>
                     {
-                        var localItem = await LoadLocalMediaAsync(mediatorItem.ToMediaKey(_mepsUnit), playlistItemViewModel);
+                        var localItem = await LoadLocalMediaAsync(mediatorItem.ToInstalledMediaKey(_mepsUnit), playlistItemViewModel);
                         if (localItem != null)
                         {
                             return localItem;
