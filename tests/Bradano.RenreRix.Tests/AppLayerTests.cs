@@ -47,6 +47,7 @@ using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
+using Bradano.RenreRix.Meps.Unit;
 using PublicationKey = Bradano.RenreRix.Meps.JWPub.PublicationKey;
 using Bradano.RenreRix.Servers;
 using Newtonsoft.Json;
@@ -244,6 +245,61 @@ namespace Bradano.RenreRix.Tests
             Assert.DoesNotContain(again.ChildViewModels, item => item.Title.EndsWith(create.PlaylistName));
         }
 
+        [Fact]
+        public async Task ABibleIsDownloadedOpenedByBookAndItsChapterPlayedWithItsVerseMarkers()
+        {
+            AppLayer.Start();
+            var unit = AppServices.Get<IMepsUnit>();
+            var info = unit.GetBibleInfos().Single(bibleInfo => bibleInfo.Name == "NWTR");
+            AddJwpub("nwt", 420, 1, 0,
+                "INSERT INTO Document VALUES (1, 1001061019, 420, 1, 'Psalms', NULL, NULL, NULL), (2, 1001061020, 420, 1, 'Psalm 23', NULL, NULL, NULL);" +
+                "INSERT INTO BibleBook VALUES (19, 1); INSERT INTO BibleChapter VALUES (19, 23, 2);" +
+                "INSERT INTO Multimedia (MultimediaId, MajorType, CategoryType, FilePath, Label, KeySymbol, Track, MepsLanguageIndex) VALUES (1, 2, 2, 'nwt_19_Ps_ASL_23.mp4', 'Psalm 23', 'nwt', 23, 420);" +
+                "INSERT INTO DocumentMultimedia VALUES (1, 1, NULL, NULL), (2, 1, NULL, NULL);" +
+                "INSERT INTO VideoMarker (VideoMarkerId, MultimediaId, Label, StartTimeTicks, DurationTicks) VALUES (1, 1, '23:1', 0, 50000000), (2, 1, '23:2', 50000000, 50000000);" +
+                $"INSERT INTO VideoMarkerLocation VALUES (1, 2, 1, {unit.GetVerseId(info, 19, 23, 1)}), (2, 2, 2, {unit.GetVerseId(info, 19, 23, 2)});");
+            AddVideo("media/Bible/nwt_19_Ps_ASL_23_r240P.mp4", "Psalm 23", 10, 240);
+            var catalog = await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync();
+            await catalog.Update().ToTask().WaitAsync(Wait);
+            var types = await (await (await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync()).FindLanguage(420).FirstAsync()).PublicationTypes.FirstAsync();
+            var bibles = await types.Single(type => type.Id == 1).Publications.FirstAsync();
+            var item = AppServices.Get<ILibraryItemViewModelGenerator>().CreatePublicationCard(bibles.Single(bible => bible.KeySymbol == "nwt")).Publication;
+            await item.Select.Execute().ToTask().WaitAsync(Wait);
+            await Until(() => item.VisualState == LibraryItemVisualState.Installed);
+            var navigation = new List<Type>();
+            AppServices.Get<IEventAggregator>().GetEvent<NavigationRequestEvent<Type>>().Subscribe(navigation.Add);
+            await item.Select.Execute().ToTask().WaitAsync(Wait);
+            Assert.Equal(typeof(IBibleViewModel), Assert.Single(navigation));
+
+            var bible = AppServices.Get<IRootNavigationViewModelGenerator>().CreateBibleRoot();
+            var opened = bible.NavigateToBook.FirstAsync().ToTask();
+            await bible.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => bible.HasLoaded && bible.Title == "Title nwt");
+            var psalms = bible.ChildViewModels.SelectMany(section => section.ChildViewModels).Single(book => book.BookNumber == 19);
+            Assert.True(psalms.HasAvailableContent);
+            await psalms.NavigateToBookCommand.Execute().ToTask().WaitAsync(Wait);
+            var book = await opened.WaitAsync(Wait);
+            await book.TryLoadingAsync().WaitAsync(Wait);
+            var chapter = book.ChildViewModels.Single();
+
+            var played = chapter.PlayRequested.FirstAsync().ToTask();
+            await chapter.Select.Execute().ToTask().WaitAsync(Wait);
+            var player = await played.WaitAsync(Wait);
+            await player.MarkersViewModel.TryLoadingAsync().WaitAsync(Wait);
+            Assert.Equal(new[] { "23:1", "23:2" }, player.MarkersViewModel.ChildViewModels.Select(marker => marker.Label));
+
+            // Adding to a playlist lets the verses be picked first, then offers the playlists.
+            var selector = player.SelectPlaylistRequested.FirstAsync().ToTask();
+            await player.ShowAddToPlaylistAsync().WaitAsync(Wait);
+            Assert.True(player.IsInSelectionMode);
+            player.SelectionAcceptCommand.Execute(null);
+            var create = await (await selector.WaitAsync(Wait)).CreateNewPlaylistCommand.Execute().ToTask().WaitAsync(Wait);
+            create.PlaylistName = "Psalm " + Guid.NewGuid().ToString("N");
+            await create.CreateCommand.Execute().ToTask().WaitAsync(Wait);
+            var playlists = (await AppServices.Get<IUserdataProvider>().Userdata.FirstAsync()).PlaylistCollection.Playlists;
+            await Until(() => playlists.FirstAsync().Wait().SingleOrDefault(made => made.Name.FirstAsync().Wait() == create.PlaylistName)?.PlaylistItems.FirstAsync().Wait().Count() == 1);
+        }
+
         /// <summary>
         /// A video of a media category, downloaded at 240p through its item as the media pages do.
         /// </summary>
@@ -313,6 +369,10 @@ namespace Bradano.RenreRix.Tests
                     Title = "Title " + symbol, UndatedReferenceTitle = "Title " + symbol, BibleVersionForCitations = "NWTR", SchemaVersion = 8, MinPlatformVersion = 1,
                 },
             };
+            if (type == 1)
+            {
+                manifest.Publication.Categories.Add("Bible");
+            }
             var file = Path.Combine(_content, "publications", name + ".jwpub");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             using (var zip = ZipFile.Open(file, ZipArchiveMode.Create))
