@@ -1,4 +1,3 @@
-using RenreRix.Core.Collections.HashCode;
 using Plugin.Settings.Abstractions;
 using ReactiveUI;
 using Bradano.RenreRix.App.Playlists;
@@ -6,15 +5,12 @@ using Bradano.RenreRix.App.Services;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Forms.Controls;
 using Bradano.RenreRix.Forms.Services.Popup;
-using Bradano.RenreRix.Forms.ViewModel.Behavior;
 using Bradano.RenreRix.Forms.Views.Playlists;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Bradano.Meps.XPlat.Core.Client;
 using System;
 using System.Linq;
-using Bradano.RenreRix.App.Base;
 using Bradano.Meps.XPlat.Plugins;
 using System.Reactive.Linq;
 using Observable = System.Reactive.Linq.Observable;
@@ -141,7 +137,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
             {
                 View = new PlaylistItemView
                 {
-                    HeightRequest = (double)FindStaticResource("ItemCardRowHeight")
+                    HeightRequest = (OnIdiom<double>)FindStaticResource("ItemCardRowHeight")
                 }
             });
         }

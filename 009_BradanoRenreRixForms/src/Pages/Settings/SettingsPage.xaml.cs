@@ -6,14 +6,13 @@ using CommonServiceLocator;
 using ReactiveUI;
 using Bradano.RenreRix.Core.Utilities;
 using Bradano.RenreRix.App.ViewModels.Settings;
-using Bradano.RenreRix.Forms.Core;
 using Bradano.RenreRix.Forms.Extensions;
 using Bradano.RenreRix.Forms.Services.Popup;
-using Bradano.RenreRix.Forms.ViewModels.Popups;
 using Bradano.RenreRix.Forms.Views.Popups;
 using Xamarin.Forms;
 using Bradano.Meps.XPlat.Plugins;
 using Bradano.RenreRix.Forms.Services;
+using Bradano.RenreRix.App.Strings;
 using FileResult = Xamarin.Essentials.FileResult;
 using FilePickerFileType = Xamarin.Essentials.FilePickerFileType;
 using System.Reactive;
@@ -31,7 +30,12 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
 
             var popupService = ServiceLocator.Current.GetInstance<IPopupService>();
 
-            var viewModel = new SettingsViewModel(GetOs(), null, null, null, null, null, null, null, null);
+            var locator = ServiceLocator.Current;
+            var viewModel = new SettingsViewModel(GetOs(), locator.GetInstance<System.Net.Http.Headers.ProductInfoHeaderValue>().Product.Version,
+                locator.GetInstance<RenreRix.App.Services.Playlists.IPlaylistPreferences>(), locator.GetInstance<RenreRix.App.Services.Projection.IProjectionPreferences>(),
+                locator.GetInstance<RenreRix.Services.Catalog.ICatalogSelector>(), locator.GetInstance<RenreRix.Services.UserData.IBackupRestoreService>(),
+                locator.GetInstance<RenreRix.Services.Library.ILibraryInstallationService>(), locator.GetInstance<RenreRix.Services.Core.ISideloadAggregatorService>(),
+                locator.GetInstance<Bradano.Meps.XPlat.IO.IFileStorage>(), locator.GetInstance<Xamarin.Essentials.Interfaces.IPreferences>());
 
             viewModel.SwitchStorageLocation
                 .ObserveOn(RxApp.MainThreadScheduler)
@@ -135,7 +139,7 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
                 // rather than falling through to the iOS case.
                 if (device.IsiOSAppOnMac)
                 {
-                    return DeviceOs.iOSappOnMac;
+                    return DeviceOs.MacOs;
                 }
 
                 switch (Device.RuntimePlatform)
@@ -143,9 +147,9 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
                     case global::Xamarin.Forms.Device.Android:
                         return DeviceOs.Android;
                     case global::Xamarin.Forms.Device.iOS:
-                        return DeviceOs.iOS;
+                        return DeviceOs.Ios;
                     case global::Xamarin.Forms.Device.UWP:
-                        return DeviceOs.UWP;
+                        return DeviceOs.Uwp;
                 }
 
                 // Any platform other than Android, iOS or UWP throws here, and because this runs
@@ -161,13 +165,7 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
                 )
                 .SelectMany(async (webViewTextViewModel) =>
                 {
-                    var dialog = new DialogPopup(new DialogPopupViewModel
-                    {
-                        Title = "",
-                        ViewModel = webViewTextViewModel
-                    });
-
-                    await _popupService.DisplayPopup(dialog);
+                    var dialog = await ShowWebView(webViewTextViewModel);
 
                     // The popup is awaited until it is dismissed, not just until it is shown.
                     await _popupService.WaitForDismissPopup(dialog);
@@ -186,8 +184,7 @@ namespace Bradano.RenreRix.Forms.Pages.Settings
         /// </summary>
         async Task ShowSelectorMenuAsync(ISettingSelectorViewModel selectorViewModel, View popupView)
         {
-            var result = await _popupService.DisplaySelectActionMenu(selectorViewModel.MenuTitle, selectorViewModel.MenuItems, popupView);
-            selectorViewModel.SelectMenuItem(result);
+            await BindSelectorViewModelToPopup(selectorViewModel, popupView);
         }
     }
 }

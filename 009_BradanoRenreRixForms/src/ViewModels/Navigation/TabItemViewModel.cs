@@ -44,7 +44,6 @@ namespace Bradano.RenreRix.Forms.ViewModels.Navigation
         public NavigationTab Tab { get; }
         public string Title { get; }
 
-        [Reactive]
         public bool IsSelected
         {
             get => isSelected;
@@ -59,7 +58,11 @@ namespace Bradano.RenreRix.Forms.ViewModels.Navigation
 
         public NavigationPage Content => _content.Value;
 
-        [Reactive]
+        /// <summary>
+        /// The tab's navigation stack, for services that push pages on the selected tab.
+        /// </summary>
+        public Bradano.RenreRix.Forms.Navigation.NavigationState NavigationState => new Bradano.RenreRix.Forms.Navigation.NavigationState(Tab, Content.Navigation);
+
         bool DarkMode
         {
             get => darkMode;

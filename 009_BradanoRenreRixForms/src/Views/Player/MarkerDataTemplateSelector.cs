@@ -1,6 +1,6 @@
 using System;
 using Xamarin.Forms;
-using Bradano.RenreRix.Forms.ViewModels.Player;
+using Bradano.RenreRix.App.Player.Markers;
 
 namespace Bradano.RenreRix.Forms.Views.Player
 {
@@ -23,7 +23,7 @@ namespace Bradano.RenreRix.Forms.Views.Player
                {
                    case MediaReferenceType.None:
                        return MarkerTemplate;
-                   case MediaReferenceType.Reference:
+                   case MediaReferenceType.CrossReference:
                        return ReferenceTemplate;
                    case MediaReferenceType.Image:
                        return ImageTemplate;

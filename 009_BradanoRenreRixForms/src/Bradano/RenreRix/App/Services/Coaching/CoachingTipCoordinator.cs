@@ -28,6 +28,14 @@ namespace Bradano.RenreRix.App.Services.Coaching
         internal const string NumTimesUserHasStreamedMediaCategoriesSettingKey = "num_times_user_has_streamed_media_categories";
         internal const int NumAllowedStreamAttemptsWithoutDisplayingMenuBeforeShowingCoachingTip = 3;
 
+        // The tips the app registers for deferred publishing, by the payload they carry: the
+        // empty playlist's "learn more" tip, the video player's three tips, the publication type
+        // tip; and the onboarding tip.
+        public static readonly CoachingTipTrigger PlaylistButtonTriggeredTip = CoachingTipTrigger.UserInEmptyPlaylistRequestsCoachingTip;
+        public static readonly CoachingTipTrigger PlaylistsUpdatedTip = CoachingTipTrigger.UserInVideoPlayerRequestsCoaching;
+        public static readonly CoachingTipTrigger MenuPlaylistButtonTriggeredTip = CoachingTipTrigger.AutoFirstByTypeNavigation;
+        public static readonly CoachingTipTrigger OnboardingComplete = CoachingTipTrigger.AutoOnboarding;
+
         private readonly IEventAggregator _eventAggregator;
         private readonly ISettings _settings;
         private readonly ConcurrentDictionary<CoachingTipTrigger, SubscriptionToken> _presentationSubscriptions;
