@@ -32,9 +32,11 @@ using Bradano.RenreRix.App.ViewModels.Player.Markers;
 using Bradano.RenreRix.App.ViewModels.Playlists;
 using Bradano.RenreRix.App.ViewModels.Publications;
 using Bradano.RenreRix.App.ViewModels.Settings;
+using Bradano.RenreRix.App.ViewModels.Sideloading;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Core;
+using Bradano.RenreRix.Services.DataTransfer.Library;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Services.UserData;
 using Bradano.RenreRix.App;
@@ -298,6 +300,41 @@ namespace Bradano.RenreRix.Tests
             await create.CreateCommand.Execute().ToTask().WaitAsync(Wait);
             var playlists = (await AppServices.Get<IUserdataProvider>().Userdata.FirstAsync()).PlaylistCollection.Playlists;
             await Until(() => playlists.FirstAsync().Wait().SingleOrDefault(made => made.Name.FirstAsync().Wait() == create.PlaylistName)?.PlaylistItems.FirstAsync().Wait().Count() == 1);
+        }
+
+        [Fact]
+        public async Task ABatchOfSideloadedFilesReportsEachFileAndTheTotals()
+        {
+            AppLayer.Start();
+            var jwpub = AddJwpub("sb", 420, 2, 0,
+                "INSERT INTO Document VALUES (1, 1102099101, 420, 13, 'Lesson 1', 'Lesson 1', NULL, NULL);" +
+                "INSERT INTO Multimedia (MultimediaId, MajorType, CategoryType, FilePath, Label, KeySymbol, Track, MepsLanguageIndex) VALUES (1, 2, 2, 'sb_ASL_01.mp4', 'Lesson 1', 'sb', 1, 420);" +
+                "INSERT INTO DocumentMultimedia VALUES (1, 1, NULL, NULL);");
+            var installed = AppServices.Get<ILibraryInstallationService>().InstallationStatusUpdates
+                .FirstAsync(update => update.Request.ItemKey == new PublicationKey(420, "sb", 0).ToString() && update.Status == InstallationStatus.Installed).ToTask();
+            await AppServices.Get<ILibraryInstallationService>().EnqueueInstallationAsync(new InstallationRequest(new PublicationKey(420, "sb", 0).ToString(),
+                InstallationItem.Publication, new Uri("https://app.cdn.example/assets/publications/" + Path.GetFileName(jwpub))));
+            await installed.WaitAsync(Wait);
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            File.WriteAllBytes(Path.Combine(folder, "sb_ASL_01_r240P.mp4"), MediaMetadataTests.Mp4("isom", 600, 600 * 3, 426, 240, "Lesson 1"));
+            File.WriteAllBytes(Path.Combine(folder, "zz_ASL_01_r240P.mp4"), MediaMetadataTests.Mp4("isom", 600, 600 * 3, 426, 240, "Other"));
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "notes");
+            var storage = AppServices.Get<IFileStorage>();
+            var files = new List<IFile>();
+            foreach (var name in new[] { "sb_ASL_01_r240P.mp4", "zz_ASL_01_r240P.mp4", "notes.txt" })
+                files.Add(await storage.GetFile(Path.Combine(folder, name)));
+
+            var batch = new SideloadMediaViewModel(files);
+            await batch.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => batch.Progress == 1.0);
+
+            Assert.Equal((AppResources.message_file_success, AppResources.message_file_fail_multiple.Replace("{number}", "2")), (batch.SuccessMessage, batch.FailureMessage));
+            Assert.Equal(new[] { SideloadingState.Completed, SideloadingState.Failed, SideloadingState.Failed }, batch.ChildViewModels.Select(item => item.State));
+            var key = new MediaKey.Builder { KeySymbol = "sb", MepsLanguage = 420, Track = 1, MediaType = MediaType.Video }.Build();
+            Assert.NotNull(await AppServices.Get<IMediaCollection>().GetMediaCardAsync(key));
+            var closed = batch.SideloadingCompleted.FirstAsync().ToTask();
+            await batch.FinalizeCommand.Execute().ToTask().WaitAsync(Wait);
+            await closed.WaitAsync(Wait);
         }
 
         /// <summary>
