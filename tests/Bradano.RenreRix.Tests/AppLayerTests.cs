@@ -11,6 +11,8 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using Android.App;
+using Bradano.Meps.FinderUriGenerator;
+using MediaIdentifier = Bradano.Meps.FinderUriGenerator.Identifiers.MediaIdentifier;
 using Bradano.Meps.Jwpub.Manifest;
 using Bradano.Meps.RenreRix.Userdata;
 using Bradano.Meps.RenreRix.Userdata.Playlists;
@@ -46,7 +48,9 @@ using Bradano.RenreRix.App.Media;
 using Bradano.RenreRix.App.Player;
 using Bradano.RenreRix.App.Playlists;
 using Bradano.RenreRix.App.Strings;
+using Bradano.RenreRix.App.Navigation;
 using Bradano.RenreRix.App.ViewModels;
+using Bradano.RenreRix.App.ViewModels.Interaction;
 using Bradano.RenreRix.Meps.JWMedia;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
@@ -99,7 +103,9 @@ namespace Bradano.RenreRix.Tests
 
             await home.RefreshCatalogs.Execute().ToTask().WaitAsync(Wait);
 
+            // The sections read the refreshed media when the home page is made again.
             await Until(() => home.WhatsNew.Publications.Any(card => card.Publication.Title == "Title hn1"));
+            home = AppServices.Get<IHomeNavigationViewModelGenerator>().CreateHomeViewModel();
             await Until(() => home.WhatsNew.Media.Any(card => card.MediaItem.Title == "New video"));
             await Until(() => home.TeachingToolbox.Media.Any(card => card.MediaItem.Title == "Toolbox video"));
             Assert.Equal(420, home.WhatsNew.Language.SelectedLanguage.LanguageId);
@@ -310,11 +316,7 @@ namespace Bradano.RenreRix.Tests
                 "INSERT INTO Document VALUES (1, 1102099101, 420, 13, 'Lesson 1', 'Lesson 1', NULL, NULL);" +
                 "INSERT INTO Multimedia (MultimediaId, MajorType, CategoryType, FilePath, Label, KeySymbol, Track, MepsLanguageIndex) VALUES (1, 2, 2, 'sb_ASL_01.mp4', 'Lesson 1', 'sb', 1, 420);" +
                 "INSERT INTO DocumentMultimedia VALUES (1, 1, NULL, NULL);");
-            var installed = AppServices.Get<ILibraryInstallationService>().InstallationStatusUpdates
-                .FirstAsync(update => update.Request.ItemKey == new PublicationKey(420, "sb", 0).ToString() && update.Status == InstallationStatus.Installed).ToTask();
-            await AppServices.Get<ILibraryInstallationService>().EnqueueInstallationAsync(new InstallationRequest(new PublicationKey(420, "sb", 0).ToString(),
-                InstallationItem.Publication, new Uri("https://app.cdn.example/assets/publications/" + Path.GetFileName(jwpub))));
-            await installed.WaitAsync(Wait);
+            await InstallAsync(jwpub, new PublicationKey(420, "sb", 0));
             var folder = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllBytes(Path.Combine(folder, "sb_ASL_01_r240P.mp4"), MediaMetadataTests.Mp4("isom", 600, 600 * 3, 426, 240, "Lesson 1"));
             File.WriteAllBytes(Path.Combine(folder, "zz_ASL_01_r240P.mp4"), MediaMetadataTests.Mp4("isom", 600, 600 * 3, 426, 240, "Other"));
@@ -335,6 +337,44 @@ namespace Bradano.RenreRix.Tests
             var closed = batch.SideloadingCompleted.FirstAsync().ToTask();
             await batch.FinalizeCommand.Execute().ToTask().WaitAsync(Wait);
             await closed.WaitAsync(Wait);
+        }
+
+        [Fact]
+        public async Task AFinderLinkToAVideoPlaysTheInstalledCopyOrStreamsIt()
+        {
+            AppLayer.Start();
+            AddVideo("media/VideoOnDemand/Links/Clips/flv_ASL_1_r240P.mp4", "Clip", 3, 240);
+            AddVideo("media/VideoOnDemand/Links/Clips/flv_ASL_2_r240P.mp4", "Second clip", 3, 240);
+            await DownloadAsync("Links", "Clip");
+            var interactions = new DialogInteractionViewModel();
+            var informed = new List<InformDialog>();
+            interactions.Inform.RegisterHandler(inform => { informed.Add(inform.Input); inform.SetOutput(Unit.Default); });
+            interactions.Prompt.RegisterHandler(prompt => prompt.SetOutput(PromptOption.JustOnce));
+
+            async Task<IPlayerViewModel> FollowAsync(int track)
+            {
+                var link = FinderUriGenerator.CreateFinderUri((MediaIdentifier)new MediaIdentifier.Builder
+                    { LanguageSymbol = "ASL", KeySymbol = "flv", Track = track, MediaType = Bradano.Meps.FinderUriGenerator.Identifiers.MediaType.Video });
+                var request = await new FinderLinkHandler().TryHandleFinderLink(link).WaitAsync(Wait);
+                var played = request.PlayVideo.FirstAsync().ToTask();
+                Assert.True(await request.Load(interactions).WaitAsync(Wait));
+                return await played.WaitAsync(Wait);
+            }
+
+            Assert.Equal("Clip", (await FollowAsync(1)).CurrentItem.Title);
+            Assert.Equal(AppResources.label_streaming_media.Replace("{title}", "Second clip"), (await FollowAsync(2)).CurrentItem.Title);
+            Assert.Empty(informed);
+            Assert.Null(await new FinderLinkHandler().TryHandleFinderLink(new Uri("https://www.publisher.example/other")));
+        }
+
+        private static async Task InstallAsync(string jwpub, PublicationKey key)
+        {
+            var library = AppServices.Get<ILibraryInstallationService>();
+            var installed = library.InstallationStatusUpdates
+                .FirstAsync(update => update.Request.ItemKey == key.ToString() && update.Status == InstallationStatus.Installed).ToTask();
+            await library.EnqueueInstallationAsync(new InstallationRequest(key.ToString(), InstallationItem.Publication,
+                new Uri("https://app.cdn.example/assets/publications/" + Path.GetFileName(jwpub))));
+            await installed.WaitAsync(Wait);
         }
 
         /// <summary>
