@@ -151,6 +151,23 @@ namespace Bradano.RenreRix.Tests
             await Item(AppResources.label_downloaded).SelectCommand.Execute().ToTask();
             var downloaded = await downloads.WaitAsync(Wait);
             await Until(() => downloaded.DownloadedItems.SelectMany(group => group).Any(card => card.Publication.Title == "Title pb1"));
+            var sortMenu = await downloaded.ShowSortMenuCommand.Execute().ToTask().WaitAsync(Wait);
+            await sortMenu.Options.Single(option => option.Text == AppResources.label_sort_title).Select.Execute().ToTask().WaitAsync(Wait);
+            string[] Titles() => downloaded.DownloadedItems.SelectMany(group => group).Select(card => card.Publication.Title).ToArray();
+            await Until(() => Titles().Contains("Title pb1") && Titles().SequenceEqual(Titles().OrderBy(title => title, StringComparer.CurrentCultureIgnoreCase)));
+
+            // A newer copy in the catalog lists the publication under pending updates.
+            await Task.Delay(1000);
+            AddJwpub("pb1", 420, 4, 0, "INSERT INTO Document VALUES (1, 1102099001, 420, 13, 'Chapter 1', 'Chapter 1', NULL, NULL);");
+            await (await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync()).Update().ToTask().WaitAsync(Wait);
+            root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePublicationsRoot();
+            var pending = root.NavigateToPendingUpdates.FirstAsync().ToTask();
+            await root.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => Item(AppResources.label_pending_updates) != null);
+            await Item(AppResources.label_pending_updates).SelectCommand.Execute().ToTask();
+            var updates = await pending.WaitAsync(Wait);
+            await updates.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => updates.ChildViewModels.SelectMany(group => group).Any(card => card.Publication.Title == "Title pb1"));
 
             var menu = await publication.SelectMenu.Execute().ToTask().WaitAsync(Wait);
             await menu.Options.Single(option => option.Text == AppResources.action_delete).Select.Execute().ToTask().WaitAsync(Wait);
@@ -246,6 +263,16 @@ namespace Bradano.RenreRix.Tests
             await Until(() => player.CurrentItem?.Title == "Evening");
             player.OnPlayerEvent(PlayerEvent.PlaylistPreviousVideoRequest);
             await Until(() => player.CurrentItem?.Title == "Morning");
+            play = playlist.PlayItem.FirstAsync().ToTask();
+            await playlist.PlayPlaylist.Execute(true).ToTask().WaitAsync(Wait);
+            var shuffled = (await play.WaitAsync(Wait)).Player;
+            await Until(() => shuffled.CurrentItem?.Title is "Morning" or "Evening");
+
+            // Moving a row reorders the stored playlist.
+            playlist.ChildViewModels.Move(2, 0);
+            var stored = (await (await AppServices.Get<IUserdataProvider>().Userdata.FirstAsync()).PlaylistCollection.Playlists.FirstAsync())
+                .Single(made => made.Name.FirstAsync().Wait() == "Renamed " + create.PlaylistName);
+            await Until(() => stored.PlaylistItems.FirstAsync().Wait().Select(item => item.Label.FirstAsync().Wait()).SequenceEqual(new[] { "Evening", "Morning", "Morning" }));
 
             await playlist.DeletePlaylistAsync().WaitAsync(Wait);
             var again = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePlaylistsRoot();
@@ -452,6 +479,7 @@ namespace Bradano.RenreRix.Tests
             }
             var file = Path.Combine(_content, "publications", name + ".jwpub");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.Delete(file);
             using (var zip = ZipFile.Open(file, ZipArchiveMode.Create))
             {
                 zip.CreateEntryFromFile(db, name + ".db");
