@@ -322,6 +322,12 @@ namespace Bradano.RenreRix.Tests
             var player = await played.WaitAsync(Wait);
             await player.MarkersViewModel.TryLoadingAsync().WaitAsync(Wait);
             Assert.Equal(new[] { "23:1", "23:2" }, player.MarkersViewModel.ChildViewModels.Select(marker => marker.Label));
+            var prompt = await player.MarkersViewModel.ChildViewModels[1].ShareLink
+                .Execute(new SharePositionDialogRequest("Psalm 23", Observable.Return<string>(null))).ToTask().WaitAsync(Wait);
+            var shared = prompt.SharePositionRequested.FirstAsync().ToTask();
+            prompt.OptIn = true;
+            await prompt.Share.Execute().ToTask().WaitAsync(Wait);
+            Assert.Contains("bible=19023002", (await shared.WaitAsync(Wait)).LinkUri.Query);
 
             // Adding to a playlist lets the verses be picked first, then offers the playlists.
             var selector = player.SelectPlaylistRequested.FirstAsync().ToTask();
