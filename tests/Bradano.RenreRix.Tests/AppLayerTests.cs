@@ -358,12 +358,16 @@ namespace Bradano.RenreRix.Tests
             var playlists = (await AppServices.Get<IUserdataProvider>().Userdata.FirstAsync()).PlaylistCollection.Playlists;
             await Until(() => playlists.FirstAsync().Wait().SingleOrDefault(made => made.Name.FirstAsync().Wait() == create.PlaylistName)?.PlaylistItems.FirstAsync().Wait().Count() == 1);
 
-            // A second edition, once installed, is made the current Bible from the Bible's selector.
+            // A second edition, once installed, is made the current Bible from the Bible's selector, then back
+            // (the current Bible is a stored setting).
             await InstallAsync(AddJwpub("nwt2", 420, 1, 0, "INSERT INTO BibleBook VALUES (19, 1);"), new PublicationKey(420, "nwt2", 0));
-            var selectorOfBibles = await bible.ShowLanguageSelectorCommand.Execute().ToTask().WaitAsync(Wait);
-            await selectorOfBibles.Languages.TryLoadingAsync().WaitAsync(Wait);
-            await selectorOfBibles.Languages.SelectCommand.Execute(selectorOfBibles.Languages.ChildViewModels.Single(edition => edition.Publication.Title == "Title nwt2")).ToTask().WaitAsync(Wait);
-            await Until(() => bible.Title == "Title nwt2");
+            foreach (var title in new[] { "Title nwt2", "Title nwt" })
+            {
+                var editions = (await bible.ShowLanguageSelectorCommand.Execute().ToTask().WaitAsync(Wait)).Languages;
+                await editions.TryLoadingAsync().WaitAsync(Wait);
+                await editions.SelectCommand.Execute(editions.ChildViewModels.Single(edition => edition.Publication.Title == title)).ToTask().WaitAsync(Wait);
+                await Until(() => bible.Title == title);
+            }
         }
 
         [Fact]
