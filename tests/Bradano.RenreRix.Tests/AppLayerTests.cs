@@ -181,6 +181,7 @@ namespace Bradano.RenreRix.Tests
             AppLayer.Start();
             AddVideo("media/VideoOnDemand/Stories/Animals/mv_ASL_1_r240P.mp4", "Story", 5, 240);
             AddVideo("media/VideoOnDemand/Stories/Animals/mv_ASL_1_r720P.mp4", "Story", 5, 720);
+            AddVideo("media/VideoOnDemand/Stories/Travel/mv_ASL_2_r240P.mp4", "Tale of a long journey", 5, 240);
             var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreateMediaRoot();
             var videos = root.NavigateToVideos.FirstAsync().ToTask();
             var downloads = root.NavigateToDownloads.FirstAsync().ToTask();
@@ -200,9 +201,15 @@ namespace Bradano.RenreRix.Tests
             var key = new MediaKey.Builder { KeySymbol = "mv", MepsLanguage = 420, Track = 1, MediaType = MediaType.Video }.Build();
             await Until(() => AppServices.Get<IMediaCollection>().GetMediaCardAsync(key).Result is IVideoCard card && card.FrameHeight == 240);
 
+            await DownloadAsync("Stories", "Tale of a long journey");
             await Item(AppResources.label_downloaded).SelectCommand.Execute().ToTask();
             var downloaded = await downloads.WaitAsync(Wait);
-            await Until(() => downloaded.DownloadedItems.SelectMany(group => group).Any(item => item.MediaItem.Title == "Story"));
+            // Title order first; the longer title makes the larger file, first by size.
+            string[] Titles() => downloaded.DownloadedItems?.SelectMany(group => group).Select(item => item.MediaItem.Title).Where(title => title is "Story" or "Tale of a long journey").ToArray();
+            await Until(() => Titles()?.SequenceEqual(new[] { "Story", "Tale of a long journey" }) == true);
+            var sortMenu = await downloaded.ShowSortMenuCommand.Execute().ToTask().WaitAsync(Wait);
+            await sortMenu.Options.Single(option => option.Text == AppResources.label_sort_largest_size).Select.Execute().ToTask().WaitAsync(Wait);
+            await Until(() => Titles()?.SequenceEqual(new[] { "Tale of a long journey", "Story" }) == true);
 
             var player = video.PlayRequested.FirstAsync().ToTask();
             await video.Select.Execute().ToTask().WaitAsync(Wait);
