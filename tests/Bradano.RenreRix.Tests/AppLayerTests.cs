@@ -99,6 +99,7 @@ namespace Bradano.RenreRix.Tests
             AddJwpub("hn1", 420, 4, 0, "");
             AddVideo("media/LatestAudioVideo/hnv_ASL_1_r720P.mp4", "New video", 10);
             AddVideo("media/TeachingToolbox/htt_ASL_1_r720P.mp4", "Toolbox video", 10);
+            AddVideo("media/LatestAudioVideo/hnv_E_1_r720P.mp4", "English video", 10);
             var home = AppServices.Get<IHomeNavigationViewModelGenerator>().CreateHomeViewModel();
 
             await home.RefreshCatalogs.Execute().ToTask().WaitAsync(Wait);
@@ -112,6 +113,16 @@ namespace Bradano.RenreRix.Tests
             var all = await home.WhatsNew.Navigate.Execute().ToTask().WaitAsync(Wait);
             Assert.Equal("What's new", all.Title);
             await Until(() => all.Publications.Count == 1 && all.Media.Single().Any(card => card.MediaItem.Title == "New video"));
+
+            // Picking English (of an installed publication) in the section's language selector shows the English videos, then back.
+            await InstallAsync(AddJwpub("hn2", 0, 4, 0, ""), new PublicationKey(0, "hn2", 0));
+            foreach (var language in new[] { 0, 420 })
+            {
+                var selector = await home.WhatsNew.Language.SelectLanguage.Execute().ToTask().WaitAsync(Wait);
+                await selector.Languages.ChildViewModels.Single(choice => choice.LanguageId == language).Select.Execute().ToTask().WaitAsync(Wait);
+                await Until(() => home.WhatsNew.Language.SelectedLanguage.LanguageId == language
+                    && home.WhatsNew.Media.Any(card => card.MediaItem.Title == (language == 0 ? "English video" : "New video")));
+            }
         }
 
         [Fact]
