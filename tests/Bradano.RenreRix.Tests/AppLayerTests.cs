@@ -40,6 +40,7 @@ using Bradano.RenreRix.Services.Catalog;
 using Bradano.RenreRix.Services.Core;
 using Bradano.RenreRix.Services.DataTransfer.Library;
 using Bradano.RenreRix.Services.Library;
+using Bradano.RenreRix.Services.Mediator;
 using Bradano.RenreRix.Services.UserData;
 using Bradano.RenreRix.App;
 using Bradano.RenreRix.App.Interaction;
@@ -116,6 +117,7 @@ namespace Bradano.RenreRix.Tests
 
             // Picking English (of an installed publication) in the section's language selector shows the English videos, then back.
             await InstallAsync(AddJwpub("hn2", 0, 4, 0, ""), new PublicationKey(0, "hn2", 0));
+            await MediaCatalogUpdatedAsync(0);
             foreach (var language in new[] { 0, 420 })
             {
                 var selector = await home.WhatsNew.Language.SelectLanguage.Execute().ToTask().WaitAsync(Wait);
@@ -193,6 +195,7 @@ namespace Bradano.RenreRix.Tests
             AddVideo("media/VideoOnDemand/Stories/Animals/mv_ASL_1_r240P.mp4", "Story", 5, 240);
             AddVideo("media/VideoOnDemand/Stories/Animals/mv_ASL_1_r720P.mp4", "Story", 5, 720);
             AddVideo("media/VideoOnDemand/Stories/Travel/mv_ASL_2_r240P.mp4", "Tale of a long journey", 5, 240);
+            await MediaCatalogUpdatedAsync();
             var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreateMediaRoot();
             var videos = root.NavigateToVideos.FirstAsync().ToTask();
             var downloads = root.NavigateToDownloads.FirstAsync().ToTask();
@@ -444,6 +447,7 @@ namespace Bradano.RenreRix.Tests
         /// </summary>
         private async Task<IMediaItemViewModel> DownloadAsync(string category, string title)
         {
+            await MediaCatalogUpdatedAsync();
             var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreateMediaRoot();
             var videos = root.NavigateToVideos.FirstAsync().ToTask();
             ILaunchItemViewModel Item(string name) => ((ICollectionViewModel<IListGroup>)root).ChildViewModels
@@ -459,6 +463,14 @@ namespace Bradano.RenreRix.Tests
             await Until(() => video.VisualState == LibraryItemVisualState.Installed);
             return video;
         }
+
+        /// <summary>
+        /// A Media root reloads its categories only when its own update check, a second after it is made, finds
+        /// the catalog changed; one made by an earlier test may take that update first, so the catalog is brought
+        /// up to date before a root is made. A language installed before is read as it is until updated.
+        /// </summary>
+        private static Task MediaCatalogUpdatedAsync(int language = 420)
+            => AppServices.Get<IRenviniaMediator>().UpdateLanguage(AppServices.Get<IMepsUnit>().GetLanguage(language)).ToTask();
 
         private static async Task<IPlaylistSelectorViewModel> AddToPlaylistAsync(IMediaItemViewModel video)
         {

@@ -167,9 +167,7 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
                 // subscription would start its own run.
                 var connectable = _sideloadOperation.Publish();
 
-                // Select is lazy, so rows and their subscriptions are only made when the base
-                // class enumerates the result. If that happens after Connect, results emitted in
-                // between are missed.
+                // The rows and their subscriptions are made before Connect, so no result is missed.
                 var viewModels = _mediaItems
                     .Select(mediaItem =>
                     {
@@ -202,7 +200,8 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
                             .DisposeWith(Disposables);
 
                         return item;
-                    });
+                    })
+                    .ToList();
 
                 // Connect runs once here, which is what starts the import.
                 connectable.Connect();
@@ -250,9 +249,8 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
 
         private void UpdateProgress()
         {
-            // Uses the number of child rows, which equals the file count once the rows have been
-            // loaded.
-            var totalCount = ChildViewModels.Count;
+            // Uses the file count: results may come before the rows are set as ChildViewModels.
+            var totalCount = _mediaItems.Count;
             var progressingCount = totalCount - _completedCount;
 
             Progress = _completedCount / (double)totalCount;
