@@ -88,6 +88,7 @@ namespace Bradano.RenreRix.Tests
         /// <summary>
         /// The tests share one content folder, served as the app's content host while each runs, so
         /// the catalog the app keeps follows the folder's revisions; each test adds content of its own.
+        /// A Publications root reloads on every catalog update, so a test disposes the roots it made.
         /// </summary>
         public AppLayerTests() => AndroidDevice.HostMap["app.cdn.example"] = Server.Value;
 
@@ -125,6 +126,49 @@ namespace Bradano.RenreRix.Tests
                 await Until(() => home.WhatsNew.Language.SelectedLanguage.LanguageId == language
                     && home.WhatsNew.Media.Any(card => card.MediaItem.Title == (language == 0 ? "English video" : "New video")));
             }
+        }
+
+        [Fact]
+        public async Task TheMeetingsSectionShowsThisWeeksWorkbookAndAnotherChosenWeek()
+        {
+            AppLayer.Start();
+            var monday = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));
+            var workbook = AddJwpub("mwb", 420, 4, 0, "INSERT INTO Document VALUES (1, 1102099201, 420, 3, 'Songs and talks', 'Songs and talks', NULL, NULL);" +
+                $"INSERT INTO DatedText VALUES (1, {monday:yyyyMMdd}, {monday.AddDays(6):yyyyMMdd});");
+            await (await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync()).Update().ToTask().WaitAsync(Wait);
+            await InstallAsync(workbook, new PublicationKey(420, "mwb", 0));
+            var meetings = AppServices.Get<IHomeNavigationViewModelGenerator>().CreateMeetingsSection();
+            string Overview() => meetings.MeetingItems.SingleOrDefault(item => item.Title == AppResources.navigation_meetings_life_and_ministry)?.Overview;
+
+            await Until(() => Overview() == "Songs and talks");
+            var weeks = await meetings.SelectWeek.Execute().ToTask().WaitAsync(Wait);
+            Assert.Same(weeks.WeekOptions.Last(), weeks.SelectedWeek);
+            await weeks.WeekOptions.First().Select.Execute().ToTask().WaitAsync(Wait);
+            await Until(() => Overview() == AppResources.message_content_not_available);
+        }
+
+        [Fact]
+        public async Task ConventionReleasesListTheirDaysAndADaysVideos()
+        {
+            AppLayer.Start();
+            AddJwpub("cr", 420, 4, 0, "");
+            AddVideo("media/ConvReleases/ConvDay2/crv_ASL_1_r240P.mp4", "Release video", 3, 240);
+            await (await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync()).Update().ToTask().WaitAsync(Wait);
+            var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePublicationsRoot();
+            var launch = root.NavigateToReleases.FirstAsync().ToTask();
+            await root.TryLoadingAsync().WaitAsync(Wait);
+            await root.ChildViewModels.SelectMany(group => group.ChildItems).Single(item => item.Title == AppResources.label_convention_releases).SelectCommand.Execute().ToTask();
+
+            var days = await launch.WaitAsync(Wait);
+            // The prompt is answered once shown, as a dialog answers it.
+            days.ConfirmConventionComplete.Delay(TimeSpan.FromMilliseconds(100)).Subscribe(confirm => confirm.ConfirmCommand.Execute().Subscribe());
+            var releases = days.NavigateToReleases.FirstAsync().ToTask();
+            await days.TryLoadingAsync().WaitAsync(Wait);
+            await days.ChildViewModels.Single().Single(item => item.Title == AppResources.label_convention_day.Replace("{number}", "2")).SelectCommand.Execute().ToTask();
+            var day = await releases.WaitAsync(Wait);
+            await day.TryLoadingAsync().WaitAsync(Wait);
+            Assert.Equal("Release video", ((IMediaCardViewModel)day.ChildViewModels.Single().Single()).MediaItem.Title);
+            root.Dispose();
         }
 
         [Fact]
@@ -173,6 +217,7 @@ namespace Bradano.RenreRix.Tests
             await Task.Delay(1000);
             AddJwpub("pb1", 420, 4, 0, "INSERT INTO Document VALUES (1, 1102099001, 420, 13, 'Chapter 1', 'Chapter 1', NULL, NULL);");
             await (await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync()).Update().ToTask().WaitAsync(Wait);
+            root.Dispose();
             root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePublicationsRoot();
             var pending = root.NavigateToPendingUpdates.FirstAsync().ToTask();
             await root.TryLoadingAsync().WaitAsync(Wait);
@@ -186,6 +231,7 @@ namespace Bradano.RenreRix.Tests
             await menu.Options.Single(option => option.Text == AppResources.action_delete).Select.Execute().ToTask().WaitAsync(Wait);
             await Until(() => publication.VisualState == LibraryItemVisualState.NotInstalled);
             Assert.Null(await AppServices.Get<IPublicationCollection>().GetPublicationCardAsync(new PublicationKey(420, "pb1", 0)));
+            root.Dispose();
         }
 
         [Fact]

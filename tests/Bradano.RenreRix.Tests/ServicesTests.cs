@@ -192,6 +192,8 @@ namespace Bradano.RenreRix.Tests
 
                 Assert.Equal("cr 1", Assert.Single(releases).Title);
                 Assert.Equal(new[] { 1, 12 }, await AppServices.Get<IRenviniaMediator>().GetConventionReleaseDays(english).ToTask());
+                // A category the language's catalog lacks gives no items.
+                Assert.Empty(await AppServices.Get<IRenviniaMediator>().GetTeachingToolbox(english).ToTask());
             }
             finally
             {

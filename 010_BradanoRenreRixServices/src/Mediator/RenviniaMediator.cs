@@ -150,7 +150,9 @@ namespace Bradano.RenreRix.Services.Mediator
             => ResolveLanguage(language)
                 .Where(lang => lang is object)
                 .Select(languagePack => _mediator.GetRootCategory(language.Symbol, CategoryType.TeachingToolbox))
-                .Select(teachingToolboxCategory => _mediator.GetMediaItems(teachingToolboxCategory, false))
+                .Select(teachingToolboxCategory => teachingToolboxCategory is null
+                    ? Enumerable.Empty<IMediaItem>()
+                    : _mediator.GetMediaItems(teachingToolboxCategory, false))
                 .DefaultIfEmpty(Enumerable.Empty<IMediaItem>());
 
         /// <summary>
@@ -162,7 +164,7 @@ namespace Bradano.RenreRix.Services.Mediator
                 .Select(languagePack => _mediator.GetRootCategory(language.Symbol, CategoryType.Latest))
                 .Select(latestItems =>
                 {
-                    var databaseItems = _mediator.GetMediaItems(latestItems, false);
+                    var databaseItems = latestItems is null ? Enumerable.Empty<IMediaItem>() : _mediator.GetMediaItems(latestItems, false);
 
                     // Sort by date first
                     return databaseItems.OrderByDescending(mediatorItem => mediatorItem.FirstPublished);
