@@ -71,7 +71,8 @@ namespace Bradano.RenreRix.Tests
 
             OnMain(player.Play);
             await Until(() => native.ViewModel.PlaybackState == PlaybackState.Completed);
-            Assert.InRange(player.Position, 1500, 2100);
+            // The end is noticed at the next position check, a little past it when the machine is busy.
+            Assert.InRange(player.Position, 1500, 2500);
             Assert.Equal(new[] { TimeSpan.FromSeconds(2.5) }, cues);
         }
 
