@@ -613,10 +613,13 @@ namespace Bradano.RenreRix.Tests
 
             await (await AppServices.Get<IUserdataProvider>().Userdata.FirstAsync()).PlaylistCollection.CreatePlaylistAsync("Backed up");
             var restored = AppServices.Get<IBackupRestoreService>().UserdataChanged.FirstAsync().ToTask();
+            var reloaded = AppServices.Get<IUserdataProvider>().Userdata.Skip(1).FirstAsync().ToTask();
             await settings.CreateBackup.Execute().ToTask().WaitAsync(Wait);
             Assert.True(File.Exists(saved));
             await settings.RestoreBackup.Execute().ToTask().WaitAsync(Wait);
             await restored.WaitAsync(Wait);
+            // The app reads the restored data from then on.
+            Assert.Contains(await (await reloaded.WaitAsync(Wait)).PlaylistCollection.Playlists.FirstAsync(), playlist => playlist.Name.FirstAsync().Wait() == "Backed up");
             Assert.False(settings.RestoreBackupIsRunning);
         }
     }
