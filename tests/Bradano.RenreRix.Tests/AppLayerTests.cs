@@ -177,7 +177,11 @@ namespace Bradano.RenreRix.Tests
             AppLayer.Start();
             AddJwpub("pb1", 420, 4, 0, "INSERT INTO Document VALUES (1, 1102099001, 420, 13, 'Chapter 1', 'Chapter 1', NULL, NULL);");
             AddJwpub("pw", 420, 14, DateTime.UtcNow.Year * 10000 + 100, "");
+            var gone = AddJwpub("pf", 420, 4, 0, "");
             await (await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync()).Update().ToTask().WaitAsync(Wait);
+            // pf is listed, but its file no longer holds its database, so installing it fails.
+            using (var zip = ZipFile.Open(gone, ZipArchiveMode.Update))
+                zip.GetEntry("pf_ASL.db").Delete();
             var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePublicationsRoot();
             var byType = root.NavigateToByType.FirstAsync().ToTask();
             var years = root.NavigateToPeriodicalYears.FirstAsync().ToTask();
@@ -195,6 +199,18 @@ namespace Bradano.RenreRix.Tests
             var books = await byType.WaitAsync(Wait);
             await books.TryLoadingAsync().WaitAsync(Wait);
             await Until(() => books.ChildViewModels.SelectMany(group => group).Any(card => card.Publication.Title == "Title pb1"));
+            // A download that fails leaves the publication as it was, to be selected again.
+            var failing = books.ChildViewModels.SelectMany(group => group).Single(card => card.Publication.Title == "Title pf").Publication;
+            failing.Inform.RegisterHandler(inform => inform.SetOutput(Unit.Default));
+            failing.Prompt.RegisterHandler(prompt => prompt.SetOutput(PromptOption.Yes));
+            var failed = AppServices.Get<ILibraryInstallationService>().InstallationStatusUpdates
+                .FirstAsync(update => update.Request.ItemKey == new PublicationKey(420, "pf", 0).ToString() && update.Status == InstallationStatus.Failed).ToTask();
+            await failing.Select.Execute().ToTask().WaitAsync(Wait);
+            await failed.WaitAsync(Wait);
+            await Until(() => failing.VisualState == LibraryItemVisualState.NotInstalled);
+            Assert.True(await failing.Select.CanExecute.FirstAsync());
+            File.Delete(gone);
+
             var publication = books.ChildViewModels.SelectMany(group => group).Single(card => card.Publication.Title == "Title pb1").Publication;
             Assert.Equal(("Title pb1", LibraryItemVisualState.NotInstalled), (publication.Title, publication.VisualState));
             publication.Prompt.RegisterHandler(prompt => prompt.SetOutput(PromptOption.Yes));

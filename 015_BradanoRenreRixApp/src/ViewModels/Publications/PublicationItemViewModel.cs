@@ -319,8 +319,9 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                 .Where(
                     update => update.Status == InstallationStatus.Failed || update.Status == InstallationStatus.Canceled
                 )
-                .Do(update => {
-                    VisualState = LibraryItemVisualState.Downloading;
+                .SelectMany(update => currentPubCard.Take(1))
+                .Do(pubCard => {
+                    VisualState = pubCard is not null ? GetVisualItemState(pubCard) : LibraryItemVisualState.NotInstalled;
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
