@@ -30,8 +30,8 @@ namespace Bradano.RenreRix.Services.Mediator
                 ?? default;
 
             mediaKeyBuilder.KeySymbol = mediatorItem.PubSymbol;
-            // The media type is always left undefined here.
-            mediaKeyBuilder.MediaType = MediaType.Undefined;
+            // The media type is the item's own.
+            mediaKeyBuilder.MediaType = mediatorItem.Type == Bradano.Meps.Mediator.Entity.MediaType.Audio ? MediaType.Audio : MediaType.Video;
 
             mediaKeyBuilder.MepsDocumentId = mediatorItem.DocumentId
                 ?? default;

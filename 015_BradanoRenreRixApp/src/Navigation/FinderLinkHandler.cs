@@ -210,7 +210,7 @@ namespace Bradano.RenreRix.App.Navigation
                         .Where(mediatorItem => mediatorItem != null)
                         .SelectMany(mediatorItem =>
                             this._serviceLocator.GetInstance<IMediaCollection>()
-                                .GetMediaCardAsync((MediaKey)mediatorItem.ToInstalledMediaKey(this._serviceLocator.GetInstance<IMepsUnit>()))
+                                .GetMediaCardAsync((MediaKey)mediatorItem.ToMediaKey(this._serviceLocator.GetInstance<IMepsUnit>()))
                                 .ToObservable()
                                 .Select(mediaCard => mediaCard == null
                                     ? (INavigationRequest)new StreamingMediatorNavigator(playerGenerator, mediatorItem)

@@ -578,7 +578,7 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 				.SelectMany(locations => locations.Select(location => GetRenreRixRootAsync(location)))
 				.Concat()
 				.Where(renviniaRoot => renviniaRoot != null)
-				.SelectMany(renviniaRoot => renviniaRoot.Search(GetSearchPattern(), new[] { ".mp4", "m4v" }))
+				.SelectMany(renviniaRoot => renviniaRoot.Search(GetSearchPattern(), new[] { ".mp4", ".m4v" }))
 				.Where(file => FilenameParser.TryParse(file.Name, out matchFilenameInfo) && matchFilenameInfo.ToMediaKey(_mepsUnit).Equals(mediaKey))
 				.FirstOrDefaultAsync()
 				.Select(match => match != null

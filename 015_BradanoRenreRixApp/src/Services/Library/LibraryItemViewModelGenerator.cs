@@ -214,7 +214,7 @@ namespace Bradano.RenreRix.App.Services.Library
             IMepsUnit mepsUnit = _serviceLocator.GetInstance<IMepsUnit>();
             // The key is built here and again inside the sideload lookup below; both depend on the
             // unit the locator returns at each call.
-            MediaKey.Builder mediaKeyBuilder = mediatorItem.ToInstalledMediaKey(_serviceLocator.GetInstance<IMepsUnit>());
+            MediaKey.Builder mediaKeyBuilder = mediatorItem.ToMediaKey(_serviceLocator.GetInstance<IMepsUnit>());
 
             var mediatorMediaItem = new MediaItemViewModel(
                 mediatorItem.Title,

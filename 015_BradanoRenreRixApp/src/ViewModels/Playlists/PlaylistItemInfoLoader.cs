@@ -252,7 +252,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
                     playlistItemViewModel,
                     new PlaylistPlayerItemViewModel(playlistItemViewModel, async () =>
                     {
-                        var localItem = await LoadLocalMediaAsync(mediatorItem.ToInstalledMediaKey(_mepsUnit), playlistItemViewModel);
+                        var localItem = await LoadLocalMediaAsync(mediatorItem.ToMediaKey(_mepsUnit), playlistItemViewModel);
                         if (localItem != null)
                         {
                             return localItem;
