@@ -41,6 +41,7 @@ using Bradano.RenreRix.Services.Core;
 using Bradano.RenreRix.Services.DataTransfer.Library;
 using Bradano.RenreRix.Services.Library;
 using Bradano.RenreRix.Services.Mediator;
+using Bradano.RenreRix.Services.Meps.JWPub;
 using Bradano.RenreRix.Services.UserData;
 using Bradano.RenreRix.App;
 using Bradano.RenreRix.App.Interaction;
@@ -433,6 +434,8 @@ namespace Bradano.RenreRix.Tests
                 await editions.SelectCommand.Execute(editions.ChildViewModels.Single(edition => edition.Publication.Title == title)).ToTask().WaitAsync(Wait);
                 await Until(() => bible.Title == title);
             }
+            // Choosing the current Bible again changes nothing.
+            Assert.False(await AppServices.Get<IBibleService>().SetCurrentBibleAsync(new PublicationKey(420, "nwt", 0)));
         }
 
         [Fact]

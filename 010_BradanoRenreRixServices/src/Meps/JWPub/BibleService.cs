@@ -77,7 +77,7 @@ namespace Bradano.RenreRix.Services.Meps.JWPub
         {
             Requires.NotNull(pubKey, nameof(pubKey));
             // Setting the current key again returns false and raises no event.
-            if (pubKey == CurrentBiblePubKey) return false;
+            if (pubKey.Equals(CurrentBiblePubKey)) return false;
 
             // A key with no installed publication card is rejected and nothing is stored.
             if (await _pubCollection.GetPublicationCardAsync(pubKey).ConfigureAwait(false) == null) return false;

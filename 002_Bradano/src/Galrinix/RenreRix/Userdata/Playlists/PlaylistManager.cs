@@ -22,7 +22,9 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
         private readonly IPlaylistQueryProvider _queries;
         private readonly IIndependentMediaImporter _independentMediaImporter;
         private readonly DirectoryInfo _userDataDirectory;
-        private readonly ISubject<IEnumerable<IPlaylist>> _playlistsSubject = new Subject<IEnumerable<IPlaylist>>();
+        // Replays the latest change: Playlists subscribes to it only once the initial load has
+        // completed, and a playlist created in between would otherwise be lost from the list.
+        private readonly ISubject<IEnumerable<IPlaylist>> _playlistsSubject = new ReplaySubject<IEnumerable<IPlaylist>>(1);
 
         internal PlaylistManager(IPlaylistQueryProvider queries, IIndependentMediaImporter independentMediaImporter, DirectoryInfo independentMediaDirectory)
         {
