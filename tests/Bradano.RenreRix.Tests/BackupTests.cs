@@ -32,19 +32,23 @@ namespace Bradano.RenreRix.Tests
 
             reloaded = provider.Userdata.Skip(1).FirstAsync().ToTask();
             Assert.True(await backups.RestoreUserDataBackupAsync(backup));
-            Assert.Equal(new[] { "Kept" }, await NamesAsync(await reloaded.WaitAsync(Wait)));
+            Assert.Equal((true, false), await KeptNotAddedAsync(await reloaded.WaitAsync(Wait)));
 
             var broken = Path.Combine(Directory.CreateTempSubdirectory().FullName, "broken.renrerix");
             File.WriteAllText(broken, "not a zip");
             reloaded = provider.Userdata.Skip(1).FirstAsync().ToTask();
             Assert.False(await backups.RestoreUserDataBackupAsync(await AppServices.Get<IFileStorage>().GetFile(broken)));
-            Assert.Equal(new[] { "Kept" }, await NamesAsync(await reloaded.WaitAsync(Wait)));
+            Assert.Equal((true, false), await KeptNotAddedAsync(await reloaded.WaitAsync(Wait)));
         }
 
-        private static async Task<string[]> NamesAsync(IUserdata userdata)
+        /// <summary>
+        /// Whether the userdata holds "Kept" and "Added later" (other tests' playlists may be there too).
+        /// </summary>
+        private static async Task<(bool, bool)> KeptNotAddedAsync(IUserdata userdata)
         {
             var playlists = await userdata.PlaylistCollection.Playlists.FirstAsync();
-            return await Task.WhenAll(playlists.Select(playlist => playlist.Name.FirstAsync().ToTask()));
+            var names = await Task.WhenAll(playlists.Select(playlist => playlist.Name.FirstAsync().ToTask()));
+            return (names.Contains("Kept"), names.Contains("Added later"));
         }
     }
 }
