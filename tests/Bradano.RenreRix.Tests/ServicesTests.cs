@@ -180,36 +180,7 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
-        public async Task AVideoFileInTheMediaFolderIsTakenForItsMediatorItem()
-        {
-            AppServices.Start();
-            using var server = new LocalServer(MediatorTests.Answer);
-            AndroidDevice.HostMap["app.cdn.example"] = server.BaseUri;
-            try
-            {
-                var unit = AppServices.Get<IMepsUnit>();
-                var mediator = AppServices.Get<IRenviniaMediator>();
-                await mediator.ResolveLanguage(unit.GetLanguage("E")).ToTask().WaitAsync(Wait);
-                await mediator.UpdateLanguage(unit.GetLanguage("E")).ToTask().WaitAsync(Wait);
-                var item = AppServices.Get<IMediatorClient>().FindLocalMediaItem(Bradano.Meps.Mediator.Entity.MediaType.Video, "E", "ivt", null, null, 1);
-                var location = (await AppServices.Get<IFileStorage>().GetAvailableStorageLocations(FileStorageLibrary.RenreRixMediaFiles).FirstAsync()).First();
-                var folder = Directory.CreateDirectory(Path.Combine(location.Path, "RenreRix")).FullName;
-                File.WriteAllBytes(Path.Combine(folder, "ivt_E_1_r240P.m4v"), MediaMetadataTests.Mp4("isom", 600, 1800, 426, 240, "ivt 1"));
-
-                var found = await AppServices.Get<IMediaSideloader>().FindMediatorMultimediaFileAsync(item.ToMediaKey(unit), item).WaitAsync(Wait);
-
-                Assert.Equal(MediaSideloadAttemptResult.SuccessfullySideloaded, found.MediaSideloadAttemptResult);
-                var key = new MediaKey.Builder { KeySymbol = "ivt", MepsLanguage = (int)unit.GetLanguage("E").Id, Track = 1, MediaType = MediaType.Video }.Build();
-                Assert.NotNull(await AppServices.Get<IMediaCollection>().GetMediaCardAsync(key));
-            }
-            finally
-            {
-                AndroidDevice.HostMap.TryRemove("app.cdn.example", out _);
-            }
-        }
-
-        [Fact]
-        public async Task TheMediatorDownloadsALanguageWhenItsMediaIsFirstAskedFor()
+        public async Task TheMediatorDownloadsALanguageWhenItsMediaIsFirstAskedForAndTakesAFileAlreadyOnDisk()
         {
             AppServices.Start();
             using var server = new LocalServer(MediatorTests.Answer);
@@ -223,6 +194,17 @@ namespace Bradano.RenreRix.Tests
                 Assert.Equal(new[] { 1, 12 }, await AppServices.Get<IRenviniaMediator>().GetConventionReleaseDays(english).ToTask());
                 // A category the language's catalog lacks gives no items.
                 Assert.Empty(await AppServices.Get<IRenviniaMediator>().GetTeachingToolbox(english).ToTask());
+
+                // A video file already in the media folder is taken for its mediator item.
+                var unit = AppServices.Get<IMepsUnit>();
+                var item = AppServices.Get<IMediatorClient>().FindLocalMediaItem(Bradano.Meps.Mediator.Entity.MediaType.Video, "E", "ivt", null, null, 1);
+                var location = (await AppServices.Get<IFileStorage>().GetAvailableStorageLocations(FileStorageLibrary.RenreRixMediaFiles).FirstAsync()).First();
+                var folder = Directory.CreateDirectory(Path.Combine(location.Path, "RenreRix")).FullName;
+                File.WriteAllBytes(Path.Combine(folder, "ivt_E_1_r240P.m4v"), MediaMetadataTests.Mp4("isom", 600, 1800, 426, 240, "ivt 1"));
+                var found = await AppServices.Get<IMediaSideloader>().FindMediatorMultimediaFileAsync(item.ToMediaKey(unit), item).WaitAsync(Wait);
+                Assert.Equal(MediaSideloadAttemptResult.SuccessfullySideloaded, found.MediaSideloadAttemptResult);
+                var key = new MediaKey.Builder { KeySymbol = "ivt", MepsLanguage = (int)english.Id, Track = 1, MediaType = MediaType.Video }.Build();
+                Assert.NotNull(await AppServices.Get<IMediaCollection>().GetMediaCardAsync(key));
             }
             finally
             {
