@@ -644,7 +644,8 @@ namespace Bradano.RenreRix.Tests
     }
 
     /// <summary>
-    /// The App layer's services registered as AppDependencies.Initialize registers them, after AppServices.
+    /// The App layer's services as the App wires them: AppDependencies.Initialize (through AppServices), then
+    /// the coaching tip presenter and projection preferences that App registers as it starts.
     /// </summary>
     internal static class AppLayer
     {
@@ -654,29 +655,6 @@ namespace Bradano.RenreRix.Tests
             var resolver = Locator.CurrentMutable;
             var tips = new Tips();
             resolver.RegisterConstant<ICoachingTipPresenter>(tips);
-            resolver.RegisterLazySingleton<ICoachingTipCoordinator>(() => new CoachingTipCoordinator());
-            resolver.RegisterLazySingleton<IMediaMarkerViewModelGenerator>(() => new MediaMarkerViewModelGenerator());
-            resolver.RegisterLazySingleton<IRemoteMediaOperationsGenerator>(() => new RemoteMediaOperationsGenerator());
-            resolver.RegisterLazySingleton<IShareViewModelGenerator>(() => new ShareViewModelGenerator());
-            resolver.RegisterLazySingleton<IPlaylistItemInfoLoader>(() => new PlaylistItemInfoLoader());
-            resolver.RegisterLazySingleton<IPlaylistPreferences>(() => new PlaylistPreferences());
-            resolver.RegisterLazySingleton<IPlaylistItemRemediator>(() => new PlaylistItemRemediator());
-            resolver.RegisterLazySingleton<IPlaylistItemAdder>(() => new PlaylistItemAdder());
-            resolver.RegisterLazySingleton<IInstallationTracker>(() => new InstallationTracker());
-            resolver.RegisterLazySingleton<IConditionalExecutorProvider>(() => new ConditionalExecutorProvider());
-            resolver.RegisterLazySingleton<IPubMediaLibraryQueries>(() => new PubMediaLibraryQueries());
-            resolver.RegisterLazySingleton<IPlayerViewModelGenerator>(() => new PlayerViewModelGenerator());
-            resolver.RegisterLazySingleton<IPlaylistViewModelGenerator>(() => new PlaylistViewModelGenerator());
-            resolver.RegisterLazySingleton<IPlaylistSelectorViewModelGenerator>(() => new PlaylistSelectorViewModelGenerator());
-            resolver.RegisterLazySingleton<ILibraryItemViewModelGenerator>(() => new LibraryItemViewModelGenerator());
-            resolver.RegisterLazySingleton<ILibraryNavigationViewModelGenerator>(() => new LibraryNavigationViewModelGenerator());
-            resolver.RegisterLazySingleton<IHomeNavigationViewModelGenerator>(() => new HomeNavigationViewModelGenerator());
-            resolver.RegisterLazySingleton<ILanguageSelectorGenerator>(() => new LanguageSelectorGenerator());
-            resolver.RegisterLazySingleton<IBibleNavigationViewModelGenerator>(() => new BibleNavigationViewModelGenerator());
-            resolver.RegisterLazySingleton<IRootNavigationViewModelGenerator>(() => new RootNavigationViewModelGenerator());
-            resolver.RegisterLazySingleton<IPublicationNavigationViewModelGenerator>(() => new PublicationNavigationViewModelGenerator());
-            resolver.RegisterLazySingleton<IMediaNavigationViewModelGenerator>(() => new MediaNavigationViewModelGenerator());
-            resolver.RegisterLazySingleton<IEventAggregator>(() => new EventAggregator());
             resolver.RegisterLazySingleton<IProjectionPreferences>(() => new ProjectionPreferences());
             return tips;
         }, LazyThreadSafetyMode.ExecutionAndPublication);

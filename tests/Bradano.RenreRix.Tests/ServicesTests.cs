@@ -285,10 +285,7 @@ namespace Bradano.RenreRix.Tests
             var presenter = new Presenter();
             resolver.RegisterConstant<IAppLifecycleService>(presenter);
             resolver.RegisterConstant<IViewPresentationService>(presenter);
-            resolver.RegisterConstant<IConnectivity>(new ConnectivityImplementation());
             resolver.RegisterLazySingleton<IUIStringResolver<MediaSideloadAttemptResult, FilenameInfo>>(() => new ResultNames());
-            resolver.RegisterLazySingleton<ISideloadAggregatorService>(() => new SideloadAggregatorService());
-            resolver.RegisterLazySingleton<IUserdataProvider>(() => new UserdataProvider());
             return presenter;
         }, LazyThreadSafetyMode.ExecutionAndPublication);
 
