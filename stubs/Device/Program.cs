@@ -1,7 +1,8 @@
 // The device stand-in: does what Android does to start the app. It installs the app package (the
 // files the app ships, from the product's output), makes the app's private folders, starts the
 // launcher activity on the main thread, delivers a file shared to the app or a link opened with it,
-// and prints what the screen shows until stopped (Ctrl+C, or the app quits).
+// and prints what the screen shows until stopped (Ctrl+C, or the app quits), while it takes the
+// user's touches and picks as commands on standard input (Input).
 using System;
 using System.IO;
 using System.Reflection;
@@ -57,11 +58,7 @@ namespace DeviceStandIn
                 stop.Cancel();
             };
             AndroidPlatformServices.QuitRequested += (sender, e) => stop.Cancel();
-            AndroidDevice.ExternalActivities = intent =>
-            {
-                Console.WriteLine($"(no app on the device takes {intent.Action} {intent.Data})");
-                return (Result.Canceled, null);
-            };
+            Input.InstallPickers();
 
             Assembly.Load("Bradano.RenreRix.App");
             var launcher = AndroidDevice.LauncherActivity;
@@ -75,16 +72,31 @@ namespace DeviceStandIn
             context.StartActivity(new Intent(context, launcher) { Action = Intent.ActionMain }.AddCategory(Intent.CategoryLauncher));
             if (share != null)
             {
-                context.StartActivity(new Intent(Intent.ActionSend).PutExtra(Intent.ExtraStream, Android.Net.Uri.Parse(new Uri(share).AbsoluteUri)));
+                Share(share);
             }
 
             if (link != null)
             {
-                context.StartActivity(new Intent(Intent.ActionView, Android.Net.Uri.Parse(link)));
+                Link(link);
             }
 
+            Input.Read(Console.In);
             Screen.Show(stop.Token);
             return 0;
+        }
+
+        /// <summary>Shares the file (a full path) to the app, as another app's share sheet does.</summary>
+        public static string Share(string file)
+        {
+            Application.Context.StartActivity(new Intent(Intent.ActionSend).PutExtra(Intent.ExtraStream, Android.Net.Uri.Parse(new Uri(file).AbsoluteUri)));
+            return null;
+        }
+
+        /// <summary>Opens the link with the app.</summary>
+        public static string Link(string link)
+        {
+            Application.Context.StartActivity(new Intent(Intent.ActionView, Android.Net.Uri.Parse(link)));
+            return null;
         }
 
         /// <summary>

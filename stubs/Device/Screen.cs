@@ -1,9 +1,14 @@
 // What the device's screen shows, as text: the tab titles (the selected one in brackets), the title
-// of the page in front and the texts of the labels, buttons and list items on it that are visible;
-// then the same for each dialog over it.
+// of the page in front, its toolbar items, and the texts of the labels, buttons, image buttons (by
+// their image file), text fields (their text, else their placeholder), switches and check boxes
+// ([on]/[off], [x]/[ ]), list rows and collection items (with their group headers) on it that are
+// visible; then the same for each dialog over it.
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Android.App;
 using Xamarin.Forms;
@@ -12,6 +17,13 @@ namespace DeviceStandIn
 {
     internal static class Screen
     {
+        /// <summary>The views made from each collection's templates, by item and template, kept while they are shown.</summary>
+        private static readonly ConditionalWeakTable<ItemsView, Dictionary<(object Item, DataTemplate Template), View>> Made =
+            new ConditionalWeakTable<ItemsView, Dictionary<(object, DataTemplate), View>>();
+
+        /// <summary>The views made for a collection's items (not its headers, footers or empty view).</summary>
+        private static readonly ConditionalWeakTable<View, object> ItemViews = new ConditionalWeakTable<View, object>();
+
         /// <summary>Prints the screen whenever it has changed, until stopped.</summary>
         public static void Show(CancellationToken stop)
         {
@@ -42,87 +54,191 @@ namespace DeviceStandIn
             var lines = new List<string>();
             foreach (var shown in mainPage.Navigation.ModalStack.Prepend(mainPage))
             {
-                var page = shown;
-                while (page is TabbedPage || page is NavigationPage)
+                var chain = Chain(shown).ToList();
+                foreach (var tabs in chain.OfType<TabbedPage>())
                 {
-                    if (page is TabbedPage tabs)
-                    {
-                        lines.Add("Tabs: " + string.Join(" | ", tabs.Children.Select(c => c == tabs.CurrentPage ? "[" + c.Title + "]" : c.Title)));
-                        page = tabs.CurrentPage;
-                    }
-                    else
-                    {
-                        page = ((NavigationPage)page).CurrentPage;
-                    }
+                    lines.Add("Tabs: " + string.Join(" | ", tabs.Children.Select(c => c == tabs.CurrentPage ? "[" + c.Title + "]" : c.Title)));
                 }
 
+                var page = chain.LastOrDefault(p => !(p is TabbedPage || p is NavigationPage));
                 lines.Add("Page: " + page?.Title);
+                var toolbar = chain.SelectMany(p => p.ToolbarItems).Select(item => item.Text).ToList();
+                if (toolbar.Count > 0)
+                {
+                    lines.Add("Toolbar: " + string.Join(" | ", toolbar));
+                }
+
                 if (page != null)
                 {
-                    AddTexts(page, lines);
+                    lines.AddRange(Walk(page).Where(s => !string.IsNullOrWhiteSpace(s.Text)).Select(s => "  " + s.Text));
                 }
             }
 
             return string.Join(Environment.NewLine, lines);
         }
 
-        private static void AddTexts(Element element, List<string> lines)
+        /// <summary>The page and, through tabbed and navigation pages, the pages in front within it.</summary>
+        public static IEnumerable<Page> Chain(Page page)
         {
-            switch (element)
+            while (page != null)
             {
-                case VisualElement { IsVisible: false }:
-                    return;
-                case Label label:
-                    Add(lines, label.Text ?? label.FormattedText?.ToString());
-                    return;
-                case Button button:
-                    Add(lines, button.Text);
-                    return;
-                case TextCell cell:
-                    Add(lines, cell.Text);
-                    Add(lines, cell.Detail);
-                    return;
-                case ViewCell cell:
-                    AddTexts(cell.View, lines);
-                    return;
-                case ListView list:
-                    // The cells the list would show, made from its template as its renderer makes them.
-                    foreach (var cell in list.TemplatedItems)
-                    {
-                        AddTexts(cell, lines);
-                    }
-
-                    return;
-                case ItemsView items:
-                    foreach (var item in items.ItemsSource ?? Array.Empty<object>())
-                    {
-                        var template = items.ItemTemplate is DataTemplateSelector selector ? selector.SelectTemplate(item, items) : items.ItemTemplate;
-                        if (template?.CreateContent() is Element content)
-                        {
-                            content.BindingContext = item;
-                            AddTexts(content, lines);
-                        }
-                        else
-                        {
-                            Add(lines, item?.ToString());
-                        }
-                    }
-
-                    return;
-            }
-
-            foreach (var child in ((IElementController)element).LogicalChildren)
-            {
-                AddTexts(child, lines);
+                yield return page;
+                page = page is TabbedPage tabs ? tabs.CurrentPage : (page as NavigationPage)?.CurrentPage;
             }
         }
 
-        private static void Add(List<string> lines, string text)
+        /// <summary>
+        /// Read on the main thread: the visible elements with what each shows, in screen order; for a
+        /// page, the toolbar items of the pages in front first.
+        /// </summary>
+        public static IEnumerable<(Element Element, string Text)> Shown(Element element)
         {
-            if (!string.IsNullOrWhiteSpace(text))
+            if (element is Page shown)
             {
-                lines.Add("  " + text);
+                var chain = Chain(shown).ToList();
+                var page = chain.LastOrDefault(p => !(p is TabbedPage || p is NavigationPage));
+                return chain.SelectMany(p => p.ToolbarItems).Select(item => ((Element)item, item.Text))
+                    .Concat(page == null ? Enumerable.Empty<(Element, string)>() : Walk(page));
             }
+
+            return Walk(element);
+        }
+
+        /// <summary>Whether a view was made for one of a collection's items.</summary>
+        public static bool IsItem(View view) => ItemViews.TryGetValue(view, out _);
+
+        public static string Placeholder(Element field) => field switch
+        {
+            Entry entry => entry.Placeholder,
+            Editor editor => editor.Placeholder,
+            SearchBar search => search.Placeholder,
+            _ => null
+        };
+
+        private static IEnumerable<(Element Element, string Text)> Walk(Element element)
+        {
+            IEnumerable<Element> children;
+            switch (element)
+            {
+                case VisualElement { IsVisible: false }:
+                    yield break;
+                case Label label:
+                    yield return (label, label.Text ?? label.FormattedText?.ToString());
+                    yield break;
+                case Button button:
+                    yield return (button, button.Text);
+                    yield break;
+                case ImageButton button:
+                    yield return (button, button.Source is FileImageSource file ? "[" + Path.GetFileName(file.File) + "]" : null);
+                    yield break;
+                case Switch toggled:
+                    yield return (toggled, toggled.IsToggled ? "[on]" : "[off]");
+                    yield break;
+                case CheckBox box:
+                    yield return (box, box.IsChecked ? "[x]" : "[ ]");
+                    yield break;
+                case InputView field:
+                    yield return (field, string.IsNullOrEmpty(field.Text) ? Placeholder(field) : field.Text);
+                    yield break;
+                case TextCell cell:
+                    yield return (cell, cell.Text);
+                    yield return (cell, cell.Detail);
+                    yield break;
+                case ViewCell cell:
+                    children = new[] { cell.View };
+                    break;
+                case ListView list:
+                    // The cells the list would show, made from its template as its renderer makes them.
+                    var rows = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+                    children = list.IsGroupingEnabled
+                        ? Enumerable.Range(0, rows.Count).Select(rows.GetGroup).SelectMany(group => new[] { group.HeaderContent }.Concat(group))
+                        : rows;
+                    break;
+                case ItemsView items:
+                    children = Items(items);
+                    break;
+                default:
+                    children = ((IElementController)element).LogicalChildren;
+                    break;
+            }
+
+            foreach (var child in children.Where(child => child != null).ToList())
+            {
+                foreach (var shown in Walk(child))
+                {
+                    yield return shown;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A collection's header, its items (each group's header and footer around its items when it
+        /// is grouped), or its empty view, and its footer: the views its renderer makes from the
+        /// templates, made once for each item and parented to the collection.
+        /// </summary>
+        private static List<Element> Items(ItemsView items)
+        {
+            var made = Made.TryGetValue(items, out var before) ? before : new Dictionary<(object, DataTemplate), View>();
+            var kept = new Dictionary<(object, DataTemplate), View>();
+            var shown = new List<Element>();
+            void Add(object item, DataTemplate template, bool isItem)
+            {
+                if (item is View view)
+                {
+                    shown.Add(view);
+                    return;
+                }
+
+                template = template is DataTemplateSelector selector ? selector.SelectTemplate(item, items) : template;
+                if (item == null || (template == null && !isItem && !(item is string)))
+                {
+                    return;
+                }
+
+                if (!made.TryGetValue((item, template), out var content))
+                {
+                    content = template?.CreateContent() as View ?? new Label { Text = item.ToString() };
+                    content.BindingContext = item;
+                    content.Parent = items;
+                    if (isItem)
+                    {
+                        ItemViews.AddOrUpdate(content, items);
+                    }
+                }
+
+                kept[(item, template)] = content;
+                shown.Add(content);
+            }
+
+            var structured = items as StructuredItemsView;
+            Add(structured?.Header, structured?.HeaderTemplate, false);
+            var source = items.ItemsSource?.Cast<object>().ToList() ?? new List<object>();
+            foreach (var entry in source)
+            {
+                if (items is GroupableItemsView { IsGrouped: true } grouped)
+                {
+                    Add(entry, grouped.GroupHeaderTemplate, false);
+                    foreach (var item in entry as IEnumerable ?? Array.Empty<object>())
+                    {
+                        Add(item, items.ItemTemplate, true);
+                    }
+
+                    Add(entry, grouped.GroupFooterTemplate, false);
+                }
+                else
+                {
+                    Add(entry, items.ItemTemplate, true);
+                }
+            }
+
+            if (source.Count == 0)
+            {
+                Add(items.EmptyView, items.EmptyViewTemplate, false);
+            }
+
+            Add(structured?.Footer, structured?.FooterTemplate, false);
+            Made.AddOrUpdate(items, kept);
+            return shown;
         }
     }
 }
