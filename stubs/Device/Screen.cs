@@ -1,8 +1,8 @@
 // What the device's screen shows, as text: the tab titles (the selected one in brackets), the title
 // of the page in front, its toolbar items, and the texts of the labels, buttons, image buttons (by
 // their image file), text fields (their text, else their placeholder), switches and check boxes
-// ([on]/[off], [x]/[ ]), list rows and collection items (with their group headers) on it that are
-// visible; then the same for each dialog over it.
+// ([on]/[off], [x]/[ ]), list rows, collection items (with their group headers) and control
+// templates' content on it that are visible; then the same for each dialog over it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -156,6 +156,10 @@ namespace DeviceStandIn
                     break;
                 case ItemsView items:
                     children = Items(items);
+                    break;
+                case Layout layout:
+                    // A templated view's children are those of its control template.
+                    children = layout.Children;
                     break;
                 default:
                     children = ((IElementController)element).LogicalChildren;
