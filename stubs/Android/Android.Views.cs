@@ -36,6 +36,7 @@ namespace Android.Views
     public class View : Java.Lang.Object
     {
         private const int MeasuredSizeMask = 0x00FFFFFF;
+        private readonly List<Action> _callbacks = new List<Action>();
         private IOnTouchListener _touchListener;
         private int _measuredWidth;
         private int _measuredHeight;
@@ -151,6 +152,38 @@ namespace Android.Views
         public void SetOnTouchListener(IOnTouchListener listener) => _touchListener = listener;
 
         public ViewPropertyAnimator Animate() => new ViewPropertyAnimator(this);
+
+        /// <summary>Runs the action on the main thread after the delay, unless it is removed first.</summary>
+        public bool PostDelayed(Action action, long delayMillis)
+        {
+            lock (_callbacks)
+            {
+                _callbacks.Add(action);
+            }
+
+            Task.Delay(TimeSpan.FromMilliseconds(delayMillis)).ContinueWith(_ => AndroidDevice.Post(() =>
+            {
+                bool pending;
+                lock (_callbacks)
+                {
+                    pending = _callbacks.Remove(action);
+                }
+
+                if (pending)
+                {
+                    action();
+                }
+            }));
+            return true;
+        }
+
+        public bool RemoveCallbacks(Action action)
+        {
+            lock (_callbacks)
+            {
+                return _callbacks.Remove(action);
+            }
+        }
 
         /// <summary>Asks for a new measure and layout pass of the window, on the main thread.</summary>
         public void RequestLayout()
@@ -545,11 +578,13 @@ namespace Android.Views
     public class Window : Java.Lang.Object
     {
         private readonly object _gate = new object();
+        private readonly ViewGroup _decor;
         private bool _traversalScheduled;
 
         public Window(Context context)
         {
             Context = context;
+            _decor = new ViewGroup(context);
         }
 
         public Context Context { get; }
@@ -558,8 +593,8 @@ namespace Android.Views
 
         public View ContentView { get; private set; }
 
-        /// <summary>The window's root view: the stand-in's window has no frame around its content view.</summary>
-        public View DecorView => ContentView;
+        /// <summary>The window's root view, which holds its content view (the stand-in draws no frame around it).</summary>
+        public View DecorView => _decor;
 
         /// <summary>The window's size; the display's unless a popup sets its own.</summary>
         internal (int Width, int Height) Size { get; set; } = (AndroidDevice.Display.WidthPixels, AndroidDevice.Display.HeightPixels);
@@ -573,16 +608,21 @@ namespace Android.Views
 
         public void SetContentView(View view)
         {
-            if (ContentView != null && ContentView.IsAttachedToWindow)
+            if (ContentView != null)
             {
-                ContentView.DispatchDetachedFromWindow();
+                _decor.RemoveView(ContentView);
             }
 
             ContentView = view;
             if (view != null)
             {
                 view.LayoutParameters ??= new ViewGroup.MarginLayoutParams(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
-                view.DispatchAttachedToWindow(this);
+                if (!_decor.IsAttachedToWindow)
+                {
+                    _decor.DispatchAttachedToWindow(this);
+                }
+
+                _decor.AddView(view, view.LayoutParameters);
                 ScheduleTraversal();
             }
         }
@@ -609,16 +649,15 @@ namespace Android.Views
                 _traversalScheduled = false;
             }
 
-            var content = ContentView;
-            if (content == null || !content.IsAttachedToWindow)
+            if (ContentView == null || !_decor.IsAttachedToWindow)
             {
                 return;
             }
 
-            content.Measure(View.MeasureSpec.MakeMeasureSpec(Size.Width, MeasureSpecMode.Exactly), View.MeasureSpec.MakeMeasureSpec(Size.Height, MeasureSpecMode.Exactly));
-            content.Layout(0, 0, content.MeasuredWidth, content.MeasuredHeight);
+            _decor.Measure(View.MeasureSpec.MakeMeasureSpec(Size.Width, MeasureSpecMode.Exactly), View.MeasureSpec.MakeMeasureSpec(Size.Height, MeasureSpecMode.Exactly));
+            _decor.Layout(0, 0, _decor.MeasuredWidth, _decor.MeasuredHeight);
             var screen = Bitmap.CreateBitmap(Size.Width, Size.Height, Bitmap.Config.Argb8888);
-            content.Draw(new Canvas(screen));
+            _decor.Draw(new Canvas(screen));
             Screen = screen;
         }
     }

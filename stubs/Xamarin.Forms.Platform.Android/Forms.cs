@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Forms.Platform.Android Forms.Init: gives Xamarin.Forms its platform on the
-// Android stand-in (Device.PlatformServices, Device.Info, the idiom, the system resources).
+// Android stand-in (Device.PlatformServices, Device.Info, the idiom, the system resources) and
+// registers the renderers and effects the loaded assemblies export.
 using Android.Content;
 using Android.OS;
 using Xamarin.Forms.Internals;
@@ -28,6 +29,8 @@ namespace Xamarin.Forms
                 Device.SetIdiom(TargetIdiom.Phone);
                 Device.SetFlowDirection(FlowDirection.LeftToRight);
                 DependencyService.RegisterSingleton<ISystemResourcesProvider>(new AndroidSystemResourcesProvider());
+                // The renderers and effects the loaded assemblies export.
+                Registrar.RegisterAll(new[] { typeof(ExportRendererAttribute) });
                 IsInitialized = true;
             }
         }

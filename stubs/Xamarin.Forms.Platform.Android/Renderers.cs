@@ -1,5 +1,7 @@
 // Stand-in for Xamarin.Forms.Platform.Android: the renderer contract, the element-to-renderer registry,
-// the tracker that lays a renderer's Android view out at its element's bounds, and EnsureId.
+// the tracker that lays a renderer's Android view out at its element's bounds, EnsureId, the renderer
+// export attribute, PlatformEffect, and the plain view the platform makes for an element that has no
+// exported renderer.
 using System;
 using System.ComponentModel;
 using Android.App;
@@ -52,7 +54,7 @@ namespace Xamarin.Forms.Platform.Android
     }
 
     /// <summary>Which renderer draws an element: kept on the element as an attached property.</summary>
-    public static class Platform
+    public partial class Platform
     {
         public static readonly BindableProperty RendererProperty =
             BindableProperty.CreateAttached("Renderer", typeof(IVisualElementRenderer), typeof(Platform), null);
@@ -135,6 +137,93 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
+    /// <summary>An effect on the element's Android views: Container, the view that holds the element's view, and Control, its view.</summary>
+    public abstract class PlatformEffect : PlatformEffect<AViewGroup, AView>
+    {
+    }
+
+    /// <summary>
+    /// The Android view the platform makes for an element that has no exported renderer: a group that
+    /// holds its child elements' views, each laid out at its element's bounds, and gives the element's
+    /// platform effects itself as container and control.
+    /// </summary>
+    public class ElementView : AViewGroup, IVisualElementRenderer, IEffectControlProvider
+    {
+        public ElementView(global::Android.Content.Context context) : base(context)
+        {
+        }
+
+        public event EventHandler<VisualElementChangedEventArgs> ElementChanged;
+
+        public event EventHandler<PropertyChangedEventArgs> ElementPropertyChanged;
+
+        public VisualElement Element { get; private set; }
+
+        public VisualElementTracker Tracker { get; private set; }
+
+        public AViewGroup ViewGroup => this;
+
+        public AView View => this;
+
+        public SizeRequest GetDesiredSize(int widthConstraint, int heightConstraint)
+        {
+            Measure(widthConstraint, heightConstraint);
+            return new SizeRequest(new Size(MeasuredWidth, MeasuredHeight));
+        }
+
+        public void SetElement(VisualElement element)
+        {
+            var oldElement = Element;
+            if (oldElement != null)
+            {
+                oldElement.PropertyChanged -= OnElementPropertyChanged;
+            }
+
+            Element = element;
+            element.PropertyChanged += OnElementPropertyChanged;
+            ElementChanged?.Invoke(this, new VisualElementChangedEventArgs(oldElement, element));
+            Tracker ??= new VisualElementTracker(this);
+        }
+
+        public void SetLabelFor(int? id) => LabelFor = id ?? 0;
+
+        public void UpdateLayout() => Tracker?.UpdateLayout();
+
+        void IEffectControlProvider.RegisterEffect(Effect effect)
+        {
+            if (effect is PlatformEffect platformEffect)
+            {
+                platformEffect.SetContainer(this);
+                platformEffect.SetControl(this);
+            }
+        }
+
+        protected override void OnMeasure(int widthMeasureSpec, int heightMeasureSpec) =>
+            SetMeasuredDimension(MeasureSpec.GetSize(widthMeasureSpec), MeasureSpec.GetSize(heightMeasureSpec));
+
+        protected override void OnLayout(bool changed, int left, int top, int right, int bottom)
+        {
+            for (var i = 0; i < ChildCount; i++)
+            {
+                (GetChildAt(i) as IVisualElementRenderer)?.UpdateLayout();
+            }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && Element != null)
+            {
+                Element.PropertyChanged -= OnElementPropertyChanged;
+                Tracker?.Dispose();
+                Tracker = null;
+            }
+
+            base.Dispose(disposing);
+        }
+
+        private void OnElementPropertyChanged(object sender, PropertyChangedEventArgs e) => ElementPropertyChanged?.Invoke(this, e);
+    }
+
     public static class ViewExtensions
     {
         private static int _lastId = 0x00FFFFFF;
@@ -146,6 +235,18 @@ namespace Xamarin.Forms.Platform.Android
             {
                 view.Id = System.Threading.Interlocked.Increment(ref _lastId);
             }
+        }
+    }
+}
+
+namespace Xamarin.Forms
+{
+    /// <summary>Exports a renderer for an element type; Forms.Init registers each one of the loaded assemblies.</summary>
+    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
+    public sealed class ExportRendererAttribute : HandlerAttribute
+    {
+        public ExportRendererAttribute(Type handler, Type target) : base(handler, target)
+        {
         }
     }
 }
