@@ -253,7 +253,8 @@ namespace Bradano.RenreRix.App
 
         /// <summary>
         /// Only one collection is watched at a time; the subscription to the previous collection is
-        /// disposed before the new one is watched.
+        /// disposed before the new one is watched. Children added or removed later update IsEmpty
+        /// and CanSelectNext as a load does.
         /// </summary>
         protected virtual void OnChildrenLoaded(ObservableCollection<TViewModel> childViewModels)
         {
@@ -263,6 +264,13 @@ namespace Bradano.RenreRix.App
                 .FromEventPattern<System.Collections.Specialized.NotifyCollectionChangedEventHandler, System.Collections.Specialized.NotifyCollectionChangedEventArgs>(
                     handler => childViewModels.CollectionChanged += handler,
                     handler => childViewModels.CollectionChanged -= handler)
+                .Do(_ =>
+                {
+                    IsEmpty = childViewModels.Count == 0;
+                    CanSelectNext = _currentPosition == InvalidPosition
+                        ? childViewModels.Count > 1
+                        : _currentPosition < childViewModels.Count - 1;
+                })
                 .Subscribe(e => _collectionChangedEventsSubject.OnNext(e.EventArgs))
                 .DisposeWith(Disposables);
         }

@@ -133,6 +133,7 @@ namespace Bradano.RenreRix.Forms.Pages.Home
             // disposed.
             publicationObservable.Select(item => (Title: item.Publication.Title, item.Publication.Inform))
                 .Merge(mediaObservable.Select(item => (Title: item.MediaItem.Title, item.MediaItem.Inform)))
+                .Merge(mediaObservable.Select(item => (Title: item.MediaItem.Title, item.MediaItem.MediaImport.Inform)))
                 .Select(args => args.Inform.RegisterHandler(interaction =>
                 {
                     return PromptHandlers.HandleInformAsync(interaction, args.Title);

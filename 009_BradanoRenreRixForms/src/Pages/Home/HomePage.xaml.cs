@@ -16,6 +16,8 @@ using static Bradano.RenreRix.App.Strings.AppResources;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Bradano.RenreRix.App.Home;
+using Bradano.RenreRix.App.ViewModels.Navigation;
+using Bradano.RenreRix.App.ViewModels.Settings;
 using Library = Bradano.RenreRix.App.Library;
 using System.Reactive.Linq;
 using ReactiveUI;
@@ -50,6 +52,13 @@ namespace Bradano.RenreRix.Forms.Pages.Home
 					this.Navigation.PushAsync(new SettingsPage());
 				});
 				this.ToolbarItems.Add(settingsItem);
+
+				// A request for Settings (a prompt's Settings choice) opens the same page; the tab
+				// bar shows the Home tab for it.
+				CommonServiceLocator.ServiceLocator.Current.GetInstance<Prism.Events.IEventAggregator>()
+					.GetEvent<NavigationRequestEvent<Type>>()
+					.Subscribe(_ => this.Navigation.PushAsync(new SettingsPage()), Prism.Events.ThreadOption.UIThread, true,
+						type => type == typeof(ISettingsViewModel));
 			}
 		}
 

@@ -331,6 +331,7 @@ namespace Bradano.RenreRix.Forms.Pages.Publications
                             result.BrokeredFileState == BrokeredFileState.Cancelled ?
                                 MediaImportResult.Cancelled :
                                 MediaImportResult.Success));
+                viewModel.MediaImport.Inform.RegisterHandler(interaction => PromptHandlers.HandleInformAsync(interaction, viewModel.Title));
             }
 
             return disposable;

@@ -125,6 +125,11 @@ namespace Bradano.RenreRix.Forms.ViewModels.Navigation
                 this.ChildViewModels.Add(settingsTabItemViewModel);
                 hookUpNavigationEvent(settingsTabItemViewModel, typeof(ISettingsViewModel));
             }
+            else
+            {
+                // Elsewhere the Home tab opens the settings page.
+                hookUpNavigationEvent(homeTabItemViewModel, typeof(ISettingsViewModel));
+            }
 
             // Home is always added first, so it is the starting tab.
             SelectedChild = ChildViewModels.First();

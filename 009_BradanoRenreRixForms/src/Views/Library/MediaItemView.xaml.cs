@@ -186,7 +186,9 @@ namespace Bradano.RenreRix.Forms.Views.Library
 					// A cancelled brokered file is reported as Cancelled and any other state as
 					// Success.
 					return interaction.HandleImportAsync(result => result.BrokeredFileState == global::Bradano.Meps.XPlat.Core.FileBrokerage.BrokeredFileState.Cancelled ? MediaImportResult.Cancelled : MediaImportResult.Success);
-				})
+				}),
+				viewModel.MediaImport.Inform.RegisterHandler(interaction =>
+					PromptHandlers.HandleInformAsync(interaction, viewModel.Title))
 			);
 		}
 	}

@@ -166,7 +166,8 @@ namespace Bradano.RenreRix.Forms.Views.Library
                         // This runs after the error prompt closes; the import did not succeed.
                         interaction.SetOutput(MediaImportResult.Cancelled);
                     }
-                })
+                }),
+                viewModel.MediaImport.Inform.RegisterHandler(interaction => PromptHandlers.HandleInformAsync(interaction, viewModel.Title))
             );
         }
     }

@@ -158,7 +158,8 @@ namespace Bradano.RenreRix.Forms.Views.Library
 		                    interaction.SetOutput(RenreRix.App.Library.MediaImportResult.Success);
 		                    break;
                     }
-                })
+                }),
+                viewModel.MediaImport.Inform.RegisterHandler(interaction => PromptHandlers.HandleInformAsync(interaction, viewModel.Title))
             );
         }
     }

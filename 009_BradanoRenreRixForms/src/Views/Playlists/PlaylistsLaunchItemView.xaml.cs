@@ -1,10 +1,12 @@
 using System;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using CommonServiceLocator;
 using ReactiveUI;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.Playlists;
+using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.App.ViewModels.Playlists;
 using Bradano.RenreRix.Forms.Pages.Playlists;
 using Bradano.RenreRix.Forms.Services.Popup;
@@ -24,12 +26,24 @@ namespace Bradano.RenreRix.Forms.Views.Playlists
         }
 
         /// <summary>
-        /// Disposes only the navigation subscription; nothing in this file assigns it, so it may be
-        /// null here.
+        /// Disposes only the navigation subscription; it is null until a playlist is bound.
         /// </summary>
         public void Dispose()
         {
             _navigateSubscription?.Dispose();
+        }
+
+        /// <summary>
+        /// Selecting the bound playlist opens its page, as creating one does.
+        /// </summary>
+        protected override void OnBindingContextChanged()
+        {
+            base.OnBindingContextChanged();
+            _navigateSubscription?.Dispose();
+            _navigateSubscription = (BindingContext as INavigateTo<IPlaylistViewModel>)?.NavigateTo
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .SelectMany(playlist => Navigation.PushAsync(new PlaylistPage(playlist)).ToObservable())
+                .Subscribe();
         }
 
 

@@ -180,6 +180,8 @@ namespace Bradano.RenreRix.App.ViewModels.Home
 			(
 				mediaItems
 				.Select(media => (((IDialogInteractionViewModel)media).Inform, media.Title)),
+				mediaItems
+				.Select(media => (media.MediaImport.Inform, media.Title)),
 				publicationItems
 				.Select(pub => (((IDialogInteractionViewModel)pub).Inform, pub.Title))
 			)

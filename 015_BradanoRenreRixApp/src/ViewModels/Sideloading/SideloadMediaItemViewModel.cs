@@ -40,7 +40,7 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
             // file, it never emits and State stays at its default.
             CompletedState = installationProgress
                 .ObserveOn(overrideScheduler ?? RxApp.MainThreadScheduler)
-                .Where(u => u.filename.Equals(file.Name, StringComparison.OrdinalIgnoreCase))
+                .Where(u => u.filename.Equals(Filename, StringComparison.OrdinalIgnoreCase))
                 .Take(1)
                 .Select(u =>
                 {
