@@ -32,6 +32,9 @@ namespace Bradano.RenreRix.App.Interaction
         TechnicalError,
         InvalidMp4,
         VODRVCitationHasNoVerseMarkers,
+        FacilitatedBySignInterpreter,
+        MeetingInSignLanguage,
+        TranslatingIntoSignLanguage,
     }
 
     /// <summary>

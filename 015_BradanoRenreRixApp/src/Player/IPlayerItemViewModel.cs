@@ -9,12 +9,15 @@ using Bradano.RenreRix.App.Player.Markers;
 namespace Bradano.RenreRix.App.Player
 {
     /// <summary>
-    /// One playable item of a player: its source and resolutions, and its markers as children.
+    /// One playable item, whose collection holds its media markers.
     /// </summary>
     public interface IPlayerItemViewModel : ICollectionViewModel<IMediaMarkerViewModel>
     {
         public string Title { get; }
         public PlayerMediaSource Source { get; }
+        /// <summary>
+        /// Alternative sources of the same media, keyed by an integer resolution value.
+        /// </summary>
         public IReadOnlyDictionary<int, PlayerMediaSource> SourceResolutions { get; }
         public TimeSpan Duration { get; }
         IObservable<IShareLinkViewModel> ShareLinkRequested { get; }

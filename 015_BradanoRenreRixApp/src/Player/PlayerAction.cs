@@ -1,5 +1,8 @@
 namespace Bradano.RenreRix.App.Player
 {
+    /// <summary>
+    /// Commands pushed from the view model to the player control through PlayerActions.
+    /// </summary>
     public enum PlayerAction
     {
         Play,

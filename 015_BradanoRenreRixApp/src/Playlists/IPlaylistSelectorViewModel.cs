@@ -6,6 +6,9 @@ using System.Reactive;
 
 namespace Bradano.RenreRix.App.Playlists
 {
+    /// <summary>
+    /// List of playlists to choose from when adding an item.
+    /// </summary>
     public interface IPlaylistSelectorViewModel : INotifyPropertyChanged
     {
         public string ChoosePlaylistLabel { get; }
@@ -13,14 +16,26 @@ namespace Bradano.RenreRix.App.Playlists
         public string CancelLabel { get; }
         public string CreatePlaylistLabel { get; }
         public string SearchHintLabel { get; }
+        /// <summary>
+        /// Groups are rebuilt by LoadChildrenAsync and FilterListAsync.
+        /// </summary>
         ObservableCollection<IListGroup<IPlaylistSelectorItemViewModel>> GroupedList { get; }
         ReactiveCommand<Unit, Unit> CancelAddToPlaylistCommand { get; }
         ReactiveCommand<Unit, ICreatePlaylistViewModel> CreateNewPlaylistCommand { get; }
+        /// <summary>
+        /// HasPlaylists and HasNoPlaylists are opposites, kept apart for binding.
+        /// </summary>
         bool HasPlaylists { get; }
         bool HasNoPlaylists { get; }
+        /// <summary>
+        /// Fires once a playlist is chosen or the choice is cancelled.
+        /// </summary>
         IObservable<Unit> PlaylistSelectionFinished { get; }
 
         System.Threading.Tasks.Task LoadChildrenAsync();
+        /// <summary>
+        /// Narrows GroupedList to playlists matching the search text.
+        /// </summary>
         System.Threading.Tasks.Task FilterListAsync(string searchText);
     }
 

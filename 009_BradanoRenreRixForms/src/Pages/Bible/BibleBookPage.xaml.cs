@@ -173,6 +173,14 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                 {
                     switch (interaction.Input)
                     {
+                        // These sign-language notices are acknowledged silently so the interaction
+                        // completes without showing a dialog.
+                        case InformDialog.FacilitatedBySignInterpreter:
+                        case InformDialog.MeetingInSignLanguage:
+                        case InformDialog.TranslatingIntoSignLanguage:
+                            interaction.SetOutput(Unit.Default);
+
+                            break;
                         default:
                             await interaction.HandleInformAsync();
 

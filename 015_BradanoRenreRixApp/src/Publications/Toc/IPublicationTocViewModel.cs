@@ -25,7 +25,7 @@ namespace Bradano.RenreRix.App.Publications.Toc
         IPublicationLanguageViewModel PublicationLanguage { get; }
 
         /// <summary>
-        /// Offers the download choices.
+        /// Offers the download choices; the menu returned carries the one the user picks.
         /// </summary>
         ReactiveCommand<Unit, ISimpleOptionMenuViewModel> ShowDownloadAll { get; }
         ReactiveCommand<Unit, Unit> ShareLink { get; }
