@@ -228,6 +228,12 @@ namespace Bradano.Meps.XPlat.Media.Forms
 		public void ResetControls() => ResetControlsRequested?.Invoke(this, EventArgs.Empty);
 
 		/// <summary>
+		/// Stops the controls' one timer, the auto-hide: the controls stay as they are until shown
+		/// or hidden by the user.
+		/// </summary>
+		public void StopAllTimers() => AllowAutoHide = false;
+
+		/// <summary>
 		/// Completes once the native player has its source ready.
 		/// </summary>
 		public Task WaitForReadyAsync() => SourceStateChanged.FirstAsync(state => state == SourceState.Ready).ToTask();

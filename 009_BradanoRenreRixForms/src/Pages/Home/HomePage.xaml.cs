@@ -141,6 +141,13 @@ namespace Bradano.RenreRix.Forms.Pages.Home
 				})
 				.DisposeWith(this._disposables);
 
+			// An online link opens outside the app, as Xamarin.Forms opens links.
+			if (viewModel.Online != null)
+				viewModel.Online.WebLinkNavigationRequested
+					.ObserveOn(RxApp.MainThreadScheduler)
+					.Subscribe(uri => Device.OpenUri(uri))
+					.DisposeWith(this._disposables);
+
 			// Select with an async lambda only starts each task; failures in loading children or
 			// showing the popup are not observed by this subscription.
 			viewModel.SelectPlaylistRequested.ObserveOn(RxApp.MainThreadScheduler).Select(async vm =>

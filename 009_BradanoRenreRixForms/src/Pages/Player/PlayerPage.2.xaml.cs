@@ -69,17 +69,23 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 
         /// <summary>
         /// Translates media-layer player events into the app's own PlayerEvent values; only the
-        /// keys listed here have an app counterpart.
+        /// keys listed here have an app counterpart. Entries use the indexer, so a repeated key
+        /// overwrites the earlier value instead of throwing during static initialization.
         /// </summary>
         private static readonly IReadOnlyDictionary<PlayerEvent, Bradano.RenreRix.App.Player.PlayerEvent> PlayerEventLookup =
             new Dictionary<PlayerEvent, Bradano.RenreRix.App.Player.PlayerEvent>
             {
-                [PlayerEvent.SkipBack] = Bradano.RenreRix.App.Player.PlayerEvent.ReverseRequest,
+                [PlayerEvent.NextItem] = Bradano.RenreRix.App.Player.PlayerEvent.PlaylistNextVideoRequest,
+                [PlayerEvent.PreviousItem] = Bradano.RenreRix.App.Player.PlayerEvent.PlaylistPreviousVideoRequest,
                 [PlayerEvent.SkipForward] = Bradano.RenreRix.App.Player.PlayerEvent.ForwardRequest,
+                [PlayerEvent.SkipBack] = Bradano.RenreRix.App.Player.PlayerEvent.ReverseRequest,
+                [PlayerEvent.Pause] = Bradano.RenreRix.App.Player.PlayerEvent.MediaPaused,
+                [PlayerEvent.PreviousItem] = Bradano.RenreRix.App.Player.PlayerEvent.PlaylistPreviousVideoRequest,
+                [PlayerEvent.Close] = Bradano.RenreRix.App.Player.PlayerEvent.PlaybackEnded,
                 [PlayerEvent.Previous] = Bradano.RenreRix.App.Player.PlayerEvent.PreviousMarker,
                 [PlayerEvent.Next] = Bradano.RenreRix.App.Player.PlayerEvent.NextMarker,
-                [PlayerEvent.PreviousItem] = Bradano.RenreRix.App.Player.PlayerEvent.PlaylistPreviousVideoRequest,
-                [PlayerEvent.NextItem] = Bradano.RenreRix.App.Player.PlayerEvent.PlaylistNextVideoRequest,
+                [PlayerEvent.Previous] = Bradano.RenreRix.App.Player.PlayerEvent.PreviousMarker,
+                [PlayerEvent.Next] = Bradano.RenreRix.App.Player.PlayerEvent.NextMarker,
                 [PlayerEvent.Pause] = Bradano.RenreRix.App.Player.PlayerEvent.MediaPaused,
                 [PlayerEvent.Close] = Bradano.RenreRix.App.Player.PlayerEvent.PlaybackEnded
             };

@@ -5,6 +5,7 @@ using System.Reactive;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -59,9 +60,9 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 		{
 			return Navigation.PushPlayerAsync(
 				vm,
-				clearQueue: true,
-				isLocalFilePlayer: false,
-				shouldPushToNoMediaPage: false
+				isNestedPlayer: false,
+				allowTrimMode: false,
+				openInTrimMode: false
 			);
 		}
 
@@ -121,7 +122,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 			ServiceLocator.Current.GetInstance<IEventAggregator>()
 				.GetEvent<CoachingTipTriggeredEvent<IReadOnlyList<CoachingTipPresentationPayloadLottie>>>()
 				.Publish(new CoachingTip<IReadOnlyList<CoachingTipPresentationPayloadLottie>>(
-					CoachingTipTrigger.VideoPlayerOpened,
+					CoachingTipTrigger.UserInVideoPlayerRequestsCoaching,
 					new List<CoachingTipPresentationPayloadLottie>
 					{
 						new CoachingTipPresentationPayloadLottie(
@@ -148,12 +149,12 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 		{
 			var cancel = new DialogButtonViewModel(
 				AppResources.action_cancel,
-				isPreferred: false
+				displayAsDefault: false
 			);
 
 			var dialog = DialogPopupViewModel.Create(prompt.Title, cancel, new DialogButtonViewModel(
 					AppResources.action_share,
-					isPreferred: true,
+					displayAsDefault: true,
 					prompt.Share
 				)
 			);
@@ -161,7 +162,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 			// Replay(1) keeps the dismiss signal and the share request even if they fire before
 			// they are awaited, such as while the popup is still showing.
 			var dismiss = dialog.Dismiss.Replay(1);
-			var shareLink = viewModel.CurrentItem.ShareLinkRequested.Replay(1);
+			var shareLink = prompt.SharePositionRequested.Merge(viewModel.CurrentItem.ShareLinkRequested).Replay(1);
 
 			// Cancelling disconnects the share-link replay, so FirstOrDefaultAsync then completes
 			// with null and nothing is shared.

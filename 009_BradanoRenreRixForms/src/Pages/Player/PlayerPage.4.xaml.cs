@@ -62,22 +62,30 @@ namespace Bradano.RenreRix.Forms.Pages.Player
     }
     
     /// <summary>
-    /// Subscribes to the prompt's ShareLinkRequested for one notification only: the first request
+    /// Subscribes to the prompt's SharePositionRequested for one notification only: the first request
     /// runs the prompt's Cancel command to close it, then ends its own subscription. The returned
     /// handle lets the caller end it earlier.
     /// </summary>
-    private IDisposable handleShareLinkPrompt(IPlayerViewModel viewModel)
+    private IDisposable handleShareLinkPrompt(IPlayerViewModel viewModel, IShareCurrentPositionPromptViewModel sharePositionPrompt)
     {
-      IShareCurrentPositionPromptViewModel prompt = viewModel.ShareCurrentPositionPrompt;
+      IShareCurrentPositionPromptViewModel prompt = sharePositionPrompt;
       IDisposable shareLinkRequestedConnection = null;
       // The variable is assigned null first so the lambda can capture it; the lambda only runs
       // once Subscribe has returned and the handle is stored.
-      shareLinkRequestedConnection = prompt.ShareLinkRequested.Subscribe(_ =>
+      shareLinkRequestedConnection = prompt.SharePositionRequested.Subscribe(_ =>
       {
         ((ReactiveCommandBase<Unit, Unit>) prompt.Cancel).Execute().Subscribe();
         shareLinkRequestedConnection.Dispose();
       });
       return shareLinkRequestedConnection;
+    }
+
+    /// <summary>
+    /// Brings a scrim to the controls' current visibility.
+    /// </summary>
+    private Task handleScrim(Func<bool, Task> showScrim)
+    {
+      return showScrim(_controlsVisible);
     }
 
     private async Task handleScrims(IPlayerViewModel viewModel)

@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ReactiveUI;
+using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Player;
+using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Player;
 using Bradano.Meps.XPlat.Media.Models;
 using Bradano.Meps.XPlat.Plugins;
@@ -275,6 +278,43 @@ namespace Bradano.RenreRix.Forms.Pages.Player
         }
 
         /// <summary>
+        /// While playing, the pause button shows (the trim bar's play button follows IsPlaying).
+        /// </summary>
+        private void ShowPauseButton()
+        {
+            viewModel.IsPlaying = true;
+        }
+
+        /// <summary>
+        /// The share menu's option for the current item's link; with a marker selected the item
+        /// asks first whether to share its position.
+        /// </summary>
+        private IMenuOptionViewModel createShareOption()
+        {
+            return MenuOptionViewModel.WithAsyncAction(AppResources.action_open_in_share, shareCurrentItemAsync);
+        }
+
+        /// <summary>
+        /// The share menu's option for the current item's file.
+        /// </summary>
+        private IMenuOptionViewModel createShareOptionWithoutLinks()
+        {
+            return MenuOptionViewModel.WithAsyncAction(AppResources.action_open_in_share_file, () => handleShareFile(viewModel));
+        }
+
+        /// <summary>
+        /// While the returned handle is held, the selected marker's share prompt is shown when the
+        /// current item asks for it.
+        /// </summary>
+        private IDisposable shareMarker()
+        {
+            return viewModel.CurrentItem.ShowShareCurrentPositionPrompt
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .SelectMany(prompt => share(prompt))
+                .Subscribe();
+        }
+
+        /// <summary>
         /// Pauses playback before the page is left for another.
         /// </summary>
         private Task StopPlaybackAsync()
@@ -294,6 +334,24 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 return Navigation.PopAsync(false);
             }
             return Navigation.PopAsync();
+        }
+    }
+
+    /// <summary>
+    /// The player page's menus from their options.
+    /// </summary>
+    internal static class PlayerMenuEx
+    {
+        /// <summary>
+        /// A menu of the options, ending with a close entry when asked, which closes the menu and
+        /// does nothing else.
+        /// </summary>
+        public static ISimpleOptionMenuViewModel ToMenu(this IEnumerable<IMenuOptionViewModel> options, bool showClose)
+        {
+            var all = showClose
+                ? options.Append(MenuOptionViewModel.WithAction(AppResources.action_close, () => { }))
+                : options;
+            return SimpleOptionMenuViewModel.Create(all.ToArray());
         }
     }
 }

@@ -45,6 +45,11 @@ namespace Bradano.RenreRix.Forms.Pages.Player
         private readonly CompositeDisposable _disposables = new CompositeDisposable();
         private readonly SemaphoreSlim _controlsSemaphore = new SemaphoreSlim(1, 1);
 
+        /// <summary>
+        /// The view model the page was made for, which the share menus and prompts read.
+        /// </summary>
+        private readonly IPlayerViewModel viewModel;
+
         private CancellationTokenSource _toastCancellationTokenSource;
         private bool _controlsVisible = true;
         private bool _pendingLoadInTrimMode;
@@ -53,6 +58,8 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             bool openInTrimMode = false)
         {
             InitializeComponent();
+
+            this.viewModel = viewModel;
 
             // The same flags are reapplied when back is pressed so the bars stay overlaid and
             // transparent while the page leaves.
@@ -106,6 +113,9 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             Player.CueAction = viewModel.PauseOnCue ? PlayerCueAction.PauseOnCue : PlayerCueAction.PlayOnCue;
 
             BindingContext = viewModel;
+
+            // The share menu: the item's link and file, as the item offers them.
+            ToolbarItems.Add(new ToolbarItem(AppResources.action_share, Bradano.RenreRix.Forms.Markup.ResourcePathExtension.ToPlatformPath("appbar_share.png", false), share));
 
             // The constant false can-execute stream keeps this command permanently disabled.
             CancelTrimCommand = ReactiveCommand.Create(() => { }, Observable.Return(false));
@@ -270,6 +280,11 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 .Subscribe()
                 .DisposeWith(_disposables);
 
+            Player.PlaybackStateChanged
+                .Where(state => state == PlaybackState.Playing)
+                .Subscribe(_ => ShowPauseButton())
+                .DisposeWith(_disposables);
+
             Player.PlaybackRateChanged
                 .Subscribe(rate => { viewModel.OnPlaybackRateChanged(rate); })
                 .DisposeWith(_disposables);
@@ -312,6 +327,11 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 .Where(state => state == SourceState.Loaded && _pendingLoadInTrimMode)
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ => TrimmerViewModel = viewModel.ShowTrim())
+                .DisposeWith(_disposables);
+
+            // Focusing the marker list stops all player timers.
+            MediaMarkersList.Focused
+                .Subscribe(_ => { Player.StopAllTimers(); })
                 .DisposeWith(_disposables);
 
             // Handle auto-scroll on scan events

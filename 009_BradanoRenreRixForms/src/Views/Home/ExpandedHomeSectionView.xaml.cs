@@ -13,8 +13,12 @@ namespace Bradano.RenreRix.Forms.Views.Home
 		}
 
         /// <summary>
-        /// A plain property, not bindable, so changing it raises no notification.
+        /// Bindable, so the cards made before it is set follow it: the simple display leaves out the
+        /// items' language and size.
         /// </summary>
-        public bool SimpleDisplay { get; set; }
+        public static readonly BindableProperty SimpleDisplayProperty = BindableProperty.Create(
+            nameof(SimpleDisplay), typeof(bool), typeof(ExpandedHomeSectionView), false);
+
+        public bool SimpleDisplay { get => (bool)GetValue(SimpleDisplayProperty); set => SetValue(SimpleDisplayProperty, value); }
     }
 }

@@ -4,12 +4,14 @@ using Xamarin.Forms;
 namespace Bradano.RenreRix.Forms.Views.Publications.Toc
 {
     /// <summary>
-    /// The constructor sets no Content, so this view displays nothing.
+    /// A publication's contents: the hero, the section selector and the selected section's items
+    /// (PublicationTocView.xaml).
     /// </summary>
-    public class PublicationTocView : ContentView
+    public partial class PublicationTocView : ContentView
     {
         public PublicationTocView()
         {
+            InitializeComponent();
         }
     }
 }
