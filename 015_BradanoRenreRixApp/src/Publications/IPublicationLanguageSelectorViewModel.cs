@@ -20,5 +20,6 @@ namespace Bradano.RenreRix.App.Publications
         string VernacularPublicationName { get; }
         string FileSizeLabel { get; }
         IPublicationItemViewModel Publication { get; }
+        Bradano.RenreRix.Meps.JWPub.IPublicationKey PublicationKey { get; }
     }
 }

@@ -86,6 +86,23 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                 .Subscribe(hasPendingUpdate => languageButton.IconImageSource = (hasPendingUpdate ? "appbar_language_update.png" : "appbar_language.png").ToPlatformPath())
                 .DisposeWith(_disposables);
 
+            // A newer Bible installing shows its progress above the books until it is complete or
+            // hidden.
+            viewModel.BibleUpdateProgress
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Select(progress =>
+                {
+                    BibleUpdateProgressView.BindingContext = progress;
+                    BibleUpdateProgressView.IsVisible = true;
+                    return progress.WhenAnyValue(vm => vm.Complete).Where(complete => complete).Select(_ => Unit.Default)
+                        .Merge(progress.HideCommand)
+                        .Take(1);
+                })
+                .Switch()
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(_ => BibleUpdateProgressView.IsVisible = false)
+                .DisposeWith(_disposables);
+
             // Tells whether this page is the visible tab; the Replay(1) is connected once below so
             // late subscribers get the current value. On UWP it listens for tab navigation events
             // and assumes true at start; elsewhere it re-finds the parent TabbedPage on every

@@ -1,4 +1,6 @@
 using Bradano.RenreRix.App.Bible;
+using Bradano.RenreRix.App.Library;
+using ReactiveUI;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.Core.Primitives;
 using Bradano.RenreRix.Meps.JWPub;
@@ -85,10 +87,17 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
             // the catalog nor the library.
             SelectedChild = _publicationKey != null ? viewModels[_publicationKey] : null;
             // Maps the picked view model back to its key by reference equality over the
-            // dictionary, so only instances created in this load will match.
+            // dictionary, so only instances created in this load will match. A Bible not
+            // installed yet is downloaded first and made current once it is installed.
             this.SelectedViewModelChangeEvents
                 .Select(change => change.SelectedViewModel)
                 .Where(selected => selected != null)
+                .SelectMany(selectedBible => selectedBible.Publication.VisualState != LibraryItemVisualState.NotInstalled
+                    ? Observable.Return(selectedBible)
+                    : selectedBible.Publication.Select.Execute()
+                        .SelectMany(_ => selectedBible.Publication.WhenAnyValue(publication => publication.VisualState))
+                        .FirstAsync(state => state != LibraryItemVisualState.Downloading && state != LibraryItemVisualState.Installing)
+                        .Select(_ => selectedBible))
                 .SelectMany(selectedBible =>
                     _bibleService.SetCurrentBibleAsync(viewModels.First(entry => entry.Value == selectedBible).Key))
                 .Subscribe();

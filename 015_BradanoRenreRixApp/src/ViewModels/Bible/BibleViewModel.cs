@@ -27,6 +27,8 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
 {
     public class BibleViewModel : CollectionViewModelBase<IBibleSectionViewModel>, IBibleViewModel
     {
+        private const int DefaultCatalogUpdateDelaySeconds = 2;
+        
         private readonly IMepsUnit _mepsUnit;
         private readonly IBibleService _bibleService;
 
@@ -105,6 +107,17 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
                 .SelectMany(bibleKey => _bibleService.SetCurrentBibleAsync(bibleKey))
                 .Select(_ => false);
 
+            var handleBibleOnPendingUpdate =
+                // pipeline when a Bible is installed or upgraded
+                libraryInstallationService.InstallationStatusUpdates
+                    .Where(e => {
+                        // This treats any installed item whose key contains "nwt" as a Bible, so its
+                        // key is fed into currentBibleKey; an upgrade installs as Installed too. A
+                        // media item's key has no publication card, and the null is dropped below.
+                        return e.Status == InstallationStatus.Installed && e.Request.ItemKey.Contains("nwt");
+                    })
+                    .Select(e => e.PublicationCard?.PublicationKey);
+
             // Emits when the current Bible gets installed.
             var currentBibleInstalled = bibleService.CurrentBibleChangeEvents
                 .Select(e => e.PublicationKey)
@@ -123,24 +136,37 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
                 .Concat(currentBibleInstalled)
                 .Select(_ => _bibleService.CurrentBiblePubKey)
                 .Merge(bibleService.CurrentBibleChangeEvents.Select(e => e.PublicationKey))
+                .Merge(handleBibleOnPendingUpdate)
                 .Where(bibleKey => bibleKey != null)
                 .Publish()
-                .RefCount();
+                .RefCount()
+                .SubscribeOn(RxApp.MainThreadScheduler)
+                .ObserveOn(RxApp.MainThreadScheduler);
                 
-            // Observable providing the current Bible as a language selector view model; the
-            // selector makes the Bible picked in it the current Bible.
+            // Observable providing the current Bible as a language selector view model; while no
+            // Bible is current, one with none chosen. It replays the latest selector to each
+            // opening of the selector.
             var languageSelectorViewModel = currentBibleKey
+                .Merge(Observable.Return(true).Select(_ => _bibleService.CurrentBiblePubKey).Where(bibleKey => bibleKey == null))
                 .Select(bible => languageSelectorGenerator.CreateBibleLanguageSelector(bible))
                 .Replay(1);
-            languageSelectorViewModel.Connect().DisposeWith(Disposables);
+            
+            // Sets the Bible picked in the language selector as the current Bible.
+            languageSelectorViewModel
+                .SelectMany(languageSelector => languageSelector.Languages
+                    .TryLoadingAsync()
+                    .ToObservable()
+                    .Select(_ => languageSelector))
+                .SelectMany(languageSelector => languageSelector.Languages.SelectedViewModelChangeEvents.Take(1))
+                .SelectMany(ev => _bibleService.SetCurrentBibleAsync(ev.SelectedViewModel.PublicationKey))
+                .Subscribe();
 
             // Reloads the sections when the current Bible changes after they were loaded.
             currentBibleKey
                 .Where(_ => HasLoaded)
                 .Do(_ => CanLoad = true)
                 .SelectMany(_ => TryLoadingAsync().ToObservable())
-                .Subscribe()
-                .DisposeWith(Disposables);
+                .Subscribe();
             
             // Observable for when the current Bible reloads, because it switched editions/languages or on content updates.
             BibleChanged = _bibleService.CurrentBibleChangeEvents.Select(_ => Unit.Default);
@@ -154,57 +180,58 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
                     .Merge())
                 .Switch();
 
-            // an observable that returns whether the catalog holds a newer copy of the current Bible
+            // an observable evaluated on app start, that returns whether the current Bible has a pending update
             HasPendingUpdate = currentBibleKey
-                .SelectMany(bibleKey => publicationCollection.GetPublicationCardAsync(bibleKey))
-                .Where(card => card != null)
-                .SelectMany(card => catalogClient.CurrentCatalog.Take(1)
-                    .SelectMany(catalog => catalog.FindPublication(card).Take(1))
-                    .Select(catalogItem => catalogItem != null && catalogItem.LastModified > card.LastModified));
+                .SelectMany(bibleKey => GetHasPendingUpdate(bibleKey));
 
             // an observable evaluated once loaded, that installs a pending update of the current Bible
             // when the user confirms it, and reports its progress
             BibleUpdateProgress = this.ObservableForProperty(x => x.HasLoaded)
                 .Where(x => x.Value)
-                .SelectMany(_ => HasPendingUpdate.Take(1))
-                .Where(updatePending => updatePending)
-                .SelectMany(_ => {
-                    // Only a Yes answer lets the update through; any other answer ends that pass
-                    // without installing anything.
+                .SelectMany(_ => currentBibleKey)
+                .SelectMany(bibleKey => GetHasPendingUpdate(bibleKey)
+                    .Where(updatePending => updatePending)
+                    .Select(_ => bibleKey))
+                .SelectMany(bibleKey => {
+                    // The same bibleKey can reach this point more than once, because
+                    // currentBibleKey merges several sources, and each pass shows the
+                    // pending-update prompt again. Only a Yes answer lets the key through;
+                    // any other answer ends that pass without installing anything.
                     return Prompt
                         .Handle(PromptDialog.PendingUpdate)
-                        .Where(response => response == PromptOption.Yes);
+                        .Where(response => response == PromptOption.Yes)
+                        .Select(_ => bibleKey);
                 })
-                .SelectMany(_ => languageSelectorViewModel.Take(1))
-                .SelectMany(languageSelector => languageSelector.Languages
-                    .TryLoadingAsync()
-                    .ToObservable()
-                    .Select(_ => languageSelector.Languages.SelectedChild))
-                .Where(languageItem => languageItem != null)
+                .Do(_ => languageSelectorViewModel.Connect())
+                .SelectMany(bible => languageSelectorViewModel
+                    .Take(1)
+                    .SelectMany(WhenLoaded)
+                    .Select(languageSelector => languageSelector.Languages.ChildViewModels
+                        .First(language => language.PublicationKey.Equals(bible))))
                 .Select(languageItem => languageItem.Publication)
-                .Select(publicationItem => {
+                .Select(languageItem => {
                     // Progress is reported only while the item is in the Downloading state, so
                     // values from other states never reach the progress view.
                     var progressVm = new ProgressViewModel(
                         Title, 
-                        publicationItem.WhenAnyValue(vm => vm.DownloadProgress)
-                            .Where(_ => publicationItem.VisualState == LibraryItemVisualState.Downloading)
+                        languageItem.WhenAnyValue(vm => vm.DownloadProgress)
+                            .Where(_ => languageItem.VisualState == LibraryItemVisualState.Downloading)
                     );
-                    // This auto-confirms any prompt the item raises during its download, so the
-                    // user is not asked a second time. The handler is disposed once the item is
-                    // installed.
-                    var promptSubscription = publicationItem.Prompt.RegisterHandler(context => {
+                    // This auto-confirms any prompt the language item raises during its download,
+                    // so the user is not asked a second time. The handler is disposed once the
+                    // item reaches the Installed state.
+                    var promptSubscription = languageItem.Prompt.RegisterHandler(context => {
                         context.SetOutput(PromptOption.Yes);
                     });
-                    publicationItem.WhenAnyValue(vm => vm.VisualState)
+                    languageItem.WhenAnyValue(vm => vm.VisualState)
                         .Where(state => state == LibraryItemVisualState.Installed)
                         .Take(1)
                         .Do(_ => promptSubscription.Dispose())
                         .Subscribe(_ => progressVm.Complete = true);
-                    // Selecting the matching item starts its download. The ProgressViewModel is
-                    // returned before the download finishes, and Complete is set later through the
-                    // visual-state subscription.
-                    publicationItem.Select.Execute().Subscribe();
+                    // Selecting the matching language item starts its download. The
+                    // ProgressViewModel is returned before the download finishes, and Complete is
+                    // set later through the visual-state subscription.
+                    languageItem.Select.Execute().Subscribe();
                     return progressVm; 
                 });
             
@@ -217,15 +244,34 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
                     HasPendingUpdate.Where(update => update)
                 );
 
-            // The command returns the latest selector. If currentBibleKey yields no key, it never
-            // completes.
-            ShowLanguageSelectorCommand = ReactiveCommand.CreateFromObservable(() => languageSelectorViewModel.FirstAsync());
+            // The command returns the first selector emitted after Connect, once its Bibles are
+            // loaded; with no current Bible it is the one with none chosen.
+            ShowLanguageSelectorCommand = ReactiveCommand.CreateFromObservable(() => {
+                languageSelectorViewModel.Connect();
+                return languageSelectorViewModel.FirstAsync().SelectMany(WhenLoaded);
+            });
 
             // Shares the current Bible, or nothing while there is none.
             ShareLink = ReactiveCommand.CreateFromTask(async () =>
                 await publicationCollection.GetPublicationCardAsync(_bibleService.CurrentBiblePubKey) is IPublicationCard card
                     ? shareGenerator.CreateSharePublicationLink(card.ShortTitle, card.PublicationKey)
                     : null);
+
+            // Whether the catalog holds a newer copy of the Bible than the one installed.
+            IObservable<bool> GetHasPendingUpdate(IPublicationKey bibleKey) =>
+                Observable.FromAsync(() => publicationCollection.GetPublicationCardAsync(bibleKey))
+                    .Where(card => card != null)
+                    .SelectMany(card => catalogClient.CurrentCatalog.Take(1)
+                        .SelectMany(catalog => catalog.FindPublication(card).Take(1))
+                        .Select(catalogItem => catalogItem != null && catalogItem.LastModified > card.LastModified));
         }
+
+        /// <summary>
+        /// The selector once its Bibles are loaded, whoever loads them.
+        /// </summary>
+        private static IObservable<IBibleLanguageSelectorViewModel> WhenLoaded(IBibleLanguageSelectorViewModel languageSelector) =>
+            languageSelector.Languages.WhenAnyValue(languages => languages.HasLoaded)
+                .FirstAsync(loaded => loaded)
+                .Select(_ => languageSelector);
     }
 }

@@ -73,15 +73,30 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                     Action<ObservableCollection<IMediaMarkerViewModel>> updateMarkerDisposables = (markers) =>
                     {
                         // Any change to the marker collection drops the reference-marker
-                        // navigation subscriptions. The per-marker subscriptions below are made
-                        // once for the markers present now and are not rebuilt on change.
+                        // navigation subscriptions and makes them again for the markers then in it,
+                        // references shown among them included: a referenced video or publication
+                        // opens from this player. The per-marker subscriptions below are made once
+                        // for the markers present now and are not rebuilt on change.
                         Observable
                             .FromEvent<NotifyCollectionChangedEventHandler, NotifyCollectionChangedEventArgs>(
                                 onNext => (_, e) => onNext(e),
                                 handler => markers.CollectionChanged += handler,
                                 handler => markers.CollectionChanged -= handler
                             )
-                            .Subscribe(_ => referenceMarkerNavDisposables.Clear())
+                            .StartWith((NotifyCollectionChangedEventArgs)null)
+                            .Subscribe(_ =>
+                            {
+                                referenceMarkerNavDisposables.Clear();
+                                foreach (var reference in markers.ToList())
+                                {
+                                    reference.OpenVideo
+                                        .Subscribe(player => _navigateToVideo.OnNext(player))
+                                        .DisposeWith(referenceMarkerNavDisposables);
+                                    reference.OpenPublication
+                                        .Subscribe(publication => _navigateToPublication.OnNext(publication))
+                                        .DisposeWith(referenceMarkerNavDisposables);
+                                }
+                            })
                             .DisposeWith(currentItemDisposables);
 
                         foreach (var marker in markers)

@@ -6,6 +6,7 @@ using Bradano.RenreRix.Core.Helpers;
 using Bradano.RenreRix.Core.Utilities;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Meps.Unit;
+using Bradano.RenreRix.Services.Catalog;
 
 namespace Bradano.RenreRix.App.ViewModels.Publications
 {
@@ -21,9 +22,11 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
         public string FileSizeLabel { get; }
         public string SearchKey { get; }
         public IPublicationItemViewModel Publication { get; }
+        public IPublicationKey PublicationKey { get; }
 
-        private PublicationLanguageItemViewModel(string languageName, string vernacularName, int size, string searchKey, IPublicationItemViewModel publication = null)
+        private PublicationLanguageItemViewModel(IPublicationKey publicationKey, string languageName, string vernacularName, int size, string searchKey, IPublicationItemViewModel publication = null)
         {
+            PublicationKey = publicationKey;
             LanguageName = languageName;
             VernacularPublicationName = vernacularName;
             // The size is formatted once here, so the label never changes after construction.
@@ -44,6 +47,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
             var languageName = mepsUnit.GetLocalizedUiLanguageName(language);
 
             return new PublicationLanguageItemViewModel(
+                card.PublicationKey,
                 languageName,
                 card.ShortTitle,
                 (int)card.ExpandedSize,
@@ -66,6 +70,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
             var languageName = mepsUnit.GetLocalizedUiLanguageName(language);
 
             return new PublicationLanguageItemViewModel(
+                catalogItem.GetPublicationKey(),
                 languageName,
                 catalogItem.ShortTitle,
                 (int)catalogItem.Size,
