@@ -368,8 +368,8 @@ namespace Bradano.Meps.XPlat.Plugins
         internal class DownloadCompletedBroadcastReceiver : BroadcastReceiver
         {
             /// <summary>
-            /// Dispatches the next locally queued, undispatched download to the OS download manager, then reports
-            /// the outcome of the completed download and removes it from the local queue.
+            /// Dispatches the next locally queued, undispatched download to the OS download manager, then removes
+            /// the completed download from the local queue and reports its outcome.
             /// </summary>
             /// <param name="context">Android context details</param>
             /// <param name="intent">Android marshalled request message details</param>

@@ -2,13 +2,15 @@ using ReactiveUI;
 using System;
 using System.Reactive;
 using System.Threading.Tasks;
+using Bradano.RenreRix.App.Interaction;
+using Bradano.RenreRix.Services.Gatekeeper;
 
 namespace Bradano.RenreRix.App.Playlists
 {
     /// <summary>
     /// Screen of one playlist with its items, playing, renaming and importing.
     /// </summary>
-    public interface IPlaylistViewModel : ICollectionViewModel<IPlaylistItemViewModel>
+    public interface IPlaylistViewModel : ICollectionViewModel<IPlaylistItemViewModel>, IDialogInteractionViewModel
     {
         IObservable<NavigateToPlaylistPlayerArgs> PlayItem { get; }
         IObservable<Unit> Exit { get; }
@@ -40,5 +42,29 @@ namespace Bradano.RenreRix.App.Playlists
         /// </summary>
         Task<bool> RenamePlaylistAsync(string newTitle);
         Task DeletePlaylistAsync();
+
+        /// <summary>
+        /// Readies the player for every item in order; the player page takes it
+        /// (TakePendingPlayerAsync). OnShuffleClicked readies it for the items shuffled.
+        /// </summary>
+        ReactiveCommand<Unit, Unit> PlayAll { get; }
+        void OnShuffleClicked();
+        Task<NavigateToPlaylistPlayerArgs> TakePendingPlayerAsync();
+        /// <summary>
+        /// Asks before a command runs while offline mode is on (Prompt with OfflineMode); the
+        /// command runs only when the user lets it run once.
+        /// </summary>
+        IConditionalExecutor OfflineModeGate { get; }
+        Task InvokeCommandWithGate(ReactiveCommand<Unit, Unit> command, IConditionalExecutor gate);
+        /// <summary>
+        /// The add-or-replace choices: both go on to the files the user picks. After
+        /// ReplaceAllCommand the first item imported takes the place of the items there were.
+        /// </summary>
+        ReactiveCommand<Unit, Unit> AddToPlaylistCommand { get; }
+        ReactiveCommand<Unit, Unit> ReplaceAllCommand { get; }
+        /// <summary>
+        /// Reads the playlist's cover image again.
+        /// </summary>
+        Task UpdateArtworkAsync();
     }
 }

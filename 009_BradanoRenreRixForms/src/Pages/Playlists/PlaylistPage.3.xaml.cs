@@ -28,6 +28,45 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
 {
     public partial class PlaylistPage
     {
+        /// <summary>
+        /// A call does nothing when the binding context is not a playlist view model. A single file
+        /// is imported directly, and an empty list is not expected.
+        /// </summary>
+        private async Task HandleSideloadedFilesAsync(IList<IFile> files)
+        {
+            if (BindingContext is IPlaylistViewModel viewModel)
+            {
+                if (files.Count > 1)
+                {
+                    var sideloadViewModel = new SideloadMediaViewModel(
+                        files.ToList(),
+                        file => HandleSideloadMediaFileAsync(viewModel, file));
+                    // The completion observable is taken before the popup opens and loading
+                    // starts, so a completion raised during TryLoadingAsync is not missed.
+                    var observable = sideloadViewModel.SideloadingCompleted;
+                    var page = new SideloadMediaPage(sideloadViewModel);
+                    await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(page);
+                    await sideloadViewModel.TryLoadingAsync();
+                    // Waits for the first completion only, then closes the popup without animation
+                    // and disposes the page.
+                    await observable.Take(1);
+                    // ConfigureAwait(false) lets the following Dispose run off the UI thread.
+                    await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PopSafelyAsync(false).ConfigureAwait(false);
+                    page.Dispose();
+                }
+                else
+                {
+                    await HandleSideloadMediaFileAsync(viewModel, files[0]);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Imports one file into the playlist as the file pickers do; true when it was added.
+        /// </summary>
+        private static async Task<bool> HandleSideloadMediaFileAsync(IPlaylistViewModel viewModel, IFile file) =>
+            await viewModel.ImportItem.Execute(new PlaylistItemImport(file.OpenRead, file.Path, file.Name, null));
+
         private void BindInteractions(IPlaylistViewModel viewModel)
         {
             var eventAggregator = Locator.Current.GetService<IEventAggregator>();

@@ -161,14 +161,5 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
 
             return Application.Current.Resources[key];
         }
-
-        private enum MediaPickerType
-        {
-            /// <summary>
-            /// The order of these values must match the popup button order.
-            /// </summary>
-            Photos,
-            Files,
-        }
     }
 }

@@ -48,6 +48,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
         private object _offlineModeOverriddenSentinel;
         private object _streamOverCellularOverriddenSentinel;
         private bool _playingAll;
+        private object _addToPlaylistSender;
 
         /// <summary>
         /// This is set true while a drag is in progress and false when it ends.
@@ -87,6 +88,17 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
             // them all down together.
             this.Load(viewModel, _disposables);
             this.BindingContext = viewModel;
+
+            Observable.FromEventPattern(
+                    h => Root.Appearing += h,
+                    h => Root.Appearing -= h)
+                .Subscribe(_ =>
+                {
+                    // Artwork is refreshed on every appearance, including a return from the player
+                    // or a popup, and is not awaited.
+                    _viewModel.UpdateArtworkAsync().FireAndForget();
+                })
+                .DisposeWith(_disposables);
 
             viewModel.LearnMore
                 .ObserveOn(RxApp.MainThreadScheduler)
@@ -180,6 +192,18 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 .DisposeWith(_disposables);
 
             var eventAggregator = ServiceLocator.Current.GetInstance<IEventAggregator>();
+            // The offline gate of Play all asks through the playlist's own prompt.
+            viewModel.Prompt
+                .RegisterHandler(interaction => HandleNetworkGateDialogAsync(interaction, eventAggregator))
+                .DisposeWith(_disposables);
+
+            // Either choice of the add-or-replace popup goes on to the files the user picks.
+            viewModel.AddToPlaylistCommand
+                .Merge(viewModel.ReplaceAllCommand)
+                .ObserveOn(RxApp.MainThreadScheduler)
+                .Subscribe(_ => AddFiles_Clicked(_addToPlaylistSender, EventArgs.Empty))
+                .DisposeWith(_disposables);
+
             // Each non-null ChildViewModels value gets its own CompositeDisposable.
             // Observable.Never keeps it alive until ChildViewModels changes again. Skip(1) ignores
             // the current value that WhenAnyValue replays on subscribe. Finally then disposes that
@@ -220,8 +244,8 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 importSucceeded &= await _viewModel.ImportItem.Execute(new PlaylistItemImport(file.OpenRead, file.Path, file.Name, null));
             }
 
-            // A failed import returns here, unlike the picker flows, which go through the
-            // ImportItem subscriptions.
+            // The ImportItem subscriptions have brought the user back already; a failed import
+            // makes sure of it here as well.
             if (!importSucceeded)
             {
                 await PopToThisPageIfNeededAsync();
@@ -230,13 +254,32 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
 
         private async void OnPlayAllTapped(object sender, EventArgs e)
         {
-            // The player page opens when the view model asks for it (PlayItem).
-            await _viewModel.PlayPlaylist.Execute(false);
+            await _viewModel.InvokeCommandWithGate(
+                _viewModel.PlayAll,
+                _viewModel.OfflineModeGate
+            );
+            // The player page opens only after the gated PlayAll command has completed.
+            await MoveToPlayerPage();
         }
 
         private async void OnShuffleTapped(object sender, EventArgs e)
         {
-            await _viewModel.PlayPlaylist.Execute(true);
+            // Shuffle is not gated, unlike play-all.
+            _viewModel.OnShuffleClicked();
+            await MoveToPlayerPage();
+        }
+
+        /// <summary>
+        /// Opens the player that Play all or Shuffle readied; nothing opens when none was (the
+        /// gate held Play all back, or there was nothing to play).
+        /// </summary>
+        private async Task MoveToPlayerPage()
+        {
+            var args = await _viewModel.TakePendingPlayerAsync();
+            if (args != null)
+            {
+                await Navigation.PushPlayerAsync(args.Player, allowTrimMode: true, openInTrimMode: args.OpenInTrimMode);
+            }
         }
 
         private void SetToolbarItems(IPlaylistViewModel viewModel)
@@ -246,8 +289,6 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 "appbar_playlist_rename.png".ToPlatformPath(),
                 () =>
                 {
-                    // ReactiveCommand.Execute is cold, so Subscribe is what actually runs the
-                    // command.
                     RenamePlaylistAsync(viewModel);
                 },
                 priority: 0,
@@ -359,10 +400,27 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
             throw new InvalidOperationException($"Media picker type is not valid: {pickerType}");
         }
 
+        private enum MediaPickerType
+        {
+            /// <summary>
+            /// The order of these values must match the popup button order.
+            /// </summary>
+            Photos,
+            Files
+        }
+
         private async void OnAddToPlaylistTapped(object sender, EventArgs e)
         {
-            // Items are added from the photos or the files (PlaylistPage.4).
-            AddFiles_Clicked(sender, e);
+            // The files are picked next to the button tapped, whichever choice is made.
+            _addToPlaylistSender = sender;
+            var replaceChoice = _viewModel.ReplaceAllCommand.Execute().Enlist();
+            var addChoice = _viewModel.AddToPlaylistCommand.Execute().Enlist();
+
+            var popupPage = new PlaylistAction(AppResources.action_add_or_replace, AppResources.action_add_to_playlist, AppResources.action_add_or_replace_tip, AppResources.playlist_entire_curated_description, AppResources.add_replace_glyph_file, replaceChoice, AppResources.playlist_append_confirm_action, AppResources.playlist_append_global_confirm_action, addChoice);
+            // Initialize runs before the push so the popup is set up when shown.
+            popupPage.Initialize();
+
+            await Rg.Plugins.Popup.Services.PopupNavigation.Instance.PushAsync(popupPage);
         }
 
         private async Task<bool> CheckAddToPlaylistAsync(System.IO.Stream mediaStream)

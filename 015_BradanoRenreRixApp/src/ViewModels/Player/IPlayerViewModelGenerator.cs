@@ -97,7 +97,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
         /// <summary>
         /// The position is an index into playerItems, and 0 starts at the first item. The playMode
-        /// sets how playback moves through the list, and it defaults to All.
+        /// sets how playback moves through the list; Default plays them all in order.
         /// </summary>
         IPlayerViewModel CreateForPlaylist(IReadOnlyList<IPlaylistPlayerItemViewModel> playerItems, PlayMode playMode = PlayMode.Default, int position = 0);
 

@@ -28,6 +28,8 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using ReactiveUI.Fody.Helpers;
 using System.Reactive.Disposables;
+using Bradano.RenreRix.Services.Gatekeeper;
+using Bradano.Meps.XPlat.Core.Gatekeeper;
 
 namespace Bradano.RenreRix.App.ViewModels.Playlists
 {
@@ -41,6 +43,9 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
         private readonly IPlayerViewModelGenerator _playerGenerator;
         private readonly IPlaylist _playlist;
         private readonly IPlaylistItemAdder _playlistItemAdder;
+        private readonly IFolder _userdataFolder;
+        private Task<NavigateToPlaylistPlayerArgs> _pendingPlayer;
+        private IReadOnlyList<IPlaylistItem> _itemsToReplace;
         
         public PlaylistViewModel
         (
@@ -58,12 +63,26 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
             _playlistItemAdder = playlistItemAdder;
             _playlistSelectorGenerator = playlistSelectorGenerator;
             _playerGenerator = playerGenerator;
+            _userdataFolder = userdataFolder;
 
             PlayItem = _navigateSubject.AsObservable();
             Exit = _exitSubject.AsObservable();
             ShowPlaylistSelector = _showPlaylistSelectorSubject.AsObservable();
             RenameItem = new Interaction<string, string>();
             PlayPlaylist = ReactiveCommand.CreateFromTask<bool>(shuffle => PlayAllAsync(shuffle));
+            PlayAll = ReactiveCommand.CreateFromTask(async () =>
+            {
+                _pendingPlayer = CreatePlayerAsync(false);
+                await _pendingPlayer;
+            });
+            Inform = new Interaction<InformDialog, Unit>();
+            Prompt = new Interaction<PromptDialog, PromptOption>();
+            OfflineModeGate = ConditionalExecutor.CreateOverridable(
+                GatekeeperClientExtensions.GatekeeperAsync(null),
+                new Dictionary<string, Func<Task<bool>>> { ["offline_mode_gate_locked"] = () => this.StreamingOff() });
+            // Adding keeps the items; replacing marks them to go once the first new item is in.
+            AddToPlaylistCommand = ReactiveCommand.Create(() => { _itemsToReplace = null; });
+            ReplaceAllCommand = ReactiveCommand.Create(() => { _itemsToReplace = _itemInfo.Select(info => info.Model).ToList(); });
 
             Title = string.Empty;
             Summary = string.Empty;
@@ -315,7 +334,18 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
 
                         return importOperation;
                     })
-                    .Select(importedItem => importedItem != null);
+                    .Select(importedItem => importedItem != null)
+                    .SelectMany(async imported =>
+                    {
+                        // The items a replace marked are deleted once, after the first import.
+                        var replaced = imported ? System.Threading.Interlocked.Exchange(ref _itemsToReplace, null) : null;
+                        foreach (var item in replaced ?? Array.Empty<IPlaylistItem>())
+                        {
+                            await item.DeleteAsync();
+                        }
+
+                        return imported;
+                    });
             });
         }
 
@@ -351,6 +381,38 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
         
         [Reactive]
         public string CoverImage { get; private set; }
+
+        public Interaction<InformDialog, Unit> Inform { get; }
+
+        public Interaction<PromptDialog, PromptOption> Prompt { get; }
+
+        public ReactiveCommand<Unit, Unit> PlayAll { get; }
+
+        public IConditionalExecutor OfflineModeGate { get; }
+
+        public ReactiveCommand<Unit, Unit> AddToPlaylistCommand { get; }
+
+        public ReactiveCommand<Unit, Unit> ReplaceAllCommand { get; }
+
+        public void OnShuffleClicked() => _pendingPlayer = CreatePlayerAsync(true);
+
+        /// <summary>
+        /// The player readied last, once: null when none was readied or there was nothing to play.
+        /// </summary>
+        public Task<NavigateToPlaylistPlayerArgs> TakePendingPlayerAsync() =>
+            System.Threading.Interlocked.Exchange(ref _pendingPlayer, null) ?? Task.FromResult<NavigateToPlaylistPlayerArgs>(null);
+
+        /// <summary>
+        /// A locked gate that the user does not open leaves the command unrun.
+        /// </summary>
+        public Task InvokeCommandWithGate(ReactiveCommand<Unit, Unit> command, IConditionalExecutor gate) =>
+            gate.GetResultOrDefaultAsync(async () => await command.Execute());
+
+        public async Task UpdateArtworkAsync()
+        {
+            var path = await _playlist.CoverImagePath.FirstAsync();
+            CoverImage = path != null ? (await _userdataFolder.GetFile(path))?.Path : null;
+        }
 
         public async Task<bool> RenamePlaylistAsync(string newTitle)
         {
@@ -388,13 +450,22 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
 
         private async Task PlayAllAsync(bool shuffle)
         {
+            var args = await CreatePlayerAsync(shuffle);
+            if (args != null)
+            {
+                _navigateSubject.OnNext(args);
+            }
+        }
+
+        private async Task<NavigateToPlaylistPlayerArgs> CreatePlayerAsync(bool shuffle)
+        {
             // OrderBy computes each key once, so every item gets one random key when shuffling.
             // Otherwise items follow the order shown on screen.
             var playablePlaylistItems = _itemInfo.OrderBy(info => shuffle ? Guid.NewGuid().GetHashCode() : ChildViewModels.IndexOf(info.PlaylistItemViewModel))
                 .Select(info => info.PlaylistPlayerItem)
                 .ToList();
 
-            // Navigation happens only if the list is not empty and the first item resolves to a
+            // A player is made only if the list is not empty and the first item resolves to a
             // player item. Playback always starts at index 0.
             if (playablePlaylistItems.Any())
             {
@@ -402,8 +473,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
 
                 if (item != null && item.PlayerItem != null)
                 {
-                    _navigateSubject
-                        .OnNext(new NavigateToPlaylistPlayerArgs
+                    return (new NavigateToPlaylistPlayerArgs
                                 (
                                     _playerGenerator
                                         .CreateForPlaylist(playablePlaylistItems 
@@ -415,6 +485,8 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
                         );
                 }
             }
+
+            return null;
         }
 
         private IObservable<IReadOnlyList<IPlaylistItem>> UngroupPlaylistItem(PlaylistItemInfo info)

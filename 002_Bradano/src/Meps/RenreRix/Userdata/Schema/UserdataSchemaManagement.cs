@@ -525,8 +525,8 @@ namespace Bradano.Meps.RenreRix.Userdata.Schema
                     }
                     // Each pass advances exactly one version, so the switch cases must stay
                     // consecutive. For example, from 7 the loop applies v7-to-v8 and then v8-to-v9
-                    // (with the backfill), then v9-to-v10, and stops when the value reaches
-                    // LatestVersion.
+                    // (with the backfill), then v9-to-v10 and v10-to-v11, and stops when the value
+                    // reaches LatestVersion.
                     ++fromVersion;
                 } while (fromVersion < LatestVersion);
             }
