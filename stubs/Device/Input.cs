@@ -269,8 +269,7 @@ namespace DeviceStandIn
         /// gestures read it there); false when the element has no Android view.
         /// </summary>
         private static bool Touch(VisualElement element, TimeSpan hold) =>
-            typeof(Xamarin.Forms.Forms).Assembly.GetType("Xamarin.Forms.Platform.Android.Platform")?.GetMethod("SendTouch")
-                ?.Invoke(null, new object[] { element, hold }) is true;
+            Xamarin.Forms.Platform.Android.Platform.SendTouch(element, hold);
 
         private static string Type(List<Element> shown, string rest)
         {

@@ -177,25 +177,35 @@ namespace DeviceStandIn
 
         /// <summary>
         /// A collection's header, its items (each group's header and footer around its items when it
-        /// is grouped), or its empty view, and its footer: the views its renderer makes from the
-        /// templates, made once for each item and parented to the collection.
+        /// is grouped), or its empty view, and its footer: the views of its items and group headers
+        /// that the platform made, the others made here from their templates once and parented to
+        /// the collection.
         /// </summary>
         private static List<Element> Items(ItemsView items)
         {
             var made = Made.TryGetValue(items, out var before) ? before : new Dictionary<(object, DataTemplate), View>();
             var kept = new Dictionary<(object, DataTemplate), View>();
             var shown = new List<Element>();
-            void Add(object item, DataTemplate template, bool isItem)
+            void AddMade(object item, bool isItem)
             {
-                if (item is View view)
+                var content = ((IElementController)items).LogicalChildren.OfType<View>().FirstOrDefault(child => child.BindingContext == item);
+                if (content != null)
                 {
-                    shown.Add(view);
-                    return;
-                }
+                    if (isItem)
+                    {
+                        ItemViews.AddOrUpdate(content, items);
+                    }
 
+                    shown.Add(content);
+                }
+            }
+
+            void Add(object item, DataTemplate template)
+            {
                 template = template is DataTemplateSelector selector ? selector.SelectTemplate(item, items) : template;
-                if (item == null || (template == null && !isItem && !(item is string)))
+                if (item is View view || item == null || (template == null && !(item is string)))
                 {
+                    shown.Add(item as View);
                     return;
                 }
 
@@ -204,10 +214,6 @@ namespace DeviceStandIn
                     content = template?.CreateContent() as View ?? new Label { Text = item.ToString() };
                     content.BindingContext = item;
                     content.Parent = items;
-                    if (isItem)
-                    {
-                        ItemViews.AddOrUpdate(content, items);
-                    }
                 }
 
                 kept[(item, template)] = content;
@@ -215,32 +221,32 @@ namespace DeviceStandIn
             }
 
             var structured = items as StructuredItemsView;
-            Add(structured?.Header, structured?.HeaderTemplate, false);
+            Add(structured?.Header, structured?.HeaderTemplate);
             var source = items.ItemsSource?.Cast<object>().ToList() ?? new List<object>();
             foreach (var entry in source)
             {
                 if (items is GroupableItemsView { IsGrouped: true } grouped)
                 {
-                    Add(entry, grouped.GroupHeaderTemplate, false);
+                    AddMade(entry, false);
                     foreach (var item in entry as IEnumerable ?? Array.Empty<object>())
                     {
-                        Add(item, items.ItemTemplate, true);
+                        AddMade(item, true);
                     }
 
-                    Add(entry, grouped.GroupFooterTemplate, false);
+                    Add(entry, grouped.GroupFooterTemplate);
                 }
                 else
                 {
-                    Add(entry, items.ItemTemplate, true);
+                    AddMade(entry, true);
                 }
             }
 
             if (source.Count == 0)
             {
-                Add(items.EmptyView, items.EmptyViewTemplate, false);
+                Add(items.EmptyView, items.EmptyViewTemplate);
             }
 
-            Add(structured?.Footer, structured?.FooterTemplate, false);
+            Add(structured?.Footer, structured?.FooterTemplate);
             Made.AddOrUpdate(items, kept);
             return shown;
         }
