@@ -195,15 +195,18 @@ namespace DeviceStandIn
                     return;
                 }
 
-                if (!made.TryGetValue((item, template), out var content))
+                // The platform's view for the item, where its renderer made one; else one made here.
+                var content = isItem ? ((IElementController)items).LogicalChildren.OfType<View>().FirstOrDefault(v => v.BindingContext == item) : null;
+                if (content == null && !made.TryGetValue((item, template), out content))
                 {
                     content = template?.CreateContent() as View ?? new Label { Text = item.ToString() };
                     content.BindingContext = item;
                     content.Parent = items;
-                    if (isItem)
-                    {
-                        ItemViews.AddOrUpdate(content, items);
-                    }
+                }
+
+                if (isItem)
+                {
+                    ItemViews.AddOrUpdate(content, items);
                 }
 
                 kept[(item, template)] = content;

@@ -192,9 +192,9 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// The view of each item of the items view (each group's header and items when grouped), made
-        /// from its template with the item as binding context and a logical child of the view, as the
-        /// Android CollectionView renderer makes them; stacked at the view's width.
+        /// The view of each item of the items view (each group's items when grouped), made from its
+        /// template with the item as binding context and a logical child of the view, as the Android
+        /// CollectionView renderer makes them; stacked at the view's width.
         /// </summary>
         private void MakeItems(ItemsView items)
         {
@@ -211,7 +211,6 @@ namespace Xamarin.Forms.Platform.Android
                 if (grouped != null)
                 {
                     Watch(item);
-                    wanted.Add((item, grouped.GroupHeaderTemplate));
                     wanted.AddRange((item as IEnumerable ?? Array.Empty<object>()).Cast<object>().Select(child => (child, items.ItemTemplate)));
                 }
                 else

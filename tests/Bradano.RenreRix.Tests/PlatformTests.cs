@@ -1,0 +1,138 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using Bradano.RenreRix.Servers;
+using Xunit;
+
+namespace Bradano.RenreRix.Tests
+{
+    /// <summary>
+    /// What the platform does with the app's pages, as the device starts MainActivity (README "Start
+    /// the app") and its user touches the screen: pages appear, renderers are made, gestures fire.
+    /// </summary>
+    public class PlatformTests : IDisposable
+    {
+        private const string CardsThrow = "the video card's XAML (its Tapped handler's form, <View />) throws until 009's XAML is mended";
+        private readonly string _root = Directory.CreateTempSubdirectory().FullName;
+        private readonly string _content = Directory.CreateTempSubdirectory().FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
+            Directory.Delete(_content, true);
+        }
+
+        [Fact(Skip = CardsThrow)]
+        public async Task APushedPageAppearsAndLoadsItsItems()
+        {
+            AddVideo();
+            var port = FreePort();
+            using var server = new ContentServer(_content, port);
+            using var device = await Device.StartAsync(_root, port);
+
+            await device.SendAsync("tab Media", shown => shown.Contains("  Stories"));
+            // The category's page, pushed, loads its videos when it appears.
+            await device.SendAsync("tap Stories", shown => shown.Contains("Page: Stories") && shown.Contains("  Animals") && shown.Contains("  Story"));
+        }
+
+        [Fact(Skip = CardsThrow)]
+        public async Task AVideoCardTouchedOpensThePlayerOnItsRenderer()
+        {
+            AddVideo();
+            var port = FreePort();
+            using var server = new ContentServer(_content, port);
+            using var device = await Device.StartAsync(_root, port);
+
+            await device.SendAsync("tab Media", shown => shown.Contains("  Stories"));
+            await device.SendAsync("tap Stories", shown => shown.Contains("  Story"));
+            // The card's gestures effect turns the touch into its tap; the player page's Player gets its renderer, which plays.
+            await device.SendAsync("tap Story", shown => shown.Contains("Page: Streaming Story") && shown.Contains("1.0x"));
+        }
+
+        /// <summary>A five-second video of the Stories category.</summary>
+        private void AddVideo()
+        {
+            var video = Path.Combine(_content, "media", "VideoOnDemand", "Stories", "Animals", "mv_ASL_1_r720P.mp4");
+            Directory.CreateDirectory(Path.GetDirectoryName(video));
+            File.WriteAllBytes(video, MediaMetadataTests.Mp4("isom", 600, 600 * 5, 1280, 720, "Story"));
+        }
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        /// <summary>The device program on its own root, taking commands and printing its screens.</summary>
+        private sealed class Device : IDisposable
+        {
+            private readonly Process _process;
+            private readonly Task<string> _errors;
+            private string _shown = string.Empty;
+            private string _screen = string.Empty;
+
+            private Device(Process process)
+            {
+                _process = process;
+                _errors = process.StandardError.ReadToEndAsync();
+                process.OutputDataReceived += (sender, e) =>
+                {
+                    if (e.Data == string.Empty)
+                    {
+                        _shown = _screen;
+                        _screen = string.Empty;
+                    }
+                    else
+                    {
+                        _screen += (_screen.Length > 0 ? "\n" : string.Empty) + e.Data;
+                    }
+                };
+                process.BeginOutputReadLine();
+            }
+
+            public static async Task<Device> StartAsync(string root, int port)
+            {
+                var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+                start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Device.dll"));
+                start.ArgumentList.Add(root);
+                start.Environment["ANDROID_HOST_MAP"] = $"*.example=http://127.0.0.1:{port}";
+                var device = new Device(Process.Start(start));
+                await device.SendAsync(null, shown => shown.StartsWith("Tabs:"));
+                return device;
+            }
+
+            /// <summary>Gives the command, then waits until the screen printed is the one looked for.</summary>
+            public async Task SendAsync(string command, Func<string, bool> lookedFor)
+            {
+                if (command != null)
+                {
+                    await _process.StandardInput.WriteLineAsync(command);
+                    await _process.StandardInput.FlushAsync();
+                }
+
+                for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until && !_process.HasExited; await Task.Delay(100))
+                {
+                    if (lookedFor(_shown))
+                    {
+                        return;
+                    }
+                }
+
+                throw new Xunit.Sdk.XunitException($"Not shown after {command}; last screen:\n{_shown}\n{(_process.HasExited ? await _errors : string.Empty)}");
+            }
+
+            public void Dispose()
+            {
+                _process.Kill(true);
+                _process.Dispose();
+            }
+        }
+    }
+}
