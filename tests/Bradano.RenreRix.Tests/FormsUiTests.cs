@@ -45,7 +45,7 @@ namespace Bradano.RenreRix.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
-        private static readonly Lazy<Task<TabbedPageDroid>> Started = new Lazy<Task<TabbedPageDroid>>(async () =>
+        internal static readonly Lazy<Task<TabbedPageDroid>> Started = new Lazy<Task<TabbedPageDroid>>(async () =>
         {
             XamarinForms.Init(Android.App.Application.Context, null);
             AppServices.Start();

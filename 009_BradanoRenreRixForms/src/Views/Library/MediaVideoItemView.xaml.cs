@@ -34,7 +34,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
             InitializeComponent();
         }
 
-        async void OnTapped(object sender, EventArgs e)
+        async void OnTapped(object sender, object e)
         {
             if (BindingContext is IMediaCardViewModel viewModel)
             {

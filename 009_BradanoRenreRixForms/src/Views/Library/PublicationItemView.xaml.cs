@@ -30,7 +30,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
             set { SetValue(ShowLanguageNameAndFileSizeProperty, value); }
         }
 
-        async void OnTapped(object sender, EventArgs e)
+        async void OnTapped(object sender, object e)
         {
             if (BindingContext is IPublicationCardViewModel viewModel)
             {

@@ -32,7 +32,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
 			InitializeComponent();
         }
 
-        private async void OnTapped(object sender, EventArgs e)
+        private async void OnTapped(object sender, object e)
         {
             if (BindingContext is IMediaItemViewModel viewModel)
             {
@@ -47,7 +47,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
             }
         }
 
-        private async void OnLongPressedOrRightClicked(object sender, EventArgs e)
+        private async void OnLongPressedOrRightClicked(object sender, object e)
         {
             if (BindingContext is IMediaItemViewModel viewModel)
             {

@@ -75,7 +75,7 @@ namespace Bradano.RenreRix.Forms.Views.Player
         }
 
         /// <summary>
-        /// Runs alongside GoToMarkerCommand on the same tap, so a tap both toggles selection and
+        /// Runs alongside GoToMarker on the same tap, so a tap both toggles selection and
         /// jumps to the marker.
         /// </summary>
         void OnMarkerTapped(object sender, EventArgs e)

@@ -13,7 +13,7 @@ namespace Bradano.RenreRix.Forms.Views.Player
         }
 
         /// <summary>
-        /// The same tap also runs GoToMarkerCommand through the recognizer, so this handler only
+        /// The same tap also runs GoToMarker through the recognizer, so this handler only
         /// toggles selection.
         /// </summary>
         void OnMarkerTapped(object sender, EventArgs e)
