@@ -16,6 +16,8 @@ using static Bradano.RenreRix.App.Strings.AppResources;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Bradano.RenreRix.App.Home;
+using Bradano.RenreRix.App.ViewModels.Navigation;
+using Bradano.RenreRix.App.ViewModels.Settings;
 using Library = Bradano.RenreRix.App.Library;
 using System.Reactive.Linq;
 using ReactiveUI;
@@ -50,6 +52,13 @@ namespace Bradano.RenreRix.Forms.Pages.Home
 					this.Navigation.PushAsync(new SettingsPage());
 				});
 				this.ToolbarItems.Add(settingsItem);
+
+				// A request for Settings (a prompt's Settings choice) opens the same page; the tab
+				// bar shows the Home tab for it.
+				CommonServiceLocator.ServiceLocator.Current.GetInstance<Prism.Events.IEventAggregator>()
+					.GetEvent<NavigationRequestEvent<Type>>()
+					.Subscribe(_ => this.Navigation.PushAsync(new SettingsPage()), Prism.Events.ThreadOption.UIThread, true,
+						type => type == typeof(ISettingsViewModel));
 			}
 		}
 
@@ -140,6 +149,13 @@ namespace Bradano.RenreRix.Forms.Pages.Home
 					ShareHelper.Show(shareViewModel, this);
 				})
 				.DisposeWith(this._disposables);
+
+			// An online link opens outside the app, as Xamarin.Forms opens links.
+			if (viewModel.Online != null)
+				viewModel.Online.WebLinkNavigationRequested
+					.ObserveOn(RxApp.MainThreadScheduler)
+					.Subscribe(uri => Device.OpenUri(uri))
+					.DisposeWith(this._disposables);
 
 			// Select with an async lambda only starts each task; failures in loading children or
 			// showing the popup are not observed by this subscription.
