@@ -76,7 +76,7 @@ namespace Bradano.RenreRix.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
         private static readonly string _content = Directory.CreateTempSubdirectory().FullName;
-        private static readonly Lazy<Uri> Server = new Lazy<Uri>(() =>
+        internal static readonly Lazy<Uri> Server = new Lazy<Uri>(() =>
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -534,7 +534,7 @@ namespace Bradano.RenreRix.Tests
         /// the catalog changed; one made by an earlier test may take that update first, so the catalog is brought
         /// up to date before a root is made. A language installed before is read as it is until updated.
         /// </summary>
-        private static Task MediaCatalogUpdatedAsync(int language = 420)
+        internal static Task MediaCatalogUpdatedAsync(int language = 420)
             => AppServices.Get<IRenviniaMediator>().UpdateLanguage(AppServices.Get<IMepsUnit>().GetLanguage(language)).ToTask();
 
         private static async Task<IPlaylistSelectorViewModel> AddToPlaylistAsync(IMediaItemViewModel video)
@@ -546,7 +546,7 @@ namespace Bradano.RenreRix.Tests
             return await selector.WaitAsync(Wait);
         }
 
-        private static async Task Until(Func<bool> condition)
+        internal static async Task Until(Func<bool> condition)
         {
             var deadline = DateTime.UtcNow + Wait;
             while (!condition())
@@ -556,7 +556,7 @@ namespace Bradano.RenreRix.Tests
             }
         }
 
-        private void AddVideo(string relative, string title, int seconds, uint height = 720)
+        internal static void AddVideo(string relative, string title, int seconds, uint height = 720)
         {
             var path = Path.Combine(_content, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(path));

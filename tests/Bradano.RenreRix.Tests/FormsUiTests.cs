@@ -45,23 +45,24 @@ namespace Bradano.RenreRix.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
-        private static readonly Lazy<Task<TabbedPageDroid>> Started = new Lazy<Task<TabbedPageDroid>>(async () =>
+        internal static readonly Lazy<Task<TabbedPageDroid>> Started = new Lazy<Task<TabbedPageDroid>>(async () =>
         {
             XamarinForms.Init(Android.App.Application.Context, null);
             AppServices.Start();
             AppDependencies.Resolver.RegisterConstant<IPopupService>(new PopupService());
             AppDependencies.Resolver.RegisterConstant<IDialogPresenter>(new DialogPresenter());
             AppDependencies.Resolver.RegisterConstant<IShare>(new XamarinEssentialsShare());
+            AppDependencies.Resolver.RegisterConstant<IDevice>(new Bradano.RenreRix.Droid.DeviceAndroid(new Android.App.Activity()));
             await OnMainThread(() => Application.Current = new Bradano.RenreRix.Forms.App());
             return (TabbedPageDroid)await Until(() => Application.Current.MainPage as TabbedPageDroid);
         });
 
-        private static Task<T> OnMainThread<T>(Func<T> func) => Device.InvokeOnMainThreadAsync(func);
+        internal static Task<T> OnMainThread<T>(Func<T> func) => Device.InvokeOnMainThreadAsync(func);
 
-        private static Task OnMainThread(Action action) => Device.InvokeOnMainThreadAsync(action);
+        internal static Task OnMainThread(Action action) => Device.InvokeOnMainThreadAsync(action);
 
         /// <summary>The value read on the main thread, once it is there.</summary>
-        private static async Task<T> Until<T>(Func<T> read) where T : class
+        internal static async Task<T> Until<T>(Func<T> read) where T : class
         {
             var start = DateTime.UtcNow;
             while (DateTime.UtcNow - start < Wait)
@@ -78,7 +79,7 @@ namespace Bradano.RenreRix.Tests
             throw new TimeoutException("Not shown in time.");
         }
 
-        private static IEnumerable<Element> Descendants(Element element) =>
+        internal static IEnumerable<Element> Descendants(Element element) =>
             ((IElementController)element).LogicalChildren.SelectMany(child => Descendants(child).Prepend(child));
 
         private static Button ButtonOf(Page page, string text) =>

@@ -352,7 +352,8 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 					{
 						using (var fileStream = await sideloadCandidate.OpenRead().ConfigureAwait(false))
 						{
-							fileMetadata = await MediaFiles.GetVideoFileMetadataAsync(fileStream, sideloadCandidate.Name).ConfigureAwait(false);
+							fileMetadata = await MediaFiles.GetVideoFileMetadataAsync(fileStream, sideloadCandidate.Name).ConfigureAwait(false)
+							?? throw new InvalidDataException("Not a video: " + sideloadCandidate.Name);
 						}
 					}
 					catch (Exception e)
@@ -414,7 +415,8 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 					{
 						using (var fileStream = await sideloadCandidate.OpenRead().ConfigureAwait(false))
 						{
-							fileMetadata = await MediaFiles.GetVideoFileMetadataAsync(fileStream, sideloadCandidate.Name).ConfigureAwait(false);
+							fileMetadata = await MediaFiles.GetVideoFileMetadataAsync(fileStream, sideloadCandidate.Name).ConfigureAwait(false)
+							?? throw new InvalidDataException("Not a video: " + sideloadCandidate.Name);
 						}
 					}
 					catch
@@ -516,7 +518,8 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 				{
 					using (var fileStream = await sideloadCandidate.OpenRead().ConfigureAwait(false))
 					{
-						fileMetadata = await MediaFiles.GetVideoFileMetadataAsync(fileStream, sideloadCandidate.Name).ConfigureAwait(false);
+						fileMetadata = await MediaFiles.GetVideoFileMetadataAsync(fileStream, sideloadCandidate.Name).ConfigureAwait(false)
+						?? throw new InvalidDataException("Not a video: " + sideloadCandidate.Name);
 					}
 				}
 				catch
