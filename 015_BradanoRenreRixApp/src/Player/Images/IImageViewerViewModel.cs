@@ -4,6 +4,9 @@ using Bradano.RenreRix.App.Playlists;
 
 namespace Bradano.RenreRix.App.Player.Images
 {
+    /// <summary>
+    /// AddToPlaylistCommand yields the selector used to pick the target playlist.
+    /// </summary>
     public interface IImageViewerViewModel
     {
         string Title { get; }
