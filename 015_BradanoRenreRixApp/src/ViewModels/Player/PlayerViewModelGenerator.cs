@@ -126,7 +126,9 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
         public async Task<IPlayerViewModel> FromRemoteMultimediaReference(Multimedia multimedia, IDialogInteractionViewModel interactions)
         {
-            var remoteMediaFiles = await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(multimedia, interactions, CreateStreamOverCellularGuard(interactions));
+            var provider = _serviceLocator.GetInstance<IConditionalExecutorProvider>();
+            var streamSettingsOptionGuard = provider.CreateStreamSettingsOptionGuard(interactions).Guard;
+            var remoteMediaFiles = await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(multimedia, interactions, streamSettingsOptionGuard);
 
             if (remoteMediaFiles == null || !remoteMediaFiles.Any())
             {
@@ -253,8 +255,10 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
         public async Task<IPlayerViewModel> FromRemoteExtract(IPublication sourcePublication, Extract extract, IDialogInteractionViewModel interactions)
         {
+            var provider = _serviceLocator.GetInstance<IConditionalExecutorProvider>();
+
             var multimedia = sourcePublication.GetExtractMultimedia(extract);
-            var remoteMediaFiles = multimedia == null ? null : await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(multimedia, interactions, CreateStreamOverCellularGuard(interactions));
+            var remoteMediaFiles = multimedia == null ? null : await _serviceLocator.GetInstance<IPubMediaLibraryQueries>().Query(multimedia, interactions, provider.CreateStreamSettingsOptionGuard(interactions).Guard);
 
             if (remoteMediaFiles == null || !remoteMediaFiles.Any())
             {
