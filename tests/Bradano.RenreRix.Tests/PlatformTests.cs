@@ -1,11 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using Bradano.RenreRix.Servers;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Bradano.RenreRix.Tests
@@ -16,7 +18,6 @@ namespace Bradano.RenreRix.Tests
     /// </summary>
     public class PlatformTests : IDisposable
     {
-        private const string CardsThrow = "the video card's XAML (its Tapped handler's form, <View />) throws until 009's XAML is mended";
         private readonly string _root = Directory.CreateTempSubdirectory().FullName;
         private readonly string _content = Directory.CreateTempSubdirectory().FullName;
 
@@ -26,7 +27,7 @@ namespace Bradano.RenreRix.Tests
             Directory.Delete(_content, true);
         }
 
-        [Fact(Skip = CardsThrow)]
+        [Fact]
         public async Task APushedPageAppearsAndLoadsItsItems()
         {
             AddVideo();
@@ -39,8 +40,8 @@ namespace Bradano.RenreRix.Tests
             await device.SendAsync("tap Stories", shown => shown.Contains("Page: Stories") && shown.Contains("  Animals") && shown.Contains("  Story"));
         }
 
-        [Fact(Skip = CardsThrow)]
-        public async Task AVideoCardTouchedOpensThePlayerOnItsRenderer()
+        [Fact]
+        public async Task APlayerOpenedPlaysOnItsRenderer()
         {
             AddVideo();
             var port = FreePort();
@@ -49,8 +50,35 @@ namespace Bradano.RenreRix.Tests
 
             await device.SendAsync("tab Media", shown => shown.Contains("  Stories"));
             await device.SendAsync("tap Stories", shown => shown.Contains("  Story"));
-            // The card's gestures effect turns the touch into its tap; the player page's Player gets its renderer, which plays.
+            // The player page's Player gets its exported renderer, whose native player tells the page of the source it plays.
             await device.SendAsync("tap Story", shown => shown.Contains("Page: Streaming Story") && shown.Contains("1.0x"));
+        }
+
+        [Fact]
+        public async Task ADownloadedPublicationTouchedOpensIt()
+        {
+            var bible = MepsLayerTests.MakeJwpub("nwt", 1, "Bible", new DateTimeOffset(2024, 3, 1, 0, 0, 0, TimeSpan.Zero),
+                "INSERT INTO Document VALUES (1, 1001061019, 420, 1, 'Psalms', NULL, NULL, NULL); INSERT INTO BibleBook VALUES (19, 1);");
+            using (var zip = ZipFile.Open(bible, ZipArchiveMode.Update))
+            {
+                // A sign-language Bible, in the app's content language.
+                JObject manifest;
+                using (var reader = new StreamReader(zip.GetEntry("manifest.json").Open()))
+                {
+                    manifest = JObject.Parse(reader.ReadToEnd());
+                }
+
+                manifest["publication"]["language"] = 420;
+                zip.GetEntry("manifest.json").Delete();
+                using var writer = new StreamWriter(zip.CreateEntry("manifest.json").Open());
+                writer.Write(manifest.ToString());
+            }
+
+            using var device = await Device.StartAsync(_root, 0, "--share", bible);
+            await device.SendAsync("tab Publications", shown => shown.Contains("  Downloaded"));
+            await device.SendAsync("tap Downloaded", shown => shown.Contains("Page: Downloaded") && shown.Contains("  Title nwt"));
+            // The card's gestures effect turns the touch on its view into the card's tap, which opens the Bible.
+            await device.SendAsync("tap Title nwt", shown => shown.StartsWith("Tabs: Home | [Bible]") && shown.Contains("  Psalms"));
         }
 
         /// <summary>A five-second video of the Stories category.</summary>
@@ -97,11 +125,14 @@ namespace Bradano.RenreRix.Tests
                 process.BeginOutputReadLine();
             }
 
-            public static async Task<Device> StartAsync(string root, int port)
+            public static async Task<Device> StartAsync(string root, int port, params string[] args)
             {
                 var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Device.dll"));
-                start.ArgumentList.Add(root);
+                foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "Device.dll"), root }.Concat(args))
+                {
+                    start.ArgumentList.Add(arg);
+                }
+
                 start.Environment["ANDROID_HOST_MAP"] = $"*.example=http://127.0.0.1:{port}";
                 var device = new Device(Process.Start(start));
                 await device.SendAsync(null, shown => shown.StartsWith("Tabs:"));
