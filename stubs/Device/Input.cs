@@ -151,7 +151,9 @@ namespace DeviceStandIn
                 n = count;
             }
 
-            var hit = Screen.Shown(shown).Where(s => Same(s.Text, text)).Select(s => s.Element).Skip(n - 1).FirstOrDefault();
+            // An image button shows its file name in brackets.
+            var hit = Screen.Shown(shown).Where(s => Same(s.Text, text) || (s.Element is ImageButton && Same(s.Text, "[" + text + "]")))
+                .Select(s => s.Element).Skip(n - 1).FirstOrDefault();
             if (hit == null)
             {
                 return n == 1 ? $"(nothing on the screen shows {text})" : $"(no {n}. {text} on the screen)";
