@@ -45,9 +45,10 @@ namespace Bradano.RenreRix.Tests
 {
     /// <summary>
     /// Every compiled page and view of the app (its XAML types) made as the app makes it, on the
-    /// view models the app gives it, with its item templates and control templates realised.
+    /// view models the app gives it, with its item templates and control templates realised. Run
+    /// with the other tests of the started App, apart from the tests that share the content host.
     /// </summary>
-    [Collection("Network")]
+    [Collection(nameof(FormsUiTests))]
     public class XamlLoadTests : IDisposable
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
@@ -110,6 +111,18 @@ namespace Bradano.RenreRix.Tests
                 }
 
                 Realise(await Device.InvokeOnMainThreadAsync(() => (object)tabs), new HashSet<object>());
+
+                // A coaching tip shown meanwhile (the first list of a publication type) is realised, then tapped away.
+                for (var tip = await TipAsync(); tip != null; tip = await TipAsync())
+                {
+                    await Device.InvokeOnMainThreadAsync(() =>
+                    {
+                        Realise(tip, new HashSet<object>());
+                        foreach (var tap in Descendants(tip).OfType<View>().SelectMany(view => view.GestureRecognizers).OfType<TapGestureRecognizer>())
+                            tap.Command?.Execute(null);
+                    });
+                    await Task.Delay(100);
+                }
             }
             finally
             {
@@ -118,6 +131,12 @@ namespace Bradano.RenreRix.Tests
 
             Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
         }
+
+        private static IEnumerable<Element> Descendants(Element element) =>
+            ((IElementController)element).LogicalChildren.SelectMany(child => Enumerable.Prepend(Descendants(child), child));
+
+        private static Task<Page> TipAsync() => Device.InvokeOnMainThreadAsync(() =>
+            Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.LastOrDefault(page => page is Forms.Pages.Coaching.CoachingTipLottiePage));
 
         /// <summary>
         /// The XAML types of the app assembly: the pages, views and popups XamlG made, and App itself.
