@@ -64,6 +64,7 @@ namespace Bradano.RenreRix.App
             // from the list; RaiseAndSetIfChanged stops the loop once both agree. A child not in
             // the list gives IndexOf -1, which clears the selection.
             this.ObservableForProperty(q => q.SelectedChild)
+                .Where(_ => HasLoaded)
                 .Select(async e =>
                 {
                     // Selections made before loading, such as the one set inside
@@ -78,6 +79,7 @@ namespace Bradano.RenreRix.App
             // Any position outside 0..Count-1 clears the selection and disables both navigation
             // directions.
             this.ObservableForProperty(q => q.CurrentPosition)
+                .Where(_ => HasLoaded)
                 .Subscribe(_ =>
                 {
                     if (_currentPosition >= 0 && _currentPosition < _childViewModels.Count)
@@ -108,6 +110,8 @@ namespace Bradano.RenreRix.App
                     // selected.
                     CanSelectNext = _childViewModels.Count > 1;
                     OnChildrenLoaded(_childViewModels);
+                    // A child selected while loading takes its place in the loaded list.
+                    CurrentPosition = _childViewModels.IndexOf(_selectedChild);
                 })
                 .DisposeWith(Disposables);
         }

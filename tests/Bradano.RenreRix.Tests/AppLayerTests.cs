@@ -76,7 +76,7 @@ namespace Bradano.RenreRix.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
         private static readonly string _content = Directory.CreateTempSubdirectory().FullName;
-        private static readonly Lazy<Uri> Server = new Lazy<Uri>(() =>
+        internal static readonly Lazy<Uri> Server = new Lazy<Uri>(() =>
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -497,7 +497,7 @@ namespace Bradano.RenreRix.Tests
             Assert.Null(await new FinderLinkHandler().TryHandleFinderLink(new Uri("https://www.publisher.example/other")));
         }
 
-        private static async Task InstallAsync(string jwpub, PublicationKey key)
+        internal static async Task InstallAsync(string jwpub, PublicationKey key)
         {
             var library = AppServices.Get<ILibraryInstallationService>();
             var installed = library.InstallationStatusUpdates
@@ -556,7 +556,7 @@ namespace Bradano.RenreRix.Tests
             }
         }
 
-        private void AddVideo(string relative, string title, int seconds, uint height = 720)
+        internal static void AddVideo(string relative, string title, int seconds, uint height = 720)
         {
             var path = Path.Combine(_content, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
@@ -566,7 +566,7 @@ namespace Bradano.RenreRix.Tests
         /// <summary>
         /// A publication file of the content folder in the given language, made as MepsLayerTests makes one.
         /// </summary>
-        private string AddJwpub(string symbol, int language, int type, int issue, string inserts)
+        internal static string AddJwpub(string symbol, int language, int type, int issue, string inserts)
         {
             var name = $"{symbol}_{(language == 0 ? "E" : "ASL")}{(issue > 0 ? "_" + issue / 100 : "")}";
             var work = Directory.CreateTempSubdirectory().FullName;

@@ -45,7 +45,7 @@ namespace Bradano.RenreRix.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
-        private static readonly Lazy<Task<TabbedPageDroid>> Started = new Lazy<Task<TabbedPageDroid>>(async () =>
+        internal static readonly Lazy<Task<TabbedPageDroid>> Started = new Lazy<Task<TabbedPageDroid>>(async () =>
         {
             XamarinForms.Init(Android.App.Application.Context, null);
             AppServices.Start();
@@ -56,12 +56,12 @@ namespace Bradano.RenreRix.Tests
             return (TabbedPageDroid)await Until(() => Application.Current.MainPage as TabbedPageDroid);
         });
 
-        private static Task<T> OnMainThread<T>(Func<T> func) => Device.InvokeOnMainThreadAsync(func);
+        internal static Task<T> OnMainThread<T>(Func<T> func) => Device.InvokeOnMainThreadAsync(func);
 
-        private static Task OnMainThread(Action action) => Device.InvokeOnMainThreadAsync(action);
+        internal static Task OnMainThread(Action action) => Device.InvokeOnMainThreadAsync(action);
 
         /// <summary>The value read on the main thread, once it is there.</summary>
-        private static async Task<T> Until<T>(Func<T> read) where T : class
+        internal static async Task<T> Until<T>(Func<T> read) where T : class
         {
             var start = DateTime.UtcNow;
             while (DateTime.UtcNow - start < Wait)
@@ -78,7 +78,7 @@ namespace Bradano.RenreRix.Tests
             throw new TimeoutException("Not shown in time.");
         }
 
-        private static IEnumerable<Element> Descendants(Element element) =>
+        internal static IEnumerable<Element> Descendants(Element element) =>
             ((IElementController)element).LogicalChildren.SelectMany(child => Descendants(child).Prepend(child));
 
         private static Button ButtonOf(Page page, string text) =>
