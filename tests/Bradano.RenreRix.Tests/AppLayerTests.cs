@@ -510,7 +510,7 @@ namespace Bradano.RenreRix.Tests
         /// <summary>
         /// A video of a media category, downloaded at 240p through its item as the media pages do.
         /// </summary>
-        private async Task<IMediaItemViewModel> DownloadAsync(string category, string title)
+        internal static async Task<IMediaItemViewModel> DownloadAsync(string category, string title)
         {
             await MediaCatalogUpdatedAsync();
             var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreateMediaRoot();
@@ -534,10 +534,10 @@ namespace Bradano.RenreRix.Tests
         /// the catalog changed; one made by an earlier test may take that update first, so the catalog is brought
         /// up to date before a root is made. A language installed before is read as it is until updated.
         /// </summary>
-        private static Task MediaCatalogUpdatedAsync(int language = 420)
+        internal static Task MediaCatalogUpdatedAsync(int language = 420)
             => AppServices.Get<IRenviniaMediator>().UpdateLanguage(AppServices.Get<IMepsUnit>().GetLanguage(language)).ToTask();
 
-        private static async Task<IPlaylistSelectorViewModel> AddToPlaylistAsync(IMediaItemViewModel video)
+        internal static async Task<IPlaylistSelectorViewModel> AddToPlaylistAsync(IMediaItemViewModel video)
         {
             var more = video.ShowMoreMenuRequested.FirstAsync().ToTask();
             var selector = video.SelectPlaylistRequested.FirstAsync().ToTask();
@@ -546,7 +546,7 @@ namespace Bradano.RenreRix.Tests
             return await selector.WaitAsync(Wait);
         }
 
-        private static async Task Until(Func<bool> condition)
+        internal static async Task Until(Func<bool> condition)
         {
             var deadline = DateTime.UtcNow + Wait;
             while (!condition())

@@ -52,6 +52,7 @@ namespace Bradano.RenreRix.Tests
             AppDependencies.Resolver.RegisterConstant<IPopupService>(new PopupService());
             AppDependencies.Resolver.RegisterConstant<IDialogPresenter>(new DialogPresenter());
             AppDependencies.Resolver.RegisterConstant<IShare>(new XamarinEssentialsShare());
+            AppDependencies.Resolver.RegisterConstant<IDevice>(new Bradano.RenreRix.Droid.DeviceAndroid(new Android.App.Activity()));
             await OnMainThread(() => Application.Current = new Bradano.RenreRix.Forms.App());
             return (TabbedPageDroid)await Until(() => Application.Current.MainPage as TabbedPageDroid);
         });
