@@ -14,6 +14,7 @@ using Bradano.Meps.MepsUnit;
 using Bradano.Meps.XPlat.Media.Metadata;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SQLite;
 
 namespace Bradano.RenreRix.Servers
 {
@@ -225,19 +226,64 @@ namespace Bradano.RenreRix.Servers
             return Reply.Json(config);
         }
 
+        private sealed class ShownRow
+        {
+            public string KeySymbol { get; set; }
+            public int MepsLanguageIndex { get; set; }
+            public int IssueTagNumber { get; set; }
+            public int Track { get; set; }
+            public int MepsDocumentId { get; set; }
+        }
+
+        /// <summary>
+        /// The document each publication video shows, as the content folder's publications say (a Multimedia row
+        /// with its key symbol, language, issue and track, and the first document it is attached to).
+        /// </summary>
+        private Dictionary<(string Symbol, string Language, int Issue, int Track), int> DocumentsShown()
+        {
+            var shown = new Dictionary<(string, string, int, int), int>();
+            var folder = Path.Combine(_contentFolder, "publications");
+            foreach (var path in Directory.Exists(folder) ? Directory.EnumerateFiles(folder, "*.jwpub").OrderBy(path => path, StringComparer.Ordinal) : Enumerable.Empty<string>())
+            {
+                var package = Jwpub.GetExtractor().CreateExtractionPackageAsync(() => Task.FromResult<Stream>(File.OpenRead(path))).GetAwaiter().GetResult();
+                var extracted = Directory.CreateTempSubdirectory();
+                try
+                {
+                    var publication = package.ExtractToAsync(extracted).GetAwaiter().GetResult();
+                    using var db = new SQLiteConnection(Path.Combine(publication.FullName, package.Manifest.Publication.Filename), SQLiteOpenFlags.ReadOnly);
+                    foreach (var row in db.Query<ShownRow>("SELECT m.KeySymbol, COALESCE(m.MepsLanguageIndex, ?) AS MepsLanguageIndex, m.IssueTagNumber, m.Track, d.MepsDocumentId " +
+                        "FROM Multimedia m JOIN DocumentMultimedia dm ON dm.MultimediaId = m.MultimediaId JOIN Document d ON d.DocumentId = dm.DocumentId " +
+                        "WHERE m.KeySymbol IS NOT NULL AND m.Track IS NOT NULL ORDER BY dm.DocumentId", package.Manifest.Publication.Language))
+                    {
+                        var language = _unit.Languages.FirstOrDefault(l => (int)l.Id == row.MepsLanguageIndex)?.Symbol;
+                        shown.TryAdd((row.KeySymbol.ToLowerInvariant(), language, row.IssueTagNumber, row.Track), row.MepsDocumentId);
+                    }
+                }
+                finally
+                {
+                    extracted.Delete(true);
+                }
+            }
+            return shown;
+        }
+
         /// <summary>
         /// GETPUBMEDIALINKS: the publication and media files matching every parameter asked (pub, langwritten,
         /// issue, track, booknum (0: any book), docid, edition, fileformat), by language and then format; 404 when none.
+        /// A file's docid is the one its name gives, else the document the publications show it in.
         /// </summary>
         internal Reply PubMediaLinks(NameValueCollection query, string origin)
         {
             bool Asked(string name, Func<string, bool> matches) => query[name] == null || matches(query[name]);
+            var shown = new Lazy<Dictionary<(string Symbol, string Language, int Issue, int Track), int>>(DocumentsShown);
+            int DocId(MediaFile f) => f.Info.IsDocIdBased || f.Info.PubSymbol == null || f.Info.TrackNum == null ? f.Info.MepsDocumentId
+                : shown.Value.GetValueOrDefault((f.Info.PubSymbol.ToLowerInvariant(), f.Info.LangCode, f.Info.IssueTagNumber, f.Info.TrackNum.Value), f.Info.MepsDocumentId);
             var language = query["langwritten"];
             var found = Files(Path.Combine(_contentFolder, "publications")).Concat(Files(_mediaFolder)).Where(f => !f.Info.IsImage
                 && string.Equals(f.Info.LangCode ?? f.Info.LangGroup, language, StringComparison.OrdinalIgnoreCase)
                 && Asked("fileformat", formats => formats.Split(',').Contains(f.Info.FileFormat))
                 && Asked("pub", symbol => string.Equals(symbol, f.Info.PubSymbol, StringComparison.OrdinalIgnoreCase))
-                && Asked("docid", id => id == f.Info.MepsDocumentId.ToString())
+                && Asked("docid", id => id == DocId(f).ToString())
                 && Asked("issue", issue => issue == f.Info.IssueTagNumber.ToString())
                 && Asked("track", track => track == f.Info.TrackNum?.ToString())
                 && Asked("booknum", book => book == "0" ? f.Info.BibleBookNum > 0 : book == f.Info.BibleBookNum.ToString())
@@ -255,7 +301,7 @@ namespace Bradano.RenreRix.Servers
                     return new JObject
                     {
                         ["title"] = description.Title, ["pub"] = f.Info.PubSymbol ?? string.Empty, ["track"] = f.Info.TrackNum ?? 0, ["booknum"] = f.Info.BibleBookNum,
-                        ["docid"] = f.Info.MepsDocumentId, ["mimetype"] = ContentServer.MimeType(f.Path), ["filesize"] = new FileInfo(f.Path).Length,
+                        ["docid"] = DocId(f), ["mimetype"] = ContentServer.MimeType(f.Path), ["filesize"] = new FileInfo(f.Path).Length,
                         ["duration"] = description.Duration, ["frameWidth"] = description.Width, ["frameHeight"] = description.Height,
                         ["label"] = f.Info.Resolution > 0 ? $"{f.Info.Resolution}p" : string.Empty, ["hasTrack"] = f.Info.TrackNum.HasValue, ["markers"] = null,
                         ["file"] = new JObject

@@ -253,7 +253,8 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
 
             // Shares the current Bible, or nothing while there is none.
             ShareLink = ReactiveCommand.CreateFromTask(async () =>
-                await publicationCollection.GetPublicationCardAsync(_bibleService.CurrentBiblePubKey) is IPublicationCard card
+                _bibleService.CurrentBiblePubKey is IPublicationKey bibleKey
+                && await publicationCollection.GetPublicationCardAsync(bibleKey) is IPublicationCard card
                     ? shareGenerator.CreateSharePublicationLink(card.ShortTitle, card.PublicationKey)
                     : null);
 
