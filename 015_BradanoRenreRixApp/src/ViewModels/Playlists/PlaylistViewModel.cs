@@ -77,9 +77,6 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
             });
             Inform = new Interaction<InformDialog, Unit>();
             Prompt = new Interaction<PromptDialog, PromptOption>();
-            OfflineModeGate = ConditionalExecutor.CreateOverridable(
-                GatekeeperClientExtensions.GatekeeperAsync(null),
-                new Dictionary<string, Func<Task<bool>>> { ["offline_mode_gate_locked"] = () => this.StreamingOff() });
             // Adding keeps the items; replacing marks them to go once the first new item is in.
             AddToPlaylistCommand = ReactiveCommand.Create(() => { _itemsToReplace = null; });
             ReplaceAllCommand = ReactiveCommand.Create(() => { _itemsToReplace = _itemInfo.Select(info => info.Model).ToList(); });
@@ -388,7 +385,13 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
 
         public ReactiveCommand<Unit, Unit> PlayAll { get; }
 
-        public IConditionalExecutor OfflineModeGate { get; }
+        /// <summary>
+        /// A gate offers its prompt once, so each read makes a new one.
+        /// </summary>
+        public IConditionalExecutor OfflineModeGate =>
+            ConditionalExecutor.CreateOverridable(
+                GatekeeperClientExtensions.GatekeeperAsync(null),
+                new Dictionary<string, Func<Task<bool>>> { ["offline_mode_gate_locked"] = () => this.StreamingOff() });
 
         public ReactiveCommand<Unit, Unit> AddToPlaylistCommand { get; }
 
