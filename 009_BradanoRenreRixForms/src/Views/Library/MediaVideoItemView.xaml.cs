@@ -34,7 +34,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
             InitializeComponent();
         }
 
-        async void OnTapped(object sender, EventArgs e)
+        async void OnTapped(object sender, object e)
         {
             if (BindingContext is IMediaCardViewModel viewModel)
             {
@@ -166,7 +166,8 @@ namespace Bradano.RenreRix.Forms.Views.Library
                         // This runs after the error prompt closes; the import did not succeed.
                         interaction.SetOutput(MediaImportResult.Cancelled);
                     }
-                })
+                }),
+                viewModel.MediaImport.Inform.RegisterHandler(interaction => PromptHandlers.HandleInformAsync(interaction, viewModel.Title))
             );
         }
     }

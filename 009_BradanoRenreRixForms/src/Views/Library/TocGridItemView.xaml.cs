@@ -32,7 +32,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
 			InitializeComponent();
         }
 
-        private async void OnTapped(object sender, EventArgs e)
+        private async void OnTapped(object sender, object e)
         {
             if (BindingContext is IMediaItemViewModel viewModel)
             {
@@ -47,7 +47,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
             }
         }
 
-        private async void OnLongPressedOrRightClicked(object sender, EventArgs e)
+        private async void OnLongPressedOrRightClicked(object sender, object e)
         {
             if (BindingContext is IMediaItemViewModel viewModel)
             {
@@ -158,7 +158,8 @@ namespace Bradano.RenreRix.Forms.Views.Library
 		                    interaction.SetOutput(RenreRix.App.Library.MediaImportResult.Success);
 		                    break;
                     }
-                })
+                }),
+                viewModel.MediaImport.Inform.RegisterHandler(interaction => PromptHandlers.HandleInformAsync(interaction, viewModel.Title))
             );
         }
     }
