@@ -16,10 +16,18 @@ using Xunit;
 namespace Bradano.RenreRix.Tests
 {
     /// <summary>
+    /// Offline mode is the app's one setting: these tests turn it on, so they run alone.
+    /// </summary>
+    [CollectionDefinition(nameof(RestoredCodeTests), DisableParallelization = true)]
+    public class RestoredCodeTestsCollection
+    {
+    }
+
+    /// <summary>
     /// The playlist screen's jobs that came back with the first commit's page code: Play all behind
     /// the offline gate, and the add-or-replace choice of Add to playlist.
     /// </summary>
-    [Collection("Network")]
+    [Collection(nameof(RestoredCodeTests))]
     public class RestoredCodeTests : IGatekeeperClient
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
