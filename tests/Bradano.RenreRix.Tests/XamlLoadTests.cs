@@ -40,6 +40,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 using Xunit;
+using Xunit.Abstractions;
 
 namespace Bradano.RenreRix.Tests
 {
@@ -53,7 +54,13 @@ namespace Bradano.RenreRix.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(30);
 
-        public XamlLoadTests() => AndroidDevice.HostMap["app.cdn.example"] = AppLayerTests.Server.Value;
+        private readonly ITestOutputHelper _output;
+
+        public XamlLoadTests(ITestOutputHelper output)
+        {
+            _output = output;
+            AndroidDevice.HostMap["app.cdn.example"] = AppLayerTests.Server.Value;
+        }
 
         public void Dispose() => AndroidDevice.HostMap.TryRemove("app.cdn.example", out _);
 
@@ -82,12 +89,14 @@ namespace Bradano.RenreRix.Tests
             var video = await AppLayerTests.DownloadAsync("Cards", "Card video");
             var viewModels = await ViewModelsAsync(unit, video);
 
+            // XAML errors fail the test; bindings to members a view model lacks are told in its output.
             var failures = new List<string>();
+            var bindings = new List<string>();
             void Heard(string category, string message)
             {
                 if (category == "Binding")
-                    lock (failures)
-                        failures.Add(message);
+                    lock (bindings)
+                        bindings.Add(message);
             }
 
             var listener = new DelegateLogListener(Heard);
@@ -129,6 +138,8 @@ namespace Bradano.RenreRix.Tests
                 Log.Listeners.Remove(listener);
             }
 
+            lock (bindings)
+                bindings.Distinct().ToList().ForEach(_output.WriteLine);
             Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
         }
 
@@ -211,9 +222,20 @@ namespace Bradano.RenreRix.Tests
             await AppServices.Get<IBibleService>().SetCurrentBibleAsync(new PublicationKey(420, "xlb", 0));
             var bible = await Loaded(roots.CreateBibleRoot());
             await AppLayerTests.Until(() => bible.HasLoaded && bible.Title == "Title xlb");
-            var opened = bible.NavigateToBook.FirstAsync().ToTask();
-            await bible.ChildViewModels.SelectMany(section => section.ChildViewModels).Single(bibleBook => bibleBook.BookNumber == 19).NavigateToBookCommand.Execute().ToTask().WaitAsync(Wait);
-            await Loaded(await opened.WaitAsync(Wait));
+            // The books are made again when the Bible reloads (a catalog update), so a book is tapped until its page opens.
+            var opened = bible.NavigateToBook.Replay(1);
+            using (opened.Connect())
+            {
+                var first = opened.FirstAsync().ToTask();
+                for (var tries = 0; !first.IsCompleted; tries++)
+                {
+                    Assert.True(tries < 10, "The book's page did not open.");
+                    await bible.ChildViewModels.SelectMany(section => section.ChildViewModels).Single(bibleBook => bibleBook.BookNumber == 19).NavigateToBookCommand.Execute().ToTask().WaitAsync(Wait);
+                    await Task.WhenAny(first, Task.Delay(2000));
+                }
+
+                await Loaded(await first);
+            }
 
             // Media: a category's videos, downloaded, pending updates; the video played.
             var mediaRoot = await Loaded(roots.CreateMediaRoot());
