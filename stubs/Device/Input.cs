@@ -151,7 +151,9 @@ namespace DeviceStandIn
                 n = count;
             }
 
-            var hit = Screen.Shown(shown).Where(s => Same(s.Text, text)).Select(s => s.Element).Skip(n - 1).FirstOrDefault();
+            // An image button shows its file name in brackets.
+            var hit = Screen.Shown(shown).Where(s => Same(s.Text, text) || (s.Element is ImageButton && Same(s.Text, "[" + text + "]")))
+                .Select(s => s.Element).Skip(n - 1).FirstOrDefault();
             if (hit == null)
             {
                 return n == 1 ? $"(nothing on the screen shows {text})" : $"(no {n}. {text} on the screen)";
@@ -269,8 +271,7 @@ namespace DeviceStandIn
         /// gestures read it there); false when the element has no Android view.
         /// </summary>
         private static bool Touch(VisualElement element, TimeSpan hold) =>
-            typeof(Xamarin.Forms.Forms).Assembly.GetType("Xamarin.Forms.Platform.Android.Platform")?.GetMethod("SendTouch")
-                ?.Invoke(null, new object[] { element, hold }) is true;
+            Xamarin.Forms.Platform.Android.Platform.SendTouch(element, hold);
 
         private static string Type(List<Element> shown, string rest)
         {

@@ -534,7 +534,7 @@ namespace Bradano.RenreRix.Tests
         /// the catalog changed; one made by an earlier test may take that update first, so the catalog is brought
         /// up to date before a root is made. A language installed before is read as it is until updated.
         /// </summary>
-        private static Task MediaCatalogUpdatedAsync(int language = 420)
+        internal static Task MediaCatalogUpdatedAsync(int language = 420)
             => AppServices.Get<IRenviniaMediator>().UpdateLanguage(AppServices.Get<IMepsUnit>().GetLanguage(language)).ToTask();
 
         internal static async Task<IPlaylistSelectorViewModel> AddToPlaylistAsync(IMediaItemViewModel video)
