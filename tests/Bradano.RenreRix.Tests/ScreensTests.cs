@@ -8,6 +8,8 @@ using Bradano.RenreRix.App.Home;
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Library;
 using Bradano.RenreRix.App.Media;
+using Bradano.RenreRix.App.Player;
+using Bradano.RenreRix.App.Publications.Toc;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Library;
 using Bradano.RenreRix.App.ViewModels.Home;
@@ -40,7 +42,14 @@ namespace Bradano.RenreRix.Tests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(60);
 
-        public ScreensTests() => AndroidDevice.HostMap["app.cdn.example"] = AppLayerTests.Server.Value;
+        public ScreensTests()
+        {
+            AndroidDevice.HostMap["app.cdn.example"] = AppLayerTests.Server.Value;
+            // The platform's device, which the player page reads, on an activity showing a view as the app's does.
+            var activity = new Activity();
+            activity.SetContentView(new Android.Views.View(activity));
+            AppDependencies.Resolver.RegisterConstant<IDevice>(new DeviceAndroid(activity));
+        }
 
         public void Dispose() => AndroidDevice.HostMap.TryRemove("app.cdn.example", out _);
 
@@ -55,6 +64,28 @@ namespace Bradano.RenreRix.Tests
                 Assert.True(DateTime.UtcNow < deadline, "timed out");
                 await Task.Delay(100);
             }
+        }
+
+        /// <summary>
+        /// The player page once pushed; a coaching tip shown before the first stream is tapped away.
+        /// </summary>
+        private static async Task<PlayerPage> PlayerShownAsync(NavigationPage tab)
+        {
+            var deadline = DateTime.UtcNow + Wait;
+            PlayerPage player;
+            while ((player = await OnMainThread(() => tab.CurrentPage as PlayerPage)) == null)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out");
+                await OnMainThread(() =>
+                {
+                    var tip = Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.LastOrDefault(page => page is Forms.Pages.Coaching.CoachingTipLottiePage);
+                    foreach (var tap in tip == null ? Enumerable.Empty<TapGestureRecognizer>() : Descendants(tip).OfType<View>().SelectMany(view => view.GestureRecognizers).OfType<TapGestureRecognizer>())
+                        tap.Command?.Execute(null);
+                });
+                await Task.Delay(100);
+            }
+
+            return player;
         }
 
         [Fact]
@@ -83,7 +114,7 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
-        public async Task ABooksContentsListTheItemsOfItsSection()
+        public async Task ABooksContentsListItsSectionsItemsAndAnItemOpensItsVideo()
         {
             var tabs = await Started.Value;
             AppLayerTests.AddJwpub("sbk", 420, 4, 0,
@@ -112,6 +143,13 @@ namespace Bradano.RenreRix.Tests
             await OnMainThread(() => homeTab.PushAsync(page, false));
             TocGridItemView Item() => Descendants(page).OfType<TocGridItemView>().FirstOrDefault(view => (view.BindingContext as IMediaItemViewModel)?.Title == "Lesson 1");
             await Until(Item);
+            await UntilTrue(() => Shows(page, "Lesson 1"));
+
+            // Touching the item opens its video.
+            var touch = await OnMainThread(() => Descendants(page).OfType<Grid>().SelectMany(row => row.GestureRecognizers.OfType<TapGestureRecognizer>())
+                .Single(gesture => gesture.Command != null && (gesture.BindingContext as IDocumentMediaItemViewModel)?.MediaItem.Title == "Lesson 1"));
+            await OnMainThread(() => touch.Command.Execute(null));
+            await PlayerShownAsync(homeTab);
 
             await OnMainThread(() => homeTab.PopToRootAsync(false));
         }
@@ -120,21 +158,16 @@ namespace Bradano.RenreRix.Tests
         public async Task ThePlayerListsItsMarkersAndItsMenuSharesTheItemsLink()
         {
             var tabs = await Started.Value;
-            // The platform's device, on an activity showing a view as the app's does.
-            var activity = new Activity();
-            activity.SetContentView(new Android.Views.View(activity));
-            AppDependencies.Resolver.RegisterConstant<IDevice>(new DeviceAndroid(activity));
             AppLayerTests.AddVideo("media/LatestAudioVideo/spv_ASL_1_r720P.mp4", "Player video", 10);
-            await AppServices.Get<IRenviniaMediator>().UpdateLanguage(AppServices.Get<IMepsUnit>().GetLanguage(420)).ToTask().WaitAsync(Wait);
-            var home = AppServices.Get<IHomeNavigationViewModelGenerator>().CreateHomeViewModel();
-            await UntilTrue(() => Task.FromResult(home.WhatsNew.Media.Any(card => card.MediaItem.Title == "Player video")));
-            var video = home.WhatsNew.Media.Single(card => card.MediaItem.Title == "Player video").MediaItem;
-            var played = video.PlayRequested.FirstAsync().ToTask();
-            await video.Select.Execute().ToTask().WaitAsync(Wait);
-            var viewModel = await played.WaitAsync(Wait);
             var homeTab = await OnMainThread(() => (NavigationPage)tabs.Children[0]);
-            var player = await OnMainThread(() => new PlayerPage(viewModel));
-            await OnMainThread(() => homeTab.PushAsync(player, false));
+            var home = (HomePage)await OnMainThread(() => homeTab.RootPage);
+            await OnMainThread(() => Descendants(home).OfType<RefreshView>().Single().IsRefreshing = true);
+            await UntilTrue(() => Shows(home, "Player video"));
+            var card = await OnMainThread(() => Descendants(home).OfType<MediaItemView>().Select(view => view.BindingContext).OfType<IMediaCardViewModel>()
+                .First(shown => shown.MediaItem.Title == "Player video"));
+            card.MediaItem.Select.Execute().Subscribe();
+            var player = await PlayerShownAsync(homeTab);
+            var viewModel = (IPlayerViewModel)await OnMainThread(() => player.BindingContext);
 
             // The marker list shows the player's markers.
             var markers = await OnMainThread(() => Descendants(player).OfType<MarkerCollectionView>().Single());
