@@ -13,10 +13,12 @@ using Bradano.RenreRix.App;
 using Bradano.RenreRix.App.Home;
 using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Library;
+using Bradano.RenreRix.App.ViewModels;
 using Bradano.RenreRix.App.Player;
 using Bradano.RenreRix.App.Playlists;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Home;
+using Bradano.RenreRix.App.ViewModels.Interaction;
 using Bradano.RenreRix.App.ViewModels.Navigation;
 using Bradano.RenreRix.App.ViewModels.Playlists;
 using Bradano.RenreRix.App.ViewModels.Settings;
@@ -85,9 +87,11 @@ namespace Bradano.RenreRix.Tests
             inOrder.OnPlayerEvent(PlayerEvent.PlaylistNextVideoRequest);
             await AppLayerTests.Until(() => inOrder.CurrentItem?.Title == titles[1]);
 
+            // Shuffled, the end of each item goes on to the next, whatever its end action.
             var shuffled = await PlayAsync(true);
             var first = shuffled.CurrentItem.Title;
-            shuffled.OnPlayerEvent(PlayerEvent.PlaylistNextVideoRequest);
+            shuffled.IsPlaying = true;
+            await shuffled.EndCurrentMedia.Execute().ToTask().WaitAsync(Wait);
             await AppLayerTests.Until(() => shuffled.CurrentItem?.Title is string next && next != first);
             Assert.Equal(titles.OrderBy(title => title), new[] { first, shuffled.CurrentItem.Title }.OrderBy(title => title));
             await playlist.DeletePlaylistAsync().WaitAsync(Wait);
@@ -99,6 +103,9 @@ namespace Bradano.RenreRix.Tests
             AppLayer.Start();
             AppLayerTests.AddVideo("media/VideoOnDemand/Shares/Clips/shv_ASL_1_r240P.mp4", "Shared clip", 3, 240);
             await AppLayerTests.MediaCatalogUpdatedAsync();
+            // The Media tab lists the category once the app's media catalog holds it.
+            var media = (ICollectionViewModel<IListGroup>)AppServices.Get<IRootNavigationViewModelGenerator>().CreateMediaRoot();
+            await AppLayerTests.Until(() => media.ChildViewModels.SelectMany(group => group.OfType<ILaunchItemViewModel>()).Any(item => item.Title == "Shares"));
             // The device copies a shared file into the app's temporary folder; the sideloader deletes that copy.
             var path = Path.Combine(RenviniaFileStorage.TempFolderPath, "shv_ASL_1_r240P.mp4");
             File.WriteAllBytes(path, MediaMetadataTests.Mp4("isom", 600, 600 * 3, 426, 240, "Shared clip"));
@@ -177,17 +184,20 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
-        public async Task ASettingsRequestOpensSettingsOnTheHomeTab()
+        public async Task ASettingsChoiceOfTheStreamingPromptOpensSettingsOnTheHomeTab()
         {
             var tabs = await FormsUiTests.Started.Value;
-            var requests = ServiceLocator.Current.GetInstance<IEventAggregator>().GetEvent<NavigationRequestEvent<Type>>();
-            requests.Publish(typeof(IPlaylistsLaunchViewModel));
+            var home = await FormsUiTests.OnMainThread(() => (NavigationPage)tabs.Children[0]);
+            await await FormsUiTests.OnMainThread(() => home.PopToRootAsync());
+            ServiceLocator.Current.GetInstance<IEventAggregator>().GetEvent<NavigationRequestEvent<Type>>().Publish(typeof(IPlaylistsLaunchViewModel));
             await FormsUiTests.Until(() => tabs.CurrentPage?.Title == "Playlists" ? tabs.CurrentPage : null);
 
-            // What a prompt's Settings choice publishes.
-            requests.Publish(typeof(ISettingsViewModel));
+            // The offline mode prompt of a video's streaming guard, answered Settings.
+            var interactions = new DialogInteractionViewModel();
+            interactions.Prompt.RegisterHandler(prompt => prompt.SetOutput(PromptOption.Settings));
+            Assert.False(await interactions.StreamingOff());
 
-            await FormsUiTests.Until(() => tabs.CurrentPage?.Title == "Home" ? ((NavigationPage)tabs.CurrentPage).CurrentPage as SettingsPage : null);
+            await FormsUiTests.Until(() => tabs.CurrentPage == home ? home.CurrentPage as SettingsPage : null);
         }
     }
 }

@@ -53,12 +53,12 @@ namespace Bradano.RenreRix.Forms.Pages.Home
 				});
 				this.ToolbarItems.Add(settingsItem);
 
-				// A request for Settings (a prompt's Settings choice) opens the same page; the tab
-				// bar shows the Home tab for it.
+				// A request for Settings (a prompt's Settings choice) opens the same page, unless it is
+				// in front already; the tab bar shows the Home tab for it.
 				CommonServiceLocator.ServiceLocator.Current.GetInstance<Prism.Events.IEventAggregator>()
 					.GetEvent<NavigationRequestEvent<Type>>()
 					.Subscribe(_ => this.Navigation.PushAsync(new SettingsPage()), Prism.Events.ThreadOption.UIThread, true,
-						type => type == typeof(ISettingsViewModel));
+						type => type == typeof(ISettingsViewModel) && !(this.Navigation.NavigationStack.LastOrDefault() is SettingsPage));
 			}
 		}
 

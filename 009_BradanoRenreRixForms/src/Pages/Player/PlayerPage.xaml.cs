@@ -285,6 +285,13 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 .Subscribe(_ => ShowPauseButton())
                 .DisposeWith(_disposables);
 
+            // At the end of the media the view model's end action follows (a playlist's next item).
+            Player.PlaybackStateChanged
+                .Where(state => state == PlaybackState.Completed)
+                .SelectMany(_ => viewModel.EndCurrentMedia.Execute())
+                .Subscribe()
+                .DisposeWith(_disposables);
+
             Player.PlaybackRateChanged
                 .Subscribe(rate => { viewModel.OnPlaybackRateChanged(rate); })
                 .DisposeWith(_disposables);

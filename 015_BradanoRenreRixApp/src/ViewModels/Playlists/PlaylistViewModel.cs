@@ -477,7 +477,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
                                 (
                                     _playerGenerator
                                         .CreateForPlaylist(playablePlaylistItems 
-                                                            ,PlayMode.Default 
+                                                            ,shuffle ? PlayMode.Shuffle : PlayMode.Default 
                                                             ,0
                                         ),
                                     false
