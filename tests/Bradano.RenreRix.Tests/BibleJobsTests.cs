@@ -1,11 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using Bradano.Meps.RenreRix.Catalog;
 using Bradano.RenreRix.App.Interaction;
+using Bradano.RenreRix.App.Navigation;
+using Bradano.RenreRix.App.Strings;
+using Bradano.RenreRix.App.ViewModels.Interaction;
 using Bradano.RenreRix.App.Library;
 using Bradano.RenreRix.App.Services.Library;
 using Bradano.RenreRix.App.ViewModels.Navigation;
@@ -50,6 +54,53 @@ namespace Bradano.RenreRix.Tests
 
             await Until(() => bible.Title == "Title nwtf" && bible.ChildViewModels.SelectMany(section => section.ChildViewModels).Any(book => book.BookNumber == 19));
             Assert.Equal(LibraryItemVisualState.Installed, pick.Publication.VisualState);
+        }
+
+        [Fact]
+        public async Task ANewerCopyOfTheCurrentBibleInstallsOnceTheUserAgreesAndReportsItsProgress()
+        {
+            AppLayer.Start();
+            const string inserts = "INSERT INTO Document VALUES (1, 1001061019, 420, 1, 'Psalms', NULL, NULL, NULL); INSERT INTO BibleBook VALUES (19, 1);";
+            var key = new PublicationKey(420, "nwtu", 0);
+            await InstallAsync(AddJwpub("nwtu", 420, 1, 0, inserts), key);
+            var start = new FreshStart();
+            Assert.True(await start.GetInstance<IBibleService>().SetCurrentBibleAsync(key));
+            await Task.Delay(1100);
+            AddJwpub("nwtu", 420, 1, 0, inserts);
+            await (await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync()).Update().ToTask().WaitAsync(Wait);
+            var bible = new RootNavigationViewModelGenerator(start).CreateBibleRoot();
+            Assert.True(await bible.HasPendingUpdate.FirstAsync().ToTask().WaitAsync(Wait));
+
+            bible.Prompt.RegisterHandler(prompt => prompt.SetOutput(PromptOption.Yes));
+            var progress = bible.BibleUpdateProgress.FirstAsync().ToTask();
+            await bible.TryLoadingAsync().WaitAsync(Wait);
+            var update = await progress.WaitAsync(Wait);
+            await Until(() => update.Complete);
+            Assert.False(await bible.HasPendingUpdate.FirstAsync().ToTask().WaitAsync(Wait));
+        }
+
+        [Fact]
+        public async Task ADocumentLinkToALessonOfAnInstalledBookPlaysTheVideoThatItsPublicationNames()
+        {
+            AppLayer.Start();
+            var book = AddJwpub("lfd", 420, 2, 0,
+                "INSERT INTO Document VALUES (1, 1102077001, 420, 13, 'Lesson 1', 'Lesson 1', NULL, NULL), (2, 1102077002, 420, 13, 'Lesson 2', 'Lesson 2', NULL, NULL);" +
+                "INSERT INTO Multimedia (MultimediaId, MajorType, CategoryType, FilePath, Label, KeySymbol, Track, MepsLanguageIndex) VALUES (1, 2, 2, 'lfd_ASL_01.mp4', 'Lesson 1', 'lfd', 1, 420), (2, 2, 2, 'lfd_ASL_02.mp4', 'Lesson 2', 'lfd', 2, 420);" +
+                "INSERT INTO DocumentMultimedia VALUES (1, 1, NULL, NULL), (2, 2, NULL, NULL);");
+            AddVideo("media/Books/lfd_ASL_01_r240P.mp4", "Lesson 1", 3, 240);
+            AddVideo("media/Books/lfd_ASL_02_r240P.mp4", "Lesson 2", 3, 240);
+            await InstallAsync(book, new PublicationKey(420, "lfd", 0));
+            var interactions = new DialogInteractionViewModel();
+            var informed = new List<InformDialog>();
+            interactions.Inform.RegisterHandler(inform => { informed.Add(inform.Input); inform.SetOutput(Unit.Default); });
+            interactions.Prompt.RegisterHandler(prompt => prompt.SetOutput(PromptOption.JustOnce));
+
+            var request = await new FinderLinkHandler().TryHandleFinderLink(new Uri("https://www.publisher.example/finder?wtlocale=ASL&docid=1102077002")).WaitAsync(Wait);
+            var played = request.PlayVideo.FirstAsync().ToTask();
+            Assert.True(await request.Load(interactions).WaitAsync(Wait));
+
+            Assert.Equal(AppResources.label_streaming_media.Replace("{title}", "Lesson 2"), (await played.WaitAsync(Wait)).CurrentItem.Title);
+            Assert.Empty(informed);
         }
 
         /// <summary>

@@ -130,7 +130,8 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
                 })
                 .Select(_ => true);
 
-            // Connectable, hot observable, providing the current bible publication key when it changes.
+            // Connectable, hot observable, providing the current bible publication key when it changes;
+            // it replays the latest key to a later subscriber (the pending update checks).
             var currentBibleKey = Observable
                 .Return(true)
                 .Concat(currentBibleInstalled)
@@ -138,7 +139,7 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
                 .Merge(bibleService.CurrentBibleChangeEvents.Select(e => e.PublicationKey))
                 .Merge(handleBibleOnPendingUpdate)
                 .Where(bibleKey => bibleKey != null)
-                .Publish()
+                .Replay(1)
                 .RefCount()
                 .SubscribeOn(RxApp.MainThreadScheduler)
                 .ObserveOn(RxApp.MainThreadScheduler);
