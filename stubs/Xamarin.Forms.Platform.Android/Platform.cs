@@ -123,6 +123,17 @@ namespace Xamarin.Forms.Platform.Android
             }
 
             var wanted = shown.Select(s => s.Element).ToHashSet();
+            // A collection that left the screen lets its item views go, as its renderer is disposed.
+            foreach (var items in _items.Keys.Where(i => !wanted.Contains(i)).ToList())
+            {
+                foreach (var view in _items[items].Values)
+                {
+                    items.RemoveLogicalChild(view);
+                }
+
+                _items.Remove(items);
+            }
+
             foreach (var element in _renderers.Keys.Where(e => !wanted.Contains(e)).Reverse().ToList())
             {
                 Remove(element);
