@@ -145,7 +145,9 @@ namespace DeviceStandIn
             var text = rest;
             var n = 1;
             var last = rest.LastIndexOf(' ');
-            if (command == "tap" && last > 0 && int.TryParse(rest.Substring(last + 1), out var count) && count > 0)
+            // A last word that is a number counts the matches, unless the whole text is shown ("Part 1").
+            if (command == "tap" && last > 0 && int.TryParse(rest.Substring(last + 1), out var count) && count > 0
+                && !Screen.Shown(shown).Any(s => Same(s.Text, rest)))
             {
                 text = rest.Substring(0, last).Trim();
                 n = count;
