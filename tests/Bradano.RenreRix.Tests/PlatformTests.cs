@@ -16,7 +16,6 @@ namespace Bradano.RenreRix.Tests
     /// </summary>
     public class PlatformTests : IDisposable
     {
-        private const string CardsThrow = "the video card's XAML (its Tapped handler's form, <View />) throws until 009's XAML is mended";
         private readonly string _root = Directory.CreateTempSubdirectory().FullName;
         private readonly string _content = Directory.CreateTempSubdirectory().FullName;
 
@@ -26,7 +25,7 @@ namespace Bradano.RenreRix.Tests
             Directory.Delete(_content, true);
         }
 
-        [Fact(Skip = CardsThrow)]
+        [Fact]
         public async Task APushedPageAppearsAndLoadsItsItems()
         {
             AddVideo();
@@ -39,7 +38,7 @@ namespace Bradano.RenreRix.Tests
             await device.SendAsync("tap Stories", shown => shown.Contains("Page: Stories") && shown.Contains("  Animals") && shown.Contains("  Story"));
         }
 
-        [Fact(Skip = CardsThrow)]
+        [Fact]
         public async Task AVideoCardTouchedOpensThePlayerOnItsRenderer()
         {
             AddVideo();
