@@ -76,17 +76,19 @@ namespace Bradano.RenreRix.Tests
             while ((player = await OnMainThread(() => tab.CurrentPage as PlayerPage)) == null)
             {
                 Assert.True(DateTime.UtcNow < deadline, "timed out");
-                await OnMainThread(() =>
-                {
-                    var tip = Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.LastOrDefault(page => page is Forms.Pages.Coaching.CoachingTipLottiePage);
-                    foreach (var tap in tip == null ? Enumerable.Empty<TapGestureRecognizer>() : Descendants(tip).OfType<View>().SelectMany(view => view.GestureRecognizers).OfType<TapGestureRecognizer>())
-                        tap.Command?.Execute(null);
-                });
+                await TipTappedAwayAsync();
                 await Task.Delay(100);
             }
 
             return player;
         }
+
+        private static Task TipTappedAwayAsync() => OnMainThread(() =>
+        {
+            var tip = Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.LastOrDefault(page => page is Forms.Pages.Coaching.CoachingTipLottiePage);
+            foreach (var tap in tip == null ? Enumerable.Empty<TapGestureRecognizer>() : Descendants(tip).OfType<View>().SelectMany(view => view.GestureRecognizers).OfType<TapGestureRecognizer>())
+                tap.Command?.Execute(null);
+        });
 
         [Fact]
         public async Task HomeShowsTheWeeksWorkbookAndTheNewCardsAndSeeAllOpensTheFullList()
@@ -111,6 +113,11 @@ namespace Bradano.RenreRix.Tests
             var all = await Until(() => homeTab.CurrentPage as ExpandedHomeSectionPage);
             await UntilTrue(async () => await Shows(all, "Title sc1") && await Shows(all, "Screen video"));
             await OnMainThread(() => homeTab.PopToRootAsync(false));
+            await UntilTrue(async () =>
+            {
+                await TipTappedAwayAsync();
+                return await OnMainThread(() => !Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Any());
+            });
         }
 
         [Fact]
@@ -152,6 +159,11 @@ namespace Bradano.RenreRix.Tests
             await PlayerShownAsync(homeTab);
 
             await OnMainThread(() => homeTab.PopToRootAsync(false));
+            await UntilTrue(async () =>
+            {
+                await TipTappedAwayAsync();
+                return await OnMainThread(() => !Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Any());
+            });
         }
 
         [Fact]
@@ -177,10 +189,16 @@ namespace Bradano.RenreRix.Tests
             // The player's menu shares the item's link.
             var before = Xamarin.Essentials.Share.LastRequest;
             await OnMainThread(() => ((IMenuItemController)player.ToolbarItems.Single(tool => tool.Text == AppResources.action_share)).Activate());
-            var menu = await Until(() => PopupNavigation.Instance.PopupStack.LastOrDefault());
-            await OnMainThread(() => ((IButtonController)Descendants(menu).OfType<Button>().First(button => button.Text == AppResources.action_open_in_share)).SendClicked());
+            var share = await Until(() => PopupNavigation.Instance.PopupStack.SelectMany(popup => Descendants(popup)).OfType<Button>()
+                .FirstOrDefault(button => button.Text == AppResources.action_open_in_share));
+            await OnMainThread(() => ((IButtonController)share).SendClicked());
             await UntilTrue(() => Task.FromResult(Xamarin.Essentials.Share.LastRequest != before && Xamarin.Essentials.Share.LastRequest is Xamarin.Essentials.ShareTextRequest { Uri: { } }));
             await OnMainThread(() => homeTab.PopToRootAsync(false));
+            await UntilTrue(async () =>
+            {
+                await TipTappedAwayAsync();
+                return await OnMainThread(() => !Xamarin.Forms.Application.Current.MainPage.Navigation.ModalStack.Any());
+            });
         }
     }
 }

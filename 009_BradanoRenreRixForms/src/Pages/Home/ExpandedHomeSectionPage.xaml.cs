@@ -68,6 +68,7 @@ namespace Bradano.RenreRix.Forms.Pages.Home
                     .FirstAsync()
                     .Where(b => b)
                     .SelectMany(b => viewModel.Language.SelectLanguage.Execute())
+                    .SelectMany(selector => selector.ShowAsDialog())
                     .Subscribe();
             }));
 
