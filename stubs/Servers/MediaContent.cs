@@ -237,7 +237,7 @@ namespace Bradano.RenreRix.Servers
 
         /// <summary>
         /// The document each publication video shows, as the content folder's publications say (a Multimedia row
-        /// with its key symbol, language, issue and track, and the first document it is attached to).
+        /// with its key symbol, language, issue and track, attached to that one document).
         /// </summary>
         private Dictionary<(string Symbol, string Language, int Issue, int Track), int> DocumentsShown()
         {
@@ -253,7 +253,7 @@ namespace Bradano.RenreRix.Servers
                     using var db = new SQLiteConnection(Path.Combine(publication.FullName, package.Manifest.Publication.Filename), SQLiteOpenFlags.ReadOnly);
                     foreach (var row in db.Query<ShownRow>("SELECT m.KeySymbol, COALESCE(m.MepsLanguageIndex, ?) AS MepsLanguageIndex, m.IssueTagNumber, m.Track, d.MepsDocumentId " +
                         "FROM Multimedia m JOIN DocumentMultimedia dm ON dm.MultimediaId = m.MultimediaId JOIN Document d ON d.DocumentId = dm.DocumentId " +
-                        "WHERE m.KeySymbol IS NOT NULL AND m.Track IS NOT NULL ORDER BY dm.DocumentId", package.Manifest.Publication.Language))
+                        "WHERE m.KeySymbol IS NOT NULL AND m.Track IS NOT NULL GROUP BY m.MultimediaId HAVING COUNT(DISTINCT d.MepsDocumentId) = 1", package.Manifest.Publication.Language))
                     {
                         var language = _unit.Languages.FirstOrDefault(l => (int)l.Id == row.MepsLanguageIndex)?.Symbol;
                         shown.TryAdd((row.KeySymbol.ToLowerInvariant(), language, row.IssueTagNumber, row.Track), row.MepsDocumentId);
