@@ -145,13 +145,17 @@ namespace DeviceStandIn
             var text = rest;
             var n = 1;
             var last = rest.LastIndexOf(' ');
-            if (command == "tap" && last > 0 && int.TryParse(rest.Substring(last + 1), out var count) && count > 0)
+            // A last word that is a number counts the matches, unless the whole text is shown ("Part 1").
+            if (command == "tap" && last > 0 && int.TryParse(rest.Substring(last + 1), out var count) && count > 0
+                && !Screen.Shown(shown).Any(s => Same(s.Text, rest)))
             {
                 text = rest.Substring(0, last).Trim();
                 n = count;
             }
 
-            var hit = Screen.Shown(shown).Where(s => Same(s.Text, text)).Select(s => s.Element).Skip(n - 1).FirstOrDefault();
+            // An image button shows its file name in brackets.
+            var hit = Screen.Shown(shown).Where(s => Same(s.Text, text) || (s.Element is ImageButton && Same(s.Text, "[" + text + "]")))
+                .Select(s => s.Element).Skip(n - 1).FirstOrDefault();
             if (hit == null)
             {
                 return n == 1 ? $"(nothing on the screen shows {text})" : $"(no {n}. {text} on the screen)";
