@@ -106,7 +106,13 @@ namespace Bradano.RenreRix.Tests
 
             // Pulling to refresh brings the new catalog's cards.
             await OnMainThread(() => Descendants(home).OfType<RefreshView>().Single().IsRefreshing = true);
-            await UntilTrue(async () => await Shows(home, "Songs and talks") && await Shows(home, "Title sc1") && await Shows(home, "Screen video"));
+            await UntilTrue(async () => await Shows(home, "Title sc1") && await Shows(home, "Screen video"));
+
+            // The meetings' week selector lists the weeks up to this one; this week shows its workbook.
+            await OnMainThread(() => ((IButtonController)Descendants(home).OfType<Button>().Single(button => button.Text == AppResources.label_weeks)).SendClicked());
+            var thisWeek = await Until(() => PopupNavigation.Instance.PopupStack.SelectMany(popup => Descendants(popup)).OfType<Button>().LastOrDefault());
+            await OnMainThread(() => ((IButtonController)thisWeek).SendClicked());
+            await UntilTrue(() => Shows(home, "Songs and talks"));
 
             // What's new's "See all" opens the section's full list.
             await OnMainThread(() => ((IButtonController)Descendants(home).OfType<Button>().Where(button => button.Text == AppResources.action_see_all).Last()).SendClicked());
