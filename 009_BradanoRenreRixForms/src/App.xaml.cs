@@ -364,6 +364,7 @@ namespace Bradano.RenreRix.Forms
             coachingTipCoordinator.RegisterForDeferredPublish<CoachingTipPresentationPayloadLottie>(CoachingTipCoordinator.PlaylistButtonTriggeredTip);
             coachingTipCoordinator.RegisterForDeferredPublish<IReadOnlyList<CoachingTipPresentationPayloadLottie>>(CoachingTipCoordinator.PlaylistsUpdatedTip);
             coachingTipCoordinator.RegisterForDeferredPublish<CoachingTipPresentationPayloadLottie>(CoachingTipCoordinator.MenuPlaylistButtonTriggeredTip);
+            coachingTipCoordinator.RegisterForDeferredPublish<CoachingTipPresentationPayloadLottie>(CoachingTipTrigger.AttemptPlaylistActionWhileMediaOffline);
         }
         
         /// <summary>

@@ -668,6 +668,8 @@ namespace Bradano.RenreRix.Tests
         {
             public List<object> Shown { get; } = new List<object>();
 
+            public event EventHandler Presented { add { } remove { } }
+
             public Task<bool> PresentAsync<T>(ICoachingTip<T> coachingTip) where T : class
             {
                 lock (Shown)

@@ -7,7 +7,10 @@ using Bradano.RenreRix.App.Interaction;
 using Bradano.RenreRix.App.Playlists;
 using Bradano.RenreRix.App.Services.Coaching;
 using Bradano.RenreRix.App.Strings;
+using Bradano.RenreRix.App.ViewModels.Navigation;
+using Bradano.RenreRix.App.ViewModels.Settings;
 using Bradano.RenreRix.Forms.Extensions;
+using Bradano.RenreRix.Forms.Interactions;
 using Bradano.RenreRix.Forms.Markup;
 using Bradano.RenreRix.Forms.Services.Popup;
 using Bradano.Meps.XPlat.IO;
@@ -234,6 +237,29 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                 })
                 .Subscribe()
                 .DisposeWith(_disposables);
+
+            Observable.FromEventPattern(
+                    h => ServiceLocator.Current.GetInstance<ICoachingTipPresenter>().Presented += h,
+                    h => ServiceLocator.Current.GetInstance<ICoachingTipPresenter>().Presented -= h)
+                .Do(evt =>
+                {
+                    // Tips presented before any child list exists are left as they are.
+                    if (evt.EventArgs is ICoachingTip coachTip && viewModel.ChildViewModels != null)
+                    {
+                        // For these two triggers only, the first bar button's message and button
+                        // text are replaced. Tips with another payload shape pass through
+                        // untouched.
+                        if (coachTip.Trigger == CoachingTipTrigger.UserInEmptyPlaylistRequestsCoachingTip || coachTip.Trigger == CoachingTipTrigger.AddToPlaylistLibraryMediaOffline)
+                        {
+                            var message = GeneralStrings.message_playlist_thumbnail_missing;
+                            var buttonText = AppResources.action_ok;
+                            ((coachTip.BarPayload as ButtonPayload)?.Buttons[0] as CoachingTipPresentationPayloadLottie)?.PopulateMessage(message);
+                            ((coachTip.BarPayload as ButtonPayload)?.Buttons[0] as CoachingTipPresentationPayloadLottie)?.PopulateButton(buttonText);
+                        }
+                    }
+                })
+                .Subscribe()
+                .DisposeWith(_disposables);
         }
 
         public async Task AddToPlaylistAsync(IList<IFile> files)
@@ -267,6 +293,92 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
             // Shuffle is not gated, unlike play-all.
             _viewModel.OnShuffleClicked();
             await MoveToPlayerPage();
+        }
+
+        private async Task HandleNetworkGateDialogAsync(
+            IInteractionContext<PromptDialog, PromptOption> interaction,
+            IEventAggregator eventAggregator)
+        {
+            // Offline mode and streaming over cellular are the gates asked here; other dialogs
+            // are left to other handlers.
+            if (interaction.Input != PromptDialog.OfflineMode && interaction.Input != PromptDialog.StreamOverCellular)
+            {
+                return;
+            }
+
+            // Each gate keeps its own sentinel, so overriding one never answers the other. A
+            // non-null one means the user already let it through since the page last appeared,
+            // so the answer is given without a dialog.
+            if ((interaction.Input == PromptDialog.OfflineMode ? _offlineModeOverriddenSentinel : _streamOverCellularOverriddenSentinel) != null)
+            {
+                interaction.SetOutput(PromptOption.JustOnce);
+                return;
+            }
+
+            // The dialog runs even when the user declines. The network status override and the
+            // coaching tip happen only on confirmation.
+            var promptResult = await ShowNetworkGateDialogAsync(interaction.Input);
+
+            if (promptResult == PromptOption.JustOnce)
+            {
+                OverrideNetworkStatus(interaction.Input);
+
+                var tipPayload = new CoachingTipPresentationPayloadLottie(
+                    GeneralStrings.network_status_override_tip_title,
+                    GeneralStrings.network_status_override_tip_description,
+                    "streaming_from_cloud.json");
+
+                eventAggregator
+                    .GetEvent<CoachingTipTriggeredEvent<CoachingTipPresentationPayloadLottie>>()
+                    .Publish(new CoachingTip<CoachingTipPresentationPayloadLottie>(
+                        CoachingTipTrigger.AttemptPlaylistActionWhileMediaOffline,
+                        tipPayload,
+                        true));
+            }
+            else
+            {
+                // Any answer other than overriding pops back to this page, so a page pushed for
+                // playback does not stay open without the network.
+                await PopToThisPageIfNeededAsync();
+            }
+
+            // The output is set on every path, so the interaction always counts as handled.
+            interaction.SetOutput(promptResult);
+
+            // Only the dialog's settings button asks for the settings page.
+            if (promptResult == PromptOption.Settings)
+            {
+                eventAggregator.GetEvent<NavigationRequestEvent<Type>>()
+                               .Publish(typeof(ISettingsViewModel));
+            }
+        }
+
+        /// <summary>
+        /// Lets the dialog's gate through until the page appears again.
+        /// </summary>
+        private void OverrideNetworkStatus(PromptDialog dialog)
+        {
+            if (dialog == PromptDialog.OfflineMode)
+            {
+                _offlineModeOverriddenSentinel = new object();
+            }
+            else
+            {
+                _streamOverCellularOverriddenSentinel = new object();
+            }
+        }
+
+        private async Task HandleInformAsync(
+            IInteractionContext<InformDialog, Unit> interaction,
+            IPlaylistItemViewModel playlistItemViewModel)
+        {
+            // No media and an unavailable verse name the item's publication; the other notices
+            // are the shared handler's. The output is set only after the dialog task completes,
+            // so the item waits for the user.
+            await interaction.HandleInform(interaction.Input, interaction.Input == InformDialog.NoMedia || interaction.Input == InformDialog.VerseUnavailable ? playlistItemViewModel.PublicationSubtitle : null);
+
+            // This runs after every inform, so the user always ends up back on this page.
+            await PopToThisPageIfNeededAsync();
         }
 
         /// <summary>

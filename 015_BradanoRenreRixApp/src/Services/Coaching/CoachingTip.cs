@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Prism.Events;
 using Bradano.RenreRix.App.ViewModels;
@@ -8,7 +9,7 @@ namespace Bradano.RenreRix.App.Services.Coaching
     /// A coaching tip pairs a trigger with the payload that presents it; the payload is checked as
     /// non-null at construction and nothing can change it afterwards.
     /// </summary>
-    public class CoachingTip<T> : ICoachingTip<T>
+    public class CoachingTip<T> : EventArgs, ICoachingTip<T>
         where T : class
     {
         public CoachingTip(CoachingTipTrigger trigger, T presentationPayload, bool replayOnDemand = false)
@@ -24,6 +25,21 @@ namespace Bradano.RenreRix.App.Services.Coaching
         public CoachingTipTrigger Trigger { get; }
 
         public bool ReplayOnDemand { get; }
+
+        public object BarPayload => PresentationPayload is IReadOnlyList<CoachingTipPresentationPayloadLottie> slides ? new ButtonPayload(slides) : null;
+    }
+
+    /// <summary>
+    /// A bar of buttons, the first shown first.
+    /// </summary>
+    public class ButtonPayload
+    {
+        public ButtonPayload(IReadOnlyList<object> buttons)
+        {
+            Buttons = buttons;
+        }
+
+        public IReadOnlyList<object> Buttons { get; }
     }
 
     /// <summary>
@@ -43,9 +59,18 @@ namespace Bradano.RenreRix.App.Services.Coaching
 
         public string Title { get; }
 
-        public string Message { get; }
+        public string Message { get; private set; }
 
         public string Path { get; }
+
+        /// <summary>
+        /// The text of the button that steps past this slide; null shows the button's image alone.
+        /// </summary>
+        public string ButtonText { get; private set; }
+
+        public void PopulateMessage(string message) => Message = message;
+
+        public void PopulateButton(string buttonText) => ButtonText = buttonText;
     }
 
     public class CoachingTipTriggeredEvent<T> : PubSubEvent<ICoachingTip<T>>

@@ -15,6 +15,8 @@ namespace Bradano.RenreRix.App.Services.Coaching
         AutoStreamOrDownloadFromGrid,
         AutoStreamOrDownloadFromMediaCategories,
         UserInVideoPlayerRequestsCoaching,
-        UserInEmptyPlaylistRequestsCoachingTip
+        UserInEmptyPlaylistRequestsCoachingTip,
+        AddToPlaylistLibraryMediaOffline,
+        AttemptPlaylistActionWhileMediaOffline
     }
 }

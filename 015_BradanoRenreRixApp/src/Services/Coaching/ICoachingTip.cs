@@ -1,3 +1,4 @@
+using System;
 using System.Threading.Tasks;
 using Bradano.RenreRix.App.ViewModels.Library;
 
@@ -33,11 +34,27 @@ namespace Bradano.RenreRix.App.Services.Coaching
     public interface ICoachingTipPresenter
     {
         Task<bool> PresentAsync<T>(ICoachingTip<T> coachingTip) where T : class;
+
+        /// <summary>
+        /// Raised as a tip is shown, with the tip as its arguments, before its texts are read, so
+        /// a listener may fill in its bar's texts.
+        /// </summary>
+        event EventHandler Presented;
     }
 
-    public interface ICoachingTip<T>
+    /// <summary>
+    /// A tip whatever its payload: its trigger and, for a tip of several slides, the bar of
+    /// buttons they are stepped through by (a ButtonPayload), else null.
+    /// </summary>
+    public interface ICoachingTip
     {
         CoachingTipTrigger Trigger { get; }
+
+        object BarPayload { get; }
+    }
+
+    public interface ICoachingTip<T> : ICoachingTip
+    {
 
         T PresentationPayload { get; }
 

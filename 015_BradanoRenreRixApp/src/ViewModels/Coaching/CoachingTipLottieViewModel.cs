@@ -78,12 +78,16 @@ namespace Bradano.RenreRix.App.ViewModels.Coaching {
 		[Reactive]
 		public string Path { get; set; }
 
+		[Reactive]
+		public string ButtonText { get; set; }
+
 		private void UpdateSlide(CoachingTipPresentationPayloadLottie slide, bool lastSlide)
 		{
 			ButtonImageSource = lastSlide ? "coaching_tip_done.png" : "coaching_tip_next.png";
 			Path = slide.Path;
 			Title = slide.Title;
 			Message = slide.Message;
+			ButtonText = slide.ButtonText;
 		}
 	}
 

@@ -23,6 +23,8 @@ namespace Bradano.RenreRix.App.Services.Coaching
     /// </summary>
     public class CoachingTipPresenter : ICoachingTipPresenter, IEnableLogger
     {
+        public event EventHandler Presented;
+
         public async Task<bool> PresentAsync<T>(ICoachingTip<T> coachingTip) where T : class
         {
             Requires.NotNull(coachingTip, nameof(coachingTip));
@@ -41,6 +43,8 @@ namespace Bradano.RenreRix.App.Services.Coaching
 
             if (presentationPayloads != null)
             {
+                // Listeners fill in the tip's texts before the page reads them.
+                Presented?.Invoke(this, coachingTip as EventArgs ?? EventArgs.Empty);
                 var viewModel = new CoachingTipLottieViewModel(presentationPayloads);
                 try
                 {
