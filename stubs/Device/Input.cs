@@ -31,6 +31,13 @@ namespace DeviceStandIn
         {
             FilePicker.Handler = (options, multiple) => Task.FromResult(Picked(multiple));
             MediaPicker.PhotoHandler = () => Task.FromResult(Picked(false)?.FirstOrDefault());
+            // The device's share sheet shows what the app shares.
+            Share.Handler = request =>
+            {
+                Console.WriteLine("(shared: " + string.Join(" ", new[] { request.Title, (request as ShareTextRequest)?.Text, (request as ShareTextRequest)?.Uri,
+                    (request as ShareFileRequest)?.File?.FullPath }.Where(part => !string.IsNullOrEmpty(part))) + ")");
+                return Task.CompletedTask;
+            };
             AndroidDevice.ExternalActivities = intent =>
             {
                 if ((intent.Action == Intent.ActionGetContent || intent.Action == "android.intent.action.OPEN_DOCUMENT") && Take(ref _picked) is { } files)
