@@ -94,6 +94,8 @@ namespace Bradano.RenreRix.Tests
             await shuffled.EndCurrentMedia.Execute().ToTask().WaitAsync(Wait);
             await AppLayerTests.Until(() => shuffled.CurrentItem?.Title is string next && next != first);
             Assert.Equal(titles.OrderBy(title => title), new[] { first, shuffled.CurrentItem.Title }.OrderBy(title => title));
+            // The page's view model goes with the page, before the playlist is deleted.
+            ((IDisposable)playlist).Dispose();
             await playlist.DeletePlaylistAsync().WaitAsync(Wait);
         }
 
