@@ -61,13 +61,18 @@ namespace Bradano.RenreRix.Tests
         {
             AppLayer.Start();
             const string inserts = "INSERT INTO Document VALUES (1, 1001061019, 420, 1, 'Psalms', NULL, NULL, NULL); INSERT INTO BibleBook VALUES (19, 1);";
-            var key = new PublicationKey(420, "nwtu", 0);
-            await InstallAsync(AddJwpub("nwtu", 420, 1, 0, inserts), key);
+            AddJwpub("nwtu", 420, 1, 0, inserts);
+            var catalog = await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync();
+            await catalog.Update().ToTask().WaitAsync(Wait);
             var start = new FreshStart();
-            Assert.True(await start.GetInstance<IBibleService>().SetCurrentBibleAsync(key));
+            var first = new RootNavigationViewModelGenerator(start).CreateBibleRoot();
+            await first.TryLoadingAsync().WaitAsync(Wait);
+            var editions = (await first.ShowLanguageSelectorCommand.Execute().ToTask().WaitAsync(Wait)).Languages;
+            await editions.SelectCommand.Execute(editions.ChildViewModels.Single(edition => edition.Publication.Title == "Title nwtu")).ToTask().WaitAsync(Wait);
+            await Until(() => first.Title == "Title nwtu");
             await Task.Delay(1100);
             AddJwpub("nwtu", 420, 1, 0, inserts);
-            await (await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync()).Update().ToTask().WaitAsync(Wait);
+            await catalog.Update().ToTask().WaitAsync(Wait);
             var bible = new RootNavigationViewModelGenerator(start).CreateBibleRoot();
             Assert.True(await bible.HasPendingUpdate.FirstAsync().ToTask().WaitAsync(Wait));
 
