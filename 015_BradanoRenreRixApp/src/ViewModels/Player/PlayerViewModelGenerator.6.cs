@@ -115,11 +115,11 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                         }
                     };
 
-                    // Only the first non-null child collection is wired. A later replacement of
-                    // ChildViewModels is not picked up.
+                    // Only the loaded child collection is wired: an item made current before it
+                    // loads (a playlist's) first shows its empty pre-load collection, which is skipped.
                     playerItem.WhenAnyValue(x => x.ChildViewModels)
                         .Where(x => x is not null)
-                        .Take(1)
+                        .Skip(playerItem.HasLoaded ? 0 : 1).Take(1)
                         .Subscribe(updateMarkerDisposables)
                         .DisposeWith(currentItemDisposables);
                 };
