@@ -319,6 +319,7 @@ namespace Bradano.RenreRix.Tests
 
             var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePlaylistsRoot();
             await root.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => root.ChildViewModels.Any(item => item.Title == create.PlaylistName));
             var launch = root.ChildViewModels.Single(item => item.Title == create.PlaylistName);
             var opened = launch.NavigateTo.FirstAsync().ToTask();
             await launch.SelectCommand.Execute().ToTask().WaitAsync(Wait);
