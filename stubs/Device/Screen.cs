@@ -2,7 +2,9 @@
 // of the page in front, its toolbar items, and the texts of the labels, buttons, image buttons (by
 // their image file), text fields (their text, else their placeholder), switches and check boxes
 // ([on]/[off], [x]/[ ]), list rows, collection items (with their group headers) and control
-// templates' content on it that are visible; then the same for each dialog over it.
+// templates' content on it that are visible, and the texts of the Android text views under an element's
+// renderer (those of the renderer's own views, not of child elements' renderers) that are visible;
+// then the same for each dialog over it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -12,6 +14,8 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Android.App;
 using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using AView = Android.Views.View;
 
 namespace DeviceStandIn
 {
@@ -118,6 +122,14 @@ namespace DeviceStandIn
         private static IEnumerable<(Element Element, string Text)> Walk(Element element)
         {
             IEnumerable<Element> children;
+            if (element is VisualElement { IsVisible: true } drawn && Platform.GetRenderer(drawn)?.View is AView native)
+            {
+                foreach (var text in Texts(native, true))
+                {
+                    yield return (element, text);
+                }
+            }
+
             switch (element)
             {
                 case VisualElement { IsVisible: false }:
@@ -171,6 +183,29 @@ namespace DeviceStandIn
                 foreach (var shown in Walk(child))
                 {
                     yield return shown;
+                }
+            }
+        }
+
+        /// <summary>The texts of the visible text views in an Android view, leaving out other elements' renderers.</summary>
+        private static IEnumerable<string> Texts(AView view, bool own)
+        {
+            if (view.Visibility != global::Android.Views.ViewStates.Visible || (!own && view is IVisualElementRenderer))
+            {
+                yield break;
+            }
+
+            if (view is global::Android.Widget.TextView label)
+            {
+                yield return label.Text;
+            }
+
+            var group = view as global::Android.Views.ViewGroup;
+            for (var i = 0; i < (group?.ChildCount ?? 0); i++)
+            {
+                foreach (var text in Texts(group.GetChildAt(i), false))
+                {
+                    yield return text;
                 }
             }
         }

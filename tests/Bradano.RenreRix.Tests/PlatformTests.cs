@@ -55,6 +55,42 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
+        public async Task APlayedVideosPositionAdvancesToItsEnd()
+        {
+            AddVideo();
+            var port = FreePort();
+            using var server = new ContentServer(_content, port);
+            using var device = await Device.StartAsync(_root, port);
+
+            await device.SendAsync("tab Media", shown => shown.Contains("  Stories"));
+            await device.SendAsync("tap Stories", shown => shown.Contains("  Story"));
+            // The page loads the streamed video into the renderer's player, whose controls show the position as it plays.
+            await device.SendAsync("tap Story", shown => shown.Contains("Page: Streaming Story") && shown.Contains("  00:01\n  -00:0"));
+            // At its end the page closes.
+            await device.SendAsync(null, shown => shown.Contains("Page: Stories"));
+        }
+
+        [Fact]
+        public async Task APlaylistGoesOnToItsNextItem()
+        {
+            var files = new[] { "One", "Two" }.Select(title => Path.Combine(_content, title + ".mp4")).ToList();
+            files.ForEach(file => File.WriteAllBytes(file, MediaMetadataTests.Mp4("isom", 600, 600 * 2, 1280, 720, Path.GetFileNameWithoutExtension(file))));
+            using var device = await Device.StartAsync(_root, 0);
+
+            await device.SendAsync("tab Playlists", shown => shown.Contains("  CREATE A PLAYLIST"));
+            await device.SendAsync("tap CREATE A PLAYLIST", shown => shown.Contains("  Playlist name"));
+            await device.SendAsync("type Playlist_name Morning", shown => shown.Contains("  Morning"));
+            await device.SendAsync("tap Create", shown => shown.Contains("Page: Morning"));
+            await device.SendAsync("pick " + string.Join(" ", files), shown => true);
+            await device.SendAsync("tap Add from files", shown => shown.Contains("  Add from photos"));
+            await device.SendAsync("tap Add from files", shown => shown.Contains("2 items"));
+            // Shuffle plays every item: the player shows one, then at its end the other.
+            await device.SendAsync("tap Shuffle", shown => shown.Contains("Page: One") || shown.Contains("Page: Two"));
+            var second = device.Shown.Contains("Page: One") ? "Page: Two" : "Page: One";
+            await device.SendAsync(null, shown => shown.Contains(second) && shown.Contains("  00:01"));
+        }
+
+        [Fact]
         public async Task ADownloadedPublicationTouchedOpensIt()
         {
             var bible = MepsLayerTests.MakeJwpub("nwt", 1, "Bible", new DateTimeOffset(2024, 3, 1, 0, 0, 0, TimeSpan.Zero),
@@ -124,6 +160,9 @@ namespace Bradano.RenreRix.Tests
                 };
                 process.BeginOutputReadLine();
             }
+
+            /// <summary>The last screen printed.</summary>
+            public string Shown => _shown;
 
             public static async Task<Device> StartAsync(string root, int port, params string[] args)
             {

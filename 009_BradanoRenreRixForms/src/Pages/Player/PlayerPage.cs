@@ -37,6 +37,8 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                     break;
                 case PlayerAction.Load:
                 case PlayerAction.Reload:
+                case PlayerAction.SwitchSources:
+                case PlayerAction.LoadReload:
                     Player.StartTime = viewModel.StartTime;
                     Player.EndTime = viewModel.EndTime;
                     Player.StartOffset = viewModel.StartOffset;
@@ -50,7 +52,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                         .Select(source => MediaSourceConversions.ToMediaSource(source));
                     // Load relies on the property assignments above, while Reload also forces the
                     // player to reload the same source.
-                    if (action == PlayerAction.Reload)
+                    if (action == PlayerAction.Reload || action == PlayerAction.LoadReload)
                     {
                         Player.Reload();
                     }
