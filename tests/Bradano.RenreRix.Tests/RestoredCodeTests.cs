@@ -87,7 +87,8 @@ namespace Bradano.RenreRix.Tests
         }
 
         private static IEnumerable<string> Titles(IPlaylistViewModel playlist) =>
-            playlist.ChildViewModels.Where(item => !item.IsPendingImport).Select(item => item.Title).ToList();
+            // A copy: the main thread changes the list while the test reads it.
+            playlist.ChildViewModels.ToArray().Where(item => !item.IsPendingImport).Select(item => item.Title).ToList();
 
         private static async Task<IPlaylistViewModel> NewPlaylistAsync(params string[] titles)
         {
