@@ -12,6 +12,7 @@ using Bradano.RenreRix.App.Player.Markers;
 using Bradano.RenreRix.App.Services.Gatekeeper;
 using Bradano.RenreRix.App.Services.PubMedia;
 using Bradano.RenreRix.App.ViewModels.Interaction;
+using Bradano.RenreRix.App.ViewModels.Navigation;
 using Bradano.RenreRix.App.ViewModels.Player;
 using Bradano.RenreRix.Meps.JWPub;
 using Bradano.RenreRix.Services.Catalog;
@@ -41,7 +42,7 @@ namespace Bradano.RenreRix.Tests
             await InstallAsync(AddJwpub("mkr", 420, 2, 0, "INSERT INTO Document VALUES (1, 1102079001, 420, 13, 'Other', 'Other', NULL, NULL);"), new PublicationKey(420, "mkr", 0));
             var book = AddJwpub("mkn", 420, 2, 0,
                 "INSERT INTO Document VALUES (1, 1102078001, 420, 13, 'Lesson 1', 'Lesson 1', NULL, NULL), (2, 1102078002, 420, 13, 'Lesson 2', 'Lesson 2', NULL, NULL);" +
-                "INSERT INTO Multimedia (MultimediaId, MajorType, CategoryType, FilePath, Label, KeySymbol, Track, MepsLanguageIndex) VALUES (1, 2, 2, 'mkn_ASL_01.mp4', 'Lesson 1', 'mkn', 1, 420), (2, 2, 2, 'mkn_ASL_02.mp4', 'Lesson 2', 'mkn', 2, 420);" +
+                "INSERT INTO Multimedia (MultimediaId, MajorType, CategoryType, FilePath, Label, KeySymbol, Track, MepsDocumentId, MepsLanguageIndex) VALUES (1, 2, 2, 'mkn_ASL_01.mp4', 'Lesson 1', 'mkn', 1, 1102078001, 420), (2, 2, 2, 'mkn_ASL_02.mp4', 'Lesson 2', 'mkn', 2, 1102078002, 420);" +
                 "INSERT INTO DocumentMultimedia VALUES (1, 1, NULL, NULL), (2, 2, NULL, NULL);" +
                 "INSERT INTO VideoMarker (VideoMarkerId, MultimediaId, Label, StartTimeTicks, DurationTicks) VALUES (1, 1, 'Paragraph 1', 0, 20000000);" +
                 "INSERT INTO VideoMarkerLocation VALUES (1, 1, 1, NULL);" +
@@ -75,6 +76,35 @@ namespace Bradano.RenreRix.Tests
             var opened = player.NavigateToPublication.FirstAsync().ToTask();
             await references.Single(reference => reference.ReferenceType == MediaReferenceType.CrossReference).GoToMarker.Execute().ToTask().WaitAsync(Wait);
             Assert.NotNull(await opened.WaitAsync(Wait));
+
+            // Put in a playlist and played from it, the lesson's item becomes current before it loads; its
+            // marker's references open the linked lesson's video all the same.
+            var selector = player.SelectPlaylistRequested.FirstAsync().ToTask();
+            await player.ShowAddToPlaylistAsync().WaitAsync(Wait);
+            if (player.IsInSelectionMode)
+                player.SelectionAcceptCommand.Execute(null);
+            var create = await (await selector.WaitAsync(Wait)).CreateNewPlaylistCommand.Execute().ToTask().WaitAsync(Wait);
+            create.PlaylistName = "Lesson " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            await create.CreateCommand.Execute().ToTask().WaitAsync(Wait);
+            var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePlaylistsRoot();
+            await Until(() => { root.TryLoadingAsync().Wait(); return root.ChildViewModels.Any(item => item.Title == create.PlaylistName); });
+            var launch = root.ChildViewModels.Single(item => item.Title == create.PlaylistName);
+            var navigated = launch.NavigateTo.FirstAsync().ToTask();
+            await launch.SelectCommand.Execute().ToTask().WaitAsync(Wait);
+            var playlist = await navigated.WaitAsync(Wait);
+            await playlist.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => playlist.ChildViewModels.Count == 1);
+            var play = playlist.PlayItem.FirstAsync().ToTask();
+            await playlist.PlayPlaylist.Execute(false).ToTask().WaitAsync(Wait);
+            var played = (await play.WaitAsync(Wait)).Player;
+            await Until(() => played.CurrentItem is { HasLoaded: true } item && item.ChildViewModels.Any(shown => shown.HasReferences));
+            await played.CurrentItem.ChildViewModels.First(shown => shown.HasReferences).ToggleShowReferences.Execute().ToTask().WaitAsync(Wait);
+            await Until(() => played.CurrentItem.ChildViewModels.Any(shown => shown.ReferenceType == MediaReferenceType.Link));
+            var fromPlaylist = played.NavigateToReference.FirstAsync().ToTask();
+            await played.CurrentItem.ChildViewModels.Single(shown => shown.ReferenceType == MediaReferenceType.Link).GoToMarker.Execute().ToTask().WaitAsync(Wait);
+            Assert.Contains("Lesson 2", (await fromPlaylist.WaitAsync(Wait)).CurrentItem.Title);
+            ((IDisposable)playlist).Dispose();
+            await playlist.DeletePlaylistAsync().WaitAsync(Wait);
         }
     }
 }
