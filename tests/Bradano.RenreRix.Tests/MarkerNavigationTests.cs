@@ -104,7 +104,6 @@ namespace Bradano.RenreRix.Tests
             await played.CurrentItem.ChildViewModels.Single(shown => shown.ReferenceType == MediaReferenceType.Link).GoToMarker.Execute().ToTask().WaitAsync(Wait);
             Assert.Contains("Lesson 2", (await fromPlaylist.WaitAsync(Wait)).CurrentItem.Title);
             ((IDisposable)playlist).Dispose();
-            await playlist.DeletePlaylistAsync().WaitAsync(Wait);
         }
     }
 }
