@@ -131,10 +131,10 @@ namespace Bradano.RenreRix.Tests
         {
             var tabs = await Started.Value;
             AppLayerTests.AddJwpub("sbk", 420, 4, 0,
-                "INSERT INTO Document VALUES (1, 1102099301, 420, 13, 'Lesson 1', 'Lesson 1', NULL, NULL);" +
-                "INSERT INTO Multimedia (MultimediaId, MajorType, CategoryType, FilePath, Label, KeySymbol, Track, MepsLanguageIndex) VALUES (1, 2, 3, 'sbk_ASL_01.mp4', 'Lesson 1', 'sbk', 1, 420);" +
-                "INSERT INTO DocumentMultimedia VALUES (1, 1, NULL, NULL);" +
-                "INSERT INTO PublicationViewItem VALUES (1, -1, 'Lessons', -1, 1, 0), (2, 1, 'Lesson 1', 1, 2, 0);" +
+                "INSERT INTO Document VALUES (1, 1102099301, 420, 13, 'Lesson 1', 'Lesson 1', NULL, NULL), (2, 1102099302, 420, 13, 'Lesson 2', 'Lesson 2', NULL, NULL);" +
+                "INSERT INTO Multimedia (MultimediaId, MajorType, CategoryType, FilePath, Label, KeySymbol, Track, MepsLanguageIndex) VALUES (1, 2, 3, 'sbk_ASL_01.mp4', 'Lesson 1', 'sbk', 1, 420), (2, 2, 3, 'sbk_ASL_02.mp4', 'Lesson 2', 'sbk', 2, 420);" +
+                "INSERT INTO DocumentMultimedia VALUES (1, 1, NULL, NULL), (2, 2, NULL, NULL);" +
+                "INSERT INTO PublicationViewItem VALUES (1, -1, 'Part 1', -1, 1, 0), (2, 1, 'Lesson 1', 1, 2, 0), (3, -1, 'Part 2', -1, 1, 0), (4, 3, 'Lesson 2', 2, 2, 0);" +
                 "INSERT INTO PublicationViewSchema VALUES (1, 1), (2, 1);");
             AppLayerTests.AddVideo("media/Books/sbk_ASL_1_r240P.mp4", "Lesson 1", 10, 240);
             var catalog = await AppServices.Get<ICatalogClient>().CurrentCatalog.FirstAsync();
@@ -156,6 +156,12 @@ namespace Bradano.RenreRix.Tests
             await OnMainThread(() => homeTab.PushAsync(page, false));
             TocGridItemView Item() => Descendants(page).OfType<TocGridItemView>().FirstOrDefault(view => (view.BindingContext as IMediaItemViewModel)?.Title == "Lesson 1");
             await Until(Item);
+            await UntilTrue(() => Shows(page, "Lesson 1"));
+
+            // Choosing the second section shows its item.
+            await OnMainThread(() => toc.ChildViewModels[1].SelectSectionCommand.Execute().Subscribe());
+            await UntilTrue(() => Shows(page, "Lesson 2"));
+            await OnMainThread(() => toc.ChildViewModels[0].SelectSectionCommand.Execute().Subscribe());
             await UntilTrue(() => Shows(page, "Lesson 1"));
 
             // Touching the item opens its video.
