@@ -144,7 +144,9 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
                         .Where(item => !previous.Contains(item))
                         .Select(item => (item, current.IndexOf(item))))
                     .Where(items => items.Any())
-                    .SelectMany(positionedItems => LoadPositionedItems(positionedItems))
+                    // One change's items are inserted before the next change's, whose positions count them.
+                    .Select(positionedItems => LoadPositionedItems(positionedItems))
+                    .Concat()
                     .ObserveOn(RxApp.MainThreadScheduler)
                     .Do(newPositionedItems =>
                     {
