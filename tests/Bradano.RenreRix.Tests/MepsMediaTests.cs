@@ -23,6 +23,8 @@ using AppMepsUnit = Bradano.RenreRix.Meps.Unit.MepsUnit;
 
 namespace Bradano.RenreRix.Tests
 {
+    // With the other tests that register the app's services in the one locator.
+    [Collection("Network")]
     public class MepsMediaTests
     {
         private readonly string _data = Directory.CreateTempSubdirectory().FullName;
