@@ -16,6 +16,7 @@ namespace Bradano.RenreRix.Tests
     /// The app as the device program starts it (README "Start the app"): MainActivity in a process of
     /// its own, with the servers on a content folder behind the placeholder hosts.
     /// </summary>
+    [Collection("Device")]
     public class AppStartTests : IDisposable
     {
         private readonly string _root = Directory.CreateTempSubdirectory().FullName;

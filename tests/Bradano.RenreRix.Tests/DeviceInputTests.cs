@@ -16,6 +16,7 @@ namespace Bradano.RenreRix.Tests
     /// input, acted on the screen it prints, with the servers on a content folder of two sign-language
     /// publications and two videos.
     /// </summary>
+    [Collection("Device")]
     public class DeviceInputTests : IDisposable
     {
         private readonly string _root = Directory.CreateTempSubdirectory().FullName;

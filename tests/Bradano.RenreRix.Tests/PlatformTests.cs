@@ -16,6 +16,7 @@ namespace Bradano.RenreRix.Tests
     /// What the platform does with the app's pages, as the device starts MainActivity (README "Start
     /// the app") and its user touches the screen: pages appear, renderers are made, gestures fire.
     /// </summary>
+    [Collection("Device")]
     public class PlatformTests : IDisposable
     {
         private readonly string _root = Directory.CreateTempSubdirectory().FullName;
