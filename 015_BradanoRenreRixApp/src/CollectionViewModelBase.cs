@@ -63,8 +63,9 @@ namespace Bradano.RenreRix.App
             // Setting SelectedChild updates CurrentPosition, which in turn reassigns SelectedChild
             // from the list; RaiseAndSetIfChanged stops the loop once both agree. A child not in
             // the list gives IndexOf -1, which clears the selection.
+            // While the first load runs, a selection waits for the loaded list (see ChildViewModels below).
             this.ObservableForProperty(q => q.SelectedChild)
-                .Where(_ => HasLoaded)
+                .Where(_ => HasLoaded || !IsLoading)
                 .Select(async e =>
                 {
                     // Selections made before loading, such as the one set inside
@@ -79,7 +80,7 @@ namespace Bradano.RenreRix.App
             // Any position outside 0..Count-1 clears the selection and disables both navigation
             // directions.
             this.ObservableForProperty(q => q.CurrentPosition)
-                .Where(_ => HasLoaded)
+                .Where(_ => HasLoaded || !IsLoading)
                 .Subscribe(_ =>
                 {
                     if (_currentPosition >= 0 && _currentPosition < _childViewModels.Count)

@@ -191,8 +191,10 @@ namespace Bradano.RenreRix.Tests
             var tabs = await FormsUiTests.Started.Value;
             var home = await FormsUiTests.OnMainThread(() => (NavigationPage)tabs.Children[0]);
             await await FormsUiTests.OnMainThread(() => home.PopToRootAsync());
-            ServiceLocator.Current.GetInstance<IEventAggregator>().GetEvent<NavigationRequestEvent<Type>>().Publish(typeof(IPlaylistsLaunchViewModel));
-            await FormsUiTests.Until(() => tabs.CurrentPage?.Title == "Playlists" ? tabs.CurrentPage : null);
+            ServiceLocator.Current.GetInstance<IEventAggregator>().GetEvent<NavigationRequestEvent<Type>>().Publish(typeof(IHomeViewModel));
+            await FormsUiTests.Until(() => tabs.CurrentPage == home ? home : null);
+            // The user selects the Playlists tab.
+            await FormsUiTests.OnMainThread(() => tabs.CurrentPage = tabs.Children.Single(tab => tab.Title == "Playlists"));
 
             // The offline mode prompt of a video's streaming guard, answered Settings.
             var interactions = new DialogInteractionViewModel();
