@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Net;
@@ -39,61 +38,18 @@ namespace Bradano.RenreRix.Tests
             using var server = new ContentServer(_content, port);
             var backup = Path.Combine(_root, "backup.renrerix");
 
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Device.dll"));
-            start.ArgumentList.Add(_root);
-            start.Environment["ANDROID_HOST_MAP"] = $"*.example=http://127.0.0.1:{port}";
-            using var device = Process.Start(start);
-            var errors = device.StandardError.ReadToEndAsync();
-            string shown = string.Empty, screen = string.Empty;
-            device.OutputDataReceived += (sender, e) =>
-            {
-                if (e.Data == string.Empty)
-                {
-                    shown = screen;
-                    screen = string.Empty;
-                }
-                else
-                {
-                    screen += (screen.Length > 0 ? "\n" : string.Empty) + e.Data;
-                }
-            };
-            device.BeginOutputReadLine();
-            async Task Until(Func<string, bool> lookedFor, string command = null)
-            {
-                if (command != null)
-                {
-                    await device.StandardInput.WriteLineAsync(command);
-                    await device.StandardInput.FlushAsync();
-                }
-
-                for (var until = DateTime.UtcNow.AddSeconds(60); !lookedFor(shown); await Task.Delay(100))
-                {
-                    if (DateTime.UtcNow > until || device.HasExited)
-                    {
-                        throw new Xunit.Sdk.XunitException($"Not shown after {command}; last screen:\n{shown}\n{(device.HasExited ? await errors : string.Empty)}");
-                    }
-                }
-            }
-
-            try
-            {
-                await Until(s => s.Contains("Toolbar: Refresh | Settings"));
-                await Until(s => s.Contains("[Publications]") && s.Contains("  Books"), "tab Publications");
-                await Until(s => s.Contains("CREATE A PLAYLIST"), "tab Playlists");
-                await Until(s => s.Contains("  Playlist name"), "tap CREATE A PLAYLIST");
-                await Until(s => s.Contains("  Morning"), "type Playlist_name Morning");
-                await Until(s => s.Contains("Page: Morning"), "tap Create");
-                await Until(s => s.Contains("[Home]") && s.Contains("Toolbar: Refresh | Settings"), "tab Home");
-                await Until(s => s.Contains("Page: Settings"), "tap Settings");
-                await device.StandardInput.WriteLineAsync("save " + backup);
-                await Until(s => IsBackup(backup), "tap Backup create");
-                await Until(s => s.Contains("Page: Home"), "back");
-            }
-            finally
-            {
-                device.Kill(true);
-            }
+            using var device = await PlatformTests.Device.StartAsync(_root, port);
+            await device.SendAsync(null, s => s.Contains("Toolbar: Refresh | Settings"));
+            await device.SendAsync("tab Publications", s => s.Contains("[Publications]") && s.Contains("  Books"));
+            await device.SendAsync("tab Playlists", s => s.Contains("CREATE A PLAYLIST"));
+            await device.SendAsync("tap CREATE A PLAYLIST", s => s.Contains("  Playlist name"));
+            await device.SendAsync("type Playlist_name Morning", s => s.Contains("  Morning"));
+            await device.SendAsync("tap Create", s => s.Contains("Page: Morning"));
+            await device.SendAsync("tab Home", s => s.Contains("[Home]") && s.Contains("Toolbar: Refresh | Settings"));
+            await device.SendAsync("tap Settings", s => s.Contains("Page: Settings"));
+            await device.SendAsync("save " + backup, _ => true);
+            await device.SendAsync("tap Backup create", _ => IsBackup(backup));
+            await device.SendAsync("back", s => s.Contains("Page: Home"));
         }
 
         private static bool IsBackup(string file)

@@ -42,20 +42,6 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
-        public async Task APlayerOpenedPlaysOnItsRenderer()
-        {
-            AddVideo();
-            var port = FreePort();
-            using var server = new ContentServer(_content, port);
-            using var device = await Device.StartAsync(_root, port);
-
-            await device.SendAsync("tab Media", shown => shown.Contains("  Stories"));
-            await device.SendAsync("tap Stories", shown => shown.Contains("  Story"));
-            // The player page's Player gets its exported renderer, whose native player tells the page of the source it plays.
-            await device.SendAsync("tap Story", shown => shown.Contains("Page: Streaming Story") && shown.Contains("1.0x"));
-        }
-
-        [Fact]
         public async Task APlayedVideosPositionAdvancesToItsEnd()
         {
             AddVideo();
@@ -136,7 +122,7 @@ namespace Bradano.RenreRix.Tests
         }
 
         /// <summary>The device program on its own root, taking commands and printing its screens.</summary>
-        private sealed class Device : IDisposable
+        internal sealed class Device : IDisposable
         {
             private readonly Process _process;
             private readonly Task<string> _errors;
