@@ -22,7 +22,8 @@ namespace Bradano.RenreRix.Services.Mediator
         private readonly IMediatorClient _mediator;
         private readonly IMepsUnit _mepsUnit;
 
-        private readonly IDictionary<string, ILanguage> _installedLanguages = new Dictionary<string, ILanguage>();
+        // Concurrent: the Home sections resolve their languages on several threads at once.
+        private readonly IDictionary<string, ILanguage> _installedLanguages = new System.Collections.Concurrent.ConcurrentDictionary<string, ILanguage>();
 
         internal RenviniaMediator(IMediatorClient mediator = null, IMepsUnit mepsUnit = null)
         {
