@@ -87,8 +87,9 @@ namespace Bradano.RenreRix.Tests
         }
 
         private static IEnumerable<string> Titles(IPlaylistViewModel playlist) =>
-            // A copy: the main thread changes the list while the test reads it.
-            playlist.ChildViewModels.ToArray().Where(item => !item.IsPendingImport).Select(item => item.Title).ToList();
+            // A copy: the main thread changes the list while the test reads it (a copy taken during
+            // an insert can hold an empty slot; Until reads again).
+            playlist.ChildViewModels.ToArray().Where(item => item is { IsPendingImport: false }).Select(item => item.Title).ToList();
 
         private static async Task<IPlaylistViewModel> NewPlaylistAsync(params string[] titles)
         {
