@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Bradano.RenreRix.Servers;
 using Newtonsoft.Json.Linq;
@@ -30,10 +28,7 @@ namespace Bradano.RenreRix.Tests
         [Fact]
         public async Task TheUserChoosesTabsCreatesAPlaylistAndSavesABackupByTouches()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = PlatformTests.FreePort();
             MakeContent(_content);
             using var server = new ContentServer(_content, port);
             var backup = Path.Combine(_root, "backup.renrerix");

@@ -112,7 +112,7 @@ namespace Bradano.RenreRix.Tests
             File.WriteAllBytes(video, MediaMetadataTests.Mp4("isom", 600, 600 * 5, 1280, 720, "Story"));
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
