@@ -31,7 +31,7 @@ namespace Bradano.RenreRix.Droid
     /// </summary>
     [Activity(Label = "RenreRix", MainLauncher = true)]
     [IntentFilter(new[] { Intent.ActionSend, Intent.ActionSendMultiple }, DataMimeType = "*/*")]
-    [IntentFilter(new[] { Intent.ActionView }, DataScheme = "https")]
+    [IntentFilter(new[] { Intent.ActionView }, DataScheme = "https", DataPathPrefix = "/finder")]
     public class MainActivity : FormsAppCompatActivity
     {
         protected override void OnCreate(Bundle savedInstanceState)

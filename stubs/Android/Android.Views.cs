@@ -243,10 +243,13 @@ namespace Android.Views
         }
 
         /// <summary>The listener first, then the view's own OnTouchEvent.</summary>
-        public virtual bool DispatchTouchEvent(MotionEvent e) =>
-            _touchListener?.OnTouch(this, e) == true || OnTouchEvent(e);
+        public virtual bool DispatchTouchEvent(MotionEvent e) => DispatchOwnTouchEvent(e);
 
         public virtual bool OnTouchEvent(MotionEvent e) => false;
+
+        /// <summary>The view's own handling of a touch, without its children's.</summary>
+        internal bool DispatchOwnTouchEvent(MotionEvent e) =>
+            _touchListener?.OnTouch(this, e) == true || OnTouchEvent(e);
 
         /// <summary>The part of the view on screen, in window coordinates; false when none of it shows.</summary>
         public bool GetGlobalVisibleRect(Rect r)

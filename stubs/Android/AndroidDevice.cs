@@ -15,6 +15,7 @@ namespace Android.App
 {
     public static class AndroidDevice
     {
+        private static readonly ConcurrentDictionary<int, string> IdNames = new ConcurrentDictionary<int, string>();
         private static readonly List<(BroadcastReceiver Receiver, IntentFilter Filter)> Receivers = new List<(BroadcastReceiver, IntentFilter)>();
         private static string _root;
         private static Application _application;
@@ -107,6 +108,88 @@ namespace Android.App
             }.Uri;
         }
 
+        /// <summary>The name of the view's id among the app's Resource ids ("playPauseButton"); null without one.</summary>
+        public static string IdName(Android.Views.View view) =>
+            view.Id == 0 ? null : IdNames.GetOrAdd(view.Id, id =>
+            {
+                try
+                {
+                    return Android.Views.LayoutInflater.FindResource("Id", id).Item2;
+                }
+                catch (InvalidOperationException)
+                {
+                    return null;
+                }
+            });
+
+        /// <summary>
+        /// A finger on the view, which is the topmost one under it: down at FROM (a fraction of the
+        /// view's width, at half its height), moved in steps to TO, lifted after hold. The view takes
+        /// the touch with its children, else each view around it with its own handling, as Android hands
+        /// an untaken touch outwards; the rest of the gesture goes to the view that took the down.
+        /// Called on the main thread; the moves and the up are posted to it. False when the view is not
+        /// on the screen.
+        /// </summary>
+        public static bool Touch(Android.Views.View view, float from, float to, TimeSpan hold)
+        {
+            var bounds = new Android.Graphics.Rect();
+            if (!view.GetGlobalVisibleRect(bounds))
+            {
+                return false;
+            }
+
+            var down = Environment.TickCount64;
+            Android.Views.View taker = null;
+            void Send(Android.Views.MotionEventActions action, float fraction)
+            {
+                if (taker == null && action != Android.Views.MotionEventActions.Down)
+                {
+                    return;
+                }
+
+                var e = Android.Views.MotionEvent.Obtain(down, Environment.TickCount64, action, bounds.Left + view.Width * fraction, bounds.Top + view.Height / 2f, 0);
+                foreach (var target in taker == null ? Outwards(view) : new[] { taker })
+                {
+                    var (left, top) = (0f, 0f);
+                    for (var v = target; v != null; v = v.Parent)
+                    {
+                        (left, top) = (left + v.Left, top + v.Top);
+                    }
+
+                    var local = e.Offset(-left, -top);
+                    if (target == view ? target.DispatchTouchEvent(local) : target.DispatchOwnTouchEvent(local))
+                    {
+                        taker = target;
+                        return;
+                    }
+                }
+            }
+
+            Send(Android.Views.MotionEventActions.Down, from);
+            var steps = from == to ? 0 : 10;
+            Task.Run(async () =>
+            {
+                for (var i = 1; i <= steps; i++)
+                {
+                    await Task.Delay(hold / (steps + 1));
+                    var fraction = from + (to - from) * i / steps;
+                    Post(() => Send(Android.Views.MotionEventActions.Move, fraction));
+                }
+
+                await Task.Delay(hold / (steps + 1));
+                Post(() => Send(Android.Views.MotionEventActions.Up, to));
+            });
+            return true;
+        }
+
+        private static IEnumerable<Android.Views.View> Outwards(Android.Views.View view)
+        {
+            for (; view != null; view = view.Parent)
+            {
+                yield return view;
+            }
+        }
+
         internal static void Post(Action action) => MainThread.Post(_ => action(), null);
 
         internal static void StartActivity(Intent intent, Activity caller, int requestCode)
@@ -166,7 +249,8 @@ namespace Android.App
 
         private static bool Matches(Type type, Intent intent) =>
             type.GetCustomAttributes<IntentFilterAttribute>().Any(filter =>
-                filter.Actions.Contains(intent.Action) && (filter.DataScheme == null || filter.DataScheme == intent.Data?.Scheme));
+                filter.Actions.Contains(intent.Action) && (filter.DataScheme == null || filter.DataScheme == intent.Data?.Scheme)
+                && (filter.DataPathPrefix == null || intent.Data?.Path?.StartsWith(filter.DataPathPrefix) == true));
 
         private static IEnumerable<Type> ManifestTypes<T>() =>
             AppDomain.CurrentDomain.GetAssemblies()

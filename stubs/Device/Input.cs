@@ -1,9 +1,11 @@
-// The device's touch screen and its own pickers, driven by commands read on standard input, one a
-// line (README "Start the app"). Each command acts on the screen in front (the top modal page or
-// popup, else the current page of the selected tab) on the main thread as a touch would, through
-// Xamarin.Forms' controller interfaces, or through the platform's touch on a view that carries the
-// app's own gestures; a command that finds nothing prints one line saying so. `pick` and `save`
-// choose what the device's file picker and document picker answer the app's next request with.
+// The device's touch screen, its network and its own pickers, driven by commands read on standard
+// input, one a line (README "Start the app"). Each command acts on the screen in front (the top modal
+// page or popup, else the current page of the selected tab) on the main thread as a touch would,
+// through Xamarin.Forms' controller interfaces, or through the platform's touch on a view that carries
+// the app's own gestures or on a renderer's Android view; a command that finds nothing prints one line
+// saying so. `pick` and `save` choose what the device's file picker and document picker answer the
+// app's next request with; `network` sets the connection the device reports. A link the app opens
+// that none of its activities takes is printed, as other apps would open it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,6 +15,10 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using AndroidX.Core.Content;
+using Plugin.Connectivity;
+using Plugin.Connectivity.Abstractions;
+using Rg.Plugins.Popup.Pages;
+using Rg.Plugins.Popup.Services;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Application = Xamarin.Forms.Application;
@@ -21,7 +27,10 @@ namespace DeviceStandIn
 {
     internal static class Input
     {
-        private const string Commands = "tap TEXT [N], type HINT TEXT, toggle TEXT, tab TITLE, back, pick FILE..., save FILE, share FILE, link URI";
+        private const string Commands = "tap TEXT [N], hold TEXT [N], drag ID FROM TO, type HINT TEXT, toggle TEXT, tab TITLE, back, network wifi|cellular|none, pick FILE..., save FILE, share FILE, link URI";
+        /// <summary>How long a finger stays down for a tap, and for a long press on an Android view (past its long-press timeout).</summary>
+        private static readonly TimeSpan Press = TimeSpan.FromMilliseconds(100);
+        private static readonly TimeSpan LongPress = TimeSpan.FromMilliseconds(750);
         private static readonly object Gate = new object();
         private static string[] _picked;
         private static string _saved;
@@ -52,6 +61,12 @@ namespace DeviceStandIn
                 if (intent.Action == Intent.ActionCreateDocument && Take(ref _saved) is { } saved)
                 {
                     return (Result.Ok, new Intent().SetData(Android.Net.Uri.Parse(new Uri(saved).AbsoluteUri)));
+                }
+
+                if (intent.Action == Intent.ActionView && intent.Data != null)
+                {
+                    Console.WriteLine($"(opened: {intent.Data})");
+                    return (Result.Ok, null);
                 }
 
                 Console.WriteLine($"(no app on the device takes {intent.Action} {intent.Data}; pick FILE or save FILE answers the next one)");
@@ -107,7 +122,12 @@ namespace DeviceStandIn
                     return File.Exists(rest) ? Program.Share(Path.GetFullPath(rest)) : $"(no file {rest})";
                 case "link" when rest.Length > 0:
                     return Program.Link(rest);
+                case "network" when rest == "wifi" || rest == "cellular" || rest == "none":
+                    AndroidDevice.MainThread.Send(_ => Network(rest), null);
+                    return null;
                 case "tap" when rest.Length > 0:
+                case "hold" when rest.Length > 0:
+                case "drag" when rest.Length > 0:
                 case "type" when rest.Length > 0:
                 case "toggle" when rest.Length > 0:
                 case "tab" when rest.Length > 0:
@@ -132,6 +152,14 @@ namespace DeviceStandIn
             var shown = main.Navigation.ModalStack.LastOrDefault() ?? main;
             switch (command)
             {
+                case "back" when shown is PopupPage popup:
+                    // As Rg.Plugins.Popup does on Android: the popup's own handling, else the popup is closed.
+                    if (!popup.SendBackButtonPressed())
+                    {
+                        PopupNavigation.Instance.RemovePageAsync(popup);
+                    }
+
+                    return null;
                 case "back":
                     // The hardware back button: the pages' own handling, which pops the navigation page or the modal page.
                     return shown.SendBackButtonPressed() ? null : "(back: nothing to go back to; the app would go to the background)";
@@ -146,30 +174,57 @@ namespace DeviceStandIn
                     tabs.CurrentPage = tab;
                     return null;
                 case "type":
-                    return Type(Screen.Shown(shown).Select(s => s.Element).ToList(), rest);
+                    return Type(Screen.Shown(shown).Where(s => s.View == null).Select(s => s.Element).ToList(), rest);
             }
 
             var text = rest;
             var n = 1;
             var last = rest.LastIndexOf(' ');
+            if (command == "drag")
+            {
+                // The view's id name (or text), then where the finger goes down and where it is lifted, in % of its width.
+                var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length < 3 || !float.TryParse(words[^2], out var from) || !float.TryParse(words[^1], out var to))
+                {
+                    return "(drag ID FROM TO: FROM and TO in % of the view's width)";
+                }
+
+                text = string.Join(" ", words[..^2]);
+                return Find(shown, text, 1).View is { } view && AndroidDevice.Touch(view, from / 100, to / 100, TimeSpan.FromMilliseconds(500))
+                    ? null : $"(no Android view {text} on the screen)";
+            }
+
             // A last word that is a number counts the matches, unless the whole text is shown ("Part 1").
-            if (command == "tap" && last > 0 && int.TryParse(rest.Substring(last + 1), out var count) && count > 0
+            if (command != "toggle" && last > 0 && int.TryParse(rest.Substring(last + 1), out var count) && count > 0
                 && !Screen.Shown(shown).Any(s => Same(s.Text, rest)))
             {
                 text = rest.Substring(0, last).Trim();
                 n = count;
             }
 
-            // An image button shows its file name in brackets.
-            var hit = Screen.Shown(shown).Where(s => Same(s.Text, text) || (s.Element is ImageButton && Same(s.Text, "[" + text + "]")))
-                .Select(s => s.Element).Skip(n - 1).FirstOrDefault();
-            if (hit == null)
+            var hit = Find(shown, text, n);
+            if (hit.Element == null && hit.View == null)
             {
                 return n == 1 ? $"(nothing on the screen shows {text})" : $"(no {n}. {text} on the screen)";
             }
 
-            return command == "tap" ? Tap(hit, text) : Toggle(hit, text);
+            if (hit.View != null && command != "toggle")
+            {
+                // A renderer's Android view: the finger on it, as the view and those around it take touches.
+                return AndroidDevice.Touch(hit.View, 0.5f, 0.5f, command == "hold" ? LongPress : Press) ? null : $"({text} has no view on the screen to touch)";
+            }
+
+            return command == "tap" ? Tap(hit.Element, text) : command == "hold" ? Hold(hit.Element, text) : Toggle(hit.Element, text);
         }
+
+        /// <summary>
+        /// The n-th element or renderer's Android view that shows the text; an image button or an image
+        /// by its file name in brackets, an Android view also by its id name.
+        /// </summary>
+        private static (Element Element, string Text, Android.Views.View View) Find(Page shown, string text, int n) =>
+            Screen.Shown(shown).Where(s => Same(s.Text, text) || ((s.Element is ImageButton || s.Element is Image) && s.View == null && Same(s.Text, "[" + text + "]"))
+                    || (s.View != null && Same(AndroidDevice.IdName(s.View), text)))
+                .Skip(n - 1).FirstOrDefault();
 
         private static string Tap(Element hit, string text)
         {
@@ -215,7 +270,7 @@ namespace DeviceStandIn
 
                     if (view.Effects.Any(effect => effect is Bradano.RenreRix.Forms.Effects.GesturesEffect))
                     {
-                        return Touch(view, TimeSpan.FromMilliseconds(100)) ? null : $"({text} has no view on the screen to touch)";
+                        return Touch(view, Press) ? null : $"({text} has no view on the screen to touch)";
                     }
                 }
 
@@ -273,6 +328,31 @@ namespace DeviceStandIn
                 && (!(layout is Grid)
                     || (Grid.GetRow(button) < Grid.GetRow(branch) + Grid.GetRowSpan(branch) && Grid.GetRow(branch) < Grid.GetRow(button) + Grid.GetRowSpan(button)
                         && Grid.GetColumn(button) < Grid.GetColumn(branch) + Grid.GetColumnSpan(branch) && Grid.GetColumn(branch) < Grid.GetColumn(button) + Grid.GetColumnSpan(button))));
+        }
+
+        /// <summary>The view's own gestures, from the text outwards: the first long press of the app's gestures effect.</summary>
+        private static string Hold(Element hit, string text)
+        {
+            for (var element = hit; element != null && !(element is Page); element = element.Parent)
+            {
+                var presses = (element as View)?.GestureRecognizers.OfType<Bradano.RenreRix.Forms.Gestures.LongPressGestureRecognizer>().ToList();
+                if (presses?.Count > 0 && ((View)element).Effects.Any(effect => effect is Bradano.RenreRix.Forms.Effects.GesturesEffect))
+                {
+                    // Held past the longest press the view waits for.
+                    var hold = TimeSpan.FromMilliseconds(presses.Max(press => press.MinimumPressDuration)) + Press;
+                    return Touch((View)element, hold) ? null : $"({text} has no view on the screen to touch)";
+                }
+            }
+
+            return $"({text} takes no long press)";
+        }
+
+        /// <summary>The device's network: the connection the connectivity services report from now on, with their change events.</summary>
+        private static void Network(string connection)
+        {
+            var (type, profile) = connection == "wifi" ? (ConnectionType.WiFi, ConnectionProfile.WiFi) : (ConnectionType.Cellular, ConnectionProfile.Cellular);
+            ((ConnectivityImplementation)CrossConnectivity.Current).SetConnectionTypes(connection == "none" ? new ConnectionType[0] : new[] { type });
+            Connectivity.SetState(connection == "none" ? NetworkAccess.None : NetworkAccess.Internet, connection == "none" ? new ConnectionProfile[0] : new[] { profile });
         }
 
         /// <summary>

@@ -1,10 +1,10 @@
 // What the device's screen shows, as text: the tab titles (the selected one in brackets), the title
-// of the page in front, its toolbar items, and the texts of the labels, buttons, image buttons (by
-// their image file), text fields (their text, else their placeholder), switches and check boxes
-// ([on]/[off], [x]/[ ]), list rows, collection items (with their group headers) and control
-// templates' content on it that are visible, and the texts of the Android text views under an element's
-// renderer (those of the renderer's own views, not of child elements' renderers) that are visible;
-// then the same for each dialog over it.
+// of the page in front, its toolbar items, and the texts of the labels, buttons, image buttons and
+// images that take a tap (by their image file), text fields (their text, else their placeholder),
+// switches and check boxes ([on]/[off], [x]/[ ]), list rows, collection items (with their group
+// headers) and control templates' content on it that are visible, and the texts of the Android text
+// views and the id names of the image buttons under an element's renderer (those of the renderer's own
+// views, not of child elements' renderers) that are visible; then the same for each dialog over it.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -92,17 +92,18 @@ namespace DeviceStandIn
         }
 
         /// <summary>
-        /// Read on the main thread: the visible elements with what each shows, in screen order; for a
-        /// page, the toolbar items of the pages in front first.
+        /// Read on the main thread: the visible elements with what each shows, in screen order, and
+        /// the Android views under their renderers that show a text or have an id (with the element);
+        /// for a page, the toolbar items of the pages in front first.
         /// </summary>
-        public static IEnumerable<(Element Element, string Text)> Shown(Element element)
+        public static IEnumerable<(Element Element, string Text, AView View)> Shown(Element element)
         {
             if (element is Page shown)
             {
                 var chain = Chain(shown).ToList();
                 var page = chain.LastOrDefault(p => !(p is TabbedPage || p is NavigationPage));
-                return chain.SelectMany(p => p.ToolbarItems).Select(item => ((Element)item, item.Text))
-                    .Concat(page == null ? Enumerable.Empty<(Element, string)>() : Walk(page));
+                return chain.SelectMany(p => p.ToolbarItems).Select(item => ((Element)item, item.Text, (AView)null))
+                    .Concat(page == null ? Enumerable.Empty<(Element, string, AView)>() : Walk(page));
             }
 
             return Walk(element);
@@ -119,14 +120,14 @@ namespace DeviceStandIn
             _ => null
         };
 
-        private static IEnumerable<(Element Element, string Text)> Walk(Element element)
+        private static IEnumerable<(Element Element, string Text, AView View)> Walk(Element element)
         {
             IEnumerable<Element> children;
             if (element is VisualElement { IsVisible: true } drawn && Platform.GetRenderer(drawn)?.View is AView native)
             {
-                foreach (var text in Texts(native, true))
+                foreach (var (text, view) in Views(native, true))
                 {
-                    yield return (element, text);
+                    yield return (element, text, view);
                 }
             }
 
@@ -135,26 +136,29 @@ namespace DeviceStandIn
                 case VisualElement { IsVisible: false }:
                     yield break;
                 case Label label:
-                    yield return (label, label.Text ?? label.FormattedText?.ToString());
+                    yield return (label, label.Text ?? label.FormattedText?.ToString(), null);
                     yield break;
                 case Button button:
-                    yield return (button, button.Text);
+                    yield return (button, button.Text, null);
                     yield break;
                 case ImageButton button:
-                    yield return (button, button.Source is FileImageSource file ? "[" + Path.GetFileName(file.File) + "]" : null);
+                    yield return (button, button.Source is FileImageSource file ? "[" + Path.GetFileName(file.File) + "]" : null, null);
+                    yield break;
+                case Image image when image.GestureRecognizers.Any(gesture => gesture is TapGestureRecognizer || gesture is Bradano.RenreRix.Forms.Gestures.TapGestureRecognizer):
+                    yield return (image, image.Source is FileImageSource picture ? "[" + Path.GetFileName(picture.File) + "]" : null, null);
                     yield break;
                 case Switch toggled:
-                    yield return (toggled, toggled.IsToggled ? "[on]" : "[off]");
+                    yield return (toggled, toggled.IsToggled ? "[on]" : "[off]", null);
                     yield break;
                 case CheckBox box:
-                    yield return (box, box.IsChecked ? "[x]" : "[ ]");
+                    yield return (box, box.IsChecked ? "[x]" : "[ ]", null);
                     yield break;
                 case InputView field:
-                    yield return (field, string.IsNullOrEmpty(field.Text) ? Placeholder(field) : field.Text);
+                    yield return (field, string.IsNullOrEmpty(field.Text) ? Placeholder(field) : field.Text, null);
                     yield break;
                 case TextCell cell:
-                    yield return (cell, cell.Text);
-                    yield return (cell, cell.Detail);
+                    yield return (cell, cell.Text, null);
+                    yield return (cell, cell.Detail, null);
                     yield break;
                 case ViewCell cell:
                     children = new[] { cell.View };
@@ -187,8 +191,11 @@ namespace DeviceStandIn
             }
         }
 
-        /// <summary>The texts of the visible text views in an Android view, leaving out other elements' renderers.</summary>
-        private static IEnumerable<string> Texts(AView view, bool own)
+        /// <summary>
+        /// The visible views in an Android view, leaving out other elements' renderers, that show a text
+        /// (a text view's, an image button's id name in brackets) or have an id.
+        /// </summary>
+        private static IEnumerable<(string Text, AView View)> Views(AView view, bool own)
         {
             if (view.Visibility != global::Android.Views.ViewStates.Visible || (!own && view is IVisualElementRenderer))
             {
@@ -197,18 +204,27 @@ namespace DeviceStandIn
 
             if (view is global::Android.Widget.TextView label)
             {
-                yield return label.Text;
+                yield return (label.Text, view);
+            }
+            else if (view is global::Android.Widget.ImageButton && AndroidDevice.IdName(view) is { } name)
+            {
+                yield return ("[" + name + "]", view);
+            }
+            else if (view.Id != 0)
+            {
+                yield return (null, view);
             }
 
             var group = view as global::Android.Views.ViewGroup;
             for (var i = 0; i < (group?.ChildCount ?? 0); i++)
             {
-                foreach (var text in Texts(group.GetChildAt(i), false))
+                foreach (var shown in Views(group.GetChildAt(i), false))
                 {
-                    yield return text;
+                    yield return shown;
                 }
             }
         }
+
 
         /// <summary>
         /// A collection's header, its items (each group's header and footer around its items when it

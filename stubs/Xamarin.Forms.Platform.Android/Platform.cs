@@ -46,25 +46,12 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// A finger on the element's Android view: the down now, the up after hold (posted to the main
-        /// thread, not waited for). False when the element has no Android view (it is not on screen).
+        /// A finger on the element's Android view, at its centre: the down now, the up after hold (posted
+        /// to the main thread, not waited for). False when the element has no Android view on the screen.
         /// Called on the main thread.
         /// </summary>
-        public static bool SendTouch(VisualElement element, TimeSpan hold)
-        {
-            var view = GetRenderer(element)?.View;
-            if (view == null)
-            {
-                return false;
-            }
-
-            var (x, y) = (view.Width / 2f, view.Height / 2f);
-            var down = Environment.TickCount64;
-            view.DispatchTouchEvent(MotionEvent.Obtain(down, down, MotionEventActions.Down, x, y, 0));
-            Task.Delay(hold).ContinueWith(_ => AndroidDevice.MainThread.Post(__ =>
-                view.DispatchTouchEvent(MotionEvent.Obtain(down, Environment.TickCount64, MotionEventActions.Up, x, y, 0)), null));
-            return true;
-        }
+        public static bool SendTouch(VisualElement element, TimeSpan hold) =>
+            GetRenderer(element)?.View is AView view && AndroidDevice.Touch(view, 0.5f, 0.5f, hold);
 
         /// <summary>The screen is brought up to date once, on the main thread, after whatever changed it.</summary>
         private void Schedule()
@@ -114,9 +101,10 @@ namespace Xamarin.Forms.Platform.Android
             var shown = new List<(VisualElement Element, VisualElement Parent)>();
             foreach (var page in (front == null ? Array.Empty<Page>() : new[] { front }).Concat(popups))
             {
-                if (page.Bounds != screen)
+                // A container's page in front fills the screen too, as the container's renderer lays it out.
+                foreach (var laidOut in new[] { page, Chain(page).Last() }.Where(p => p.Bounds != screen))
                 {
-                    page.Layout(screen);
+                    laidOut.Layout(screen);
                 }
 
                 Collect(page is IPageContainer<Page> ? Chain(page).Last() : page, null, shown);

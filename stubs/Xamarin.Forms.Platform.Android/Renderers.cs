@@ -53,11 +53,18 @@ namespace Xamarin.Forms.Platform.Android
         }
     }
 
-    /// <summary>Which renderer draws an element: kept on the element as an attached property.</summary>
+    /// <summary>
+    /// Which renderer draws an element: kept on the element as an attached property. An element with a
+    /// renderer is enabled on the platform (so Xamarin.Forms lays its children out), as Android's does.
+    /// </summary>
     public partial class Platform
     {
+        private static readonly System.Reflection.PropertyInfo IsPlatformEnabled =
+            typeof(VisualElement).GetProperty("IsPlatformEnabled", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
+
         public static readonly BindableProperty RendererProperty =
-            BindableProperty.CreateAttached("Renderer", typeof(IVisualElementRenderer), typeof(Platform), null);
+            BindableProperty.CreateAttached("Renderer", typeof(IVisualElementRenderer), typeof(Platform), null,
+                propertyChanged: (bindable, oldValue, newValue) => IsPlatformEnabled.SetValue(bindable, newValue != null));
 
         public static IVisualElementRenderer GetRenderer(VisualElement bindable) => (IVisualElementRenderer)bindable.GetValue(RendererProperty);
 

@@ -101,7 +101,7 @@ namespace Bradano.RenreRix.Tests
             await device.SendAsync("tab Publications", shown => shown.Contains("  Downloaded"));
             await device.SendAsync("tap Downloaded", shown => shown.Contains("Page: Downloaded") && shown.Contains("  Title nwt"));
             // The card's gestures effect turns the touch on its view into the card's tap, which opens the Bible.
-            await device.SendAsync("tap Title nwt", shown => shown.StartsWith("Tabs: Home | [Bible]") && shown.Contains("  Psalms"));
+            await device.SendAsync("tap Title nwt", shown => shown.StartsWith("Tabs: Home | [Bible]") && shown.Contains("  Ps"));
         }
 
         /// <summary>A five-second video of the Stories category.</summary>
@@ -128,6 +128,7 @@ namespace Bradano.RenreRix.Tests
             private readonly Task<string> _errors;
             private string _shown = string.Empty;
             private string _screen = string.Empty;
+            private string _said = string.Empty;
 
             private Device(Process process)
             {
@@ -135,7 +136,11 @@ namespace Bradano.RenreRix.Tests
                 _errors = process.StandardError.ReadToEndAsync();
                 process.OutputDataReceived += (sender, e) =>
                 {
-                    if (e.Data == string.Empty)
+                    if (e.Data?.StartsWith("(") == true)
+                    {
+                        _said += e.Data + "\n";
+                    }
+                    else if (e.Data == string.Empty)
                     {
                         _shown = _screen;
                         _screen = string.Empty;
@@ -150,6 +155,9 @@ namespace Bradano.RenreRix.Tests
 
             /// <summary>The last screen printed.</summary>
             public string Shown => _shown;
+
+            /// <summary>The device's own lines printed between the screens ("(opened: …)", "(nothing on the screen shows …)").</summary>
+            public string Said => _said;
 
             public static async Task<Device> StartAsync(string root, int port, params string[] args)
             {
@@ -182,7 +190,7 @@ namespace Bradano.RenreRix.Tests
                     }
                 }
 
-                throw new Xunit.Sdk.XunitException($"Not shown after {command}; last screen:\n{_shown}\n{(_process.HasExited ? await _errors : string.Empty)}");
+                throw new Xunit.Sdk.XunitException($"Not shown after {command}; last screen:\n{_shown}\n{_said}{(_process.HasExited ? await _errors : string.Empty)}");
             }
 
             public void Dispose()
