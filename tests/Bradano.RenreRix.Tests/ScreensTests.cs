@@ -179,6 +179,30 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
+        public async Task AHomeCardsDownloadButtonShowsForAVideoNotOnTheDeviceAndItsMenuDownloadsIt()
+        {
+            var tabs = await Started.Value;
+            AppLayerTests.AddVideo("media/LatestAudioVideo/sdc_ASL_1_r240P.mp4", "Card to download", 10, 240);
+            var homeTab = await OnMainThread(() => (NavigationPage)tabs.Children[0]);
+            var home = (HomePage)await OnMainThread(() => homeTab.RootPage);
+            await OnMainThread(() => Descendants(home).OfType<RefreshView>().Single().IsRefreshing = true);
+            await UntilTrue(() => Shows(home, "Card to download"));
+
+            // The card of a video not on the device shows its download button; the button's menu offers the video's resolution.
+            var card = await OnMainThread(() => Descendants(home).OfType<MediaItemView>().First(view => (view.BindingContext as IMediaCardViewModel)?.MediaItem.Title == "Card to download"));
+            var video = await OnMainThread(() => ((IMediaCardViewModel)card.BindingContext).MediaItem);
+            ImageButton Download() => Descendants(card).OfType<ImageButton>().FirstOrDefault(button => (button.Source as FileImageSource)?.File == "download.png");
+            var download = await Until(Download);
+            await OnMainThread(() => ((IButtonController)download).SendClicked());
+            var option = await Until(() => PopupNavigation.Instance.PopupStack.SelectMany(popup => Descendants(popup)).OfType<Button>()
+                .FirstOrDefault(button => button.Text?.StartsWith(AppResources.action_download + " 240p (") == true));
+
+            // Choosing it downloads the video: the card is installed and its download button gone.
+            await OnMainThread(() => ((IButtonController)option).SendClicked());
+            await UntilTrue(async () => video.VisualState == LibraryItemVisualState.Installed && await OnMainThread(() => Download() == null));
+        }
+
+        [Fact]
         public async Task ThePlayerListsItsMarkersAndItsMenuSharesTheItemsLink()
         {
             var tabs = await Started.Value;

@@ -75,7 +75,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
                 using var moreConnector = moreMenu.Connect();
 
                 // Download options are offered only for items not downloaded yet.
-                if (viewModel.VisualState == LibraryItemVisualState.NotInstalled)
+                if (viewModel.VisualState == LibraryItemVisualState.Idle)
                 {
                     await viewModel.ShowDownloadMenu.Execute();
                 }
