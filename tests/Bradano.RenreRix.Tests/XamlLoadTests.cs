@@ -119,7 +119,7 @@ namespace Bradano.RenreRix.Tests
                     });
                 }
 
-                Realise(await Device.InvokeOnMainThreadAsync(() => (object)tabs), new HashSet<object>());
+                await Device.InvokeOnMainThreadAsync(() => Realise(tabs, new HashSet<object>()));
 
                 // A coaching tip shown meanwhile (the first list of a publication type) is realised, then tapped away.
                 for (var tip = await TipAsync(); tip != null; tip = await TipAsync())
