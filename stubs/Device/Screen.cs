@@ -225,7 +225,6 @@ namespace DeviceStandIn
             }
         }
 
-
         /// <summary>
         /// A collection's header, its items (each group's header and footer around its items when it
         /// is grouped), or its empty view, and its footer: the views of its items and group headers

@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Linq;
-using System.Threading.Tasks;
 using global::Android.App;
 using global::Android.Views;
 using Xamarin.Forms.Internals;
