@@ -7,13 +7,13 @@ namespace Android.Util
     {
     }
 
-    /// <summary>The same screen as Xamarin.Essentials' DeviceDisplay stand-in describes.</summary>
+    /// <summary>The same screen as Xamarin.Essentials' DeviceDisplay stand-in describes: a 10-inch tablet's, in landscape.</summary>
     public class DisplayMetrics : Java.Lang.Object
     {
-        public float Density { get; set; } = 2.625f;
+        public float Density { get; set; } = 1.0f;
 
-        public int WidthPixels { get; set; } = 1080;
+        public int WidthPixels { get; set; } = 1280;
 
-        public int HeightPixels { get; set; } = 1920;
+        public int HeightPixels { get; set; } = 800;
     }
 }

@@ -245,7 +245,16 @@ namespace Android.Views
         /// <summary>The listener first, then the view's own OnTouchEvent.</summary>
         public virtual bool DispatchTouchEvent(MotionEvent e) => DispatchOwnTouchEvent(e);
 
-        public virtual bool OnTouchEvent(MotionEvent e) => false;
+        /// <summary>As Android's: a view with a click listener takes the touch, and clicks when the finger is lifted.</summary>
+        public virtual bool OnTouchEvent(MotionEvent e)
+        {
+            if (Click != null && e.ActionMasked == MotionEventActions.Up)
+            {
+                PerformClick();
+            }
+
+            return Click != null;
+        }
 
         /// <summary>The view's own handling of a touch, without its children's.</summary>
         internal bool DispatchOwnTouchEvent(MotionEvent e) =>

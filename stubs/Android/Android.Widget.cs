@@ -231,8 +231,12 @@ namespace Android.Widget
             ContentView = contentView;
             Width = width;
             Height = height;
+            Focusable = focusable;
             _window = new Window(contentView.Context);
         }
+
+        /// <summary>A focusable popup takes the back key, which dismisses it.</summary>
+        public bool Focusable { get; }
 
         public View ContentView { get; }
 
@@ -265,6 +269,7 @@ namespace Android.Widget
 
             (ContentView.Parent as ViewGroup)?.RemoveView(ContentView);
             _window.SetContentView(null);
+            Android.App.AndroidDevice.Popups.Remove(this);
             DismissEvent?.Invoke(this, EventArgs.Empty);
         }
 
@@ -273,6 +278,7 @@ namespace Android.Widget
             Location = (x, y);
             _window.Size = (Math.Max(1, Width), Math.Max(1, Height));
             _window.SetContentView(ContentView);
+            Android.App.AndroidDevice.Popups.Add(this);
         }
     }
 

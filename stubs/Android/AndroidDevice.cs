@@ -33,6 +33,9 @@ namespace Android.App
         /// <summary>The screen the app's windows fill.</summary>
         public static Android.Util.DisplayMetrics Display { get; } = new Android.Util.DisplayMetrics();
 
+        /// <summary>The popup windows shown over the app's window, the last on top (read and changed on the main thread).</summary>
+        public static List<Android.Widget.PopupWindow> Popups { get; } = new List<Android.Widget.PopupWindow>();
+
         public static string VersionName { get; set; } = "1.0";
 
         public static long VersionCode { get; set; } = 1;

@@ -152,6 +152,10 @@ namespace DeviceStandIn
             var shown = main.Navigation.ModalStack.LastOrDefault() ?? main;
             switch (command)
             {
+                case "back" when AndroidDevice.Popups.LastOrDefault(window => window.Focusable) is { } window:
+                    // A focusable popup window takes the back key, and is dismissed.
+                    window.Dismiss();
+                    return null;
                 case "back" when shown is PopupPage popup:
                     // As Rg.Plugins.Popup does on Android: the popup's own handling, else the popup is closed.
                     if (!popup.SendBackButtonPressed())

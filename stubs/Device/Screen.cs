@@ -4,7 +4,8 @@
 // switches and check boxes ([on]/[off], [x]/[ ]), list rows, collection items (with their group
 // headers) and control templates' content on it that are visible, and the texts of the Android text
 // views and the id names of the image buttons under an element's renderer (those of the renderer's own
-// views, not of child elements' renderers) that are visible; then the same for each dialog over it.
+// views, not of child elements' renderers) that are visible; then the same for each dialog over it,
+// and the Android views of the popup windows shown.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -78,6 +79,7 @@ namespace DeviceStandIn
                 }
             }
 
+            lines.AddRange(AndroidDevice.Popups.SelectMany(popup => Views(popup.ContentView, true)).Where(s => !string.IsNullOrWhiteSpace(s.Text)).Select(s => "  " + s.Text));
             return string.Join(Environment.NewLine, lines);
         }
 
@@ -102,12 +104,16 @@ namespace DeviceStandIn
             {
                 var chain = Chain(shown).ToList();
                 var page = chain.LastOrDefault(p => !(p is TabbedPage || p is NavigationPage));
-                return chain.SelectMany(p => p.ToolbarItems).Select(item => ((Element)item, item.Text, (AView)null))
-                    .Concat(page == null ? Enumerable.Empty<(Element, string, AView)>() : Walk(page));
+                return Popups().Concat(chain.SelectMany(p => p.ToolbarItems).Select(item => ((Element)item, item.Text, (AView)null))
+                    .Concat(page == null ? Enumerable.Empty<(Element, string, AView)>() : Walk(page)));
             }
 
             return Walk(element);
         }
+
+        /// <summary>The Android views of the popup windows over the app's window, the top one's first.</summary>
+        private static IEnumerable<(Element Element, string Text, AView View)> Popups() =>
+            Enumerable.Reverse(AndroidDevice.Popups).ToList().SelectMany(popup => Views(popup.ContentView, true)).Select(shown => ((Element)null, shown.Text, shown.View));
 
         /// <summary>Whether a view was made for one of a collection's items.</summary>
         public static bool IsItem(View view) => ItemViews.TryGetValue(view, out _);

@@ -37,7 +37,7 @@ namespace Xamarin.Essentials
 
     public static class DeviceDisplay
     {
-        public static DisplayInfo MainDisplayInfo { get; set; } = new DisplayInfo(1080, 1920, 2.625);
+        public static DisplayInfo MainDisplayInfo { get; set; } = new DisplayInfo(1280, 800, 1.0);
     }
 
     public readonly struct DisplayInfo

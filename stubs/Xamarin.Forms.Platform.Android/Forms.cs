@@ -26,7 +26,9 @@ namespace Xamarin.Forms
 
                 Device.PlatformServices = new AndroidPlatformServices();
                 Device.Info = new AndroidDeviceInfo();
-                Device.SetIdiom(TargetIdiom.Phone);
+                // Android's Xamarin.Forms: a tablet from a smallest width of 600 dp.
+                var display = global::Android.App.AndroidDevice.Display;
+                Device.SetIdiom(System.Math.Min(display.WidthPixels, display.HeightPixels) / display.Density >= 600 ? TargetIdiom.Tablet : TargetIdiom.Phone);
                 Device.SetFlowDirection(FlowDirection.LeftToRight);
                 DependencyService.RegisterSingleton<ISystemResourcesProvider>(new AndroidSystemResourcesProvider());
                 // The renderers and effects the loaded assemblies export.

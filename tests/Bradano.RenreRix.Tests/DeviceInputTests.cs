@@ -73,6 +73,20 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
+        public async Task ThePlayersSettingsPickASpeedThatItsLabelShowsAndBackClosesThem()
+        {
+            using var device = await StartAsync();
+            await PlayStoryWithHiddenControlsAsync(device);
+            await device.SendAsync("tap playerSurface", s => s.Contains("  [settingsButton]"));
+            await device.SendAsync("tap settingsButton", s => s.Contains("  Playback speed"));
+            await device.SendAsync("tap Playback speed", s => !s.Contains("  Playback speed"));
+            // The slider's end is the fastest of the player's rates.
+            await device.SendAsync("drag playbackRateSeekBar 0 100", s => Regex.IsMatch(s, @"\[settingsButton\]\r?\n  2\.0x"));
+            // The controls hide again only once the settings are closed.
+            await device.SendAsync("back", s => s.Contains("Page: Streaming Story") && !s.Contains("[settingsButton]"));
+        }
+
+        [Fact]
         public async Task AContentsTileHeldOpensItsMenu()
         {
             using var device = await StartAsync();

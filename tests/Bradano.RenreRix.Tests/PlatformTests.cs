@@ -101,7 +101,7 @@ namespace Bradano.RenreRix.Tests
             await device.SendAsync("tab Publications", shown => shown.Contains("  Downloaded"));
             await device.SendAsync("tap Downloaded", shown => shown.Contains("Page: Downloaded") && shown.Contains("  Title nwt"));
             // The card's gestures effect turns the touch on its view into the card's tap, which opens the Bible.
-            await device.SendAsync("tap Title nwt", shown => shown.StartsWith("Tabs: Home | [Bible]") && shown.Contains("  Ps"));
+            await device.SendAsync("tap Title nwt", shown => shown.StartsWith("Tabs: Home | [Bible]") && shown.Contains("  Psalms"));
         }
 
         /// <summary>A five-second video of the Stories category.</summary>
