@@ -663,17 +663,6 @@ namespace Bradano.RenreRix.Tests
         internal static Tips Start() => Started.Value;
 
         /// <summary>
-        /// As MainActivity does before the app starts: the renderers' Init takes ReactiveUI out of its test-runner
-        /// mode (where each thread has a main thread scheduler of its own), and its main thread is the UI thread.
-        /// </summary>
-        [System.Runtime.CompilerServices.ModuleInitializer]
-        internal static void AsOnTheDevice()
-        {
-            Bradano.Meps.XPlat.Media.Forms.PlayerFastRenderer.Init();
-            ReactiveUI.RxApp.MainThreadScheduler = new System.Reactive.Concurrency.SynchronizationContextScheduler(AndroidDevice.MainThread);
-        }
-
-        /// <summary>
         /// Stands in for the Forms coaching tip presenter: every tip is taken as shown.
         /// </summary>
         internal sealed class Tips : ICoachingTipPresenter

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Concurrency;
 using System.Threading.Tasks;
+using Bradano.Meps.XPlat.Media.Forms;
 using Bradano.Meps.XPlat.Plugins;
 using Bradano.RenreRix.App.Strings;
 using Bradano.RenreRix.App.ViewModels.Bible;
@@ -23,6 +25,7 @@ using Bradano.RenreRix.Forms.Services.Popup;
 using Bradano.RenreRix.Forms.Services.Share;
 using CommonServiceLocator;
 using Prism.Events;
+using ReactiveUI;
 using Splat;
 using Xamarin.Forms;
 using Xunit;
@@ -48,6 +51,10 @@ namespace Bradano.RenreRix.Tests
         internal static readonly Lazy<Task<TabbedPageDroid>> Started = new Lazy<Task<TabbedPageDroid>>(async () =>
         {
             XamarinForms.Init(Android.App.Application.Context, null);
+            // As MainActivity: the renderers' Init (it also takes ReactiveUI out of its test-runner mode, where
+            // each thread has a main thread scheduler of its own), and ReactiveUI's main thread is the UI thread.
+            PlayerFastRenderer.Init();
+            RxApp.MainThreadScheduler = new SynchronizationContextScheduler(Android.App.AndroidDevice.MainThread);
             AppServices.Start();
             AppDependencies.Resolver.RegisterConstant<IPopupService>(new PopupService());
             AppDependencies.Resolver.RegisterConstant<IDialogPresenter>(new DialogPresenter());

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Stopwatch = System.Diagnostics.Stopwatch;
 using System.IO;
+using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Android.App;
@@ -12,6 +13,7 @@ using Bradano.Meps.XPlat.Media;
 using Bradano.Meps.XPlat.Media.Forms;
 using Bradano.Meps.XPlat.Media.Models;
 using Bradano.Meps.XPlat.Media.Utilities;
+using ReactiveUI;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 
@@ -28,6 +30,13 @@ namespace Bradano.RenreRix.Tests
     {
         private readonly string _folder = Directory.CreateDirectory(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "mediaplayer-" + Guid.NewGuid().ToString("N"))).FullName;
         private readonly Activity _activity = new Activity();
+
+        static MediaPlayerTests()
+        {
+            // As on the device: the renderers' Init registers the media views, and the UI runs on the main thread.
+            PlayerFastRenderer.Init();
+            RxApp.MainThreadScheduler = new SynchronizationContextScheduler(AndroidDevice.MainThread);
+        }
 
         public void Dispose()
         {
