@@ -550,10 +550,23 @@ namespace Bradano.RenreRix.Tests
         internal static async Task Until(Func<bool> condition)
         {
             var deadline = DateTime.UtcNow + Wait;
-            while (!condition())
+            while (!Holds(condition))
             {
                 Assert.True(DateTime.UtcNow < deadline, "timed out");
                 await Task.Delay(50);
+            }
+        }
+
+        /// <summary>A list read while the UI thread changes it throws ("Collection was modified"); it is read again.</summary>
+        private static bool Holds(Func<bool> condition)
+        {
+            try
+            {
+                return condition();
+            }
+            catch (InvalidOperationException)
+            {
+                return false;
             }
         }
 
