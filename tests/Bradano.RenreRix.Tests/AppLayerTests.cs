@@ -557,6 +557,29 @@ namespace Bradano.RenreRix.Tests
             }
         }
 
+        /// <summary>
+        /// Runs on the UI thread, as the app's pages make and drive their view models. ReactiveUI's main thread
+        /// scheduler there is the UI thread's (in its test-runner mode each thread has one of its own), so a view
+        /// model made or a command run there changes its lists on the UI thread only.
+        /// </summary>
+        internal static Task<T> OnUiThread<T>(Func<Task<T>> action)
+        {
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            AndroidDevice.MainThread.Post(async _ =>
+            {
+                try
+                {
+                    ReactiveUI.RxApp.MainThreadScheduler = new System.Reactive.Concurrency.SynchronizationContextScheduler(AndroidDevice.MainThread);
+                    done.SetResult(await action());
+                }
+                catch (Exception ex)
+                {
+                    done.SetException(ex);
+                }
+            }, null);
+            return done.Task;
+        }
+
         /// <summary>A list read while the UI thread changes it throws ("Collection was modified"); it is read again.</summary>
         private static bool Holds(Func<bool> condition)
         {

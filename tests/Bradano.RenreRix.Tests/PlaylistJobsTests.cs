@@ -54,10 +54,14 @@ namespace Bradano.RenreRix.Tests
         public async Task FilesAddedToAnEmptyPlaylistAreListedAndPlayedInOrderOrShuffled()
         {
             AppLayer.Start();
-            var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePlaylistsRoot();
-            await root.TryLoadingAsync().WaitAsync(Wait);
-            var playlist = await root.CreatePlaylistAsync("Files " + Guid.NewGuid().ToString("N").Substring(0, 6)).WaitAsync(Wait);
-            await playlist.TryLoadingAsync().WaitAsync(Wait);
+            var playlist = await AppLayerTests.OnUiThread(async () =>
+            {
+                var root = AppServices.Get<IRootNavigationViewModelGenerator>().CreatePlaylistsRoot();
+                await root.TryLoadingAsync().WaitAsync(Wait);
+                var made = await root.CreatePlaylistAsync("Files " + Guid.NewGuid().ToString("N").Substring(0, 6)).WaitAsync(Wait);
+                await made.TryLoadingAsync().WaitAsync(Wait);
+                return made;
+            });
             Assert.True(playlist.IsEmpty);
 
             var folder = Directory.CreateTempSubdirectory().FullName;
@@ -65,7 +69,7 @@ namespace Bradano.RenreRix.Tests
             {
                 var path = Path.Combine(folder, name);
                 File.WriteAllBytes(path, MediaMetadataTests.Mp4("isom", 600, 600 * 3, 426, 240, name));
-                Assert.True(await playlist.ImportItem.Execute(new PlaylistItemImport(() => Task.FromResult<Stream>(File.OpenRead(path)), path, name, null)).ToTask().WaitAsync(Wait));
+                Assert.True(await AppLayerTests.OnUiThread(() => playlist.ImportItem.Execute(new PlaylistItemImport(() => Task.FromResult<Stream>(File.OpenRead(path)), path, name, null)).ToTask().WaitAsync(Wait)));
             }
 
             // Rows added after the page loaded: no longer empty, and there is a next item.

@@ -95,8 +95,12 @@ namespace Bradano.RenreRix.Tests
         {
             var userdata = await AppServices.Get<IUserdataProvider>().Userdata.FirstAsync();
             var made = await userdata.PlaylistCollection.CreatePlaylistAsync("Restored " + Guid.NewGuid().ToString("N").Substring(0, 6));
-            var playlist = await AppServices.Get<IPlaylistViewModelGenerator>().CreatePlaylistViewModelAsync(made);
-            await playlist.TryLoadingAsync().WaitAsync(Wait);
+            var playlist = await AppLayerTests.OnUiThread(async () =>
+            {
+                var shown = await AppServices.Get<IPlaylistViewModelGenerator>().CreatePlaylistViewModelAsync(made);
+                await shown.TryLoadingAsync().WaitAsync(Wait);
+                return shown;
+            });
             foreach (var title in titles)
             {
                 await ImportAsync(playlist, title);
@@ -111,9 +115,9 @@ namespace Bradano.RenreRix.Tests
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "restored-" + Guid.NewGuid().ToString("N"))).FullName;
             var path = Path.Combine(folder, title + ".mp4");
             File.WriteAllBytes(path, MediaMetadataTests.Mp4("mp42", 1000, 4000, 320, 240, title));
-            Assert.True(await playlist.ImportItem
+            Assert.True(await AppLayerTests.OnUiThread(() => playlist.ImportItem
                 .Execute(new PlaylistItemImport(() => Task.FromResult<Stream>(File.OpenRead(path)), path, title + ".mp4", title))
-                .ToTask().WaitAsync(Wait));
+                .ToTask().WaitAsync(Wait)));
         }
 
         private static async Task Until(Func<bool> condition)
