@@ -79,7 +79,7 @@ namespace DeviceStandIn
                 }
             }
 
-            lines.AddRange(AndroidDevice.Popups.SelectMany(popup => Views(popup.ContentView, true)).Where(s => !string.IsNullOrWhiteSpace(s.Text)).Select(s => "  " + s.Text));
+            lines.AddRange(Popups().Where(s => !string.IsNullOrWhiteSpace(s.Text)).Select(s => "  " + s.Text));
             return string.Join(Environment.NewLine, lines);
         }
 

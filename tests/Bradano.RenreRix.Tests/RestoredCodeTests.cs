@@ -54,7 +54,7 @@ namespace Bradano.RenreRix.Tests
                 answer = PromptOption.JustOnce;
                 await playlist.InvokeCommandWithGate(playlist.PlayAll, playlist.OfflineModeGate).WaitAsync(Wait);
                 var player = (await playlist.TakePendingPlayerAsync().WaitAsync(Wait)).Player;
-                await Until(() => player.CurrentItem?.Title == "Morning");
+                await AppLayerTests.Until(() => player.CurrentItem?.Title == "Morning");
                 Assert.Equal(new[] { PromptDialog.OfflineMode, PromptDialog.OfflineMode }, asked);
                 // Taken once: the page opens it once.
                 Assert.Null(await playlist.TakePendingPlayerAsync());
@@ -78,12 +78,12 @@ namespace Bradano.RenreRix.Tests
 
             await playlist.AddToPlaylistCommand.Execute().ToTask().WaitAsync(Wait);
             await ImportAsync(playlist, "Added");
-            await Until(() => Titles(playlist).SequenceEqual(new[] { "Old", "Added" }));
+            await AppLayerTests.Until(() => Titles(playlist).SequenceEqual(new[] { "Old", "Added" }));
 
             await playlist.ReplaceAllCommand.Execute().ToTask().WaitAsync(Wait);
             await ImportAsync(playlist, "New");
             await ImportAsync(playlist, "Newer");
-            await Until(() => Titles(playlist).SequenceEqual(new[] { "New", "Newer" }));
+            await AppLayerTests.Until(() => Titles(playlist).SequenceEqual(new[] { "New", "Newer" }));
         }
 
         private static IEnumerable<string> Titles(IPlaylistViewModel playlist) =>
@@ -106,7 +106,7 @@ namespace Bradano.RenreRix.Tests
                 await ImportAsync(playlist, title);
             }
 
-            await Until(() => Titles(playlist).SequenceEqual(titles));
+            await AppLayerTests.Until(() => Titles(playlist).SequenceEqual(titles));
             return playlist;
         }
 
@@ -118,16 +118,6 @@ namespace Bradano.RenreRix.Tests
             Assert.True(await AppLayerTests.OnUiThread(() => playlist.ImportItem
                 .Execute(new PlaylistItemImport(() => Task.FromResult<Stream>(File.OpenRead(path)), path, title + ".mp4", title))
                 .ToTask().WaitAsync(Wait)));
-        }
-
-        private static async Task Until(Func<bool> condition)
-        {
-            var deadline = DateTime.UtcNow + Wait;
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < deadline, "timed out");
-                await Task.Delay(50);
-            }
         }
     }
 }
