@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
@@ -99,6 +100,17 @@ namespace Bradano.RenreRix.Tests
             await device.SendAsync("tap Downloaded", s => s.Contains("  Title lv"));
             await device.SendAsync("tap Title lv", s => s.Contains("Toolbar: Download all") && s.Contains("  Lesson 1"));
             await device.SendAsync("hold Lesson 1", s => s.Contains("  Add to playlist"));
+        }
+
+        [Fact]
+        public async Task AHomeCardTouchedPlaysItsVideoOnceSoBackReturnsHome()
+        {
+            using var device = await StartAsync();
+            await device.SendAsync("tap New video", s => s.Contains("Page: Streaming New video"));
+            // A second player under the first would hold the screen until its 30-second video ends.
+            var back = Stopwatch.StartNew();
+            await device.SendAsync("back", s => s.Contains("Page: Home"));
+            Assert.True(back.Elapsed < TimeSpan.FromSeconds(15), "The video played twice.");
         }
 
         [Fact]
@@ -206,7 +218,7 @@ namespace Bradano.RenreRix.Tests
             }
 
             foreach (var (relative, title, seconds) in new[] { ("media/VideoOnDemand/Stories/Animals/mv_ASL_1_r240P.mp4", "Story", 30u),
-                ("media/LatestAudioVideo/hnv_ASL_1_r240P.mp4", "New video", 5u), ("media/Books/lv_ASL_01_r240P.mp4", "Lesson 1", 5u) })
+                ("media/LatestAudioVideo/hnv_ASL_1_r240P.mp4", "New video", 30u), ("media/Books/lv_ASL_01_r240P.mp4", "Lesson 1", 5u) })
             {
                 var path = Path.Combine(content, relative);
                 Directory.CreateDirectory(Path.GetDirectoryName(path));

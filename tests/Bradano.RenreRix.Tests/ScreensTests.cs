@@ -165,9 +165,7 @@ namespace Bradano.RenreRix.Tests
             await UntilTrue(() => Shows(page, "Lesson 1"));
 
             // Touching the item opens its video.
-            var touch = await OnMainThread(() => Descendants(page).OfType<Grid>().SelectMany(row => row.GestureRecognizers.OfType<TapGestureRecognizer>())
-                .Single(gesture => gesture.Command != null && (gesture.BindingContext as IDocumentMediaItemViewModel)?.MediaItem.Title == "Lesson 1"));
-            await OnMainThread(() => touch.Command.Execute(null));
+            await OnMainThread(() => Item().GestureRecognizers.OfType<Forms.Gestures.TapGestureRecognizer>().Single().Invoke(Item()));
             await PlayerShownAsync(homeTab);
 
             await OnMainThread(() => homeTab.PopToRootAsync(false));

@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using Bradano.RenreRix.Forms.Pages.Home;
+using Bradano.RenreRix.Forms.Pages.Publications;
 using Xamarin.Forms;
 using Rectangle = System.Drawing.Rectangle;
 
@@ -17,6 +19,16 @@ namespace Bradano.RenreRix.Forms.Extensions
 
             return element.Parent is TElement result
                 ? result : element.Parent?.FindParentByType<TElement>();
+        }
+
+        /// <summary>
+        /// The home page, a home section's full list and a publication's contents handle their items'
+        /// play, playlist and share requests themselves, so an item view on them leaves those to its page.
+        /// </summary>
+        public static bool IsOnPageHandlingItemRequests(this Element element)
+        {
+            var page = element.FindParentByType<Page>();
+            return page is HomePage || page is ExpandedHomeSectionPage || page is PublicationTocPage;
         }
 
         /// <summary>

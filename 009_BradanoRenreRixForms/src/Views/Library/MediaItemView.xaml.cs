@@ -137,11 +137,11 @@ namespace Bradano.RenreRix.Forms.Views.Library
 				viewModel.ShowMoreMenuRequested.Select(async moreMenu =>
 				{
 					using (AttachInteractions(viewModel))
-					using (viewModel.ShareFile.Subscribe(shareViewModel =>
+					using (viewModel.ShareFile.Where(_ => !this.IsOnPageHandlingItemRequests()).Subscribe(shareViewModel =>
 					{
 						ShareHelper.Show(shareViewModel, this);
 					}))
-					using (viewModel.ShareLink.Subscribe(shareViewModel =>
+					using (viewModel.ShareLink.Where(_ => !this.IsOnPageHandlingItemRequests()).Subscribe(shareViewModel =>
 					{
 						ShareHelper.Show(shareViewModel, this);
 					}))
@@ -165,10 +165,12 @@ namespace Bradano.RenreRix.Forms.Views.Library
 				viewModel.Inform.RegisterHandler(interaction =>
 					PromptHandlers.HandleInformAsync(interaction, viewModel.Title)),
 				viewModel.PlayRequested
+					.Where(_ => !this.IsOnPageHandlingItemRequests())
 					.ObserveOn(RxApp.MainThreadScheduler)
 					.Select(vm => Navigation.PushPlayerAsync(vm))
 					.Subscribe(),
 				viewModel.SelectPlaylistRequested
+					.Where(_ => !this.IsOnPageHandlingItemRequests())
 					.ObserveOn(RxApp.MainThreadScheduler)
 					.Select(async vm =>
 					{

@@ -104,9 +104,11 @@ namespace Bradano.RenreRix.Forms.Views.Library
 
                 // Share handlers stay subscribed only until the popup Show call returns.
                 using var shareFile = viewModel.ShareFile
+                    .Where(_ => !this.IsOnPageHandlingItemRequests())
                     .Subscribe(shareViewModel => ShareHelper.Show(shareViewModel, this));
 
                 using var shareLink = viewModel.ShareLink
+                    .Where(_ => !this.IsOnPageHandlingItemRequests())
                     .Subscribe(shareViewModel => ShareHelper.Show(shareViewModel, this));
 
                 await CommonServiceLocator.ServiceLocator.Current.GetInstance<IPopupService>().Show(popupMenu, this);
@@ -131,10 +133,12 @@ namespace Bradano.RenreRix.Forms.Views.Library
                 }),
                 viewModel.Inform.RegisterHandler(interaction => PromptHandlers.HandleInformAsync(interaction, viewModel.Title)),
                 viewModel.PlayRequested
+                    .Where(_ => !this.IsOnPageHandlingItemRequests())
                     .ObserveOn(RxApp.MainThreadScheduler)
                     .Select(vm => Navigation.PushPlayerAsync(vm, false, false, false))
                     .Subscribe(),
                 viewModel.SelectPlaylistRequested
+                    .Where(_ => !this.IsOnPageHandlingItemRequests())
                     .ObserveOn(RxApp.MainThreadScheduler)
                     .Select(async vm =>
                     {
