@@ -220,22 +220,13 @@ namespace Bradano.RenreRix.Tests
             await bibleItem.Select.Execute().ToTask().WaitAsync(Wait);
             await AppLayerTests.Until(() => bibleItem.VisualState == LibraryItemVisualState.Installed);
             await AppServices.Get<IBibleService>().SetCurrentBibleAsync(new PublicationKey(420, "xlb", 0));
-            var bible = await Loaded(roots.CreateBibleRoot());
+            var bible = roots.CreateBibleRoot();
+            // The book's page is followed before the Bible loads, as the Bible's page follows it.
+            var opened = bible.NavigateToBook.FirstAsync().ToTask();
+            await Loaded(bible);
             await AppLayerTests.Until(() => bible.HasLoaded && bible.Title == "Title xlb");
-            // The books are made again when the Bible reloads (a catalog update), so a book is tapped until its page opens.
-            var opened = bible.NavigateToBook.Replay(1);
-            using (opened.Connect())
-            {
-                var first = opened.FirstAsync().ToTask();
-                for (var tries = 0; !first.IsCompleted; tries++)
-                {
-                    Assert.True(tries < 10, "The book's page did not open.");
-                    await bible.ChildViewModels.SelectMany(section => section.ChildViewModels).Single(bibleBook => bibleBook.BookNumber == 19).NavigateToBookCommand.Execute().ToTask().WaitAsync(Wait);
-                    await Task.WhenAny(first, Task.Delay(2000));
-                }
-
-                await Loaded(await first);
-            }
+            await bible.ChildViewModels.SelectMany(section => section.ChildViewModels).Single(bibleBook => bibleBook.BookNumber == 19).NavigateToBookCommand.Execute().ToTask().WaitAsync(Wait);
+            await Loaded(await opened.WaitAsync(Wait));
 
             // Media: a category's videos, downloaded, pending updates; the video played.
             var mediaRoot = await Loaded(roots.CreateMediaRoot());

@@ -172,14 +172,15 @@ namespace Bradano.RenreRix.App.ViewModels.Bible
             // Observable for when the current Bible reloads, because it switched editions/languages or on content updates.
             BibleChanged = _bibleService.CurrentBibleChangeEvents.Select(_ => Unit.Default);
             
-            // Observable providing the page of a book selected in any of the Bible's sections.
+            // Observable providing the page of a book selected in any of the Bible's sections; the
+            // sections of an earlier load stay followed, so a book tapped as the Bible reloads still opens.
             NavigateToBook = this.WhenAnyValue(x => x.ChildViewModels)
                 .Where(children => children.Any())
                 .Select(children => children
                     .Select(section => section.BookSelected.SelectMany(async book =>
                         navigationGenerator.CreateBibleBook(await _bibleService.GetCurrentBibleAsync(), book)))
                     .Merge())
-                .Switch();
+                .Merge();
 
             // an observable evaluated on app start, that returns whether the current Bible has a pending update
             HasPendingUpdate = currentBibleKey
