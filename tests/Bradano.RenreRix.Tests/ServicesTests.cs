@@ -281,6 +281,8 @@ namespace Bradano.RenreRix.Tests
         {
             Forms.AppDependencies.SetLocatorProvider();
             Forms.AppDependencies.Initialize();
+            // The event aggregator is made on the UI thread, as the App's pages first ask for it on the device, so its UI thread subscribers run there.
+            Android.App.AndroidDevice.MainThread.Send(_ => Get<Prism.Events.IEventAggregator>(), null);
             var resolver = Locator.CurrentMutable;
             var presenter = new Presenter();
             resolver.RegisterConstant<IAppLifecycleService>(presenter);
