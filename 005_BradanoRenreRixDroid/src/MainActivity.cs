@@ -41,8 +41,9 @@ namespace Bradano.RenreRix.Droid
             if (!(Xamarin.Forms.Application.Current is Forms.App app))
             {
                 global::Xamarin.Forms.Forms.Init(this, savedInstanceState);
-                // ReactiveUI's main thread is this, the UI thread.
-                RxApp.MainThreadScheduler = new SynchronizationContextScheduler(SynchronizationContext.Current);
+                // ReactiveUI's main thread is this, the UI thread; what is scheduled there from it runs at once,
+                // so a request raised while an item view runs a command reaches the handlers it attached for that run.
+                RxApp.MainThreadScheduler = new SynchronizationContextScheduler(SynchronizationContext.Current, false);
                 PlayerFastRenderer.Init();
 
                 AppDependencies.SetLocatorProvider();

@@ -63,9 +63,6 @@ namespace Bradano.RenreRix.Forms.Services.Popup {
       await (selectedIndex is int index
         ? menu.Options[index].Select.Execute()
         : menu.Dismiss.Execute());
-      // The item views detach their handlers when this returns, so what the option raised on the
-      // UI thread (a playlist choice, a share) is delivered first.
-      await Task.Yield();
     }
   }
 }
