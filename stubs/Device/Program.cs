@@ -51,7 +51,8 @@ namespace DeviceStandIn
             AndroidDevice.Root = Directory.CreateDirectory(root).FullName;
             Install();
 
-            using var stop = new CancellationTokenSource();
+            // Left undisposed: a second interrupt (one sent to the process and again to its group) can come after Main returns.
+            var stop = new CancellationTokenSource();
             Console.CancelKeyPress += (sender, e) =>
             {
                 e.Cancel = true;
