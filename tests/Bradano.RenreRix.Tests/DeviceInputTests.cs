@@ -106,6 +106,7 @@ namespace Bradano.RenreRix.Tests
         public async Task AHomeCardTouchedPlaysItsVideoOnceSoBackReturnsHome()
         {
             using var device = await StartAsync();
+            await device.SendAsync(null, s => s.Contains("  New video"));
             await device.SendAsync("tap New video", s => s.Contains("Page: Streaming New video"));
             // A second player under the first would hold the screen until its 30-second video ends.
             var back = Stopwatch.StartNew();
