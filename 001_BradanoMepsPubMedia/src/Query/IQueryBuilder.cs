@@ -84,7 +84,7 @@ namespace Bradano.Meps.PubMedia.Query
 		/// <param name="uiLanguageSymbol">The language to use in user-facing UI strings (i.e. track names).</param>
 		/// <param name="formats">The media formats to query (e.g. video, audio, or publication file).</param>
 		/// <returns>An <see cref="IMediaFileQuery"/> object that can be used to results based on the specified values (e.g. "Get links for all NWT audio files in English.").</returns>
-		IMediaFileQuery BuildForDocumentAndTrack(uint documentId, uint track, string uiLanguageSymbol, string languageSymbol, params FileFormat[] formats);
+		IMediaFileQuery BuildForDocumentAndTrack(uint documentId, uint track, string languageSymbol, string uiLanguageSymbol, params FileFormat[] formats);
 
 		/// <summary>
 		/// Creates a new query using the specified parameters.
