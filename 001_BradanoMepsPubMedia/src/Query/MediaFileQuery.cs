@@ -1,3 +1,4 @@
+using Flurl;
 using Flurl.Http;
 using Flurl.Http.Configuration;
 using Newtonsoft.Json;
@@ -250,7 +251,8 @@ namespace Bradano.Meps.PubMedia.Query
 			{
 				// Probably requested a non-UNIV language and couldn't find the document so try universal
 				result = await new MediaFileQuery(
-					UniversalMediaSymbol, _uiLanguageSymbol, Request)
+					UniversalMediaSymbol, _uiLanguageSymbol,
+					new FlurlRequest(new Url(Request.Url.ToString())) { Client = Request.Client })
 						.GetMetadataAsync()
 						.ConfigureAwait(false);
 			}
