@@ -94,10 +94,16 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists {
                 return;
             }
 
+            var oldLabel = Dto.PlaylistItem.Label;
             Dto.PlaylistItem.Label = newName;
             // The label is published only after the update completes, so a failed save leaves
-            // subscribers on the old name while the in-memory record already holds the new one.
-            await _queries.UpdatePlaylistItemAsync(Dto.PlaylistItem).ConfigureAwait(false);
+            // subscribers and the in-memory record on the old name.
+            try {
+                await _queries.UpdatePlaylistItemAsync(Dto.PlaylistItem).ConfigureAwait(false);
+            } catch {
+                Dto.PlaylistItem.Label = oldLabel;
+                throw;
+            }
 
             _labelSubject.OnNext(Dto.PlaylistItem.Label);
         }
@@ -107,8 +113,14 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists {
                 return;
             }
 
+            var oldEndAction = Dto.PlaylistItem.EndAction;
             Dto.PlaylistItem.EndAction = endAction;
-            await _queries.UpdatePlaylistItemAsync(Dto.PlaylistItem).ConfigureAwait(false);
+            try {
+                await _queries.UpdatePlaylistItemAsync(Dto.PlaylistItem).ConfigureAwait(false);
+            } catch {
+                Dto.PlaylistItem.EndAction = oldEndAction;
+                throw;
+            }
 
             _endActionSubject.OnNext(Dto.PlaylistItem.EndAction);
         }
@@ -122,9 +134,17 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists {
                 return;
             }
 
+            var oldStartTicks = Dto.PlaylistItem.StartTrimOffsetTicks;
+            var oldEndTicks = Dto.PlaylistItem.EndTrimOffsetTicks;
             Dto.PlaylistItem.StartTrimOffsetTicks = startOffset?.Ticks;
             Dto.PlaylistItem.EndTrimOffsetTicks = endOffset?.Ticks;
-            await _queries.UpdatePlaylistItemAsync(Dto.PlaylistItem).ConfigureAwait(false);
+            try {
+                await _queries.UpdatePlaylistItemAsync(Dto.PlaylistItem).ConfigureAwait(false);
+            } catch {
+                Dto.PlaylistItem.StartTrimOffsetTicks = oldStartTicks;
+                Dto.PlaylistItem.EndTrimOffsetTicks = oldEndTicks;
+                throw;
+            }
 
             // Each stream is only notified for the side that actually changed, even though both
             // values are always written.
