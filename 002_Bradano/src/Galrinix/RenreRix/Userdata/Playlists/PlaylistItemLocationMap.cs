@@ -60,11 +60,10 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
                         FileInfo imageFilePath = independentMediaDirectory.EnumerateFiles()
                             .FirstOrDefault(file => file.Name == independentMedia.FilePath);
 
-                        // new Uri on a bare file name that is not in the directory is not an
-                        // absolute URI and will throw UriFormatException.
+                        // A bare file name that is not in the directory is kept as a file URI in the media directory.
                         Uri imageUri = imageFilePath != null
                             ? new Uri(imageFilePath.FullName)
-                            : new Uri(independentMedia.FilePath);
+                            : new Uri(Path.Combine(independentMediaDirectory.FullName, independentMedia.FilePath));
 
                         MapItem(independentMap, imageUri, item);
                     }
