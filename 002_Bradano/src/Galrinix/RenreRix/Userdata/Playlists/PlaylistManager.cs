@@ -53,9 +53,9 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
             // subscribed yet.
             IEnumerable<IPlaylist> currentPlaylists = await Playlists.FirstAsync();
 
-            // Each playlist's Name is observed and the first emitted name wins, so this checks one
-            // playlist's name rather than all of them before a duplicate is rejected.
-            IObservable<string[]> playlistNames = Observable.Merge(currentPlaylists.Select(playlist => playlist.Name.Select(playlistName => new[] { playlistName })));
+            // Each playlist's current Name is taken and collected, so every playlist's name is
+            // checked before a duplicate is rejected.
+            IObservable<string[]> playlistNames = Observable.Merge(currentPlaylists.Select(playlist => playlist.Name.Take(1))).ToArray();
 
             string[] playlistNameValues = await playlistNames.FirstOrDefaultAsync();
             // A duplicate name returns null instead of throwing; callers must handle null both
