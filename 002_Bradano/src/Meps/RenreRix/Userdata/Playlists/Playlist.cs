@@ -6,6 +6,7 @@ using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
+using System.Threading;
 using System.Threading.Tasks;
 using Bradano.Meps.RenreRix.Userdata;
 using Bradano.Meps.RenreRix.Userdata.Import;
@@ -20,6 +21,7 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
     {
         private readonly Subject<IReadOnlyList<PlaylistItem>> _playlistItemsSubject = new Subject<IReadOnlyList<PlaylistItem>>();
         private readonly Subject<Unit> _deletedSubject = new Subject<Unit>();
+        private readonly SemaphoreSlim _itemsUpdateGate = new SemaphoreSlim(1, 1);
         private readonly TagDto _tagDto;
         private readonly IPlaylistQueryProvider _queries;
         private readonly IIndependentMediaImporter _independentMediaImporter;
@@ -164,10 +166,10 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
             // ToList copies it, so the list already replayed to subscribers is never changed in
             // place. Subscribers only ever see a new list.
             return _playlistItems.Take(1)
-                                 .Select(playlistItems => playlistItems.ToList())
-                                 .Select(currentItems =>
+                                 .Select(_ => AttachPlaylistItem(playlistItem))
+                                 .SelectMany(attachedPlaylistItem => Observable.FromAsync(() => PublishPlaylistItemsAsync(playlistItems =>
                                  {
-                                     var attachedPlaylistItem = AttachPlaylistItem(playlistItem);
+                                     var currentItems = playlistItems.ToList();
                                      if (playlistPosition.HasValue)
                                      {
                                          var position = playlistPosition.Value;
@@ -185,9 +187,23 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
                                      // The changed list is published before the new item is
                                      // returned, so subscribers already hold it when the caller's
                                      // task completes.
-                                     _playlistItemsSubject.OnNext(currentItems);
-                                     return attachedPlaylistItem;
-                                 });
+                                     return currentItems;
+                                 })).Select(_ => attachedPlaylistItem));
+        }
+
+        private async Task PublishPlaylistItemsAsync(Func<IReadOnlyList<PlaylistItem>, List<PlaylistItem>> update)
+        {
+            // Updates run one at a time, each on the latest list, so none overwrites another.
+            await _itemsUpdateGate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                var currentItems = await _playlistItems.FirstAsync();
+                _playlistItemsSubject.OnNext(update(currentItems));
+            }
+            finally
+            {
+                _itemsUpdateGate.Release();
+            }
         }
 
         private async Task<IReadOnlyList<PlaylistItem>> LoadPlaylistItems()
@@ -209,11 +225,10 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
             // repeated entries.
             playlistItem.Deleted                                                     // first, when we experience a deleted event from the playlist item
                         .Select(PruneIndependentMedia)                               // remove it's file
-                        .Select(_ => _playlistItems.Take(1)                          // then, get exactly one emission of the playlist's current items
-                                                   .Select(currentPlaylists => currentPlaylists.Except(new[] { playlistItem }))) // and remove the item being deleted 
+                        .Select(_ => Observable.FromAsync(() => PublishPlaylistItemsAsync(   // then, take the playlist's current items
+                                                   currentPlaylists => currentPlaylists.Except(new[] { playlistItem }).ToList()))) // remove the item being deleted and publish the result
                         .Take(1)                                                     // handle only the first deleted event
                         .Merge()                                                     // and flatten the inner sequence into our outer stream
-                        .Do(updated => _playlistItemsSubject.OnNext(updated.ToList()))     // and pass the updated playlist item array to the subject
                         .Subscribe();
 
             return playlistItem;
@@ -260,11 +275,12 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
             // rebuilt from it. An id that is not in the current list makes the lookup below throw.
             var newItemOrder = await _queries.MovePlaylistItemAsync(_tagDto.TagId, itemId, newPosition).ConfigureAwait(false);
 
-            var currentItems = await _playlistItems.FirstAsync();
-            // ToDictionary throws if two loaded items share a PlaylistItemId.
-            var itemsById = currentItems.ToDictionary(item => item.Dto.PlaylistItem.PlaylistItemId);
-            var reordered = newItemOrder.Select(id => itemsById[id]).ToList();
-            _playlistItemsSubject.OnNext(reordered);
+            await PublishPlaylistItemsAsync(currentItems =>
+            {
+                // ToDictionary throws if two loaded items share a PlaylistItemId.
+                var itemsById = currentItems.ToDictionary(item => item.Dto.PlaylistItem.PlaylistItemId);
+                return newItemOrder.Select(id => itemsById[id]).ToList();
+            }).ConfigureAwait(false);
         }
 
         private Unit PruneIndependentMedia(IEnumerable<string> unreferencedMediaPaths)
