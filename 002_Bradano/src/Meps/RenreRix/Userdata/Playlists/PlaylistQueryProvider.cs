@@ -220,6 +220,8 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
 			uint? playlistPosition = default)
 		{
 			using var userDataDb = await (await this._dbTask.ConfigureAwait(false)).OpenReadWriteAsync().ConfigureAwait(false);
+			userDataDb.BeginTransaction();
+
 			try
 			{
 				var playlistItem = CreateAndInsertPlaylistItem(
@@ -239,6 +241,8 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
 						IndependentMediaId = media.IndependentMediaId,
 						PlaylistItemId = playlistItem.PlaylistItemId
 					});
+
+				userDataDb.Commit();
 
                 return PlaylistItemData.ForIndependentMedia(
                     playlistItem, 
