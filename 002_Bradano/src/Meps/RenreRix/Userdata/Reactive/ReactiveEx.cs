@@ -19,8 +19,8 @@ namespace Bradano.Meps.RenreRix.Userdata.Reactive
             {
                 connectable.Connect();
                 // Disposing the returned handle ends only this forwarding subscription, not the
-                // connection; errors and completion are not passed to the observer.
-                return connectable.Do(value => observer.OnNext(value)).Subscribe();
+                // connection; values, errors and completion are passed to the observer.
+                return connectable.Subscribe(observer);
             });
         }
     }
