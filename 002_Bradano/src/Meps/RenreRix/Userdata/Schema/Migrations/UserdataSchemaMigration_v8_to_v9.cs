@@ -304,7 +304,7 @@ namespace Bradano.Meps.RenreRix.Userdata.Schema.Migrations
 
                 // Notes gain a Created column seeded from LastModified, because older rows have no
                 // other creation time; the LastModified table is rebuilt with NOT NULL and keeps
-                // only its single max value, so an empty old table yields no row.
+                // only its single max value, or the current time when the old table holds none.
                 var scripts2 = new[]
                 {
                     // Create new note table with a Created field
@@ -346,7 +346,7 @@ namespace Bradano.Meps.RenreRix.Userdata.Schema.Migrations
 
                     // Fix null LastModified datum
                     "CREATE TABLE LastModified_X(LastModified TEXT NOT NULL);",
-                    "INSERT INTO LastModified_X(LastModified) SELECT max(LastModified) FROM LastModified;",
+                    "INSERT INTO LastModified_X(LastModified) SELECT COALESCE(max(LastModified), strftime('%Y-%m-%dT%H:%M:%SZ', 'now')) FROM LastModified;",
                     "DROP TABLE LastModified;",
                     "ALTER TABLE LastModified_X RENAME TO LastModified;",
                 };
