@@ -22,6 +22,8 @@ namespace Bradano.RenreRix.Core.Cache
         private readonly Task<IWritableSqliteDb> _initDbTask;
         private readonly ICacheKeyComposer _cacheKeyComposer;
         private readonly ConcurrentDictionary<string, byte[]> _inMemoryCache = new ConcurrentDictionary<string, byte[]>();
+        private readonly object _mapLock = new object();
+        private long _writeGeneration;
 
         public KeyValueStore(ICacheKeyComposer cacheKeyComposer, ISqliteDbManager databaseProvider = null)
         {
@@ -81,7 +83,11 @@ namespace Bradano.RenreRix.Core.Cache
 
             // The memory map is updated only after the database write succeeds, so a failed write
             // leaves the map unchanged.
-            _inMemoryCache.AddOrUpdate(primaryKey, bytesToCache, (_, __) => bytesToCache);
+            lock (_mapLock)
+            {
+                _writeGeneration++;
+                _inMemoryCache.AddOrUpdate(primaryKey, bytesToCache, (_, __) => bytesToCache);
+            }
         }
 
         public async Task DeleteAsync<T>(string key) where T: class
@@ -97,7 +103,11 @@ namespace Bradano.RenreRix.Core.Cache
 
             // Removed after the database delete, for the same ordering reason as in
             // InsertOrUpdateAsync.
-            _inMemoryCache.TryRemove(primaryKey, out var _);
+            lock (_mapLock)
+            {
+                _writeGeneration++;
+                _inMemoryCache.TryRemove(primaryKey, out var _);
+            }
         }
 
         private async Task<byte[]> GetValidatedCachedValueAsync(string primaryKey)
@@ -109,9 +119,21 @@ namespace Bradano.RenreRix.Core.Cache
 
             // A key missing from the database is added to the map as null, so later reads return
             // null without querying until an insert or delete for that key.
+            long generation;
+            lock (_mapLock)
+            {
+                generation = _writeGeneration;
+            }
             v = await QueryValueAsync(primaryKey).ConfigureAwait(false);
-            // If another caller added the key first, its value wins, so all readers see one entry.
-            return _inMemoryCache.TryAdd(primaryKey, v) ? v : _inMemoryCache[primaryKey];
+            lock (_mapLock)
+            {
+                if (generation != _writeGeneration)
+                {
+                    return v;
+                }
+                // If another caller added the key first, its value wins, so all readers see one entry.
+                return _inMemoryCache.TryAdd(primaryKey, v) ? v : _inMemoryCache[primaryKey];
+            }
                 
         }
 
