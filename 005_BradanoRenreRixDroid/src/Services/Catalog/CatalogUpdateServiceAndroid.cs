@@ -18,14 +18,14 @@ namespace Bradano.RenreRix.Droid.Services.Catalog
     {
         protected override void OnHandleIntent(Intent intent)
         {
-            // The subscription is not awaited, so OnHandleIntent returns before the update
+            // The update is waited on, so OnHandleIntent returns only after the update
             // finishes; Take(1) ends it after the single result.
             ServiceLocator.Current
                 .GetInstance<ICatalogService>()
                 .TryUpdateCatalogAsync()
                 .ToObservable()
                 .Take(1)
-                .Subscribe(
+                .Do(
                     result =>
                     {
                         // A failed update is only logged, never rethrown; a result with no error
@@ -43,7 +43,9 @@ namespace Bradano.RenreRix.Droid.Services.Catalog
                             }
                         }
                     },
-                    ex => this.Log().Error("Error attempting to update the catalog", ex));
+                    ex => this.Log().Error("Error attempting to update the catalog", ex))
+                .Materialize()
+                .Wait();
         }
     }
 }
