@@ -28,5 +28,11 @@ namespace Bradano.Meps.XPlat.Core.Http
             : base(VersionAwareNativeMessageHandler)
         {
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            // The inner handler is shared by every instance, so it is not disposed with this one.
+            base.Dispose(false);
+        }
     }
 }
