@@ -60,7 +60,7 @@ namespace Bradano.Meps.XPlat.Core.Sqlite
             {
                 Interlocked.Decrement(ref _connectionsInUse);
                 _rwConnSync.Release();
-            }));
+            }), LazyThreadSafetyMode.PublicationOnly);
             
             // Lazy so that repeated CloseAsync calls share one close sequence instead of running
             // it twice.
@@ -124,7 +124,15 @@ namespace Bradano.Meps.XPlat.Core.Sqlite
                 return conn;
             }
 
-            return new CacheableReadonlySqliteConnection(this);
+            try
+            {
+                return new CacheableReadonlySqliteConnection(this);
+            }
+            catch
+            {
+                Interlocked.Decrement(ref _connectionsInUse);
+                throw;
+            }
         }
 
         public async Task<SQLiteConnection> OpenReadWriteAsync()
@@ -139,7 +147,16 @@ namespace Bradano.Meps.XPlat.Core.Sqlite
             await _rwConnSync.WaitAsync().ConfigureAwait(false);
             Interlocked.Increment(ref _connectionsInUse);
 
-            return _rwConn.Value;
+            try
+            {
+                return _rwConn.Value;
+            }
+            catch
+            {
+                Interlocked.Decrement(ref _connectionsInUse);
+                _rwConnSync.Release();
+                throw;
+            }
         }
 
         public Task CloseAsync()
@@ -224,7 +241,7 @@ namespace Bradano.Meps.XPlat.Core.Sqlite
             /// </summary>
             protected override void Dispose(bool disposing)
             {
-                if (disposing && !_dbClosing)
+                if (disposing)
                 {
                     _returnToCache();
                 }
