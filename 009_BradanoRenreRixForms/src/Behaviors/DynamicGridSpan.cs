@@ -154,7 +154,8 @@ namespace Bradano.RenreRix.Forms.Behaviors
             var navPage = container.FindParentByType<NavigationPage>();
             // StartWith(true) treats the page as visible when attached. Replay(1).AutoConnect(1)
             // shares one Pushed/Popped subscription and hands the latest visibility to each later
-            // size change. It stays connected once the first subscriber arrives.
+            // size change. It stays connected once the first subscriber arrives, until _disposables
+            // is cleared or disposed.
             var isShowing = navPage == null ?
                 Observable.Return(true) :
                 Observable.FromEventPattern<NavigationEventArgs>(h => navPage.Popped += h, h => navPage.Popped -= h)
@@ -162,7 +163,7 @@ namespace Bradano.RenreRix.Forms.Behaviors
                     .Select(_ => container.FindParentByType<Page>() == navPage.CurrentPage)
                     .StartWith(true)
                     .Replay(1)
-                    .AutoConnect(1);
+                    .AutoConnect(1, connection => connection.DisposeWith(_disposables));
 
             // Each size change waits for the page to be showing. Take(1) makes it apply at most
             // one update, using the container width at that moment.
