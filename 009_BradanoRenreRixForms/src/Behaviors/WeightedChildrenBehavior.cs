@@ -71,7 +71,7 @@ namespace Bradano.RenreRix.Forms.Behaviors
                             (s, e) => handler(e),
                         handler => ((BindableObject)layout).PropertyChanged += handler,
                         handler => ((BindableObject)layout).PropertyChanged -= handler)
-                    .Where(e => e.PropertyName == "Width" || e.PropertyName == "Orientation" || e.PropertyName == "Spacing")
+                    .Where(e => e.PropertyName == "Width" || e.PropertyName == "Height" || e.PropertyName == "Orientation" || e.PropertyName == "Spacing")
                     .Subscribe(e => UpdateLayout(layout)),
                 Observable
                     .FromEvent<PropertyChangedEventHandler, PropertyChangedEventArgs>(
