@@ -15,7 +15,7 @@ namespace Bradano.RenreRix.Forms.Controls
                                                                             nameof(IsVisible),
                                                                             typeof(bool),
                                                                             typeof(BindableToolbarItem),
-                                                                            true,
+                                                                            false,
                                                                             BindingMode.TwoWay,
                                                                             null,
                                                                             OnIsVisibleChanged);
