@@ -94,10 +94,10 @@ namespace Bradano.RenreRix.Forms.Controls
                     break;
             }
 
-            // Colors are assigned once here from the current property values, which at
-            // construction are the white defaults.
-            primaryLabel.TextColor = TitleColor;
-            secondaryLabel.TextColor = SubtitleColor;
+            // Colors are bound to this view, so later changes to TitleColor or SubtitleColor
+            // update the labels. Both default to white.
+            primaryLabel.SetBinding(Label.TextColorProperty, new Binding(TitleColorProperty.PropertyName));
+            secondaryLabel.SetBinding(Label.TextColorProperty, new Binding(SubtitleColorProperty.PropertyName));
 
             Children.Add(primaryLabel);
             Children.Add(secondaryLabel);
