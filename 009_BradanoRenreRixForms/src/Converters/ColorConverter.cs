@@ -11,11 +11,11 @@ namespace Bradano.RenreRix.Forms.Converters
         {
             WColor retVal;
 
-            // A System.Drawing colour loses its alpha here, because FromRgb always produces an
-            // opaque colour.
+            // A System.Drawing colour keeps its alpha here, because FromRgba carries it over
+            // with the colour channels.
             if (value is Color c)
             {
-                retVal = WColor.FromRgb(c.R, c.G, c.B);
+                retVal = WColor.FromRgba(c.R, c.G, c.B, c.A);
             }
             else if (value is WColor wc)
             {
