@@ -15,7 +15,7 @@ namespace Bradano.RenreRix.Forms.Extensions
         {
             return Observable.Create<T>(observer =>
             {
-                SubscriptionToken subscriptionToken = prismEvent.Subscribe(observer.OnNext);
+                SubscriptionToken subscriptionToken = prismEvent.Subscribe(observer.OnNext, true);
                 // The token subscribe returns is the only handle Unsubscribe accepts, so it is
                 // captured here.
                 return Disposable.Create(() => prismEvent.Unsubscribe(subscriptionToken));
