@@ -68,11 +68,16 @@ namespace Bradano.RenreRix.Forms.Gestures
 
         /// <summary>
         /// The effect is added only if the view has none yet, so several gestures on one view share
-        /// a single GesturesEffect. The new value's Effects are read directly, so it must not be
-        /// null. The previous view keeps its effect.
+        /// a single GesturesEffect. A null new value adds nothing. The previous view keeps its
+        /// effect.
         /// </summary>
         static void OnViewChanged(BindableObject bindable, object oldValue, object newValue)
         {
+            if (newValue == null)
+            {
+                return;
+            }
+
             var effects = ((Element)newValue).Effects;
             if (effects.Any(effect => effect is GesturesEffect) == false)
             {
