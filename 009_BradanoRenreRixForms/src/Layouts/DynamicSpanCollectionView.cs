@@ -73,7 +73,7 @@ namespace Bradano.RenreRix.Forms.Layouts
             else
             {
                 // Once detached from a visual parent, every size and navigation subscription ends.
-                _disposables.Dispose();
+                _disposables.Clear();
             }
         }
 
