@@ -260,7 +260,7 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                 return;
             }
 
-            var contentWidth = width - LayoutMargin;
+            var contentWidth = (int)(width - LayoutMargin);
             var columnWidth = ColumnWidth + ColumnSpacing;
             // Integer division rounds down to whole tiles and caps at MaxColumns, e.g. a 400-wide
             // phone gives (400 - 32) / 62 = 5 columns and a width of 310.
