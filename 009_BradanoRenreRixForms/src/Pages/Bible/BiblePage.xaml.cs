@@ -171,7 +171,8 @@ namespace Bradano.RenreRix.Forms.Pages.Bible
                         pubItem
                             .ShareLink
                             .ObserveOn(RxApp.MainThreadScheduler)
-                            .Subscribe(shareViewModel => ShareHelper.Show(shareViewModel, this));
+                            .Subscribe(shareViewModel => ShareHelper.Show(shareViewModel, this))
+                            .DisposeWith(promptHandlers);
 
                         pubItem
                             .Prompt
