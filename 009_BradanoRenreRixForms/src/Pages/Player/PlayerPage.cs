@@ -219,14 +219,15 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 _toastCancellationTokenSource?.Cancel();
             }
 
-            _toastCancellationTokenSource = new CancellationTokenSource();
+            var cancellationTokenSource = new CancellationTokenSource();
+            _toastCancellationTokenSource = cancellationTokenSource;
             ToastLabel.Text = message;
             toast.IsVisible = true;
             toast.Opacity = 1d;
 
             try
             {
-                await Task.Delay(TimeSpan.FromMilliseconds(1000d), _toastCancellationTokenSource.Token);
+                await Task.Delay(TimeSpan.FromMilliseconds(1000d), cancellationTokenSource.Token);
                 await toast.FadeTo(0d, 250u);
             }
             catch (TaskCanceledException)
@@ -234,9 +235,11 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             }
             finally
             {
-                // The toast is hidden however the wait ends, including cancellation by a newer
-                // toast.
-                toast.IsVisible = false;
+                // The toast is hidden however the wait ends, unless a newer toast has taken over.
+                if (_toastCancellationTokenSource == cancellationTokenSource)
+                {
+                    toast.IsVisible = false;
+                }
             }
         }
 
