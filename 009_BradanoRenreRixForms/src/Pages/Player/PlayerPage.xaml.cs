@@ -120,10 +120,10 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             // The constant false can-execute stream keeps this command permanently disabled.
             CancelTrimCommand = ReactiveCommand.Create(() => { }, Observable.Return(false));
 
-            // Only runs when a start offset is set and at least one marker is unfocused. First()
-            // below assumes a focused marker also exists and throws if every marker is unfocused.
+            // Only runs when a start offset is set, at least one marker is unfocused and at least
+            // one marker is focused. First() below takes the first focused marker.
             if (viewModel.StartOffset > TimeSpan.Zero && viewModel.MarkersViewModel.ChildViewModels
-                .Any(x => x.IsUnfocused))
+                .Any(x => x.IsUnfocused) && viewModel.MarkersViewModel.ChildViewModels.Any(x => !x.IsUnfocused))
             {
                 var firstMarker = viewModel.MarkersViewModel.ChildViewModels.First(x => !x.IsUnfocused);
 
@@ -348,10 +348,10 @@ namespace Bradano.RenreRix.Forms.Pages.Player
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(_ =>
                 {
-                    // LastOrDefault picks the last focusable marker starting after the current
+                    // FirstOrDefault picks the first focusable marker starting after the current
                     // position. If none remains past the playhead, nothing is focused.
                     var nextAudibleMarker = viewModel.MarkersViewModel.ChildViewModels
-                        .LastOrDefault(x =>
+                        .FirstOrDefault(x =>
                             !x.IsUnfocused && x.Start > TimeSpan.FromMilliseconds(Player.Position));
 
                     if (nextAudibleMarker != null)
