@@ -84,13 +84,15 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
 
             // Only collections that arrive after the view model has loaded are bound. Each new
             // ChildViewModels value gets its own disposable set, owned by the page, which is
-            // rebound on every collection change event.
+            // rebound on every collection change event and released when a newer value comes.
             viewModel.WhenAnyValue(x => x.ChildViewModels)
                      .Where(_ => _viewModel.HasLoaded)
                      .Select(_ => new CompositeDisposable().DisposeWith(_disposables))
-                     .SelectMany(interactionsDisposables => Observable.Merge(
+                     .Select(interactionsDisposables => Observable.Merge(
                          Observable.Return(interactionsDisposables),
-                         viewModel.CollectionChangedEvents.Select(_ => interactionsDisposables)))
+                         viewModel.CollectionChangedEvents.Select(_ => interactionsDisposables))
+                         .Finally(interactionsDisposables.Dispose))
+                     .Switch()
                      .Subscribe(interactionsDisposables =>
                      {
                          BindInteractions(viewModel.ChildViewModels, interactionsDisposables);
