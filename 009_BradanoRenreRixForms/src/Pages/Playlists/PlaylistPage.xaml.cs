@@ -477,7 +477,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
                         var photoResult = await MediaPicker.PickPhotoAsync();
                         // A single photo is wrapped so both picker types return the same list
                         // shape.
-                        return new[] { photoResult };
+                        return photoResult == null ? null : new[] { photoResult };
                     case MediaPickerType.Files:
                         var result = await FilePicker.PickMultipleAsync(new PickOptions {
                                 FileTypes = new FilePickerFileType(
