@@ -127,6 +127,8 @@ namespace Bradano.RenreRix.Forms.Services.Playlists
                                 await mediaStream.CopyToAsync(destFileStream).ConfigureAwait(false);
                             }
 
+                            mediaStream.Seek(0, SeekOrigin.Begin);
+
                             // Only the first status from the sideloader is used. A result outside
                             // the valid set falls back to adding the stream as an independent
                             // video, so the item is still added when sideloading fails.
@@ -247,7 +249,7 @@ namespace Bradano.RenreRix.Forms.Services.Playlists
         {
             // The remote-publication overload always resolves verses against the Bible info named
             // "NWTR". First throws if the unit has no such entry.
-            return CreateBiblePlaylistItemsForRemotePubAsync(playlist, languageId, streamOptions.Duration, _mepsUnit.GetBibleInfos().First(info => info.Name == "NWTR"), chapterLocation, verseMarkers, GetHighestResolutionSource(streamOptions));
+            return CreateBiblePlaylistItemsForRemotePubAsync(playlist, languageId, streamOptions.Duration, _mepsUnit.GetBibleInfos().First(info => info.Name == "NWTR"), chapterLocation, verseMarkers, GetHighestResolutionSource(streamOptions), position);
         }
 
         /// <summary>
@@ -269,11 +271,11 @@ namespace Bradano.RenreRix.Forms.Services.Playlists
             return CreateBiblePlaylistItemsAsync(playlist, languageId, bibleInfo, chapterLocation, verseMarkers.Select(verseMarker => ((int)verseMarker.VerseId, verseMarker.Marker)), duration, mediaSource, position);
         }
 
-        private Task<IEnumerable<IPlaylistItem>> CreateBiblePlaylistItemsForRemotePubAsync(IPlaylist playlist, LanguageId languageId, TimeSpan duration, BibleInfo bibleInfo, ChapterLocation chapterLocation, IEnumerable<PubMediaVerseMarkerViewModel> verseMarkers, VideoSource mediaSource)
+        private Task<IEnumerable<IPlaylistItem>> CreateBiblePlaylistItemsForRemotePubAsync(IPlaylist playlist, LanguageId languageId, TimeSpan duration, BibleInfo bibleInfo, ChapterLocation chapterLocation, IEnumerable<PubMediaVerseMarkerViewModel> verseMarkers, VideoSource mediaSource, uint? position = null)
         {
             // The verse id is looked up for each marker; .Value throws if the unit has no id for
             // that book, chapter and verse.
-            return CreateBiblePlaylistItemsAsync(playlist, languageId, bibleInfo, chapterLocation, verseMarkers.Select(verseMarker => ((int)_mepsUnit.GetVerseId(bibleInfo, chapterLocation.BookNumber, chapterLocation.ChapterNumber, (int)verseMarker.VerseNumber).Value, verseMarker.Marker)), duration, mediaSource);
+            return CreateBiblePlaylistItemsAsync(playlist, languageId, bibleInfo, chapterLocation, verseMarkers.Select(verseMarker => ((int)_mepsUnit.GetVerseId(bibleInfo, chapterLocation.BookNumber, chapterLocation.ChapterNumber, (int)verseMarker.VerseNumber).Value, verseMarker.Marker)), duration, mediaSource, position);
         }
 
         private async Task<IEnumerable<IPlaylistItem>> CreateBiblePlaylistItemsAsync(IPlaylist playlist, LanguageId languageId, BibleInfo bibleInfo, ChapterLocation chapterLocation, IEnumerable<(int VerseId, IMediaMarkerViewModel Marker)> verseMarkers, TimeSpan duration, VideoSource mediaSource, uint? position = null)
@@ -288,15 +290,15 @@ namespace Bradano.RenreRix.Forms.Services.Playlists
 
                 // Reference markers are dropped before grouping. Each run of adjacent selected
                 // verses becomes one item, so selecting verses 1–3 and 5 gives two items. The
-                // items are added one at a time through Concat, which keeps playlist order. The
-                // same position value is passed for every group.
+                // items are added one at a time through Concat, which keeps playlist order. Each
+                // later group is placed one position after the group before it.
                 IList<IPlaylistItem> items = await verseMarkers
                     .Where(verseMarker => !verseMarker.Marker.IsReference)
                     .GroupAdjacent(verseMarker => verseMarker.Marker.Selected)
                     .Where(group => group.Key)
                     .Select(group => group.ToList())
                     .ToList()
-                    .Select(group => Observable.FromAsync(() => AddBibleVerseGroupPlaylistItemAsync(playlist, languageId, chapterLocation, group.Select(verseMarker => new PlaylistItemVerseMarker((uint)verseMarker.VerseId, verseMarker.Marker.Label, verseMarker.Marker.Start, verseMarker.Marker.Duration, verseMarker.Marker.EndTransitionDuration)), PlaybackMediaType.Bible, GetGroupLabel(group, languageId, bibleInfo, clues), group.Select(marker => marker.Marker.Duration).Aggregate((accum, next) => accum + next), mediaSource, position)))
+                    .Select((group, index) => Observable.FromAsync(() => AddBibleVerseGroupPlaylistItemAsync(playlist, languageId, chapterLocation, group.Select(verseMarker => new PlaylistItemVerseMarker((uint)verseMarker.VerseId, verseMarker.Marker.Label, verseMarker.Marker.Start, verseMarker.Marker.Duration, verseMarker.Marker.EndTransitionDuration)), PlaybackMediaType.Bible, GetGroupLabel(group, languageId, bibleInfo, clues), group.Select(marker => marker.Marker.Duration).Aggregate((accum, next) => accum + next), mediaSource, position + (uint)index)))
                     .Concat()
                     .ToList()
                     .FirstAsync();
@@ -512,6 +514,7 @@ namespace Bradano.RenreRix.Forms.Services.Playlists
                 // Images have a fixed 4-second duration. The preference ContinueOrThenStop is
                 // swapped for Automatic so a still image does not use that end action.
                 var imageEndAction = endAction ?? await _playlistPreferences.DefaultEndAction.Select(action => action == EndAction.ContinueOrThenStop ? EndAction.Automatic : action).FirstAsync();
+                shrunkenStream.Position = 0;
                 return await destination.AddIndependentPlaylistItemAsync(shrunkenStream, filename, mimeType, title ?? System.IO.Path.GetFileNameWithoutExtension(filename), imageEndAction, ImageDuration, new Thumbnail(thumbnailStream, mimeType), position: position).ConfigureAwait(false);
             }
         }
