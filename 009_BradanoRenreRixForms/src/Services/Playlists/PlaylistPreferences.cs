@@ -33,7 +33,7 @@ namespace Bradano.RenreRix.Forms.Services.Playlists
             _startActionSetting = new ObservableSetting<StartAction>(
                 settings,
                 "start_action",
-                defaultValue: StartAction.Play,
+                defaultValue: Playlists.StartAction.Play,
                 value => (StartAction)Enum.Parse(typeof(StartAction), value)
             );
 
