@@ -303,8 +303,8 @@ namespace Bradano.RenreRix.Forms.Services.PubMedia
             PublicationVariation? publicationVariation = null)
         {
             // Video is taken from the media archive and everything else from independent media.
-            // The edition and document queries below always ask for MediaArchive, so for non-video
-            // media their results miss on the lookup at the end and come back empty.
+            // The edition and document queries below ask for the same format, so the lookup at the
+            // end matches their results.
             var format = multimedia.MultimediaType.MajorType == MajorMediaType.Video ? FileFormat.MediaArchive : FileFormat.IndependentMedia;
 
             IMediaFileQuery query;
@@ -339,7 +339,7 @@ namespace Bradano.RenreRix.Forms.Services.PubMedia
                             (uint) track.Value,
                             (uint) (int) multimedia.IssueTagNumber,
                             variation,
-                            new[] { FileFormat.MediaArchive });
+                            new[] { format });
                     }
                     else
                     {
@@ -350,7 +350,7 @@ namespace Bradano.RenreRix.Forms.Services.PubMedia
                             (uint) track.Value,
                             (uint) (int) multimedia.IssueTagNumber,
                             variation,
-                            new[] { FileFormat.MediaArchive });
+                            new[] { format });
                     }
                 }
                 else
@@ -364,7 +364,7 @@ namespace Bradano.RenreRix.Forms.Services.PubMedia
                     (uint) documentId.Value,
                     multimedia.MepsLanguageIndex is { } mepsLanguageIndex ? mepsUnit.GetLanguage((int) mepsLanguageIndex).Symbol : null,
                     mepsUnit.GetBestUiLanguage(CultureInfo.CurrentUICulture).Symbol,
-                    new[] { FileFormat.MediaArchive });
+                    new[] { format });
             }
             else
             {
@@ -531,11 +531,13 @@ namespace Bradano.RenreRix.Forms.Services.PubMedia
             var selectedResolution = settings.GetValueOrDefault("preferred_streaming_resolution", 360)
                 .FindClosest(remoteMediaFiles.Select(m => m.FrameHeight));
 
-            // ToDictionary throws on a duplicate key, so two files with the same frame height make
-            // this call fail.
-            var sources = remoteMediaFiles.ToDictionary(
-                metadata => metadata.FrameHeight,
-                metadata => new VideoSource(metadata.File.DownloadUrl, metadata.Label));
+            // Files are grouped by frame height and the first file of each height becomes its
+            // source.
+            var sources = remoteMediaFiles
+                .GroupBy(metadata => metadata.FrameHeight)
+                .ToDictionary(
+                    group => group.Key,
+                    group => new VideoSource(group.First().File.DownloadUrl, group.First().Label));
 
             // Duration comes from the first file at the chosen height. The chosen source doubles
             // as the initial stream, and the whole dictionary is kept so the resolution can be
