@@ -17,8 +17,15 @@ namespace Bradano.RenreRix.Forms.Utilities
             var tcs = new TaskCompletionSource<object>();
             Return(System.Reactive.Unit.Default).Take(1).ObserveOn(RxApp.MainThreadScheduler).Subscribe(_ =>
             {
-                action();
-                tcs.TrySetResult(null);
+                try
+                {
+                    action();
+                    tcs.TrySetResult(null);
+                }
+                catch (Exception ex)
+                {
+                    tcs.TrySetException(ex);
+                }
             });
             // The task completes only after the action has returned.
             return tcs.Task;
