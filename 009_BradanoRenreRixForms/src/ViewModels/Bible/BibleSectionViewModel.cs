@@ -41,7 +41,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Bible
                 .SelectMany(children => children.Select(
                     child => child.NavigateToBookCommand
                         .Select(_ => _books.Value
-                            .First(book => (int) book.Info.BookNumber == child.BookNumber))))
+                            .First(book => book != null && (int) book.Info.BookNumber == child.BookNumber))))
                 .Merge();
         }
 
