@@ -148,9 +148,9 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
                .DisposeWith(Disposables);
 
             // A canceled install of an item that is not cataloged leaves nothing to show, so the
-            // item is cleared. This reads LibraryItem without a null check.
+            // item is cleared. Nothing is done when no item is set.
             observable
-               .Where(update => update.Status == InstallationStatus.Canceled && !LibraryItem.IsCataloged)
+               .Where(update => update.Status == InstallationStatus.Canceled && LibraryItem != null && !LibraryItem.IsCataloged)
                .Do(_ => LibraryItem = null)
                .Subscribe()
                .DisposeWith(Disposables);
