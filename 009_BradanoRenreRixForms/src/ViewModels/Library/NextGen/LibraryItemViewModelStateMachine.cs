@@ -59,7 +59,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
 
             this.Configure(LibraryItemLogicalState.DownloadingUpdate)
                 .Permit(LibraryItemStateTrigger.Install, LibraryItemLogicalState.InstallingUpdate)
-                .Permit(LibraryItemStateTrigger.Cancel, LibraryItemLogicalState.Remote)
+                .Permit(LibraryItemStateTrigger.Cancel, LibraryItemLogicalState.LocalUpdatable)
                 .Permit(LibraryItemStateTrigger.ReportFailure, LibraryItemLogicalState.Remote)
                 .Ignore(LibraryItemStateTrigger.Download);
 
