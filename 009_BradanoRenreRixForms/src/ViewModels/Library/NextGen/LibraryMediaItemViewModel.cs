@@ -147,8 +147,8 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
 
             // MoreMenuOptions is this same list, changed in place, so the menu prompt always sees
             // its current contents. Delete is added only when it is absent and the tile is in a
-            // Local or LocalUpdatable visual state. Any later visual-state change that finds
-            // Delete present removes it. Add-to-playlist is not removed here.
+            // Local or LocalUpdatable visual state. Any later change to another visual state that
+            // finds Delete present removes it. Add-to-playlist is not removed here.
             this
                 .WhenAnyValue(x => x.CurrentVisualState)
                 .Do(state =>
@@ -167,7 +167,8 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
                         }
                         moreMenuOptions.Add(LibraryItemMenuOutput.CreateOption(LibraryItemMenuOutput.Type.DeleteSelected));
                     }
-                    else if (deleteOption != null)
+                    else if (deleteOption != null &&
+                        state != LibraryItemVisualState.Local && state != LibraryItemVisualState.LocalUpdatable)
                     {
                         moreMenuOptions.Remove(deleteOption);
                     }
@@ -409,32 +410,40 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
                     }
 
                     // There is no media card, so nothing is installed and playback must stream. An
-                    // item that isn't a catalog media item throws here rather than returning null.
-                    var remoteCatalogItem = (await catalogService.GetCatalogAsync()).GetCatalogItems(new List<MediaKey> { libraryMediaItem.MediaKey }).FirstOrDefault();
-                    if (!(remoteCatalogItem is ICatalogMediaItem catalogMediaItem))
+                    // item that isn't a catalog media item is logged and gives a null player.
+                    try
                     {
-                        throw new InvalidOperationException($"Attempting to show a Mediator video that is not cataloged: {libraryMediaItem.MediaKey}");
-                    }
+                        var remoteCatalogItem = (await catalogService.GetCatalogAsync())?.GetCatalogItems(new List<MediaKey> { libraryMediaItem.MediaKey }).FirstOrDefault();
+                        if (!(remoteCatalogItem is ICatalogMediaItem catalogMediaItem))
+                        {
+                            throw new InvalidOperationException($"Attempting to show a Mediator video that is not cataloged: {libraryMediaItem.MediaKey}");
+                        }
 
-                    // The stream-or-download tip may be shown before the streaming player is
-                    // created. This only happens on this remote path.
-                    await ShowStreamOrDownloadCoachingTipEx.MaybeShowStreamOrDownloadCoachingTipAsync(null, coachingTipCoordinator, settings, StreamingFrom.TocGrid);
+                        // The stream-or-download tip may be shown before the streaming player is
+                        // created. This only happens on this remote path.
+                        await ShowStreamOrDownloadCoachingTipEx.MaybeShowStreamOrDownloadCoachingTipAsync(null, coachingTipCoordinator, settings, StreamingFrom.TocGrid);
 
-                    return await LibraryItemViewModelEx.CreateStreamingPlayerViewModelAsync(
-                        viewModel,
-                        viewModel.StateMachine,
-                        () => Bradano.RenreRix.Forms.ViewModels.Player.PlayerViewModel.FromRemoteMediatorMediaAsync(
-                            catalogMediaItem,
-                            mepsUnit,
-                            pubMediaClient,
+                        return await LibraryItemViewModelEx.CreateStreamingPlayerViewModelAsync(
                             viewModel,
-                            connectivity,
+                            viewModel.StateMachine,
+                            () => Bradano.RenreRix.Forms.ViewModels.Player.PlayerViewModel.FromRemoteMediatorMediaAsync(
+                                catalogMediaItem,
+                                mepsUnit,
+                                pubMediaClient,
+                                viewModel,
+                                connectivity,
+                                eventAggregator,
+                                settings,
+                                playlistSelectorGenerator,
+                                playlistItemAdder),
                             eventAggregator,
-                            settings,
-                            playlistSelectorGenerator,
-                            playlistItemAdder),
-                        eventAggregator,
-                        () => LibraryItemViewModelEx.ImportFileAsync(viewModel, mepsUnit, viewModel.StateMachine, mediaSideloader, viewModel.LibraryMediaItem));
+                            () => LibraryItemViewModelEx.ImportFileAsync(viewModel, mepsUnit, viewModel.StateMachine, mediaSideloader, viewModel.LibraryMediaItem));
+                    }
+                    catch (InvalidOperationException ex)
+                    {
+                        viewModel.Log().Error(ex, "Error encountered on Play");
+                        return null;
+                    }
                 })
                 .Where(player => player != null)
                 .Select(viewModel.NavigateToPlayer)
