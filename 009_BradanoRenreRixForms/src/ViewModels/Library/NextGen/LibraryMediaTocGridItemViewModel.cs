@@ -383,6 +383,11 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
                             eventAggregator,
                             () => viewModel.ImportFileAsync(mepsUnit, viewModel.StateMachine, mediaSideloader, null, multimedia));
                     })
+                .Select(task => task.ToObservable().Catch<IPlayerViewModel, Exception>(ex =>
+                {
+                    viewModel.Log().Error(ex, "Error encountered on Play");
+                    return Observable.Empty<IPlayerViewModel>();
+                }))
                 .Concat()
                 .Where(player => player is not null)
                 .Select(player => viewModel.NavigateToPlayer(player))
@@ -519,7 +524,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
                 libraryMediaItem,
                 multimedia,
                 title,
-                libraryMediaItem.MediaKey,
+                libraryMediaItem?.MediaKey ?? (MediaKey)MediaKeys.GetMediaKeyBuilder(multimedia),
                 await libraryMediaItem.GetInitialStateAsync(libraryInstallationService),
                 mediaSideloader!,
                 pubMediaClient!,
@@ -535,7 +540,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
                 .Select<Unit, Task<IPlayerViewModel>>(
                     async _ =>
                     {
-                        if (libraryMediaItem.MediaCard is { } mediaCard)
+                        if (libraryMediaItem?.MediaCard is { } mediaCard)
                         {
                             return await PlayerViewModel.FromInstalledPublicationDocumentAsync(
                                 publication,
@@ -569,7 +574,13 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
                             playlistSelectorGenerator!,
                             playlistItemAdder!);
                     })
+                .Select(task => task.ToObservable().Catch<IPlayerViewModel, Exception>(ex =>
+                {
+                    viewModel.Log().Error(ex, "Error encountered on Play");
+                    return Observable.Empty<IPlayerViewModel>();
+                }))
                 .Concat()
+                .Where(player => player is not null)
                 .Select(player => viewModel.NavigateToPlayer(player))
                 .Subscribe()
                 .DisposeWith(viewModel.Disposables);
@@ -580,7 +591,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Library.NextGen
                     async _ =>
                     {
                         IPlaylistSelectorViewModel? selector;
-                        if (libraryMediaItem.MediaCard is { } mediaCard)
+                        if (libraryMediaItem?.MediaCard is { } mediaCard)
                         {
                             selector = await CreateInstalledSongPlaylistSelectorAsync(
                                 publication,
