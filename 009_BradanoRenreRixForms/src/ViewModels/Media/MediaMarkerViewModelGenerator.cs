@@ -313,7 +313,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 					// A citation within one chapter reuses its own verse ids. A citation spanning
 					// chapters resolves each chapter's first and last verse separately; either can
 					// be null if GetVerseId finds nothing, and the player then shows
-					// VerseUnavailable only if both are null.
+					// VerseUnavailable if either is null.
 					if (chapterCitations.Count == 1)
 					{
 						getVerseIds = (_) => new((int)citation.FirstBibleVerseId, (int)citation.LastBibleVerseId);
@@ -631,9 +631,8 @@ namespace Bradano.RenreRix.Forms.ViewModels.Media
 			ChapterLocation citationChapterLocation, int? citationFirstVerseId, int? citationLastVerseId,
 			IDialogInteractionViewModel interactions)
 		{
-			// Both ids null means neither end of the range resolved; one null still continues but
-			// is dereferenced below with .Value.
-			if (citationFirstVerseId == null && citationLastVerseId == null)
+			// A null id means that end of the range did not resolve, so the verse is unavailable.
+			if (citationFirstVerseId == null || citationLastVerseId == null)
 			{
 				await interactions.Inform.Handle(InformDialog.VerseUnavailable);
 				return null;
