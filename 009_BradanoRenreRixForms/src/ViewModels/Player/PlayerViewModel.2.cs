@@ -205,7 +205,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         /// <summary>
         /// Local playback of a Bible chapter, with verse markers generated from the chapter.
         /// </summary>
-        public static SysTask<IPlayerViewModel> FromInstalledBibleChapterAsync(
+        public static Task<IPlayerViewModel> FromInstalledBibleChapterAsync(
             IBible bible,
             IMediaCard mediaCard,
             ChapterLocation chapterLocation,
@@ -224,7 +224,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         /// <summary>
         /// Same as above, but the caller supplies the verse markers.
         /// </summary>
-        public static SysTask<IPlayerViewModel> FromInstalledBibleChapterAsync(
+        public static Task<IPlayerViewModel> FromInstalledBibleChapterAsync(
             IBible bible,
             IMediaCard mediaCard,
             ChapterLocation chapterLocation,
@@ -242,7 +242,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         /// <summary>
         /// Streams a chapter of an installed Bible, with verse markers generated from the chapter.
         /// </summary>
-        public static SysTask<IPlayerViewModel> FromInstalledBibleAsync(
+        public static Task<IPlayerViewModel> FromInstalledBibleAsync(
             IBible bible,
             ChapterLocation chapterLocation,
             IMediaMarkerViewModelGenerator markerGenerator,
@@ -262,7 +262,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         /// <summary>
         /// Streaming variant that takes caller-supplied verse markers.
         /// </summary>
-        public static SysTask<IPlayerViewModel> FromInstalledBibleAsync(
+        public static Task<IPlayerViewModel> FromInstalledBibleAsync(
             IBible bible,
             ChapterLocation chapterLocation,
             IEnumerable<JwpubVerseMarkerViewModel> verseMarkers,
@@ -283,7 +283,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         /// Streams a chapter from a citation, with no installed Bible. Unlike the other factories
         /// it does not check its arguments for null, and mediaFile is used without a null check.
         /// </summary>
-        public static async SysTask<IPlayerViewModel> FromRemoteBibleCitationAsync(
+        public static async Task<IPlayerViewModel> FromRemoteBibleCitationAsync(
             BibleChapterCitation chapterCitation,
             Language language,
             IMepsUnit mepsUnit,
@@ -322,7 +322,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         /// <summary>
         /// Plays the chapter from the local media card. Duration is passed as null.
         /// </summary>
-        static async SysTask<IPlayerViewModel> FromInstalledBibleAndChapterAsync(
+        static async Task<IPlayerViewModel> FromInstalledBibleAndChapterAsync(
             IMediaCard mediaCard,
             ChapterLocation chapterLocation,
             IEnumerable<JwpubVerseMarkerViewModel> verseMarkers,
@@ -355,7 +355,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         /// <summary>
         /// Streams a chapter of an installed Bible through the cellular and offline guard.
         /// </summary>
-        static async SysTask<IPlayerViewModel> FromInstalledBibleStreamingChapterAsync(
+        static async Task<IPlayerViewModel> FromInstalledBibleStreamingChapterAsync(
             IBible bible,
             ChapterLocation chapterLocation,
             IEnumerable<JwpubVerseMarkerViewModel> verseMarkers,
@@ -421,11 +421,11 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         /// SingleDocumentPlayerViewModel and sets it up for play. The playlist selector is passed
         /// as a factory so it is built only when asked for.
         /// </summary>
-        static async SysTask<IPlayerViewModel> CreateAsync(
+        static async Task<IPlayerViewModel> CreateAsync(
             IPlayerItemViewModel playerItem,
             IEventAggregator eventAggregator,
             ISettings appSettings,
-            Func<SysTask<IPlaylistSelectorViewModel>> createPlaylist
+            Func<Task<IPlaylistSelectorViewModel>> createPlaylist
         )
         {
             // The item loads before the view model is built, so InitializeForPlayMode reads the
@@ -502,7 +502,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
             /// <summary>
             /// Each subclass decides how its playlist selector is built.
             /// </summary>
-            protected abstract SysTask<IPlaylistSelectorViewModel> CreatePlaylistSelectorViewModelAsync();
+            protected abstract Task<IPlaylistSelectorViewModel> CreatePlaylistSelectorViewModelAsync();
 
             readonly Subject<IPlaylistSelectorViewModel> _selectPlaylistSubject = new Subject<IPlaylistSelectorViewModel>();
             readonly Subject<IPlayerViewModel> _navigateToReferenceSubject = new Subject<IPlayerViewModel>();
