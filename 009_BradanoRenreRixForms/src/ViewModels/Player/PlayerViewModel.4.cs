@@ -112,8 +112,8 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
                 });
 
               // streamingStarted stays null when the gatekeeper gives no result, and is set only
-              // to true inside the callback, so as written this never skips ahead.
-              if (streamingStarted == false) SelectNext();
+              // to true inside the callback, so any value other than true skips ahead.
+              if (streamingStarted != true && CanSelectNext) SelectNext();
             }
             else
             {
@@ -133,9 +133,9 @@ namespace Bradano.RenreRix.Forms.ViewModels.Player
         set
         {
           _currentPlaylistItem = value;
-          // Only the first value from the item's stream is taken, and a null value is ignored, so
-          // CurrentItem stays the same until a non-null item arrives.
-          _currentPlaylistItem.PlayerItem.Take(1).Where(selectableItem => selectableItem != null)
+          // Only the first non-null value from the item's stream is taken, so CurrentItem stays
+          // the same until a non-null item arrives.
+          _currentPlaylistItem.PlayerItem.Where(selectableItem => selectableItem != null).Take(1)
             .ObserveOn(RxApp.MainThreadScheduler)
             .Subscribe(selectableItem =>
             {
