@@ -674,9 +674,9 @@ namespace Bradano.RenreRix.Forms.ViewModels.Playlists
 
 			if (_remediator.NeedsRemediation(playlistItem)) 
 			{
-				// The remediated item is not captured here, so the verse filtering below reads the
-				// markers of the item passed in.
-				await _remediator.RemediateAsync(playlist, playlistItem, files);
+				// The remediated item is captured here, so the verse filtering below reads the
+				// repaired markers.
+				playlistItem = await _remediator.RemediateAsync(playlist, playlistItem, files);
 			}
 
 			var sortedVerseMarkers = playlistItem.VerseMarkers.OrderBy(marker => marker.MarkerStartTime);
