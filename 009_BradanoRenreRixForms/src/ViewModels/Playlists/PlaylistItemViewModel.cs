@@ -274,9 +274,9 @@ namespace Bradano.RenreRix.Forms.ViewModels.Playlists
             var viewLineCount = deviceIdiom == TargetIdiom.Phone ? 1 : 3;
             var totalMarkerCount = paragraphMarkers.Count + verseMarkers.Count;
 
-            // Paragraph labels always come before verse labels. Every label is joined, even past
-            // the view line count; the suffix is appended rather than trimming the list.
-            var subtitle = string.Join(", ", paragraphMarkers.Select(marker => marker.Label).Concat(verseMarkers.Select(marker => marker.Label)));
+            // Paragraph labels always come before verse labels. Only labels up to the view line
+            // count are joined; the suffix stands for the rest.
+            var subtitle = string.Join(", ", paragraphMarkers.Select(marker => marker.Label).Concat(verseMarkers.Select(marker => marker.Label)).Take(viewLineCount));
 
             if (totalMarkerCount > viewLineCount)
             {
