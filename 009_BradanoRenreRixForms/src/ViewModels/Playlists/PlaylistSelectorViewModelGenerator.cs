@@ -222,6 +222,11 @@ namespace Bradano.RenreRix.Forms.ViewModels.Playlists
             {
                 // Clearing first keeps groups from accumulating; LoadChildrenAsync only appends
                 // and relies on this to rebuild from scratch.
+                foreach (var item in GroupedList.SelectMany(group => group).OfType<IDisposable>().Distinct().ToList())
+                {
+                    item.Dispose();
+                }
+
                 GroupedList.Clear();
 
                 if (string.IsNullOrWhiteSpace(searchText))
