@@ -64,11 +64,11 @@ namespace Bradano.RenreRix.Forms.ViewModels.Publications
                 .Subscribe()
                 .DisposeWith(Disposables);
 
-            // Only document installations that completed or came from a sideload trigger a reload,
+            // Only publication installations that completed or came from a sideload trigger a reload,
             // so other item types and in-progress updates leave the list as it is.
             libraryInstallationService.InstallationStatusUpdates
                 .Where(update =>
-                    update.Request.ItemType == InstallationItem.Document &&
+                    update.Request.ItemType == InstallationItem.Publication &&
                     (update.IsInstalledFromSideload() || update.Status == InstallationStatus.Completed))
                 .Select(async _ =>
                 {
