@@ -691,10 +691,10 @@ namespace Bradano.RenreRix.Forms.ViewModels.Settings
         {
             var response = (await _catalogRemoteApiService.GetCatalogServerResponseAsync(catalogType)).Payload;
 
-            // Reached only when the response is not a success and its status is 401; the status
-            // read assumes the service always returns a payload. Any other failure falls through
+            // Reached only when the response is not a success and its status is 401; a missing
+            // payload is not treated as 401. Any other failure falls through
             // to the catalog switch below.
-            if (response?.IsSuccessStatusCode != true && response.StatusCode == HttpStatusCode.Unauthorized)
+            if (response?.IsSuccessStatusCode != true && response?.StatusCode == HttpStatusCode.Unauthorized)
             {
                 var authHeaderValue = response.Headers.WwwAuthenticate.FirstOrDefault();
                 // Only the Basic scheme is handled, so a missing WWW-Authenticate header or any
