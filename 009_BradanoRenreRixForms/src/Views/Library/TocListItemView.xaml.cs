@@ -108,10 +108,10 @@ namespace Bradano.RenreRix.Forms.Views.Library
 
             viewModel.PromptMenuSelection.RegisterHandler(async interaction =>
             {
-                // This handler only answers menus that offer an import option. Otherwise it leaves
-                // the output unset, and ReactiveUI passes the interaction on to the other
-                // registered handler.
-                if (interaction.Input.Any(option => option.OutputType == LibraryItemMenuOutput.Type.ImportFileSelected))
+                // This handler only answers menus that offer a video size or an import option.
+                // Otherwise it leaves the output unset, and ReactiveUI passes the interaction on
+                // to the other registered handler.
+                if (interaction.Input.Any(option => option.OutputType == LibraryItemMenuOutput.Type.ImportFileSelected || option.OutputType == LibraryItemMenuOutput.Type.ResolutionSelected))
                 {
                     // Options without a video payload are skipped. Sorting by frame height lists
                     // sizes from smallest to largest, and this array's index matches the button
@@ -141,7 +141,7 @@ namespace Bradano.RenreRix.Forms.Views.Library
                     {
                         interaction.SetOutput(LibraryItemMenuOutput.Dismissed);
                     }
-                    else if (buttonPressedIndex == (buttons.Count - 1))
+                    else if (buttonPressedIndex == metadata.Length)
                     {
                         interaction.SetOutput(interaction.Input.First(option => option.OutputType == LibraryItemMenuOutput.Type.ImportFileSelected));
                     }
