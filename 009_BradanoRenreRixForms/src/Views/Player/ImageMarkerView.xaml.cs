@@ -27,9 +27,7 @@ namespace Bradano.RenreRix.Forms.Views.Player
             // This combined observable ensures we do not set the height of the image until we know the image aspect
             // ratio and the width of the view that will contain the image
             _imageAspect
-                .SelectMany(aspect => _viewWidth.Select(width => (aspect: aspect, width: width)))
-                .Merge(_viewWidth.SelectMany(width => _imageAspect.Select(aspect => (aspect: aspect, width: width))))
-                .Take(1)
+                .CombineLatest(_viewWidth, (aspect, width) => (aspect: aspect, width: width))
                 .ObserveOn(RxApp.MainThreadScheduler)
                 .Subscribe(viewSizeInfo =>
                 {
@@ -54,8 +52,8 @@ namespace Bradano.RenreRix.Forms.Views.Player
         }
 
         /// <summary>
-        /// Each new binding context loads its image, but Take(1) means only the first aspect and
-        /// width pair ever sets the height.
+        /// Each new binding context loads its image, and its aspect together with the latest
+        /// width sets the height again.
         /// </summary>
         protected override void OnBindingContextChanged()
         {
