@@ -22,6 +22,9 @@ namespace Bradano.RenreRix.Forms.Views.Player
 	public partial class ReferenceMarkerView
 	{
 		bool _activated;
+		MediaReferenceMarkerViewModel _activatedViewModel;
+		IDisposable _informHandler;
+		IDisposable _promptHandler;
 
 		public ReferenceMarkerView()
 		{
@@ -41,12 +44,15 @@ namespace Bradano.RenreRix.Forms.Views.Player
 
 			// Handlers are registered lazily on the first tap that has a view model and only once,
 			// so a second tap cannot add duplicate handlers. A later change of BindingContext
-			// keeps handlers on the first view model.
-			if (!_activated)
+			// moves the handlers from the previous view model to the current one.
+			if (!_activated || !ReferenceEquals(_activatedViewModel, viewModel))
 			{
 				_activated = true;
-				viewModel.Inform.RegisterHandler(HandleInform);
-				viewModel.Prompt.RegisterHandler(HandlePrompt);
+				_informHandler?.Dispose();
+				_promptHandler?.Dispose();
+				_activatedViewModel = viewModel;
+				_informHandler = viewModel.Inform.RegisterHandler(HandleInform);
+				_promptHandler = viewModel.Prompt.RegisterHandler(HandlePrompt);
 			}
 
 			// CanExecute is read once, so a tap while the command is disabled or already running
