@@ -16,7 +16,7 @@ namespace Bradano.RenreRix.Services.Catalog
 
     /// <summary>
     /// Hands out the current catalog and reports catalog updates to subscribers. It caches the last
-    /// catalog it resolved, so a lookup for the current type only goes to the selector when the
+    /// catalog it resolved for the current type, so a lookup for that type only goes to the selector when the
     /// cache is empty.
     /// </summary>
     public class CatalogService : ICatalogService, IEnableLogger
@@ -89,10 +89,12 @@ namespace Bradano.RenreRix.Services.Catalog
             var returnedCatalog = await _catalogSelector.GetCatalogAsync(catalogType).ConfigureAwait(false);
             if (returnedCatalog != null)
             {
-                // The cache is written even when catalogType is not the current type. A later call
-                // for the current type can then return this other catalog until the cache is
-                // invalidated.
-                _cachedCatalog.Value = returnedCatalog;
+                // The cache is only written when catalogType is the current type, so a request for
+                // another type leaves the cached catalog untouched.
+                if (catalogType == CurrentCatalogType)
+                {
+                    _cachedCatalog.Value = returnedCatalog;
+                }
                 return returnedCatalog;
             }
 
