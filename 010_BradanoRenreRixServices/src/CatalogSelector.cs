@@ -56,7 +56,7 @@ namespace Bradano.RenreRix.Services {
             ConnectionFailed = _connectionFailed.AsObservable();
             AuthenticationRequest = _authRequest.AsObservable();
             CurrentCatalogType = _currentType.AsObservable();
-            SwitchCatalog( CatalogType.Production ).Take( 1 ).Subscribe();
+            SwitchCatalog( CatalogType.Production ).Take( 1 ).Subscribe( _ => { }, _ => { } );
         }
 
         public IObservable<CatalogType> ConnectionFailed { get; }
@@ -94,7 +94,14 @@ namespace Bradano.RenreRix.Services {
                                throw ex;
                            }
 
-                           return Authenticate().SelectMany( _ => SwitchCatalog( catalogType ) );
+                           return IsTestCatalogServerReachable().SelectMany( reachable => {
+                               if( !reachable ) {
+                                   _connectionFailed.OnNext( catalogType );
+                                   return Observable.Empty<ICatalog>();
+                               }
+
+                               return Authenticate().SelectMany( _ => SwitchCatalog( catalogType ) );
+                           } );
                        } )
                       .Do( _ => _currentType.OnNext( catalogType ) );
 
@@ -130,10 +137,13 @@ namespace Bradano.RenreRix.Services {
 
             return Observable.FromAsync( async() => {
                 using Stream fileStream = await _appBundle.OpenAppPackageFile( Path.Combine( "Catalog", "catalog.db.zip" ) ).ConfigureAwait( false );
-                using FileStream diskFileStream = File.Create( Path.Combine( destinationFolder.FullName, "catalog.db" ) );
+                string tempPath = Path.Combine( destinationFolder.FullName, "catalog.db.tmp" );
+                using FileStream diskFileStream = File.Create( tempPath );
                 using var archive = new ZipArchive( fileStream );
                 using Stream unzippedEntryStream = archive.Entries.First().Open();
                 unzippedEntryStream.CopyTo( diskFileStream );
+                diskFileStream.Dispose();
+                File.Move( tempPath, Path.Combine( destinationFolder.FullName, "catalog.db" ) );
                 return Unit.Default;
             } );
         }
