@@ -273,10 +273,12 @@ namespace Bradano.RenreRix.Services.Core
             using var catalogReadDb = catalogDatabase.OpenRead();
             foreach (var dto in catalogReadDb.Query<CatalogMediaAssetDto>(catalogNewWsbQuery))
             {
-                // First throws if a catalog row's language has no installed video. The IN filter
-                // only returns installed languages, so such a row should not occur. If one
-                // language has several installed videos, only the first gets the new title.
-                installedWsbVideos.First(q => q.MepsLanguage == dto.MepsLanguageId).Title = dto.Title;
+                // The IN filter only returns installed languages. If one language has several
+                // installed videos, each of them gets the new title.
+                foreach (var installed in installedWsbVideos.Where(q => q.MepsLanguage == dto.MepsLanguageId))
+                {
+                    installed.Title = dto.Title;
+                }
             }
         }
 
@@ -398,12 +400,12 @@ namespace Bradano.RenreRix.Services.Core
                         return;
                     }
 
-                    // These open the database paths found at startup, not the freshly found files.
+                    // These open the freshly found database files.
                     var catalogDb = await databaseProvider.GetReadWriteAsync(
-                            catalogDatabaseFile.Path)
+                            updatedCatalogDatabaseFile.Path)
                         .ConfigureAwait(false);
                     var mediaCollectionDb = await databaseProvider.GetReadWriteAsync(
-                            mediaCollectionDatabaseFile.Path)
+                            updatedMediaCollectionDatabaseFile.Path)
                         .ConfigureAwait(false);
                     await CheckRenameInstalledWsbAsync(catalogDb, mediaCollectionDb, appSettings)
                         .ConfigureAwait(false);
