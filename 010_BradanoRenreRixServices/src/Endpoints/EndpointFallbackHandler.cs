@@ -121,7 +121,21 @@ namespace Bradano.RenreRix.Services.Endpoints
 			};
 
 			var uri = uriBuilder.Uri;
-			var message = new HttpRequestMessage(previous.Method, uri);
+			var message = new HttpRequestMessage(previous.Method, uri)
+			{
+				Content = previous.Content,
+				Version = previous.Version
+			};
+
+			foreach (var header in previous.Headers)
+			{
+				if (string.Equals(header.Key, "Host", StringComparison.OrdinalIgnoreCase))
+				{
+					continue;
+				}
+
+				message.Headers.TryAddWithoutValidation(header.Key, header.Value);
+			}
 
 			if (!string.IsNullOrEmpty(endpoint.Host))
 			{
