@@ -33,16 +33,17 @@ namespace Bradano.RenreRix.Services.Endpoints
             _httpClient = httpClient;
             _configDirectory = configCacheDirectory;
             _deobfuscator = getDeobfuscator(ConfigFileName);
-            // Defer makes each subscription read the cache anew; any failure along the chain ends
-            // it with an empty list instead of an error, and empty bytes always map to an empty
-            // list.
+            // Defer makes each subscription read the cache anew; a failed fetch ends it after the
+            // cached copy, any other failure ends it with an empty list instead of an error, and
+            // empty bytes always map to an empty list.
             Endpoints = Observable.Defer(() => Observable.Return(ReadCachedConfigFile()))
                 // Concat cache and current result
                 .Concat(Observable.FromAsync(FetchEndpointConfigAsync)
                     .Where(httpContent => httpContent != null)
                     .SelectMany(httpContent => httpContent.ReadAsByteArrayAsync())
                     .Where(data => data.Any())
-                    .Do(SaveConfigToDisk))
+                    .Do(SaveConfigToDisk)
+                    .Catch(Observable.Empty<byte[]>()))
                 // On failure, fall back to an empty array
                 .Catch(Observable.Return(new byte[0]))
                 .Select(bytes => bytes.Any() ? ParseEndpoints(bytes) : new List<Endpoint>());
