@@ -99,12 +99,21 @@ namespace Bradano.RenreRix.Services.Images
 						return cachedPath;
 					}
 
-					using (var cached = File.Create(cachedPath))
+					try
 					{
-						using (var stream = await remote.Content.ReadAsStreamAsync().ConfigureAwait(false))
+						using (var cached = File.Create(cachedPath))
 						{
-							await stream.CopyToAsync(cached).ConfigureAwait(false);
+							using (var stream = await remote.Content.ReadAsStreamAsync().ConfigureAwait(false))
+							{
+								await stream.CopyToAsync(cached).ConfigureAwait(false);
+							}
 						}
+					}
+					catch
+					{
+						// A partly written file must not be left behind as a cache hit.
+						File.Delete(cachedPath);
+						throw;
 					}
 
 					using (var wsql = await sources.cache.OpenReadWriteAsync().ConfigureAwait(false))
