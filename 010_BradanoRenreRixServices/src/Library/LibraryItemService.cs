@@ -511,11 +511,10 @@ namespace Bradano.RenreRix.Services.Library
             }
 
             var catalog = await _catalogService.GetCatalogAsync().ConfigureAwait(false);
-            // catalog is dereferenced without a null check, so this overload needs a catalog to be
-            // loaded.
-            var catalogItems = mediaCategory != null
-                ? catalog.GetCatalogItems(mediaCategory)
-                : catalog.GetCatalogItems(mepsLanguage, pubType);
+            // Without a catalog, an empty catalog list is used.
+            var catalogItems = (mediaCategory != null
+                ? catalog?.GetCatalogItems(mediaCategory)
+                : catalog?.GetCatalogItems(mepsLanguage, pubType)) ?? new List<ICatalogItem>();
 
             var mediaKeys = catalogItems.OfType<ICatalogMediaItem>().Select(item => item.MediaKey).ToArray();
             var mediaCards = await _mediaCollection.GetMediaCardsAsync(mediaKeys);
@@ -918,8 +917,8 @@ namespace Bradano.RenreRix.Services.Library
         public async Task<IReadOnlyList<ILibraryPublicationItem>> GetLibraryPublicationItemsContainingBibleBookAsync(int bibleBookNumber)
         {
             var catalog = await _catalogService.GetCatalogAsync().ConfigureAwait(false);
-            // catalog is dereferenced without a null check, so a catalog must be loaded.
-            var catalogItems = catalog.GetCatalogItemsContainingBibleBook(bibleBookNumber);
+            // Without a catalog, catalogItems is null and only local cards are listed.
+            var catalogItems = catalog?.GetCatalogItemsContainingBibleBook(bibleBookNumber);
 
             var publicationCards = await _publicationCollection.GetPublicationCardsContainingBibleBookAsync(bibleBookNumber).ConfigureAwait(false);
 
@@ -964,8 +963,8 @@ namespace Bradano.RenreRix.Services.Library
             Requires.NotNull(publicationKey, nameof(publicationKey));
 
             var catalog = await _catalogService.GetCatalogAsync().ConfigureAwait(false);
-            // This call also dereferences catalog without a null check.
-            var catalogItem = catalog.GetCatalogItems(new List<IPublicationKey>(new[] { publicationKey })).FirstOrDefault();
+            // Without a catalog, catalogItem is null.
+            var catalogItem = catalog?.GetCatalogItems(new List<IPublicationKey>(new[] { publicationKey })).FirstOrDefault();
 
             var publication = await _publicationCollection.OpenPublicationAsync(publicationKey).ConfigureAwait(false);
 
