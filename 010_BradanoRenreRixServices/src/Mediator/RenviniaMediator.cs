@@ -239,7 +239,7 @@ namespace Bradano.RenreRix.Services.Mediator
         {
             var univLanguage = _mepsUnit.GetBestUiLanguage(System.Globalization.CultureInfo.CurrentUICulture);
             if (!_mediator.GetLocallyAvailableLanguages().Any())
-                return ResolveLanguage(univLanguage).Select(language => language.Symbol);
+                return ResolveLanguage(univLanguage).Select(language => language?.Symbol);
 
             return Observable.Return(univLanguage.Symbol);
         }
