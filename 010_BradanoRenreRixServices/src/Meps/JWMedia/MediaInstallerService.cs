@@ -70,20 +70,6 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 			Requires.NotNull(pendingFile, nameof(pendingFile));
 			Requires.Argument(source != MediaSource.Unknown, nameof(source), "Source must be JwPub or Mediator");
 
-			// Unregistering first means a null result marks a first download; that same value
-			// later decides whether a popularity entry is recorded.
-			IFile? existingMediaFile = await _mediaCollection.TryUnregisterMediaAsync(mediaKey).ConfigureAwait(false);
-
-			// If there was an existing media file registered, delete it. 
-			// There might be rare cases where the existing cached media file is the same as the pendingFile
-			// because of how the media player streams or downloads media.
-			if (existingMediaFile != null && pendingFile.Path != existingMediaFile.Path)
-			{
-				// Skipped when the registered file is pendingFile itself, since it is about to be
-				// registered again.
-				await existingMediaFile.Delete().ConfigureAwait(false);
-			}
-
 			FileStorageLibrary libraryType;
 
 			// Only audio and video map to a storage library; any other media type throws before
@@ -205,6 +191,27 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 				// The registered file is the copy in the destination folder, looked up by name,
 				// not pendingFile itself.
 				verifiedDestinationFile = await destinationFolder.GetFile(requestedName).ConfigureAwait(false);
+			}
+
+			// Unregistering only once the new file is in place means a null result marks a first
+			// download; that same value later decides whether a popularity entry is recorded.
+			IFile? existingMediaFile = await _mediaCollection.TryUnregisterMediaAsync(mediaKey).ConfigureAwait(false);
+
+			// If there was an existing media file registered, delete it. 
+			// There might be rare cases where the existing cached media file is the same as the pendingFile
+			// because of how the media player streams or downloads media.
+			if (existingMediaFile != null && pendingFile.Path != existingMediaFile.Path && verifiedDestinationFile?.Path != existingMediaFile.Path)
+			{
+				// Skipped when the registered file is pendingFile itself or the installed copy, since
+				// it is about to be registered again.
+				try
+				{
+					await existingMediaFile.Delete().ConfigureAwait(false);
+				}
+				catch (Exception ex)
+				{
+					this.Log().Error($"Error attempting to delete existing media file {existingMediaFile.Path} while updating the media item", ex);
+				}
 			}
 
 			// When the reused-file branch was taken, pendingFile itself is registered without any
