@@ -340,7 +340,7 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 				{
 					sideloadResult = new MediaSideload(MediaSideloadAttemptResult.FileFormatNotSupported, filename, null, null);
 				}
-				else if (!filenameInfo.ToMediaKey(_mepsUnit).Equals(mediaKeyToMatch))
+				else if (!(filenameInfo.ToMediaKey(_mepsUnit)?.Equals(mediaKeyToMatch) ?? false))
 				{
 					sideloadResult = new MediaSideload(MediaSideloadAttemptResult.FileNotValid, filename, null, null);
 				}
@@ -385,7 +385,7 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 			}
 
 			// Temp copies are deleted on every outcome, including rejection.
-			if (RenviniaFileStorage.IsTempFile(sideloadCandidate.Path))
+			if (await sideloadCandidate.CheckExists().ConfigureAwait(false) && RenviniaFileStorage.IsTempFile(sideloadCandidate.Path))
 			{
 				await sideloadCandidate.Delete().ConfigureAwait(false);
 			}
@@ -408,6 +408,10 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 				else
 				{
 					var mediaKey = filenameInfo.ToMediaKey(_mepsUnit);
+					if (mediaKey == null)
+					{
+						return new MediaSideload(MediaSideloadAttemptResult.FileNotValid, filename, null, null);
+					}
 					
 					IVideoFileMetadata fileMetadata = null;
 
@@ -588,7 +592,13 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 					? Observable.Using(
 						() => match.OpenRead(),
 						openFile => Observable
-							.FromAsync(async () => await MediaFiles.GetVideoFileMetadataAsync(await openFile.ConfigureAwait(false), match.Name).ConfigureAwait(false))
+							.FromAsync(async () =>
+							{
+								using (var stream = await openFile.ConfigureAwait(false))
+								{
+									return await MediaFiles.GetVideoFileMetadataAsync(stream, match.Name).ConfigureAwait(false);
+								}
+							})
 							.Do(fileMeta => fileMetadata = fileMeta)
 							.Select(_ => BuildFrom(matchFilenameInfo, mediatorItem, fileMetadata))
 							.SelectMany(metadata => _mediaInstallerService.InstallAsync(mediaKey, metadata, match))
@@ -829,7 +839,7 @@ namespace Bradano.RenreRix.Services.Meps.JWMedia
 				.DistinctBy(file => file.Name)
 				.ToList()
 				.Select(candidate => (file: candidate, multimedia: notInstalledMultimedia
-					.FirstOrDefault(mm => GetFilenameMatchPattern(mm.FilePath).ToLower() == GetFilenameMatchPattern(candidate.Name).ToLower())))
+					.FirstOrDefault(mm => !string.IsNullOrEmpty(mm.FilePath) && GetFilenameMatchPattern(mm.FilePath).ToLower() == GetFilenameMatchPattern(candidate.Name).ToLower())))
 				.Where(candidate => candidate.multimedia != null);
 
 			// All candidates are installed in parallel. Read or parse failures only skip that
