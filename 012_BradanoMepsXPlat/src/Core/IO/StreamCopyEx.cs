@@ -76,11 +76,12 @@ namespace Bradano.Meps.XPlat.Core.IO {
 
             // Generate checks the condition and runs the selector on the initial state before any
             // Read. So the first pass writes zero bytes and yields 0.0. After that, each pass
-            // reads one chunk and writes it. The state value is unused; the chunk length travels
-            // through the captured read variable.
+            // reads one chunk and writes it. The selector ignores the state; the chunk length travels
+            // through the captured read variable. The state starts at -1 and then holds each Read
+            // result, so a Read of 0 bytes ends the loop.
             return Observable.Generate(
-                read,
-                r => bytesCopied < size && cancellationToken?.IsCancellationRequested != true,
+                -1,
+                r => r != 0 && bytesCopied < size && cancellationToken?.IsCancellationRequested != true,
                 r => read = source.Read(buffer, 0, buffer.Length),
                 r => {
                     destination.Write(buffer, 0, read);
