@@ -28,12 +28,12 @@ namespace Bradano.Meps.XPlat.IO {
 
         /// <summary>
         /// Android creates this receiver from the attributes for media mount, eject and removal.
-        /// OnReceive signals only the subject of the instance that receives the broadcast.
+        /// OnReceive signals a subject shared by all instances, including those from Create.
         /// </summary>
         [BroadcastReceiver(Enabled = true, Exported = true)]
         [IntentFilter(new[] { Intent.ActionMediaRemoved, Intent.ActionMediaEject, Intent.ActionMediaMounted }, DataScheme = "file")]
         private class PlatformFileStorage : BroadcastReceiver, IFileStorage {
-            private readonly Subject<Unit> _requeryStorageLocations;
+            private static readonly Subject<Unit> _requeryStorageLocations = new Subject<Unit>();
 
             public IFolder AppExternalStorageRoot { get; }
 
@@ -45,7 +45,6 @@ namespace Bradano.Meps.XPlat.IO {
             // Throws if either app directory cannot be resolved, so no storage object exists
             // without both roots.
             public PlatformFileStorage() {
-                _requeryStorageLocations = new Subject<Unit>();
 
                 string appExternalStoragePath = Android.App.Application.Context.GetExternalFilesDir(null)?.AbsolutePath;
                 if (appExternalStoragePath == null) {
