@@ -78,8 +78,9 @@ namespace Bradano.RenreRix.App.Navigation
                     // symbol, the Bible named by the link is opened in the link's language.
                     IBible installedBible = linkData.PubSymbol == null
                         ? await this._serviceLocator.GetInstance<IBibleService>().GetCurrentBibleAsync()
-                        : await this._serviceLocator.GetInstance<IPublicationCollection>()
-                            .OpenBibleAsync(GetLinkPublicationKey());
+                        : GetLinkPublicationKey() is IPublicationKey linkKey
+                            ? await this._serviceLocator.GetInstance<IPublicationCollection>().OpenBibleAsync(linkKey)
+                            : null;
 
                     if (installedBible != null)
                         return new BibleChapterNavigator(
@@ -88,9 +89,8 @@ namespace Bradano.RenreRix.App.Navigation
                             linkData.EndBibleLocation ?? bibleRangeStart,
                             this._serviceLocator);
 
-                    // Unlike GetLinkPublicationKey, this does not check whether the language
-                    // lookup returned null.
-                    LanguageId language = mepsUnit.GetLanguage(linkData.LanguageSymbol).Id;
+                    // An unresolved language leaves this null, so no catalogue language matches.
+                    LanguageId? language = mepsUnit.GetLanguage(linkData.LanguageSymbol)?.Id;
                     // The catalogue fallback first takes one catalogue, then one language list,
                     // then one Bible list, and only then filters. This way the awaited sequence
                     // always completes. When the language or the Bible is not in the catalogue,
@@ -99,7 +99,7 @@ namespace Bradano.RenreRix.App.Navigation
                     return await this._serviceLocator.GetInstance<ICatalogClient>().CurrentCatalog
                         .Take(1)
                         .SelectMany(catalog => catalog.Languages.Take(1))
-                        .Select(languages => languages.FirstOrDefault(l => l.MepsLanguageId == (int)language))
+                        .Select(languages => languages.FirstOrDefault(l => l.MepsLanguageId == (int?)language))
                         .Where(l => l != null)
                         .SelectMany(languageSet => languageSet.Bibles.Take(1))
                         .Select(catalogBibles => catalogBibles.FirstOrDefault(bible => bible.Publication.KeySymbol == linkData.PubSymbol))
@@ -118,12 +118,12 @@ namespace Bradano.RenreRix.App.Navigation
                     string languageSymbol = linkData.LanguageSymbol;
                     if (languageSymbol == null || !linkData.DocumentId.HasValue) return null;
                     int mepsDocumentId = linkData.DocumentId.Value;
-                    LanguageId language = mepsUnit.GetLanguage(linkData.LanguageSymbol).Id;
+                    LanguageId? language = mepsUnit.GetLanguage(linkData.LanguageSymbol)?.Id;
                     // This takes the first installed publication that holds the document in the
                     // link's language. If several publications qualify, the order the collection
                     // returns decides which one is used.
                     var installedPub = (await publicationCollection.GetPublicationCardsContainingDocumentAsync(mepsDocumentId))
-                        .FirstOrDefault(pub => pub.PublicationKey.MepsLanguage == (int)language);
+                        .FirstOrDefault(pub => pub.PublicationKey.MepsLanguage == (int?)language);
 
                     IPublication installedPublication = installedPub == null
                         ? null
