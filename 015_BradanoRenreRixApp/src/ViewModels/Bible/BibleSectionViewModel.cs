@@ -72,7 +72,7 @@ namespace Bradano.RenreRix.App.ViewModels.Bible {
                                     child
                                         .NavigateToBookCommand
                                         .Select(_ => _books.Value
-                                            .First(book => (int)book.Info.BookNumber == child.BookNumber))
+                                            .First(book => book != null && (int)book.Info.BookNumber == child.BookNumber))
                             );
                     }
                 )
