@@ -72,10 +72,9 @@ namespace Bradano.RenreRix.App.ViewModels.Library
                     return (ILanguageViewModel) languageVm;
                 })
                 .OrderBy(vm => vm.LocalizedName)
-                .AsEnumerable();
+                .ToList();
 
-            // result is a deferred query, so this call and every later enumeration build new
-            // LanguageViewModel instances; the preselected instance is not one of those returned.
+            // result is materialized once, so the preselected instance is one of those returned.
             // No match leaves the selection null.
             SelectedChild = result.FirstOrDefault(q => q.LanguageId == _currentLanguage);
 
