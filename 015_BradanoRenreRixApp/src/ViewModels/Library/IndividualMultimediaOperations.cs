@@ -51,7 +51,7 @@ public sealed class IndividualMultimediaOperations
             .GetResultOrDefaultAsync(() => _publication
                 .GetDocumentMultimedia(null, global::Bradano.Meps.Jwpub.Entity.MajorMediaType.Video)
                 .Select(docMultimedia => docMultimedia.Multimedia)
-                .Select(multimedia => ResolveMedia(multimedia, () =>
+                .Select(multimedia => ResolveMedia(multimedia, async () =>
                 {
                     // The handler is only registered while this item's query runs; disposing it at
                     // the end of the lambda stops the flag being set by later dialogs.
@@ -64,7 +64,11 @@ public sealed class IndividualMultimediaOperations
                             }
                         });
 
-                    return _pubMedia.Query(multimedia, interactions, guard);
+                    var results = await _pubMedia.Query(multimedia, interactions, guard);
+
+                    // A no-internet notice during the query makes this return null, so the offline
+                    // result is never cached.
+                    return noInternet ? null! : results;
                 }))
                 .Concat()
                 .TakeWhile(_ => !noInternet)
