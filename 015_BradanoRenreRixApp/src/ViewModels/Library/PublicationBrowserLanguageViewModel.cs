@@ -77,9 +77,11 @@ namespace Bradano.RenreRix.App.ViewModels.Library {
 
 			var viewModel = new PublicationBrowserLanguageViewModel( initialLanguage, selectorGenerator, mepsUnit );
 			// The first emission is the initial language itself, so it is filtered out rather than
-			// written back; picking the stored language again later is also not written.
+			// written back; picking the stored language again later is written.
 			viewModel._languageChanged
-				.Where( language => language != initialLanguage )
+				.StartWith( initialLanguage )
+				.DistinctUntilChanged()
+				.Skip( 1 )
 				.Subscribe( language => settings.AddOrUpdateValue( key, language ) );
 			return viewModel;
 		}
