@@ -87,7 +87,7 @@ namespace Bradano.RenreRix.App.ViewModels.Media
             // This subscription starts the pipeline; the initial language is skipped so an
             // unchanged choice is not written back.
             mediaBrowserLanguageViewModel._languageChanged
-                .Where(language => (int)language.Id != (int)initialLanguage.Id)
+                .Skip(1)
                 .Subscribe(language =>
                     settings.AddOrUpdateValue("current_media_tab_display_language", (int)language.Id));
 
