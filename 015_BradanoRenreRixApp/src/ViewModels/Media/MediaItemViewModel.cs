@@ -280,11 +280,9 @@ namespace Bradano.RenreRix.App.ViewModels.Media
                 .Subscribe()
                 .DisposeWith(_disposables);
 
-            // Error dialogs are shown only while the status stays Ready, Downloading or Completed.
-            // The first update with any other status ends this stream for good, so no later error
-            // dialog can appear from it.
-            installUpdates.TakeWhile(update =>
-                    new[] { InstallationStatus.Pinging, InstallationStatus.Downloading, InstallationStatus.Installed }.Contains(update.Status))
+            // Every update that carries an exception (only failed ones do) shows an error dialog,
+            // and later updates are still handled.
+            installUpdates
                 .Where(update => update.Exception != null)
                 .Select(update =>
                 {
@@ -320,10 +318,11 @@ namespace Bradano.RenreRix.App.ViewModels.Media
 
             // This recomputes the visual state each time the installed card changes. A missing
             // card means the item is not installed, so the state becomes Idle.
-            currentMediaCard.SelectMany(currentCard =>
+            currentMediaCard.Select(currentCard =>
                 currentCard != null
                     ? operations.GetInstalledState(currentCard)
                     : Observable.Return(LibraryItemVisualState.Idle))
+                    .Switch()
                     .Do(newState => VisualState = newState)
                 .Subscribe()
                 .DisposeWith(_disposables);
