@@ -62,15 +62,15 @@ namespace Bradano.RenreRix.App.ViewModels.Media
                             .Select(_ => viewModel)))
                         .Select(updatedViewModel =>
                         {
-                            // Single throws if the group was already removed or more than one
-                            // group exists.
-                            var group = ChildViewModels.Single();
-                            group.Remove(updatedViewModel);
+                            // SingleOrDefault yields null if the group is not placed yet or was
+                            // already removed, and throws if more than one group exists.
+                            var group = ChildViewModels.SingleOrDefault();
+                            group?.Remove(updatedViewModel);
 
                             return group;
                         })
-                        .Where(group => !group.Any())
-                        .Select(ChildViewModels.Remove)
+                        .Where(group => group != null && !group.Any())
+                        .Select(group => ChildViewModels.Remove(group))
                         .Subscribe();
                 });
         }
