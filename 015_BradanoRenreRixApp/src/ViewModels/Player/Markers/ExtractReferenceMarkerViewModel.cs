@@ -126,57 +126,61 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
                 // Busy covers the whole lookup, including the shared target-publication load if it
                 // has not completed yet.
                 Busy = true;
-
-                // Awaiting an observable yields its last value. The trailing DefaultIfEmpty turns
-                // "nothing found" into null instead of an exception from awaiting an empty
-                // sequence.
-                var playerLoad = await targetPub
-                    .OfNonnullType<IPublication>()
-                    .SelectMany(async pub =>
-                    {
-                        // With no video key for the referenced document there is nothing installed
-                        // to play, so null sends the flow to the remote fallback below.
-                        var key = pub.GetMediaKey((int)extract.RefMepsDocumentId, MediaType.Video);
-                        if (key is null)
-                        {
-                            return null;
-                        }
-
-                        // A media card means the video is installed, so the player is built from
-                        // that card.
-                        var card = await mediaCollection.GetMediaCardAsync(key);
-                        if (card is not null)
-                        {
-                            return await playerGenerator.FromInstalledExtract(pub, card, extract);
-                        }
-
-                        return await playerGenerator.FromInstalledExtract(pub, extract, this);
-                    })
-                    .DefaultIfEmpty()
-                    .SelectMany(localPlayer =>
-                    {
-                        // A null here comes either from the steps above or from DefaultIfEmpty
-                        // when the target publication was never found. Both cases try the remote
-                        // excerpt instead.
-                        if (localPlayer is not null)
-                        {
-                            return Observable.Return(localPlayer);
-                        }
-
-                        return playerGenerator.FromRemoteExtract(sourcePublication, extract, this).ToObservable();
-                    })
-                    .Where(player => player is not null)
-                    .Do(async player => await player.LoadAndFocus())
-                    .DefaultIfEmpty();
-
-                // Null means neither an installed nor a remote player could be produced, so no
-                // navigation is emitted.
-                if (playerLoad != null)
+                try
                 {
-                    observer.OnNext(playerLoad);
-                }
+                    // Awaiting an observable yields its last value. The trailing DefaultIfEmpty turns
+                    // "nothing found" into null instead of an exception from awaiting an empty
+                    // sequence.
+                    var playerLoad = await targetPub
+                        .OfNonnullType<IPublication>()
+                        .SelectMany(async pub =>
+                        {
+                            // With no video key for the referenced document there is nothing installed
+                            // to play, so null sends the flow to the remote fallback below.
+                            var key = pub.GetMediaKey((int)extract.RefMepsDocumentId, MediaType.Video);
+                            if (key is null)
+                            {
+                                return null;
+                            }
 
-                Busy = false;
+                            // A media card means the video is installed, so the player is built from
+                            // that card.
+                            var card = await mediaCollection.GetMediaCardAsync(key);
+                            if (card is not null)
+                            {
+                                return await playerGenerator.FromInstalledExtract(pub, card, extract);
+                            }
+
+                            return await playerGenerator.FromInstalledExtract(pub, extract, this);
+                        })
+                        .DefaultIfEmpty()
+                        .SelectMany(localPlayer =>
+                        {
+                            // A null here comes either from the steps above or from DefaultIfEmpty
+                            // when the target publication was never found. Both cases try the remote
+                            // excerpt instead.
+                            if (localPlayer is not null)
+                            {
+                                return Observable.Return(localPlayer);
+                            }
+
+                            return playerGenerator.FromRemoteExtract(sourcePublication, extract, this).ToObservable();
+                        })
+                        .Where(player => player is not null)
+                        .Do(async player => await player.LoadAndFocus())
+                        .DefaultIfEmpty();
+
+                    // Null means neither an installed nor a remote player could be produced, so no
+                    // navigation is emitted.
+                    if (playerLoad != null)
+                    {
+                        observer.OnNext(playerLoad);
+                    }
+                }
+                finally
+                {
+                    Busy = false;
+                }
             }
 
             // The command is disabled while selection mode is on, so tapping a marker to select it
