@@ -592,9 +592,8 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
          IBible targetBible, ChapterLocation citationChapterLocation, int? citationFirstVerseId, int? citationLastVerseId,
          IDialogInteractionViewModel interactions)
       {
-         // If only one of the two ids is null, execution continues, and Value below throws on the
-         // missing one.
-         if (!citationFirstVerseId.HasValue && !citationLastVerseId.HasValue)
+         // If either id is null, the user is told that the citation has no verse markers.
+         if (!citationFirstVerseId.HasValue || !citationLastVerseId.HasValue)
          {
             await interactions.Inform.Handle(InformDialog.VODRVCitationHasNoVerseMarkers);
             return null;
