@@ -63,8 +63,8 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
 
             GoToMarker = ReactiveCommand.CreateFromObservable(() =>
             {
-                // Busy is cleared only in the Do after the first result, so a pipeline that errors
-                // or completes empty leaves it true.
+                // Busy is cleared in Finally, so it resets whether the pipeline yields a result,
+                // errors or completes empty.
                 Busy = true;
                 // A null card means the publication is not available, so the user is informed;
                 // otherwise its contents are built and pushed to OpenPublication.
@@ -83,7 +83,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
                 })
                 .Take(1)
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .Do(_ => Busy = false)
+                .Finally(() => Busy = false)
                 .Select(_ => Unit.Default);
             });
 
