@@ -64,6 +64,6 @@ namespace Bradano.RenreRix.App.ViewModels.Player
             new Uri(
                 Uri.IsWellFormedUriString(source, UriKind.Absolute) 
                 ? source
-                : $"file://{(Path.IsPathRooted(source) ? string.Empty : Path.PathSeparator)}{source}");
+                : $"file://{(Path.IsPathRooted(source) ? string.Empty : Path.DirectorySeparatorChar)}{source}");
     }
 }
