@@ -65,7 +65,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
                                 && pub.MepsLanguageId == sourcePublication.Publication.MepsLanguage.Id
                                 && pub.Symbol == sourcePublication.Publication.SourceSymbol
                                 && DocumentCodeParser.ContainsCode(pub.DocumentCodes, DocumentIdExtractor.ExtractContentIdentifier(extract.RefMepsDocumentId))))
-                    .FirstAsync();
+                    .FirstOrDefaultAsync();
                 // The user is told the file is unavailable and no player is created.
                 if (catalogPublication is null)
                 {
