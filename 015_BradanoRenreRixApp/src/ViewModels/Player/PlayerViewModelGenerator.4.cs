@@ -57,6 +57,7 @@ namespace Bradano.RenreRix.App.ViewModels.Player
         // This constructor loads the source lazily and has no resolution list, so it starts with
         // an empty dictionary and never null.
         SourceResolutions = new Dictionary<int, PlayerMediaSource>();
+        ShowShareCurrentPositionPrompt = Observable.Never<IShareCurrentPositionPromptViewModel>();
 
         // Set up the share link and share file commands; without a factory the command is disabled.
         var shareLink = new Subject<IShareLinkViewModel>();
