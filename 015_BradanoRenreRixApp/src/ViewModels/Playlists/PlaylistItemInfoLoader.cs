@@ -184,9 +184,9 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
         private PlaylistItemInfo GetIndependentPlaylistItemInfo(IPlaylistItem item, Uri uri, IFolder userdataFolder)
         {
             // FileInfo.Length throws FileNotFoundException when the local file is missing, so a
-            // deleted file stops the whole entry from loading.
-            var fileInfoLength = new FileInfo(uri.LocalPath).Length;
-            var sizeLabel = FileSize.GetLabel(fileInfoLength);
+            // deleted file gets no size label.
+            var fileInfo = new FileInfo(uri.LocalPath);
+            var sizeLabel = fileInfo.Exists ? FileSize.GetLabel(fileInfo.Length) : null;
             var playlistItemViewModel = _playlistGenerator.FromUncatalogedMedia(item, userdataFolder, sizeLabel);
             return new PlaylistItemInfo(
                 playlistItemViewModel,
