@@ -521,7 +521,7 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
             return
                 _playlist.PlaylistItems
                     .Take(1)
-                    .SelectMany(items => info.PlaylistPlayerItem.PlayerItem.Select(item => (item, items.IndexOf(info.Model))))
+                    .SelectMany(items => info.PlaylistPlayerItem.PlayerItem.WhereNotNull().Take(1).Select(item => (item, items.IndexOf(info.Model))))
                     .Do(entry => entry.item.AddToPlaylist(_playlist, (uint) (entry.Item2 + 1)))
                     .Select(_ => Unit.Default);
         }
