@@ -47,20 +47,21 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
 
             // Every catalog or language change re-queries, so a switch is reflected in the list.
             // Language sets the catalog lacks are dropped.
-            _children = catalogClient.CurrentCatalog.SelectMany(catalog => currentLanguage.SelectMany(language => catalog.FindLanguage(language.Id)))
+            _children = catalogClient.CurrentCatalog.Select(catalog => currentLanguage.Select(language => catalog.FindLanguage(language.Id)).Switch()).Switch()
                 .Where(languageSet => languageSet != null)
-                .SelectMany(languageSet => languageSet.PublicationTypes)
+                .Select(languageSet => languageSet.PublicationTypes).Switch()
                 .SelectMany(pubTypeSet => pubTypeSet.GetConventionReleases())
                 .Select(releases => releases.Where(release => release.ConventionReleaseDayNumber.HasValue && release.ConventionReleaseDayNumber == conventionDay))
                 .Select(releases => releases.Select(viewModelGenerator.CreatePublicationCard))
-                .SelectMany(pubReleases =>
+                .Select(pubReleases =>
                     {
                         // Publication cards come first, then media cards from the mediator for the
                         // same language and day.
-                        return currentLanguage.SelectMany(language => mediator.GetConventionReleases(language, conventionDay))
+                        return currentLanguage.Take(1).SelectMany(language => mediator.GetConventionReleases(language, conventionDay))
                             .Select(releases => releases.Select(viewModelGenerator.CreateMediaCard))
                             .Select(mediaReleases => pubReleases.Cast<object>().Concat(mediaReleases));
                     })
+                .Switch()
                 .Select(releases => new[] { new ListGroup<object>(releases) })
                 .Replay(1);
         }
