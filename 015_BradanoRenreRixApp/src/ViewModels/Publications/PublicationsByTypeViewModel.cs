@@ -145,6 +145,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
       // the stream.
       _children = contentLanguage
         .WhenAnyValue(currentLanguage => currentLanguage.SelectedLanguage)
+        .WhereNotNull()
         .Select(language => language.LanguageId)
         .SelectMany(languageId => catalogClient
           .CurrentCatalog
