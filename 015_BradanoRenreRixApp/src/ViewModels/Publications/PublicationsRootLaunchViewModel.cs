@@ -104,8 +104,9 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
             // Nothing runs until Connect is called in LoadChildrenAsync.
             _children = _publicationCollection.PublicationRegistered.SelectMany( _ => catalogClient.CurrentCatalog )
                                               .Merge( catalogClient.CurrentCatalog )
-                                              .SelectMany( catalog => catalog.Languages )
-                                              .SelectMany( languages =>
+                                              .Select( catalog => catalog.Languages )
+                                              .Switch()
+                                              .Select( languages =>
                                                                contentLanguage.WhenAnyValue( lang =>
                                                                                                  lang.SelectedLanguage )
                                                                               .Select( selectedLanguage =>
@@ -114,8 +115,11 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
                                                                                                                              .MepsLanguageId ==
                                                                                                                          selectedLanguage?
                                                                                                                              .LanguageId ) ) )
-                                              .SelectMany( language => language?.PublicationTypes ?? Observable.Return( Enumerable.Empty<IPublicationTypeSet>() ) )
-                                              .SelectMany( LoadChildren )
+                                              .Switch()
+                                              .Select( language => language?.PublicationTypes ?? Observable.Return( Enumerable.Empty<IPublicationTypeSet>() ) )
+                                              .Switch()
+                                              .Select( types => LoadChildren( types ).ToObservable() )
+                                              .Switch()
                                               .Replay( 1 );
 
             // The first emission is consumed by LoadChildrenAsync, so it is skipped here. Each
