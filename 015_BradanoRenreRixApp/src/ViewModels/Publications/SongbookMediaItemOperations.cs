@@ -63,8 +63,10 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
             // repeat calls are dropped by DistinctUntilChanged. Replay(1) with AutoConnect makes
             // late subscribers get the latest value at once, and the chain is connected only once,
             // on the first subscription.
+            var enableRequested = this._enableUpdates.Select(_ => true).Replay(1);
+            enableRequested.Connect();
             this._updatesEnabled = Observable.Start(() => false)
-                .Concat(this._enableUpdates.Select(_ => true))
+                .Concat(enableRequested)
                 .DistinctUntilChanged()
                 .Replay(1)
                 .AutoConnect();
