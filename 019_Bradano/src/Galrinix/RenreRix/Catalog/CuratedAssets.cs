@@ -59,9 +59,11 @@ namespace Bradano.Meps.RenreRix.Catalog {
                 // All three flags are computed before any removal. A removal in this quartet
                 // therefore does not change the other two decisions.
                 var preferMweb1Over2 = keySymbols.Contains(symbolMweb1) && keySymbols.Contains(symbolMweb2);
-                var preferMwebOverMwb1 = (keySymbols.Contains(symbolMweb1) || keySymbols.Contains(symbolMweb2))
+                var preferMwebOverMwb1 = !string.IsNullOrEmpty(symbolMwb1)
+                                         && (keySymbols.Contains(symbolMweb1) || keySymbols.Contains(symbolMweb2))
                                          && keySymbols.Contains(symbolMwb1);
-                var preferMwebOverMwb2 = (keySymbols.Contains(symbolMweb1) || keySymbols.Contains(symbolMweb2) || keySymbols.Contains(symbolMwb1))
+                var preferMwebOverMwb2 = !string.IsNullOrEmpty(symbolMwb2)
+                                         && (keySymbols.Contains(symbolMweb1) || keySymbols.Contains(symbolMweb2) || keySymbols.Contains(symbolMwb1))
                                          && keySymbols.Contains(symbolMwb2);
 
                 if (preferMweb1Over2) {
