@@ -2,6 +2,7 @@ using Bradano.Meps.RenreRix.Catalog.Lifecycle;
 using Bradano.Meps.RenreRix.Catalog.Query;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reactive.Linq;
 using Bradano.Meps.RenreRix.Catalog.Reactive;
@@ -91,9 +92,9 @@ namespace Bradano.Meps.RenreRix.Catalog
             DateTimeOffset today = latestDate.AddMonths( -2 );
             // Issue tags are compared as yyyyMMdd integers. Two months before 2024-05-10 gives
             // 20240310.
-            string yearToString = today.ToString( "yyyy" );
-            string monthToString = today.ToString( "MM" );
-            string dayToString = today.ToString( "dd" );
+            string yearToString = today.ToString( "yyyy", CultureInfo.InvariantCulture );
+            string monthToString = today.ToString( "MM", CultureInfo.InvariantCulture );
+            string dayToString = today.ToString( "dd", CultureInfo.InvariantCulture );
             string toMonthAgo = yearToString + monthToString + dayToString;
             int oneMonthAgo = int.Parse( toMonthAgo );
 
