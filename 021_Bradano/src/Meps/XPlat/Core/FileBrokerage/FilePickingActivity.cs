@@ -210,6 +210,7 @@ namespace Bradano.Meps.XPlat.Core.FileBrokerage
             {
                 // This is our single custom Intent we added when presenting FilePickingActivity, so
                 // it should try and filter the choices to just the file extension(s) we accept
+                fileIntent.SetType("*/*");
                 fileIntent.PutExtra(Intent.ExtraMimeTypes, extraMimeTypes);
             }
             else
@@ -226,13 +227,34 @@ namespace Bradano.Meps.XPlat.Core.FileBrokerage
 
             try
             {
-                // A failure to launch the picker is only logged; no result arrives, so the
-                // activity stays open.
+                // A failure to launch the picker is logged, reported to the view model as a
+                // failure, and the activity is closed.
                 this.StartActivityForResult(fileIntent, PickFileRequestCode);
             }
             catch (Exception ex)
             {
                 this.Log().Error(ex, "StartActivity");
+                this.ReportLaunchFailure();
+            }
+        }
+
+        private async void ReportLaunchFailure()
+        {
+            try
+            {
+                var viewModel = CurrentViewModel;
+                if (viewModel != null)
+                {
+                    await viewModel.UpdateAsync(BrokeredFileStateTrigger.Fail, null, 0.0);
+                }
+            }
+            catch (Exception exception)
+            {
+                this.Log().Error(exception, "ReportLaunchFailure");
+            }
+            finally
+            {
+                this.Finish();
             }
         }
 
