@@ -323,13 +323,13 @@ namespace Bradano.Meps.XPlat.Media.Controls
                     this.OneWayBind(ViewModel,
                             viewModel => viewModel.Source,
                             view => view._imageControls.Visibility,
-                            source => source is ImageSource ? ViewStates.Visible : ViewStates.Invisible)
+                            source => source is ImageSource && ViewModel.AllowControls ? ViewStates.Visible : ViewStates.Invisible)
                         .DisposeWith(disposable);
 
                     this.OneWayBind(ViewModel,
                             viewModel => viewModel.Source,
                             view => view._videoControls.Visibility,
-                            source => source is VideoSource ? ViewStates.Visible : ViewStates.Invisible)
+                            source => source is VideoSource && ViewModel.AllowControls ? ViewStates.Visible : ViewStates.Invisible)
                         .DisposeWith(disposable);
 
                     // Interactions
