@@ -64,6 +64,8 @@ namespace Bradano.Meps.XPlat.Media.Controls
                 ? Position
                 : TimeSpan.Zero;
 
+            IsTicking = true;
+
             _timer?.Dispose();
 
             _timer = Observable
@@ -72,8 +74,8 @@ namespace Bradano.Meps.XPlat.Media.Controls
                 .TakeWhile(cycles => cycles <= _duration)
                 .Do(_ =>
                 {
-                    // IsTicking becomes true only at the first tick. A Set within the first second
-                    // after Start therefore does not restart ticking.
+                    // IsTicking is set when Start runs and again at each tick, so a Set within the
+                    // first second after Start restarts ticking.
                     IsTicking = true;
                 })
                 .ToPropertyEx(this, q => q.Position, lastPosition);
