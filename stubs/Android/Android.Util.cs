@@ -16,4 +16,14 @@ namespace Android.Util
 
         public int HeightPixels { get; set; } = 800;
     }
+
+    /// <summary>The system log: a message goes to the process's trace listeners, under its tag.</summary>
+    public static class Log
+    {
+        public static int Warn(string tag, string msg)
+        {
+            System.Diagnostics.Trace.WriteLine(msg, tag);
+            return 0;
+        }
+    }
 }

@@ -6,6 +6,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.Content;
 using Android.Graphics;
@@ -42,6 +43,7 @@ namespace Bradano.Meps.XPlat.Media.Controls
         readonly CompositeDisposable _disposable = new CompositeDisposable();
 
         readonly List<Bitmap> _bitmapList = new List<Bitmap>();
+        readonly SemaphoreSlim _updateLock = new SemaphoreSlim(1, 1);
 
         readonly Paint _splitter = new Paint();
         Color _splitterColor = Color.White;
@@ -137,9 +139,14 @@ namespace Bradano.Meps.XPlat.Media.Controls
             base.OnDraw(canvas);
             canvas.Save();
             var totalWidth = 0;
-            // The list is filled from a worker thread while this loop runs on the UI thread, with
-            // no lock between them.
-            foreach (var bitmap in _bitmapList)
+            // The list is filled from a worker thread while this loop runs on the UI thread, so
+            // the loop walks a copy taken under the list's lock.
+            Bitmap[] bitmaps;
+            lock (_bitmapList)
+            {
+                bitmaps = _bitmapList.ToArray();
+            }
+            foreach (var bitmap in bitmaps)
             {
                 if (bitmap == null)
                 {
@@ -159,28 +166,44 @@ namespace Bradano.Meps.XPlat.Media.Controls
         protected override void OnDetachedFromWindow()
         {
             base.OnDetachedFromWindow();
-            // Disposing ends both rebuild pipelines for good. A view re-attached later will not
-            // load thumbnails again.
-            _disposable.Dispose();
+            // Clearing ends both rebuild pipelines. A view re-attached later subscribes them again.
+            _disposable.Clear();
+        }
+
+        protected override void OnAttachedToWindow()
+        {
+            base.OnAttachedToWindow();
+            if (_disposable.Count == 0)
+            {
+                SubscribeToEvents();
+                if (_source != null)
+                {
+                    _loadEventsSubject.OnNext(Unit.Default);
+                }
+            }
         }
 
         void Init()
         {
             RefreshSplitterPaint();
             SetWillNotDraw(false);
+            SubscribeToEvents();
+        }
 
+        void SubscribeToEvents()
+        {
             LoadEvents = _loadEventsSubject.AsObservable();
             // Concat runs rebuilds one at a time in order, so two loads never fill the bitmap list
             // at once. Source loads force a rebuild even when the size has not changed.
             LoadEvents
-                .Select(e => Observable.FromAsync(() => UpdateThumbnailsAsync(true)))
+                .Select(e => Observable.FromAsync(() => UpdateThumbnailsSerialAsync(true)))
                 .Concat()
                 .Subscribe()
                 .DisposeWith(_disposable);
 
             SizeChangedEvents = _sizeChangedEventsSubject.AsObservable();
             SizeChangedEvents
-                .Select(e => Observable.FromAsync(() => UpdateThumbnailsAsync()))
+                .Select(e => Observable.FromAsync(() => UpdateThumbnailsSerialAsync()))
                 .Concat()
                 .Subscribe()
                 .DisposeWith(_disposable);
@@ -193,9 +216,26 @@ namespace Bradano.Meps.XPlat.Media.Controls
             _splitter.Alpha = SplitterAlpha;
         }
 
+        async Task UpdateThumbnailsSerialAsync(bool forceUpdate = false)
+        {
+            await _updateLock.WaitAsync();
+            try
+            {
+                await UpdateThumbnailsAsync(forceUpdate);
+            }
+            catch (Exception ex)
+            {
+                Log.Warn(nameof(TimelineView), ex.ToString());
+            }
+            finally
+            {
+                _updateLock.Release();
+            }
+        }
+
         async Task UpdateThumbnailsAsync(bool forceUpdate = false)
         {
-            if (Width == 0 || _source == null)
+            if (Width == 0 || Height == 0 || _source == null)
             {
                 return;
             }
@@ -226,7 +266,10 @@ namespace Bradano.Meps.XPlat.Media.Controls
 
                 // The old frames are dropped before the new ones are decoded, so the strip fills
                 // in again as each frame arrives.
-                _bitmapList.Clear();
+                lock (_bitmapList)
+                {
+                    _bitmapList.Clear();
+                }
                 GenerateImages(retriever, thumbnailTimes, frameSize);
             }
         }
@@ -255,8 +298,9 @@ namespace Bradano.Meps.XPlat.Media.Controls
             var timeIncrement = (_endTime - _startTime) / numberOfThumbnails;
             var thumbnailTimes = new long[numberOfThumbnails];
             for (var i = 0; i < numberOfThumbnails; i++) {
-                // The times are converted from seconds to the microseconds that GetFrameAtTime
-                // expects. For example, a 10 s span in 5 frames gives 0, 2 000 000 and so on.
+                // The times are converted from the milliseconds that Trimmer passes to the
+                // microseconds that GetFrameAtTime expects. For example, a 10 s span in 5 frames
+                // gives 0, 2 000 000 and so on.
                 thumbnailTimes[i] = (long) ((_startTime + i * timeIncrement) * 1000);
             }
             return thumbnailTimes;
@@ -281,7 +325,10 @@ namespace Bradano.Meps.XPlat.Media.Controls
                 {
                     bitmap = Rounded.RoundedBitmap(bitmap, BorderRadius, false, true, true, false);
                 }
-                _bitmapList.Add(bitmap);
+                lock (_bitmapList)
+                {
+                    _bitmapList.Add(bitmap);
+                }
                 PostInvalidate();
             }
         }
