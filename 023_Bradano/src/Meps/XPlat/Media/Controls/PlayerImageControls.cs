@@ -30,7 +30,7 @@ namespace Bradano.Meps.XPlat.Media.Controls
 
         #region Constructors
 
-        public PlayerImageControls(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) => Init();
+        public PlayerImageControls(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
         public PlayerImageControls(Context context) : this(context, null) { }
         public PlayerImageControls(Context context, IAttributeSet attrs) : this(context, attrs, 0) { }
         public PlayerImageControls(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) => Init(attrs);
