@@ -161,8 +161,16 @@ namespace Bradano.Meps.XPlat.Media.Utilities
 
             // The bitmap is rotated (if needed) prior to re-encoding, allowing the re-encoded bitmap
             // to render correctly across platforms.
-            using var image = await BitmapFactory.DecodeStreamAsync(stream, null, options)
+            using var decoded = await BitmapFactory.DecodeStreamAsync(stream, null, options)
                 .ConfigureAwait(false);
+            var (targetWidth, targetHeight) = Scaling.DetermineScaledSize(
+                decoded.Width,
+                decoded.Height,
+                width,
+                height);
+            using var image = decoded.Width > targetWidth || decoded.Height > targetHeight
+                ? Bitmap.CreateScaledBitmap(decoded, targetWidth, targetHeight, true)
+                : decoded;
 
             // Rotate the bitmap (if needed)
             try
