@@ -126,8 +126,9 @@ namespace Bradano.Meps.XPlat.Media.Utilities
                             height.Value)
                         : (image.Width, image.Height);
 
-                    // A false filter flag gives nearest-neighbour scaling. The reassigned image is
-                    // the one disposed here; the frame it was scaled from is not.
+                    // A false filter flag gives nearest-neighbour scaling. Both the reassigned image
+                    // and the frame it was scaled from are disposed here.
+                    using (var frame = image)
                     using (image = Bitmap.CreateScaledBitmap(
                         image!,
                         targetSize.Item1,
@@ -142,11 +143,16 @@ namespace Bradano.Meps.XPlat.Media.Utilities
             }
             catch (Java.Lang.RuntimeException)
             {
+                // Keys not reached are stored as null, like a frame that could not be read.
+                foreach (var key in offsets.Keys.Where(key => !thumbnails.ContainsKey(key)).ToList())
+                {
+                    thumbnails.Add(key, default);
+                }
             }
             finally
             {
                 // Release is called even when setup or a frame throws; a RuntimeException outside
-                // a single frame ends the loop, and the thumbnails made so far are returned.
+                // a single frame ends the loop, and the keys not reached are stored as null.
                 retriever?.Release();
             }
 
