@@ -43,13 +43,13 @@ namespace Bradano.Meps.XPlat.Plugins
 		}
 
 		/// <summary>
-		/// The starting IsConnected value is read once, when the class is initialized, not per
+		/// The starting IsConnected value is read each time the shared source connects, not per
 		/// subscriber. Replay(1) hands each new subscriber the latest value at once. RefCount
 		/// attaches the plugin event handler only while someone is subscribed.
 		/// </summary>
 		static readonly IObservable<bool> SharedInternetConnected =
 			Observable.Merge(
-					Observable.Return(ConnectivityPlugin.IsConnected),
+					Observable.Defer(() => Observable.Return(ConnectivityPlugin.IsConnected)),
 					Observable
 						.FromEvent<ConnectivityChangedEventHandler, ConnectivityChangedEventArgs>(
 							handler => (s, e) => handler(e),
