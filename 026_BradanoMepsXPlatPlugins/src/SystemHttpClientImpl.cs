@@ -15,7 +15,7 @@ namespace Bradano.Meps.XPlat.Plugins
         private static readonly DelegatingHandler ChainedHandlers =
             new HttpMessageRetryHandler(new HttpMessageRegisterActivityHandler(VersionAwareAndroidHttpClientHandlerFactory.Create()));
 
-        internal SystemHttpClientImpl() : base(ChainedHandlers)
+        internal SystemHttpClientImpl() : base(ChainedHandlers, false)
         {
             
         }
