@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Threading;
 using System.Threading.Tasks;
 using Bradano.Meps.RenreRix.Userdata.Import;
 using Bradano.Meps.RenreRix.Userdata.Reactive;
@@ -25,6 +26,7 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
         // Replays the latest change: Playlists subscribes to it only once the initial load has
         // completed, and a playlist created in between would otherwise be lost from the list.
         private readonly ISubject<IEnumerable<IPlaylist>> _playlistsSubject = new ReplaySubject<IEnumerable<IPlaylist>>(1);
+        private readonly SemaphoreSlim _playlistsUpdateGate = new SemaphoreSlim(1, 1);
 
         internal PlaylistManager(IPlaylistQueryProvider queries, IIndependentMediaImporter independentMediaImporter, DirectoryInfo independentMediaDirectory)
         {
@@ -69,14 +71,28 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
             {
                 var playlist = AttachPlaylist(playlistTag);
 
-                // Publishes the list captured before the insert plus the new playlist, so a change
-                // pushed in between would be dropped from this update.
-                _playlistsSubject.OnNext(currentPlaylists.Concat(new[] { playlist }));
+                // Publishes the latest list plus the new playlist, so a change pushed in between
+                // stays in this update.
+                await PublishPlaylistsAsync(playlists => playlists.Concat(new[] { playlist })).ConfigureAwait(false);
 
                 return playlist;
             }
 
             return null;
+        }
+
+        private async Task PublishPlaylistsAsync(Func<IEnumerable<IPlaylist>, IEnumerable<IPlaylist>> update)
+        {
+            // Updates run one at a time, each on the latest list, so none overwrites another.
+            await _playlistsUpdateGate.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                _playlistsSubject.OnNext(update(await Playlists.FirstAsync()).ToList());
+            }
+            finally
+            {
+                _playlistsUpdateGate.Release();
+            }
         }
 
         private async Task<List<Playlist>> GetAllPlaylistsAsync()
@@ -93,9 +109,8 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
             // disposed.
             Observable.Merge(
                 // Filter out this playlist when deleted.
-                playlist.Deleted.Select(_ => Playlists.Take(1).Select(currentPlaylists =>
-                    currentPlaylists.Except(new[] { playlist }))).Take(1))
-                .Do(updated => _playlistsSubject.OnNext(updated))
+                playlist.Deleted.Select(_ => Observable.FromAsync(() => PublishPlaylistsAsync(currentPlaylists =>
+                    currentPlaylists.Except(new[] { playlist })))).Take(1))
                 .Subscribe();
 
             return playlist;
