@@ -67,7 +67,7 @@ namespace Bradano.Meps.XPlat.Sqlite
                 {
                     Interlocked.Decrement(ref _connectionsInUse);
                     _rwConnSync.Release();
-                }), LazyThreadSafetyMode.ExecutionAndPublication);
+                }), LazyThreadSafetyMode.PublicationOnly);
 
             // Lazy so that repeated or concurrent CloseAsync calls all share one close sequence.
             _closeDbTask = new Lazy<Task>(async () =>
@@ -134,7 +134,15 @@ namespace Bradano.Meps.XPlat.Sqlite
                 return conn;
             }
 
-            return new CacheableReadonlySqliteConnection(this);
+            try
+            {
+                return new CacheableReadonlySqliteConnection(this);
+            }
+            catch
+            {
+                Interlocked.Decrement(ref _connectionsInUse);
+                throw;
+            }
         }
 
         // Create or Update
@@ -150,7 +158,16 @@ namespace Bradano.Meps.XPlat.Sqlite
 
             Interlocked.Increment(ref _connectionsInUse);
 
-            return _rwConn.Value;
+            try
+            {
+                return _rwConn.Value;
+            }
+            catch
+            {
+                Interlocked.Decrement(ref _connectionsInUse);
+                _rwConnSync.Release();
+                throw;
+            }
         }
 
         public Task CloseAsync()
