@@ -227,6 +227,11 @@ namespace Bradano.RenreRix.App.ViewModels.Playlists
 
             public async Task FilterListAsync(string searchText)
             {
+                foreach (var item in GroupedList.SelectMany(group => group).OfType<IDisposable>().Distinct().ToList())
+                {
+                    item.Dispose();
+                }
+
                 GroupedList.Clear();
 
                 // Empty or whitespace text restores the grouped, unfiltered view. GroupedList has
