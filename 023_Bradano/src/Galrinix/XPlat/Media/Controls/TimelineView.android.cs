@@ -311,9 +311,13 @@ namespace Bradano.Meps.XPlat.Media.Controls
             for (int i = 0; i < times.Length; i++) {
                 // NextSync takes the key frame at or after the requested time, so a frame may come
                 // from later than its slot.
-                var bitmap = retriever.GetFrameAtTime(times[i], Option.NextSync);
-                // Scale down to our desired frame size
-                bitmap = Bitmap.CreateScaledBitmap(bitmap, maximumSize.Width, maximumSize.Height, false);
+                var frame = retriever.GetFrameAtTime(times[i], Option.NextSync);
+                // Scale down to our desired frame size; the frame it was scaled from is disposed
+                var bitmap = Bitmap.CreateScaledBitmap(frame, maximumSize.Width, maximumSize.Height, false);
+                if (bitmap != frame)
+                {
+                    frame.Dispose();
+                }
                 // Round corners of first and last bitmaps
                 if (i == 0)
                 {
