@@ -51,7 +51,7 @@ namespace Bradano.Meps.XPlat.Media.Controls
         /// <summary>
         /// This constructor gets no PowerService, so the view model is built with a null one.
         /// </summary>
-        public Player(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) => Init();
+        public Player(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer) { }
 
         public Player(Context context) : this(context, null)
         {

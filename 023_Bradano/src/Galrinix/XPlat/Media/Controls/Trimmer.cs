@@ -47,7 +47,6 @@ namespace Bradano.Meps.XPlat.Media.Controls
         /// </summary>
         public Trimmer(IntPtr handle, JniHandleOwnership transfer) : base(handle, transfer)
         {
-            Init(null);
         }
 
         public Trimmer(Context context) : this(context, null)

@@ -45,7 +45,7 @@ namespace Bradano.Meps.XPlat.Media.Controls
         private TextView? _remainingTime;
         private Popover? _popover;
 
-        public PlayerVideoControls(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer) => Init(null);
+        public PlayerVideoControls(IntPtr handle, Android.Runtime.JniHandleOwnership transfer) : base(handle, transfer) { }
         public PlayerVideoControls(Context context) : this(context, null) { }
         public PlayerVideoControls(Context context, Android.Util.IAttributeSet? attrs) : this(context, attrs, 0) { }
         public PlayerVideoControls(Context context, Android.Util.IAttributeSet? attrs, int defStyleAttr) : base(context, attrs, defStyleAttr) => Init(attrs);
