@@ -63,7 +63,7 @@ namespace Bradano.Meps.XPlat.Plugins
 
 		static readonly IObservable<IEnumerable<global::Bradano.Meps.XPlat.Plugins.ConnectionType>> SharedActiveConnections =
 			Observable.Merge(
-					Observable.Return(ConnectivityPlugin.ConnectionTypes.Select(ConvertToConnectionType)),
+					Observable.Defer(() => Observable.Return(ConnectivityPlugin.ConnectionTypes.Select(ConvertToConnectionType))),
 					Observable
 						.FromEvent<ConnectivityTypeChangedEventHandler, ConnectivityTypeChangedEventArgs>(
 							handler => (s, e) => handler(e),
