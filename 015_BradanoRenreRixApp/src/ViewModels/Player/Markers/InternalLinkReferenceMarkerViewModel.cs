@@ -43,17 +43,20 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
             // navigate.
             GoToMarker = ReactiveCommand.CreateFromTask(
                 async () => {
-                    // Busy is reset only on the normal path; if FromInternalLink throws, Busy
-                    // stays true.
+                    // Busy is reset however FromInternalLink ends, also when it throws.
                     Busy = true;
-
-                    var playlist = await playerGenerator.FromInternalLink(publication, link, this);
-                    // A null result means no player could be made for the link, and nothing is
-                    // published.
-                    if (playlist != null)
-                        navigate.OnNext(playlist);
-
-                    Busy = false;
+                    try
+                    {
+                        var playlist = await playerGenerator.FromInternalLink(publication, link, this);
+                        // A null result means no player could be made for the link, and nothing is
+                        // published.
+                        if (playlist != null)
+                            navigate.OnNext(playlist);
+                    }
+                    finally
+                    {
+                        Busy = false;
+                    }
                 },
                 this
                 .WhenAnyValue(vm => vm.SelectionEnabled)

@@ -52,14 +52,19 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
             GoToMarker = ReactiveCommand.CreateFromTask(
                 async () =>
                 {
-                    // Busy is reset only when navigate completes normally; if it throws, Busy
-                    // stays true.
+                    // Busy is reset however navigate ends, also when it throws.
                     Busy = true;
-                    // The marker passes itself as the dialog interaction view model, so any
-                    // dialogs raised while navigating go through its Inform and Prompt
-                    // interactions.
-                    await navigate(this);
-                    Busy = false;
+                    try
+                    {
+                        // The marker passes itself as the dialog interaction view model, so any
+                        // dialogs raised while navigating go through its Inform and Prompt
+                        // interactions.
+                        await navigate(this);
+                    }
+                    finally
+                    {
+                        Busy = false;
+                    }
                 },
                 this
                     .WhenAnyValue(vm => vm.SelectionEnabled)

@@ -178,34 +178,37 @@ namespace Bradano.RenreRix.App.ViewModels.Player.Markers
                 async () =>
                 {
                     Busy = true;
-
-                    var mediaKey = MediaKeys.GetMediaKeyBuilder(multimedia);
-                    // A mediator issue date replaces the key's issue tag. Without one, the tag
-                    // from the key builder stays.
-                    mediaKey.IssueTagNumber = multimedia.GetMediatorIssueDate() ?? mediaKey.IssueTagNumber;
-
-                    // With neither a key symbol nor a document id, the video cannot be resolved,
-                    // and the command just ends without navigating.
-                    if (!string.IsNullOrEmpty(mediaKey.KeySymbol) || mediaKey.MepsDocumentId != default)
+                    try
                     {
-                        // The installed copy is tried first and the remote reference is used only
-                        // when no media card is found. If the installed card yields no player, the
-                        // remote path is not tried.
-                        if (await mediaCollection.GetMediaCardAsync(mediaKey) is Bradano.RenreRix.Meps.JWMedia.IMediaCard mediaCard)
+                        var mediaKey = MediaKeys.GetMediaKeyBuilder(multimedia);
+                        // A mediator issue date replaces the key's issue tag. Without one, the tag
+                        // from the key builder stays.
+                        mediaKey.IssueTagNumber = multimedia.GetMediatorIssueDate() ?? mediaKey.IssueTagNumber;
+
+                        // With neither a key symbol nor a document id, the video cannot be resolved,
+                        // and the command just ends without navigating.
+                        if (!string.IsNullOrEmpty(mediaKey.KeySymbol) || mediaKey.MepsDocumentId != default)
                         {
-                            if (await playerGenerator.FromInstalledMediatorMedia(mediaCard) is IPlayerViewModel playerViewModel)
-                                navigate.OnNext(playerViewModel);
-                        }
-                        else
-                        {
-                            if (await playerGenerator.FromRemoteMultimediaReference(multimedia, this) is IPlayerViewModel playerViewModel)
-                                navigate.OnNext(playerViewModel);
+                            // The installed copy is tried first and the remote reference is used only
+                            // when no media card is found. If the installed card yields no player, the
+                            // remote path is not tried.
+                            if (await mediaCollection.GetMediaCardAsync(mediaKey) is Bradano.RenreRix.Meps.JWMedia.IMediaCard mediaCard)
+                            {
+                                if (await playerGenerator.FromInstalledMediatorMedia(mediaCard) is IPlayerViewModel playerViewModel)
+                                    navigate.OnNext(playerViewModel);
+                            }
+                            else
+                            {
+                                if (await playerGenerator.FromRemoteMultimediaReference(multimedia, this) is IPlayerViewModel playerViewModel)
+                                    navigate.OnNext(playerViewModel);
+                            }
                         }
                     }
-
-                    // Busy is reset only when the task completes normally. If any awaited call
-                    // throws, Busy stays true.
-                    Busy = false;
+                    finally
+                    {
+                        // Busy is reset also when an awaited call throws.
+                        Busy = false;
+                    }
                 },
                 this.WhenAnyValue(vm => vm.SelectionEnabled)
                     .Select(selectionMode => !selectionMode)
