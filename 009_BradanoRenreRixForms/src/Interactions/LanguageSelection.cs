@@ -35,9 +35,10 @@ namespace Bradano.RenreRix.Forms.Interactions
             // closing the dialog removes them together.
             foreach (var pubItem in languageSelect.Languages.ChildViewModels.Select(item => item.Publication))
             {
-                // This subscription is not added to promptHandlers, so it outlives the dialog.
+                // Released with the prompt handlers when the dialog closes.
                 pubItem.ShareLink.ObserveOn(RxApp.MainThreadScheduler)
-                    .Subscribe(shareViewModel => ShareHelper.Show(shareViewModel, container));
+                    .Subscribe(shareViewModel => ShareHelper.Show(shareViewModel, container))
+                    .DisposeWith(promptHandlers);
 
                 pubItem.Prompt.RegisterHandler(
                     context =>
