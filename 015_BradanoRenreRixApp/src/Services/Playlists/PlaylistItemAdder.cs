@@ -205,7 +205,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
         {
             // Remote verse markers are always resolved against the "NWTR" Bible info; First throws
             // if the unit does not provide it.
-            return CreateBiblePlaylistItemsForRemotePubAsync(playlist, languageId, streamOptions.Duration, _mepsUnit.GetBibleInfos().First(info => info.Name == "NWTR"), chapterLocation, verseMarkers, GetHighestResolutionSource(streamOptions));
+            return CreateBiblePlaylistItemsForRemotePubAsync(playlist, languageId, streamOptions.Duration, _mepsUnit.GetBibleInfos().First(info => info.Name == "NWTR"), chapterLocation, verseMarkers, GetHighestResolutionSource(streamOptions), position);
         }
 
         public Task<IPlaylistItem> AddImageFromMarkerAsync(IMediaMarkerViewModel marker, IPlaylist playlist)
@@ -225,7 +225,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
             return CreateBiblePlaylistItemsAsync(playlist, languageId, bibleInfo, chapterLocation, verseMarkers.Select(verseMarker => ((int)verseMarker.VerseId, verseMarker.Marker)), duration, mediaSource, position);
         }
 
-        private Task<IEnumerable<IPlaylistItem>> CreateBiblePlaylistItemsForRemotePubAsync(IPlaylist playlist, LanguageId languageId, TimeSpan duration, BibleInfo bibleInfo, ChapterLocation chapterLocation, IEnumerable<PubMediaVerseMarkerViewModel> verseMarkers, VideoSource mediaSource)
+        private Task<IEnumerable<IPlaylistItem>> CreateBiblePlaylistItemsForRemotePubAsync(IPlaylist playlist, LanguageId languageId, TimeSpan duration, BibleInfo bibleInfo, ChapterLocation chapterLocation, IEnumerable<PubMediaVerseMarkerViewModel> verseMarkers, VideoSource mediaSource, uint? position = null)
         {
             // Verse numbers that the unit cannot map to a verse id are dropped, so a partially
             // unknown chapter still produces items for the verses it knows.
@@ -234,7 +234,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                 var verseId = _mepsUnit.GetVerseId(bibleInfo, chapterLocation.BookNumber, chapterLocation.ChapterNumber, (int)verseMarker.VerseNumber);
                 return (verseId == null ? null : (int?)verseId, verseMarker.Marker);
             }).Where(verse => verse.Item1 != null);
-            return CreateBiblePlaylistItemsAsync(playlist, languageId, bibleInfo, chapterLocation, verses.Select(verse => ((int)verse.Item1, verse.Item2)), duration, mediaSource);
+            return CreateBiblePlaylistItemsAsync(playlist, languageId, bibleInfo, chapterLocation, verses.Select(verse => ((int)verse.Item1, verse.Item2)), duration, mediaSource, position);
         }
 
         private async Task<IEnumerable<IPlaylistItem>> CreateBiblePlaylistItemsAsync(IPlaylist playlist, LanguageId languageId, BibleInfo bibleInfo, ChapterLocation chapterLocation, IEnumerable<(int, IMediaMarkerViewModel)> verseMarkers, TimeSpan duration, VideoSource mediaSource, uint? position = null)
@@ -266,11 +266,11 @@ namespace Bradano.RenreRix.App.Services.Playlists
                     .ToList();                          // observables assume enumerables are uniquely defined.
 
                 // Concat adds the groups one after another, so the items keep verse order in the
-                // playlist. Every group receives the same position argument.
+                // playlist. Each later group is placed one position after the group before it.
                 newItems =
                     await Observable.Concat
                     (
-                        groupedMarkers.Select(group => Observable.FromAsync(() => AddBibleVerseGroupPlaylistItemAsync
+                        groupedMarkers.Select((group, index) => Observable.FromAsync(() => AddBibleVerseGroupPlaylistItemAsync
                         (
                             playlist,
                             languageId,
@@ -285,7 +285,7 @@ namespace Bradano.RenreRix.App.Services.Playlists
                             GetGroupLabel(group, languageId, bibleInfo, clues),
                             group.Select(marker => marker.Item2.Duration).Aggregate((accum, next) => accum.Add(next)),
                             mediaSource,
-                            position
+                            position + (uint)index
                         )))
                     ).ToList().FirstAsync();
             }
