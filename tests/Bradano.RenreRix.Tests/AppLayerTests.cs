@@ -498,6 +498,17 @@ namespace Bradano.RenreRix.Tests
             Assert.Null(await new FinderLinkHandler().TryHandleFinderLink(new Uri("https://www.publisher.example/other")));
         }
 
+        [Fact]
+        public async Task AFinderLinkInAnUnknownLanguageIsNotHandled()
+        {
+            AppLayer.Start();
+            var document = new Uri("https://www.publisher.example/finder?wtlocale=QQQ&docid=1102015");
+            var verses = new Uri("https://www.publisher.example/finder?wtlocale=QQQ&pub=nwt&bible=43003016-43003018");
+
+            Assert.Null(await new FinderLinkHandler().TryHandleFinderLink(document).WaitAsync(Wait));
+            Assert.Null(await new FinderLinkHandler().TryHandleFinderLink(verses).WaitAsync(Wait));
+        }
+
         internal static async Task InstallAsync(string jwpub, PublicationKey key)
         {
             var library = AppServices.Get<ILibraryInstallationService>();

@@ -92,5 +92,14 @@ namespace Bradano.RenreRix.Tests
             release.SetResult(true);
             Assert.Equal("x", (await slow).Payload);
         }
+
+        [Fact]
+        public void AUserAgentWithACommentIsJoinedWhole()
+        {
+            var headers = new HttpRequestMessage().Headers;
+            headers.UserAgent.ParseAdd("RenreRix/1.0 (Android 11)");
+
+            Assert.Equal("RenreRix/1.0 (Android 11)", Plugins.HttpRequestHeadersExtensions.ConcatUserAgentProductsHeaderValue(headers));
+        }
     }
 }

@@ -98,6 +98,24 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
+        public async Task AnImageSeekedJustAfterItStartsGoesOnFromThere()
+        {
+            var path = System.IO.Path.Combine(_folder, "slide.jpg");
+            using (var file = File.Create(path))
+            {
+                Bitmap.CreateBitmap(40, 30, Bitmap.Config.Argb8888).Compress(Bitmap.CompressFormat.Jpeg, 90, file);
+            }
+
+            var player = new Player { Source = new Bradano.Meps.XPlat.Media.Models.ImageSource(path, TimeSpan.FromSeconds(5)) };
+            var native = Show(player, new PlayerFastRenderer(_activity));
+            await Until(() => native.ViewModel.PlaybackState == PlaybackState.Playing);
+
+            OnMain(() => player.Seek(TimeSpan.FromSeconds(2)));
+            await Task.Delay(2500);
+            Assert.InRange(player.Position, 3000, 5000);
+        }
+
+        [Fact]
         public async Task TrimmerOffsetsMapToTimesAndBackWithoutDrift()
         {
             var trimmer = new Trimmer { StartOffset = TimeSpan.FromSeconds(2), EndOffset = TimeSpan.FromSeconds(8), Source = (VideoSource)Video("clip.mp4") };

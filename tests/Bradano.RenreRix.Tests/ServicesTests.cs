@@ -134,6 +134,28 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
+        public async Task AnUpdateThatDoesNotFitKeepsTheInstalledMedia()
+        {
+            AppServices.Start();
+            var storage = AppServices.Get<IFileStorage>();
+            var media = AppServices.Get<IMediaCollection>();
+            var key = new MediaKey.Builder { KeySymbol = "nwtsty", MepsLanguage = 0, Track = 1, MediaType = MediaType.Video }.Build();
+            var old = Path.Combine(Directory.CreateTempSubdirectory().FullName, "nwtsty_E_01_r240P.mp4");
+            File.WriteAllBytes(old, new byte[] { 1 });
+            await media.RegisterMediaAsync(key, new VideoMetadata { Title = "Old", Source = MediaSource.JwPubMedia }, await storage.GetFile(old));
+            var huge = Path.Combine(Directory.CreateTempSubdirectory().FullName, "nwtsty_E_01_r720P.mp4");
+            using (var stream = File.Create(huge))
+                stream.SetLength(1L << 42); // sparse, 4 TB
+
+            var update = await storage.GetFile(huge);
+            await Assert.ThrowsAsync<Bradano.RenreRix.Core.IO.InsufficientDiskSpaceException>(() =>
+                AppServices.Get<IMediaInstallerService>().InstallAsync(key, new VideoMetadata { Title = "New", Source = MediaSource.JwPubMedia }, update));
+            Assert.Equal("Old", (await media.GetMediaCardAsync(key))?.Title);
+            Assert.True(File.Exists(old));
+            File.Delete(huge);
+        }
+
+        [Fact]
         public async Task APublicationAndItsVideoAreSideloaded()
         {
             var presenter = AppServices.Start();

@@ -118,6 +118,38 @@ namespace Bradano.RenreRix.Tests
             }
         }
 
+        [Fact]
+        public async Task AnImportedItemWhoseFileIsGoneStillMapsIntoTheMediaFolder()
+        {
+            var playlist = await Userdata.Create(_folder).PlaylistCollection.CreatePlaylistAsync("Photos");
+            await playlist.AddIndependentPlaylistItemAsync(new MemoryStream(new byte[] { 1, 2, 3 }), "photo.jpg", "image/jpeg", "Photo", EndAction.Freeze, S(10),
+                new Thumbnail(new MemoryStream(new byte[] { 9 }), "image/jpeg"));
+            File.Delete((await playlist.LocationMap.FirstAsync()).ItemsByIndependentUri.Single().Key.LocalPath);
+
+            var map = await (await ReopenAsync(_folder)).LocationMap.FirstAsync();
+            var file = map.ItemsByIndependentUri.Single().Key;
+            Assert.Equal(_folder.FullName, Path.GetDirectoryName(file.LocalPath));
+            Assert.False(File.Exists(file.LocalPath));
+        }
+
+        [Fact]
+        public async Task DatabaseWithAnEmptyLastModifiedUpgradesAndGetsOneLastModified()
+        {
+            var path = Path.Combine(_folder.FullName, "userData.db");
+            using (var old = new SQLiteConnection(path))
+            {
+                foreach (var script in UserDataSchemaV6.UserDataCreateScripts)
+                    old.Execute(script);
+                old.Execute("DELETE FROM LastModified");
+                old.Execute("PRAGMA user_version = 6");
+            }
+
+            await Userdata.Create(_folder).PlaylistCollection.Playlists.FirstAsync();
+            await SqliteDbManager.Current.CloseAsync(path);
+            using var db = new SQLiteConnection(path, SQLiteOpenFlags.ReadOnly);
+            Assert.Equal(1, db.ExecuteScalar<int>("SELECT count(*) FROM LastModified"));
+        }
+
         /// <summary>
         /// user_version and the sqlite_master rows, the SQL read without comments, spaces and quotes.
         /// </summary>
