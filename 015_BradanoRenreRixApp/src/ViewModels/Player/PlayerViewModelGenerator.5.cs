@@ -24,16 +24,16 @@ namespace Bradano.RenreRix.App.ViewModels.Player
     {
         private abstract partial class PlayerViewModelBase : ReactiveObject, IPlayerViewModel, IDisposable, IEnableLogger
         {
-            private IEnumerable<TimeSpan> cmm;
-            private bool cmn;
-            private double cmo;
-            private bool cmp;
-            private bool cmq;
-            private bool cmr;
-            private bool cms;
-            private TimeSpan cmt;
-            private bool cmu;
-            private bool cmv;
+            private IEnumerable<TimeSpan> _cueTimes;
+            private bool _pauseOnCue;
+            private double _playbackRate;
+            private bool _allowGestures;
+            private bool _allowKeyboard;
+            private bool _allowTrimMode;
+            private bool _allowViewPicture;
+            private TimeSpan _position;
+            private bool _isPlaying;
+            private bool _hasMediaMarkers;
 
             public TimeSpan EndTime { get; internal set; }
 
@@ -41,14 +41,14 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
             public IEnumerable<TimeSpan> CueTimes
             {
-                get => cmm;
-                protected set => this.RaiseAndSetIfChanged(ref cmm, value);
+                get => _cueTimes;
+                protected set => this.RaiseAndSetIfChanged(ref _cueTimes, value);
             }
 
             public bool PauseOnCue
             {
-                get => cmn;
-                private set => this.RaiseAndSetIfChanged(ref cmn, value);
+                get => _pauseOnCue;
+                private set => this.RaiseAndSetIfChanged(ref _pauseOnCue, value);
             }
 
             public bool AutoPlay { get; internal set; }
@@ -57,50 +57,50 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
             public double PlaybackRate
             {
-                get => cmo;
-                private set => this.RaiseAndSetIfChanged(ref cmo, value);
+                get => _playbackRate;
+                private set => this.RaiseAndSetIfChanged(ref _playbackRate, value);
             }
 
             public bool AllowGestures
             {
-                get => cmp;
-                internal set => this.RaiseAndSetIfChanged(ref cmp, value);
+                get => _allowGestures;
+                internal set => this.RaiseAndSetIfChanged(ref _allowGestures, value);
             }
 
             public bool AllowKeyboard
             {
-                get => cmq;
-                internal set => this.RaiseAndSetIfChanged(ref cmq, value);
+                get => _allowKeyboard;
+                internal set => this.RaiseAndSetIfChanged(ref _allowKeyboard, value);
             }
 
             public bool AllowTrimMode
             {
-                get => cmr;
-                internal set => this.RaiseAndSetIfChanged(ref cmr, value);
+                get => _allowTrimMode;
+                internal set => this.RaiseAndSetIfChanged(ref _allowTrimMode, value);
             }
 
             public bool AllowViewPicture
             {
-                get => cms;
-                internal set => this.RaiseAndSetIfChanged(ref cms, value);
+                get => _allowViewPicture;
+                internal set => this.RaiseAndSetIfChanged(ref _allowViewPicture, value);
             }
 
             public TimeSpan Position
             {
-                get => cmt;
-                internal set => this.RaiseAndSetIfChanged(ref cmt, value);
+                get => _position;
+                internal set => this.RaiseAndSetIfChanged(ref _position, value);
             }
 
             public bool IsPlaying
             {
-                get => cmu;
-                set => this.RaiseAndSetIfChanged(ref cmu, value);
+                get => _isPlaying;
+                set => this.RaiseAndSetIfChanged(ref _isPlaying, value);
             }
 
             public bool HasMediaMarkers
             {
-                get => cmv;
-                internal set => this.RaiseAndSetIfChanged(ref cmv, value);
+                get => _hasMediaMarkers;
+                internal set => this.RaiseAndSetIfChanged(ref _hasMediaMarkers, value);
             }
 
             public bool IsInSelectionMode
