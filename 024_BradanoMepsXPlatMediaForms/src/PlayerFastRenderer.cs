@@ -61,10 +61,10 @@ namespace Bradano.Meps.XPlat.Media.Forms
 
 			// The previous element is kept so its handlers can be removed before the new one is
 			// attached.
-			var ove = _player;
+			var oldElement = _player;
 			_player = (Player)element;
 
-			OnElementChanged(ove as Player, _player);
+			OnElementChanged(oldElement, _player);
 
 			Performance.Stop(reference);
 		}

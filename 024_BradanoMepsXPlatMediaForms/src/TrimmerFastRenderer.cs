@@ -58,10 +58,10 @@ namespace Bradano.Meps.XPlat.Media.Forms
 
 			// The old element is remembered so its handlers are removed before the new element is
 			// set up.
-			var ove = _trimmer;
+			var oldElement = _trimmer;
 			_trimmer = (Trimmer)element;
 
-			OnElementChanged(ove as Trimmer, _trimmer);
+			OnElementChanged(oldElement, _trimmer);
 
 			Performance.Stop(reference);
 		}

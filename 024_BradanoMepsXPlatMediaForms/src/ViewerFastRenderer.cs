@@ -57,10 +57,10 @@ namespace Bradano.Meps.XPlat.Media.Forms
 
 			// The old element is kept so its PropertyChanged handler is removed before the new
 			// element is hooked up.
-			var ove = _viewer;
+			var oldElement = _viewer;
 			_viewer = (Viewer)element;
 
-			OnElementChanged(ove as Viewer, _viewer);
+			OnElementChanged(oldElement, _viewer);
 
 			Performance.Stop(reference);
 		}
