@@ -166,9 +166,9 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 
 			// Cancelling disconnects the share-link replay, so FirstOrDefaultAsync then completes
 			// with null and nothing is shared.
-			using (var dismiss_connection = dismiss.Connect())
+			using (var dismissConnection = dismiss.Connect())
 			using (var shareLinkRequestedConnection = shareLink.Connect())
-			using (var dismissConnection = cancel.Command
+			using (var cancelSubscription = cancel.Command
 				.Take(1)
 				.Subscribe(_ => shareLinkRequestedConnection.Dispose()))
 			{
