@@ -156,7 +156,7 @@ namespace Bradano.RenreRix.Tests
             File.WriteAllText(path, content ?? relative);
         }
 
-        // A publication file as issue 7 defines it: manifest.json and the publication's database with one document.
+        // A publication file as 028 reads it: manifest.json and the publication's database with one document.
         private void AddJwpub(string symbol, int language, int issue, string title, int documentId)
         {
             var name = $"{symbol}_{(language == 0 ? "E" : "ASL")}{(issue > 0 ? "_" + issue / 100 : "")}";
