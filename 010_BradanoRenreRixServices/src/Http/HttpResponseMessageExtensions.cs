@@ -69,7 +69,7 @@ namespace Bradano.RenreRix.Services.Http
             Requires.NotNull(responseMessage, nameof(responseMessage));
             Requires.NotNull(destinationFile, nameof(destinationFile));
 
-            // generic path. e.g. appName[...].syrotec.gz --> appName[...].syrotec
+            // generic path. e.g. appName[...].jwpub.gz --> appName[...].jwpub
             if (autoDecompress && destinationFile.Name.EndsWith("gz", System.StringComparison.Ordinal))
             {
                  await destinationFile.RenameAsync(destinationFile.Name.Remove(destinationFile.Name.Length - 3), CollisionOption.ReplaceExisting).ConfigureAwait(false);

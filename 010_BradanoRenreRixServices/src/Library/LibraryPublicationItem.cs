@@ -61,7 +61,7 @@ namespace Bradano.RenreRix.Services.Library
 
         //Derived Properties
         /// <summary>
-        /// Gets info about the locally downloaded syrotec file. Needs to be updated when the local file changes.
+        /// Gets info about the locally downloaded jwpub file. Needs to be updated when the local file changes.
         /// </summary>
         /// <value>
         /// May return null when the locally downloaded file has been redownloaded and the metadata hasn't been parsed yet.
@@ -91,7 +91,7 @@ namespace Bradano.RenreRix.Services.Library
         }
 
         /// <summary>
-        /// Gets the filename of the main publication whose data is contained in the syrotec.
+        /// Gets the filename of the main publication whose data is contained in the jwpub.
         /// </summary>
         public string JWPubName
         {
@@ -225,7 +225,7 @@ namespace Bradano.RenreRix.Services.Library
         }
 
         /// <summary>
-        /// Gets the file size of the publication's syrotec or syrotec bundle file
+        /// Gets the file size of the publication's jwpub or jwpub bundle file
         /// </summary>
         /// <value>
         /// Either the cataloged or the local publication card can provide this datum depending on which one is available
@@ -323,7 +323,7 @@ namespace Bradano.RenreRix.Services.Library
         /// </summary>
         /// <param name="mediaCollection">An instance of the IMediaCollection</param>
         /// <returns>
-        /// The installation size for syrotec and associated media
+        /// The installation size for jwpub and associated media
         /// </returns>
         public AsyncLazy<long> GetAggregateDownloadSizeAsync(IMediaCollection mediaCollection)
         {
