@@ -97,11 +97,11 @@ namespace Bradano.RenreRix.Forms.Pages.Player
           // The panel is made visible before fading in and hidden only after fading out, so the
           // 250 ms fade is seen both ways.
           TitleScrim.IsVisible = true;
-          await TitleScrim.FadeTo(1, 250);
+          await TitleScrim.FadeTo(1, ControlsFadeDuration);
         } 
         else
         {
-          await TitleScrim.FadeTo(0, 250);
+          await TitleScrim.FadeTo(0, ControlsFadeDuration);
           TitleScrim.IsVisible = false;
         }
       });
@@ -115,11 +115,11 @@ namespace Bradano.RenreRix.Forms.Pages.Player
         if (isVisible)
         {
           MediaMarkers.IsVisible = true;
-          await MediaMarkers.FadeTo(1, 250);
+          await MediaMarkers.FadeTo(1, ControlsFadeDuration);
         } 
         else
         {
-          await MediaMarkers.FadeTo(0, 250);
+          await MediaMarkers.FadeTo(0, ControlsFadeDuration);
           MediaMarkers.IsVisible = false;
         }
       });

@@ -227,7 +227,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 
             try
             {
-                await Task.Delay(TimeSpan.FromMilliseconds(1000d), cancellationTokenSource.Token);
+                await Task.Delay(TimeSpan.FromMilliseconds(ToastTimeoutDuration), cancellationTokenSource.Token);
                 await toast.FadeTo(0d, 250u);
             }
             catch (TaskCanceledException)
