@@ -37,28 +37,28 @@ namespace Bradano.RenreRix.Forms.Pages.Player
     {
       // The share sheet handler must be attached before ShareFile runs, so a request raised while
       // the command executes is shown. The using block detaches it once the command completes.
-      using (viewModel.CurrentItem.ShareFileRequested.Subscribe(new Action<IShareFileViewModel>((Action<IShareFileViewModel>) (shareViewModel => ShareHelper.Show(shareViewModel, (VisualElement) this)))))
-        await ((ReactiveCommandBase<Unit, Unit>) viewModel.CurrentItem.ShareFile).Execute();
+      using (viewModel.CurrentItem.ShareFileRequested.Subscribe(shareViewModel => ShareHelper.Show(shareViewModel, this)))
+        await viewModel.CurrentItem.ShareFile.Execute();
     }
 
     private async Task scrollToReference(IPlayerViewModel viewModel, IMediaMarkerViewModel addedReference)
     {
       // Throws if there are no markers or every marker is a reference. The target is the last
       // marker that is not itself a reference.
-      IMediaMarkerViewModel markerViewModel = viewModel.MarkersViewModel.ChildViewModels.Last<IMediaMarkerViewModel>((Func<IMediaMarkerViewModel, bool>) (marker => !marker.IsReference));
+      IMediaMarkerViewModel markerViewModel = viewModel.MarkersViewModel.ChildViewModels.Last(marker => !marker.IsReference);
       if (!markerViewModel.HasReferences)
         return;
       IEnumerable<IMediaMarkerViewModel> references = await markerViewModel.References;
       // Scrolls only when the new reference belongs to that marker; otherwise the list stays where
       // it is.
-      if (!references.Contains<IMediaMarkerViewModel>(addedReference))
+      if (!references.Contains(addedReference))
         return;
-      this.MediaMarkersList.ScrollTo((object) markerViewModel, (object) null, ScrollToPosition.Start, true);
+      this.MediaMarkersList.ScrollTo(markerViewModel, null, ScrollToPosition.Start, true);
     }
 
     private void scrollToFirstReference(IMediaMarkerViewModel firstMarker, Unit _)
     {
-      this.MediaMarkersList.ScrollTo((object) firstMarker, (object) null, ScrollToPosition.Center, false);
+      this.MediaMarkersList.ScrollTo(firstMarker, null, ScrollToPosition.Center, false);
     }
     
     /// <summary>
@@ -68,13 +68,12 @@ namespace Bradano.RenreRix.Forms.Pages.Player
     /// </summary>
     private IDisposable handleShareLinkPrompt(IPlayerViewModel viewModel, IShareCurrentPositionPromptViewModel sharePositionPrompt)
     {
-      IShareCurrentPositionPromptViewModel prompt = sharePositionPrompt;
       IDisposable shareLinkRequestedConnection = null;
       // The variable is assigned null first so the lambda can capture it; the lambda only runs
       // once Subscribe has returned and the handle is stored.
-      shareLinkRequestedConnection = prompt.SharePositionRequested.Subscribe(_ =>
+      shareLinkRequestedConnection = sharePositionPrompt.SharePositionRequested.Subscribe(_ =>
       {
-        ((ReactiveCommandBase<Unit, Unit>) prompt.Cancel).Execute().Subscribe();
+        sharePositionPrompt.Cancel.Execute().Subscribe();
         shareLinkRequestedConnection.Dispose();
       });
       return shareLinkRequestedConnection;
