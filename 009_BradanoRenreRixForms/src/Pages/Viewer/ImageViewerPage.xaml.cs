@@ -22,22 +22,22 @@ namespace Bradano.RenreRix.Forms.Pages.Viewer
     public ImageViewerPage()
     {
       this.InitializeComponent();
-      this.ToolbarItems.Add(new ToolbarItem(AppResources.action_add_to_playlist, "appbar_add_to_playlist_white.png".ToPlatformPath(false), (Action) (() =>
+      this.ToolbarItems.Add(new ToolbarItem(AppResources.action_add_to_playlist, "appbar_add_to_playlist_white.png".ToPlatformPath(false), () =>
       {
         // Does nothing until the binding context is an image viewer view model.
         if (!(this.BindingContext is IImageViewerViewModel bindingContext))
           return;
         // Switch to the main thread before pushing the popup, since it is UI work. Loading starts
         // just before the selector page is pushed.
-        bindingContext.AddToPlaylistCommand.Execute().ObserveOn(RxApp.MainThreadScheduler).Do<IPlaylistSelectorViewModel>((Action<IPlaylistSelectorViewModel>) (selectorVm => selectorVm.LoadChildrenAsync())).Select<IPlaylistSelectorViewModel, System.Threading.Tasks.Task>((Func<IPlaylistSelectorViewModel, System.Threading.Tasks.Task>) (selectorVm => PopupNavigation.Instance.PushAsync((Rg.Plugins.Popup.Pages.PopupPage) new PlaylistSelectorPage()
+        bindingContext.AddToPlaylistCommand.Execute().ObserveOn(RxApp.MainThreadScheduler).Do(selectorVm => selectorVm.LoadChildrenAsync()).Select(selectorVm => PopupNavigation.Instance.PushAsync(new PlaylistSelectorPage()
         {
-          BindingContext = (object) selectorVm
-        }))).Subscribe();
-      }), ToolbarItemOrder.Default, 0));
+          BindingContext = selectorVm
+        })).Subscribe();
+      }, ToolbarItemOrder.Default, 0));
       // Starting flags with the system UI shown. OnBackButtonPressed restores exactly this set, so
       // keep the two in step.
-      PageProperties.SetPageFlags((Page) this, PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent);
-      (this.Viewer.ViewerEvents.Where<global::Bradano.Meps.XPlat.Media.Models.ViewerEvent>((Func<global::Bradano.Meps.XPlat.Media.Models.ViewerEvent, bool>) (ev => ev == global::Bradano.Meps.XPlat.Media.Models.ViewerEvent.UiVisibilityChanged)).Select<global::Bradano.Meps.XPlat.Media.Models.ViewerEvent, bool>((Func<global::Bradano.Meps.XPlat.Media.Models.ViewerEvent, bool>) (_ => PageProperties.GetPageFlags((Page) this).HasFlag((Enum) PageFlags.SystemUiHidden))).Subscribe<bool>((Action<bool>) (hidden => PageProperties.SetPageFlags((Page) this, hidden ? PageFlags.NavigationBarOverlaid | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent | PageFlags.KeepScreenOn : PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent | PageFlags.SystemUiHidden | PageFlags.KeepScreenOn)))).DisposeWith<IDisposable>(this._disposable);
+      PageProperties.SetPageFlags(this, PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent);
+      this.Viewer.ViewerEvents.Where(ev => ev == global::Bradano.Meps.XPlat.Media.Models.ViewerEvent.UiVisibilityChanged).Select(_ => PageProperties.GetPageFlags(this).HasFlag(PageFlags.SystemUiHidden)).Subscribe(hidden => PageProperties.SetPageFlags(this, hidden ? PageFlags.NavigationBarOverlaid | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent | PageFlags.KeepScreenOn : PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent | PageFlags.SystemUiHidden | PageFlags.KeepScreenOn)).DisposeWith(this._disposable);
     }
 
     /// <summary>
@@ -48,7 +48,7 @@ namespace Bradano.RenreRix.Forms.Pages.Viewer
     protected override bool OnBackButtonPressed()
     {
       // Put the starting flags back so leaving the page does not leave the system UI hidden.
-      PageProperties.SetPageFlags((Page) this, PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent);
+      PageProperties.SetPageFlags(this, PageFlags.NavigationBarOverlaid | PageFlags.NavigationBarTransparent | PageFlags.TabBarOverlaid | PageFlags.TabBarTransparent);
       return base.OnBackButtonPressed();
     }
   }
