@@ -807,21 +807,19 @@ namespace Bradano.Meps.RenreRix.Userdata.Playlists
 			var paragraphRangeInserts = markerMaps.ToDictionary(
 				entry => entry.marker,
 				entry => entry.ranges.SelectMany(
-					(Func<PlaylistItemMarkerParagraphRange, IEnumerable<PlaylistItemMarkerParagraphMapDto>>)(
-						range => 
-							Enumerable.Range(
-									(int)range.StartParagraphIndex,
-									(int)range.ParagraphCount)
-								.Select(
-									(Func<int, PlaylistItemMarkerParagraphMapDto>)(
-										index =>
-											new PlaylistItemMarkerParagraphMapDto
-											{
-												PlaylistItemMarkerId = entry.marker.PlaylistItemMarkerId,
-												MepsDocumentId = (int)range.MepsDocumentId,
-												ParagraphIndex = index,
-												MarkerIndexWithinParagraph = (int)range.MarkerRelativeIndex
-											})))));
+					range => 
+						Enumerable.Range(
+								(int)range.StartParagraphIndex,
+								(int)range.ParagraphCount)
+							.Select(
+								index =>
+									new PlaylistItemMarkerParagraphMapDto
+									{
+										PlaylistItemMarkerId = entry.marker.PlaylistItemMarkerId,
+										MepsDocumentId = (int)range.MepsDocumentId,
+										ParagraphIndex = index,
+										MarkerIndexWithinParagraph = (int)range.MarkerRelativeIndex
+									})));
 			conn.InsertAll(paragraphRangeInserts.Values.SelectMany(rangeDtos => rangeDtos), true);
 
 			return paragraphRangeInserts;

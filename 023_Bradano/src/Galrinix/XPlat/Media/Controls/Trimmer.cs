@@ -463,7 +463,7 @@ namespace Bradano.Meps.XPlat.Media.Controls
                 .SetPosition(TooltipPosition.Above);
 
             // Shown at the x of the handle's last touch, 16 above the y from GetGlobalYPosition.
-            _leftTooltip.ShowFor((int) handle.LastTouchX, ((View) this).GetGlobalYPosition() - 16, false);
+            _leftTooltip.ShowFor((int) handle.LastTouchX, this.GetGlobalYPosition() - 16, false);
         }
         
         private void UpdateRightToolTip()
@@ -478,7 +478,7 @@ namespace Bradano.Meps.XPlat.Media.Controls
                     .ToTimecodeString())
                 .SetPosition(TooltipPosition.Above);
 
-            _rightTooltip.ShowFor((int) handle.LastTouchX, ((View) this).GetGlobalYPosition() - 16, false);
+            _rightTooltip.ShowFor((int) handle.LastTouchX, this.GetGlobalYPosition() - 16, false);
         }
     }
 }
