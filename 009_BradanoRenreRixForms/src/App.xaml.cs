@@ -309,8 +309,8 @@ namespace Bradano.RenreRix.Forms
 
             var serviceNavigation = new ServiceNavigation(
                 child.WhenAnyValue(x => x.SelectedChild)
-                    .Where(scc => scc!= null)
-                    .Select(scc => scc.NavigationState));
+                    .Where(selectedChild => selectedChild != null)
+                    .Select(selectedChild => selectedChild.NavigationState));
             AppDependencies.Resolver.RegisterConstant<IServiceNavigation>(serviceNavigation);
 
             // Lazily constant-register a view presentation service s.t. it can easily be 

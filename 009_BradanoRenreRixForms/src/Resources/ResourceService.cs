@@ -48,8 +48,8 @@ namespace Bradano.RenreRix.Forms.Resources
             var value = resources[key];
             // The cast throws InvalidCastException if the stored value is neither OnPlatform<T>
             // nor T.
-            return value is OnPlatform<T> onPlatfom
-                ? (T)onPlatfom
+            return value is OnPlatform<T> onPlatform
+                ? (T)onPlatform
                 : (T)value;
         }
 
@@ -61,8 +61,8 @@ namespace Bradano.RenreRix.Forms.Resources
         {
             var resources = Application.Current?.Resources;
             return resources != null && resources.ContainsKey(key) 
-                && resources[key] is OnPlatform<T> onPlatfom
-                ? onPlatfom
+                && resources[key] is OnPlatform<T> onPlatform
+                ? onPlatform
                 : default(T);
         }
 

@@ -385,12 +385,12 @@ namespace Bradano.RenreRix.Services.Library
             this._installationStatusUpdatesSubject.OnNext(InstallationStatusUpdate.InProgress(sideloadInstallationRequest, InstallationStatus.Installing, 0));
             var jwpubResult = await this._jwpubInstallerService.InstallAsync(jwpubFile).ConfigureAwait(false);
 
-            var jwpubIntallerServiceStatus = jwpubResult.InstallationStatus;
+            var jwpubInstallerServiceStatus = jwpubResult.InstallationStatus;
             if (!(
-                jwpubIntallerServiceStatus == JwpubInstallationStatus.Install || jwpubIntallerServiceStatus == JwpubInstallationStatus.Upgrade ||
-                jwpubIntallerServiceStatus == JwpubInstallationStatus.AlreadyInstalled))
+                jwpubInstallerServiceStatus == JwpubInstallationStatus.Install || jwpubInstallerServiceStatus == JwpubInstallationStatus.Upgrade ||
+                jwpubInstallerServiceStatus == JwpubInstallationStatus.AlreadyInstalled))
             {
-                this._installationStatusUpdatesSubject.OnNext(InstallationStatusUpdate.ErrorEncountered(sideloadInstallationRequest, new Exception(jwpubIntallerServiceStatus.ToString())));
+                this._installationStatusUpdatesSubject.OnNext(InstallationStatusUpdate.ErrorEncountered(sideloadInstallationRequest, new Exception(jwpubInstallerServiceStatus.ToString())));
 
                 return jwpubResult;
             }

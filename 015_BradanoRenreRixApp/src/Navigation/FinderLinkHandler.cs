@@ -420,10 +420,10 @@ namespace Bradano.RenreRix.App.Navigation
             private readonly ICatalogPublication _publication;
             private readonly IServiceLocator _serviceLocator;
 
-            public RemoteDocumentNavigator(int mepsDcoumentId, int? startParagraph, int? endParagraph,
+            public RemoteDocumentNavigator(int mepsDocumentId, int? startParagraph, int? endParagraph,
                 ICatalogPublication publication, IServiceLocator serviceLocator)
             {
-                this._mepsDocumentId = mepsDcoumentId;
+                this._mepsDocumentId = mepsDocumentId;
                 this._startParagraph = startParagraph;
                 this._endParagraph = endParagraph;
                 this._publication = publication;
@@ -463,10 +463,10 @@ namespace Bradano.RenreRix.App.Navigation
             private readonly IPublication _publication;
             private readonly IServiceLocator _serviceLocator;
 
-            public DocumentNavigator(int mepsDcoumentId, int? startParagraph, int? endParagraph,
+            public DocumentNavigator(int mepsDocumentId, int? startParagraph, int? endParagraph,
                 IPublication publication, IServiceLocator serviceLocator)
             {
-                this._mepsDocumentId = mepsDcoumentId;
+                this._mepsDocumentId = mepsDocumentId;
                 this._startParagraph = startParagraph;
                 this._endParagraph = endParagraph;
                 this._publication = publication;

@@ -38,7 +38,7 @@ namespace Bradano.RenreRix.Forms.Pages.Playlists
         /// Shows the unsupported-file alert without awaiting it, so the caller continues while the
         /// alert is still open.
         /// </summary>
-        private static void DialogHelper() => Dialogs.AlertAsync(AppResources.message_file_not_supported_title, AppResources.message_file_unknown_type, AppResources.action_ok);
+        private static void ShowFileNotSupportedAlert() => Dialogs.AlertAsync(AppResources.message_file_not_supported_title, AppResources.message_file_unknown_type, AppResources.action_ok);
 
         /// <summary>
         /// Maps the chosen dialog button to a PromptOption: accept ("just once") to JustOnce, the

@@ -44,7 +44,7 @@ namespace Bradano.RenreRix.Services.Meps.JWPub
                 {
                     // The key is loaded from settings on first read. If the stored value is
                     // missing or fails to parse, the key stays null and the next read tries again.
-                    if (_currentBiblePubKey is null && PublicationKey.TryParse(_settings.GetValueOrDefaultSafely(CurrentBibleSettingsKey, string.Empty), out var currentPubialKey)) _currentBiblePubKey = currentPubialKey;
+                    if (_currentBiblePubKey is null && PublicationKey.TryParse(_settings.GetValueOrDefaultSafely(CurrentBibleSettingsKey, string.Empty), out var storedBibleKey)) _currentBiblePubKey = storedBibleKey;
 
                     return _currentBiblePubKey;
                 }

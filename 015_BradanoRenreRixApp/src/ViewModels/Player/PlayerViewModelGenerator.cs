@@ -289,10 +289,10 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
             var media = await _serviceLocator.GetInstance<IMediaCollection>().GetMediaCardAsync(mediaKey);
 
-            IPlayerViewModel pvm;
+            IPlayerViewModel playerViewModel;
             if (media != null)
             {
-                pvm = await _serviceLocator.GetInstance<IPlayerViewModelGenerator>().CreateLocalDocumentPlayer(publication, media, document, multimedia, () => markers.Value.ToList());
+                playerViewModel = await _serviceLocator.GetInstance<IPlayerViewModelGenerator>().CreateLocalDocumentPlayer(publication, media, document, multimedia, () => markers.Value.ToList());
             }
             else
             {
@@ -309,16 +309,16 @@ namespace Bradano.RenreRix.App.ViewModels.Player
 
                 var player = _serviceLocator.GetInstance<IPlayerViewModelGenerator>();
 
-                pvm = await player.CreateSingleDocumentPlayer(player.CreateForStreamingMedia(remoteMediaFiles, publication, document, title, () => markers.Value.Select(marker => marker.Marker)), () => CreatePlaylistSelector(title, remoteMediaFiles, publication, multimedia, () => markers.Value));
+                playerViewModel = await player.CreateSingleDocumentPlayer(player.CreateForStreamingMedia(remoteMediaFiles, publication, document, title, () => markers.Value.Select(marker => marker.Marker)), () => CreatePlaylistSelector(title, remoteMediaFiles, publication, multimedia, () => markers.Value));
             }
 
-            if (pvm == null)
+            if (playerViewModel == null)
             {
                 return null;
             }
-            await pvm.LoadAndFocus();
+            await playerViewModel.LoadAndFocus();
 
-            return pvm;
+            return playerViewModel;
         }
 
         #endregion

@@ -73,11 +73,11 @@ public sealed class PublicationCardViewModel :
 
         // Replay(1) plus an immediate Connect keeps one tracking subscription alive until Dispose
         // and hands the latest card to the subscriber below.
-        var publocationCardObservable = installer.TrackInstallation(publicationKey).Replay(1);
-        publocationCardObservable.Connect().DisposeWith(_disposables);
+        var publicationCardObservable = installer.TrackInstallation(publicationKey).Replay(1);
+        publicationCardObservable.Connect().DisposeWith(_disposables);
         // The async lambda makes each emission a task that nothing awaits, so an exception thrown
         // inside it is not seen by this subscription.
-        publocationCardObservable.Select(async pubCard =>
+        publicationCardObservable.Select(async pubCard =>
         {
             // Image precedence: a local tile of the installed card, then a non-generic remote
             // tile, then the gray type icon.

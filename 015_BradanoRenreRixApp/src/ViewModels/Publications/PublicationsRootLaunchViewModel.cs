@@ -296,7 +296,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
 
             // The downloaded entry is always present in the second group whenever a language is
             // selected.
-            var defaultLauchItems = new List<ILaunchItemViewModel>
+            var defaultLaunchItems = new List<ILaunchItemViewModel>
             {
                 CreateLaunchItem( AppResources.label_downloaded,
                                   "pub_type_downloaded.png",
@@ -320,7 +320,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
             // it goes after the downloaded entry.
             if( outOfDate )
             {
-                defaultLauchItems.Add( CreateLaunchItem( AppResources.label_pending_updates,
+                defaultLaunchItems.Add( CreateLaunchItem( AppResources.label_pending_updates,
                                                          "pub_type_pending_update.png", () =>
                                                              _navigateToPendingUpdates.OnNext(
                                                                  _launchItemGenerator.CreatePendingUpdates() ) ) );
@@ -332,7 +332,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
             return new List<IListGroup<ILaunchItemViewModel>>
             {
                 new ListGroup<ILaunchItemViewModel>( entryLaunchItems ),
-                new ListGroup<ILaunchItemViewModel>( defaultLauchItems )
+                new ListGroup<ILaunchItemViewModel>( defaultLaunchItems )
             };
         }
     }

@@ -27,7 +27,7 @@ namespace Bradano.Meps.XPlat.Media.Controls
         {
             // The JNI constructor must also create the subjects, or the listener callbacks would
             // find them null.
-            Inititalize(null);
+            Initialize(null);
         }
 
         public PlayerTextureView(Context context)
@@ -41,7 +41,7 @@ namespace Bradano.Meps.XPlat.Media.Controls
         public PlayerTextureView(Context context, IAttributeSet? attrs, int defStyleAttr)
             : base(context, attrs, defStyleAttr)
         {
-            Inititalize(attrs);
+            Initialize(attrs);
         }
 
         public IObservable<Surface>? SurfaceAvailable { get; private set; }
@@ -73,7 +73,7 @@ namespace Bradano.Meps.XPlat.Media.Controls
         // ---------------------------------------------
 
 
-        private void Inititalize(IAttributeSet? attrs)
+        private void Initialize(IAttributeSet? attrs)
         {
             _surfaceAvailableSubject = new Subject<Surface>();
             SurfaceAvailable = _surfaceAvailableSubject.AsObservable();
