@@ -81,7 +81,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 			return Navigation.PushAsync(new PublicationTocPage(vm));
 		}
 
-		private void share()
+		private void showShareMenu()
 		{
 			// Builds the share menu from whichever of ShareLink and ShareFile can run right now:
 			// each contributes its first CanExecute value, Take(2) ends the merged sequence once
@@ -145,7 +145,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 				));
 		}
 
-		private async Task<Unit> share(IShareCurrentPositionPromptViewModel prompt)
+		private async Task<Unit> showSharePositionPromptAsync(IShareCurrentPositionPromptViewModel prompt)
 		{
 			var cancel = new DialogButtonViewModel(
 				AppResources.action_cancel,

@@ -315,7 +315,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
         {
             return viewModel.CurrentItem.ShowShareCurrentPositionPrompt
                 .ObserveOn(RxApp.MainThreadScheduler)
-                .SelectMany(prompt => share(prompt))
+                .SelectMany(prompt => showSharePositionPromptAsync(prompt))
                 .Subscribe();
         }
 

@@ -115,7 +115,7 @@ namespace Bradano.RenreRix.Forms.Pages.Player
             BindingContext = viewModel;
 
             // The share menu: the item's link and file, as the item offers them.
-            ToolbarItems.Add(new ToolbarItem(AppResources.action_share, Bradano.RenreRix.Forms.Markup.ResourcePathExtension.ToPlatformPath("appbar_share.png", false), share));
+            ToolbarItems.Add(new ToolbarItem(AppResources.action_share, Bradano.RenreRix.Forms.Markup.ResourcePathExtension.ToPlatformPath("appbar_share.png", false), showShareMenu));
 
             // The constant false can-execute stream keeps this command permanently disabled.
             CancelTrimCommand = ReactiveCommand.Create(() => { }, Observable.Return(false));
