@@ -20,6 +20,6 @@ namespace Bradano.Meps.RenreRix.Userdata.Notes
         ITagSelectionUpdate UpdateTags();
         Task UpdateTitle(string title);
         Task UpdateContent(string content);
-        Task DeleteAsync { get; }
+        Task DeleteAsync();
     }
 }
