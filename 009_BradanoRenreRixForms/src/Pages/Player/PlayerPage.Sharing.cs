@@ -162,10 +162,10 @@ namespace Bradano.RenreRix.Forms.Pages.Player
 			// Replay(1) keeps the dismiss signal and the share request even if they fire before
 			// they are awaited, such as while the popup is still showing.
 			var dismiss = dialog.Dismiss.Replay(1);
-			var shareLink = prompt.SharePositionRequested.Merge(viewModel.CurrentItem.ShareLinkRequested).Replay(1);
+			var shareLink = prompt.SharePositionRequested.Merge(viewModel.CurrentItem.ShareLinkRequested).TakeUntil(cancel.Command).Replay(1);
 
-			// Cancelling disconnects the share-link replay, so FirstOrDefaultAsync then completes
-			// with null and nothing is shared.
+			// Cancelling ends the share-link sequence and disconnects its replay, so
+			// FirstOrDefaultAsync then completes with null and nothing is shared.
 			using (var dismissConnection = dismiss.Connect())
 			using (var shareLinkRequestedConnection = shareLink.Connect())
 			using (var cancelSubscription = cancel.Command
