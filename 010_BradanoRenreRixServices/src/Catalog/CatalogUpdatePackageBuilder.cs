@@ -30,6 +30,8 @@ namespace Bradano.RenreRix.Services.Catalog
 
 		private TaskCompletionSource<INetworkRequestResult<CatalogUpdatePackage>> _getUpdatePackage;
 
+		private (CatalogType, bool) _getUpdatePackageArguments;
+
 		internal CatalogUpdatePackageBuilder(ICatalogRemoteApiService catalogRemoteApiService = null, ICatalogSelector catalogSelector = null)
 		{
 			this._catalogRemoteApiService = catalogRemoteApiService ?? ServiceLocator.Current.GetInstance<ICatalogRemoteApiService>();
@@ -38,6 +40,8 @@ namespace Bradano.RenreRix.Services.Catalog
 
 		public Task<INetworkRequestResult<CatalogUpdatePackage>> TryGetUpdatePackageAsync(CatalogType catalogType, bool forceKeyframe = false)
 		{
+			TaskCompletionSource<INetworkRequestResult<CatalogUpdatePackage>> getUpdatePackage;
+
 			async Task GetUpdatePackageAsync()
 			{
 				try
@@ -49,13 +53,13 @@ namespace Bradano.RenreRix.Services.Catalog
 					// as a no-op that points at the full catalog file, not as a failure.
 					if (remoteResponseResult == null)
 					{
-						this._getUpdatePackage.TrySetResult(NetworkRequestResult.NoOp<CatalogUpdatePackage>(this._catalogRemoteApiService.BuildCatalogFileUri(catalogType, "catalog.db.gz")));
+						getUpdatePackage.TrySetResult(NetworkRequestResult.NoOp<CatalogUpdatePackage>(this._catalogRemoteApiService.BuildCatalogFileUri(catalogType, "catalog.db.gz")));
 						return;
 					}
 
 					if (remoteResponseResult.Error != null)
 					{
-						this._getUpdatePackage.TrySetResult(NetworkRequestResult.FromFailure<CatalogUpdatePackage>(remoteResponseResult));
+						getUpdatePackage.TrySetResult(NetworkRequestResult.FromFailure<CatalogUpdatePackage>(remoteResponseResult));
 						return;
 					}
 
@@ -64,14 +68,14 @@ namespace Bradano.RenreRix.Services.Catalog
 					// state never produces an update.
 					if (isObsolete != false)
 					{
-						this._getUpdatePackage.TrySetResult(NetworkRequestResult.NoOp<CatalogUpdatePackage>(remoteResponseResult.OriginalRequestUri));
+						getUpdatePackage.TrySetResult(NetworkRequestResult.NoOp<CatalogUpdatePackage>(remoteResponseResult.OriginalRequestUri));
 						return;
 					}
 
 					var remoteCatalogInfo = await this._catalogRemoteApiService.GetCurrentCatalogInfoAsync(catalogType).ConfigureAwait(false);
 					if (remoteCatalogInfo == null)
 					{
-						this._getUpdatePackage.TrySetResult(NetworkRequestResult.NoOp<CatalogUpdatePackage>(remoteResponseResult.OriginalRequestUri));
+						getUpdatePackage.TrySetResult(NetworkRequestResult.NoOp<CatalogUpdatePackage>(remoteResponseResult.OriginalRequestUri));
 						return;
 					}
 
@@ -84,7 +88,7 @@ namespace Bradano.RenreRix.Services.Catalog
 						var currentRevision = catalog.GetCurrentRevision();
 						if (currentRevision == remoteCatalogInfo.Revision)
 						{
-							this._getUpdatePackage.TrySetResult(NetworkRequestResult.NoOp<CatalogUpdatePackage>(remoteResponseResult.OriginalRequestUri));
+							getUpdatePackage.TrySetResult(NetworkRequestResult.NoOp<CatalogUpdatePackage>(remoteResponseResult.OriginalRequestUri));
 							return;
 						}
 
@@ -98,7 +102,7 @@ namespace Bradano.RenreRix.Services.Catalog
 						catalogUpdatePackage = await this.GetKeyframePackageAsync(catalogType, remoteCatalogInfo).ConfigureAwait(false);
 					}
 
-					this._getUpdatePackage.TrySetResult(
+					getUpdatePackage.TrySetResult(
 						catalogUpdatePackage != null
 							? remoteResponseResult.TransformPayload(x => catalogUpdatePackage)
 							: NetworkRequestResult.NoOp<CatalogUpdatePackage>(remoteResponseResult.OriginalRequestUri));
@@ -107,28 +111,28 @@ namespace Bradano.RenreRix.Services.Catalog
 				{
 					// Any failure ends up in the shared task rather than being lost on the
 					// background thread, so waiting callers see the exception.
-					this._getUpdatePackage.TrySetException(ex);
+					getUpdatePackage.TrySetException(ex);
 				}
 			}
 
-			// Only one check runs per process, because the lock object is static. A caller
-			// arriving while a check is pending gets that same task, so its catalogType and
-			// forceKeyframe are ignored.
+			// The lock object is static. A caller arriving while a check with the same catalogType
+			// and forceKeyframe is pending gets that same task; other arguments start their own check.
 			lock (GetUpdatePackageSync)
 			{
-				if (this._getUpdatePackage != null && !this._getUpdatePackage.Task.IsCompleted)
+				if (this._getUpdatePackage != null && !this._getUpdatePackage.Task.IsCompleted && this._getUpdatePackageArguments == (catalogType, forceKeyframe))
 				{
 					return this._getUpdatePackage.Task;
 				}
 
-				this._getUpdatePackage = new TaskCompletionSource<INetworkRequestResult<CatalogUpdatePackage>>();
+				getUpdatePackage = this._getUpdatePackage = new TaskCompletionSource<INetworkRequestResult<CatalogUpdatePackage>>();
+				this._getUpdatePackageArguments = (catalogType, forceKeyframe);
 			}
 
 			// The task source is created before the work starts, so callers that arrive in between
 			// join it instead of starting a second check.
 			Task.Factory.StartNew(GetUpdatePackageAsync, TaskCreationOptions.LongRunning);
 
-			return this._getUpdatePackage.Task;
+			return getUpdatePackage.Task;
 		}
 
 		internal bool ShouldDownloadKeyframe(int currentRevisionLevel, CatalogInfo catalogInfo, CatalogDeltaInfo deltaInfo)
