@@ -31,6 +31,7 @@ namespace Bradano.RenreRix.Services.Catalog
 		/// instead of joining it.
 		/// </summary>
 		private TaskCompletionSource<INetworkRequestResult>? _updateCatalogTask;
+		private CatalogType _updateCatalogType;
 
 		public CatalogUpdater(
 			ICatalogUpdatePackageBuilder updatePackageBuilder = null!,
@@ -56,19 +57,25 @@ namespace Bradano.RenreRix.Services.Catalog
 			// Decided under the lock and acted on outside it, so no await happens while the lock
 			// is held.
 			var isInFlight = false;
+			TaskCompletionSource<INetworkRequestResult> updateCatalogTask;
 
 			lock (UpdateCatalogSync)
 			{
-				// A caller arriving while a check is running joins that check whatever catalog
-				// type it passed, and gets that run's result.
-				if (_updateCatalogTask is null || _updateCatalogTask.Task.IsCompleted)
+				// A caller arriving while a check of the same catalog type is running joins that
+				// check and gets that run's result. This run keeps its own task, whatever a later
+				// caller puts in the field.
+				if (_updateCatalogTask is null || _updateCatalogTask.Task.IsCompleted || _updateCatalogType != catalogType)
+				{
 					_updateCatalogTask = new TaskCompletionSource<INetworkRequestResult>();
+					_updateCatalogType = catalogType;
+				}
 				else
 					isInFlight = true;
+				updateCatalogTask = _updateCatalogTask;
 			}
 
 			if (isInFlight)
-				return await _updateCatalogTask.Task.ConfigureAwait(false)!;
+				return await updateCatalogTask.Task.ConfigureAwait(false)!;
 
 			try
 			{
@@ -78,8 +85,8 @@ namespace Bradano.RenreRix.Services.Catalog
 				// A request error completes the shared task without publishing any update result.
 				if (updatePackageRequestResult.Error is not null)
 				{
-					_updateCatalogTask.TrySetResult(updatePackageRequestResult);
-					return _updateCatalogTask.Task.Result;
+					updateCatalogTask.TrySetResult(updatePackageRequestResult);
+					return updateCatalogTask.Task.Result;
 				}
 				var updatePackage = updatePackageRequestResult.Payload;
 
@@ -90,9 +97,9 @@ namespace Bradano.RenreRix.Services.Catalog
 					var updateResult = new KeyValuePair<CatalogUpdateResult, CatalogType>(
 						CatalogUpdateResult.NoChange,
 						catalogType);
-					_updateCatalogTask.TrySetResult(updatePackageRequestResult);
+					updateCatalogTask.TrySetResult(updatePackageRequestResult);
 					_catalogUpdateResultEventsSubject.OnNext(updateResult);
-					return _updateCatalogTask.Task.Result;
+					return updateCatalogTask.Task.Result;
 				}
 
 				var catalogUpdateResult = await _updatePackageApplicator
@@ -109,8 +116,8 @@ namespace Bradano.RenreRix.Services.Catalog
 						.ConfigureAwait(false);
 					if (updatePackageRequestResult.Error is not null)
 					{
-						_updateCatalogTask.TrySetResult(updatePackageRequestResult);
-						return _updateCatalogTask.Task.Result;
+						updateCatalogTask.TrySetResult(updatePackageRequestResult);
+						return updateCatalogTask.Task.Result;
 					}
 					updatePackage = updatePackageRequestResult.Payload;
 
@@ -123,17 +130,17 @@ namespace Bradano.RenreRix.Services.Catalog
 				// The task carries the package request result, not the update result; the update
 				// result goes only to subscribers. Completing the task before publishing releases
 				// waiting callers first.
-				_updateCatalogTask.TrySetResult(updatePackageRequestResult);
+				updateCatalogTask.TrySetResult(updatePackageRequestResult);
 				_catalogUpdateResultEventsSubject.OnNext(result);
 			}
 			catch (Exception e)
 			{
 				// The exception is stored in the shared task, so the final await rethrows it to
 				// this caller and to every joined caller. No update result is published.
-				_updateCatalogTask!.TrySetException(e);
+				updateCatalogTask.TrySetException(e);
 			}
 
-			return await _updateCatalogTask.Task.ConfigureAwait(false);
+			return await updateCatalogTask.Task.ConfigureAwait(false);
 		}
 	}
 }
