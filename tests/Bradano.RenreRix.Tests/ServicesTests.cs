@@ -156,6 +156,21 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
+        public async Task AStartKeepsTheFilesOfDownloadsStillInFlight()
+        {
+            AppServices.Start();
+            var inFlight = Path.Combine(Directory.CreateDirectory(Path.Combine(RenviniaFileStorage.MediaFolderPath, "Pending")).FullName, "inflight_E_1_r240P.mp4");
+            File.WriteAllBytes(inFlight, new byte[10]);
+
+            var library = new LibraryInstallationService(new System.Net.Http.HttpClient(), new DownloadsInFlight(new Uri("https://x.example/inflight_E_1_r240P.mp4")));
+            await library.DiscoveringInstallationArtifactsFromPreviousSession.WaitAsync(Wait);
+            await Task.Delay(1000);
+
+            Assert.True(File.Exists(inFlight));
+            File.Delete(inFlight);
+        }
+
+        [Fact]
         public async Task APublicationAndItsVideoAreSideloaded()
         {
             var presenter = AppServices.Start();
@@ -323,6 +338,28 @@ namespace Bradano.RenreRix.Tests
 
             public string Resolve(MediaSideloadAttemptResult resolveFrom, FilenameInfo param) => $"{resolveFrom} {param.Filename}";
         }
+    }
+
+    /// <summary>A download manager still holding the downloads given, as after a restart.</summary>
+    internal sealed class DownloadsInFlight : IDownloadManager
+    {
+        private readonly Uri[] _sources;
+
+        public DownloadsInFlight(params Uri[] sources) => _sources = sources;
+
+        public Task<IEnumerable<(Uri Uri, string Description)>> GetCurrentRequests() =>
+            Task.FromResult(_sources.Select(source => (source, (string)null)));
+
+        public IObservable<DownloadProgress> WhenAnyUpdated() => Observable.Never<DownloadProgress>();
+        public Task Cancel(Uri source) => throw new NotSupportedException();
+        public Task Cancel(Func<string, bool> findDescription) => throw new NotSupportedException();
+        public Task CancelAll() => throw new NotSupportedException();
+        public Task Enqueue(Uri source, Uri destination, string description = null, bool canUseMeteredConnection = false,
+            HttpHeaderValueCollection<ProductInfoHeaderValue> userAgent = null, AuthenticationHeaderValue authorization = null) => throw new NotSupportedException();
+        public Task<bool> IsWithDownloadManager(Uri source) => throw new NotSupportedException();
+        public Task<bool> IsWithDownloadManager(Func<string, bool> findDescription) => throw new NotSupportedException();
+        public IObservable<DownloadProgress> WhenUpdated(Uri source) => throw new NotSupportedException();
+        public IObservable<DownloadProgress> WhenUpdated(Func<string, bool> findDescription) => throw new NotSupportedException();
     }
 
     /// <summary>

@@ -546,13 +546,15 @@ namespace Bradano.RenreRix.Services.Library
                         .Catch(Observable.Return(Task.CompletedTask))
                         .LastOrDefaultAsync();
 
-            // will continue
+            // will continue; files of downloads still in flight are kept
             await Observable
                 .Start(async () =>
                 {
                     var pubFiles = await pendingPubs.GetFiles().ConfigureAwait(false);
                     var mediaFiles = await pendingMedia.GetFiles().ConfigureAwait(false);
-                    return Task.WhenAll(pubFiles.Concat(mediaFiles).Select(file => file.Delete()));
+                    return Task.WhenAll(pubFiles.Concat(mediaFiles)
+                        .Where(file => !currentlyDownloading.Select(req => Path.GetFileName(req.Uri.LocalPath)).Contains(file.Name))
+                        .Select(file => file.Delete()));
                 })
                 .Catch(Observable.Return(Task.CompletedTask));
         }
