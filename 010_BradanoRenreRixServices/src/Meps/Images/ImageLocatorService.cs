@@ -234,20 +234,22 @@ namespace Bradano.RenreRix.Services.Meps.Images
             // only check for presence of single frame of video if segment is known to represent a video
             if(firstMarker != null)
             {
-                // The thumbnail is sized 445x250 at quality 80; its result is not used, and the
-                // image stream below is located independently.
+                // The thumbnail is sized 445x250 at quality 80; when one is made it is the image,
+                // otherwise the image stream below is located.
                 var videoMarker = firstMarker;
                 var artifactKey = publication.BuildMediaKey(docLocation, MediaType.Video);
 
                 var video = await _mediaCollection.GetMediaCardAsync(artifactKey);
                 if(video != null)
                 {
-                    await VideoSourceEx.CreateThumbnailAsync(
+                    var thumbnail = await VideoSourceEx.CreateThumbnailAsync(
                         video.FilePath, 
                         videoMarker.MarkerStartTime, 
                         445, 
                         250, 
                         compression: 80).ConfigureAwait(false);
+                    if(thumbnail != null)
+                        return thumbnail;
                 }
             }
 
@@ -282,12 +284,14 @@ namespace Bradano.RenreRix.Services.Meps.Images
                 var video = await _mediaCollection.GetMediaCardAsync(artifactKey);
                 if(video != null)
                 {
-                    await VideoSourceEx.CreateThumbnailAsync(
+                    var thumbnail = await VideoSourceEx.CreateThumbnailAsync(
                         video.FilePath, 
                         videoMarker.MarkerStartTime, 
                         445, 
                         250, 
                         compression: 80).ConfigureAwait(false);
+                    if(thumbnail != null)
+                        return thumbnail;
                 }
             }
             
