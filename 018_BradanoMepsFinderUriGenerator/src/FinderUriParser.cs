@@ -192,7 +192,7 @@ namespace Bradano.Meps.FinderUriGenerator
             string loc = location.Length == 7 && location.StartsWith("0") == false ? "0" + location : location;
 
             // A block that is not eight digits long gives null, as other bad input does.
-            if (loc.Length != 8 || !Int32.TryParse(loc, out _))
+            if (loc.Length != 8 || !Int32.TryParse(loc, NumberStyles.None, CultureInfo.InvariantCulture, out _))
             {
                 return null;
             }
