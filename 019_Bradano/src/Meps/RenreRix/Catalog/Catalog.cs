@@ -198,7 +198,7 @@ namespace Bradano.Meps.RenreRix.Catalog
                         // Sorting happens in a fresh list, so every emitted result is already
                         // ordered.
                         return unsorted;
-                    });
+                    }).Take(1);
         }
 
         private readonly ICatalogUpdater _updater;
