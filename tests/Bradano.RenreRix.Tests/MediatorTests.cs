@@ -40,7 +40,7 @@ namespace Bradano.RenreRix.Tests
             ["/catalogs/media/languages.json.gz"] = Catalog("{'type':'languages','o':[{'languageSymbol':'E','catalogFilePath':'E.json.gz'}]}"),
             ["/catalogs/media/E.json.gz"] = Catalog(
                 "{'type':'language','o':{'symbol':'E','name':'English','vernacular':'English','locale':'en'}}",
-                "{'type':'category','o':{'key':'VideoOnDemand','subcategories':[{'key':'Studio','media':['pub-ivt_E_1_VIDEO','pub-cr_E_1_VIDEO']," +
+                "{'type':'category','o':{'key':'VideoOnDemand','images':{'cvr':{'sm':'/cvr_sm.jpg','lg':'/cvr_lg.jpg'}},'subcategories':[{'key':'Studio','media':['pub-ivt_E_1_VIDEO','pub-cr_E_1_VIDEO']," +
                 "'images':{'lsr':{'xs':'/lsr_xs.jpg','sm':'/lsr_sm.jpg','lg':'/lsr_lg.jpg'}}}]}}",
                 "{'type':'category','o':{'key':'ConvReleases','subcategories':[{'key':'ConvDay1','media':['pub-cr_E_1_VIDEO']},{'key':'ConvDay12','media':['pub-cr_E_12_VIDEO']}]}}",
                 Item("ivt", 1, false), Item("cr", 1, true), Item("cr", 12, true)),
@@ -79,6 +79,8 @@ namespace Bradano.RenreRix.Tests
             var client = await UpdatedClientAsync(server);
 
             Assert.Equal("English", Assert.Single(client.GetLocallyAvailableLanguages()).Name);
+            // A category with only cover images still has a square image.
+            Assert.Equal("/cvr_lg.jpg", client.GetRootCategory("E", CategoryType.VideoOnDemand).Images.SquareFullSizeImageUrl);
             var studio = Assert.Single(client.GetRootCategory("E", CategoryType.VideoOnDemand).Subcategories);
             Assert.Equal(("Studio", "E", "/lsr_sm.jpg", "/lsr_lg.jpg"), (studio.Key, studio.Language.Symbol, studio.Images.WideImageUrl, studio.Images.WideFullSizeImageUrl));
             // Convention releases show only when asked for.

@@ -7,15 +7,15 @@ namespace Bradano.Meps.Mediator.Data.Converters
     {
         public override Images? ReadJson(JsonReader reader, Type objectType, Images existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
-            // The check below ignores the cvr and sqs groups, so images that have only those
-            // groups are dropped even though RealmImages.Create could use them.
             var images = serializer.Deserialize<Images>(reader);
 
             // Ensure there's at least one valid image url
             return images is not null &&
                 (images.LsrImages is not null ||
                  images.PnrImages is not null ||
-                 images.SqrImages is not null)
+                 images.SqrImages is not null ||
+                 images.CvrImages is not null ||
+                 images.SqsImages is not null)
                 ? images
                 : null;
         }
