@@ -127,6 +127,8 @@ namespace Bradano.RenreRix.Tests
             Drag(native, native.LeftHandle.Position + 1, second);
             Drag(native, native.RightHandle.Position + 1, -second);
             Assert.Equal((3000, 7000), (Math.Round(trimmer.StartOffset.TotalMilliseconds, 3), Math.Round(trimmer.EndOffset.TotalMilliseconds, 3)));
+            // Letting go of the right handle puts the playhead back at the trim start.
+            Assert.Equal(native.LeftHandle.Position + native.LeftHandle.Width, native.PositionBar.Position);
 
             // A new layout places the handles from their times; dragging back gives the start time it began with.
             OnMain(native.RequestLayout);

@@ -176,6 +176,8 @@ namespace Bradano.Meps.XPlat.Media.Controls
                         return false;
                     }
 
+                    _lastMotion = MotionEventActions.Move;
+
                     // Movement is measured from the last accepted touch point. Clamped moves leave
                     // LastTouchX unchanged, so a handle held at a limit does not jump when the
                     // finger turns back.
