@@ -23,10 +23,10 @@ namespace Bradano.Meps.XPlat.Media.Controls {
             ViewerEvents = this.ObservableForProperty(q => q.LastViewerEvent).Select(q => q.Value.Item1);
 
             ProjectionId = Guid.NewGuid();
-            // Fires on each change to Playing and on every projection toggle, whether switched on
-            // or off.
+            // Fires each time a picture is shown (Ready, the viewer's loaded state) and on every
+            // projection toggle, whether switched on or off.
             ProjectionUpdateRequested = Observable.Merge(
-                this.WhenAnyObservable(q => q.SourceStateChanged).Where(state => state == SourceState.Playing).Select(_ => Unit.Default),
+                this.WhenAnyObservable(q => q.SourceStateChanged).Where(state => state == SourceState.Ready).Select(_ => Unit.Default),
                 ProjectionConfiguration.Current.IsProjectionEnabledChanged.Select(_ => Unit.Default));
 
             Activator = new ViewModelActivator();
