@@ -118,13 +118,13 @@ namespace Bradano.RenreRix.Forms.Behaviors
         }
 
         /// <summary>
-        /// Example: Width 300, Spacing 10 and no margin or padding leave 290. With TotalWeight 3, a
-        /// weight-1 child requests 290 / (3 / 1), about 96.7.
+        /// Example: Width 300, Spacing 10 between two children and no margin or padding leave 290.
+        /// With TotalWeight 3, a weight-1 child requests 290 / (3 / 1), about 96.7.
         /// </summary>
         private void OnLayoutWidthChanged(StackLayout layout)
         {
             var totalWeight = TotalWeight;
-            var width = layout.Width - layout.Spacing - layout.Margin.HorizontalThickness - layout.Padding.HorizontalThickness;
+            var width = layout.Width - layout.Spacing * (layout.Children.Count - 1) - layout.Margin.HorizontalThickness - layout.Padding.HorizontalThickness;
 
             foreach (var child in layout.Children)
             {
@@ -134,12 +134,13 @@ namespace Bradano.RenreRix.Forms.Behaviors
         }
 
         /// <summary>
-        /// Same split as the width case, using Height minus Spacing and vertical padding.
+        /// Same split as the width case, using Height minus the spacing between the children and
+        /// vertical padding.
         /// </summary>
         private void OnLayoutHeightChanged(StackLayout layout)
         {
             var totalWeight = TotalWeight;
-            var height = layout.Height - layout.Spacing - layout.Padding.VerticalThickness;
+            var height = layout.Height - layout.Spacing * (layout.Children.Count - 1) - layout.Padding.VerticalThickness;
 
             foreach (var child in layout.Children)
             {
