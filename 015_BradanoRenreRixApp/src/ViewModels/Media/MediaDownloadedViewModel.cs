@@ -99,13 +99,13 @@ namespace Bradano.RenreRix.App.ViewModels.Media
                                      .ToObservable()
                                      .Select(rankedItems =>
                                          (from item in items
-                                          orderby rankedItems.FirstOrDefault(rankedItem => item.Item2 == rankedItem.ItemKey)?.Rank ?? 0
+                                          orderby rankedItems.FirstOrDefault(rankedItem => item.Item2 == rankedItem.ItemKey)?.Rank ?? int.MaxValue
                                           select item.Item1)
                                          .Where(viewModel => viewModel is not null)
                                      )
                 );
 
-            // Reverses the same ranking, so unranked items move to the end.
+            // Reverses the same ranking, so unranked items come first.
             IObservable<IEnumerable<IDownloadedMediaItemViewModel>> sortRarelyUsed =
                 sortFrequentlyUsed.Select(frequentlyUsed => frequentlyUsed.Reverse());
 

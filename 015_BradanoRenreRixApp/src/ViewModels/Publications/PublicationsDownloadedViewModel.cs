@@ -73,7 +73,7 @@ namespace Bradano.RenreRix.App.ViewModels.Publications
 				downloaded.SelectMany(entries => popularityContest.GetMostPopularItemsAsync(PopularitySort.Cardinal)
 					.ToObservable()
 					.Select(rankedItems => entries
-						.OrderBy(entry => rankedItems.FirstOrDefault(rankedItem => rankedItem.ItemKey == entry.card.PublicationKey.ToString())?.Rank ?? 0)
+						.OrderBy(entry => rankedItems.FirstOrDefault(rankedItem => rankedItem.ItemKey == entry.card.PublicationKey.ToString())?.Rank ?? int.MaxValue)
 						.Select(entry => entry.viewModel)));
 
 			IObservable<IEnumerable<IPublicationCardViewModel>> sortRarelyUsed =
