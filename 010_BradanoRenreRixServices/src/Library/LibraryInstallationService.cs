@@ -546,7 +546,7 @@ namespace Bradano.RenreRix.Services.Library
                         .Catch(Observable.Return(Task.CompletedTask))
                         .LastOrDefaultAsync();
 
-            // will continue; files of downloads still in flight are kept
+            // will continue
             await Observable
                 .Start(async () =>
                 {
