@@ -471,6 +471,40 @@ namespace Bradano.RenreRix.Tests
         }
 
         [Fact]
+        public async Task FilesImportedIntoAPlaylistAreAddedOneAtATimeAndACancelStartsNoMore()
+        {
+            AppLayer.Start();
+            var folder = Directory.CreateTempSubdirectory().FullName;
+            var files = new List<IFile>();
+            foreach (var name in new[] { "a.mp4", "b.mp4", "c.mp4" })
+            {
+                File.WriteAllText(Path.Combine(folder, name), name);
+                files.Add(await AppServices.Get<IFileStorage>().GetFile(Path.Combine(folder, name)));
+            }
+            var adds = new List<(string Name, TaskCompletionSource<bool> Done)>();
+            var batch = new SideloadMediaViewModel(files, file =>
+            {
+                lock (adds)
+                {
+                    adds.Add((file.Name, new TaskCompletionSource<bool>()));
+                    return adds[^1].Done.Task;
+                }
+            });
+
+            await batch.TryLoadingAsync().WaitAsync(Wait);
+            await Until(() => adds.Count > 0);
+            Assert.Equal(new[] { "a.mp4" }, adds.Select(add => add.Name));
+            adds[0].Done.SetResult(true);
+            await Until(() => adds.Count > 1);
+            Assert.Equal(new[] { "a.mp4", "b.mp4" }, adds.Select(add => add.Name));
+            // Cancelled while b.mp4 is being added: it finishes, and c.mp4 is never started.
+            await batch.FinalizeCommand.Execute().ToTask().WaitAsync(Wait);
+            adds[1].Done.SetResult(true);
+            await Task.Delay(500);
+            Assert.Equal(2, adds.Count);
+        }
+
+        [Fact]
         public async Task AFinderLinkToAVideoPlaysTheInstalledCopyOrStreamsIt()
         {
             AppLayer.Start();

@@ -79,13 +79,15 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
             Requires.NotNull(addToPlaylist, nameof(addToPlaylist));
 
             _cancellationTokenSource = new CancellationTokenSource().DisposeWith(Disposables);
-            // Files are added to the playlist one at a time in list order; cancelling stops
-            // further files from being started but lets one already in progress finish.
+            // Files are added to the playlist one at a time in list order: Concat starts a file's
+            // add only when the one before it has ended. Cancelling stops further files from being
+            // started (the first result after it ends the run) but lets one already in progress
+            // finish.
             _sideloadOperation = Observable.Generate(
                 initialState: 0,
                 condition: i => !_cancellationTokenSource.IsCancellationRequested && i < _mediaItems.Count,
                 iterate: i => i + 1,
-                resultSelector: async i =>
+                resultSelector: i => Observable.FromAsync(async () =>
                 {
                     // Uses the mediaItems parameter, which is the same list the chained
                     // constructor stored in _mediaItems.
@@ -95,8 +97,9 @@ namespace Bradano.RenreRix.App.ViewModels.Sideloading
                         playlistUpdated
                             ? MediaSideloadAttemptResult.SuccessfullySideloaded
                             : MediaSideloadAttemptResult.FileFormatNotSupported);
-                })
-                .SelectMany(async t => await t);
+                }))
+                .Concat()
+                .TakeWhile(_ => !_cancellationTokenSource.IsCancellationRequested);
         }
 
         private SideloadMediaViewModel(IReadOnlyList<IFile> mediaItems)
