@@ -241,12 +241,12 @@ namespace Bradano.RenreRix.Forms.ViewModels.Playlists
 			ICatalog catalog,
 			IFolder userdataFolder)
 		{
-			// When MepsLanguage has no value, meps stays null and the next line dereferences it,
-			// so this path requires a language on the location.
+			// When MepsLanguage has no value, meps stays null and the item is looked up with no
+			// language.
 			var meps = mediatorLocation.MepsLanguage.HasValue
 				? _mepsUnit.GetLanguage((int)mediatorLocation.MepsLanguage.Value)
 				: null;
-			var catalogItem = catalog.FindMediatorItem(mediatorLocation, meps.Id);
+			var catalogItem = catalog.FindMediatorItem(mediatorLocation, meps?.Id);
 
 			// Downloaded media is preferred. A null result tells the caller to fall back to
 			// streaming. Local mediator media carries no markers, so empty sequences are passed.
