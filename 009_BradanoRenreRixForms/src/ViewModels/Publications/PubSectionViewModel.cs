@@ -42,7 +42,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Publications
             _mediaCollection = mediaCollection;
             // The publication counts as a song book when it holds any SongBook document. Grouping
             // and tile type both depend on this.
-            _isSongBook = _publication.GetDocuments(DocumentClassification.SongBook).Any();
+            _isSongBook = _publication.GetDocuments(DocumentClassification.Songbook).Any();
             
 
             var documentImages = publication.GetVideoDocumentTileImages();
@@ -50,7 +50,7 @@ namespace Bradano.RenreRix.Forms.ViewModels.Publications
             SectionTitle = rootNode.Title;
             // The section is treated as a song book only when its children use a SongNumber schema
             // and the publication holds song-book documents.
-            SectionType = IsNumberViewType(rootNode) && _isSongBook ? PubSectionType.SongBook : PubSectionType.Books;
+            SectionType = IsNumberViewType(rootNode) && _isSongBook ? PubSectionType.Grid : PubSectionType.List;
             SelectSectionCommand = ReactiveCommand.Create(() => IsSelected = true);
             // When the publication has no video tile images, every document gets a null path and
             // therefore no tile image. When some images exist, documents without one fall back to
